@@ -1,0 +1,6 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace ImmersiveTrader.AfkTraining
+{
+}
