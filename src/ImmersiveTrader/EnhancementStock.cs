@@ -32,4 +32,7 @@ namespace ImmersiveTrader
                    (mode == EnhancementStockMode.WardsOnly && ward);
         }
     }
+
+    /// <summary>Which enhancement scrolls the shops stock; sent to clients as its int value.</summary>
+    internal enum EnhancementStockMode { None, Any, ScrollsOnly, WardsOnly }
 }

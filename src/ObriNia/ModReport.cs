@@ -295,7 +295,7 @@ namespace ObriNia
         }
 
         // For each given method: the class and the method of every other mod's patch on it.
-        internal static void Patchers(StringBuilder sb, IEnumerable<MethodBase> methods)
+        internal static void Patchers(StringBuilder sb, params MethodBase[] methods)
         {
             Dictionary<Assembly, BepInPlugin> map = ByAssembly();
             foreach (MethodBase target in methods.Where(delegate (MethodBase m) { return m != null; }))
