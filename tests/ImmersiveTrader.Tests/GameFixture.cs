@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ImmersiveTrader.Tests
+{
+    /// <summary>Starts the plug-in once, as host/ does, in a fresh run folder; runs console lines and returns what they print.</summary>
+    public sealed class GameFixture
+    {
+        public static readonly GameFixture Game = new GameFixture();
+        public readonly string RunDir;
+
+        private GameFixture()
+        {
+            RunDir = Path.Combine(Path.GetTempPath(), "it-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(RunDir);
+            Environment.SetEnvironmentVariable("IT_RUN_DIR", RunDir);
+            Host.Start();
+        }
+
+        /// <summary>Runs one console line and gives back the lines the console printed for it.</summary>
+        public List<string> Run(string line)
+        {
+            var console = global::Console.instance;
+            int before = console.m_chatBuffer.Count;
+            Host.Run(line);
+            return console.m_chatBuffer.GetRange(before, console.m_chatBuffer.Count - before);
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public sealed class GameCollection { }
+}
