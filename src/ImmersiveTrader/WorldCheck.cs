@@ -32,7 +32,7 @@ internal static class WorldCheck
         internal readonly List<string> Lines = new List<string>();
         internal readonly List<string> Problems = new List<string>();
         internal string Stamp = "";
-        internal readonly Dictionary<string, (int Good, int Total)> Counts = new Dictionary<string, (int, int)>(StringComparer.Ordinal);
+        internal readonly Dictionary<string, (int done, int wanted)> Counts = new Dictionary<string, (int, int)>(StringComparer.Ordinal);
         internal readonly HashSet<string> Failed = new HashSet<string>(StringComparer.Ordinal);
     }
 
