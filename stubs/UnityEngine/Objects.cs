@@ -64,11 +64,12 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type) { return (Object[])FindObjectsOfType(type, false); }
         internal static Array FindObjectsOfType(Type type, bool includeInactive)
         {
-            var found = s_live.Where(o => type.IsInstanceOfType(o) && !o.m_dying && (includeInactive || Active(o))).ToList();
+            var found = s_live.Where(o => type.IsInstanceOfType(o) && !o.m_dying && !InAsset(o) && (includeInactive || Active(o))).ToList();
             var arr = Array.CreateInstance(type, found.Count);
             for (int i = 0; i < found.Count; i++) arr.SetValue(found[i], i);
             return arr;
         }
+        internal static bool InAsset(Object o) { return o.m_asset || o is Component c && c.gameObject != null && c.transform.root.gameObject.m_asset || o is GameObject g && g.transform.root.gameObject.m_asset; }
         static bool Active(Object o)
         {
             if (o is GameObject g) return g.activeInHierarchy;
@@ -217,14 +218,14 @@ namespace UnityEngine
             {
                 var path = name.TrimStart('/'); int i = path.IndexOf('/');
                 string head = i < 0 ? path : path.Substring(0, i);
-                foreach (var root in s_live.OfType<GameObject>().Where(g => g.transform.parent == null && g.name == head && g.activeInHierarchy).ToList())
+                foreach (var root in s_live.OfType<GameObject>().Where(g => g.transform.parent == null && g.name == head && g.activeInHierarchy && !g.m_asset).ToList())
                 {
                     var t = i < 0 ? root.transform : root.transform.Find(path.Substring(i + 1));
                     if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
                 }
                 return null;
             }
-            return s_live.OfType<GameObject>().FirstOrDefault(g => g.name == name && !g.m_dying && g.activeInHierarchy);
+            return s_live.OfType<GameObject>().FirstOrDefault(g => g.name == name && !g.m_dying && g.activeInHierarchy && !InAsset(g));
         }
         public static GameObject FindWithTag(string tag) { return s_live.OfType<GameObject>().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy); }
         public static GameObject FindGameObjectWithTag(string tag) { return FindWithTag(tag); }
@@ -454,10 +455,17 @@ namespace UnityEngine
                 var fv = fi.GetValue(v);
                 var nv = CloneValue(fv, map, depth + 1, false);
                 if (nv != Skip) fi.SetValue(copy, nv);
-                else if (top) fi.SetValue(copy, fv);
+                else if (top) fi.SetValue(copy, CopyCollection(fv));
             }
             if (top) { var ob = (Object)v; ((Object)copy).hideFlags = ob.hideFlags; }
             return copy;
+        }
+
+        static object CopyCollection(object v)
+        {
+            var t = v.GetType();
+            if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(HashSet<>))) try { return Activator.CreateInstance(t, v); } catch { }
+            return v;
         }
 
         sealed class ReferenceEqualityComparer : IEqualityComparer<object>

@@ -44,7 +44,7 @@ namespace UnityEngine
         internal static void Raise(string c, string s, LogType t) { logMessageReceived?.Invoke(c, s, t); logMessageReceivedThreaded?.Invoke(c, s, t); }
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode => true;
+        public static bool isBatchMode => false;
         public static bool isFocused => true;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
@@ -93,7 +93,7 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() { return true; }
         public int buildIndex => 0;
         public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects() { return Object.s_live.OfType<GameObject>().Where(g => g.transform.parent == null).ToArray(); }
+        public GameObject[] GetRootGameObjects() { return Object.s_live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.m_asset).ToArray(); }
         public void GetRootGameObjects(List<GameObject> list) { list.Clear(); list.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) { return a.name == b.name; }
         public static bool operator !=(Scene a, Scene b) { return !(a == b); }
