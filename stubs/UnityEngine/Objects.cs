@@ -415,6 +415,7 @@ namespace UnityEngine
                 var v = fi.GetValue(src);
                 if (v == null) { fi.SetValue(dst, null); continue; }
                 var nv = CloneValue(v, map, 1, false);
+                if (nv == Skip && fi.DeclaringType.Assembly == typeof(Object).Assembly) nv = CopyCollection(v);
                 if (nv != Skip) fi.SetValue(dst, nv);
             }
         }
