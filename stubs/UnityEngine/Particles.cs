@@ -210,6 +210,9 @@ namespace UnityEngine
             public MinMaxCurve orbitalZ { get => p.G("velocityOverLifetime.orbitalZ", (MinMaxCurve)0f); set => p.S("velocityOverLifetime.orbitalZ", value); }
             public MinMaxCurve radial { get => p.G("velocityOverLifetime.radial", (MinMaxCurve)0f); set => p.S("velocityOverLifetime.radial", value); }
             public MinMaxCurve speedModifier { get => p.G("velocityOverLifetime.speedModifier", (MinMaxCurve)1f); set => p.S("velocityOverLifetime.speedModifier", value); }
+            public MinMaxCurve orbitalOffsetX { get => p.G("velocityOverLifetime.orbitalOffsetX", (MinMaxCurve)0f); set => p.S("velocityOverLifetime.orbitalOffsetX", value); }
+            public MinMaxCurve orbitalOffsetY { get => p.G("velocityOverLifetime.orbitalOffsetY", (MinMaxCurve)0f); set => p.S("velocityOverLifetime.orbitalOffsetY", value); }
+            public MinMaxCurve orbitalOffsetZ { get => p.G("velocityOverLifetime.orbitalOffsetZ", (MinMaxCurve)0f); set => p.S("velocityOverLifetime.orbitalOffsetZ", value); }
             public ParticleSystemSimulationSpace space { get => p.G("velocityOverLifetime.space", ParticleSystemSimulationSpace.Local); set => p.S("velocityOverLifetime.space", value); }
         }
 
@@ -392,6 +395,7 @@ namespace UnityEngine
             public bool inheritParticleColor { get => p.G("trails.inheritParticleColor", true); set => p.S("trails.inheritParticleColor", value); }
             public MinMaxGradient colorOverLifetime { get => p.G("trails.colorOverLifetime", new MinMaxGradient(Color.white)); set => p.S("trails.colorOverLifetime", value); }
             public MinMaxGradient colorOverTrail { get => p.G("trails.colorOverTrail", new MinMaxGradient(Color.white)); set => p.S("trails.colorOverTrail", value); }
+            public float widthOverTrailMultiplier { get => p.G("trails.widthOverTrailMultiplier", 1f); set => p.S("trails.widthOverTrailMultiplier", value); }
             public MinMaxCurve widthOverTrail { get => p.G("trails.widthOverTrail", (MinMaxCurve)1f); set => p.S("trails.widthOverTrail", value); }
             public ParticleSystemTrailTextureMode textureMode { get => p.G("trails.textureMode", ParticleSystemTrailTextureMode.Stretch); set => p.S("trails.textureMode", value); }
         }

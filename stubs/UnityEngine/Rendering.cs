@@ -245,6 +245,8 @@ namespace UnityEngine
         public float bounceIntensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
+        public Texture cookie { get; set; }
+        public float cookieSize { get; set; } = 10f;
     }
 
     public partial class Camera
@@ -321,6 +323,7 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
         public static void Blit(Texture source, Material mat) { }
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Material mat = null) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Color color, Material mat = null) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat = null) { }
