@@ -81,9 +81,8 @@ namespace UnityEngine
             get => m_subs.Count;
             set
             {
-                var lists = Enumerable.Range(0, m_subs.Count).Select(i => GetIndices(i, false)).ToList();
-                while (lists.Count < value) lists.Add(new int[0]);
-                RebuildIndices(lists.Take(Math.Max(0, value)).ToList());
+                while (m_subs.Count < value) m_subs.Add(new SubMeshDescriptor(m_indices.Length, 0));
+                if (value >= 0 && m_subs.Count > value) m_subs.RemoveRange(value, m_subs.Count - value);
             }
         }
         void RebuildIndices(List<int[]> lists)

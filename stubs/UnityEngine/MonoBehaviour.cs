@@ -235,6 +235,12 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, float>> s_destroy = new List<KeyValuePair<Object, float>>();
 
         internal static void Track(MonoBehaviour mb) { s_behaviours.Add(mb); }
+        static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
+        static int Order(Type t)
+        {
+            if (!s_order.TryGetValue(t, out var o)) s_order[t] = o = (t.GetCustomAttributes(typeof(DefaultExecutionOrder), true).FirstOrDefault() as DefaultExecutionOrder)?.order ?? 0;
+            return o;
+        }
         internal static void ScheduleDestroy(Object obj, float t) { s_destroy.Add(new KeyValuePair<Object, float>(obj, Time.time + Mathf.Max(0, t))); }
 
         public static void Run(int frames, float dt = 1f / 60f) { for (int i = 0; i < frames; i++) Step(dt); }
@@ -248,7 +254,7 @@ namespace UnityEngine
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
             s_behaviours.RemoveAll(b => !b.m_alive || !b.m_awoken);
-            var snapshot = s_behaviours.ToArray();
+            var snapshot = s_behaviours.OrderBy(b => Order(b.GetType())).ToArray();
 
             foreach (var b in snapshot)
                 if (!b.m_started && b.m_alive && b.isActiveAndEnabled) { b.m_started = true; var r = b.Call(b.hooks.Start) as IEnumerator; if (r != null && b.isActiveAndEnabled) b.StartCoroutine(r); }
