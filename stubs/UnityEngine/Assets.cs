@@ -27,11 +27,11 @@ namespace UnityEngine
 
     public static partial class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.s_live.OfType<T>().ToArray(); }
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.s_live.Where(type.IsInstanceOfType).ToArray(); }
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.Live.OfType<T>().ToArray(); }
+        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.Live.Where(type.IsInstanceOfType).ToArray(); }
         public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
         public static Object Load(string path) { return Load(path, typeof(Object)); }
-        public static Object Load(string path, Type type) { var n = Path.GetFileName(path); return Object.s_live.FirstOrDefault(o => type.IsInstanceOfType(o) && o.name == n); }
+        public static Object Load(string path, Type type) { var n = Path.GetFileName(path); return Object.Live.FirstOrDefault(o => type.IsInstanceOfType(o) && o.name == n); }
         public static T[] LoadAll<T>(string path) where T : Object { return new T[0]; }
         static readonly Dictionary<string, Object> s_builtin = new Dictionary<string, Object>();
         public static T GetBuiltinResource<T>(string path) where T : Object { return (T)GetBuiltinResource(typeof(T), path); }

@@ -25,7 +25,13 @@ namespace UnityEngine
 
         public Object() { if (!(this is Component)) Register(); }
         internal void Register() { if (m_alive) return; m_alive = true; m_id = s_nextId++; s_live.Add(this); }
-        internal void Unregister() { if (!m_alive) return; m_alive = false; s_live.Remove(this); }
+        static int s_dead;
+        internal static IEnumerable<Object> Live => s_live.Where(o => o.m_alive);
+        internal void Unregister()
+        {
+            if (!m_alive) return; m_alive = false;
+            if (++s_dead > 1024 && s_dead * 2 > s_live.Count) { s_live.RemoveAll(o => !o.m_alive); s_dead = 0; }
+        }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public int GetInstanceID() { return m_id; }
@@ -64,7 +70,7 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type) { return (Object[])FindObjectsOfType(type, false); }
         internal static Array FindObjectsOfType(Type type, bool includeInactive)
         {
-            var found = s_live.Where(o => type.IsInstanceOfType(o) && !o.m_dying && !InAsset(o) && (includeInactive || Active(o))).ToList();
+            var found = Live.Where(o => type.IsInstanceOfType(o) && !o.m_dying && !InAsset(o) && (includeInactive || Active(o))).ToList();
             var arr = Array.CreateInstance(type, found.Count);
             for (int i = 0; i < found.Count; i++) arr.SetValue(found[i], i);
             return arr;
@@ -218,18 +224,18 @@ namespace UnityEngine
             {
                 var path = name.TrimStart('/'); int i = path.IndexOf('/');
                 string head = i < 0 ? path : path.Substring(0, i);
-                foreach (var root in s_live.OfType<GameObject>().Where(g => g.transform.parent == null && g.name == head && g.activeInHierarchy && !g.m_asset).ToList())
+                foreach (var root in Live.OfType<GameObject>().Where(g => g.transform.parent == null && g.name == head && g.activeInHierarchy && !g.m_asset).ToList())
                 {
                     var t = i < 0 ? root.transform : root.transform.Find(path.Substring(i + 1));
                     if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
                 }
                 return null;
             }
-            return s_live.OfType<GameObject>().FirstOrDefault(g => g.name == name && !g.m_dying && g.activeInHierarchy && !InAsset(g));
+            return Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && !g.m_dying && g.activeInHierarchy && !InAsset(g));
         }
-        public static GameObject FindWithTag(string tag) { return s_live.OfType<GameObject>().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy); }
+        public static GameObject FindWithTag(string tag) { return Live.OfType<GameObject>().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy); }
         public static GameObject FindGameObjectWithTag(string tag) { return FindWithTag(tag); }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { return s_live.OfType<GameObject>().Where(g => g.tag == tag && g.activeInHierarchy).ToArray(); }
+        public static GameObject[] FindGameObjectsWithTag(string tag) { return Live.OfType<GameObject>().Where(g => g.tag == tag && g.activeInHierarchy).ToArray(); }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {

@@ -93,7 +93,7 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() { return true; }
         public int buildIndex => 0;
         public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects() { return Object.s_live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.m_asset).ToArray(); }
+        public GameObject[] GetRootGameObjects() { return Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.m_asset).ToArray(); }
         public void GetRootGameObjects(List<GameObject> list) { list.Clear(); list.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) { return a.name == b.name; }
         public static bool operator !=(Scene a, Scene b) { return !(a == b); }
