@@ -7,34 +7,16 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
     public enum GradientMode { Blend, Fixed, PerceptualBlend }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
     public class AnimatorControllerParameter
     {
         public string name { get; set; }
         public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; }
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
 
-    public struct AnimatorStateInfo
-    {
-        public int fullPathHash { get; internal set; }
-        public int shortNameHash { get; internal set; }
-        public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
-        public float speed => 1f;
-        public bool loop => false;
-        public int tagHash { get; internal set; }
-        public bool IsName(string name) { return Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash; }
-        public bool IsTag(string tag) { return Animator.StringToHash(tag) == tagHash; }
-    }
 
     public partial class Animator
     {
@@ -45,17 +27,9 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
         public bool fireEvents { get; set; } = true;
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool logWarnings { get; set; } = true;
         public float speed { get; set; } = 1f;
-        public int layerCount => 1;
-        public Avatar avatar { get; set; }
-        public bool isInitialized => true;
-        public bool hasBoundPlayables => false;
         public AnimatorControllerParameter[] parameters => m_params.Values.ToArray();
-        public int parameterCount => m_params.Count;
         public static int StringToHash(string name)
         {
             unchecked { uint h = 0xFFFFFFFF; foreach (var b in System.Text.Encoding.UTF8.GetBytes(name ?? "")) { h ^= b; for (int k = 0; k < 8; k++) h = (h & 1) != 0 ? 0xEDB88320 ^ (h >> 1) : h >> 1; } return (int)~h; }
@@ -81,47 +55,24 @@ namespace UnityEngine
         public int GetInteger(int id) { return Get<int>(id); }
         public void SetTrigger(string name) { Set(StringToHash(name), name, AnimatorControllerParameterType.Trigger, true); }
         public void SetTrigger(int id) { Set(id, null, AnimatorControllerParameterType.Trigger, true); }
-        public void ResetTrigger(string name) { Set(StringToHash(name), name, AnimatorControllerParameterType.Trigger, false); }
-        public void ResetTrigger(int id) { Set(id, null, AnimatorControllerParameterType.Trigger, false); }
-        public bool IsParameterControlledByCurve(string name) { return false; }
         public void Update(float deltaTime) { m_stateTime += deltaTime * speed; }
-        public void Rebind() { m_values.Clear(); }
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) { Play(StringToHash(stateName), layer, normalizedTime); }
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) { m_state = stateNameHash; m_stateTime = normalizedTime; }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) { Play(stateName, layer, normalizedTimeOffset); }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) { Play(stateName, layer, 0f); }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo { shortNameHash = m_state, fullPathHash = m_state, normalizedTime = m_stateTime, length = 1f }; }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return default; }
-        public bool IsInTransition(int layerIndex) { return false; }
-        public float GetLayerWeight(int layerIndex) { return m_layerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f; }
-        public void SetLayerWeight(int layerIndex, float weight) { m_layerWeights[layerIndex] = weight; }
-        public int GetLayerIndex(string layerName) { return -1; }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) { return null; }
     }
 
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
-    public partial class Avatar : Object { public bool isValid => true; public bool isHuman => false; }
 
     public partial class AnimationClip
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
-        public WrapMode wrapMode { get; set; }
         public bool legacy { get; set; }
-        public bool isLooping => wrapMode == WrapMode.Loop;
         public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
         public Bounds localBounds { get; set; }
-        public void AddEvent(AnimationEvent evt) { events = events.Concat(new[] { evt }).ToArray(); }
     }
 
     public sealed class AnimationEvent
     {
         public string functionName { get; set; }
         public float time { get; set; }
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
-        public string stringParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
     }
 
     public partial class RuntimeAnimatorController
@@ -139,7 +90,6 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get => m_controller; set { m_controller = value; m_overrides.Clear(); } }
         AnimationClip[] Originals => m_controller != null ? m_controller.animationClips.Where(c => c != null).Distinct().ToArray() : new AnimationClip[0];
         public override AnimationClip[] animationClips => Originals.Select(c => m_overrides.TryGetValue(c, out var o) && o != null ? o : c).ToArray();
-        public int overridesCount => Originals.Length;
         public AnimationClip this[string name]
         {
             get { var c = Originals.FirstOrDefault(o => o.name == name); return c == null ? null : this[c]; }
@@ -175,13 +125,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => m_keys.ToArray(); set => m_keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToList(); }
         public int length => m_keys.Count;
         public Keyframe this[int index] => m_keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
-        public int AddKey(float time, float value) { return AddKey(new Keyframe(time, value)); }
-        public int AddKey(Keyframe key) { int i = m_keys.FindIndex(k => k.time > key.time); if (i < 0) i = m_keys.Count; m_keys.Insert(i, key); return i; }
-        public void RemoveKey(int index) { m_keys.RemoveAt(index); }
-        public int MoveKey(int index, Keyframe key) { m_keys.RemoveAt(index); return AddKey(key); }
-        public void SmoothTangents(int index, float weight) { }
         public float Evaluate(float time)
         {
             if (m_keys.Count == 0) return 0f;
@@ -205,7 +148,6 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, s), new Keyframe(timeEnd, valueEnd, s, 0));
         }
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) { return new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value)); }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) { return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd)); }
     }
 
     public partial struct GradientColorKey
@@ -257,20 +199,15 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public int priority { get; set; } = 128;
         public float time { get; set; }
-        public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying => m_playUntil >= 0 && (loop || Time.time < m_playUntil);
         public void Play() { m_playUntil = Time.time + (clip != null ? clip.length : 0f); }
         public void Play(ulong delay) { Play(); }
-        public void PlayDelayed(float delay) { Play(); }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { m_playUntil = -1; }
         public void Pause() { }
-        public void UnPause() { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) { }
     }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
         public static Object Load(string path) { return Load(path, typeof(Object)); }
         public static Object Load(string path, Type type) { var n = Path.GetFileName(path); return Object.Live.FirstOrDefault(o => type.IsInstanceOfType(o) && o.name == n); }
-        public static T[] LoadAll<T>(string path) where T : Object { return new T[0]; }
         static readonly Dictionary<string, Object> s_builtin = new Dictionary<string, Object>();
         public static T GetBuiltinResource<T>(string path) where T : Object { return (T)GetBuiltinResource(typeof(T), path); }
         public static Object GetBuiltinResource(Type type, string path)
@@ -41,7 +40,6 @@ namespace UnityEngine
             if (!s_builtin.TryGetValue(key, out var o) || !o) s_builtin[key] = o = AssetBundle.Blank(type, Path.GetFileNameWithoutExtension(path));
             return o;
         }
-        public static void UnloadAsset(Object assetToUnload) { }
         public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
     }
 
@@ -56,7 +54,6 @@ namespace UnityEngine
         public static AssetBundle LoadFromMemory(byte[] binary, uint crc) { return LoadFromMemory(binary); }
         public static AssetBundle LoadFromStream(Stream stream) { return stream == null ? null : Open("bundle" + s_loaded.Count); }
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() { return s_loaded.Where(b => b).ToArray(); }
-        public bool isStreamedSceneAssetBundle => false;
 
         internal static Object Blank(Type type, string name)
         {
@@ -91,7 +88,6 @@ namespace UnityEngine
             if (!m_assets.TryGetValue(key, out var o) || !o) m_assets[key] = o = Blank(type, shortName);
             return o;
         }
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object { return new AssetBundleRequest { asset = LoadAsset<T>(name) }; }
         public Object[] LoadAllAssets() { return m_assets.Values.Where(o => o).ToArray(); }
         public T[] LoadAllAssets<T>() where T : Object { return m_assets.Values.OfType<T>().Where(o => o).ToArray(); }
         public Object[] LoadAllAssets(Type type) { return m_assets.Values.Where(o => o && type.IsInstanceOfType(o)).ToArray(); }
@@ -102,14 +98,8 @@ namespace UnityEngine
             if (unloadAllLoadedObjects) foreach (var o in m_assets.Values) Object.DestroyNow(o);
             s_loaded.Remove(this); Object.DestroyNow(this);
         }
-        public static void UnloadAllAssetBundles(bool unloadAllObjects) { foreach (var b in s_loaded.ToArray()) b.Unload(unloadAllObjects); }
     }
 
-    public partial class AssetBundleRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-        public Object[] allAssets => new[] { asset };
-    }
 
     public partial class GameObject { internal void MarkAsset() { m_asset = true; } }
     public partial class Object { internal bool m_asset; }
@@ -121,7 +111,6 @@ namespace UnityEngine
         public TextAsset(string text) { m_bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         public string text => System.Text.Encoding.UTF8.GetString(m_bytes);
         public byte[] bytes => (byte[])m_bytes.Clone();
-        public long dataSize => m_bytes.Length;
         public override string ToString() { return text; }
     }
 
@@ -130,13 +119,9 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public int fontSize => 16;
-        public int lineHeight => 18;
         public bool dynamic => true;
         public Material material { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
         public bool HasCharacter(char c) { return !char.IsControl(c); }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) { return new Font(fontname); }
-        public static string[] GetOSInstalledFontNames() { return new[] { "Arial" }; }
     }
 
     public partial class AudioClip
@@ -146,7 +131,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency == 0 ? 0 : (float)samples / frequency;
-        public bool loadInBackground => false;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };

@@ -22,10 +22,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) { return s_upFrame.TryGetValue(key, out var f) && Time.frameCount <= f; }
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
-        public static bool anyKey => s_held.Count > 0;
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta => Vector2.zero;
     }
 
     public static class Cursor
@@ -38,7 +34,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
     }
 }
 
@@ -59,7 +54,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { m_calls.Add(call); }
-        public void RemoveListener(UnityAction call) { m_calls.Remove(call); }
         public override void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke() { foreach (var c in m_calls.ToArray()) c(); }
     }
@@ -68,7 +62,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { m_calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { m_calls.Remove(call); }
         public override void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke(T0 arg0) { foreach (var c in m_calls.ToArray()) c(arg0); }
     }
@@ -77,7 +70,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0, T1>> m_calls = new List<UnityAction<T0, T1>>();
         public void AddListener(UnityAction<T0, T1> call) { m_calls.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { m_calls.Remove(call); }
         public override void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke(T0 arg0, T1 arg1) { foreach (var c in m_calls.ToArray()) c(arg0, arg1); }
     }

@@ -52,29 +52,19 @@ namespace UnityEngine
         public Color[] colors { get => (Color[])Fit(m_colors).Clone(); set { m_colors = value == null ? new Color[0] : (Color[])value.Clone(); m_raw = null; } }
         public Color32[] colors32 { get => m_colors.Select(c => (Color32)c).ToArray(); set => colors = value?.Select(c => (Color)c).ToArray(); }
         public Vector2[] uv { get => (Vector2[])m_uvs[0].Clone(); set => SetUVs(0, value); }
-        public Vector2[] uv2 { get => (Vector2[])m_uvs[1].Clone(); set => SetUVs(1, value); }
-        public Vector2[] uv3 { get => (Vector2[])m_uvs[2].Clone(); set => SetUVs(2, value); }
-        public Vector2[] uv4 { get => (Vector2[])m_uvs[3].Clone(); set => SetUVs(3, value); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_boneWeights.Clone(); set => m_boneWeights = value == null ? new BoneWeight[0] : (BoneWeight[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_bindposes.Clone(); set => m_bindposes = value == null ? new Matrix4x4[0] : (Matrix4x4[])value.Clone(); }
-        public int blendShapeCount => 0;
 
         public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
-        public void GetVertices(List<Vector3> outVertices) { outVertices.Clear(); outVertices.AddRange(m_vertices); }
         public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
-        public void GetNormals(List<Vector3> outNormals) { outNormals.Clear(); outNormals.AddRange(m_normals); }
         public void SetTangents(Vector4[] inTangents) { tangents = inTangents; }
         public void SetTangents(List<Vector4> inTangents) { tangents = inTangents.ToArray(); }
-        public void SetColors(Color[] inColors) { colors = inColors; }
-        public void SetColors(List<Color> inColors) { colors = inColors.ToArray(); }
-        public void SetColors(List<Color32> inColors) { colors32 = inColors.ToArray(); }
         public void SetUVs(int channel, Vector2[] uvs) { m_uvs[channel] = uvs == null ? new Vector2[0] : (Vector2[])uvs.Clone(); m_raw = null; }
         public void SetUVs(int channel, List<Vector2> uvs) { SetUVs(channel, uvs?.ToArray()); }
         public void SetUVs(int channel, List<Vector3> uvs) { SetUVs(channel, uvs?.Select(v => (Vector2)v).ToArray()); }
         public void SetUVs(int channel, List<Vector4> uvs) { SetUVs(channel, uvs?.Select(v => (Vector2)v).ToArray()); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(m_uvs[channel]); }
 
         public int subMeshCount
         {
@@ -118,7 +108,6 @@ namespace UnityEngine
             for (int i = 0; i < m_subs.Count; i++) { var d = m_subs[i]; d.topology = topo[i]; d.baseVertex = bases[i]; m_subs[i] = d; }
             if (calculateBounds) RecalculateBounds();
         }
-        public MeshTopology GetTopology(int submesh) { return m_subs[submesh].topology; }
 
         public void Clear() { Clear(true); }
         public void Clear(bool keepVertexLayout)
@@ -154,8 +143,6 @@ namespace UnityEngine
         }
         public void RecalculateTangents() { tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), m_vertexCount).ToArray(); }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
 
         // Vertex and index buffers, laid out from the arrays.
         static int Size(VertexAttributeFormat f) { switch (f) { case VertexAttributeFormat.Float32: case VertexAttributeFormat.UInt32: case VertexAttributeFormat.SInt32: return 4; case VertexAttributeFormat.Float16: case VertexAttributeFormat.UNorm16: case VertexAttributeFormat.SNorm16: case VertexAttributeFormat.UInt16: case VertexAttributeFormat.SInt16: return 2; default: return 1; } }
@@ -172,7 +159,6 @@ namespace UnityEngine
         public int GetVertexAttributes(VertexAttributeDescriptor[] attributes) { var a = GetVertexAttributes(); Array.Copy(a, attributes, Math.Min(a.Length, attributes.Length)); return a.Length; }
         public bool HasVertexAttribute(VertexAttribute attr) { return GetVertexAttributes().Any(a => a.attribute == attr); }
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) { return GetVertexAttributes().FirstOrDefault(a => a.attribute == attr).format; }
-        public int GetVertexAttributeDimension(VertexAttribute attr) { return GetVertexAttributes().FirstOrDefault(a => a.attribute == attr).dimension; }
         public int GetVertexAttributeStream(VertexAttribute attr) { var a = GetVertexAttributes().Where(d => d.attribute == attr).ToArray(); return a.Length == 0 ? -1 : a[0].stream; }
         public int GetVertexAttributeOffset(VertexAttribute attr)
         {

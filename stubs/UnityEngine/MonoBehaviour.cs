@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         internal bool m_awoken, m_started, m_enabledCalled;
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
 
         internal sealed class Hooks
         {
@@ -200,7 +199,6 @@ namespace UnityEngine
     {
         public bool isDone => true;
         public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed { add { value?.Invoke(this); } remove { } }
     }
@@ -211,17 +209,11 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime => fixedTime;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float smoothDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static bool inFixedTimeStep { get; internal set; }
     }
 

@@ -4,13 +4,6 @@ using System;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
-    {
-        public string text => "";
-        public byte[] data => new byte[0];
-        public bool isDone => true;
-        public void Dispose() { }
-    }
 
     public class UnityWebRequest : IDisposable
     {
@@ -20,23 +13,16 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode => 0;
         public bool isDone => result != Result.InProgress;
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
-        public DownloadHandler downloadHandler { get; set; } = new DownloadHandler();
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public static UnityWebRequest Get(string uri) { return new UnityWebRequest(uri); }
         public static UnityWebRequest Post(string uri, string postData) { return new UnityWebRequest(uri, "POST"); }
-        public void SetRequestHeader(string name, string value) { }
-        public UnityWebRequestAsyncOperation SendWebRequest() { result = Result.ConnectionError; error = "Cannot resolve destination host"; return new UnityWebRequestAsyncOperation { webRequest = this }; }
         public void Abort() { }
         public void Dispose() { }
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation { public UnityWebRequest webRequest { get; internal set; } }
 }
 
 namespace UnityEngine.Playables

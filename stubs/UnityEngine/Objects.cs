@@ -60,8 +60,6 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return FindObjectsOfType<T>(includeInactive).FirstOrDefault(); }
-        public static T FindFirstObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
-        public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return (T[])FindObjectsOfType(typeof(T), includeInactive); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return FindObjectsOfType<T>(false); }
@@ -193,9 +191,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) { return Collect<T>(false, true, includeInactive).FirstOrDefault(); }
         public Component GetComponentInParent(Type type) { return Collect(type, false, true, false).FirstOrDefault(); }
         public Component GetComponentInParent(Type type, bool includeInactive) { return Collect(type, false, true, includeInactive).FirstOrDefault(); }
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return Collect<T>(false, true, includeInactive).ToArray(); }
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Collect<T>(false, true, includeInactive)); }
 
         IEnumerable<T> Collect<T>(bool children, bool parents, bool inactive) { return Collect(typeof(T), children, parents, inactive).Cast<T>(); }
         internal IEnumerable<Component> Collect(Type type, bool children, bool parents, bool inactive)
@@ -208,7 +203,6 @@ namespace UnityEngine
             }
         }
 
-        public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             foreach (var c in m_components.ToArray()) if (c is MonoBehaviour mb) mb.CallByName(methodName, value);
@@ -233,9 +227,6 @@ namespace UnityEngine
             }
             return Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && !g.m_dying && g.activeInHierarchy && !InAsset(g));
         }
-        public static GameObject FindWithTag(string tag) { return Live.OfType<GameObject>().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy); }
-        public static GameObject FindGameObjectWithTag(string tag) { return FindWithTag(tag); }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { return Live.OfType<GameObject>().Where(g => g.tag == tag && g.activeInHierarchy).ToArray(); }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -298,12 +289,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() { return m_gameObject.GetComponentInParent<T>(); }
         public T GetComponentInParent<T>(bool includeInactive) { return m_gameObject.GetComponentInParent<T>(includeInactive); }
         public Component GetComponentInParent(Type type) { return m_gameObject.GetComponentInParent(type); }
-        public T[] GetComponentsInParent<T>() { return m_gameObject.GetComponentsInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return m_gameObject.GetComponentsInParent<T>(includeInactive); }
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { m_gameObject.GetComponentsInParent(includeInactive, results); }
-        public void SendMessage(string methodName) { m_gameObject.SendMessage(methodName); }
-        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver) { m_gameObject.SendMessage(methodName, value, options); }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { m_gameObject.BroadcastMessage(methodName, parameter, options); }
 
         internal void DestroyComponent()
         {
@@ -406,7 +391,7 @@ namespace UnityEngine
                     foreach (var fi in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (fi.IsNotSerialized || fi.IsInitOnly && !engine) continue;
-                        if (all || engine || fi.IsPublic || fi.IsDefined(typeof(SerializeField), true) || fi.IsDefined(typeof(SerializeReference), true)) list.Add(fi);
+                        if (all || engine || fi.IsPublic || fi.IsDefined(typeof(SerializeField), true)) list.Add(fi);
                     }
                 }
                 return s_fields[(type, all)] = list.ToArray();

@@ -17,7 +17,6 @@ namespace UnityEngine
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
     public enum ParticleSystemCustomData { Custom1, Custom2 }
     public enum ParticleSystemCustomDataMode { Disabled, Vector, Color }
     public enum ParticleSystemTrailMode { PerParticle, Ribbon }
@@ -27,9 +26,6 @@ namespace UnityEngine
     public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
     public enum ParticleSystemInheritVelocityMode { Initial, Current }
-    public enum ParticleSystemSubEmitterType { Birth, Collision, Death, Trigger, Manual }
-    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16, InheritEverything = 31 }
-    public enum ParticleSystemForceFieldShape { Sphere, Hemisphere, Cylinder, Box }
 
     public partial class ParticleSystem
     {
@@ -61,14 +57,8 @@ namespace UnityEngine
         public CustomDataModule customData => new CustomDataModule(this);
 
         public bool isPlaying => !m_paused && (m_playing ?? (main.playOnAwake && gameObject != null && gameObject.activeInHierarchy));
-        public bool isEmitting => isPlaying && emission.enabled;
-        public bool isStopped => !isPlaying && !m_paused;
-        public bool isPaused => m_paused;
-        public int particleCount => m_particles.Count;
         public float time { get; set; }
-        public float totalTime => time;
         public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
         IEnumerable<ParticleSystem> Systems(bool withChildren) { return withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }; }
         public void Play() { Play(true); }
         public void Play(bool withChildren) { foreach (var s in Systems(withChildren)) { s.m_playing = true; s.m_paused = false; } }
@@ -82,9 +72,6 @@ namespace UnityEngine
         }
         public void Clear() { Clear(true); }
         public void Clear(bool withChildren) { foreach (var s in Systems(withChildren)) s.m_particles.Clear(); }
-        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { time = restart ? t : time + t; }
-        public bool IsAlive() { return IsAlive(true); }
-        public bool IsAlive(bool withChildren) { return Systems(withChildren).Any(s => s.isPlaying || s.m_particles.Count > 0); }
         public void Emit(int count)
         {
             var m = main;
@@ -120,33 +107,20 @@ namespace UnityEngine
             public bool prewarm { get => p.G("main.prewarm", false); set => p.S("main.prewarm", value); }
             public MinMaxCurve startDelay { get => p.G("main.startDelay", (MinMaxCurve)0f); set => p.S("main.startDelay", value); }
             public MinMaxCurve startLifetime { get => p.G("main.startLifetime", (MinMaxCurve)5f); set => p.S("main.startLifetime", value); }
-            public float startLifetimeMultiplier { get => p.G("main.startLifetimeMultiplier", 1f); set => p.S("main.startLifetimeMultiplier", value); }
             public MinMaxCurve startSpeed { get => p.G("main.startSpeed", (MinMaxCurve)5f); set => p.S("main.startSpeed", value); }
-            public float startSpeedMultiplier { get => p.G("main.startSpeedMultiplier", 1f); set => p.S("main.startSpeedMultiplier", value); }
             public MinMaxCurve startSize { get => p.G("main.startSize", (MinMaxCurve)1f); set => p.S("main.startSize", value); }
             public float startSizeMultiplier { get => p.G("main.startSizeMultiplier", 1f); set => p.S("main.startSizeMultiplier", value); }
             public bool startSize3D { get => p.G("main.startSize3D", false); set => p.S("main.startSize3D", value); }
-            public MinMaxCurve startSizeX { get => p.G("main.startSizeX", (MinMaxCurve)1f); set => p.S("main.startSizeX", value); }
-            public MinMaxCurve startSizeY { get => p.G("main.startSizeY", (MinMaxCurve)1f); set => p.S("main.startSizeY", value); }
-            public MinMaxCurve startSizeZ { get => p.G("main.startSizeZ", (MinMaxCurve)1f); set => p.S("main.startSizeZ", value); }
             public MinMaxCurve startRotation { get => p.G("main.startRotation", (MinMaxCurve)0f); set => p.S("main.startRotation", value); }
             public bool startRotation3D { get => p.G("main.startRotation3D", false); set => p.S("main.startRotation3D", value); }
-            public MinMaxCurve startRotationX { get => p.G("main.startRotationX", (MinMaxCurve)0f); set => p.S("main.startRotationX", value); }
-            public MinMaxCurve startRotationY { get => p.G("main.startRotationY", (MinMaxCurve)0f); set => p.S("main.startRotationY", value); }
-            public MinMaxCurve startRotationZ { get => p.G("main.startRotationZ", (MinMaxCurve)0f); set => p.S("main.startRotationZ", value); }
             public MinMaxGradient startColor { get => p.G("main.startColor", new MinMaxGradient(Color.white)); set => p.S("main.startColor", value); }
             public MinMaxCurve gravityModifier { get => p.G("main.gravityModifier", (MinMaxCurve)0f); set => p.S("main.gravityModifier", value); }
-            public float gravityModifierMultiplier { get => p.G("main.gravityModifierMultiplier", 1f); set => p.S("main.gravityModifierMultiplier", value); }
             public ParticleSystemSimulationSpace simulationSpace { get => p.G("main.simulationSpace", ParticleSystemSimulationSpace.Local); set => p.S("main.simulationSpace", value); }
-            public Transform customSimulationSpace { get => p.G<Transform>("main.customSimulationSpace", null); set => p.S("main.customSimulationSpace", value); }
-            public float simulationSpeed { get => p.G("main.simulationSpeed", 1f); set => p.S("main.simulationSpeed", value); }
-            public bool useUnscaledTime { get => p.G("main.useUnscaledTime", false); set => p.S("main.useUnscaledTime", value); }
             public ParticleSystemScalingMode scalingMode { get => p.G("main.scalingMode", ParticleSystemScalingMode.Local); set => p.S("main.scalingMode", value); }
             public bool playOnAwake { get => p.G("main.playOnAwake", true); set => p.S("main.playOnAwake", value); }
             public int maxParticles { get => p.G("main.maxParticles", 1000); set => p.S("main.maxParticles", value); }
             public ParticleSystemCullingMode cullingMode { get => p.G("main.cullingMode", ParticleSystemCullingMode.Automatic); set => p.S("main.cullingMode", value); }
             public ParticleSystemStopAction stopAction { get => p.G("main.stopAction", ParticleSystemStopAction.None); set => p.S("main.stopAction", value); }
-            public float flipRotation { get => p.G("main.flipRotation", 0f); set => p.S("main.flipRotation", value); }
         }
 
         public struct EmissionModule
@@ -155,15 +129,11 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p.G("emission.enabled", true); set => p.S("emission.enabled", value); }
             public MinMaxCurve rateOverTime { get => p.G("emission.rateOverTime", (MinMaxCurve)10f); set => p.S("emission.rateOverTime", value); }
-            public float rateOverTimeMultiplier { get => p.G("emission.rateOverTimeMultiplier", 1f); set => p.S("emission.rateOverTimeMultiplier", value); }
             public MinMaxCurve rateOverDistance { get => p.G("emission.rateOverDistance", (MinMaxCurve)0f); set => p.S("emission.rateOverDistance", value); }
-            public float rateOverDistanceMultiplier { get => p.G("emission.rateOverDistanceMultiplier", 1f); set => p.S("emission.rateOverDistanceMultiplier", value); }
             public int burstCount => p.G<Burst[]>("emission.bursts", new Burst[0]).Length;
             public void SetBursts(Burst[] bursts) { p.S("emission.bursts", (Burst[])bursts.Clone()); }
             public void SetBursts(Burst[] bursts, int size) { p.S("emission.bursts", bursts.Take(size).ToArray()); }
             public int GetBursts(Burst[] bursts) { var b = p.G<Burst[]>("emission.bursts", new Burst[0]); Array.Copy(b, bursts, Math.Min(b.Length, bursts.Length)); return b.Length; }
-            public Burst GetBurst(int index) { return p.G<Burst[]>("emission.bursts", new Burst[0])[index]; }
-            public void SetBurst(int index, Burst burst) { var b = p.G<Burst[]>("emission.bursts", new Burst[0]); if (index >= b.Length) Array.Resize(ref b, index + 1); b[index] = burst; p.S("emission.bursts", b); }
         }
 
         public struct ShapeModule
@@ -177,21 +147,16 @@ namespace UnityEngine
             public float angle { get => p.G("shape.angle", 25f); set => p.S("shape.angle", value); }
             public float arc { get => p.G("shape.arc", 360f); set => p.S("shape.arc", value); }
             public float length { get => p.G("shape.length", 5f); set => p.S("shape.length", value); }
-            public float donutRadius { get => p.G("shape.donutRadius", 0.2f); set => p.S("shape.donutRadius", value); }
-            public Vector3 boxThickness { get => p.G("shape.boxThickness", Vector3.zero); set => p.S("shape.boxThickness", value); }
             public Vector3 position { get => p.G("shape.position", Vector3.zero); set => p.S("shape.position", value); }
             public Vector3 rotation { get => p.G("shape.rotation", Vector3.zero); set => p.S("shape.rotation", value); }
             public Vector3 scale { get => p.G("shape.scale", Vector3.one); set => p.S("shape.scale", value); }
             public Mesh mesh { get => p.G<Mesh>("shape.mesh", null); set => p.S("shape.mesh", value); }
             public MeshRenderer meshRenderer { get => p.G<MeshRenderer>("shape.meshRenderer", null); set => p.S("shape.meshRenderer", value); }
-            public SkinnedMeshRenderer skinnedMeshRenderer { get => p.G<SkinnedMeshRenderer>("shape.skinnedMeshRenderer", null); set => p.S("shape.skinnedMeshRenderer", value); }
             public ParticleSystemMeshShapeType meshShapeType { get => p.G("shape.meshShapeType", ParticleSystemMeshShapeType.Vertex); set => p.S("shape.meshShapeType", value); }
             public float normalOffset { get => p.G("shape.normalOffset", 0f); set => p.S("shape.normalOffset", value); }
-            public bool useMeshColors { get => p.G("shape.useMeshColors", true); set => p.S("shape.useMeshColors", value); }
             public bool alignToDirection { get => p.G("shape.alignToDirection", false); set => p.S("shape.alignToDirection", value); }
             public float randomDirectionAmount { get => p.G("shape.randomDirectionAmount", 0f); set => p.S("shape.randomDirectionAmount", value); }
             public float sphericalDirectionAmount { get => p.G("shape.sphericalDirectionAmount", 0f); set => p.S("shape.sphericalDirectionAmount", value); }
-            public float randomPositionAmount { get => p.G("shape.randomPositionAmount", 0f); set => p.S("shape.randomPositionAmount", value); }
         }
 
         public struct VelocityOverLifetimeModule
@@ -222,7 +187,6 @@ namespace UnityEngine
             internal LimitVelocityOverLifetimeModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p.G("limitVelocityOverLifetime.enabled", false); set => p.S("limitVelocityOverLifetime.enabled", value); }
             public MinMaxCurve limit { get => p.G("limitVelocityOverLifetime.limit", (MinMaxCurve)1f); set => p.S("limitVelocityOverLifetime.limit", value); }
-            public float limitMultiplier { get => p.G("limitVelocityOverLifetime.limitMultiplier", 1f); set => p.S("limitVelocityOverLifetime.limitMultiplier", value); }
             public float dampen { get => p.G("limitVelocityOverLifetime.dampen", 0f); set => p.S("limitVelocityOverLifetime.dampen", value); }
             public MinMaxCurve drag { get => p.G("limitVelocityOverLifetime.drag", (MinMaxCurve)0f); set => p.S("limitVelocityOverLifetime.drag", value); }
             public bool separateAxes { get => p.G("limitVelocityOverLifetime.separateAxes", false); set => p.S("limitVelocityOverLifetime.separateAxes", value); }
@@ -247,7 +211,6 @@ namespace UnityEngine
             public MinMaxCurve y { get => p.G("forceOverLifetime.y", (MinMaxCurve)0f); set => p.S("forceOverLifetime.y", value); }
             public MinMaxCurve z { get => p.G("forceOverLifetime.z", (MinMaxCurve)0f); set => p.S("forceOverLifetime.z", value); }
             public ParticleSystemSimulationSpace space { get => p.G("forceOverLifetime.space", ParticleSystemSimulationSpace.Local); set => p.S("forceOverLifetime.space", value); }
-            public bool randomized { get => p.G("forceOverLifetime.randomized", false); set => p.S("forceOverLifetime.randomized", value); }
         }
 
         public struct ExternalForcesModule
@@ -281,7 +244,6 @@ namespace UnityEngine
             internal SizeOverLifetimeModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p.G("sizeOverLifetime.enabled", false); set => p.S("sizeOverLifetime.enabled", value); }
             public MinMaxCurve size { get => p.G("sizeOverLifetime.size", (MinMaxCurve)1f); set => p.S("sizeOverLifetime.size", value); }
-            public float sizeMultiplier { get => p.G("sizeOverLifetime.sizeMultiplier", 1f); set => p.S("sizeOverLifetime.sizeMultiplier", value); }
             public bool separateAxes { get => p.G("sizeOverLifetime.separateAxes", false); set => p.S("sizeOverLifetime.separateAxes", value); }
             public MinMaxCurve x { get => p.G("sizeOverLifetime.x", (MinMaxCurve)1f); set => p.S("sizeOverLifetime.x", value); }
             public MinMaxCurve y { get => p.G("sizeOverLifetime.y", (MinMaxCurve)1f); set => p.S("sizeOverLifetime.y", value); }
@@ -319,12 +281,8 @@ namespace UnityEngine
             public float frequency { get => p.G("noise.frequency", 0.5f); set => p.S("noise.frequency", value); }
             public MinMaxCurve scrollSpeed { get => p.G("noise.scrollSpeed", (MinMaxCurve)0f); set => p.S("noise.scrollSpeed", value); }
             public bool damping { get => p.G("noise.damping", true); set => p.S("noise.damping", value); }
-            public int octaveCount { get => p.G("noise.octaveCount", 1); set => p.S("noise.octaveCount", value); }
             public ParticleSystemNoiseQuality quality { get => p.G("noise.quality", ParticleSystemNoiseQuality.High); set => p.S("noise.quality", value); }
             public bool separateAxes { get => p.G("noise.separateAxes", false); set => p.S("noise.separateAxes", value); }
-            public MinMaxCurve positionAmount { get => p.G("noise.positionAmount", (MinMaxCurve)1f); set => p.S("noise.positionAmount", value); }
-            public MinMaxCurve rotationAmount { get => p.G("noise.rotationAmount", (MinMaxCurve)0f); set => p.S("noise.rotationAmount", value); }
-            public MinMaxCurve sizeAmount { get => p.G("noise.sizeAmount", (MinMaxCurve)0f); set => p.S("noise.sizeAmount", value); }
         }
 
         public struct CollisionModule
@@ -339,8 +297,6 @@ namespace UnityEngine
             public MinMaxCurve dampen { get => p.G("collision.dampen", (MinMaxCurve)0f); set => p.S("collision.dampen", value); }
             public MinMaxCurve lifetimeLoss { get => p.G("collision.lifetimeLoss", (MinMaxCurve)0f); set => p.S("collision.lifetimeLoss", value); }
             public LayerMask collidesWith { get => p.G("collision.collidesWith", (LayerMask)(-1)); set => p.S("collision.collidesWith", value); }
-            public float radiusScale { get => p.G("collision.radiusScale", 1f); set => p.S("collision.radiusScale", value); }
-            public bool sendCollisionMessages { get => p.G("collision.sendCollisionMessages", false); set => p.S("collision.sendCollisionMessages", value); }
         }
 
         public struct SubEmittersModule
@@ -348,9 +304,6 @@ namespace UnityEngine
             readonly ParticleSystem p;
             internal SubEmittersModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p.G("subEmitters.enabled", false); set => p.S("subEmitters.enabled", value); }
-            public int subEmittersCount => p.G("subEmitters.list", new List<ParticleSystem>()).Count;
-            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties) { var l = new List<ParticleSystem>(p.G("subEmitters.list", new List<ParticleSystem>())) { subEmitter }; p.S("subEmitters.list", l); }
-            public ParticleSystem GetSubEmitterSystem(int index) { return p.G("subEmitters.list", new List<ParticleSystem>())[index]; }
         }
 
         public struct TextureSheetAnimationModule
@@ -358,9 +311,6 @@ namespace UnityEngine
             readonly ParticleSystem p;
             internal TextureSheetAnimationModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p.G("textureSheetAnimation.enabled", false); set => p.S("textureSheetAnimation.enabled", value); }
-            public int numTilesX { get => p.G("textureSheetAnimation.numTilesX", 1); set => p.S("textureSheetAnimation.numTilesX", value); }
-            public int numTilesY { get => p.G("textureSheetAnimation.numTilesY", 1); set => p.S("textureSheetAnimation.numTilesY", value); }
-            public MinMaxCurve frameOverTime { get => p.G("textureSheetAnimation.frameOverTime", (MinMaxCurve)0f); set => p.S("textureSheetAnimation.frameOverTime", value); }
             public int cycleCount { get => p.G("textureSheetAnimation.cycleCount", 1); set => p.S("textureSheetAnimation.cycleCount", value); }
         }
 
@@ -371,11 +321,6 @@ namespace UnityEngine
             public bool enabled { get => p.G("lights.enabled", false); set => p.S("lights.enabled", value); }
             public Light light { get => p.G<Light>("lights.light", null); set => p.S("lights.light", value); }
             public float ratio { get => p.G("lights.ratio", 0f); set => p.S("lights.ratio", value); }
-            public bool useParticleColor { get => p.G("lights.useParticleColor", true); set => p.S("lights.useParticleColor", value); }
-            public bool sizeAffectsRange { get => p.G("lights.sizeAffectsRange", true); set => p.S("lights.sizeAffectsRange", value); }
-            public float rangeMultiplier { get => p.G("lights.rangeMultiplier", 1f); set => p.S("lights.rangeMultiplier", value); }
-            public float intensityMultiplier { get => p.G("lights.intensityMultiplier", 1f); set => p.S("lights.intensityMultiplier", value); }
-            public int maxLights { get => p.G("lights.maxLights", 20); set => p.S("lights.maxLights", value); }
         }
 
         public struct TrailModule
@@ -386,12 +331,10 @@ namespace UnityEngine
             public ParticleSystemTrailMode mode { get => p.G("trails.mode", ParticleSystemTrailMode.PerParticle); set => p.S("trails.mode", value); }
             public float ratio { get => p.G("trails.ratio", 1f); set => p.S("trails.ratio", value); }
             public MinMaxCurve lifetime { get => p.G("trails.lifetime", (MinMaxCurve)1f); set => p.S("trails.lifetime", value); }
-            public float lifetimeMultiplier { get => p.G("trails.lifetimeMultiplier", 1f); set => p.S("trails.lifetimeMultiplier", value); }
             public float minVertexDistance { get => p.G("trails.minVertexDistance", 0.2f); set => p.S("trails.minVertexDistance", value); }
             public bool worldSpace { get => p.G("trails.worldSpace", false); set => p.S("trails.worldSpace", value); }
             public bool dieWithParticles { get => p.G("trails.dieWithParticles", true); set => p.S("trails.dieWithParticles", value); }
             public bool sizeAffectsWidth { get => p.G("trails.sizeAffectsWidth", true); set => p.S("trails.sizeAffectsWidth", value); }
-            public bool sizeAffectsLifetime { get => p.G("trails.sizeAffectsLifetime", false); set => p.S("trails.sizeAffectsLifetime", value); }
             public bool inheritParticleColor { get => p.G("trails.inheritParticleColor", true); set => p.S("trails.inheritParticleColor", value); }
             public MinMaxGradient colorOverLifetime { get => p.G("trails.colorOverLifetime", new MinMaxGradient(Color.white)); set => p.S("trails.colorOverLifetime", value); }
             public MinMaxGradient colorOverTrail { get => p.G("trails.colorOverTrail", new MinMaxGradient(Color.white)); set => p.S("trails.colorOverTrail", value); }
@@ -406,7 +349,6 @@ namespace UnityEngine
             internal CustomDataModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p.G("customData.enabled", false); set => p.S("customData.enabled", value); }
             public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) { p.S("customData.mode" + stream, mode); }
-            public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) { return p.G("customData.mode" + stream, ParticleSystemCustomDataMode.Disabled); }
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) { p.S("customData.color" + stream, gradient); }
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) { return p.G("customData.color" + stream, new MinMaxGradient(Color.white)); }
             public void SetVector(ParticleSystemCustomData stream, int component, MinMaxCurve curve) { p.S("customData.vector" + stream + component, curve); }
@@ -473,8 +415,6 @@ namespace UnityEngine
         {
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public short minCount { get => (short)count.constantMin; set => count = new MinMaxCurve(value, maxCount); }
-            public short maxCount { get => (short)count.constantMax; set => count = new MinMaxCurve(minCount, value); }
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
             public float probability { get; set; }
@@ -489,8 +429,6 @@ namespace UnityEngine
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            public Vector3 animatedVelocity => Vector3.zero;
-            public Vector3 totalVelocity => velocity;
             public float startLifetime { get; set; }
             public float remainingLifetime { get; set; }
             public float startSize { get; set; }
@@ -498,12 +436,7 @@ namespace UnityEngine
             public Color32 startColor { get; set; }
             public uint randomSeed { get; set; }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
             public float angularVelocity { get; set; }
-            public Vector3 angularVelocity3D { get; set; }
-            public Vector3 axisOfRotation { get; set; }
-            public Color32 GetCurrentColor(ParticleSystem system) { return startColor; }
-            public float GetCurrentSize(ParticleSystem system) { return startSize; }
         }
 
         public struct EmitParams
@@ -517,12 +450,9 @@ namespace UnityEngine
             public float startLifetime { get => m_life; set { m_life = value; m_lifetime = true; } }
             public Color32 startColor { get => m_col; set { m_col = value; m_color = true; } }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
             public float angularVelocity { get; set; }
             public uint randomSeed { get; set; }
             public bool applyShapeToPosition { get; set; }
-            public void ResetPosition() { m_position = false; }
-            public void ResetVelocity() { m_velocity = false; }
         }
     }
 
@@ -530,36 +460,23 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public ParticleSystemRenderSpace alignment { get; set; }
-        public ParticleSystemSortMode sortMode { get; set; }
         public bool allowRoll { get; set; } = true;
         public float cameraVelocityScale { get; set; }
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float maxParticleSize { get; set; } = 0.5f;
         public float minParticleSize { get; set; }
-        public float normalDirection { get; set; } = 1f;
-        public float sortingFudge { get; set; }
         public Vector3 pivot { get; set; }
         public Material trailMaterial { get; set; }
         public Mesh mesh { get; set; }
-        public bool enableGPUInstancing { get; set; } = true;
     }
 
     public partial class ParticleSystemForceField
     {
-        public ParticleSystemForceFieldShape shape { get; set; }
         public float startRange { get; set; }
         public float endRange { get; set; } = 1f;
         public Vector3 length { get; set; }
         public ParticleSystem.MinMaxCurve gravity { get; set; }
-        public float gravityFocus { get; set; }
-        public ParticleSystem.MinMaxCurve directionX { get; set; }
-        public ParticleSystem.MinMaxCurve directionY { get; set; }
-        public ParticleSystem.MinMaxCurve directionZ { get; set; }
-        public ParticleSystem.MinMaxCurve rotationSpeed { get; set; }
-        public ParticleSystem.MinMaxCurve rotationAttraction { get; set; }
         public ParticleSystem.MinMaxCurve drag { get; set; }
-        public bool multiplyDragByParticleSize { get; set; } = true;
-        public bool multiplyDragByParticleVelocity { get; set; } = true;
     }
 }

@@ -12,19 +12,14 @@ namespace UnityEngine
     [Flags]
     public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
     public enum ConfigurableJointMotion { Locked, Limited, Free }
-    public enum JointProjectionMode { None, PositionAndRotation }
 
     public static partial class Physics
     {
         public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool autoSyncTransforms { get; set; }
-        public static bool queriesHitTriggers { get; set; } = true;
         public static void SyncTransforms() { }
-        public static void Simulate(float step) { }
         public static void IgnoreCollision(Collider a, Collider b) { }
         public static void IgnoreCollision(Collider a, Collider b, bool ignore) { }
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { }
 
         public static bool Raycast(Vector3 origin, Vector3 direction) { return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return false; }
@@ -45,16 +40,11 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return new RaycastHit[0]; }
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return 0; }
         public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return new RaycastHit[0]; }
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return false; }
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return false; }
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return false; }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return new Collider[0]; }
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return 0; }
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return new Collider[0]; }
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return 0; }
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return new Collider[0]; }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return 0; }
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         { direction = Vector3.zero; distance = 0; return false; }
@@ -67,9 +57,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Vector2 textureCoord => Vector2.zero;
-        public int triangleIndex => -1;
-        public Vector3 barycentricCoordinate { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
@@ -80,7 +67,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public Collider thisCollider { get; set; }
         public Collider otherCollider { get; set; }
-        public float separation { get; set; }
     }
 
     public partial class Collision
@@ -95,21 +81,16 @@ namespace UnityEngine
         public int contactCount => m_contacts.Length;
         public ContactPoint[] contacts => (ContactPoint[])m_contacts.Clone();
         public ContactPoint GetContact(int index) { return m_contacts[index]; }
-        public int GetContacts(ContactPoint[] contacts) { Array.Copy(m_contacts, contacts, Math.Min(contacts.Length, m_contacts.Length)); return m_contacts.Length; }
     }
 
     public partial class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 
     public partial class Collider
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
@@ -125,7 +106,6 @@ namespace UnityEngine
             }
         }
         public Vector3 ClosestPoint(Vector3 position) { return bounds.ClosestPoint(position); }
-        public Vector3 ClosestPointOnBounds(Vector3 position) { return bounds.ClosestPoint(position); }
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -175,18 +155,13 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float drag { get => linearDamping; set => linearDamping = value; }
         public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
         public Vector3 centerOfMass { get; set; }
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
@@ -209,20 +184,15 @@ namespace UnityEngine
         public void AddForce(float x, float y, float z) { AddForce(new Vector3(x, y, z)); }
         public void AddForceAtPosition(Vector3 force, Vector3 position) { AddForce(force, ForceMode.Force); }
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) { AddForce(force, mode); }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) { AddForce(transform.TransformDirection(force), mode); }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force) { }
         public Vector3 GetPointVelocity(Vector3 worldPoint) { return m_velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass); }
         public bool IsSleeping() { return m_velocity.sqrMagnitude < 1e-8f && angularVelocity.sqrMagnitude < 1e-8f; }
         public void WakeUp() { }
-        public void Sleep() { m_velocity = Vector3.zero; angularVelocity = Vector3.zero; }
         public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
         public void ResetInertiaTensor() { inertiaTensor = Vector3.one; }
     }
 
     public partial struct SoftJointLimit { public float limit { get; set; } public float bounciness { get; set; } public float contactDistance { get; set; } }
     public partial struct SoftJointLimitSpring { public float spring { get; set; } public float damper { get; set; } }
-    public struct JointDrive { public float positionSpring { get; set; } public float positionDamper { get; set; } public float maximumForce { get; set; } }
 
     public partial class Joint
     {
@@ -232,11 +202,6 @@ namespace UnityEngine
         public Vector3 axis { get; set; } = Vector3.right;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
     }
 
     public partial class ConfigurableJoint
@@ -244,23 +209,11 @@ namespace UnityEngine
         public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
         public SoftJointLimit linearLimit { get; set; }
         public SoftJointLimitSpring linearLimitSpring { get; set; }
-        public JointDrive xDrive { get; set; }
-        public JointDrive yDrive { get; set; }
-        public JointDrive zDrive { get; set; }
-        public JointProjectionMode projectionMode { get; set; }
     }
 
     public partial class CharacterJoint
     {
-        public SoftJointLimit lowTwistLimit { get; set; }
-        public SoftJointLimit highTwistLimit { get; set; }
-        public SoftJointLimit swing1Limit { get; set; }
-        public SoftJointLimit swing2Limit { get; set; }
-        public Vector3 swingAxis { get; set; } = Vector3.up;
     }
 }

@@ -15,8 +15,8 @@ namespace UnityEngine
     public enum LineAlignment { View, Local, TransformZ = 1 }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
     public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
 
     public partial class Renderer
     {
@@ -30,9 +30,7 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set { if (m_materials.Length == 0) m_materials = new Material[1]; else m_materials = (Material[])m_materials.Clone(); m_materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = value == null ? new Material[0] : (Material[])value.Clone(); }
         public Material material { get { Instance(); return sharedMaterial; } set { sharedMaterial = value; m_instanced = true; } }
@@ -78,9 +76,6 @@ namespace UnityEngine
         public SkinQuality quality { get; set; }
         public bool updateWhenOffscreen { get; set; }
         internal override Mesh BoundsMesh => sharedMesh;
-        public void BakeMesh(Mesh mesh) { if (sharedMesh != null) mesh.CopyFrom(sharedMesh); }
-        public float GetBlendShapeWeight(int index) { return 0; }
-        public void SetBlendShapeWeight(int index, float value) { }
     }
 
     public partial class LineRenderer
@@ -89,8 +84,6 @@ namespace UnityEngine
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) { m_positions[index] = position; }
         public Vector3 GetPosition(int index) { return m_positions[index]; }
-        public void SetPositions(Vector3[] positions) { m_positions = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_positions.Length); Array.Copy(m_positions, positions, n); return n; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float startWidth { get; set; } = 1f;
@@ -137,14 +130,11 @@ namespace UnityEngine
         public Material(Material source) { CopyPropertiesFromMaterial(source); shader = source.shader; name = source.name; }
         public Shader shader { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public bool enableInstancing { get; set; }
         public int renderQueue { get => m_renderQueue >= 0 ? m_renderQueue : shader != null ? shader.renderQueue : 2000; set => m_renderQueue = value; }
         public string[] shaderKeywords { get => m_keywords.ToArray(); set { m_keywords.Clear(); if (value != null) foreach (var k in value) m_keywords.Add(k); } }
         public void EnableKeyword(string keyword) { m_keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
         public void SetOverrideTag(string tag, string val) { m_tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") { return m_tags.TryGetValue(tag, out var v) ? v : defaultValue; }
         public void CopyPropertiesFromMaterial(Material mat)
         {
             m_props.Clear(); foreach (var kv in mat.m_props) m_props[kv.Key] = kv.Value;
@@ -172,7 +162,6 @@ namespace UnityEngine
         public int GetInteger(string name) { return GetInt(name); }
         public void SetFloatArray(string name, float[] values) { m_props[name] = values == null ? null : (float[])values.Clone(); }
         public void SetFloatArray(string name, List<float> values) { m_props[name] = values?.ToArray(); }
-        public float[] GetFloatArray(string name) { return Get<float[]>(name, null); }
         public void SetVector(string name, Vector4 value) { m_props[name] = value; }
         public void SetVector(int nameID, Vector4 value) { SetVector(Shader.IDToName(nameID), value); }
         public Vector4 GetVector(string name) { return m_props.TryGetValue(name, out var v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero : Vector4.zero; }
@@ -185,14 +174,12 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string name) { return Get(name + "_ST.offset", Vector2.zero); }
         public void SetTextureScale(string name, Vector2 value) { m_props[name + "_ST.scale"] = value; }
         public Vector2 GetTextureScale(string name) { return Get(name + "_ST.scale", Vector2.one); }
-        public string[] GetTexturePropertyNames() { return m_props.Where(kv => kv.Value is Texture).Select(kv => kv.Key).ToArray(); }
     }
 
     public partial class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
         internal void CopyFrom(MaterialPropertyBlock o) { m_props.Clear(); if (o != null) foreach (var kv in o.m_props) m_props[kv.Key] = kv.Value; }
-        public bool isEmpty => m_props.Count == 0;
         public void Clear() { m_props.Clear(); }
         public void SetColor(string name, Color value) { m_props[name] = value; }
         public void SetColor(int nameID, Color value) { SetColor(Shader.IDToName(nameID), value); }
@@ -213,7 +200,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
         static readonly List<string> s_names = new List<string>();
         public int renderQueue { get; internal set; } = 2000;
-        public bool isSupported => true;
         public static Shader Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -224,11 +210,6 @@ namespace UnityEngine
         internal static string IDToName(int id) { return id > 0 && id <= s_names.Count ? s_names[id - 1] : "#" + id; }
         public int GetPropertyCount() { return 0; }
         public string GetPropertyName(int propertyIndex) { throw new ArgumentOutOfRangeException(nameof(propertyIndex)); }
-        public int FindPropertyIndex(string propertyName) { return -1; }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
-        public static void SetGlobalVector(string name, Vector4 value) { }
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
     }
@@ -241,12 +222,9 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
         public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
     }
 
     public partial class Camera
@@ -260,7 +238,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
@@ -289,10 +266,6 @@ namespace UnityEngine
             var dir = (far - near).normalized; var cam = transform.position; var fwd = transform.forward;
             var along = Vector3.Dot(dir, fwd); return along <= 0 ? near : cam + dir * (p.z / along);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 p) { return ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z)); }
-        public Vector3 ScreenToViewportPoint(Vector3 p) { return new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z); }
-        public Ray ViewportPointToRay(Vector3 p) { var o = transform.position; return new Ray(o, ViewportToWorldPoint(new Vector3(p.x, p.y, 1)) - o); }
-        public Ray ScreenPointToRay(Vector3 p) { return ViewportPointToRay(ScreenToViewportPoint(p)); }
     }
 
     public partial struct LOD
@@ -307,14 +280,12 @@ namespace UnityEngine
         LOD[] m_lods = new LOD[0];
         public bool enabled { get; set; } = true;
         public float size { get; set; } = 1f;
-        public Vector3 localReferencePoint { get; set; }
         public LODFadeMode fadeMode { get; set; }
+        public Vector3 localReferencePoint { get; set; }
         public bool animateCrossFading { get; set; }
-        public int lodCount => m_lods.Length;
         public LOD[] GetLODs() { return (LOD[])m_lods.Clone(); }
         public void SetLODs(LOD[] lods) { m_lods = (LOD[])lods.Clone(); }
         public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
     }
 
     public static partial class Graphics
@@ -327,8 +298,6 @@ namespace UnityEngine
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Material mat = null) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Color color, Material mat = null) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat = null) { }
-        public static void CopyTexture(Texture src, Texture dst) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
     }
 
     public static class GL
@@ -336,25 +305,13 @@ namespace UnityEngine
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
         public static void LoadPixelMatrix() { }
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void LoadOrtho() { }
         public static void PushMatrix() { }
         public static void PopMatrix() { }
-        public static bool sRGBWrite { get; set; }
     }
 
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
-        public static string graphicsDeviceName => "Stand-in";
-        public static int graphicsMemorySize => 4096;
-        public static int systemMemorySize => 16384;
-        public static int processorCount => Environment.ProcessorCount;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string deviceUniqueIdentifier => "0";
-        public static bool supportsComputeShaders => false;
-        public static int maxTextureSize => 16384;
-        public static bool SupportsTextureFormat(TextureFormat format) { return true; }
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) { return true; }
     }
 
     public static class ColorUtility
@@ -393,7 +350,5 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum CullMode { Off, Front, Back }
 }

@@ -20,11 +20,7 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public int mipmapCount => 1;
         public bool isReadable => true;
     }
 
@@ -48,9 +44,7 @@ namespace UnityEngine
         static Texture2D s_white, s_black, s_normal, s_gray;
         static Texture2D Fill(ref Texture2D t, string n, Color c) { if (!t) { t = new Texture2D(4, 4) { name = n, hideFlags = HideFlags.DontUnloadUnusedAsset }; t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); } return t; }
         public static Texture2D whiteTexture => Fill(ref s_white, "UnityWhite", Color.white);
-        public static Texture2D blackTexture => Fill(ref s_black, "UnityBlack", Color.black);
         public static Texture2D normalTexture => Fill(ref s_normal, "UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
-        public static Texture2D grayTexture => Fill(ref s_gray, "UnityGrey", Color.gray);
 
         public Color GetPixel(int x, int y) { return m_pixels[Index(x, y)]; }
         int Index(int x, int y)
@@ -99,7 +93,6 @@ namespace UnityEngine
         {
             if (format == TextureFormat.RGBA32) for (int i = 0; i < m_pixels.Length && i * 4 + 3 < data.Length; i++) m_pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
-        public byte[] GetRawTextureData() { var b = new byte[m_pixels.Length * 4]; for (int i = 0; i < m_pixels.Length; i++) { b[i * 4] = m_pixels[i].r; b[i * 4 + 1] = m_pixels[i].g; b[i * 4 + 2] = m_pixels[i].b; b[i * 4 + 3] = m_pixels[i].a; } return b; }
         public byte[] EncodeToPNG() { return ImageConversion.EncodeToPNG(this); }
         public bool LoadImage(byte[] data) { return ImageConversion.LoadImage(this, data, false); }
         public bool LoadImage(byte[] data, bool markNonReadable) { return ImageConversion.LoadImage(this, data, markNonReadable); }
@@ -161,9 +154,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool enableRandomWrite { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
@@ -182,7 +172,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }

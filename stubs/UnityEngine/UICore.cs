@@ -7,10 +7,8 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public partial class RectTransform
     {
@@ -27,7 +25,6 @@ namespace UnityEngine
         public Vector2 pivot { get => m_pivot; set { m_pivot = value; Place(); } }
         public Vector2 sizeDelta { get => m_sizeDelta; set { m_sizeDelta = value; Place(); } }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set { m_anchoredPosition = value; Place(); } }
-        public Vector3 anchoredPosition3D { get => new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, localPosition.z); set { anchoredPosition = value; var lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); } }
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
         void Place()
         {
@@ -79,7 +76,6 @@ namespace UnityEngine
             var m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint3x4(fourCornersArray[i]);
         }
-        public void ForceUpdateRectTransforms() { }
     }
 
     public static class RectTransformUtility
@@ -95,7 +91,6 @@ namespace UnityEngine
             worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) { return RectangleContainsScreenPoint(rect, screenPoint, null); }
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var lp); return rect.rect.Contains(lp);
@@ -106,14 +101,9 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public static void ForceUpdateCanvases() { }
@@ -172,14 +162,9 @@ namespace UnityEngine
         public RectOffset border { get; set; } = new RectOffset();
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public Font font { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
@@ -187,14 +172,13 @@ namespace UnityEngine
             name = other.name; normal = other.normal; hover = other.hover; active = other.active; focused = other.focused; onNormal = other.onNormal;
             margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            border = other.border; alignment = other.alignment; fontSize = other.fontSize; fontStyle = other.fontStyle; font = other.font; wordWrap = other.wordWrap; richText = other.richText;
+            border = other.border; alignment = other.alignment; fontSize = other.fontSize; font = other.font; wordWrap = other.wordWrap; richText = other.richText;
         }
         public Vector2 CalcSize(GUIContent content)
         {
             var size = fontSize > 0 ? fontSize : 13; var lines = (content?.text ?? "").Split('\n');
             return new Vector2(lines.Max(l => l.Length) * size * 0.55f + padding.horizontal, lines.Length * size * 1.2f + padding.vertical);
         }
-        public float CalcHeight(GUIContent content, float width) { return CalcSize(content).y; }
         public static GUIStyle none => new GUIStyle();
     }
 
@@ -203,12 +187,8 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea" };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
         public Font font { get; set; }
     }
@@ -221,7 +201,6 @@ namespace UnityEngine
         public static GUISkin skin { get => s_skin ?? (s_skin = new GUISkin { hideFlags = HideFlags.DontSave }); set => s_skin = value; }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
@@ -236,33 +215,18 @@ namespace UnityEngine
         public static bool Button(Rect position, string text) { return false; }
         public static bool Button(Rect position, string text, GUIStyle style) { return false; }
         public static void DrawTexture(Rect position, Texture image) { }
-        public static string TextField(Rect position, string text) { return text; }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return clientRect; }
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
-        public delegate void WindowFunction(int id);
     }
 
     public static class GUILayout
     {
         public static GUILayoutOption Width(float width) { return new GUILayoutOption("Width", width); }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption("Height", height); }
-        public static GUILayoutOption MinWidth(float minWidth) { return new GUILayoutOption("MinWidth", minWidth); }
         public static GUILayoutOption MaxWidth(float maxWidth) { return new GUILayoutOption("MaxWidth", maxWidth); }
-        public static GUILayoutOption MinHeight(float minHeight) { return new GUILayoutOption("MinHeight", minHeight); }
-        public static GUILayoutOption MaxHeight(float maxHeight) { return new GUILayoutOption("MaxHeight", maxHeight); }
         public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption("ExpandWidth", expand); }
-        public static GUILayoutOption ExpandHeight(bool expand) { return new GUILayoutOption("ExpandHeight", expand); }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
-        public static void EndScrollView() { }
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void Label(GUIContent content, params GUILayoutOption[] options) { }
@@ -273,7 +237,5 @@ namespace UnityEngine
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { return false; }
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return value; }
         public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) { return value; }
-        public static string TextField(string text, params GUILayoutOption[] options) { return text; }
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) { return value; }
     }
 }
