@@ -424,7 +424,7 @@ namespace UnityEngine
             if (v is Array arr)
             {
                 var na = (Array)arr.Clone(); map[v] = na;
-                if (!type.GetElementType().IsPrimitive) for (int i = 0; i < na.Length; i++) na.SetValue(CloneValue(arr.GetValue(i), map, depth + 1, false), i);
+                if (!type.GetElementType().IsValueType) for (int i = 0; i < na.Length; i++) na.SetValue(CloneValue(arr.GetValue(i), map, depth + 1, false), i);
                 return na;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
