@@ -31,11 +31,16 @@ namespace TMPro
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
 
-    // A stand-in font has every character, as a font with complete fallbacks would.
+    // A stand-in font has every character, as a font with complete fallbacks would, and a blank material and atlas.
     public partial class TMP_FontAsset
     {
-        public Material material;
+        [SerializeField] Material m_Material;
         [SerializeField] Texture2D m_AtlasTexture;
+        public Material material
+        {
+            get => m_Material ? m_Material : (m_Material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = name + " Material" });
+            set => m_Material = value;
+        }
         public Texture2D atlasTexture => m_AtlasTexture ? m_AtlasTexture : (m_AtlasTexture = new Texture2D(1, 1));
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) { return true; }
         public bool HasCharacters(string text, out List<char> missingCharacters, bool searchFallbacks = false, bool tryAddCharacter = false)
@@ -55,7 +60,6 @@ namespace TMPro
                 if (s_default) return s_default;
                 s_default = ScriptableObject.CreateInstance<TMP_FontAsset>();
                 s_default.name = "LiberationSans SDF";
-                s_default.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "LiberationSans SDF Material" };
                 return s_default;
             }
         }
