@@ -112,9 +112,7 @@ namespace UnityEngine.UI
     public partial class ContentSizeFitter
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        [SerializeField] FitMode m_HorizontalFit;
         [SerializeField] FitMode m_VerticalFit;
-        public FitMode horizontalFit { get => m_HorizontalFit; set => m_HorizontalFit = value; }
         public FitMode verticalFit { get => m_VerticalFit; set => m_VerticalFit = value; }
     }
 
