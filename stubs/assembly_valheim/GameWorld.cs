@@ -1,0 +1,60 @@
+// Stand-in for what the game does when a world loads (assembly_valheim): brings up the net, the scene with its
+// prefabs, the object database, the world systems, the GUI singletons and a local player. Called by host/ and tests.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public static class GameWorld
+{
+    public static GameObject Root { get; private set; }
+
+    public static Player Start(IEnumerable<GameObject> prefabs = null)
+    {
+        prefabs ??= typeof(ZNet).Assembly.GetType("VanillaPrefabs")?.GetMethod("Build")?.Invoke(null, null) as IEnumerable<GameObject>;
+        var list = (prefabs ?? new List<GameObject>()).Where(p => p != null).ToList();
+        WorldGenerator.Initialize(ZNet.World ?? new World("StandInWorld", "standin"));
+        Root = new GameObject("_NetScene");
+        Root.SetActive(false);
+        Root.AddComponent<ZNet>();
+        var scene = Root.AddComponent<ZNetScene>();
+        scene.m_prefabs.AddRange(list.Where(p => p.GetComponent<ZNetView>() != null));
+        scene.m_nonNetViewPrefabs.AddRange(list.Where(p => p.GetComponent<ZNetView>() == null));
+        var db = Root.AddComponent<ObjectDB>();
+        db.m_items.AddRange(list.Where(p => p.GetComponent<ItemDrop>() != null));
+        Root.AddComponent<ZoneSystem>();
+        Root.AddComponent<EnvMan>();
+        Root.AddComponent<Game>();
+        Root.AddComponent<Pathfinding>();
+        Root.AddComponent<ClutterSystem>();
+        Root.SetActive(true);
+        Object.DontDestroyOnLoad(Root);
+        new ZRoutedRpc(true);
+        var gui = new GameObject("_GameMain");
+        gui.AddComponent<Hud>();
+        gui.AddComponent<Minimap>();
+        gui.AddComponent<InventoryGui>();
+        gui.AddComponent<StoreGui>();
+        gui.AddComponent<MessageHud>();
+        gui.AddComponent<EnemyHud>();
+        gui.AddComponent<DamageText>();
+        gui.AddComponent<TextViewer>();
+        gui.AddComponent<Chat>();
+        gui.AddComponent<Console>();
+        gui.AddComponent<GameCamera>();
+        Object.DontDestroyOnLoad(gui);
+        ZNet.instance.LoadWorld();
+        var ground = new GameObject("Terrain", typeof(Heightmap));
+        ground.transform.position = Vector3.zero;
+        ZoneSystem.instance.SpawnZone(new Vector2s(0, 0), ZoneSystem.SpawnMode.Full, out _);
+        var go = new GameObject("Player");
+        go.SetActive(false);
+        go.transform.position = new Vector3(5f, 30f, 5f);
+        go.AddComponent<ZNetView>();
+        var player = go.AddComponent<Player>();
+        go.SetActive(true);
+        Player.m_localPlayer = player;
+        return player;
+    }
+
+    public static void RunCommand(string line) => Console.instance.TryRunCommand(line);
+}
