@@ -1,0 +1,204 @@
+// Stand-in for the game's own prefabs (the vanilla items, pieces and creatures that assembly_valheim's scenes
+// carry): the ones the mod looks up by name, built as inactive plain GameObjects for the host to put into
+// ZNetScene and ObjectDB when it brings the world up.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class VanillaPrefabs
+{
+    private const string Items =
+        "Material:Coins,Wood,Stone,Resin,Flint,LeatherScraps,DeerHide,Feathers,TrollHide,WolfPelt,LoxPelt,GreydwarfEye,BoneFragments,"
+        + "Thistle,YggdrasilWood,ElderBark,Ooze,Needle,Entrails,Bloodbag,SurtlingCore,Sap,Obsidian,Crystal,Blackwood,Softtissue,RoyalJelly,"
+        + "Grausten,CelestialFeather,BlackMarble,FineWood,RoundLog,Copper,Tin,Bronze,Iron,Silver,BlackMetal,FlametalNew,Flametal,Coal,IronScrap,"
+        + "CopperOre,TinOre,IronOre,SilverOre,BlackMetalScrap,BronzeNails,IronNails,LinenThread,Flax,Barley,Guck,GuckSack,WolfHairBundle,"
+        + "ScaleHide,Chitin,Carapace,Mandible,Eitr,Ectoplasm,AncientSeed,Chain,CryptKey,Wishbone,DragonTear,Amber,AmberPearl,Ruby,"
+        + "SilverNecklace,FishingBait,CarrotSeeds,TurnipSeeds,OnionSeeds,JuteRed,JuteBlue,Tar,Charcoal,Candle_resin,BarleyFlour,"
+        + "Bilebag,Bell,DragonEgg,WitheredBone,Fish1,Fish2,Fish3,Fish5,Fish6,Fish7,Fish8,Fish9,Fish11,Fish12;"
+        + "Trophy:TrophyDeer,TrophyBoar,TrophyNeck,TrophyGreydwarf,TrophyGreydwarfBrute,TrophyGreydwarfShaman,TrophyTroll,TrophySkeleton,"
+        + "TrophySkeletonHildir,TrophyDraugr,TrophyDraugrElite,TrophyWraith,TrophyAbomination,TrophyLeech,TrophyBlob,TrophySerpent,TrophyWolf,"
+        + "TrophyFenring,TrophyHatchling,TrophyLox,TrophyDeathsquito,TrophyGoblin,TrophyGoblinBrute,TrophyGoblinShaman,TrophyBonemass,"
+        + "TrophyEikthyr,TrophyTheElder,TrophyDragonQueen,TrophyGoblinKing,TrophySeeker,TrophySeekerBrute,TrophyTick,TrophyGjall,TrophyDvergr,"
+        + "TrophyAsksvin,TrophyBjornUndead,TrophyBjorn,TrophyUlv,TrophyCultist,TrophyMorgen,TrophyCharredMelee,TrophyFallenValkyrie,TrophyVolture,TrophyStoneGolem;"
+        + "Consumable:MeadHealthMinor,MeadHealthMedium,MeadStaminaMinor,MeadStaminaMedium,MeadPoisonResist,MeadFrostResist,Raspberry,Blueberries,"
+        + "Cloudberry,Mushroom,MushroomYellow,MushroomMagecap,Honey,Carrot,Turnip,Onion,RawMeat,CookedMeat,DeerMeat,CookedDeerMeat,NeckTail,"
+        + "FishCooked,FishRaw,FishWraps,SerpentStew,CarrotSoup,TurnipStew,Sausages,QueensJam,LoxPie,HoneyGlazedChicken,HareMeat,Bread,"
+        + "BloodPudding,Eyescream,BarleyWine,Dandelion;"
+        + "OneHandedWeapon:SwordBronze,SwordIron,SwordSilver,SwordBlackmetal,SwordDyrnwyn,SwordNiedhoggLightning,AxeStone,AxeFlint,AxeBronze,"
+        + "AxeIron,AxeBlackMetal,AxeBerzerkr,MaceBronze,MaceIron,MaceSilver,MaceEldner,Club,KnifeFlint,KnifeCopper,KnifeChitin,KnifeBlackMetal,"
+        + "SpearFlint,SpearBronze,SpearElderbark,SpearChitin,SpearWolfFang,StaffIceShards,StaffFireball,FistBjornClaw,Torch;"
+        + "TwoHandedWeapon:AtgeirBronze,AtgeirIron,AtgeirBlackmetal,Battleaxe,SledgeStagbreaker,SledgeIron,THSwordKrom,PickaxeAntler,PickaxeBronze,PickaxeIron;"
+        + "Bow:Bow,BowFineWood,BowHuntsman,BowDraugrFang,CrossbowArbalest;"
+        + "Ammo:ArrowWood,ArrowFlint,ArrowBronze,ArrowIron,ArrowFire,ArrowPoison,ArrowSilver,ArrowObsidian,ArrowNeedle,BoltBone,BoltIron;"
+        + "Shield:ShieldWood,ShieldWoodTower,ShieldBronzeBuckler,ShieldBanded,ShieldIronBuckler,ShieldSilver,ShieldBlackmetal;"
+        + "Helmet:HelmetLeather,HelmetBronze,HelmetIron,HelmetDrake,HelmetPadded,HelmetMage,HelmetCarapace,HelmetBerserkerHood,HelmetPointyHat,"
+        + "HelmetDverger,HelmetTrollLeather,HelmetRoot,HelmetFenring,HelmetMage_Ashlands,HelmetAshlandsMediumHood,HelmetYule;"
+        + "Chest:ArmorRagsChest,ArmorLeatherChest,ArmorTrollLeatherChest,ArmorBronzeChest,ArmorIronChest,ArmorWolfChest,ArmorPaddedCuirass,"
+        + "ArmorMageChest,ArmorCarapaceChest,ArmorBerserkerChest,ArmorMageChest_Ashlands,ArmorAshlandsMediumChest,ArmorRootChest,ArmorFenringChest;"
+        + "Legs:ArmorRagsLegs,ArmorLeatherLegs,ArmorTrollLeatherLegs,ArmorBronzeLegs,ArmorIronLegs,ArmorWolfLegs,ArmorPaddedGreaves,ArmorMageLegs,"
+        + "ArmorCarapaceLegs,ArmorBerserkerLegs,ArmorMageLegs_Ashlands,ArmorAshlandsMediumlegs,ArmorRootLegs,ArmorFenringLegs;"
+        + "Shoulder:CapeDeerHide,CapeTrollHide,CapeWolf,CapeLox,CapeLinen,CapeFeather,CapeAsksvin,CapeAsh;"
+        + "Tool:Hammer,Hoe,Cultivator,FishingRod,Tankard,Saddle,SaddleAsksvin;"
+        + "Utility:BeltStrength,Demister";
+    private const string Pieces =
+        "piece_workbench,forge,piece_stonecutter,piece_artisanstation,blackforge,piece_magetable,piece_preptable,piece_cauldron,"
+        + "piece_chest_wood,piece_chest,piece_chest_private,piece_chest_blackmetal,TreasureChest_forestcrypt,CargoCrate,barrel,barrell,"
+        + "wood_floor,wood_wall_half,wood_wall_quarter,woodwall,wood_door,wood_stair,wood_beam,wood_pole,stone_wall_1x1,stone_wall_2x1,"
+        + "stone_wall_4x2,stone_floor_2x2,stone_pillar,iron_wall_1x1,blackmarble_1x1,StoneKit_int_floor_2x2,portal_wood,portal,sign,itemstand,"
+        + "itemstandh,bonfire,fire_pit,hearth,piece_bed02,bed,piece_banner01,piece_dvergr_lantern,piece_wisplure,smelter,charcoal_kiln,"
+        + "blastfurnace,piece_beehive,piece_spinningwheel,windmill,piece_groundtorch,piece_walltorch,guard_stone,piece_bench01,piece_chair,"
+        + "piece_table,piece_throne01,sapling_carrot,sapling_turnip,sapling_onion,Bush01,RaspberryBush,BlueberryBush,Pickable_Mushroom";
+    private const string Creatures =
+        "Monster:Boar,Deer,Neck,Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,Troll,Skeleton,Skeleton_Poison,Skeleton_NoArcher,"
+        + "Skeleton_Hildir,Draugr,Draugr_Elite,Draugr_Ranged,Ghost,Wraith,Abomination,Leech,Blob,BlobElite,BlobTar,BlobLava,Serpent,"
+        + "BonemawSerpent,Wolf,Fenring,Fenring_Cultist,Fenring_Cultist_Hildir,Ulv,StoneGolem,Hatchling,Lox,Deathsquito,Goblin,GoblinBrute,"
+        + "GoblinShaman,GoblinBrute_Hildir,GoblinShaman_Hildir,Seeker,SeekerBrute,Tick,Gjall,Dverger,DvergerMageFire,DvergerMageSupport,"
+        + "Hare,Hen,Asksvin,Morgen,Charred_Melee,Charred_Archer,Charred_Mage,FallenValkyrie,Volture,Wisp,LuredWisp,Eikthyr,gd_king,"
+        + "Bonemass,Dragon,GoblinKing,SeekerQueen,Fader,Leviathan,JotunWarrior;"
+        + "Trader:Haldor,Hildir,BogWitch;"
+        + "Player:Player";
+    private const string Others =
+        "Raft,Karve,VikingShip,VikingShip_Ashlands,Cart,Spawner_DraugrPile,Spawner_CharredStone_Elite,BonePileSpawner,GrapplingPoint,"
+        + "staff_iceshard_projectile,projectile_spikes_frozenking,BonemawSerpent_projectile,dragon_ice_projectile,bow_projectile_bronze,"
+        + "projectile_chitinharpoon,DvergerStaffFire_fire_aoe,bonemass_aoe,FishingRodFloat,caverock_ice_stalagtite_falling,Player_ragdoll,"
+        + "deer_ragdoll,blood_decal,blood_Decal,fx_forge_hammer,fx_BonemawSerpent_poisonbreath,fx_chainlightning_spread,"
+        + "fx_footstep_grass_land,vfx_swamp_mist,vfx_SawDust,vfx_FireAddFuel,vfx_BloodHit,sfx_gui_button,sfx_gui_mouse_over,Serpent_taunt";
+
+    private static Sprite s_icon;
+
+    public static List<GameObject> Build()
+    {
+        var list = new List<GameObject>();
+        foreach (string group in Items.Split(';'))
+        {
+            string[] kv = group.Split(':');
+            var type = (ItemDrop.ItemData.ItemType)System.Enum.Parse(typeof(ItemDrop.ItemData.ItemType), kv[0]);
+            foreach (string name in kv[1].Split(',')) list.Add(MakeItem(name, type));
+        }
+        foreach (string name in Pieces.Split(',')) list.Add(MakePiece(name));
+        foreach (string group in Creatures.Split(';'))
+        {
+            string[] kv = group.Split(':');
+            foreach (string name in kv[1].Split(',')) list.Add(MakeCreature(name, kv[0]));
+        }
+        foreach (string name in Others.Split(','))
+        {
+            GameObject go = Make(name);
+            if (name == "Raft" || name == "Karve" || name.StartsWith("VikingShip"))
+            {
+                go.AddComponent<Ship>().m_floatCollider = go.AddComponent<BoxCollider>();
+                go.AddComponent<WearNTear>();
+                go.AddComponent<Piece>().m_name = "$ship_" + name.ToLowerInvariant();
+                var ctl = go.AddComponent<ShipControlls>();
+                ctl.m_ship = go.GetComponent<Ship>();
+                go.GetComponent<Ship>().m_shipControlls = ctl;
+            }
+            else if (name == "Cart") { go.AddComponent<Vagon>(); go.AddComponent<Piece>().m_name = "$tool_cart"; go.AddComponent<WearNTear>(); }
+            else if (name.Contains("projectile")) go.AddComponent<Projectile>();
+            else if (name.Contains("_aoe")) go.AddComponent<Aoe>();
+            else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") go.AddComponent<SpawnArea>();
+            list.Add(go);
+        }
+        return list;
+    }
+
+    private static GameObject Make(string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        return go;
+    }
+
+    private static Sprite Icon()
+    {
+        if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+        return s_icon;
+    }
+
+    private static GameObject MakeItem(string name, ItemDrop.ItemData.ItemType type)
+    {
+        GameObject go = Make(name);
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
+        s.m_name = "$item_" + name.ToLowerInvariant();
+        s.m_description = s.m_name + "_description";
+        s.m_itemType = type;
+        s.m_icons = new[] { Icon() };
+        bool stacks = type == ItemDrop.ItemData.ItemType.Material || type == ItemDrop.ItemData.ItemType.Consumable || type == ItemDrop.ItemData.ItemType.Ammo || type == ItemDrop.ItemData.ItemType.Trophy;
+        s.m_maxStackSize = name == "Coins" ? 999 : type == ItemDrop.ItemData.ItemType.Trophy ? 20 : type == ItemDrop.ItemData.ItemType.Ammo ? 100 : stacks ? 50 : 1;
+        s.m_weight = name == "Coins" ? 0f : stacks ? 0.5f : 1f;
+        s.m_teleportable = !(name.EndsWith("Ore") || name == "Copper" || name == "Tin" || name == "Bronze" || name == "Iron" || name == "Silver" || name == "BlackMetal" || name == "FlametalNew" || name == "DragonEgg");
+        s.m_value = name == "Amber" ? 5 : name == "AmberPearl" ? 10 : name == "Ruby" ? 20 : name == "SilverNecklace" ? 30 : 0;
+        s.m_maxQuality = stacks ? 1 : 4;
+        s.m_useDurability = !stacks && type != ItemDrop.ItemData.ItemType.Utility;
+        bool weapon = type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon || type == ItemDrop.ItemData.ItemType.Bow;
+        if (weapon) { s.m_damages.m_slash = 20f; s.m_attack.m_attackType = type == ItemDrop.ItemData.ItemType.Bow ? Attack.AttackType.Projectile : Attack.AttackType.Horizontal; }
+        if (type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs || type == ItemDrop.ItemData.ItemType.Shoulder) s.m_armor = 4f;
+        if (type == ItemDrop.ItemData.ItemType.Consumable) { s.m_food = 20f; s.m_foodStamina = 20f; s.m_foodBurnTime = 1200f; }
+        if (type == ItemDrop.ItemData.ItemType.Ammo) s.m_ammoType = name.StartsWith("Bolt") ? "$ammo_bolts" : "$ammo_arrows";
+        if (name == "Bow" || name.StartsWith("BowF") || name.StartsWith("BowH") || name.StartsWith("BowD")) s.m_ammoType = "$ammo_arrows";
+        if (name == "Hammer" || name == "Hoe" || name == "Cultivator") s.m_buildPieces = go.AddComponent<PieceTable>();
+        drop.m_itemData.m_durability = s.m_maxDurability;
+        drop.m_itemData.m_dropPrefab = go;
+        return go;
+    }
+
+    private static GameObject MakePiece(string name)
+    {
+        GameObject go = Make(name);
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = "$piece_" + name.ToLowerInvariant().Replace("piece_", "");
+        piece.m_icon = Icon();
+        go.AddComponent<WearNTear>();
+        if (name.Contains("chest") || name.Contains("Chest") || name == "CargoCrate" || name.StartsWith("barrel")) { Container c = go.AddComponent<Container>(); c.m_name = piece.m_name; c.m_width = 5; c.m_height = 2; }
+        else if (name == "piece_workbench" || name == "forge" || name == "piece_stonecutter" || name == "piece_artisanstation" || name == "blackforge" || name == "piece_magetable" || name == "piece_preptable" || name == "piece_cauldron")
+            go.AddComponent<CraftingStation>().m_name = name == "piece_workbench" ? "$piece_workbench" : piece.m_name;
+        else if (name == "bonfire" || name == "fire_pit" || name == "hearth" || name.Contains("torch")) go.AddComponent<Fireplace>().m_name = piece.m_name;
+        else if (name == "smelter" || name == "charcoal_kiln" || name == "blastfurnace" || name == "windmill" || name == "piece_spinningwheel") go.AddComponent<Smelter>().m_name = piece.m_name;
+        else if (name == "piece_beehive") go.AddComponent<Beehive>().m_name = piece.m_name;
+        else if (name.StartsWith("itemstand")) go.AddComponent<ItemStand>().m_name = piece.m_name;
+        else if (name == "wood_door") go.AddComponent<Door>().m_name = piece.m_name;
+        else if (name.StartsWith("sapling_")) go.AddComponent<Plant>().m_name = piece.m_name;
+        else if (name == "guard_stone") go.AddComponent<PrivateArea>();
+        else if (name.StartsWith("Bush") || name.EndsWith("Bush") || name.StartsWith("Pickable_")) go.AddComponent<Pickable>().m_overrideName = piece.m_name;
+        else if (name == "piece_chair" || name == "piece_bench01" || name == "piece_throne01") go.AddComponent<Chair>().m_name = piece.m_name;
+        return go;
+    }
+
+    private static GameObject MakeCreature(string name, string kind)
+    {
+        GameObject go = Make(name);
+        if (kind == "Player")
+        {
+            Player p = go.AddComponent<Player>();
+            p.m_name = "Human";
+            go.AddComponent<Skills>();
+            go.AddComponent<VisEquipment>();
+            return go;
+        }
+        if (kind == "Trader")
+        {
+            Trader t = go.AddComponent<Trader>();
+            t.m_name = "$npc_" + name.ToLowerInvariant();
+            return go;
+        }
+        Humanoid h = go.AddComponent<Humanoid>();
+        h.m_name = "$enemy_" + name.ToLowerInvariant();
+        h.m_health = name == "Eikthyr" || name == "gd_king" || name == "Bonemass" || name == "Dragon" || name == "GoblinKing" || name == "SeekerQueen" || name == "Fader" ? 500f : 50f;
+        h.m_boss = h.m_health >= 500f;
+        h.m_faction = name == "Boar" || name == "Deer" || name == "Hare" || name == "Hen" || name == "Lox" || name == "Asksvin" ? Character.Faction.AnimalsVeg
+            : name.StartsWith("Skeleton") || name.StartsWith("Draugr") || name == "Ghost" || name == "Wraith" || name.StartsWith("Blob") || name == "Leech" || name == "Abomination" || name.StartsWith("Charred") ? Character.Faction.Undead
+            : name.StartsWith("Goblin") ? Character.Faction.PlainsMonsters
+            : name == "Wolf" || name.StartsWith("Fenring") || name == "Ulv" || name == "StoneGolem" || name == "Hatchling" ? Character.Faction.MountainMonsters
+            : name.StartsWith("Dverger") ? Character.Faction.Dverger
+            : name.StartsWith("Seeker") || name == "Tick" || name == "Gjall" ? Character.Faction.MistlandsMonsters
+            : name == "Serpent" || name == "BonemawSerpent" || name == "Leviathan" ? Character.Faction.SeaMonsters
+            : h.m_boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
+        if (h.m_faction == Character.Faction.AnimalsVeg) go.AddComponent<AnimalAI>(); else go.AddComponent<MonsterAI>();
+        go.AddComponent<CharacterDrop>();
+        go.AddComponent<VisEquipment>();
+        if (name == "Leviathan") go.AddComponent<Leviathan>();
+        if (name == "Lox" || name == "Asksvin") go.AddComponent<Tameable>();
+        return go;
+    }
+}
