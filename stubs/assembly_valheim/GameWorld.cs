@@ -10,8 +10,7 @@ public static class GameWorld
 
     public static Player Start(IEnumerable<GameObject> prefabs = null)
     {
-        prefabs ??= typeof(ZNet).Assembly.GetType("VanillaPrefabs")?.GetMethod("Build")?.Invoke(null, null) as IEnumerable<GameObject>;
-        var list = (prefabs ?? new List<GameObject>()).Where(p => p != null).ToList();
+        var list = (prefabs ?? VanillaPrefabs.Build()).Where(p => p != null).ToList();
         WorldGenerator.Initialize(ZNet.World ?? new World("StandInWorld", "standin"));
         Root = new GameObject("_NetScene");
         Root.SetActive(false);
@@ -53,6 +52,7 @@ public static class GameWorld
         var player = go.AddComponent<Player>();
         go.SetActive(true);
         Player.m_localPlayer = player;
+        player.OnSpawned(false);
         return player;
     }
 

@@ -368,6 +368,7 @@ public partial class ZNetScene : MonoBehaviour
         if (prefab == null) return null;
         ZNetView.s_nextZDO = zdo;
         var go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        if (!go.activeSelf) go.SetActive(true);
         ZNetView.s_nextZDO = null;
         return go;
     }
