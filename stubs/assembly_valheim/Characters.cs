@@ -98,6 +98,8 @@ public partial class Character
     [NonSerialized] protected bool m_tamed;
     [NonSerialized] protected Ship m_standingOnShip;
     [NonSerialized] protected HitData m_lastHit;
+    [NonSerialized] protected int m_inNumShipVolumes;
+    public int InNumShipVolumes { get => m_inNumShipVolumes; set => m_inNumShipVolumes = value; }
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -350,6 +352,7 @@ public partial class Humanoid
     [NonSerialized] protected Attack m_currentAttack;
     [NonSerialized] protected VisEquipment m_visEquipment;
     [NonSerialized] private bool m_defaultItemsGiven;
+    [NonSerialized] private int m_seed;
 
     public ItemDrop.ItemData RightItem => m_rightItem;
     public ItemDrop.ItemData LeftItem => m_leftItem;

@@ -514,6 +514,13 @@ public partial class SE_Stats
     public float m_raiseSkillModifier;
     public Skills.SkillType m_skillLevel;
     public float m_skillLevelModifier;
+    public Skills.SkillType m_skillLevel2;
+    public float m_skillLevelModifier2;
+    public float m_swimStaminaUseModifier;
+    public float m_sneakStaminaUseModifier;
+    public float m_dodgeStaminaUseModifier;
+    public float m_stealthModifier;
+    public float m_noiseModifier;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     public HitData.DamageTypes m_percentigeDamageModifiers;
     public override void ModifySkillLevel(Skills.SkillType skill, ref float value)

@@ -11,6 +11,7 @@ using UnityEngine;
 public partial class BaseAI
 {
     public static readonly List<BaseAI> s_instances = new List<BaseAI>();
+    private static int m_viewBlockMask = 1;
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;

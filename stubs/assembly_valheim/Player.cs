@@ -88,6 +88,7 @@ public partial class Player
     [NonSerialized] protected List<Piece> m_availablePieces = new List<Piece>();
     [NonSerialized] protected MinorActionData m_currentAction;
     [NonSerialized] protected Heightmap.Biome m_currentBiome;
+    [NonSerialized] protected BiomeSector m_currentBiomeData;
     [NonSerialized] protected float m_biomeTimer;
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -114,7 +115,9 @@ public partial class Player
     {
         base.Awake();
         s_players.Add(this);
-        m_skills = GetComponent<Skills>();
+        m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
+        if (m_playerID == 0L) m_playerID = 1L;
+        if (string.IsNullOrEmpty(m_playerName)) m_playerName = "Player";
         m_faction = Faction.Players;
         if (m_health <= 10f) m_health = m_baseHP;
         SetMaxHealth(m_baseHP);
@@ -156,12 +159,13 @@ public partial class Player
     public void UpdateBiome(float dt)
     {
         if (WorldGenerator.instance == null) return;
+        BiomeSector sector = WorldGenerator.instance.GetBiomeSector(Mathf.FloorToInt(transform.position.x / 64f), Mathf.FloorToInt(transform.position.z / 64f));
         Heightmap.Biome b = WorldGenerator.instance.GetBiome(transform.position);
-        if (b != m_currentBiome) { m_currentBiome = b; AddKnownBiome(b); }
+        if (b != m_currentBiome || sector != m_currentBiomeData) { m_currentBiome = b; m_currentBiomeData = sector; AddKnownBiome(sector); }
     }
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddKnownBiome(Heightmap.Biome biome) { m_knownBiome.Add(biome); }
+    public void AddKnownBiome(BiomeSector sector) { if (sector != null) m_knownBiome.Add(sector.Biome); m_knownBiome.Add(m_currentBiome); }
     public bool IsBiomeKnown(Heightmap.Biome biome) => m_knownBiome.Contains(biome);
     private void UpdateFood(float dt)
     {

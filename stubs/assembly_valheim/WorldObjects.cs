@@ -534,6 +534,10 @@ public partial class Plant
     public bool m_tolerateCold;
     public Heightmap.Biome m_biome;
     public EffectList m_growEffect = new EffectList();
+    public GameObject m_healthy;
+    public GameObject m_unhealthy;
+    public GameObject m_healthyGrown;
+    public GameObject m_unhealthyGrown;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
     public string GetHoverText() => m_name;
