@@ -487,3 +487,4 @@ public partial class Leviathan
     public EffectList m_reactionEffects = new EffectList();
     public EffectList m_leaveEffects = new EffectList();
 }
+public partial class FootStepCollider : MonoBehaviour { public FootStep.GroundMaterial m_material = FootStep.GroundMaterial.Default; }

@@ -121,6 +121,7 @@ public partial class Player
         m_faction = Faction.Players;
         if (m_health <= 10f) m_health = m_baseHP;
         SetMaxHealth(m_baseHP);
+        m_currentHealth = GetMaxHealth();
     }
     public override void OnDestroy()
     {
@@ -200,8 +201,8 @@ public partial class Player
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool debug = false)
     {
         if (m_nview != null && m_nview.GetZDO() != null && !m_nview.IsOwner()) return;
-        System.Console.WriteLine("[Message " + type + "] " + msg + (amount > 0 ? " x" + amount : ""));
         if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        else System.Console.WriteLine("[" + type + "] " + msg + (amount > 0 ? " x" + amount : ""));
     }
     public void ShowPickupMessage(ItemDrop.ItemData item, int amount) => Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, item.GetIcon());
 

@@ -1103,3 +1103,4 @@ public partial class Trap : MonoBehaviour
 }
 public partial class Windmill : MonoBehaviour { public float m_minWindSpeed = 0.1f; }
 public partial class SmokeSpawner : MonoBehaviour { public float m_interval = 0.5f; }
+public partial class RandomSpawn : MonoBehaviour { public GameObject m_OffObject; public float m_chanceToSpawn = 50f; }
