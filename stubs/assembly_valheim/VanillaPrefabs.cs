@@ -46,12 +46,15 @@ public static class VanillaPrefabs
         + "stone_wall_4x2,stone_floor_2x2,stone_pillar,iron_wall_1x1,blackmarble_1x1,StoneKit_int_floor_2x2,portal_wood,portal,sign,itemstand,"
         + "itemstandh,bonfire,fire_pit,hearth,piece_bed02,bed,piece_banner01,piece_dvergr_lantern,piece_wisplure,smelter,charcoal_kiln,"
         + "blastfurnace,piece_beehive,piece_spinningwheel,windmill,piece_groundtorch,piece_walltorch,guard_stone,piece_bench01,piece_chair,"
-        + "piece_table,piece_throne01,sapling_carrot,sapling_turnip,sapling_onion,Bush01,RaspberryBush,BlueberryBush,Pickable_Mushroom";
+        + "piece_table,piece_throne01,sapling_carrot,sapling_turnip,sapling_onion,Bush01,RaspberryBush,BlueberryBush,Pickable_Mushroom,"
+        + "Pickable_SeedCarrot,Pickable_SeedTurnip,TreasureChest_meadows,TreasureChest_meadows_combat,TreasureChest_blackforest,"
+        + "TreasureChest_swamp,TreasureChest_mountains,TreasureChest_plains_stone,TreasureChest_trollcave,iron_grate,piece_TrainingDummy,"
+        + "piece_trap_troll,BatteringRam";
     private const string Creatures =
         "Monster:Boar,Deer,Neck,Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,Troll,Skeleton,Skeleton_Poison,Skeleton_NoArcher,"
         + "Skeleton_Hildir,Draugr,Draugr_Elite,Draugr_Ranged,Ghost,Wraith,Abomination,Leech,Blob,BlobElite,BlobTar,BlobLava,Serpent,"
         + "BonemawSerpent,Wolf,Fenring,Fenring_Cultist,Fenring_Cultist_Hildir,Ulv,StoneGolem,Hatchling,Lox,Deathsquito,Goblin,GoblinBrute,"
-        + "GoblinShaman,GoblinBrute_Hildir,GoblinShaman_Hildir,Seeker,SeekerBrute,Tick,Gjall,Dverger,DvergerMageFire,DvergerMageSupport,"
+        + "GoblinShaman,GoblinBrute_Hildir,GoblinShaman_Hildir,Seeker,SeekerBrute,Tick,Gjall,Dverger,DvergerMage,DvergerMageFire,DvergerMageSupport,"
         + "Hare,Hen,Asksvin,Morgen,Charred_Melee,Charred_Archer,Charred_Mage,FallenValkyrie,Volture,Wisp,LuredWisp,Eikthyr,gd_king,"
         + "Bonemass,Dragon,GoblinKing,SeekerQueen,Fader,Leviathan,JotunWarrior;"
         + "Trader:Haldor,Hildir,BogWitch;"
@@ -61,7 +64,10 @@ public static class VanillaPrefabs
         + "staff_iceshard_projectile,projectile_spikes_frozenking,BonemawSerpent_projectile,dragon_ice_projectile,bow_projectile_bronze,"
         + "projectile_chitinharpoon,DvergerStaffFire_fire_aoe,bonemass_aoe,FishingRodFloat,caverock_ice_stalagtite_falling,Player_ragdoll,"
         + "deer_ragdoll,blood_decal,blood_Decal,fx_forge_hammer,fx_BonemawSerpent_poisonbreath,fx_chainlightning_spread,"
-        + "fx_footstep_grass_land,vfx_swamp_mist,vfx_SawDust,vfx_FireAddFuel,vfx_BloodHit,sfx_gui_button,sfx_gui_mouse_over,Serpent_taunt";
+        + "fx_footstep_grass_land,vfx_swamp_mist,vfx_SawDust,vfx_FireAddFuel,vfx_BloodHit,sfx_gui_button,sfx_gui_mouse_over,Serpent_taunt,"
+        + "fx_DvergerMage_Nova_ring,fx_Torch_Basic,fx_aspect_death,fx_boar_pet,fx_creature_tamed,fx_Potion_fireresist,fx_Potion_frostresist,"
+        + "vfx_Potion_eitr_minor,vfx_Potion_health_medium,vfx_Potion_stamina_medium,vfx_Poison,vfx_ocean_clouds,skeleton_ribcage,mud_road,"
+        + "staff_fireball_projectile,Spawner_GreydwarfNest";
 
     private static Sprite s_icon;
 
@@ -95,7 +101,7 @@ public static class VanillaPrefabs
             else if (name == "Cart") { go.AddComponent<Vagon>(); go.AddComponent<Piece>().m_name = "$tool_cart"; go.AddComponent<WearNTear>(); }
             else if (name.Contains("projectile")) go.AddComponent<Projectile>();
             else if (name.Contains("_aoe")) go.AddComponent<Aoe>();
-            else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") go.AddComponent<SpawnArea>();
+            else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") { go.AddComponent<SpawnArea>(); go.AddComponent<Destructible>(); }
             list.Add(go);
         }
         return list;
