@@ -396,6 +396,8 @@ public partial class Humanoid
         return m_unarmedWeapon;
     }
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
+    public ItemDrop.ItemData GetRightItem() => m_rightItem;
+    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem ?? GetCurrentWeapon();
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem || item == m_chestItem || item == m_legItem || item == m_ammoItem || item == m_helmetItem || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem);
@@ -480,11 +482,17 @@ public partial class Humanoid
         if (attack == null) return false;
         weapon.m_lastAttackTime = Time.time;
         m_currentAttack = attack;
-        attack.Start(this, m_body, null, GetComponent<CharacterAnimEvent>(), m_visEquipment, weapon, null, 0f, 0f);
-        m_currentAttack = null;
+        if (!attack.Start(this, m_body, null, GetComponent<CharacterAnimEvent>(), m_visEquipment, weapon, null, 0f, 0f)) { m_currentAttack = null; return false; }
         return true;
     }
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
+    public override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_currentAttack == null) return;
+        m_currentAttack.Update(Time.fixedDeltaTime);
+        if (m_currentAttack.IsDone()) m_currentAttack = null;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker) => false;
     public override bool IsBlocking() => false;

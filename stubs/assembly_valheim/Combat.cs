@@ -225,18 +225,45 @@ public partial class Attack
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
-        m_character = character; m_weapon = weapon; m_done = false;
-        OnAttackTrigger();
+        m_character = character; m_weapon = weapon; m_done = false; m_time = 0f; m_triggered = false;
+        if (character is Player p && m_attackStamina > 0f)
+        {
+            float stamina = m_attackStamina;
+            character.GetSEMan().ModifyAttackStaminaUsage(m_attackStamina, ref stamina);
+            if (!p.HaveStamina(stamina)) return false;
+            p.UseStamina(stamina);
+        }
         return true;
     }
+    [NonSerialized] private float m_time;
+    [NonSerialized] private bool m_triggered;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update(float dt) { }
+    public void Update(float dt)
+    {
+        m_time += dt;
+        if (!m_triggered && m_time >= 0.3f) { m_triggered = true; OnAttackTrigger(); }
+        if (m_triggered && m_time >= 0.6f) m_done = true;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
-        if (m_attackType == AttackType.Projectile) { m_done = true; return; }
+        if (m_attackType == AttackType.Projectile || m_attackType == AttackType.TriggerProjectile) { FireProjectiles(); return; }
         DoMeleeAttack();
-        m_done = true;
+    }
+    private void FireProjectiles()
+    {
+        if (m_character == null || m_attackProjectile == null) return;
+        GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir);
+        for (int i = 0; i < Mathf.Max(1, m_projectiles); i++)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, spawnPoint, Quaternion.LookRotation(aimDir));
+            go.SetActive(true);
+            HitData hit = new HitData { m_damage = m_weapon != null ? m_weapon.GetDamage() : default, m_pushForce = m_weapon != null ? m_weapon.m_shared.m_attackForce : 0f, m_skill = m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None };
+            hit.m_damage.Modify(m_damageMultiplier * GetLevelDamageFactor());
+            hit.SetAttacker(m_character);
+            IProjectile proj = go.GetComponent<IProjectile>();
+            proj?.Setup(m_character, aimDir * m_projectileVel, m_attackHitNoise, hit, m_weapon, null);
+        }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
@@ -257,6 +284,7 @@ public partial class Attack
             hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
             hit.SetAttacker(m_character);
             c.Damage(hit);
+            m_character.RaiseSkill(hit.m_skill, m_raiseSkillAmount);
         }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -71,6 +71,7 @@ public partial class BaseAI
         m_timeSinceHurt += Time.fixedDeltaTime;
         UpdateAI(Time.fixedDeltaTime);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool UpdateAI(float dt) => m_nview == null || m_nview.GetZDO() == null || m_nview.IsOwner();
     public virtual void OnDamaged(float damage, Character attacker) { m_timeSinceHurt = 0f; Alert(); }
     public Character GetCharacter() => m_character;
@@ -410,8 +411,18 @@ public partial class VisEquipment
     public void SetHelmetItem(string name) { m_helmetItem = name ?? ""; }
     public void SetHairItem(string name) { m_hairItem = name ?? ""; }
     public void SetBeardItem(string name) { }
+    public virtual void Update() { UpdateEquipmentVisuals(); }
+    private static int Hash(ItemDrop.ItemData item) => item?.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateEquipmentVisuals() { }
+    public void UpdateEquipmentVisuals()
+    {
+        Humanoid h = GetComponent<Humanoid>();
+        if (h == null) return;
+        SetRightHandEquipped(Hash(h.RightItem));
+        SetLeftHandEquipped(Hash(h.LeftItem), h.LeftItem?.m_variant ?? 0);
+        int chest = Hash(h.GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped && i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Chest));
+        if (chest != m_currentChestItemHash) { m_currentChestItemHash = chest; if (chest != 0) AttachArmor(chest); }
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetRightHandEquipped(int hash) { bool changed = m_currentRightItemHash != hash; m_currentRightItemHash = hash; return changed; }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -46,12 +46,14 @@ public partial class ItemDrop
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AutoStackItems() { }
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, Math.Max(1, m_itemData.m_shared.m_maxStackSize)); Save(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save()
     {
         var nview = GetComponent<ZNetView>();
         if (nview == null || nview.GetZDO() == null) return;
         SaveToZDO(m_itemData, nview.GetZDO());
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load()
     {
         var nview = GetComponent<ZNetView>();
@@ -142,6 +144,7 @@ public partial class ItemDrop
         public float GetDrawEitrDrain() => m_shared.m_attack != null ? m_shared.m_attack.m_drawEitrDrain : 0f;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool appending = false)
@@ -310,6 +313,7 @@ public partial class Inventory
     public Sprite GetBkg() => m_bkg;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetAllItems(string name, List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_name == name) items.Add(i); }
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;

@@ -72,6 +72,7 @@ public partial class Player
     [NonSerialized] protected float m_maxEitr;
     [NonSerialized] protected bool m_teleporting;
     [NonSerialized] protected bool m_autoRun;
+    [NonSerialized] protected int m_removeRayMask = 1;
     [NonSerialized] protected float m_teleportTimer;
     [NonSerialized] protected Vector3 m_teleportTargetPos;
     [NonSerialized] protected Quaternion m_teleportTargetRot = Quaternion.identity;
@@ -146,8 +147,13 @@ public partial class Player
             if (m_teleportTimer > 0f) { transform.position = m_teleportTargetPos; transform.rotation = m_teleportTargetRot; m_teleporting = false; m_teleportTimer = 0f; }
         }
         if (m_localPlayer != this) return;
-        if (TakeInput()) { }
+        bool takeInput = TakeInput();
         UpdateEnvStatusEffects(dt);
+        float regen = 1f;
+        m_seman.ModifyStaminaRegen(ref regen);
+        if (!InAttack()) AddStamina(6f * regen * dt);
+        UpdateAttackBowDraw(GetCurrentWeapon(), dt);
+        if (m_rightItem?.m_shared.m_buildPieces != null) UpdatePlacement(takeInput, dt);
         UpdateFood(dt);
         m_biomeTimer += dt;
         if (m_biomeTimer > 1f) { m_biomeTimer = 0f; UpdateBiome(dt); }
@@ -286,6 +292,10 @@ public partial class Player
         m_attackDrawTime += dt;
     }
 
+    public override void OnInventoryChanged()
+    {
+        foreach (var i in m_inventory.GetAllItems().ToList()) AddKnownItem(i);
+    }
     public List<Food> GetFoods() => m_foods;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanEat(ItemDrop.ItemData item, bool showMessages)
@@ -312,7 +322,7 @@ public partial class Player
     public void AddKnownItem(ItemDrop.ItemData item)
     {
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy && item.m_dropPrefab != null) m_trophies.Add(item.m_dropPrefab.name);
-        if (m_knownMaterial.Add(item.m_shared.m_name)) { UpdateKnownRecipesList(); }
+        if (m_knownMaterial.Add(item.m_shared.m_name) && m_localPlayer == this) UpdateKnownRecipesList();
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddKnownRecipe(Recipe recipe)
@@ -339,6 +349,13 @@ public partial class Player
         foreach (Recipe r in ObjectDB.instance.m_recipes)
             if (r != null && r.m_enabled && r.m_item != null && !m_knownRecipes.Contains(r.m_item.m_itemData.m_shared.m_name) && HaveRequirements(r, true, 0))
                 AddKnownRecipe(r);
+        foreach (var tool in m_inventory.GetAllItems().ToList())
+            if (tool.m_shared.m_buildPieces != null)
+                foreach (GameObject go in tool.m_shared.m_buildPieces.m_pieces)
+                {
+                    Piece p = go != null ? go.GetComponent<Piece>() : null;
+                    if (p != null && p.m_enabled && !m_knownRecipes.Contains(p.m_name) && HaveRequirements(p, RequirementMode.IsKnown)) AddKnownPiece(p);
+                }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAvailablePiecesList()

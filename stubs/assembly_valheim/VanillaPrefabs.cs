@@ -200,7 +200,17 @@ public static class VanillaPrefabs
             : name.StartsWith("Seeker") || name == "Tick" || name == "Gjall" ? Character.Faction.MistlandsMonsters
             : name == "Serpent" || name == "BonemawSerpent" || name == "Leviathan" ? Character.Faction.SeaMonsters
             : h.m_boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
-        if (h.m_faction == Character.Faction.AnimalsVeg) go.AddComponent<AnimalAI>(); else go.AddComponent<MonsterAI>();
+        if (h.m_faction == Character.Faction.AnimalsVeg) go.AddComponent<AnimalAI>();
+        else
+        {
+            go.AddComponent<MonsterAI>();
+            var claw = new ItemDrop.ItemData();
+            claw.m_shared.m_name = name.ToLowerInvariant() + "_attack";
+            claw.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            claw.m_shared.m_damages.m_blunt = h.m_boss ? 40f : 10f;
+            claw.m_shared.m_attack.m_attackStamina = 0f;
+            h.m_unarmedWeapon = claw;
+        }
         go.AddComponent<CharacterDrop>();
         go.AddComponent<VisEquipment>();
         if (name == "Leviathan") go.AddComponent<Leviathan>();

@@ -154,6 +154,7 @@ public partial class WearNTear
         m_healthValue = m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
     }
     public virtual void OnDestroy() { s_allInstances.Remove(this); }
+    public virtual void Start() { UpdateBiome(); UpdateSupport(); }
     public static List<WearNTear> GetAllInstances() => s_allInstances;
     public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetCurrentHealth() / m_health) : 1f;
     public float GetCurrentHealth() => m_healthValue < 0f ? m_health : m_healthValue;
@@ -307,6 +308,7 @@ public partial class Container
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckForChanges() { }
+    public virtual void Update() { CheckForChanges(); }
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
     public void SetInUse(bool inUse) { m_inUse = inUse; }
@@ -400,6 +402,11 @@ public partial class Smelter
     [NonSerialized] private float m_progress;
     [NonSerialized] private int m_processed;
 
+    public virtual void Awake()
+    {
+        if (m_addWoodSwitch != null) { m_addWoodSwitch.m_onUse = OnAddFuel; m_addWoodSwitch.m_onHover = OnHoverAddFuel; }
+        if (m_addOreSwitch != null) m_addOreSwitch.m_onUse = OnAddOre;
+    }
     public virtual void Update() { UpdateSmelter(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSmelter()
@@ -451,6 +458,7 @@ public partial class Smelter
     public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         if (m_fuelItem == null || m_fuel > m_maxFuel - 1) return false;
+        if (item == null && user is Player p && !CanUseItems(p, sw)) return false;
         string fuel = m_fuelItem.m_itemData.m_shared.m_name;
         if (!user.GetInventory().HaveItem(fuel)) { user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel); return false; }
         user.GetInventory().RemoveItem(fuel, 1);
@@ -460,7 +468,11 @@ public partial class Smelter
     }
     public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        if (item == null) item = user.GetInventory().GetAllItems().FirstOrDefault(IsItemAllowed);
+        if (item == null && user is Player p)
+        {
+            if (!CanUseItems(p, sw) || !TryGetItems(p, sw, out List<string> names) || names.Count == 0) return false;
+            item = user.GetInventory().GetAllItems().FirstOrDefault(i => names.Contains(i.m_shared.m_name) && IsItemAllowed(i));
+        }
         if (item == null || !IsItemAllowed(item) || m_queue.Count >= m_maxOre) return false;
         user.GetInventory().RemoveItem(item, 1);
         m_queue.Add(item.m_dropPrefab.name);
