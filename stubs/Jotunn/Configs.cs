@@ -76,7 +76,7 @@ namespace Jotunn.Configs
         }
         public void AddRequirement(string item, int amount, bool recover) => AddRequirement(new RequirementConfig(item, amount, 0, recover));
 
-        // Writes the config onto the prefab's Piece: names, icon, station, category and the resolved requirements.
+        // Names, icon, state and category go onto the prefab's Piece when the custom piece is made.
         internal void Apply(GameObject prefab)
         {
             var piece = prefab ? prefab.GetComponent<Piece>() : null;
@@ -85,8 +85,15 @@ namespace Jotunn.Configs
             if (!string.IsNullOrEmpty(Description)) piece.m_description = Description;
             if (Icon != null) piece.m_icon = Icon;
             piece.m_enabled = Enabled;
-            if (CraftingStation != null) piece.m_craftingStation = Stations.Find(CraftingStation);
             if (!string.IsNullOrEmpty(Category) && Enum.TryParse(Category, true, out Piece.PieceCategory category)) piece.m_category = category;
+        }
+
+        // The station and requirements are looked up when the pieces are registered (the game's prefabs are there then).
+        internal void Resolve(GameObject prefab)
+        {
+            var piece = prefab ? prefab.GetComponent<Piece>() : null;
+            if (piece == null) return;
+            if (!string.IsNullOrEmpty(CraftingStation)) piece.m_craftingStation = Stations.Find(CraftingStation);
             if (Requirements != null && Requirements.Length > 0) piece.m_resources = RequirementConfig.Resolve(Requirements);
         }
     }

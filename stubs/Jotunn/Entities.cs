@@ -60,6 +60,7 @@ namespace Jotunn.Entities
             Config = config ?? new PieceConfig();
             PieceTable = Config.PieceTable;
             Category = Config.Category;
+            Config.Apply(PiecePrefab);
         }
         internal PieceConfig Config { get; private set; }
         public GameObject PiecePrefab { get; }

@@ -268,7 +268,7 @@ namespace Jotunn.Managers
             {
                 try
                 {
-                    custom.Config?.Apply(custom.PiecePrefab);
+                    custom.Config?.Resolve(custom.PiecePrefab);
                     if (string.IsNullOrEmpty(custom.PieceTable)) continue;
                     var table = GetPieceTable(custom.PieceTable);
                     if (table == null) { Main.Log.LogWarning($"Piece table {custom.PieceTable} for {custom} was not found"); continue; }
