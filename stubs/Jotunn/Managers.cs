@@ -55,7 +55,7 @@ namespace Jotunn.Managers
             if (scene)
             {
                 if (scene.m_namedPrefabs != null && scene.m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out var named) && named) return named;
-                var listed = scene.m_prefabs?.FirstOrDefault(p => p && p.name == name);
+                var listed = scene.m_prefabs?.FirstOrDefault(p => p && p.name == name) ?? scene.m_nonNetViewPrefabs?.FirstOrDefault(p => p && p.name == name);
                 if (listed) return listed;
             }
             var db = ObjectDB.instance;
