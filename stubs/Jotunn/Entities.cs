@@ -148,10 +148,11 @@ namespace Jotunn.Entities
             while (true)
             {
                 bool more;
-                if (server) serverDepth++;
+                int outer = serverDepth;
+                serverDepth = server ? outer + 1 : 0;
                 try { more = inner.MoveNext(); }
                 catch (Exception e) { Main.Log.LogError($"RPC {Name}: {e}"); more = false; }
-                finally { if (server) serverDepth--; }
+                finally { serverDepth = outer; }
                 if (!more) yield break;
                 yield return inner.Current;
             }
