@@ -62,12 +62,26 @@ namespace BepInEx.Logging
         private static ManualLogSource own;
         internal static void Log(LogLevel level, object data) => (own ??= CreateLogSource("BepInEx")).Log(level, data);
 
-        internal static void Dispatch(object sender, LogEventArgs args)
+        // Unity's own log lines reach the listeners as the source "Unity Log", as under BepInEx; the engine already prints them.
+        private static ManualLogSource unity;
+        internal static void ListenToUnity()
+        {
+            if (unity != null) return;
+            unity = new ManualLogSource("Unity Log");
+            UnityEngine.Application.logMessageReceived += (text, stack, type) =>
+            {
+                var level = type == UnityEngine.LogType.Log ? LogLevel.Info : type == UnityEngine.LogType.Warning ? LogLevel.Warning : LogLevel.Error;
+                Dispatch(unity, new LogEventArgs(text, level, unity), skipConsole: true);
+            };
+        }
+
+        internal static void Dispatch(object sender, LogEventArgs args, bool skipConsole = false)
         {
             ILogListener[] all;
             lock (Listeners) { all = new List<ILogListener>(Listeners).ToArray(); }
             foreach (var listener in all)
             {
+                if (skipConsole && listener is ConsoleLogListener) continue;
                 try { listener.LogEvent(sender, args); }
                 catch (Exception e) { Console.Error.WriteLine("Log listener failed: " + e.Message); }
             }

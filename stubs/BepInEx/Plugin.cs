@@ -118,6 +118,7 @@ namespace BepInEx.Bootstrap
         public static BaseUnityPlugin Load(Type pluginType)
         {
             var info = PluginInfo.For(pluginType);
+            BepInEx.Logging.Logger.ListenToUnity();
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
             if (ManagerObject == null)
