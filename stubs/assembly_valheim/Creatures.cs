@@ -11,6 +11,7 @@ using UnityEngine;
 public partial class BaseAI
 {
     public static readonly List<BaseAI> s_instances = new List<BaseAI>();
+    private static int m_viewBlockMask = 1;
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
@@ -486,3 +487,4 @@ public partial class Leviathan
     public EffectList m_reactionEffects = new EffectList();
     public EffectList m_leaveEffects = new EffectList();
 }
+public partial class FootStepCollider : MonoBehaviour { public FootStep.GroundMaterial m_material = FootStep.GroundMaterial.Default; }

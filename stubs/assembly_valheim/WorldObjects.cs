@@ -534,6 +534,10 @@ public partial class Plant
     public bool m_tolerateCold;
     public Heightmap.Biome m_biome;
     public EffectList m_growEffect = new EffectList();
+    public GameObject m_healthy;
+    public GameObject m_unhealthy;
+    public GameObject m_healthyGrown;
+    public GameObject m_unhealthyGrown;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
     public string GetHoverText() => m_name;
@@ -1099,3 +1103,4 @@ public partial class Trap : MonoBehaviour
 }
 public partial class Windmill : MonoBehaviour { public float m_minWindSpeed = 0.1f; }
 public partial class SmokeSpawner : MonoBehaviour { public float m_interval = 0.5f; }
+public partial class RandomSpawn : MonoBehaviour { public GameObject m_OffObject; public float m_chanceToSpawn = 50f; }
