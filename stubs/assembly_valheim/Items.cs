@@ -369,9 +369,9 @@ public partial class Inventory
             if (left > 0)
             {
                 Vector2i slot = FindEmptySlot(TopFirst(item));
-                if (slot.x >= 0) { ItemDrop.ItemData c = item.Clone(); c.m_stack = left; c.m_gridPos = slot; m_inventory.Add(c); }
-                else added = false;
                 item.m_stack = left;
+                if (slot.x >= 0) { item.m_gridPos = slot; m_inventory.Add(item); }
+                else added = false;
             }
         }
         else
