@@ -182,8 +182,15 @@ namespace SoftReferenceableAssets
 
 namespace MagicaCloth2
 {
-    public class ColliderComponent : MonoBehaviour { }
-    public class MagicaCapsuleCollider : ColliderComponent { public Vector3 size; public void SetSize(float startRadius, float endRadius, float length) => size = new Vector3(startRadius, endRadius, length); }
+    public class ColliderComponent : MonoBehaviour
+    {
+        protected Vector3 size = Vector3.one;
+        public Vector3 GetSize() => size;
+        public void SetSizeX(float x) => size.x = x;
+        public float GetScale() => transform.lossyScale.x;
+        public void UpdateParameters() { }
+    }
+    public class MagicaCapsuleCollider : ColliderComponent { public void SetSize(float startRadius, float endRadius, float length) => size = new Vector3(startRadius, endRadius, length); }
     public class MagicaSphereCollider : ColliderComponent { }
     public class ColliderCollisionConstraint { public List<ColliderComponent> colliderList = new List<ColliderComponent>(); }
     public class ClothSerializeData { public ColliderCollisionConstraint colliderCollisionConstraint = new ColliderCollisionConstraint(); }

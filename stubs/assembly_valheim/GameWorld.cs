@@ -2,7 +2,10 @@
 // prefabs, the object database, the world systems, the GUI singletons and a local player. Called by host/ and tests.
 using System.Collections.Generic;
 using System.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
 
 public static class GameWorld
 {
@@ -57,4 +60,30 @@ public static class GameWorld
     }
 
     public static void RunCommand(string line) => Console.instance.TryRunCommand(line);
+
+    // The game's settings window as the menu opens it: a tab row (TabHandler) with a page per tab and the OK button.
+    public static Settings OpenSettings()
+    {
+        var root = new GameObject("Settings", typeof(RectTransform));
+        root.SetActive(false);
+        var row = new GameObject("Tabs", typeof(RectTransform));
+        row.transform.SetParent(root.transform, false);
+        var tabs = row.AddComponent<TabHandler>();
+        foreach (string name in new[] { "Gameplay", "Controls", "Graphics", "Audio" })
+        {
+            var button = new GameObject(name, typeof(RectTransform)).AddComponent<Button>();
+            button.transform.SetParent(row.transform, false);
+            var label = new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            label.transform.SetParent(button.transform, false);
+            label.text = name;
+            var page = new GameObject(name + "Page", typeof(RectTransform));
+            page.transform.SetParent(root.transform, false);
+            tabs.m_tabs.Add(new TabHandler.Tab { m_button = button, m_page = (RectTransform)page.transform, m_default = name == "Gameplay", m_onClick = new UnityEvent() });
+        }
+        var settings = root.AddComponent<Settings>();
+        settings.m_okButton = new GameObject("Ok", typeof(RectTransform)).AddComponent<Button>();
+        settings.m_okButton.transform.SetParent(root.transform, false);
+        root.SetActive(true);
+        return settings;
+    }
 }

@@ -190,7 +190,14 @@ public partial class Minimap : MonoBehaviour
 
 public partial class InventoryGui : MonoBehaviour
 {
+    public class RecipeDataPair
+    {
+        public Recipe Recipe { get; }
+        public ItemDrop.ItemData ItemData { get; }
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData itemData) { Recipe = recipe; ItemData = itemData; }
+    }
     public static InventoryGui instance;
+    private RecipeDataPair m_selectedRecipe;
     public RectTransform m_crafting;
     public RectTransform m_recipeListRoot;
     public RectTransform m_craftingStationLevelRoot;
@@ -388,6 +395,7 @@ public partial class UITooltip : MonoBehaviour
 public partial class GuiBar : MonoBehaviour
 {
     public RectTransform m_bar;
+    private float m_width = 100f;
     private float m_value, m_maxValue = 1f;
     public void SetValue(float value) => m_value = value;
     public void SetMaxValue(float max) => m_maxValue = max;
@@ -400,6 +408,12 @@ public partial class TabHandler : MonoBehaviour
     public List<Tab> m_tabs = new List<Tab>();
     public bool m_keybaordInput = true, m_tabKeyInput = true;
     private int m_selected;
+    private void Start()
+    {
+        for (int i = 0; i < m_tabs.Count; i++) { int index = i; m_tabs[i].m_button?.onClick.AddListener(() => SetActiveTab(index)); }
+        int first = m_tabs.FindIndex(t => t.m_default);
+        if (m_tabs.Count > 0) SetActiveTab(first < 0 ? 0 : first);
+    }
     public int GetActiveTab() => m_selected;
     public void SetActiveTab(int index)
     {

@@ -351,8 +351,7 @@ public partial class ZNetScene : MonoBehaviour
     public GameObject FindInstance(ZDOID id) { var z = ZDOMan.instance?.GetZDO(id); return z == null ? null : FindInstance(z)?.gameObject; }
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
     public bool IsAreaReady(Vector3 point) => true;
-    public static bool InActiveArea(Vector2s zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint));
-    public static bool InActiveArea(Vector2s zone, Vector2s refCenterZone) => InActiveArea(zone, refCenterZone, SimulationDistance.OriginalDistance.TotalSimulationDistance);
+    public static bool InActiveArea(Vector3 point, Vector2s refCenterZone) => InActiveArea(ZoneSystem.GetZone(point), refCenterZone, SimulationDistance.OriginalDistance.TotalSimulationDistance);
     public static bool InActiveArea(Vector2s zone, Vector2s refCenterZone, int area) => Math.Abs(zone.x - refCenterZone.x) <= area && Math.Abs(zone.y - refCenterZone.y) <= area;
     public void Destroy(GameObject go)
     {

@@ -230,6 +230,12 @@ public partial class Heightmap : MonoBehaviour
     }
     public float GetHeight(int x, int y) { if (m_heights == null) Init(); int n = m_width + 1; x = Mathf.Clamp(x, 0, m_width); y = Mathf.Clamp(y, 0, m_width); return m_heights[y * n + x]; }
     public void SetHeight(int x, int y, float h) { if (m_heights == null) Init(); int n = m_width + 1; if (x < 0 || y < 0 || x > m_width || y > m_width) return; m_heights[y * n + x] = h; }
+    public static bool GetHeight(Vector3 worldPos, out float height)
+    {
+        var h = FindHeightmap(worldPos);
+        height = h != null ? h.GetWorldHeight(worldPos) : 0f;
+        return h != null;
+    }
     public float GetWorldHeight(Vector3 p) { WorldToVertex(p, out int x, out int y); return GetHeight(x, y); }
     public bool GetWorldHeight(Vector3 p, out float height) { height = GetWorldHeight(p); return true; }
     public void WorldToVertex(Vector3 worldPos, out int x, out int y)
