@@ -204,6 +204,15 @@ public partial class ZNetPeer
     public ZRpc m_rpc;
 }
 
+public class SyncedList
+{
+    private readonly List<string> m_list = new List<string>();
+    public List<string> GetList() => m_list;
+    public bool Contains(string s) => m_list.Contains(s);
+    public void Add(string s) { if (!m_list.Contains(s)) m_list.Add(s); }
+    public void Remove(string s) => m_list.Remove(s);
+}
+
 public interface ISocket { string GetHostName(); bool IsConnected(); }
 public class ZRpc { }
 
@@ -213,7 +222,7 @@ public partial class ZNet : MonoBehaviour
     public static bool m_loadError;
     public static World World { get; set; }
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    private readonly List<string> m_adminList = new List<string>();
+    private readonly SyncedList m_adminList = new SyncedList();
     public double m_netTime = 2040.0;
     private static long m_uid = 1234567L;
     public static long WorldUID = 7;
@@ -240,9 +249,9 @@ public partial class ZNet : MonoBehaviour
     public void SetNetTime(double t) => m_netTime = t;
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
     public List<ZDO> GetAllCharacterZDOS() => new List<ZDO>();
-    public List<string> GetAdminList() => m_adminList;
+    public List<string> GetAdminList() => m_adminList.GetList();
     public bool IsAdmin(string hostName) => true;
-    public bool ListContainsId(List<string> list, string id) => list.Contains(id);
+    private bool ListContainsId(SyncedList list, string id) => list.Contains(id);
     public bool LocalPlayerIsAdminOrHost() => true;
     public SimulationDistance GetSyncedSimulationDistance() => SimulationDistance.OriginalDistance;
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { }

@@ -211,7 +211,7 @@ public partial class Heightmap : MonoBehaviour
     public bool m_isDistantLod;
     public bool IsDistantLod => m_isDistantLod;
     public List<BiomeSector> m_cornerBiomeList = new List<BiomeSector>();
-    private Biome[] m_cornerBiomes = { Biome.Meadows, Biome.Meadows, Biome.Meadows, Biome.Meadows };
+    private BiomeSector[] m_cornerBiomes = { BiomeSector.EmptyMeadows, BiomeSector.EmptyMeadows, BiomeSector.EmptyMeadows, BiomeSector.EmptyMeadows };
     private HeightmapBuilder.HMBuildData m_buildData;
     private List<float> m_heights;
     private Texture2D m_paintMask;
@@ -461,7 +461,7 @@ public partial class WaterVolume : MonoBehaviour
     public Heightmap m_heightmap;
     public float m_forceDepth = -1f;
     private float[] m_normalizedDepth = new float[4];
-    private static float m_oneDepth = 1f;
+    private float m_oneDepth = -1f;
     private void Awake() => Instances.Add(this);
     private void OnDestroy() => Instances.Remove(this);
     [MethodImpl(MethodImplOptions.NoInlining)]
