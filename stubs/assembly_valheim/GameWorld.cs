@@ -44,6 +44,7 @@ public static class GameWorld
         gui.AddComponent<Console>();
         gui.AddComponent<GameCamera>();
         Object.DontDestroyOnLoad(gui);
+        Localization.instance.SetupLanguage(Localization.instance.GetSelectedLanguage());
         ZNet.instance.LoadWorld();
         var ground = new GameObject("Terrain", typeof(Heightmap));
         ground.transform.position = Vector3.zero;

@@ -73,6 +73,15 @@ public partial class Terminal : MonoBehaviour
         { foreach (var c in commands.Values.Where(c => !c.IsSecret).OrderBy(c => c.Command)) args.Context?.AddString(c.Command + " - " + c.Description); });
     }
 }
+internal static class GuiParts
+{
+    internal static T Part<T>(Transform parent, string name) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return typeof(T) == typeof(RectTransform) ? (T)(Component)go.transform : go.AddComponent<T>();
+    }
+}
 public static class Talker { public enum Type { Whisper, Normal, Shout, Ping } }
 
 public partial class Chat : Terminal
@@ -222,7 +231,31 @@ public partial class InventoryGui : MonoBehaviour
     private bool m_upgradeTab;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { instance = this; m_animator = GetComponent<Animator>(); }
+    private void Awake()
+    {
+        instance = this;
+        m_animator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
+        if (m_crafting == null) m_crafting = GuiParts.Part<RectTransform>(transform, "Crafting");
+        if (m_recipeListRoot == null) m_recipeListRoot = GuiParts.Part<RectTransform>(m_crafting, "RecipeList");
+        if (m_craftingStationLevelRoot == null) m_craftingStationLevelRoot = GuiParts.Part<RectTransform>(m_crafting, "StationLevel");
+        if (m_repairPanel == null) m_repairPanel = GuiParts.Part<RectTransform>(m_crafting, "RepairPanel");
+        if (m_infoPanel == null) m_infoPanel = GuiParts.Part<RectTransform>(transform, "Info");
+        if (m_tabCraft == null) m_tabCraft = GuiParts.Part<Button>(m_crafting, "TabCraft");
+        if (m_tabUpgrade == null) m_tabUpgrade = GuiParts.Part<Button>(m_crafting, "TabUpgrade");
+        if (m_craftButton == null) m_craftButton = GuiParts.Part<Button>(m_crafting, "Craft");
+        if (m_repairButton == null) m_repairButton = GuiParts.Part<Button>(m_repairPanel, "Repair");
+        if (m_recipeName == null) m_recipeName = GuiParts.Part<TextMeshProUGUI>(m_crafting, "RecipeName");
+        if (m_recipeDecription == null) m_recipeDecription = GuiParts.Part<TextMeshProUGUI>(m_crafting, "RecipeDescription");
+        if (m_containerWeight == null) m_containerWeight = GuiParts.Part<TextMeshProUGUI>(transform, "ContainerWeight");
+        if (m_recipeIcon == null) m_recipeIcon = GuiParts.Part<Image>(m_crafting, "RecipeIcon");
+        if (m_minStationLevelIcon == null) m_minStationLevelIcon = GuiParts.Part<Image>(m_crafting, "MinStationLevel");
+        if (m_playerGrid == null) m_playerGrid = GuiParts.Part<InventoryGrid>(transform, "PlayerGrid");
+        if (m_containerGrid == null) m_containerGrid = GuiParts.Part<InventoryGrid>(transform, "ContainerGrid");
+        if (m_textsDialog == null) m_textsDialog = GuiParts.Part<TextsDialog>(transform, "Texts");
+        m_tabCraft.onClick.AddListener(OnTabCraftPressed);
+        m_tabUpgrade.onClick.AddListener(OnTabUpgradePressed);
+        m_craftButton.onClick.AddListener(() => { if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer); });
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsVisible() => instance != null && instance.m_visible;
@@ -320,6 +353,12 @@ public partial class TextsDialog : MonoBehaviour
     public GameObject m_elementPrefab;
     public TMP_Text m_textArea, m_textAreaTopic;
     private List<TextInfo> m_texts = new List<TextInfo>();
+    private void Awake()
+    {
+        if (m_textArea == null) m_textArea = GuiParts.Part<TextMeshProUGUI>(transform, "Text");
+        if (m_textAreaTopic == null) m_textAreaTopic = GuiParts.Part<TextMeshProUGUI>(transform, "Topic");
+        if (m_elementPrefab == null) { m_elementPrefab = GuiParts.Part<RectTransform>(transform, "Element").gameObject; GuiParts.Part<TextMeshProUGUI>(m_elementPrefab.transform, "name"); m_elementPrefab.SetActive(false); }
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Player player) { gameObject.SetActive(true); UpdateTextsList(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
