@@ -25,7 +25,13 @@ namespace UnityEngine
 
         public Object() { if (!(this is Component)) Register(); }
         internal void Register() { if (m_alive) return; m_alive = true; m_id = s_nextId++; s_live.Add(this); }
-        internal void Unregister() { if (!m_alive) return; m_alive = false; s_live.Remove(this); }
+        static int s_dead;
+        internal static IEnumerable<Object> Live => s_live.Where(o => o.m_alive);
+        internal void Unregister()
+        {
+            if (!m_alive) return; m_alive = false;
+            if (++s_dead > 1024 && s_dead * 2 > s_live.Count) { s_live.RemoveAll(o => !o.m_alive); s_dead = 0; }
+        }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public int GetInstanceID() { return m_id; }
@@ -54,8 +60,6 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return FindObjectsOfType<T>(includeInactive).FirstOrDefault(); }
-        public static T FindFirstObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
-        public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return (T[])FindObjectsOfType(typeof(T), includeInactive); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return FindObjectsOfType<T>(false); }
@@ -64,7 +68,7 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type) { return (Object[])FindObjectsOfType(type, false); }
         internal static Array FindObjectsOfType(Type type, bool includeInactive)
         {
-            var found = s_live.Where(o => type.IsInstanceOfType(o) && !o.m_dying && !InAsset(o) && (includeInactive || Active(o))).ToList();
+            var found = Live.Where(o => type.IsInstanceOfType(o) && !o.m_dying && !InAsset(o) && (includeInactive || Active(o))).ToList();
             var arr = Array.CreateInstance(type, found.Count);
             for (int i = 0; i < found.Count; i++) arr.SetValue(found[i], i);
             return arr;
@@ -187,9 +191,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) { return Collect<T>(false, true, includeInactive).FirstOrDefault(); }
         public Component GetComponentInParent(Type type) { return Collect(type, false, true, false).FirstOrDefault(); }
         public Component GetComponentInParent(Type type, bool includeInactive) { return Collect(type, false, true, includeInactive).FirstOrDefault(); }
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return Collect<T>(false, true, includeInactive).ToArray(); }
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Collect<T>(false, true, includeInactive)); }
 
         IEnumerable<T> Collect<T>(bool children, bool parents, bool inactive) { return Collect(typeof(T), children, parents, inactive).Cast<T>(); }
         internal IEnumerable<Component> Collect(Type type, bool children, bool parents, bool inactive)
@@ -202,7 +203,6 @@ namespace UnityEngine
             }
         }
 
-        public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             foreach (var c in m_components.ToArray()) if (c is MonoBehaviour mb) mb.CallByName(methodName, value);
@@ -218,18 +218,15 @@ namespace UnityEngine
             {
                 var path = name.TrimStart('/'); int i = path.IndexOf('/');
                 string head = i < 0 ? path : path.Substring(0, i);
-                foreach (var root in s_live.OfType<GameObject>().Where(g => g.transform.parent == null && g.name == head && g.activeInHierarchy && !g.m_asset).ToList())
+                foreach (var root in Live.OfType<GameObject>().Where(g => g.transform.parent == null && g.name == head && g.activeInHierarchy && !g.m_asset).ToList())
                 {
                     var t = i < 0 ? root.transform : root.transform.Find(path.Substring(i + 1));
                     if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
                 }
                 return null;
             }
-            return s_live.OfType<GameObject>().FirstOrDefault(g => g.name == name && !g.m_dying && g.activeInHierarchy && !InAsset(g));
+            return Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && !g.m_dying && g.activeInHierarchy && !InAsset(g));
         }
-        public static GameObject FindWithTag(string tag) { return s_live.OfType<GameObject>().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy); }
-        public static GameObject FindGameObjectWithTag(string tag) { return FindWithTag(tag); }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { return s_live.OfType<GameObject>().Where(g => g.tag == tag && g.activeInHierarchy).ToArray(); }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -292,12 +289,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() { return m_gameObject.GetComponentInParent<T>(); }
         public T GetComponentInParent<T>(bool includeInactive) { return m_gameObject.GetComponentInParent<T>(includeInactive); }
         public Component GetComponentInParent(Type type) { return m_gameObject.GetComponentInParent(type); }
-        public T[] GetComponentsInParent<T>() { return m_gameObject.GetComponentsInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return m_gameObject.GetComponentsInParent<T>(includeInactive); }
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { m_gameObject.GetComponentsInParent(includeInactive, results); }
-        public void SendMessage(string methodName) { m_gameObject.SendMessage(methodName); }
-        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver) { m_gameObject.SendMessage(methodName, value, options); }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { m_gameObject.BroadcastMessage(methodName, parameter, options); }
 
         internal void DestroyComponent()
         {
@@ -400,7 +391,7 @@ namespace UnityEngine
                     foreach (var fi in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (fi.IsNotSerialized || fi.IsInitOnly && !engine) continue;
-                        if (all || engine || fi.IsPublic || fi.IsDefined(typeof(SerializeField), true) || fi.IsDefined(typeof(SerializeReference), true)) list.Add(fi);
+                        if (all || engine || fi.IsPublic || fi.IsDefined(typeof(SerializeField), true)) list.Add(fi);
                     }
                 }
                 return s_fields[(type, all)] = list.ToArray();
@@ -433,7 +424,7 @@ namespace UnityEngine
             if (v is Array arr)
             {
                 var na = (Array)arr.Clone(); map[v] = na;
-                if (!type.GetElementType().IsPrimitive) for (int i = 0; i < na.Length; i++) na.SetValue(CloneValue(arr.GetValue(i), map, depth + 1, false), i);
+                if (!type.GetElementType().IsValueType) for (int i = 0; i < na.Length; i++) na.SetValue(CloneValue(arr.GetValue(i), map, depth + 1, false), i);
                 return na;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
