@@ -211,7 +211,7 @@ public partial class Heightmap : MonoBehaviour
     public bool m_isDistantLod;
     public bool IsDistantLod => m_isDistantLod;
     public List<BiomeSector> m_cornerBiomeList = new List<BiomeSector>();
-    private Biome[] m_cornerBiomes = { Biome.Meadows, Biome.Meadows, Biome.Meadows, Biome.Meadows };
+    private BiomeSector[] m_cornerBiomes = { BiomeSector.EmptyMeadows, BiomeSector.EmptyMeadows, BiomeSector.EmptyMeadows, BiomeSector.EmptyMeadows };
     private HeightmapBuilder.HMBuildData m_buildData;
     private List<float> m_heights;
     private Texture2D m_paintMask;
@@ -230,6 +230,12 @@ public partial class Heightmap : MonoBehaviour
     }
     public float GetHeight(int x, int y) { if (m_heights == null) Init(); int n = m_width + 1; x = Mathf.Clamp(x, 0, m_width); y = Mathf.Clamp(y, 0, m_width); return m_heights[y * n + x]; }
     public void SetHeight(int x, int y, float h) { if (m_heights == null) Init(); int n = m_width + 1; if (x < 0 || y < 0 || x > m_width || y > m_width) return; m_heights[y * n + x] = h; }
+    public static bool GetHeight(Vector3 worldPos, out float height)
+    {
+        var h = FindHeightmap(worldPos);
+        height = h != null ? h.GetWorldHeight(worldPos) : 0f;
+        return h != null;
+    }
     public float GetWorldHeight(Vector3 p) { WorldToVertex(p, out int x, out int y); return GetHeight(x, y); }
     public bool GetWorldHeight(Vector3 p, out float height) { height = GetWorldHeight(p); return true; }
     public void WorldToVertex(Vector3 worldPos, out int x, out int y)
@@ -455,7 +461,7 @@ public partial class WaterVolume : MonoBehaviour
     public Heightmap m_heightmap;
     public float m_forceDepth = -1f;
     private float[] m_normalizedDepth = new float[4];
-    private static float m_oneDepth = 1f;
+    private float m_oneDepth = -1f;
     private void Awake() => Instances.Add(this);
     private void OnDestroy() => Instances.Remove(this);
     [MethodImpl(MethodImplOptions.NoInlining)]
