@@ -30,7 +30,6 @@ public static class GameWorld
         Root.AddComponent<ClutterSystem>();
         Root.SetActive(true);
         Object.DontDestroyOnLoad(Root);
-        new ZRoutedRpc(true);
         var gui = new GameObject("_GameMain");
         gui.AddComponent<Hud>();
         gui.AddComponent<Minimap>();

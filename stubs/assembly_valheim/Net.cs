@@ -232,6 +232,7 @@ public partial class ZNet : MonoBehaviour
     {
         instance = this;
         if (ZDOMan.instance == null) new ZDOMan(m_uid);
+        new ZRoutedRpc(IsServer());
         if (World == null) World = new World("StandInWorld", "standin");
     }
     private void Update() => m_netTime += Time.deltaTime;
