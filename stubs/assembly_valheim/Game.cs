@@ -67,7 +67,7 @@ public static class FileHelpers
 public static partial class Utils
 {
     public enum IterativeSearchType { BreadthFirst, DepthFirst }
-    public static string persistantDataPath => Path.Combine(Environment.CurrentDirectory, "run");
+    public static string persistantDataPath => string.IsNullOrEmpty(Environment.GetEnvironmentVariable("IT_RUN_DIR")) ? Path.Combine(Environment.CurrentDirectory, "run") : Path.GetFullPath(Environment.GetEnvironmentVariable("IT_RUN_DIR"));
     public static string GetSaveDataPath(FileHelpers.FileSource fileSource)
     {
         string sub = fileSource == FileHelpers.FileSource.Cloud ? "worlds_cloud" : fileSource == FileHelpers.FileSource.Legacy ? "legacy" : "worlds_local";

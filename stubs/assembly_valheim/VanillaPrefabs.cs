@@ -107,10 +107,14 @@ public static class VanillaPrefabs
         return list;
     }
 
+    private static GameObject s_holder;
+
     private static GameObject Make(string name)
     {
+        // Prefabs are active objects under an inactive holder, as assets are: they never wake, their copies do.
+        if (s_holder == null) { s_holder = new GameObject("_VanillaPrefabs"); s_holder.SetActive(false); Object.DontDestroyOnLoad(s_holder); }
         var go = new GameObject(name);
-        go.SetActive(false);
+        go.transform.SetParent(s_holder.transform, false);
         go.AddComponent<ZNetView>();
         return go;
     }
