@@ -52,7 +52,7 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
-        readonly List<UnityAction> m_calls = new List<UnityAction>();
+        [System.NonSerialized] readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { m_calls.Add(call); }
         public override void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke() { foreach (var c in m_calls.ToArray()) c(); }
@@ -60,7 +60,7 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent<T0> : UnityEventBase
     {
-        readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
+        [System.NonSerialized] readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { m_calls.Add(call); }
         public override void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke(T0 arg0) { foreach (var c in m_calls.ToArray()) c(arg0); }
@@ -68,7 +68,7 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent<T0, T1> : UnityEventBase
     {
-        readonly List<UnityAction<T0, T1>> m_calls = new List<UnityAction<T0, T1>>();
+        [System.NonSerialized] readonly List<UnityAction<T0, T1>> m_calls = new List<UnityAction<T0, T1>>();
         public void AddListener(UnityAction<T0, T1> call) { m_calls.Add(call); }
         public override void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke(T0 arg0, T1 arg1) { foreach (var c in m_calls.ToArray()) c(arg0, arg1); }

@@ -203,3 +203,8 @@ namespace MagicaCloth2
 }
 
 namespace GUIFramework { }
+
+public static class Version
+{
+    public static string GetVersionString(bool includeMercurialHash = false) => "0.220.5";
+}
