@@ -14,14 +14,10 @@ namespace ImmersiveTrader
         private static readonly Dictionary<string, Action<string[], Terminal>> Routes =
             new Dictionary<string, Action<string[], Terminal>>(StringComparer.OrdinalIgnoreCase)
             {
-                ["backup"] = (a, c) => Say(c, StateBackup.Handle(At(a, 2) == "list" ? "list" : "backup", null, false)),
-                ["restore"] = (a, c) => Say(c, StateBackup.Handle("restore", At(a, 2), At(a, 3) == "confirm")),
-                ["check"] = (a, c) => Say(c, StateBackup.Handle(At(a, 2) ?? "", At(a, 3), false)),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
         {
-            () => StateBackup.Handle("", null, false),
         };
 
         internal static void Register()

@@ -42,14 +42,11 @@ namespace ImmersiveTrader
             ReportErrors.Start();
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
-            ActivitySettings.Bind(Config);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
-            HubPart.Register();
             ObriNia.ModReport.RegisterCommand();
             ItCommand.Register();
-            WorldStore.Register();
             Patch();
             ObriNia.Compat.Report(Logger, "ImmersiveTrader");
             ObriNia.HubConsole.PrintStart();

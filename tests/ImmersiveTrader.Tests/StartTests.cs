@@ -1,13 +1,14 @@
 using System.IO;
 using System.Linq;
 using Xunit;
-using static ImmersiveTrader.Tests.GameFixture;
 
 namespace ImmersiveTrader.Tests
 {
     [Collection("game")]
     public class StartTests
     {
+        private static GameFixture Game => GameFixture.Game;
+
         [Fact]
         public void HypnoReportWritesTheReportFile()
         {
@@ -16,32 +17,9 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(said, l => l.StartsWith("Report written: " + path));
             string text = File.ReadAllText(path);
             Assert.StartsWith("=== Gardemex mods report ===", text);
-            Assert.Contains("--- Immersive Trader 1.6.6: what is loaded, missing or possibly broken ---", text);
             Assert.Contains("welbevik.immersivetrader  1.6.6  Immersive Trader", text);
             Assert.Contains("--- Immersive Trader 1.6.6: settings changed from the default ---", text);
             Assert.Equal(new[] { "Usage: hypno report" }, Game.Run("hypno"));
-        }
-
-        [Fact]
-        public void BackupListAndRestoreTheStateFiles()
-        {
-            var made = Game.Run("it backup");
-            Assert.Contains(made, l => l.Contains("state files copied to"));
-            var list = Game.Run("it backup list");
-            string copy = list.Skip(1).First().Trim().Split(' ')[0];
-            var asked = Game.Run("it restore " + copy);
-            Assert.Contains(asked, l => l.Contains("'it restore " + copy + " confirm' would put back"));
-            var done = Game.Run("it restore " + copy + " confirm");
-            Assert.Contains(done, l => l.Contains("restored from '" + copy + "'"));
-            Assert.Contains(Game.Run("it restore nosuchcopy confirm"), l => l.Contains("there is no copy 'nosuchcopy'"));
-            Assert.Contains(Game.Run("it check state"), l => l.StartsWith("ImmersiveTrader 1.6.6 state on this host:"));
-        }
-
-        [Fact]
-        public void ItAloneListsTheUsageLines()
-        {
-            Assert.Contains("Usage: it backup | it backup list | it restore <copy name> | it check state", Game.Run("it"));
-            Assert.Equal(Game.Run("it"), Game.Run("it help"));
         }
     }
 }
