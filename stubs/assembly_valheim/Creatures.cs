@@ -369,7 +369,7 @@ public partial class VisEquipment
     public Material[] m_models = new Material[0];
     public bool m_isPlayer;
     public bool m_useAllTrails;
-    public int m_randomModelIndex;
+    public bool m_randomModelIndex;
     public int m_hairPrefabCount;
     public int m_beardPrefabCount;
     public Player m_playerComponent;
@@ -410,6 +410,10 @@ public partial class VisEquipment
     public void SetLegItem(string name) { m_legItem = name ?? ""; }
     public void SetHelmetItem(string name) { m_helmetItem = name ?? ""; }
     public void SetHairItem(string name) { m_hairItem = name ?? ""; }
+    public void SetHairItem(int hash) { m_hairItem = hash.ToString(); }
+    public void SetChestItem(int hash) { m_chestItem = hash.ToString(); }
+    public void SetLegItem(int hash) { m_legItem = hash.ToString(); }
+    public void SetHelmetItem(int hash) { m_helmetItem = hash.ToString(); }
     public void SetBeardItem(string name) { }
     public virtual void Update() { UpdateEquipmentVisuals(); }
     private static int Hash(ItemDrop.ItemData item) => item?.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;

@@ -167,9 +167,10 @@ namespace SoftReferenceableAssets
         public bool IsLoaded => m_asset != null;
         public T Asset => m_asset;
         public string name => m_asset != null ? m_asset.name : m_assetID.ToString();
-        public void Load() { if (m_asset == null) m_asset = Runtime.Find(m_assetID) as T; }
+        public LoadResult Load() { if (m_asset == null) m_asset = Runtime.Find(m_assetID) as T; return m_asset != null ? LoadResult.Succeeded : LoadResult.Failed; }
         public void Release() { }
     }
+    public enum LoadResult { Succeeded, Failed }
     public static class Runtime
     {
         private static readonly Dictionary<string, AssetID> s_paths = new Dictionary<string, AssetID>();

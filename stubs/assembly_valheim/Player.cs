@@ -241,7 +241,7 @@ public partial class Player
     public void StartDoodadControl(IDoodadController shipControl) { m_doodadController = shipControl; }
     public void StopDoodadControl() { m_doodadController = null; }
     public Ship GetControlledShip() => m_doodadController is ShipControlls sc ? sc.m_ship : null;
-    public Collider GetCollider() => GetComponent<Collider>();
+    public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
     public Collider GetLastGroundCollider() => m_lastGroundCollider;
     public GameObject GetHoverObject() => m_hovering;
     public Piece GetHoveringPiece() => m_hoveringPiece;

@@ -318,7 +318,12 @@ public partial class ClutterSystem : MonoBehaviour
     private void LateUpdate() { }
 }
 
-public partial class InstanceRenderer : MonoBehaviour { }
+public partial class InstanceRenderer : MonoBehaviour
+{
+    public float m_lodMaxDistance;
+    public readonly List<(Vector3 pos, Quaternion rot, float scale)> m_instances = new List<(Vector3, Quaternion, float)>();
+    public void AddInstance(Vector3 pos, Quaternion rot, float scale) { m_instances.Add((pos, rot, scale)); }
+}
 
 public partial class Location : MonoBehaviour
 {
@@ -500,6 +505,12 @@ public partial class LiquidVolume : MonoBehaviour
     public float GetSurface(Vector3 p) => transform.position.y + m_level;
 }
 public enum LiquidType { Water, Tar, All = 10 }
+
+public class Floating : MonoBehaviour
+{
+    // The liquid surface at a point: the world's water level (no waves in the stand-in).
+    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+}
 
 public static class DUtils
 {

@@ -1116,3 +1116,28 @@ public partial class Trap : MonoBehaviour
 public partial class Windmill : MonoBehaviour { public float m_minWindSpeed = 0.1f; }
 public partial class SmokeSpawner : MonoBehaviour { public float m_interval = 0.5f; }
 public partial class RandomSpawn : MonoBehaviour { public GameObject m_OffObject; public float m_chanceToSpawn = 50f; }
+
+public class ResourceRoot : MonoBehaviour, Hoverable
+{
+    public string m_name = "$item_ancientroot";
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
+    public string GetHoverName() => m_name;
+}
+
+public class LineConnect : MonoBehaviour
+{
+    public string m_childObject = "";
+    public bool m_centerOfCharacter;
+    public ZNetView m_peer;
+    public float m_slack;
+    public void SetPeer(ZNetView peer) { m_peer = peer; }
+    public void SetSlack(float slack) { m_slack = slack; }
+}
+
+public class EffectFade : MonoBehaviour
+{
+    public void SetActive(bool active) { enabled = active; }
+}
+
+public class Tail : MonoBehaviour { }
