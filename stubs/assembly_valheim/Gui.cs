@@ -330,7 +330,7 @@ public partial class StoreGui : MonoBehaviour
     public GameObject m_rootPanel;
     private Trader m_trader;
     private Trader.TradeItem m_selectedItem;
-    private void Awake() { instance = this; if (m_rootPanel == null) m_rootPanel = new GameObject("StorePanel"); m_rootPanel.transform.SetParent(transform, false); m_rootPanel.SetActive(false); }
+    private void Awake() { instance = this; if (m_rootPanel == null) m_rootPanel = new GameObject("StorePanel", typeof(RectTransform)); m_rootPanel.transform.SetParent(transform, false); m_rootPanel.SetActive(false); }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance.m_rootPanel != null && instance.m_rootPanel.activeSelf;
     [MethodImpl(MethodImplOptions.NoInlining)]
