@@ -62,6 +62,13 @@ public static class GameWorld
     public static void RunCommand(string line) => Console.instance.TryRunCommand(line);
 
     // The game's settings window as the menu opens it: a tab row (TabHandler) with a page per tab and the OK button.
+    private static T Widget<T>(string name, Transform parent) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.AddComponent<T>();
+    }
+
     public static Settings OpenSettings()
     {
         var root = new GameObject("Settings", typeof(RectTransform));
@@ -80,9 +87,16 @@ public static class GameWorld
             page.transform.SetParent(root.transform, false);
             tabs.m_tabs.Add(new TabHandler.Tab { m_button = button, m_page = (RectTransform)page.transform, m_default = name == "Gameplay", m_onClick = new UnityEvent() });
         }
+        // The gameplay page carries the sample widgets the game's pages are made of.
+        var game = tabs.m_tabs[0].m_page.gameObject.AddComponent<Valheim.SettingsGui.GameplaySettings>();
+        game.m_toggleRun = Widget<Toggle>("Run", game.transform);
+        game.m_autoBackups = Widget<Slider>("Backups", game.transform);
+        Widget<TextMeshProUGUI>("Label", game.m_autoBackups.transform);
+        game.m_resetTutorial = Widget<Button>("ResetTutorial", game.transform);
+        game.m_language = Widget<TextMeshProUGUI>("Language", game.transform);
         var settings = root.AddComponent<Settings>();
-        settings.m_okButton = new GameObject("Ok", typeof(RectTransform)).AddComponent<Button>();
-        settings.m_okButton.transform.SetParent(root.transform, false);
+        settings.m_okButton = Widget<Button>("Ok", root.transform);
+        settings.m_backButton = Widget<Button>("Back", root.transform);
         root.SetActive(true);
         return settings;
     }

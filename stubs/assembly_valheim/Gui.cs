@@ -459,6 +459,10 @@ public partial class TabHandler : MonoBehaviour
         m_selected = index;
         for (int i = 0; i < m_tabs.Count; i++) if (m_tabs[i].m_page != null) m_tabs[i].m_page.gameObject.SetActive(i == index);
         m_tabs[index].m_onClick?.Invoke();
+        // The settings dialog tells the page's tab that it opened.
+        if (m_tabs[index].m_page != null && Settings.instance != null)
+            foreach (var tab in m_tabs[index].m_page.GetComponents<MonoBehaviour>().OfType<Valheim.SettingsGui.ISettingsTab>())
+                tab.OnTabOpen(Settings.instance.m_backButton, Settings.instance.m_okButton);
     }
 }
 
@@ -499,8 +503,17 @@ public partial class Settings : MonoBehaviour
     private bool m_blockNavigation;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { instance = this; }
+    private void Start()
+    {
+        m_okButton?.onClick.AddListener(OnOk);
+        m_backButton?.onClick.AddListener(OnBack);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
     public void BlockNavigation(bool block) => m_blockNavigation = block;
+    private IEnumerable<Valheim.SettingsGui.ISettingsTab> Tabs() => GetComponentsInChildren<MonoBehaviour>(true).OfType<Valheim.SettingsGui.ISettingsTab>();
+    // OK lets every tab write its changes, then the dialog closes; Back lets them throw theirs away.
+    public void OnOk() { foreach (var tab in Tabs().ToList()) tab.OnOkAsync(() => { }); Destroy(gameObject); }
+    public void OnBack() { foreach (var tab in Tabs().ToList()) tab.OnBack(); Destroy(gameObject); }
 }
 
 public partial class GameCamera : MonoBehaviour
@@ -528,10 +541,10 @@ namespace Valheim.SettingsGui
     }
     public class GameplaySettings : MonoBehaviour
     {
-        private Toggle m_toggleRun;
-        private Slider m_autoBackups;
-        private Button m_resetTutorial;
-        private TMP_Text m_language;
+        public Toggle m_toggleRun;
+        public Slider m_autoBackups;
+        public Button m_resetTutorial;
+        public TMP_Text m_language;
     }
 }
 
