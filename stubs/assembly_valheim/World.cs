@@ -65,8 +65,9 @@ public partial class ZoneSystem : MonoBehaviour
     public bool LocationsGenerated { get; private set; }
 
     private void Awake() => instance = this;
+    // The server generates the world's locations when the world starts, as a new world does.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { }
+    private void Start() { if (ZNet.instance != null && ZNet.instance.IsServer() && !LocationsGenerated) GenerateLocations(); }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
