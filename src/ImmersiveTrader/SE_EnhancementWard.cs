@@ -21,7 +21,6 @@ using Jotunn.Managers;
 using Jotunn.Configs;
 using UnityEngine.UI;
 
-using static ImmersiveTrader.Localization;
 using static Player;
 using static Terminal;
 using JetBrains.Annotations;
@@ -30,7 +29,6 @@ using Object = UnityEngine.Object;
 using TMPro;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using static ImmersiveTrader.ImmersiveTrader;
 
 namespace ImmersiveTrader;
 

@@ -1,8 +1,5 @@
-using ImmersiveTrader.Audio;
-using ImmersiveTrader.Localization;
 using ImmersiveTrader.Models;
 using ImmersiveTrader.Quests;
-using ImmersiveTrader.Relations;
 using UnityEngine;
 
 namespace ImmersiveTrader

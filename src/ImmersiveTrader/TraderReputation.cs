@@ -197,15 +197,15 @@ namespace ImmersiveTrader
         private static string Key(string world, long playerId, string traderId) =>
             MultiplayerPlayerState.KeyIn(world, playerId, Kind, traderId);
 
-        // A key is the Base64 of world|player|kind|trader; null for a line in another form.
+        // A key is world|player|kind|trader (plain, or as Base64); null for a line in another form.
         private static string[] Parts(string key)
         {
-            try
-            {
-                string[] p = Encoding.UTF8.GetString(Convert.FromBase64String(key)).Split('|');
-                return p.Length >= 4 && p[2] == Kind && long.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out _) ? p : null;
-            }
-            catch (FormatException) { return null; }
+            string text = key;
+            if (key.IndexOf('|') < 0)
+                try { text = Encoding.UTF8.GetString(Convert.FromBase64String(key)); }
+                catch (FormatException) { return null; }
+            string[] p = text.Split('|');
+            return p.Length >= 4 && p[2] == Kind && long.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out _) ? p : null;
         }
     }
 }

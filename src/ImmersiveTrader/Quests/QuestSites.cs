@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ImmersiveTrader.Garden;
 using ImmersiveTrader.Models;
-using ImmersiveTrader.UI;
 using Splatform;
 using UnityEngine;
 

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace ImmersiveTrader.UI;
+namespace ImmersiveTrader.Patches;
 
 /// <summary>
 /// The map pin for trader camps: the embedded icon, else a copy of Hildir's
