@@ -17,11 +17,25 @@ namespace ImmersiveTrader
                 ["backup"] = (a, c) => Say(c, StateBackup.Handle(At(a, 2) == "list" ? "list" : "backup", null, false)),
                 ["restore"] = (a, c) => Say(c, StateBackup.Handle("restore", At(a, 2), At(a, 3) == "confirm")),
                 ["check"] = (a, c) => Say(c, StateBackup.Handle(At(a, 2) ?? "", At(a, 3), false)),
+                // traders: it checkplayer|reset|clear|rep|stock
+                ["checkplayer"] = (a, c) => Say(c, PlayerCheck.Build(Rest(a, 2))),
+                ["reset"] = (a, c) => Say(c, PlayerCheck.Reset(At(a, 2) ?? "", Rest(a, 3))),
+                ["clear"] = (a, c) => Say(c, PlayerCheck.Clear(At(a, 2) ?? "", At(a, 3), At(a, 4) ?? "")),
+                ["rep"] = (a, c) =>
+                {
+                    string verb = At(a, 3), action = a.Length < 3 ? "" : verb == "add" || verb == "reset" ? verb : "show";
+                    int.TryParse(verb == "add" ? At(a, 4) : null, out int points);
+                    long self = Player.m_localPlayer != null && !MultiplayerNetwork.IsDedicatedServer ? Player.m_localPlayer.GetPlayerID() : 0L;
+                    Say(c, PlayerCheck.Rep(action, At(a, 2), points, Rest(a, action == "add" ? 5 : action == "reset" ? 4 : 3), self));
+                },
+                ["stock"] = (a, c) => Say(c, CustomStock.Report().Concat(CustomPrices.Report())),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
         {
             () => StateBackup.Handle("", null, false),
+            () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
+                .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
         };
 
         internal static void Register()
@@ -39,6 +53,9 @@ namespace ImmersiveTrader
         }
 
         private static string At(string[] words, int i) => i < words.Length ? words[i] : null;
+
+        // The words from i on, as one (a player's name may hold spaces).
+        private static string Rest(string[] words, int i) => i < words.Length ? string.Join(" ", words.Skip(i)) : "";
 
         private static void Say(Terminal context, IEnumerable<string> lines)
         {
