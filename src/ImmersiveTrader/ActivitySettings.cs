@@ -82,7 +82,7 @@ namespace ImmersiveTrader
         /// Default kill counts, grouped by biome to pick each entry's config section; Boar, for
         /// example, asks 8 kills unless the config says otherwise.
         /// </summary>
-        private static readonly (string biome, (string target, int kills)[] targets)[] BiomeTargets =
+        internal static readonly (string biome, (string target, int kills)[] targets)[] BiomeTargets =
         [
             ("Meadows",      [("Boar", 8),     ("Neck", 8),   ("Greyling", 8),   ("Deer", 6)]),
             ("Black Forest", [("Troll", 8),   ("Bjorn", 6),  ("Greydwarf_Shaman", 10), ("Greydwarf_Elite", 10), ("Greydwarf", 20), ("Skeleton", 8)]),
