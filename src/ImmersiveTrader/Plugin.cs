@@ -96,6 +96,9 @@ namespace ImmersiveTrader
         {
             ObriNia.HubConsole.Tick();
             ConfigSections.Update();
+            // traders: the server watches its stock and price files
+            CustomPrices.Tick();
+            CustomStock.Tick();
         }
     }
 }
