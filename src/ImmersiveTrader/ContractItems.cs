@@ -253,7 +253,7 @@ namespace ImmersiveTrader
     /// <summary>What a shipment carries in its custom data.</summary>
     internal static class TreasureMetadata
     {
-        private const string Id = "IT_cargo", Trader = "IT_cargo_trader", Token = "IT_cargo_token", X = "IT_cargo_x", Z = "IT_cargo_z", Tier = "IT_cargo_tier";
+        private const string Id = "IT_cargo", Trader = "IT_cargo_trader", Token = "IT_cargo_token", X = "IT_cargo_x", Z = "IT_cargo_z", TierKey = "IT_cargo_tier";
 
         internal static void Stamp(ItemDrop.ItemData item, string treasureId, string traderId, string token, Vector3 source, int tier)
         {
@@ -262,7 +262,7 @@ namespace ImmersiveTrader
             item.m_customData[Token] = token ?? string.Empty;
             item.m_customData[X] = source.x.ToString("R", CultureInfo.InvariantCulture);
             item.m_customData[Z] = source.z.ToString("R", CultureInfo.InvariantCulture);
-            item.m_customData[Tier] = tier.ToString(CultureInfo.InvariantCulture);
+            item.m_customData[TierKey] = tier.ToString(CultureInfo.InvariantCulture);
         }
 
         internal static bool TryRead(ItemDrop.ItemData item, out string traderId, out string treasureId)
@@ -275,7 +275,7 @@ namespace ImmersiveTrader
         internal static string GetAuthorityToken(ItemDrop.ItemData item) => item?.m_customData != null && item.m_customData.TryGetValue(Token, out string t) ? t : string.Empty;
 
         internal static int Tier(ItemDrop.ItemData item) =>
-            item?.m_customData != null && item.m_customData.TryGetValue(Tier, out string raw) && int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out int t) ? t : 0;
+            item?.m_customData != null && item.m_customData.TryGetValue(TierKey, out string raw) && int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out int t) ? t : 0;
 
         internal static bool TryGetSourcePosition(ItemDrop.ItemData item, out float x, out float z)
         {

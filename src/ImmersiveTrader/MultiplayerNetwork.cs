@@ -336,7 +336,7 @@ namespace ImmersiveTrader
         internal static bool RequestStormHere(int step, int lightning, int kind, int fader) => ToServer("StormHere", Pack(step, lightning, kind, fader));
 
         /// <summary>The server's storms for the clients (the host's own client is set by the storm server itself).</summary>
-        internal static void BroadcastStorms(List<Storms.StormSite> storms)
+        internal static void BroadcastStorms<T>(List<T> storms)
         {
             if (ZNet.instance == null || ZNet.instance.GetPeers().Count == 0) return;
             var package = Pack(storms.Count);

@@ -1,0 +1,113 @@
+using System.Linq;
+using ImmersiveTrader.Models;
+using UnityEngine;
+
+namespace ImmersiveTrader.Components
+{
+    /// <summary>
+    /// A trader's notice board in his camp: using it opens the wheel of his hunting tasks
+    /// (<see cref="TraderBoardRadial"/>), where they are taken, handed in and cancelled.
+    /// </summary>
+    public sealed class TraderNoticeBoard : MonoBehaviour, Hoverable, Interactable
+    {
+        public string TraderId;
+        private GameObject _visual;
+
+        internal TraderDefinition Definition => TraderRegistry.Traders.FirstOrDefault(t => t.Id == TraderId);
+
+        private void Start()
+        {
+            if (MultiplayerNetwork.IsDedicatedServer || _visual != null) return;
+            _visual = SpawnVisual("sign_notext", transform) ?? SpawnVisual("sign", transform);
+            if (_visual == null) return;
+            foreach (Collider c in _visual.GetComponentsInChildren<Collider>(true))
+                if (c.GetComponent<NoticeBoardProxy>() == null) c.gameObject.AddComponent<NoticeBoardProxy>().Owner = this;
+            TraderDefinition def = Definition;
+            if (TraderId == "mokra_dzika") MokraSwampDecor.BuildBoard(transform);
+            else if (def != null) BoardPlants.Build(transform, _visual.transform, def.Id, def.Biome);
+        }
+
+        public string GetHoverName() => Tr.T("Notice Board");
+
+        public string GetHoverText()
+        {
+            TraderDefinition def = Definition;
+            if (def == null) return GetHoverName();
+            if (!ProgressionGate.CanAccessTrader(Player.m_localPlayer, def))
+                return Tr.F("{0}\nLocked: defeat {1}.", GetHoverName(), RefusalReason.BossName(def.BiomeTier));
+            string text = Tr.F("{0} - {1}\n[<color=yellow><b>E</b></color>] Hunting tasks", GetHoverName(), def.Name);
+            ProfessionGate.Hint(ref text, def.Name);
+            return text;
+        }
+
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            if (hold || !(user is Player player)) return false;
+            TraderDefinition def = Definition;
+            if (def == null) return false;
+            if (!ProgressionGate.CanAccessTrader(player, def))
+            {
+                player.Message(MessageHud.MessageType.Center, RefusalReason.ForPlayer(def.Name,
+                    RefusalReason.Progress(player, def), Tr.F("{0}: You're not ready to deal with me yet.", def.Name)));
+                return true;
+            }
+            // Without the wheel, what the trader himself has ready is offered instead.
+            if (!TraderBoardRadial.TryOpen(player, def, this, () => TraderInteraction.Handle(player, def, transform.position), false, transform.position))
+                TraderInteraction.Handle(player, def, transform.position);
+            return true;
+        }
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+        /// <summary>Moves the board inside its camp; unless exact, it is stood on the ground there.</summary>
+        internal void Relocate(Vector3 local, float rotationY, bool exact)
+        {
+            transform.localPosition = local;
+            transform.localRotation = Quaternion.Euler(0f, rotationY, 0f);
+            if (!exact) StandAgain();
+        }
+
+        /// <summary>Stands the board on whatever is below it now (after the ground was levelled).</summary>
+        internal void StandAgain()
+        {
+            Vector3 at = transform.position;
+            at.y = SurfaceBelow(at, at.y + 3f, transform);
+            transform.position = at;
+        }
+
+        /// <summary>
+        /// A look-only copy of a prefab under a parent: not networked, not saved, without physics. Null when
+        /// the game has no such prefab. The frame the callers count (dock pieces) is not used by the copy itself.
+        /// </summary>
+        internal static GameObject SpawnVisual(string prefab, Transform parent, int frame = 0)
+        {
+            GameObject source = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+            if (source == null) source = Jotunn.Managers.PrefabManager.Instance.GetPrefab(prefab);
+            if (source == null) return null;
+            bool before = ZNetView.m_forceDisableInit;
+            ZNetView.m_forceDisableInit = true;
+            GameObject copy;
+            try { copy = Instantiate(source, parent, false); }
+            finally { ZNetView.m_forceDisableInit = before; }
+            copy.name = prefab;
+            foreach (Rigidbody body in copy.GetComponentsInChildren<Rigidbody>(true)) DestroyImmediate(body);
+            foreach (ZSyncTransform sync in copy.GetComponentsInChildren<ZSyncTransform>(true)) DestroyImmediate(sync);
+            foreach (ZNetView view in copy.GetComponentsInChildren<ZNetView>(true)) DestroyImmediate(view);
+            return copy;
+        }
+
+        /// <summary>The highest surface below a point, from a height down, ignoring the colliders of one object;
+        /// the terrain's height where nothing is hit.</summary>
+        internal static float SurfaceBelow(Vector3 at, float fromY, Transform ignore)
+        {
+            float best = float.MinValue;
+            foreach (RaycastHit hit in Physics.RaycastAll(new Vector3(at.x, fromY, at.z), Vector3.down, 1000f))
+            {
+                if (hit.collider == null || hit.collider.isTrigger || (ignore != null && hit.collider.transform.IsChildOf(ignore))) continue;
+                if (hit.point.y > best) best = hit.point.y;
+            }
+            if (best > float.MinValue) return best;
+            return ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out float ground) ? ground : at.y;
+        }
+    }
+}
