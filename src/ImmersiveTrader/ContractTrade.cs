@@ -262,6 +262,8 @@ namespace ImmersiveTrader
     {
         internal static bool TryDeliverAny(Player player, TraderDefinition target, Vector3 at)
         {
+            // Mieteg takes any shipment, paid by his own plan.
+            if (target.Id == LegendaryCargo.TraderId) return LegendaryCargo.TryDeliver(player, at);
             InventoryTreasureService.CarriedTreasure shipment = InventoryTreasureService.GetCarried(player).FirstOrDefault(c =>
                 ItemOwnership.IsContractOwner(c.Item, player) && c.SourceTraderId != target.Id
                 && RewardRegistry.Rewards.Any(r => r.TraderId == target.Id && r.TreasureId == c.TreasureId));

@@ -50,6 +50,10 @@ namespace ImmersiveTrader
             ObriNia.ModReport.RegisterCommand();
             ItCommand.Register();
             WorldStore.Register();
+            // contracts: the cargo routes, then the contract scrolls and shipments once the game's prefabs exist
+            RewardRegistry.Initialize();
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ContractRegistry.Register;
+            Jotunn.Managers.ItemManager.OnItemsRegistered += RewardRegistry.Validate;
             Patch();
             ObriNia.Compat.Report(Logger, "ImmersiveTrader");
             ObriNia.HubConsole.PrintStart();
@@ -99,6 +103,8 @@ namespace ImmersiveTrader
             // traders: the server watches its stock and price files
             CustomPrices.Tick();
             CustomStock.Tick();
+            // contracts: the legendary trader's schedule (server picks his site, clients follow it)
+            LegendaryMietegSchedule.Tick();
         }
     }
 }
