@@ -138,18 +138,27 @@ namespace ImmersiveTrader
 
         /// <summary>Hands a finished contract scroll in (the server pays reputation, the client the rest).</summary>
         internal static bool RequestTurnIn(Player player, ItemDrop.ItemData scroll, string trader, string contractId) =>
-            MultiplayerNetwork.SendSettle(Pack("turnin", player.GetPlayerID(), "contract", trader, contractId, ContractMetadata.GetAuthorityToken(scroll)));
+            MultiplayerNetwork.SendSettle(Pack("turnin", player.GetPlayerID(), "contract", trader, contractId, ContractMetadata.GetAuthorityToken(scroll), trader, ""));
 
         /// <summary>Delivers a shipment to a trader (Mieteg included).</summary>
         internal static bool RequestSettle(Player player, InventoryTreasureService.CarriedTreasure shipment, string target, Vector3 at) =>
             MultiplayerNetwork.SendSettle(Pack("deliver", player.GetPlayerID(), "cargo", shipment.SourceTraderId, shipment.TreasureId,
-                TreasureMetadata.GetAuthorityToken(shipment.Item), target));
+                TreasureMetadata.GetAuthorityToken(shipment.Item), target, ""));
 
+        // The transaction kinds whose open tickets keep an order from being cancelled.
+        private static string TicketKind(string kind, string target) =>
+            kind == "contract" ? "contract-turnin" : target == LegendaryCargo.TraderId ? "mieteg-delivery" : "cargo-delivery";
+
+        /// <summary>
+        /// The server's two steps: "confirm" makes an issued order durable; "turnin"/"deliver" check the token
+        /// and open a one-use ticket; "done" (the client has paid) spends ticket and token and adds the reputation.
+        /// </summary>
         internal static void ServerSettle(long sender, ZPackage p)
         {
             string verb = p.ReadString();
             long who = p.ReadLong();
             string kind = p.ReadString(), trader = p.ReadString(), subject = p.ReadString(), token = p.ReadString();
+            string target = p.ReadString(), ticket = p.ReadString();
             switch (verb)
             {
                 case "confirm":
@@ -159,54 +168,50 @@ namespace ImmersiveTrader
                         Plugin.Log.LogInfo((kind == "cargo" ? "A shipment " : "Contract ") + subject + $" issued to player {who} by {trader}.");
                     }
                     return;
-                case "turnin":
+                case "done":
                 {
-                    bool ok = MultiplayerIssuedLedger.TryGetCompletedContract(who, token, trader, subject, out Skills.SkillType skill)
-                              && MultiplayerIssuedLedger.Consume(who, token, "contract", trader, subject);
-                    int points = ok ? TraderReputation.Add(who, trader, ContractReputation) : 0;
-                    if (ok) Plugin.Log.LogInfo($"Contract {subject} of player {who} handed in at {trader}.");
-                    MultiplayerNetwork.Answer(sender, "Settled", Pack(verb, token, ok, trader, subject, skill.ToString(), points, ""));
+                    bool mieteg = target == LegendaryCargo.TraderId;
+                    if (!MultiplayerTransactionLedger.Consume(sender, who, ticket, TicketKind(kind, target), token)
+                        || !MultiplayerIssuedLedger.Consume(who, token, kind, trader, subject)) return;
+                    if (kind == "contract") TraderReputation.Add(who, trader, ContractReputation);
+                    else
+                    {
+                        TraderReputation.Add(who, trader, mieteg ? LegendaryCargo.SourceReputation : CargoReputation);
+                        TraderReputation.Add(who, target, mieteg ? LegendaryCargo.MietegReputation : CargoReputation);
+                    }
+                    Plugin.Log.LogInfo(kind == "contract" ? $"Contract {subject} of player {who} handed in at {trader}." : $"Cargo payout: {subject} of player {who} from {trader} delivered to {target}.");
                     return;
                 }
                 default:
                 {
-                    string target = p.ReadString();
-                    bool ok = MultiplayerIssuedLedger.IsValid(who, token, "cargo", trader, subject);
-                    MultiplayerIssuedLedger.TryGetContext(who, token, "cargo", trader, subject, out string context);
-                    ok = ok && MultiplayerIssuedLedger.Consume(who, token, "cargo", trader, subject);
-                    int points = 0;
-                    if (ok)
-                    {
-                        bool mieteg = target == LegendaryCargo.TraderId;
-                        TraderReputation.Add(who, trader, mieteg ? LegendaryCargo.SourceReputation : CargoReputation);
-                        points = TraderReputation.Add(who, target, mieteg ? LegendaryCargo.MietegReputation : CargoReputation);
-                        Plugin.Log.LogInfo($"Cargo payout: {subject} of player {who} from {trader} delivered to {target}.");
-                    }
-                    MultiplayerNetwork.Answer(sender, "Settled", Pack(verb, token, ok, target, subject, context ?? "", points, trader));
+                    string context = string.Empty;
+                    Skills.SkillType skill = Skills.SkillType.None;
+                    bool ok = kind == "contract"
+                        ? MultiplayerIssuedLedger.TryGetCompletedContract(who, token, trader, subject, out skill)
+                        : MultiplayerIssuedLedger.TryGetContext(who, token, kind, trader, subject, out context);
+                    ticket = ok ? MultiplayerTransactionLedger.Authorize(sender, who, TicketKind(kind, target), token) : string.Empty;
+                    MultiplayerNetwork.Answer(sender, "Settled", Pack(kind, token, ticket, trader, subject, target, kind == "contract" ? skill.ToString() : context));
                     return;
                 }
             }
         }
 
+        /// <summary>The client pays what the server allowed, then tells it so.</summary>
         internal static void ClientSettled(ZPackage p)
         {
-            string verb = p.ReadString(), token = p.ReadString();
-            bool ok = p.ReadBool();
-            string trader = p.ReadString(), subject = p.ReadString(), extra = p.ReadString();
-            int points = p.ReadInt();
-            string source = p.ReadString();
+            string kind = p.ReadString(), token = p.ReadString(), ticket = p.ReadString(), trader = p.ReadString(), subject = p.ReadString(), target = p.ReadString(), extra = p.ReadString();
             Player player = Player.m_localPlayer;
             if (player == null) return;
             OrderBook.AskSoon();
             ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(i =>
-                (verb == "turnin" ? ContractMetadata.GetAuthorityToken(i) : TreasureMetadata.GetAuthorityToken(i)) == token);
-            if (!ok || item == null)
+                (kind == "contract" ? ContractMetadata.GetAuthorityToken(i) : TreasureMetadata.GetAuthorityToken(i)) == token);
+            if (ticket.Length == 0 || item == null)
             {
-                player.Message(MessageHud.MessageType.Center, verb == "turnin" ? Tr.T("The trader does not accept this contract.") : Tr.T("These papers are false."));
+                player.Message(MessageHud.MessageType.Center, kind == "contract" ? Tr.T("The trader does not accept this contract.") : Tr.T("These papers are false."));
                 return;
             }
-            if (verb == "turnin") TraderActivityService.Paid(player, item, trader, subject, extra);
-            else QuestDelivery.Paid(player, item, source, trader, subject, extra, points);
+            bool paid = kind == "contract" ? TraderActivityService.Paid(player, item, trader, subject, extra) : QuestDelivery.Paid(player, item, trader, target, subject, extra);
+            if (paid) MultiplayerNetwork.SendSettle(Pack("done", player.GetPlayerID(), kind, trader, subject, token, target, ticket));
         }
     }
 
@@ -244,7 +249,7 @@ namespace ImmersiveTrader
         }
 
         /// <summary>The client's side of a turn-in the server accepted: the scroll goes, the skill, experience and shard come.</summary>
-        internal static void Paid(Player player, ItemDrop.ItemData scroll, string trader, string contractId, string skillName)
+        internal static bool Paid(Player player, ItemDrop.ItemData scroll, string trader, string contractId, string skillName)
         {
             TraderActivityDefinition task = TraderActivityRegistry.Activities.FirstOrDefault(a => a.Id == contractId && a.TraderId == trader);
             player.GetInventory().RemoveItem(scroll);
@@ -254,6 +259,7 @@ namespace ImmersiveTrader
             string text = Tr.F("+{0:0} levels ({1})", levels, skill);
             if (PovXp.Active) { float xp = PovXp.Pay(PovXp.ContractPercent(trader), false, contractId); if (xp > 0f) text += ", " + Tr.F("+{0:0} XP", xp); }
             TraderReactions.ContractCompleted(player, trader, text, contractId);
+            return true;
         }
     }
 
@@ -271,7 +277,7 @@ namespace ImmersiveTrader
         }
 
         /// <summary>The client's side of a delivery the server accepted: the reward of the route, scaled by the tiers and distance.</summary>
-        internal static void Paid(Player player, ItemDrop.ItemData shipment, string source, string targetId, string treasureId, string context, int points)
+        internal static bool Paid(Player player, ItemDrop.ItemData shipment, string source, string targetId, string treasureId, string context)
         {
             if (targetId == LegendaryCargo.TraderId)
             {
@@ -279,9 +285,14 @@ namespace ImmersiveTrader
                 LegendaryMietegSchedule.TryGetActive(out LegendaryMietegSchedule.State schedule);
                 int sourceTier = TraderRegistry.Traders.FirstOrDefault(t => t.Id == source)?.BiomeTier ?? TreasureMetadata.Tier(shipment);
                 var plan = LegendaryCargo.BuildPlan(t => ProgressionGate.CanAccessTrader(player, t), treasureId, source, sourceTier, origin, schedule?.Position ?? player.transform.position);
-                if (LegendaryCargo.Pay(player, shipment, plan, out string failure)) LegendaryCargo.ShowPaid(player, plan, points);
-                else player.Message(MessageHud.MessageType.Center, "???: " + failure);
-                return;
+                string failure = null;
+                if (plan.Count > 0 && LegendaryCargo.Pay(player, shipment, plan, out failure))
+                {
+                    LegendaryCargo.ShowPaid(player, plan, TraderReputation.Get(player, targetId) + LegendaryCargo.MietegReputation);
+                    return true;
+                }
+                player.Message(MessageHud.MessageType.Center, "???: " + (plan.Count == 0 ? Tr.T("Nothing I hold is meant for you yet. Return when you are stronger.") : failure));
+                return false;
             }
             TraderDefinition target = TraderRegistry.Traders.FirstOrDefault(t => t.Id == targetId);
             TraderDefinition from = TraderRegistry.Traders.FirstOrDefault(t => t.Id == source);
@@ -300,6 +311,7 @@ namespace ImmersiveTrader
             string text = Tr.F("Received: {0}", string.Join(", ", paid));
             if (PovXp.Active) { float xp = PovXp.Pay(PovXp.CargoPercent(QuestIssuing.CargoReputation, metres), true, treasureId); if (xp > 0f) text += ", " + Tr.F("+{0:0} XP", xp); }
             if (target != null) TraderReactions.CargoDelivered(player, target, treasureId, metres, text);
+            return true;
         }
     }
 }
