@@ -1,0 +1,161 @@
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using ImmersiveTrader.Models;
+using UnityEngine;
+using Xunit;
+using static ImmersiveTrader.Tests.GameFixture;
+
+namespace ImmersiveTrader.Tests
+{
+    /// <summary>Hunting tasks, shipments, owners, passports and cooldown resets, each through the server's messages.</summary>
+    [Collection("game")]
+    public class ContractTests
+    {
+        private static Player Me => Player.m_localPlayer;
+        private static long MyId => Me.GetPlayerID();
+        private static TraderDefinition Trader(string id) => TraderRegistry.Traders.First(t => t.Id == id);
+
+        public ContractTests() { _ = Game; }
+
+        private static ItemDrop.ItemData Scroll(string taskId) => Me.GetInventory().GetAllItems()
+            .FirstOrDefault(i => ContractMetadata.TryRead(i, out string id, out _, out _) && id == taskId);
+
+        private static TraderActivityDefinition Take(string trader, int index = 0)
+        {
+            TraderActivityDefinition task = TraderActivityRegistry.OfferedBy(trader).Where(a => !ContractTargets.IsComposite(a.TargetPrefab)).ElementAt(index);
+            NativeContractBridge.TryIssue(Me, Trader(trader), task);
+            EngineLoop.Run(2);
+            return task;
+        }
+
+        private static void Kill(string prefab)
+        {
+            GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Me.transform.position + Vector3.forward * 3f, Quaternion.identity);
+            AccessTools.Method(typeof(Character), "OnDeath").Invoke(body.GetComponent<Character>(), null);
+            EngineLoop.Run(1);
+        }
+
+        [Fact]
+        public void HuntingTaskIsIssuedCountedAndHandedIn()
+        {
+            TraderActivityDefinition task = Take("midka");
+            ItemDrop.ItemData scroll = Scroll(task.Id);
+            Assert.NotNull(scroll);
+            Assert.NotEmpty(ContractMetadata.GetAuthorityToken(scroll));
+            Assert.Equal(1, MultiplayerIssuedLedger.CountActive(MyId, "contract", "midka"));
+            Assert.Contains("Owner:", scroll.GetTooltip());
+
+            int required = ContractMetadata.GetRequiredAmount(scroll, 0);
+            for (int i = 0; i < required; i++) Kill(task.TargetPrefab);
+            ContractMetadata.TryRead(scroll, out _, out _, out int progress);
+            Assert.Equal(required, progress);
+
+            int reputation = TraderReputation.GetAuthoritative(MyId, "midka");
+            float skill = Me.GetSkills().GetSkillLevel(task.RewardSkill);
+            Assert.True(TraderActivityService.TryTurnInPhysical(Me, "midka"));
+            EngineLoop.Run(2);
+            Assert.Null(Scroll(task.Id));
+            Assert.Equal(reputation + QuestIssuing.ContractReputation, TraderReputation.GetAuthoritative(MyId, "midka"));
+            Assert.True(Me.GetSkills().GetSkillLevel(task.RewardSkill) > skill);
+            Assert.Equal(0, MultiplayerIssuedLedger.CountActive(MyId, "contract", "midka"));
+        }
+
+        [Fact]
+        public void AnUnfinishedTaskIsRefusedAtTheTraderAndTheSameTaskWaitsForItsCooldown()
+        {
+            TraderActivityDefinition task = Take("troldad");
+            Assert.False(TraderActivityService.TryTurnInPhysical(Me, "troldad"));
+            string context = "";
+            Assert.Equal("Available in 7 Valheim days", QuestIssuing.Refusal(MyId, "contract", "troldad", task.Id, ref context, out _));
+            Assert.Equal(ActivitySettings.HuntingTaskCooldown.Value, ItemPurchaseCooldown.DaysLeft(MyId, "troldad", "contract", task.Id, ActivitySettings.HuntingTaskCooldown.Value));
+            Take("troldad", 1);
+            Assert.Contains("open contracts", QuestIssuing.Refusal(MyId, "contract", "troldad", TraderActivityRegistry.OfferedBy("troldad").ElementAt(2).Id, ref context, out string none));
+            Assert.Null(none);
+            Assert.Contains(Game.Run("it reset task all"), l => l.StartsWith("Cooldowns of hunting tasks reset for everybody"));
+            Assert.Equal(0, ItemPurchaseCooldown.DaysLeft(MyId, "troldad", "contract", task.Id, ActivitySettings.HuntingTaskCooldown.Value));
+        }
+
+        [Fact]
+        public void CancellingThroughTheWheelsRequestsFreesTheSlotAndTakesTheScroll()
+        {
+            TraderActivityDefinition task = Take("grimvald");
+            IReadOnlyList<MultiplayerIssuedLedger.ActiveJob> jobs = null;
+            MultiplayerNetwork.RequestCancellationList(Me, "contract", "grimvald", j => jobs = j);
+            Assert.Single(jobs);
+            MultiplayerNetwork.RequestCancellation(Me, jobs[0]);
+            Assert.Null(Scroll(task.Id));
+            Assert.Equal(0, MultiplayerIssuedLedger.CountActive(MyId, "contract", "grimvald"));
+        }
+
+        [Fact]
+        public void ATaskRunsOutAfterItsLifetime()
+        {
+            TraderActivityDefinition task = Take("rudy_warg");
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + ContractExpiry.LifetimeSeconds + 60);
+            Assert.Equal(0, MultiplayerIssuedLedger.CountActive(MyId, "contract", "rudy_warg"));
+            ContractExpiry.Soon();
+            ContractExpiry.Check(Me);
+            Assert.Null(Scroll(task.Id));
+        }
+
+        [Fact]
+        public void AShipmentIsBoughtCarriedAndDeliveredForItsRoute()
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 30);
+            int coins = Me.GetInventory().CountItems("$item_coins");
+            TreasureDefinition cargo = TreasureRegistry.GetForTrader("mokra_dzika").First();
+            QuestIssuing.TryBuyTreasure(Me, Trader("mokra_dzika"), Vector3.zero, cargo.Id, 10);
+            EngineLoop.Run(2);
+            InventoryTreasureService.CarriedTreasure carried = InventoryTreasureService.GetCarried(Me).Single(c => c.TreasureId == cargo.Id);
+            Assert.Equal(coins - 10, Me.GetInventory().CountItems("$item_coins"));
+            Assert.Equal("mokra_dzika", carried.SourceTraderId);
+
+            RewardDefinition route = RewardRegistry.Rewards.First(r => r.TraderId == "garvinia" && r.TreasureId == cargo.Id);
+            string name = ObjectDB.instance.GetItemPrefab(route.ItemPrefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int before = Me.GetInventory().CountItems(name);
+            Assert.True(QuestDelivery.TryDeliverAny(Me, Trader("garvinia"), Me.transform.position));
+            EngineLoop.Run(2);
+            Assert.Empty(InventoryTreasureService.GetCarried(Me).Where(c => c.TreasureId == cargo.Id));
+            Assert.True(Me.GetInventory().CountItems(name) > before);
+            Assert.Equal(0, MultiplayerIssuedLedger.CountActive(MyId, "cargo", "mokra_dzika"));
+        }
+
+        [Fact]
+        public void AnotherPlayersScrollCannotEnterTheBackpack()
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(ContractRegistry.GetPrefabName(TraderActivityRegistry.Activities.First().Id));
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_customData["ImmersiveTrader.Owner"] = "12345";
+            Assert.False(Me.GetInventory().AddItem(item));
+        }
+
+        [Fact]
+        public void TheHandshakeGivesASignedPassportAndResetsReachThePlayer()
+        {
+            MultiplayerNetwork.SendHandshake();
+            Assert.Single(PassportStore.All(Me));
+            Assert.Contains(Game.Run("it reset contract all"), l => l.StartsWith("Cooldowns of sea Contracts reset for everybody"));
+            Assert.True(CooldownResets.For(MyId).Contract > 0);
+            MultiplayerNetwork.AskCooldownResets(Me);
+            Assert.True(Me.m_customData.Keys.Any(k => k.StartsWith("it.reset.") && k.EndsWith(".contract")));
+        }
+
+        [Fact]
+        public void AWorldIdWithNothingKeptIsRefused()
+        {
+            Assert.Contains(Game.Run("it check world nosuch"), l => l.Contains("nothing is kept under the id 'nosuch'"));
+            Assert.Equal(ZNet.World.m_uid.ToString(), MultiplayerPlayerState.WorldId());
+        }
+
+        [Fact]
+        public void OrdersOfAnotherWorldArePutAwayAndComeBackInTheirOwn()
+        {
+            Assert.Equal(OrderWorld.Fate.PutAway, OrderWorld.Carried("w-a", "w-b", false, true));
+            Assert.Equal(OrderWorld.Fate.Dead, OrderWorld.Carried("w-b", "w-b", false, true));
+            Assert.Equal(OrderWorld.Waiting.Return, OrderWorld.Stashed("w-a", "w-a", true, true));
+            Assert.Equal(OrderWorld.Waiting.Stay, OrderWorld.Stashed("w-a", "w-b", false, false));
+        }
+    }
+}
