@@ -83,7 +83,7 @@ namespace ImmersiveTrader
             if (token.Length == 0) { player.Message(MessageHud.MessageType.Center, (def?.Name ?? trader) + ": " + refusal); return; }
             ItemDrop.ItemData item = kind == "contract" ? ContractScroll(player, trader, subject, token, context) : Shipment(player, def, subject, token, context, price);
             if (item == null) return;
-            MultiplayerNetwork.SendSettle(Pack("confirm", player.GetPlayerID(), kind, trader, subject, token));
+            MultiplayerNetwork.SendSettle(Pack("confirm", player.GetPlayerID(), kind, trader, subject, token, "", ""));
             OrderBook.AskSoon();
         }
 

@@ -18,13 +18,41 @@ namespace ImmersiveTrader.Components
         private void Start()
         {
             if (MultiplayerNetwork.IsDedicatedServer || _visual != null) return;
-            _visual = SpawnVisual("sign_notext", transform) ?? SpawnVisual("sign", transform);
-            if (_visual == null) return;
-            foreach (Collider c in _visual.GetComponentsInChildren<Collider>(true))
-                if (c.GetComponent<NoticeBoardProxy>() == null) c.gameObject.AddComponent<NoticeBoardProxy>().Owner = this;
             TraderDefinition def = Definition;
+            string biome = def?.Biome ?? "Meadows";
+            _visual = new GameObject("ImmersiveTrader_BoardVisual");
+            _visual.transform.SetParent(transform, false);
+            _visual.transform.localPosition = Vector3.down * NoticeBoardConfig.Lower(biome);
+            // The board of the biome from ImmersiveTrader-boards.cfg: each part is the first prefab of its line the game knows.
+            foreach (NoticeBoardConfig.Part part in NoticeBoardConfig.For(biome))
+            {
+                GameObject piece = null;
+                foreach (string name in part.Prefab.Split('|'))
+                    if ((piece = SpawnVisual(name.Trim(), _visual.transform)) != null) break;
+                if (piece == null) continue;
+                piece.transform.localRotation = Quaternion.Euler(0f, part.RotationY, 0f);
+                Bounds bounds = LocalBounds(piece);
+                Vector3 scale = part.Scale;
+                for (int axis = 0; axis < 3; axis++)
+                    if (part.Size[axis] > 0f && bounds.size[axis] > 0f) scale[axis] = part.Size[axis] / bounds.size[axis];
+                piece.transform.localScale = Vector3.Scale(piece.transform.localScale, scale);
+                piece.transform.localPosition = new Vector3(part.Position.x, part.Position.y - bounds.min.y * scale.y, part.Position.z);
+                foreach (Collider c in piece.GetComponentsInChildren<Collider>(true))
+                    if (c.GetComponent<NoticeBoardProxy>() == null) c.gameObject.AddComponent<NoticeBoardProxy>().Owner = this;
+            }
             if (TraderId == "mokra_dzika") MokraSwampDecor.BuildBoard(transform);
             else if (def != null) BoardPlants.Build(transform, _visual.transform, def.Id, def.Biome);
+        }
+
+        // The renderers' box in the copy's own frame, before it is scaled.
+        private static Bounds LocalBounds(GameObject piece)
+        {
+            Renderer[] renderers = piece.GetComponentsInChildren<Renderer>(true);
+            if (renderers.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
+            Bounds b = renderers[0].bounds;
+            foreach (Renderer r in renderers) b.Encapsulate(r.bounds);
+            b.center -= piece.transform.position;
+            return b;
         }
 
         public string GetHoverName() => Tr.T("Notice Board");
