@@ -207,6 +207,14 @@ namespace ImmersiveTrader
                 int n = p.ReadInt();
                 for (int i = 0; i < n; i++) { string g = p.ReadString(); int day = p.ReadInt(); if (Local != null) TraderDungeonApi.Adopt(Local, g, day); }
             },
+            ["Stock"] = (s, p) =>
+            {
+                int n = p.ReadInt(); var offers = new List<TraderOfferDefinition>();
+                for (int i = 0; i < n; i++) offers.Add(new TraderOfferDefinition(p.ReadString(), p.ReadString(), p.ReadInt(), p.ReadInt(), p.ReadInt(), p.ReadString(), p.ReadInt()));
+                n = p.ReadInt(); var prices = new Dictionary<string, int>();
+                for (int i = 0; i < n; i++) prices[p.ReadString()] = p.ReadInt();
+                if (!IsServerAuthority) { CustomStock.SetSynced(offers); CustomPrices.SetSynced(prices); }
+            },
             ["StormHere"] = (s, p) => Storms.StormServer.Instance?.Here(s, p.ReadInt(), p.ReadInt(), p.ReadInt(), p.ReadInt()),
             ["Order"] = (s, p) => QuestIssuing.ServerOrder(s, p),
             ["Ordered"] = (s, p) => QuestIssuing.ClientOrdered(p),
@@ -243,6 +251,7 @@ namespace ImmersiveTrader
             Plugin.Log.LogInfo($"Multiplayer handshake with player {who}: {claim.Seen} passport(s), {claim.Changed.Count} reputation change(s).");
             Send(sender, "HandshakeReply", reply);
             Send(sender, "Locations", LocationsPackage());
+            Send(sender, "Stock", StockPackage());
             var mieteg = new ZPackage(); LegendaryMietegSchedule.Write(mieteg, LegendaryMietegSchedule.ServerState()); Send(sender, "Mieteg", mieteg);
         }
 
@@ -327,6 +336,17 @@ namespace ImmersiveTrader
             Dictionary<string, Vector3> camps = TraderLocationDirectory.FromWorld();
             var package = Pack(camps.Count);
             foreach (var c in camps) { package.Write(c.Key); package.Write(c.Value); }
+            return package;
+        }
+
+        // The server's own shop lines and prices, which a client shows instead of its files.
+        private static ZPackage StockPackage()
+        {
+            var package = Pack(CustomStock.Active.Count);
+            foreach (TraderOfferDefinition o in CustomStock.Active)
+            { package.Write(o.TraderId); package.Write(o.ItemPrefab); package.Write(o.Price); package.Write(o.Stack); package.Write(o.BiomeTier); package.Write(o.Label ?? ""); package.Write(o.RequiredReputationLevel); }
+            package.Write(CustomPrices.Active.Count);
+            foreach (var price in CustomPrices.Active) { package.Write(price.Key); package.Write(price.Value); }
             return package;
         }
 
