@@ -232,6 +232,8 @@ namespace ImmersiveTrader
     /// <summary>Hands in finished hunting tasks at their trader.</summary>
     internal static class TraderActivityService
     {
+        private const int CoinsPerKill = 10;
+
         internal static void HandInFinished(Player player, string traderId) => TryTurnInPhysical(player, traderId);
 
         /// <summary>Sends every finished scroll of this trader the player owns; true when there was one.</summary>
@@ -252,11 +254,19 @@ namespace ImmersiveTrader
         internal static bool Paid(Player player, ItemDrop.ItemData scroll, string trader, string contractId, string skillName)
         {
             TraderActivityDefinition task = TraderActivityRegistry.Activities.FirstOrDefault(a => a.Id == contractId && a.TraderId == trader);
+            // The pay in valuables: CoinsPerKill a kill, times the trader's tier counted from one.
+            int value = ContractMetadata.GetRequiredAmount(scroll, task?.RequiredAmount ?? 1) * CoinsPerKill * (1 + (TraderRegistry.Traders.FirstOrDefault(t => t.Id == trader)?.BiomeTier ?? 0));
+            if (!ValuableReward.Fits(player, value))
+            {
+                player.Message(MessageHud.MessageType.Center, Tr.T("Make room in your backpack for your pay."));
+                return false;
+            }
             player.GetInventory().RemoveItem(scroll);
+            string pay = ValuableReward.Grant(player, value);
             Skills.SkillType skill = Enum.TryParse(skillName, out Skills.SkillType s) ? s : task?.RewardSkill ?? Skills.SkillType.None;
             float levels = task?.RewardSkillLevels ?? 1f;
             if (skill != Skills.SkillType.None) player.GetSkills().CheatRaiseSkill(skill.ToString().ToLowerInvariant(), levels, false);
-            string text = Tr.F("+{0:0} levels ({1})", levels, skill);
+            string text = pay + ", " + Tr.F("+{0:0} levels ({1})", levels, skill);
             if (PovXp.Active) { float xp = PovXp.Pay(PovXp.ContractPercent(trader), false, contractId); if (xp > 0f) text += ", " + Tr.F("+{0:0} XP", xp); }
             TraderReactions.ContractCompleted(player, trader, text, contractId);
             return true;
