@@ -44,7 +44,7 @@ namespace ImmersiveTrader.Tests
             Assert.NotNull(scroll);
             Assert.NotEmpty(ContractMetadata.GetAuthorityToken(scroll));
             Assert.Equal(1, MultiplayerIssuedLedger.CountActive(MyId, "contract", "midka"));
-            Assert.Contains("Owner:", scroll.GetTooltip());
+            Assert.Contains("Owner:", ItemDrop.ItemData.GetTooltip(scroll, 1, false, 0f, -1, false));
 
             int required = ContractMetadata.GetRequiredAmount(scroll, 0);
             for (int i = 0; i < required; i++) Kill(task.TargetPrefab);
