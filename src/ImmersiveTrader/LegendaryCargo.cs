@@ -241,7 +241,7 @@ namespace ImmersiveTrader
             // XP uses the source reputation and the same route length as the payout.
             float gained = PovXp.Active
                 ? PovXp.Pay(PovXp.CargoPercent(SourceReputation, Route(origin, schedule.Position)),
-                    grantSkillXp: true, serialNumber: carried.TreasureId)
+                    travelling: true, source: carried.TreasureId)
                 : 0f;
             ShowPaid(player, plan, rep, gained);
         }

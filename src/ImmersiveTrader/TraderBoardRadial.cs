@@ -134,7 +134,7 @@ namespace ImmersiveTrader
         }
 
         internal static RadialMenuElement Element(string name, string subTitle, string description, Sprite icon,
-            Func<bool> interact, bool closeAfter)
+            Func<bool> interact, bool closesRadial = false)
         {
             // EnsureRadialData has already checked that EmoteElement is present. Each entry is a
             // fresh copy of it.
@@ -143,7 +143,7 @@ namespace ImmersiveTrader
             SetSubTitle?.Invoke(element, new object[] { subTitle });
             SetDescription?.Invoke(element, new object[] { description });
             element.Interact = interact;
-            element.CloseOnInteract = () => closeAfter;
+            element.CloseOnInteract = () => closesRadial;
             var image = IconField?.GetValue(element) as Image;
             if (image != null)
             {
