@@ -1,11 +1,12 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using ImmersiveTrader.Components;
 using ImmersiveTrader.Models;
+using ImmersiveTrader.Patches;
 using UnityEngine;
 using Xunit;
-using static ImmersiveTrader.Tests.GameFixture;
 
 namespace ImmersiveTrader.Tests
 {
@@ -16,6 +17,9 @@ namespace ImmersiveTrader.Tests
         private static Player Me => Player.m_localPlayer;
         private static long MyId => Me.GetPlayerID();
         private static TraderDefinition Trader(string id) => TraderRegistry.Traders.First(t => t.Id == id);
+
+        private static GameFixture Game => GameFixture.Game;
+        private static string LastMessage => MessageHud.instance.m_messages.Last();
 
         public TraderTests() { _ = Game; }
 
@@ -40,7 +44,7 @@ namespace ImmersiveTrader.Tests
             TraderNpc npc = Npc("grimvald");
             Assert.Contains("Locked: defeat Eikthyr.", npc.GetHoverText());
             Assert.True(npc.Interact(Me, false, false));
-            Assert.Equal("Grimvald: Come back when you defeat Eikthyr.", MessageHud.instance.m_lastMessage);
+            Assert.Equal("Grimvald: Come back when you defeat Eikthyr.", LastMessage);
             Assert.False(npc.Interact(Me, true, false));
             Boss("defeated_eikthyr", true);
             Assert.Contains("Trade", npc.GetHoverText());
@@ -53,15 +57,14 @@ namespace ImmersiveTrader.Tests
         {
             TraderNpc npc = Npc("midka");
             TraderReputation.Add(MyId, "midka", 4);
-            Me.GetInventory().AddItem("Coins", 100);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
             int coins = Me.GetInventory().CountItems("$item_coins"), honey = Me.GetInventory().CountItems("$item_honey");
             Assert.True(npc.Interact(Me, false, false));
-            Assert.True(StoreGui.IsVisible() || Me.GetInventory() != null);
-            Assert.True(NativeTraderWindow.Open(Me, npc.gameObject, Trader("midka")));
+            if (!StoreGui.IsVisible()) Assert.True(NativeTraderWindow.Open(Me, npc.gameObject, Trader("midka")));
             Assert.True(StoreGui.IsVisible());
             Assert.Same(npc.gameObject, NativeTraderWindow.ActiveNpc);
-            StoreGui.instance.SelectItem(StoreGui.instance.m_trader.m_items.FindIndex(i => i.m_prefab.name == "Honey"), false);
-            StoreGui.instance.BuySelectedItem();
+            StoreGui.instance.SelectItem(StoreGui.instance.ShownTrader.m_items.FindIndex(i => i.m_prefab.name == "Honey"), false);
+            StoreGui.instance.OnBuyItem();
             Assert.Equal(coins - 20, Me.GetInventory().CountItems("$item_coins"));
             Assert.Equal(honey + 1, Me.GetInventory().CountItems("$item_honey"));
             StoreGui.instance.Hide();
@@ -200,7 +203,7 @@ namespace ImmersiveTrader.Tests
             Assert.True(npc.Interact(Me, false, false));
             Plugin.BlockProfession.Value = true;
             Assert.False(npc.Interact(Me, false, false));
-            Assert.Contains("You have already learned a trade", MessageHud.instance.m_lastMessage);
+            Assert.Contains("You have already learned a trade", LastMessage);
             Assert.Contains("turns you away", npc.GetHoverText());
             ValheimProfessions.ProfessionManager.Active = null;
             Assert.True(npc.Interact(Me, false, false));
