@@ -159,12 +159,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void CompendiumPagesCarryTheSettings()
+        public void CompendiumReplacesTheTextsScreenWithThreeTabs()
         {
-            var pages = Compendium.Entries().ToDictionary(p => p.Key, p => p.Value);
-            Assert.Contains("IT: Traders", pages.Keys);
-            Assert.Contains("A task lasts " + ActivitySettings.HuntingTaskLifetime.Value + " days", pages["IT: Tasks and cargo"]);
-            Assert.Contains("IT: Mods", pages.Keys);
+            AccessTools.Method(typeof(InventoryGui), "OnOpenTexts").Invoke(InventoryGui.instance, null);
+            var window = Traverse.Create(typeof(CompendiumWindow));
+            Assert.True(window.Field("root").GetValue<GameObject>().activeSelf);
+            var pages = window.Field("Pages").GetValue<System.Collections.IList[]>();
+            Assert.Equal(3, pages.Length);
+            Assert.Equal(2, pages[1].Count);
+            Assert.NotEmpty(pages[2]);
+            var manual = Compendium.Manual().ToDictionary(p => p.Key, p => p.Value);
+            Assert.Contains("A task lasts " + ActivitySettings.HuntingTaskLifetime.Value + " days", manual["Tasks and cargo"]);
+            Assert.Contains("IT: Mods", Compendium.Entries().Select(p => p.Key));
         }
 
         [Fact]
