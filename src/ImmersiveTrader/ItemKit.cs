@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace ImmersiveTrader
 {
-    /// <summary>What one of the mod's items is for: an ordinary item, loot (never a quest item), or a quest item.</summary>
-    internal enum ItemRole { Default, Loot, Quest }
-
     // The mod's own items all carry the "IT_" prefix; this kit records the role
     // each of them was given.
     internal static class ItemKit
