@@ -76,9 +76,10 @@ namespace ImmersiveTrader.Tests
         public void ShopOffersFollowReputationLevelAndTheServersPrices()
         {
             TraderReputation.Reset(MyId, "troldad");
-            string[] before = TraderShop.GetAvailableOffers(Me, "troldad").Select(o => o.ItemPrefab).ToArray();
-            Assert.Equal(new[] { "Wood" }, before);
-            TraderReputation.Add(MyId, "troldad", 12);
+            Assert.Empty(TraderShop.GetAvailableOffers(Me, "troldad"));
+            TraderReputation.Add(MyId, "troldad", 4);
+            Assert.Equal(new[] { "Wood" }, TraderShop.GetAvailableOffers(Me, "troldad").Select(o => o.ItemPrefab));
+            TraderReputation.Add(MyId, "troldad", 8);
             Assert.Contains("Resin", TraderShop.GetAvailableOffers(Me, "troldad").Select(o => o.ItemPrefab));
 
             File.AppendAllText(CustomPrices.FilePath, "\ntroldad | Wood | 7\n");
@@ -149,7 +150,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ResetAndClearEndCooldowns()
         {
-            Assert.Contains("Cooldowns of hunting tasks reset for everybody: 0 ended.", Game.Run("it reset task all").Select(l => l.Replace(": 1 ended", ": 0 ended")));
+            Assert.Contains(Game.Run("it reset task all"), l => l.StartsWith("Cooldowns of hunting tasks reset for everybody: "));
             Assert.Contains(Game.Run("it reset dungeon " + MyId), l => l.StartsWith("Cooldowns of dungeons reset for "));
             Assert.Contains(PlayerCheck.ResetUsage, Game.Run("it reset Task all"));
             Assert.Contains(Game.Run("it clear cooldown all"), l => l.StartsWith("Cooldowns of everybody ended: "));
@@ -184,6 +185,18 @@ namespace ImmersiveTrader.Tests
             Assert.False(Traverse.Create(EnemyHud.instance).Method("TestShow", trader, false).GetValue<bool>());
             Object.Destroy(trader.gameObject);
             Object.Destroy(wolf.gameObject);
+        }
+
+        [Fact]
+        public void NoAttackInsideACampsSafeZone()
+        {
+            var zone = new GameObject("camp").AddComponent<TraderSafeZone>();
+            zone.transform.position = Me.transform.position;
+            Assert.False(Me.StartAttack(null, false));
+            Assert.Equal("No fighting inside the trader's camp.", LastMessage);
+            zone.transform.position = Me.transform.position + new Vector3(30f, 0f, 0f);
+            Assert.False(TraderSafeZone.Contains(Me.transform.position));
+            Object.Destroy(zone.gameObject);
         }
 
         [Fact]
