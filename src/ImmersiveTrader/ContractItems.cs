@@ -28,7 +28,7 @@ namespace ImmersiveTrader
     /// </summary>
     internal static class TraderActivityRegistry
     {
-        private static readonly Skills.SkillType[] Skills =
+        private static readonly Skills.SkillType[] RewardSkills =
         {
             global::Skills.SkillType.Swords, global::Skills.SkillType.Axes, global::Skills.SkillType.Bows, global::Skills.SkillType.Spears,
             global::Skills.SkillType.Clubs, global::Skills.SkillType.Knives, global::Skills.SkillType.Polearms
@@ -59,7 +59,7 @@ namespace ImmersiveTrader
                         {
                             Id = trader.Id + "_hunt_" + i, TraderId = trader.Id, Title = Tr.F("Hunt: {0}", name), TargetPrefab = target,
                             RequiredAmount = ContractTargets.IsComposite(target) ? ContractTargets.Parts(target).Sum(p => p.Count) : kills,
-                            RewardSkill = Skills[i % Skills.Length], RewardSkillLevels = trader.IsLegendary ? 3f : 1f
+                            RewardSkill = RewardSkills[i % RewardSkills.Length], RewardSkillLevels = trader.IsLegendary ? 3f : 1f
                         });
                         i++;
                     }
