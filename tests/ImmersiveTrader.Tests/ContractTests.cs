@@ -122,6 +122,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void MietegTakesNoShipmentWhereHeIsNot()
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 10);
+            TreasureDefinition cargo = TreasureRegistry.GetForTrader("hrothgar").First();
+            QuestIssuing.TryBuyTreasure(Me, Trader("hrothgar"), Vector3.zero, cargo.Id, 10);
+            EngineLoop.Run(2);
+            Assert.True(LegendaryCargo.TryDeliver(Me, Me.transform.position));
+            Assert.Single(InventoryTreasureService.GetCarried(Me).Where(c => c.TreasureId == cargo.Id));
+            Assert.Equal(1, MultiplayerIssuedLedger.CountActive(MyId, "cargo", "hrothgar"));
+        }
+
+        [Fact]
         public void AnotherPlayersScrollCannotEnterTheBackpack()
         {
             GameObject prefab = ObjectDB.instance.GetItemPrefab(ContractRegistry.GetPrefabName(TraderActivityRegistry.Activities.First().Id));
