@@ -218,19 +218,16 @@ namespace ImmersiveTrader
     /// <summary>The shipments: one per cargo route of the reward table, owned by the trader its id begins with.</summary>
     internal static class TreasureRegistry
     {
-        private static List<TreasureDefinition> _all;
+        // A field, as the sea part reads it by reflection.
+        internal static readonly IReadOnlyList<TreasureDefinition> Treasures = Build();
 
-        internal static IEnumerable<TreasureDefinition> Treasures
+        private static List<TreasureDefinition> Build()
         {
-            get
-            {
-                if (_all != null && _all.Count > 0) return _all;
-                if (RewardRegistry.Rewards.Count == 0) RewardRegistry.Initialize();
-                CultureInfo text = CultureInfo.InvariantCulture;
-                return _all = RewardRegistry.Rewards.Select(r => r.TreasureId).Distinct()
-                    .Select(id => new TreasureDefinition(id, text.TextInfo.ToTitleCase(string.Join(" ", id.Split('_').Skip(OwnerWords(id)))), "CargoCrate", 1f))
-                    .ToList();
-            }
+            if (RewardRegistry.Rewards.Count == 0) RewardRegistry.Initialize();
+            CultureInfo text = CultureInfo.InvariantCulture;
+            return RewardRegistry.Rewards.Select(r => r.TreasureId).Distinct()
+                .Select(id => new TreasureDefinition(id, text.TextInfo.ToTitleCase(string.Join(" ", id.Split('_').Skip(OwnerWords(id)))), "CargoCrate", 1f))
+                .ToList();
         }
 
         internal static IEnumerable<TreasureDefinition> GetForTrader(string traderId) => Treasures.Where(t => GetOwnerTraderId(t.Id) == traderId);
