@@ -28,7 +28,7 @@ namespace ImmersiveTrader
     /// </summary>
     internal static class TraderActivityRegistry
     {
-        private static readonly Skills.SkillType[] Skills =
+        private static readonly Skills.SkillType[] RewardSkills =
         {
             global::Skills.SkillType.Swords, global::Skills.SkillType.Axes, global::Skills.SkillType.Bows, global::Skills.SkillType.Spears,
             global::Skills.SkillType.Clubs, global::Skills.SkillType.Knives, global::Skills.SkillType.Polearms
@@ -59,7 +59,7 @@ namespace ImmersiveTrader
                         {
                             Id = trader.Id + "_hunt_" + i, TraderId = trader.Id, Title = Tr.F("Hunt: {0}", name), TargetPrefab = target,
                             RequiredAmount = ContractTargets.IsComposite(target) ? ContractTargets.Parts(target).Sum(p => p.Count) : kills,
-                            RewardSkill = Skills[i % Skills.Length], RewardSkillLevels = trader.IsLegendary ? 3f : 1f
+                            RewardSkill = RewardSkills[i % RewardSkills.Length], RewardSkillLevels = trader.IsLegendary ? 3f : 1f
                         });
                         i++;
                     }
@@ -218,19 +218,16 @@ namespace ImmersiveTrader
     /// <summary>The shipments: one per cargo route of the reward table, owned by the trader its id begins with.</summary>
     internal static class TreasureRegistry
     {
-        private static List<TreasureDefinition> _all;
+        // A field, as the sea part reads it by reflection.
+        internal static readonly IReadOnlyList<TreasureDefinition> Treasures = Build();
 
-        internal static IEnumerable<TreasureDefinition> Treasures
+        private static List<TreasureDefinition> Build()
         {
-            get
-            {
-                if (_all != null && _all.Count > 0) return _all;
-                if (RewardRegistry.Rewards.Count == 0) RewardRegistry.Initialize();
-                CultureInfo text = CultureInfo.InvariantCulture;
-                return _all = RewardRegistry.Rewards.Select(r => r.TreasureId).Distinct()
-                    .Select(id => new TreasureDefinition(id, text.TextInfo.ToTitleCase(string.Join(" ", id.Split('_').Skip(OwnerWords(id)))), "CargoCrate", 1f))
-                    .ToList();
-            }
+            if (RewardRegistry.Rewards.Count == 0) RewardRegistry.Initialize();
+            CultureInfo text = CultureInfo.InvariantCulture;
+            return RewardRegistry.Rewards.Select(r => r.TreasureId).Distinct()
+                .Select(id => new TreasureDefinition(id, text.TextInfo.ToTitleCase(string.Join(" ", id.Split('_').Skip(OwnerWords(id)))), "CargoCrate", 1f))
+                .ToList();
         }
 
         internal static IEnumerable<TreasureDefinition> GetForTrader(string traderId) => Treasures.Where(t => GetOwnerTraderId(t.Id) == traderId);
