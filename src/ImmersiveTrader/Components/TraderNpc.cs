@@ -12,6 +12,12 @@ namespace ImmersiveTrader.Components
     {
         public string TraderId;
 
+        // The trader speaks his reactions over his head.
+        private void Awake()
+        {
+            if (GetComponent<TraderBanter>() == null) gameObject.AddComponent<TraderBanter>();
+        }
+
         internal TraderDefinition Definition => TraderRegistry.Traders.FirstOrDefault(t => t.Id == TraderId);
 
         public string GetHoverName() => Tr.T(Definition?.Name ?? TraderId ?? "");
