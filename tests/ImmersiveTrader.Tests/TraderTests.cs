@@ -73,6 +73,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ALyingTraderAnswersACargoWithHisOwnRemark()
+        {
+            TraderNpc npc = Npc("hrothgar");
+            TraderReactions.CargoDelivered(Me, Trader("hrothgar"), "hrothgar_silver", 2500f, "paid");
+            Assert.Equal("ImmersiveTrader_hrothgar: Oh... this. Yes. I was expecting it. I think.", Chat.instance.m_chatBuffer.Last());
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
         public void ShopOffersFollowReputationLevelAndTheServersPrices()
         {
             TraderReputation.Reset(MyId, "troldad");
