@@ -187,13 +187,18 @@ namespace ImmersiveTrader.Tests
         public void TraderNpcsAreNeverEnemiesAndShowNoEnemyHud()
         {
             var trader = new GameObject("ImmersiveTrader_midka").AddComponent<Character>();
-            var wolf = Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf")).GetComponent<Character>();
-            Assert.False(BaseAI.IsEnemy(trader, wolf));
-            Assert.False(BaseAI.IsEnemy(wolf, trader));
+            var wolf = new GameObject("Wolf").AddComponent<Character>();
+            var viking = new GameObject("Viking").AddComponent<Character>();
+            trader.m_faction = wolf.m_faction = Character.Faction.MountainMonsters;
+            viking.m_faction = Character.Faction.Players;
+            Assert.True(BaseAI.IsEnemy(wolf, viking));
+            Assert.False(BaseAI.IsEnemy(trader, viking));
+            Assert.False(BaseAI.IsEnemy(viking, trader));
             trader.gameObject.AddComponent<TraderNpc>().TraderId = "midka";
             Assert.False(Traverse.Create(EnemyHud.instance).Method("TestShow", trader, false).GetValue<bool>());
             Object.Destroy(trader.gameObject);
             Object.Destroy(wolf.gameObject);
+            Object.Destroy(viking.gameObject);
         }
 
         [Fact]
