@@ -29,6 +29,17 @@ namespace ImmersiveTrader
                     Say(c, PlayerCheck.Rep(action, At(a, 2), points, Rest(a, action == "add" ? 5 : action == "reset" ? 4 : 3), self));
                 },
                 ["stock"] = (a, c) => Say(c, CustomStock.Report().Concat(CustomPrices.Report())),
+                // camps: it camp edit|save|cancel|remove|add [prefab]|undo, it blueprint build <name>, it camps force|status|build
+                ["camp"] = (a, c) => { if (!CampEditor.Command(a.Skip(1).ToArray(), c)) Say(c, CampUsage); },
+                ["blueprint"] = (a, c) => Say(c, new[] { At(a, 2) == "build" && At(a, 3) != null && Player.m_localPlayer != null
+                    ? BlueprintLibrary.Preview(Rest(a, 3), Player.m_localPlayer, 5f) : "it blueprint build <name> - preview a blueprint in front of you" }),
+                ["camps"] = (a, c) => Say(c, (At(a, 2) ?? "").ToLowerInvariant() switch
+                {
+                    "force" => new[] { ExistingWorldCampGeneration.Start(m => Say(c, new[] { m })) },
+                    "status" => ExistingWorldCampGeneration.Status().Split('\n'),
+                    "build" => new[] { Patches.CampBuilding.Set(At(a, 3) ?? "") },
+                    _ => new[] { "it camps force|status|build [on|off]" },
+                }),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -36,7 +47,10 @@ namespace ImmersiveTrader
             () => StateBackup.Handle("", null, false),
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
+            () => CampUsage.Concat(new[] { "it blueprint build <name>", "it camps force|status|build [on|off]" }),
         };
+
+        private static readonly string[] CampUsage = { "it camp edit|save|cancel|remove|add [prefab]|undo - edit the nearest trader camp" };
 
         internal static void Register()
         {

@@ -54,6 +54,8 @@ namespace ImmersiveTrader
             RewardRegistry.Initialize();
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ContractRegistry.Register;
             Jotunn.Managers.ItemManager.OnItemsRegistered += RewardRegistry.Validate;
+            // camps: the camp and Mieteg site locations and the trader NPCs
+            CampLocations.Register();
             Patch();
             ObriNia.Compat.Report(Logger, "ImmersiveTrader");
             ObriNia.HubConsole.PrintStart();
@@ -105,6 +107,9 @@ namespace ImmersiveTrader
             CustomStock.Tick();
             // contracts: the legendary trader's schedule (server picks his site, clients follow it)
             LegendaryMietegSchedule.Tick();
+            // camps: the server places camps missing from an existing world and watches the placed ones
+            if (ZoneSystem.instance != null) ExistingWorldCampGeneration.AutoForce(ZoneSystem.instance);
+            CampWatchdog.Tick();
         }
     }
 }

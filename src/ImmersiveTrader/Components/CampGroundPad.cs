@@ -316,7 +316,7 @@ internal static class CampGroundPad
     // A terrain modifier that levels a disc to a height, smoothed out round it by how far the ground is from that height,
     // and painted with dirt when a dirt radius is given. Replaces the pad laid before.
     internal static GameObject Level(Transform parent, GameObject old, Vector3 centre, float height, float radius,
-        float dirtRadius, bool exact = false)
+        float dirtRadius = 0f, bool exact = false)
     {
         // The old pad is always destroyed first, so a camp never holds two pads from one call.
         if (old != null) Object.Destroy(old);

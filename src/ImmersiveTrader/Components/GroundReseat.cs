@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using ImmersiveTrader.Config;
 using Jotunn.Managers;
 using UnityEngine;
 

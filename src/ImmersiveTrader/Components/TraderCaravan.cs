@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using ImmersiveTrader.Models;
-using ImmersiveTrader.Services;
 using UnityEngine;
 
 namespace ImmersiveTrader.Components
