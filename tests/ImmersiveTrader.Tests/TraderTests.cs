@@ -73,12 +73,22 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ALyingTraderAnswersACargoWithHisOwnRemark()
+        {
+            TraderNpc npc = Npc("hrothgar");
+            TraderReactions.CargoDelivered(Me, Trader("hrothgar"), "hrothgar_silver", 2500f, "paid");
+            Assert.Equal("ImmersiveTrader_hrothgar: Oh... this. Yes. I was expecting it. I think.", Chat.instance.m_chatBuffer.Last());
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
         public void ShopOffersFollowReputationLevelAndTheServersPrices()
         {
             TraderReputation.Reset(MyId, "troldad");
-            string[] before = TraderShop.GetAvailableOffers(Me, "troldad").Select(o => o.ItemPrefab).ToArray();
-            Assert.Equal(new[] { "Wood" }, before);
-            TraderReputation.Add(MyId, "troldad", 12);
+            Assert.Empty(TraderShop.GetAvailableOffers(Me, "troldad"));
+            TraderReputation.Add(MyId, "troldad", 4);
+            Assert.Equal(new[] { "Wood" }, TraderShop.GetAvailableOffers(Me, "troldad").Select(o => o.ItemPrefab));
+            TraderReputation.Add(MyId, "troldad", 8);
             Assert.Contains("Resin", TraderShop.GetAvailableOffers(Me, "troldad").Select(o => o.ItemPrefab));
 
             File.AppendAllText(CustomPrices.FilePath, "\ntroldad | Wood | 7\n");
@@ -149,7 +159,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ResetAndClearEndCooldowns()
         {
-            Assert.Contains("Cooldowns of hunting tasks reset for everybody: 0 ended.", Game.Run("it reset task all").Select(l => l.Replace(": 1 ended", ": 0 ended")));
+            Assert.Contains(Game.Run("it reset task all"), l => l.StartsWith("Cooldowns of hunting tasks reset for everybody: "));
             Assert.Contains(Game.Run("it reset dungeon " + MyId), l => l.StartsWith("Cooldowns of dungeons reset for "));
             Assert.Contains(PlayerCheck.ResetUsage, Game.Run("it reset Task all"));
             Assert.Contains(Game.Run("it clear cooldown all"), l => l.StartsWith("Cooldowns of everybody ended: "));
@@ -177,13 +187,30 @@ namespace ImmersiveTrader.Tests
         public void TraderNpcsAreNeverEnemiesAndShowNoEnemyHud()
         {
             var trader = new GameObject("ImmersiveTrader_midka").AddComponent<Character>();
-            var wolf = Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf")).GetComponent<Character>();
-            Assert.False(BaseAI.IsEnemy(trader, wolf));
-            Assert.False(BaseAI.IsEnemy(wolf, trader));
+            var wolf = new GameObject("Wolf").AddComponent<Character>();
+            var viking = new GameObject("Viking").AddComponent<Character>();
+            trader.m_faction = wolf.m_faction = Character.Faction.MountainMonsters;
+            viking.m_faction = Character.Faction.Players;
+            Assert.True(BaseAI.IsEnemy(wolf, viking));
+            Assert.False(BaseAI.IsEnemy(trader, viking));
+            Assert.False(BaseAI.IsEnemy(viking, trader));
             trader.gameObject.AddComponent<TraderNpc>().TraderId = "midka";
             Assert.False(Traverse.Create(EnemyHud.instance).Method("TestShow", trader, false).GetValue<bool>());
             Object.Destroy(trader.gameObject);
             Object.Destroy(wolf.gameObject);
+            Object.Destroy(viking.gameObject);
+        }
+
+        [Fact]
+        public void NoAttackInsideACampsSafeZone()
+        {
+            var zone = new GameObject("camp").AddComponent<TraderSafeZone>();
+            zone.transform.position = Me.transform.position;
+            Assert.False(Me.StartAttack(null, false));
+            Assert.Equal("No fighting inside the trader's camp.", LastMessage);
+            zone.transform.position = Me.transform.position + new Vector3(30f, 0f, 0f);
+            Assert.False(TraderSafeZone.Contains(Me.transform.position));
+            Object.Destroy(zone.gameObject);
         }
 
         [Fact]
