@@ -21,7 +21,7 @@ namespace ImmersiveTrader
     {
         internal const string LocationPrefix = TraderCampSpacingPatch.CampPrefix;
         internal const string NpcPrefix = "ImmersiveTrader_NPC_";
-        internal const int SiteCount = WorldCheck.LegendarySites;
+        internal const int SiteCount = 16; // as many as the world check counts (WorldCheck.LegendarySites)
         private const float StarterSpacing = 1000f;
         private static readonly Heightmap.Biome[] Lands =
         {
@@ -68,8 +68,11 @@ namespace ImmersiveTrader
                 var visual = template != null ? UnityEngine.Object.Instantiate(template.gameObject, npc.transform, false) : Child(npc, "Visual");
                 visual.name = "Visual";
                 npc.AddComponent<ZSyncAnimation>();
-                npc.AddComponent<TraderNpc>().TraderId = trader.Id;
-                npc.AddComponent<TraderInteractionProxy>().Owner = npc.GetComponent<TraderNpc>();
+                var shell = npc.AddComponent<TraderNpc>();
+                shell.TraderId = trader.Id;
+                // The visual's own colliders hand hovering and use on to the trader.
+                foreach (var collider in visual.GetComponentsInChildren<Collider>(true))
+                    collider.gameObject.AddComponent<TraderInteractionProxy>().Owner = shell;
                 npc.AddComponent<TraderFireflies>();
                 if (trader.IsLegendary) { npc.AddComponent<MietegGlow>(); npc.AddComponent<NpcStayOnLand>(); Add(npc, name); continue; }
                 npc.AddComponent<TraderSeated>();
@@ -124,7 +127,6 @@ namespace ImmersiveTrader
             var board = Child(root, "ImmersiveTrader_NoticeBoard").AddComponent<TraderNoticeBoard>();
             board.TraderId = trader.Id;
             board.transform.localPosition = new Vector3(0f, 0f, 4f);
-            Child(root, "ImmersiveTrader_NoticeBoardProxy").AddComponent<NoticeBoardProxy>().Owner = board;
             var caravan = Child(root, "ImmersiveTrader_Caravan").AddComponent<TraderCaravan>();
             caravan.TraderId = trader.Id;
             var wagon = Child(root, "ImmersiveTrader_Wagon").AddComponent<TraderWagon>();
@@ -135,11 +137,13 @@ namespace ImmersiveTrader
             camp.TraderId = trader.Id; camp.Anchor = anchor; camp.Board = board; camp.Caravan = caravan; camp.Wagon = wagon; camp.Dummy = dummy;
 
             var protection = Child(root, "ImmersiveTrader_HaldorProtection");
-            protection.AddComponent<SphereCollider>().isTrigger = true;
-            var area = protection.AddComponent<EffectArea>();
-            area.m_type = EffectArea.Type.NoMonsters | EffectArea.Type.PlayerBase;
-            area.m_radius = 1f;
+            var sphere = protection.AddComponent<SphereCollider>();
+            sphere.isTrigger = true; sphere.radius = 1f;
+            protection.AddComponent<EffectArea>().m_type = EffectArea.Type.NoMonsters;
             protection.transform.localScale = Vector3.one * radius;
+            // The dome is a copy of the force field over Haldor's camp, when the game has it.
+            var field = ZoneSystem.instance?.m_locations.FirstOrDefault(l => l.m_prefabName == "Vendor_BlackForest")?.m_prefab.Asset?.transform.Find("ForceField");
+            if (field != null) UnityEngine.Object.Instantiate(field.gameObject, root.transform, false).name = CampDome.BubbleName;
             Child(root, "ImmersiveTrader_SafeZone").AddComponent<TraderSafeZone>().Radius = radius;
             var clearing = Child(root, "ImmersiveTrader_VegetationClearing_" + trader.Id).AddComponent<CampVegetationClearing>();
             clearing.TraderId = trader.Id; clearing.Radius = radius;

@@ -38,7 +38,8 @@ namespace ImmersiveTrader
                     "force" => new[] { ExistingWorldCampGeneration.Start(m => Say(c, new[] { m })) },
                     "status" => ExistingWorldCampGeneration.Status().Split('\n'),
                     "build" => new[] { Patches.CampBuilding.Set(At(a, 3) ?? "") },
-                    _ => new[] { "it camps force|status|build [on|off]" },
+                    "refresh" => new[] { Components.TraderCampBlueprint.RebuildAll() + " loaded camps rebuilt from ImmersiveTrader-camps.cfg." },
+                    _ => new[] { "it camps force|status|refresh|build [on|off]" },
                 }),
             };
 
@@ -47,7 +48,7 @@ namespace ImmersiveTrader
             () => StateBackup.Handle("", null, false),
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
-            () => CampUsage.Concat(new[] { "it blueprint build <name>", "it camps force|status|build [on|off]" }),
+            () => CampUsage.Concat(new[] { "it blueprint build <name>", "it camps force|status|refresh|build [on|off]" }),
         };
 
         private static readonly string[] CampUsage = { "it camp edit|save|cancel|remove|add [prefab]|undo - edit the nearest trader camp" };
