@@ -19,9 +19,11 @@ namespace ImmersiveTrader.Components
         // Comfort of a trader house for a sheltered player, and how near its trader that counts.
         internal const int IndoorComfort = 2;
         internal const float IndoorReach = 12f;
+        private const float AdoptReach = 40f;
 
         private static readonly List<TraderLocationAnchor> Active = new List<TraderLocationAnchor>();
         private GameObject _npc;
+        private bool _ownsNpc;
         private float _nextCheck;
 
         private void OnEnable() { if (!Active.Contains(this)) Active.Add(this); }
@@ -29,9 +31,9 @@ namespace ImmersiveTrader.Components
 
         private void OnDestroy()
         {
-            if (_npc == null) return;
+            if (_npc == null || !_ownsNpc) return;
             var view = _npc.GetComponent<ZNetView>();
-            if (view != null && view.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(_npc);
+            if (view != null && view.IsValid() && ZNetScene.instance != null) { if (!view.IsOwner()) view.ClaimOwnership(); ZNetScene.instance.Destroy(_npc); }
             else Destroy(_npc);
         }
 
@@ -40,6 +42,10 @@ namespace ImmersiveTrader.Components
             if (Time.time < _nextCheck) return;
             _nextCheck = Time.time + 2f;
             if (_npc != null || ZNetScene.instance == null || MultiplayerNetwork.IsDedicatedServer) return;
+            // A trader already standing at the camp (another player's copy) is adopted.
+            foreach (var standing in FindObjectsByType<TraderNpc>(FindObjectsSortMode.None))
+                if (standing != null && standing.TraderId == TraderId && Utils.DistanceXZ(standing.transform.position, transform.position) <= AdoptReach)
+                { _npc = standing.gameObject; _ownsNpc = false; return; }
             var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab(CampLocations.NpcPrefix + TraderId);
             if (prefab == null) return;
             // The copy is not saved with the world: the camp brings its trader each time it loads.
@@ -49,6 +55,7 @@ namespace ImmersiveTrader.Components
             prefab.SetActive(was);
             var view = _npc.GetComponent<ZNetView>();
             if (view != null) view.m_persistent = false;
+            _ownsNpc = true;
             RefreshHome();
             _npc.SetActive(true);
         }
