@@ -129,6 +129,8 @@ namespace ImmersiveTrader
             board.transform.localPosition = new Vector3(0f, 0f, 4f);
             var caravan = Child(root, "ImmersiveTrader_Caravan").AddComponent<TraderCaravan>();
             caravan.TraderId = trader.Id;
+            // Beside the camp until the layout gives it a spot.
+            caravan.transform.localPosition = new Vector3(8f, 0f, -8f);
             var wagon = Child(root, "ImmersiveTrader_Wagon").AddComponent<TraderWagon>();
             wagon.TraderId = trader.Id;
             var dummy = Child(root, "ImmersiveTrader_Dummy").AddComponent<AfkTraining.DummySpot>();
