@@ -896,6 +896,8 @@ internal static class BlueprintLibrary
                 continue;
             }
 
+            // Its seats are marked, so a trader can be seated on them.
+            TraderSeatMarker.Attach(asset, TraderSeatMarker.Capture(instance));
             // Pieces are placed relative to the origin, so the holder's position is the
             // blueprint's ground centre.
             instance.transform.localPosition = piece.Position - blueprint.Origin;
