@@ -73,8 +73,8 @@ namespace ImmersiveTrader
                 // The visual's own colliders hand hovering and use on to the trader.
                 foreach (var collider in visual.GetComponentsInChildren<Collider>(true))
                     collider.gameObject.AddComponent<TraderInteractionProxy>().Owner = shell;
-                npc.AddComponent<TraderFireflies>();
                 if (trader.IsLegendary) { npc.AddComponent<MietegGlow>(); npc.AddComponent<NpcStayOnLand>(); Add(npc, name); continue; }
+                npc.AddComponent<TraderFireflies>();
                 npc.AddComponent<TraderSeated>();
                 npc.AddComponent<TraderLookAt>();
                 if (trader.Id == "troldad") { npc.AddComponent<TroldadStroll>(); npc.AddComponent<TroldadVisual>(); }
