@@ -7,7 +7,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     /// <summary>The dungeon's props come packed in the assembly.
     /// Each mesh is stored GZip-compressed as little-endian
@@ -119,7 +119,7 @@ namespace ImmersiveTrader.Dungeons
             using (BinaryReader reader = new BinaryReader(gz))
             {
                 string magic = System.Text.Encoding.ASCII.GetString(
-                    reader.ReadBytes(4));
+                    reader.ReadBytes(9));
                 // The layout after the magic is: vertex count, submesh count, then all positions,
                 // all normals, all UVs, and per submesh a name and its indices.
                 if (magic != "DRARINOR2") throw new Exception(
@@ -589,6 +589,7 @@ namespace ImmersiveTrader.Dungeons
                 Amplitude * 0.7f * Mathf.Cos(wave * 0.8f));
         }
     }
+#if ITD_TWIN // SpikePlate, TrapWatch, Prefabs: the ObriNia.Dungeons copies are built
 
     /// <summary>A floor plate that stakes whoever steps on it: the
     /// plate sinks, after Wait seconds the spikes rise, stay up and
@@ -929,4 +930,5 @@ namespace ImmersiveTrader.Dungeons
                 scene.m_prefabs.Add(go);
         }
     }
+#endif
 }

@@ -6,8 +6,9 @@ using System.IO.Compression;
 using System.Text;
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons;
+namespace ObriNia.Dungeons;
 
+#if ITD_TWIN // RoomState: the ObriNia.Dungeons copy is built
 // The machinery's shared toolkit: a networked room state with a reset epoch, the level-info
 // vocabulary, hover-prompt bodies, carried-reagent detection and a vertex-weighted limb rig.
 
@@ -64,6 +65,7 @@ internal sealed class RoomState
     /// </summary>
     internal void Reset() { if (Own()) Z.Set("tdm_epoch", Epoch + 1); }
 }
+#endif
 
 /// Mechanism descriptors: comma-separated keys, each optionally followed by "=value". Keys are
 /// matched without regard to case.
@@ -156,6 +158,7 @@ public sealed class Use : MonoBehaviour, Hoverable, Interactable
     }
 }
 
+#if ITD_TWIN // Lever, LimbRig: the ObriNia.Dungeons copies are built
 /// A lever on a wall or floor. A spring lever is thrown and falls back on its own; any other
 /// lever toggles. Its position lives in the room state.
 public sealed class Lever : MonoBehaviour
@@ -477,3 +480,4 @@ internal sealed class LimbRig
 
     internal void Destroy() { if (mesh != null) UnityEngine.Object.Destroy(mesh); }
 }
+#endif

@@ -3,7 +3,8 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons {
+namespace ObriNia.Dungeons {
+#if ITD_TWIN // RoomEnvironment: the ObriNia.Dungeons copy is built
   // ===== presentation: environment ======================================
   public sealed class RoomEnvironment : MonoBehaviour {
     EnvZone zone;
@@ -64,12 +65,14 @@ namespace ImmersiveTrader.Dungeons {
       } catch (Exception e) { Host.Log.LogWarning("IT dung room environment: " + e.Message); }
     }
   }
+#endif
 
   // ===== difficulty ======================================================
   // The four levels a room can run at, and what each changes.
   internal static class Difficulty
   {
-    internal const string LevelKey = "tdr_level", PowerKey = "td_power", Boss = "ITD_CryptWarden";
+    internal const string LevelKey = "tdr_level", PowerKey = "td_power";
+    internal static readonly string Boss = Items.Warden; // the bosses go by their Host.Id names
     internal const float MireBlows = 1.6f, WraithBlows = 1.2f; // extra blow factors of the boss's other forms
 
     // display names of the levels
@@ -92,12 +95,13 @@ namespace ImmersiveTrader.Dungeons {
     /// These name checks begin with the Boss prefix, so the forms also count as the boss for
     /// IsBoss.
     /// </summary>
-    internal static bool IsWraith(Character character) { return character != null && character.name.StartsWith(Boss + "_Wraith", StringComparison.Ordinal); }
-    internal static bool IsMire(Character character) { return character != null && character.name.StartsWith(Boss + "_Mire", StringComparison.Ordinal); }
+    internal static bool IsWraith(Character character) { return character != null && character.name.StartsWith(Items.Wraith, StringComparison.Ordinal); }
+    internal static bool IsMire(Character character) { return character != null && character.name.StartsWith(Items.Mire, StringComparison.Ordinal); }
     internal static float BossPower(int level) {
       switch (level) { case 1: return 1f; case 2: return 1.15f; case 3: return 1.3f; default: return 1.5f; }
     }
-    internal static bool IsBoss(Character character) { return character != null && character.name.StartsWith(Boss, StringComparison.Ordinal); }
+    internal static bool IsBoss(Character character) { return character != null && (character.name.StartsWith(Boss, StringComparison.Ordinal) || character.name.StartsWith("ITD_CryptWarden", StringComparison.Ordinal)
+      || IsMire(character) || character.name.StartsWith(Items.Warrior, StringComparison.Ordinal) || character.name.StartsWith(Items.FrostGuardian, StringComparison.Ordinal)); }
     /// <summary>
     /// Traps are half strength at level 1 and double at level 4; values outside the range are
     /// clamped to it.
@@ -138,6 +142,27 @@ namespace ImmersiveTrader.Dungeons {
       if (blow > 1f) hit.ApplyModifier(blow);
     }
 
+    // The colours of a boss's level, left to right along its health bar (BossHud); null for any other creature.
+    private static readonly Color[][] LevelColours = {
+      new[] { new Color(0.35f, 0.85f, 0.35f), new Color(0.3f, 0.75f, 0.9f) },
+      new[] { new Color(1f, 0.85f, 0.25f), new Color(1f, 0.55f, 0.15f) },
+      new[] { new Color(1f, 0.5f, 0.1f), new Color(0.9f, 0.12f, 0.1f) },
+      new[] { new Color(0.9f, 0.1f, 0.15f), new Color(0.6f, 0.15f, 0.95f), new Color(0.25f, 0.05f, 0.6f) } };
+    internal static Color[] NameColours(Character character) =>
+      IsBoss(character) ? LevelColours[Mathf.Clamp(character.GetLevel(), 1, 4) - 1] : null;
+
+    // 0..1 and back, about once a second: the beat the bar's colours brighten with.
+    internal static float Pulse() => 0.5f + 0.5f * Mathf.Sin(Time.time * 6f);
+
+    // The colour at t (0 left .. 1 right) of the colours spread evenly, brightened by the pulse.
+    internal static Color Along(Color[] colours, float t, float pulse) {
+      if (colours == null || colours.Length == 0) return Color.white;
+      float at = Mathf.Clamp01(t) * (colours.Length - 1);
+      int i = Mathf.Min((int)at, colours.Length - 2 < 0 ? 0 : colours.Length - 2);
+      Color c = colours.Length == 1 ? colours[0] : Color.Lerp(colours[i], colours[i + 1], at - i);
+      return Color.Lerp(c, Color.white, 0.25f * Mathf.Clamp01(pulse));
+    }
+
     // the boss's stars as a row of text under its name, in place of the stock star icons;
     // refreshed with the hud's own updates.
     [HarmonyPatch(typeof(EnemyHud), "UpdateHuds")]
@@ -151,7 +176,7 @@ namespace ImmersiveTrader.Dungeons {
           foreach (System.Collections.DictionaryEntry entry in container) {
             var character = entry.Key as Character;
             // The Mire form is left out here; its bar is handled by ColossusHudPatch.
-            if (character == null || !character.name.StartsWith(Boss, StringComparison.Ordinal) || IsMire(character)) continue;
+            if (character == null || !IsBoss(character) || IsMire(character)) continue;
             var gui = AccessTools.Field(entry.Value.GetType(), "m_gui").GetValue(entry.Value) as GameObject;
             if (gui == null) continue;
 
@@ -243,9 +268,11 @@ namespace ImmersiveTrader.Dungeons {
     }
   }
 
+#if ITD_TWIN // Cell: the ObriNia.Dungeons copy is built
   internal sealed class Cell {
     internal int X, Z;
     internal string Kind = "hall";
     internal int Doors;
   }
+#endif
 }

@@ -6,7 +6,7 @@ using System.Globalization;
 using HarmonyLib;
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     // Iron gates of the rooms. Gates built in a room are written to a file next to the room's template, in the room's
     // frame, so the room comes back with them. A gate can be locked (only a lever opens it) or need a key.

@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using BepInEx;
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     /// <summary>
     /// Builds scenery by copying game prefabs and taking off what would make them behave as game
     /// objects; the copies are neither saved nor synced.
     /// </summary>
-    internal static class Scenery
+    internal static partial class Scenery
     {
+#if ITD_TWIN // the ObriNia.Dungeons partial holds these
         /// <summary>
         /// One inactive holder is shared by every copy and kept across scene loads; copies only
         /// pass through it before going to their real parent.
@@ -63,6 +64,7 @@ namespace ImmersiveTrader.Dungeons
             copy.transform.localRotation = localRotation;
             return copy;
         }
+#endif
 
         // A prop copied as scenery: every behaviour but the visual ones is
         // taken off.
@@ -160,6 +162,7 @@ namespace ImmersiveTrader.Dungeons
             return copy;
         }
 
+#if ITD_TWIN // the ObriNia.Dungeons partial holds these
         // Removes water, loot, spawners and runestones that the crypt kit
         // pieces carry along.
         private static void StripCryptJunk(GameObject go)
@@ -276,5 +279,6 @@ namespace ImmersiveTrader.Dungeons
         {
             "WaterVolume", "LightFlicker", "LightLod",
         };
+#endif
     }
 }

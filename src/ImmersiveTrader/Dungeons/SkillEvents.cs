@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     public sealed class SkillEvents : MonoBehaviour
     {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     // Five tablets stand on pedestals in a shuffled order; the way shows the order they belong in. Picking one up and swapping it with another
     // moves them, and once every tablet is on its own pedestal the red fires above them shoot one by one at the ice gate until it breaks.

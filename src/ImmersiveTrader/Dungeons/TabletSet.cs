@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using Type = System.Type;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     /// <summary>
     /// Positions for one tablet puzzle, with Views and Slots kept in ascending key order.

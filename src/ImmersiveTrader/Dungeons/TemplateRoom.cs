@@ -6,14 +6,15 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     /// <summary>
     /// A room built from a saved template under a networked prefab; its props, marks and
     /// real content are made at runtime.
     /// </summary>
-    public sealed class TemplateRoom : MonoBehaviour
+    public sealed partial class TemplateRoom : MonoBehaviour
     {
+#if ITD_TWIN // TemplateRoom apart from Build: the ObriNia.Dungeons partial holds it
         internal const string PrefabName = "itdung_room";
 
         internal static readonly List<TemplateRoom> All = new List<TemplateRoom>();
@@ -416,6 +417,7 @@ namespace ImmersiveTrader.Dungeons
             State.Set(State.K("room", "spawned"), 0);
             State.Reset();
         }
+#endif
 
         private void Build(string name)
         {
@@ -1228,6 +1230,7 @@ namespace ImmersiveTrader.Dungeons
             LastMissing = missing.Count;
         }
 
+#if ITD_TWIN // the ObriNia.Dungeons partial holds these
         private Mover NewMover(Transform root, Dictionary<string, Mover> movers, string id, Vector3 offset, float seconds)
         {
             GameObject go = new GameObject("Group_" + id);
@@ -1277,5 +1280,6 @@ namespace ImmersiveTrader.Dungeons
             }
             return nearest;
         }
+#endif
     }
 }

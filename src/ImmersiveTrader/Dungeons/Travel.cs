@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     // Walking between rooms, and the way back out.
     //

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace ImmersiveTrader.Dungeons
+namespace ObriNia.Dungeons
 {
     // Water types: per material, the deep, shallow and surface colours, the foam colour, the normal
     // power, the normal scale, the refraction scale, the foam depth, the depth fade and the glossiness.

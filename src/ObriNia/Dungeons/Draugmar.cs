@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
-using ObriNia.Common;
 using UnityEngine;
 
 namespace ObriNia.Dungeons

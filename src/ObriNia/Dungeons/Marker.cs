@@ -8,6 +8,9 @@ public sealed class Marker : MonoBehaviour, Hoverable
 {
 	internal const string Prefix = "testdung_mark_";
 
+	/// <summary>The prefab a marker kind is placed as: the name its template lines carry.</summary>
+	internal static string PrefabName(string kind) => Prefix + kind;
+
 	/// <summary>The marker kinds.</summary>
 	internal static readonly string[] Kinds =
 	{

@@ -1,4 +1,3 @@
-using ObriNia.Core;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ObriNia.Utils;
 using UnityEngine;
 
 namespace ObriNia.Dungeons;

@@ -23,7 +23,7 @@ namespace ObriNia.ItemKit
 			using var gz = new GZipStream(new MemoryStream(raw), CompressionMode.Decompress);
 			using var r = new BinaryReader(gz);
 			// Each submesh stores a length-prefixed name and then its own triangle list.
-			if (Encoding.ASCII.GetString(r.ReadBytes(4)) != "DRARINOR2") throw new InvalidDataException("not a mesh: " + file);
+			if (Encoding.ASCII.GetString(r.ReadBytes(9)) != "DRARINOR2") throw new InvalidDataException("not a mesh: " + file);
 			var verts = r.ReadInt32();
 			var subs = r.ReadInt32();
 			var pos = new Vector3[verts]; var nrm = new Vector3[verts]; var uv = new Vector2[verts];
