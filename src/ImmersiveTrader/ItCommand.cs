@@ -29,6 +29,8 @@ namespace ImmersiveTrader
                     Say(c, PlayerCheck.Rep(action, At(a, 2), points, Rest(a, action == "add" ? 5 : action == "reset" ? 4 : 3), self));
                 },
                 ["stock"] = (a, c) => Say(c, CustomStock.Report().Concat(CustomPrices.Report())),
+                // dungeons: Module.Command reads its own args from "dung" on (unknown sub-commands print its help)
+                ["dung"] = (a, c) => Dungeons.Module.Command(a.Skip(1).ToArray(), c),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -36,6 +38,7 @@ namespace ImmersiveTrader
             () => StateBackup.Handle("", null, false),
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
+            () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
         };
 
         internal static void Register()

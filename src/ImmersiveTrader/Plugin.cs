@@ -43,6 +43,7 @@ namespace ImmersiveTrader
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
             ActivitySettings.Bind(Config);
+            Dungeons.Module.Init(this);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
