@@ -99,7 +99,8 @@ namespace ImmersiveTrader.Tests
             TemplateRoom room = go.GetComponent<TemplateRoom>();
             Assert.True(room.BuiltAt >= 0f);
             Assert.StartsWith("IT dung room " + template + ": ", TemplateRoom.LastReport);
-            foreach (System.Type part in parts) Assert.True(go.GetComponentInChildren(part, true) != null, part.Name + " in " + template);
+            var made = go.GetComponentsInChildren<Component>(true);
+            foreach (System.Type part in parts) Assert.True(made.Any(part.IsInstanceOfType), part.Name + " in " + template);
             Object.Destroy(go);
             EngineLoop.Run(1);
         }
@@ -113,7 +114,7 @@ namespace ImmersiveTrader.Tests
             Assert.NotEmpty(Game.Run("it dung test_brothers 2"));
             Assert.Equal(3, Object.FindObjectsByType<Brother>(FindObjectsSortMode.None).Length);
             Assert.NotEmpty(Game.Run("it dung test_wraith 2"));
-            Assert.NotNull(Object.FindFirstObjectByType<MireWraith>());
+            Assert.NotEmpty(Object.FindObjectsByType<MireWraith>(FindObjectsSortMode.None));
             Assert.NotEmpty(Game.Run("it dung warrior 2"));
         }
 
