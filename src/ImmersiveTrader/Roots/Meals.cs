@@ -58,7 +58,7 @@ internal static class Meals
         var prefabs = PrefabManager.Instance;
         var modelBase = prefabs.GetPrefab(meal.ModelBase);
         var foodBase = prefabs.GetPrefab(meal.FoodBase);
-        var mesh = Models.Mesh(meal.Asset);
+        var mesh = ObriNia.Dungeons.Models.Mesh(meal.Asset);
         var texture = WildKit.Texture(meal.Asset + "_color.png", false);
         var icon = WildKit.Icon(meal.Asset + "_icon.png");
         // Every asset is checked before cloning, so a failed dish leaves no partly built prefab.

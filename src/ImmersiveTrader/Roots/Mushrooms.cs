@@ -82,7 +82,7 @@ internal static class Mushrooms
 
                 // The model and icon are checked before any prefab is cloned, so a missing asset
                 // leaves nothing half registered for this variant.
-                Mesh whole = Models.Mesh(def.Asset);
+                Mesh whole = ObriNia.Dungeons.Models.Mesh(def.Asset);
                 Sprite icon = WildKit.Icon(def.Asset + "_icon.png");
                 if (!whole || !icon)
                 {

@@ -18,7 +18,7 @@ internal static class WildKit
         // Linear and sRGB loads of one file are cached separately.
         string key = file + "|" + linear;
         if (textures.TryGetValue(key, out var cached)) return cached;
-        byte[] bytes = Models.Raw(file);
+        byte[] bytes = ObriNia.Dungeons.Models.Raw(file);
         Texture2D texture = null;
         if (bytes != null)
         {
@@ -38,7 +38,7 @@ internal static class WildKit
     internal static Sprite Icon(string file)
     {
         if (icons.TryGetValue(file, out var cached)) return cached;
-        byte[] bytes = Models.Raw(file);
+        byte[] bytes = ObriNia.Dungeons.Models.Raw(file);
         Sprite sprite = null;
         if (bytes != null)
         {
