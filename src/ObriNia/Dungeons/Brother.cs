@@ -188,10 +188,10 @@ namespace ObriNia.Dungeons
             if (donor != null)
             {
                 bodyRenderer = donor.Skin;
-                GameObject go2 = new GameObject(Host.Id("TD_BrotherGlow"));
-                go2.transform.SetParent(transform, false);
-                go2.transform.localPosition = new Vector3(0f, height * 0.6f, 0f);
-                glow = go2.AddComponent<Light>();
+                GameObject glowObject = new GameObject(Host.Id("TD_BrotherGlow"));
+                glowObject.transform.SetParent(transform, false);
+                glowObject.transform.localPosition = new Vector3(0f, height * 0.6f, 0f);
+                glow = glowObject.AddComponent<Light>();
                 glow.type = LightType.Point;
                 glow.color = GlowColor;
                 glow.range = 6f;

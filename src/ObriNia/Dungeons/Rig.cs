@@ -103,7 +103,7 @@ namespace ObriNia.Dungeons
             return index.TryGetValue(bone, out found) ? found : -1;
         }
 
-        internal void Turn(string bone, Vector3 euler, float weight)
+        internal void Turn(string bone, Vector3 euler, float weight = 1f)
         {
             int at = Find(bone);
             if (at < 0) return;

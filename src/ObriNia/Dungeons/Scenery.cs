@@ -123,7 +123,7 @@ namespace ObriNia.Dungeons
         }
 
         // A plain cube with the stone look, on the given layer.
-        internal static GameObject Box(string name, Transform parent, Vector3 localPosition, Vector3 size, string layer, bool keepCollider)
+        internal static GameObject Box(string name, Transform parent, Vector3 localPosition, Vector3 size, string layer, bool solid = false)
         {
             var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
             go.name = name;
@@ -135,7 +135,7 @@ namespace ObriNia.Dungeons
             Collider own = go.GetComponent<Collider>();
             // Destroy is deferred to the end of the frame, unlike the immediate removals
             // elsewhere.
-            if (!keepCollider && own != null) UnityEngine.Object.Destroy(own);
+            if (!solid && own != null) UnityEngine.Object.Destroy(own);
             int layerIndex = LayerMask.NameToLayer(layer);
             if (layerIndex >= 0) go.layer = layerIndex;
             return go;
