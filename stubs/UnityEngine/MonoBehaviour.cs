@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         internal bool m_awoken, m_started, m_enabledCalled;
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
 
         internal sealed class Hooks
         {
@@ -200,7 +199,6 @@ namespace UnityEngine
     {
         public bool isDone => true;
         public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed { add { value?.Invoke(this); } remove { } }
     }
@@ -211,17 +209,11 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime => fixedTime;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float smoothDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static bool inFixedTimeStep { get; internal set; }
     }
 
@@ -235,6 +227,12 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, float>> s_destroy = new List<KeyValuePair<Object, float>>();
 
         internal static void Track(MonoBehaviour mb) { s_behaviours.Add(mb); }
+        static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
+        static int Order(Type t)
+        {
+            if (!s_order.TryGetValue(t, out var o)) s_order[t] = o = (t.GetCustomAttributes(typeof(DefaultExecutionOrder), true).FirstOrDefault() as DefaultExecutionOrder)?.order ?? 0;
+            return o;
+        }
         internal static void ScheduleDestroy(Object obj, float t) { s_destroy.Add(new KeyValuePair<Object, float>(obj, Time.time + Mathf.Max(0, t))); }
 
         public static void Run(int frames, float dt = 1f / 60f) { for (int i = 0; i < frames; i++) Step(dt); }
@@ -248,7 +246,7 @@ namespace UnityEngine
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
             s_behaviours.RemoveAll(b => !b.m_alive || !b.m_awoken);
-            var snapshot = s_behaviours.ToArray();
+            var snapshot = s_behaviours.OrderBy(b => Order(b.GetType())).ToArray();
 
             foreach (var b in snapshot)
                 if (!b.m_started && b.m_alive && b.isActiveAndEnabled) { b.m_started = true; var r = b.Call(b.hooks.Start) as IEnumerator; if (r != null && b.isActiveAndEnabled) b.StartCoroutine(r); }

@@ -204,6 +204,15 @@ public partial class ZNetPeer
     public ZRpc m_rpc;
 }
 
+public class SyncedList
+{
+    private readonly List<string> m_list = new List<string>();
+    public List<string> GetList() => m_list;
+    public bool Contains(string s) => m_list.Contains(s);
+    public void Add(string s) { if (!m_list.Contains(s)) m_list.Add(s); }
+    public void Remove(string s) => m_list.Remove(s);
+}
+
 public interface ISocket { string GetHostName(); bool IsConnected(); }
 public class ZRpc { }
 
@@ -213,7 +222,7 @@ public partial class ZNet : MonoBehaviour
     public static bool m_loadError;
     public static World World { get; set; }
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    private readonly List<string> m_adminList = new List<string>();
+    private readonly SyncedList m_adminList = new SyncedList();
     public double m_netTime = 2040.0;
     private static long m_uid = 1234567L;
     public static long WorldUID = 7;
@@ -240,9 +249,9 @@ public partial class ZNet : MonoBehaviour
     public void SetNetTime(double t) => m_netTime = t;
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
     public List<ZDO> GetAllCharacterZDOS() => new List<ZDO>();
-    public List<string> GetAdminList() => m_adminList;
+    public List<string> GetAdminList() => m_adminList.GetList();
     public bool IsAdmin(string hostName) => true;
-    public bool ListContainsId(List<string> list, string id) => list.Contains(id);
+    private bool ListContainsId(SyncedList list, string id) => list.Contains(id);
     public bool LocalPlayerIsAdminOrHost() => true;
     public SimulationDistance GetSyncedSimulationDistance() => SimulationDistance.OriginalDistance;
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { }
@@ -351,8 +360,7 @@ public partial class ZNetScene : MonoBehaviour
     public GameObject FindInstance(ZDOID id) { var z = ZDOMan.instance?.GetZDO(id); return z == null ? null : FindInstance(z)?.gameObject; }
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
     public bool IsAreaReady(Vector3 point) => true;
-    public static bool InActiveArea(Vector2s zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint));
-    public static bool InActiveArea(Vector2s zone, Vector2s refCenterZone) => InActiveArea(zone, refCenterZone, SimulationDistance.OriginalDistance.TotalSimulationDistance);
+    public static bool InActiveArea(Vector3 point, Vector2s refCenterZone) => InActiveArea(ZoneSystem.GetZone(point), refCenterZone, SimulationDistance.OriginalDistance.TotalSimulationDistance);
     public static bool InActiveArea(Vector2s zone, Vector2s refCenterZone, int area) => Math.Abs(zone.x - refCenterZone.x) <= area && Math.Abs(zone.y - refCenterZone.y) <= area;
     public void Destroy(GameObject go)
     {
@@ -368,6 +376,7 @@ public partial class ZNetScene : MonoBehaviour
         if (prefab == null) return null;
         ZNetView.s_nextZDO = zdo;
         var go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        if (!go.activeSelf) go.SetActive(true);
         ZNetView.s_nextZDO = null;
         return go;
     }

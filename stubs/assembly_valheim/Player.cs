@@ -72,6 +72,7 @@ public partial class Player
     [NonSerialized] protected float m_maxEitr;
     [NonSerialized] protected bool m_teleporting;
     [NonSerialized] protected bool m_autoRun;
+    [NonSerialized] protected int m_removeRayMask = 1;
     [NonSerialized] protected float m_teleportTimer;
     [NonSerialized] protected Vector3 m_teleportTargetPos;
     [NonSerialized] protected Quaternion m_teleportTargetRot = Quaternion.identity;
@@ -88,6 +89,7 @@ public partial class Player
     [NonSerialized] protected List<Piece> m_availablePieces = new List<Piece>();
     [NonSerialized] protected MinorActionData m_currentAction;
     [NonSerialized] protected Heightmap.Biome m_currentBiome;
+    [NonSerialized] protected BiomeSector m_currentBiomeData;
     [NonSerialized] protected float m_biomeTimer;
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -114,10 +116,13 @@ public partial class Player
     {
         base.Awake();
         s_players.Add(this);
-        m_skills = GetComponent<Skills>();
+        m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
+        if (m_playerID == 0L) m_playerID = 1L;
+        if (string.IsNullOrEmpty(m_playerName)) m_playerName = "Player";
         m_faction = Faction.Players;
         if (m_health <= 10f) m_health = m_baseHP;
         SetMaxHealth(m_baseHP);
+        m_currentHealth = GetMaxHealth();
     }
     public override void OnDestroy()
     {
@@ -142,8 +147,13 @@ public partial class Player
             if (m_teleportTimer > 0f) { transform.position = m_teleportTargetPos; transform.rotation = m_teleportTargetRot; m_teleporting = false; m_teleportTimer = 0f; }
         }
         if (m_localPlayer != this) return;
-        if (TakeInput()) { }
+        bool takeInput = TakeInput();
         UpdateEnvStatusEffects(dt);
+        float regen = 1f;
+        m_seman.ModifyStaminaRegen(ref regen);
+        if (!InAttack()) AddStamina(6f * regen * dt);
+        UpdateAttackBowDraw(GetCurrentWeapon(), dt);
+        if (m_rightItem?.m_shared.m_buildPieces != null) UpdatePlacement(takeInput, dt);
         UpdateFood(dt);
         m_biomeTimer += dt;
         if (m_biomeTimer > 1f) { m_biomeTimer = 0f; UpdateBiome(dt); }
@@ -156,12 +166,13 @@ public partial class Player
     public void UpdateBiome(float dt)
     {
         if (WorldGenerator.instance == null) return;
+        BiomeSector sector = WorldGenerator.instance.GetBiomeSector(Mathf.FloorToInt(transform.position.x / 64f), Mathf.FloorToInt(transform.position.z / 64f));
         Heightmap.Biome b = WorldGenerator.instance.GetBiome(transform.position);
-        if (b != m_currentBiome) { m_currentBiome = b; AddKnownBiome(b); }
+        if (b != m_currentBiome || sector != m_currentBiomeData) { m_currentBiome = b; m_currentBiomeData = sector; AddKnownBiome(sector); }
     }
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddKnownBiome(Heightmap.Biome biome) { m_knownBiome.Add(biome); }
+    public void AddKnownBiome(BiomeSector sector) { if (sector != null) m_knownBiome.Add(sector.Biome); m_knownBiome.Add(m_currentBiome); }
     public bool IsBiomeKnown(Heightmap.Biome biome) => m_knownBiome.Contains(biome);
     private void UpdateFood(float dt)
     {
@@ -196,8 +207,8 @@ public partial class Player
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool debug = false)
     {
         if (m_nview != null && m_nview.GetZDO() != null && !m_nview.IsOwner()) return;
-        System.Console.WriteLine("[Message " + type + "] " + msg + (amount > 0 ? " x" + amount : ""));
         if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        else System.Console.WriteLine("[" + type + "] " + msg + (amount > 0 ? " x" + amount : ""));
     }
     public void ShowPickupMessage(ItemDrop.ItemData item, int amount) => Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, item.GetIcon());
 
@@ -281,6 +292,10 @@ public partial class Player
         m_attackDrawTime += dt;
     }
 
+    public override void OnInventoryChanged()
+    {
+        foreach (var i in m_inventory.GetAllItems().ToList()) AddKnownItem(i);
+    }
     public List<Food> GetFoods() => m_foods;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanEat(ItemDrop.ItemData item, bool showMessages)
@@ -307,7 +322,7 @@ public partial class Player
     public void AddKnownItem(ItemDrop.ItemData item)
     {
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy && item.m_dropPrefab != null) m_trophies.Add(item.m_dropPrefab.name);
-        if (m_knownMaterial.Add(item.m_shared.m_name)) { UpdateKnownRecipesList(); }
+        if (m_knownMaterial.Add(item.m_shared.m_name) && m_localPlayer == this) UpdateKnownRecipesList();
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddKnownRecipe(Recipe recipe)
@@ -334,6 +349,13 @@ public partial class Player
         foreach (Recipe r in ObjectDB.instance.m_recipes)
             if (r != null && r.m_enabled && r.m_item != null && !m_knownRecipes.Contains(r.m_item.m_itemData.m_shared.m_name) && HaveRequirements(r, true, 0))
                 AddKnownRecipe(r);
+        foreach (var tool in m_inventory.GetAllItems().ToList())
+            if (tool.m_shared.m_buildPieces != null)
+                foreach (GameObject go in tool.m_shared.m_buildPieces.m_pieces)
+                {
+                    Piece p = go != null ? go.GetComponent<Piece>() : null;
+                    if (p != null && p.m_enabled && !m_knownRecipes.Contains(p.m_name) && HaveRequirements(p, RequirementMode.IsKnown)) AddKnownPiece(p);
+                }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAvailablePiecesList()
