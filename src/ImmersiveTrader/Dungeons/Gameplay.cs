@@ -179,6 +179,12 @@ namespace ObriNia.Dungeons {
             if (character == null || !IsBoss(character) || IsMire(character)) continue;
             var gui = AccessTools.Field(entry.Value.GetType(), "m_gui").GetValue(entry.Value) as GameObject;
             if (gui == null) continue;
+            // the health bar in the colours of the boss's level (BossHud), once per hud
+            if (gui.transform.Find(BossHud.HostName) == null) {
+              var host = new GameObject(BossHud.HostName);
+              host.transform.SetParent(gui.transform, false);
+              host.AddComponent<BossHud>().Boss = character;
+            }
 
             // A level-1 monster has no stars, so stars is GetLevel minus 1 and never below 0.
             int stars = Mathf.Max(0, character.GetLevel() - 1);
