@@ -131,6 +131,20 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ATrophyLostFromObjectDbIsPutBackAndMissingEffectsFallBack()
+        {
+            Assert.NotEmpty(Trophies.Prefabs);
+            GameObject trophy = Trophies.Prefabs[0];
+            ObjectDB.instance.m_items.Remove(trophy);
+            Assert.Equal(1, Trophies.Verify(ZNetScene.instance, ObjectDB.instance, true));
+            Assert.Contains(trophy, ObjectDB.instance.m_items);
+            Assert.Equal(0, Trophies.Verify(ZNetScene.instance, ObjectDB.instance, true));
+            Assert.Null(Fx.Play("no_such_effect", Vector3.zero));
+            Assert.Null(Fx.CloneSystem("no_such_effect", "no_material"));
+            Assert.Equal(2.5f, Fx.EmissionSeconds("no_such_effect", 2.5f));
+        }
+
+        [Fact]
         public void DifficultyRules()
         {
             Assert.Equal(new[] { 0, 1, 2, 2 }, new[] { 1, 2, 3, 4 }.Select(l => Difficulty.Stars(l, 1)));
