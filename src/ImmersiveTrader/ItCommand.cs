@@ -41,6 +41,8 @@ namespace ImmersiveTrader
                     "refresh" => new[] { Components.TraderCampBlueprint.RebuildAll() + " loaded camps rebuilt from ImmersiveTrader-camps.cfg." },
                     _ => new[] { "it camps force|status|refresh|build [on|off]" },
                 }),
+                // dungeons: Module.Command reads its own args from "dung" on (unknown sub-commands print its help)
+                ["dung"] = (a, c) => Dungeons.Module.Command(a.Skip(1).ToArray(), c),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -49,6 +51,7 @@ namespace ImmersiveTrader
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
             () => CampUsage.Concat(new[] { "it blueprint build <name>", "it camps force|status|refresh|build [on|off]" }),
+            () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
         };
 
         private static readonly string[] CampUsage = { "it camp edit|save|cancel|remove|add [prefab]|undo - edit the nearest trader camp" };
