@@ -11,6 +11,9 @@ namespace ImmersiveTrader.Quests
     internal static class Plugin
     {
         internal static readonly PluginHost Instance = new PluginHost();
+        internal static ItLog Log => ImmersiveTrader.Plugin.Log;
+        internal static ConfigEntry<bool> SeneaLQuestLogTab => ImmersiveTrader.Plugin.SeneaLQuestLogTab;
+        internal static ConfigEntry<float> SeaContractLevelPercent => ImmersiveTrader.Plugin.SeaContractLevelPercent;
     }
 
     internal sealed class PluginHost

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using ImmersiveTrader.Content;
 
 namespace ImmersiveTrader.Quests
 {
@@ -9,7 +8,7 @@ namespace ImmersiveTrader.Quests
     /// </summary>
     internal static partial class QuestCatalog
     {
-        internal static readonly List<QuestDef> All = QuestCatalog.Build();
+        internal static readonly List<QuestDef> All;
 
         internal static IEnumerable<QuestDef> ForTrader(string traderId)
         {

@@ -17,7 +17,7 @@ internal static class QuestModule
         WyrmCreatures.Register(message => Plugin.Log.LogError(message));
     }
 
-    internal static void Init(Plugin plugin)
+    internal static void Init(ImmersiveTrader.Plugin plugin)
     {
         Plugin.Instance.BindConfig(plugin.Config);
         QuestHud.Bind(plugin.Config);

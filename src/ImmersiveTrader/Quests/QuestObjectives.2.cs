@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ImmersiveTrader.Components;
-using ImmersiveTrader.Quests.Dialogue;
 using ImmersiveTrader.Quests.Wyrm;
 using UnityEngine;
 using Random = UnityEngine.Random;

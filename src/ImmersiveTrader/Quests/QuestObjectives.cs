@@ -464,7 +464,7 @@ namespace ImmersiveTrader.Quests
         public int Amount;
         public bool Keep;
 
-        public RewardDef(string prefab, int amount, bool keep = false) { Prefab = prefab; Amount = amount; Keep = keep; }
+        public RewardDef(string prefab, int amount = 1, bool keep = false) { Prefab = prefab; Amount = amount; Keep = keep; }
     }
 
     internal sealed class QuestDef

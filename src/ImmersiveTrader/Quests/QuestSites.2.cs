@@ -90,7 +90,7 @@ internal static partial class QuestSites
             Vector2? spot = null;
             for (int tries = 0; tries < 80 && !spot.HasValue; tries++)
             {
-                Vector2? land = FindLand(home, 250f, 650f, biome, alliedAllowed: false, null, null, QuestFind.Reach(q.Objectives[0].Radius));
+                Vector2? land = FindLand(home, 250f, 650f, biome, dry: false, null, null, QuestFind.Reach(q.Objectives[0].Radius));
                 if (land.HasValue && FlatEnough(land.Value, wide ? 9f : 5f, wide ? 2f : 3f))
                 {
                     spot = land;
@@ -98,7 +98,7 @@ internal static partial class QuestSites
             }
             if (!spot.HasValue)
             {
-                spot = FindLand(home, 250f, 650f, biome, alliedAllowed: false, null, null, QuestFind.Reach(q.Objectives[0].Radius));
+                spot = FindLand(home, 250f, 650f, biome, dry: false, null, null, QuestFind.Reach(q.Objectives[0].Radius));
                 if (spot.HasValue)
                 {
                     Plugin.Instance.LoggerGarden("Quest " + q.Id + ": no flat ground found, using an uneven spot.");
@@ -167,7 +167,7 @@ internal static partial class QuestSites
                 Vector2? chosen = null;
                 for (int tries = 0; tries < 80 && !chosen.HasValue; tries++)
                 {
-                    Vector2? candidate = FindLand(home, 150f, 500f, biome, alliedAllowed: false, null, null, 70f);
+                    Vector2? candidate = FindLand(home, 150f, 500f, biome, dry: false, null, null, 70f);
                     if (!candidate.HasValue)
                     {
                         break;
@@ -183,7 +183,7 @@ internal static partial class QuestSites
                 }
                 if (!chosen.HasValue)
                 {
-                    chosen = FindLand(home, 150f, 500f, biome, alliedAllowed: false, null, null, 70f);
+                    chosen = FindLand(home, 150f, 500f, biome, dry: false, null, null, 70f);
                 }
                 if (!chosen.HasValue)
                 {
@@ -687,7 +687,7 @@ internal static partial class QuestSites
         {
             return null;
         }
-        if (QuestObjectives.CrateAreaReady(centre) && QuestObjectives.CrateSpot(centre, out var at, out var from, keepOut: false))
+        if (QuestObjectives.CrateAreaReady(centre) && QuestObjectives.CrateSpot(centre, out var at, out var from, onTop: false))
         {
             QuestProgress.SetVec(q, key, new Vector2(at.x, at.z));
             QuestProgress.SetVar(q, key + "y", at.y.ToString("R", CultureInfo.InvariantCulture));

@@ -85,7 +85,7 @@ internal static partial class QuestSites
 			// A dungeon question is only placed while the player is inside, as the site is taken
 			// from the interior the player is in.
 			if (!player.InInterior()) return;
-			Vector3? where = InteriorSite(player, q, repair: true);
+			Vector3? where = InteriorSite(player, q, create: true);
 			if (!where.HasValue) return;
 			pos = where.Value;
 			// Rooms are stacked by height: a question below this
@@ -117,10 +117,10 @@ internal static partial class QuestSites
 				switch (prev.Kind)
 				{
 					case ObjectiveKind.NearSite:
-						Decor(q, "ns" + (step - 1), pos, look, player.transform.position, swing: true);
+						Decor(q, "ns" + (step - 1), pos, look, player.transform.position, lay: true);
 						break;
 					case ObjectiveKind.KillGroup:
-						Decor(q, "grp" + (step - 1), pos, look, player.transform.position, swing: true);
+						Decor(q, "grp" + (step - 1), pos, look, player.transform.position, lay: true);
 						break;
 				}
 			}
@@ -128,7 +128,7 @@ internal static partial class QuestSites
 			// "ns" key as the step before.
 			if (q.Id == "garvinia_04_name_on_stone" && o.NoModel && prev is { InDungeon: true, Kind: ObjectiveKind.NearSite } && QuestProgress.Var(q, "native") == null)
 			{
-				Decor(q, "ns" + (step - 1), pos, prev.Look, player.transform.position, swing: true);
+				Decor(q, "ns" + (step - 1), pos, prev.Look, player.transform.position, lay: true);
 			}
 		}
 		string key = "I:" + q.Id + "#" + step;
@@ -327,7 +327,7 @@ internal static partial class QuestSites
 		if (o.Kind == ObjectiveKind.PlaceBait)
 		{
 			// The bait or egg is laid where the spot stood, read before the object went.
-			Decor(q, "bait", at, o.Look == "nest" ? "egg" : "bait", player.transform.position, swing: true);
+			Decor(q, "bait", at, o.Look == "nest" ? "egg" : "bait", player.transform.position, lay: true);
 		}
 		// The quest moves on last, after the items, the text and the spot have been settled for
 		// this step.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ImmersiveTrader.Garden;
 using ImmersiveTrader.Models;
 using Splatform;
 using UnityEngine;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using BepInEx.Configuration;
-using ImmersiveTrader.Items;
 using ImmersiveTrader.Models;
-using ImmersiveTrader.Services;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using TMPro;
@@ -70,8 +68,6 @@ namespace ImmersiveTrader.Quests
             nextCooldownAsk = 0f;
             Refresh();
         }
-        private static TextMeshProUGUI infoCutStars;
-        private static Text infoCutText;
 
         /// <summary>The two page tabs the contracts panel asks for, as the PNGs laid
         /// in NorvaNoTrader/Assets; a missing file keeps the tab it had before.</summary>

@@ -335,7 +335,7 @@ namespace ImmersiveTrader.Quests
                 new Vector2(0, 0.5f), Vector2.zero, new Vector2(BaseW, WindowH));
 
             windowTitle = QuestUi.Label("Title", content, ut, ut, new Vector2(0, -14),
-                new Vector2(400, 44), 34, QuestUi.Orange, TextAnchor.MiddleCenter, shadow: true);
+                new Vector2(400, 44), 34, QuestUi.Orange, TextAnchor.MiddleCenter, outline: true);
             windowTitle.font = GUIManager.Instance.NorseBold;
             // A dark line under the page tabs.
             Image pageLine = QuestUi.Box("PageLine", content, new Vector2(0, 1), new Vector2(0, 1),
@@ -362,11 +362,11 @@ namespace ImmersiveTrader.Quests
             barImg.raycastTarget = false;
             pageBar = barImg.gameObject;
             pageLabel = QuestUi.Label("PageName", barImg.transform, ul, ul, new Vector2(12, 0),
-                new Vector2(128, 38), 30, QuestUi.Body, TextAnchor.MiddleLeft, shadow: true);
+                new Vector2(128, 38), 30, QuestUi.Body, TextAnchor.MiddleLeft, outline: true);
             pageLabel.font = GUIManager.Instance.NorseBold;
 
             header = QuestUi.Label("Header", content, ut, ut, new Vector2(0, -58),
-                new Vector2(500, InfoRowH), 19, QuestUi.Body, TextAnchor.MiddleCenter, shadow: true);
+                new Vector2(500, InfoRowH), 19, QuestUi.Body, TextAnchor.MiddleCenter, outline: true);
             headerFont = header.font;
             // The star rows need a TMP font; without it they are not built, and the later star
             // fields stay null.
@@ -385,19 +385,19 @@ namespace ImmersiveTrader.Quests
             // The running tallies at the top right.
             tallyCargo = QuestUi.Label("TallyCargo", content, ul, ul,
                 new Vector2(582, -14), new Vector2(250, 22), 14, QuestUi.HudBeige,
-                TextAnchor.MiddleRight, shadow: true);
+                TextAnchor.MiddleRight, outline: true);
             tallyContracts = QuestUi.Label("TallyHunting", content, ul, ul,
                 new Vector2(582, -36), new Vector2(250, 22), 14, QuestUi.HudBeige,
-                TextAnchor.MiddleRight, shadow: true);
+                TextAnchor.MiddleRight, outline: true);
             tallyNew = QuestUi.Label("TallyContracts", content, ul, ul,
                 new Vector2(582, -58), new Vector2(250, 22), 14, QuestUi.HudBeige,
-                TextAnchor.MiddleRight, shadow: true);
+                TextAnchor.MiddleRight, outline: true);
 
             QuestSkin.Braid(content, new Vector2(0, -80), new Vector2(504, 17));
 
             // Reputation standing: the standing over a points number and a thin bar.
             repText = QuestUi.Label("Standing", content, ul, ul, new Vector2(30, -100),
-                new Vector2(180, 20), 14, QuestUi.HudBeige, TextAnchor.MiddleLeft, shadow: true);
+                new Vector2(180, 20), 14, QuestUi.HudBeige, TextAnchor.MiddleLeft, outline: true);
             repPoints = QuestUi.Label("StandingPoints", content, ul, ul, new Vector2(208, -100),
                 new Vector2(PageLineY, 20), 13, QuestUi.Grey, TextAnchor.MiddleRight, true, false);
             Image track = QuestUi.Box("StandingBar", content, ul, ul, new Vector2(30, -123),
@@ -419,11 +419,11 @@ namespace ImmersiveTrader.Quests
                 ScrollRect.ScrollbarVisibility.AutoHide;
 
             titleText = QuestUi.Label("QuestTitle", content, ul, ul, new Vector2(RightX, -96),
-                new Vector2(400, 36), 27, QuestUi.Title, TextAnchor.MiddleLeft, shadow: true);
+                new Vector2(400, 36), 27, QuestUi.Title, TextAnchor.MiddleLeft, outline: true);
             OneLine(titleText, 18);
 
             stateText = QuestUi.Label("QuestState", content, ul, ul, new Vector2(712, -95),
-                new Vector2(120, 40), 15, QuestUi.Orange, TextAnchor.MiddleRight, shadow: true);
+                new Vector2(120, 40), 15, QuestUi.Orange, TextAnchor.MiddleRight, outline: true);
             // A long status shrinks to fit.
             stateText.resizeTextForBestFit = true;
             stateText.resizeTextMinSize = CargoPrice;
@@ -455,16 +455,16 @@ namespace ImmersiveTrader.Quests
                 new Vector2(RightW, 54), 0.42f);
             QuestWindow.strip = strip.rectTransform;
             stepTag = QuestUi.Label("StepTag", strip.transform, ul, ul, new Vector2(12, -7),
-                new Vector2(PageLineY, 20), 13, QuestUi.Orange, TextAnchor.UpperLeft, shadow: true);
+                new Vector2(PageLineY, 20), 13, QuestUi.Orange, TextAnchor.UpperLeft, outline: true);
             stepText = QuestUi.Label("Step", strip.transform, ul, ul, new Vector2(TagW, -6),
-                new Vector2(414, 20), 15, QuestUi.Body, TextAnchor.UpperLeft, shadow: true);
+                new Vector2(414, 20), 15, QuestUi.Body, TextAnchor.UpperLeft, outline: true);
             // A rule and the things this quest requires.
             Image rule = QuestUi.Box("Rule", strip.transform, ul, ul, new Vector2(8, -27),
                 new Vector2(506, 1), new Color(1f, 1f, 1f, 0.12f));
             rule.raycastTarget = false;
             stripRule = rule.rectTransform;
             Text needTag = QuestUi.Label("NeedTag", strip.transform, ul, ul, new Vector2(12, -32),
-                new Vector2(PageLineY, 20), 13, QuestUi.Orange, TextAnchor.UpperLeft, shadow: true);
+                new Vector2(PageLineY, 20), 13, QuestUi.Orange, TextAnchor.UpperLeft, outline: true);
             needTag.text = Tr.T("Requires");
             QuestWindow.needTag = needTag.rectTransform;
             needRow = QuestUi.Rect("Needs", strip.transform, ul, ul, new Vector2(TagW, -31),
@@ -534,7 +534,7 @@ namespace ImmersiveTrader.Quests
             abortButton = QuestSkin.Button("Abort", content, new Vector2(RightX, 10), new Vector2(160, PickerH), out abortLabel);
             acceptButton = QuestSkin.Button("Accept", content, new Vector2(662, 10), new Vector2(170, PickerH), out acceptLabel);
             noRoomText = QuestUi.Label("NoRoom", content, Vector2.zero, Vector2.zero, new Vector2(662, 58),
-                new Vector2(170, 22), 15, new Color(1f, 0.35f, 0.3f), TextAnchor.LowerCenter, shadow: true);
+                new Vector2(170, 22), 15, new Color(1f, 0.35f, 0.3f), TextAnchor.LowerCenter, outline: true);
             noRoomText.resizeTextForBestFit = true;
             noRoomText.resizeTextMinSize = CargoPrice;
             noRoomText.resizeTextMaxSize = 15;

@@ -34,7 +34,6 @@ namespace ImmersiveTrader.Quests
             public bool? Met;
         }
 
-        private static readonly Dictionary<string, int> knownCooldown = new Dictionary<string, int>();
         private static string chosenTarget = "";
         private static float savedTraders = 1f;
         private static string cargoLeftSig = "", cargoRightSig = "";
@@ -58,7 +57,7 @@ namespace ImmersiveTrader.Quests
             needTag.GetComponent<Text>().text = secondTag ?? Tr.T("Requires");
             if (secondLine != null)
             {
-                Text other = QuestUi.Label("Line", needRow, tl, tl, Vector2.zero, new Vector2(contentW, 20f), 14, QuestUi.Body, TextAnchor.UpperLeft, hEdge: true);
+                Text other = QuestUi.Label("Line", needRow, tl, tl, Vector2.zero, new Vector2(contentW, 20f), 14, QuestUi.Body, TextAnchor.UpperLeft, outline: true);
                 other.text = secondLine;
                 otherLines = Lines(other, contentW);
                 other.rectTransform.sizeDelta = new Vector2(contentW, otherLines * 20f);
@@ -71,7 +70,7 @@ namespace ImmersiveTrader.Quests
                 foreach (Need n in needs)
                 {
                     Text t = QuestUi.Label("Need", needRow, tl, tl, Vector2.zero, new Vector2(contentW, 20f), 14,
-                        n.Met == true ? QuestUi.Green : QuestUi.Body, TextAnchor.UpperLeft, hEdge: true);
+                        n.Met == true ? QuestUi.Green : QuestUi.Body, TextAnchor.UpperLeft, outline: true);
                     t.text = n.Text;
                     t.horizontalOverflow = HorizontalWrapMode.Overflow;
                     // Width is capped at contentW - 20 so the 20-unit marker plus the text still

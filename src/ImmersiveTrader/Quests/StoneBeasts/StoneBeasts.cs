@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using ObriNia;
-using ImmersiveTrader.Config;
 using ImmersiveTrader.Quests;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -94,7 +93,7 @@ namespace ImmersiveTrader.Quests.StoneBeasts
             d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
 
         /// <summary>Timber Golem death effects with the wood ragdoll swapped for the creature's own model.</summary>
-        internal static EffectList BuildDeathEffects(EffectList golemDeath, GameObject ragdoll)
+        internal static EffectList BuildDeathEffects(EffectList golemDeath, GameObject ragdoll = null)
         {
             var effects = new List<EffectList.EffectData>();
             // The new ragdoll goes first. Any effect carrying a Ragdoll in the golem list is
@@ -328,7 +327,7 @@ namespace ImmersiveTrader.Quests.StoneBeasts
         /// Returns null when the source has no ragdoll or building fails.
         /// </summary>
         internal static GameObject BuildRagdoll(ZNetScene scene, GameObject source, GameObject creature, string name,
-            MeshData data, Material material, string scaledNode, float scale, IEnumerable<KeyValuePair<string, float>> lengths)
+            MeshData data, Material material, string scaledNode, float scale, IEnumerable<KeyValuePair<string, float>> lengths = null)
         {
             GameObject clone = null;
             try
