@@ -633,6 +633,19 @@ namespace ImmersiveTrader.Quests
         return true;
     }
 
+    // A spot is kept only when it stands HomeApart from every spot already picked (flat distance).
+    private static bool KeepsApart(List<Vector3> picks, Vector3 candidate) =>
+        picks.All(p => new Vector2(p.x - candidate.x, p.z - candidate.z).magnitude >= HomeApart);
+
+    // For the log: distance and compass direction of a spot from the middle of the ruin.
+    private static string FromRuin(Vector3 ruin, Vector3 spot)
+    {
+        var d = new Vector2(spot.x - ruin.x, spot.z - ruin.z);
+        var dirs = new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
+        var i = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(d.x, d.y) * Mathf.Rad2Deg, 360f) / 45f) % 8;
+        return $"{d.magnitude:F1} m {dirs[i]}";
+    }
+
     // === A route: n points at chain steps, each one inside a cone ======
     private static void BuildTrail(QuestDef q, Vector2 start, int count, float spacing,
         Heightmap.Biome biome, float keepAway = 0f, Vector2? avoid = null, System.Random lot = null, float round = 0f)
