@@ -3,16 +3,16 @@ using System.Collections.Generic;
 using HarmonyLib;
 using ObriNia.Dungeons;
 using ObriNia.ItIsle;
-using ObriNia.ItIsle.LevPatches;
-using ObriNia.ItIsle.LevBridgePatches;
-using ObriNia.ItIsle.LevDrops;
-using ObriNia.ItIsle.LevSea;
-using ObriNia.ItIsle.LevMenPatches;
-using ObriNia.ItIsle.LevCastlePatches;
-using ObriNia.ItIsle.LevHard;
-using ObriNia.ItIsle.LevAshPatches;
+using static ObriNia.ItIsle.LevPatches;
+using static ObriNia.ItIsle.LevBridgePatches;
+using static ObriNia.ItIsle.LevDrops;
+using static ObriNia.ItIsle.LevSea;
+using static ObriNia.ItIsle.LevMenPatches;
+using static ObriNia.ItIsle.LevCastlePatches;
+using static ObriNia.ItIsle.LevHard;
+using static ObriNia.ItIsle.LevAshPatches;
 using ObriNia.Sea;
-using ObriNia.Sea.SeaPiecePatches;
+using static ObriNia.Sea.SeaPiecePatches;
 using UnityEngine;
 
 namespace ImmersiveTrader

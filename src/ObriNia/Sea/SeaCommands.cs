@@ -440,7 +440,7 @@ namespace ObriNia.Sea
                 // archer. Any word that matches nothing becomes Raider.
                 role = word.StartsWith("ax") ? CorsairRole.Axeman : word.StartsWith("a") ? CorsairRole.Archer
                      : word.StartsWith("c") ? CorsairRole.Captain : word.StartsWith("b") ? CorsairRole.Brute
-                     : word.StartsWith("m") ? CorsairRole.Caster : CorsairRole.Raider;
+                     : word.StartsWith("m") ? CorsairRole.Mage : CorsairRole.Raider;
             }
             string id = args.Length > 5 ? SeaCorsairs.IdWithVariant(tier, role, args[5]) : SeaCorsairs.IdOf(tier, role);
             if (id == null) { Say(args, "no such kind of " + role + " in tier " + tier + " (see 'sea corsair list')."); return; }

@@ -81,6 +81,26 @@ namespace ObriNia.Sea
         }
 
         /// <summary>
+        /// One of the game's locations by name, made whole (or as ghosts) at a spot; every networked
+        /// object of it is tagged. Gives how many were made: 0 when the game has no such location.
+        /// </summary>
+        internal static int SpawnLocation(string prefabName, Vector3 pos, Quaternion rot, int site, bool damaged, bool ghost)
+        {
+            ZoneSystem zones = ZoneSystem.instance;
+            ZoneSystem.ZoneLocation location = zones != null ? zones.GetLocation(prefabName) : null;
+            if (location == null) return 0;
+            bool old = WearNTear.m_randomInitialDamage;
+            WearNTear.m_randomInitialDamage = damaged;
+            GameObject root;
+            try { root = zones.SpawnLocation(location, UnityEngine.Random.Range(0, int.MaxValue), pos, rot, ghost ? ZoneSystem.SpawnMode.Ghost : ZoneSystem.SpawnMode.Full, new List<GameObject>()); }
+            finally { WearNTear.m_randomInitialDamage = old; }
+            if (root == null) return 0;
+            int made = 0;
+            foreach (ZNetView view in root.GetComponentsInChildren<ZNetView>(true)) { Tag(view.gameObject, site); made++; }
+            return Mathf.Max(made, 1);
+        }
+
+        /// <summary>
         /// Sets a piece's health to a fraction of its maximum (at least 1) and tells everybody.
         /// </summary>
         internal static void SetHealth(GameObject go, float fraction)
