@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Pathfinding;
+using static Pathfinding;
 using UnityEngine;
 
 #nullable enable

@@ -336,13 +336,13 @@ namespace ImmersiveTrader.Quests
             RectTransform view = QuestUi.Rect("Viewport", storyRow, tl, tl, Vector2.zero, Vector2.zero);
             QuestUi.Stretch(view, 0f);
             view.gameObject.AddComponent<RectMask2D>();
-            storyCells = QuestUi.Rect("Cells", view, tl, tl, Vector2.zero, new Vector2(0f, StoryRowH));
+            // The cells run the row's width; about five scrolls fit, more are clipped by the mask.
+            storyCells = QuestUi.Rect("Cells", view, tl, tl, Vector2.zero, new Vector2(RightW, StoryRowH));
             HorizontalLayoutGroup lay = storyCells.gameObject.AddComponent<HorizontalLayoutGroup>();
             lay.spacing = 6f;
             lay.childControlWidth = lay.childControlHeight = true;
             lay.childForceExpandWidth = false;
             lay.childForceExpandHeight = true;
-            storyCells.gameObject.AddComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
             storyRowScroll = storyRow.gameObject.AddComponent<ScrollRect>();
             storyRowScroll.viewport = view;
             storyRowScroll.content = storyCells;

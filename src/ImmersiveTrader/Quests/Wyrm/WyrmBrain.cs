@@ -249,6 +249,9 @@ namespace ImmersiveTrader.Quests.Wyrm
             if (ai) ai.enabled = false;
         }
 
+        // An attack that really started (Humanoid.StartAttack): it carries a strike.
+        internal void OnAttack() { struck = true; }
+
         // True once, on the frame the attack that carried a strike ends.
         bool StrikeEnded()
         {
