@@ -31,6 +31,15 @@ namespace ImmersiveTrader
                 ["stock"] = (a, c) => Say(c, CustomStock.Report().Concat(CustomPrices.Report())),
                 // dungeons: Module.Command reads its own args from "dung" on (unknown sub-commands print its help)
                 ["dung"] = (a, c) => Dungeons.Module.Command(a.Skip(1).ToArray(), c),
+                // quests: QuestConsole, the scenery, camp-ground and goto handlers and the content check, each with the words it reads
+                ["quest"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
+                ["encounter"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
+                ["spawn"] = (a, c) => { if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) Say(c, new[] { Quests.QuestConsole.Help, Quests.QuestSpawn.Help }); },
+                ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else Say(c, new[] { "it list quest" }); },
+                ["goto"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Goto(Rest(a, 3), c); else Say(c, new[] { "Usage: it goto quest <quest>" }); },
+                ["scenery"] = (a, c) => Quests.QuestMarkers.Command(a.Skip(1).ToArray(), c),
+                ["camps"] = (a, c) => { if (!Quests.GroundTools.Command(a.Skip(2).ToArray(), c)) Say(c, new[] { Quests.GroundTools.Help }); },
+                ["content"] = (a, c) => ContentCheck.Command(a.Skip(2).ToArray(), c),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -39,6 +48,8 @@ namespace ImmersiveTrader
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
+            () => new[] { Quests.QuestCommand.Help, Quests.QuestConsole.Help, Quests.QuestSpawn.Help, "it list quest | it goto quest <quest> | it scenery list|clear|<name>",
+                Quests.GroundTools.Help, "it content [dump]   (checks the mod's items, quests and dungeon templates; dump writes BepInEx/IT-content-dump.txt)" },
         };
 
         internal static void Register()

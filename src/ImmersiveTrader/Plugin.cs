@@ -43,6 +43,9 @@ namespace ImmersiveTrader
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
             ActivitySettings.Bind(Config);
+            // quests: the module (config, runners, RPCs, prefab hooks) and RuneheimUI's quest page
+            Quests.QuestModule.Init(this);
+            RuneheimQuestLog.Setup();
             Dungeons.Module.Init(this);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);

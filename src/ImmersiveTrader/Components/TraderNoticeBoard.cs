@@ -80,8 +80,10 @@ namespace ImmersiveTrader.Components
                 return true;
             }
             // Without the wheel, what the trader himself has ready is offered instead.
-            if (!TraderBoardRadial.TryOpen(player, def, this, () => TraderInteraction.Handle(player, def, transform.position), false, transform.position))
-                TraderInteraction.Handle(player, def, transform.position);
+            // ... the board's own contracts panel (hunting tasks and sea contracts) when it opens.
+            System.Action fallback = () => { if (!Quests.QuestWindow.OpenContracts(def.Id, def.Name, transform)) TraderInteraction.Handle(player, def, transform.position); };
+            if (!TraderBoardRadial.TryOpen(player, def, this, fallback, false, transform.position))
+                fallback();
             return true;
         }
 

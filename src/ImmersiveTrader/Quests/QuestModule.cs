@@ -30,6 +30,7 @@ internal static class QuestModule
         QuestFind.Init();
 
         ItBridge.Connect();
+        CaravanSceneHost.Register();
         QuestBossNet.Init();
         QuestAreaNet.Init();
         Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += RegisterWyrm;
