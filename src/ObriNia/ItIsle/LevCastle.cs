@@ -243,7 +243,8 @@ namespace ObriNia.ItIsle
             for (int i = 0; i < n && i < 40; i++)
             {
                 ZDOID id = Record.GetZDOID(K("m" + i));
-                ZNetView man = id.IsNone() || ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(id);
+                GameObject found = id.IsNone() || ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(id);
+                ZNetView man = found != null ? found.GetComponent<ZNetView>() : null;
                 if (man == null || !man.IsValid()) continue;
                 ZDO z = man.GetZDO();
                 int role = z.GetInt(K("role"));
