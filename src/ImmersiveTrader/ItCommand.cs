@@ -31,6 +31,11 @@ namespace ImmersiveTrader
                 ["stock"] = (a, c) => Say(c, CustomStock.Report().Concat(CustomPrices.Report())),
                 // dungeons: Module.Command reads its own args from "dung" on (unknown sub-commands print its help)
                 ["dung"] = (a, c) => Dungeons.Module.Command(a.Skip(1).ToArray(), c),
+                // sea: SeaPart.Command reads args[1]; `it event x` and `it sea x` are handed on as `it x`
+                ["event"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
+                ["den"] = (a, c) => SeaPart.Command(a, c),
+                ["ship"] = (a, c) => SeaPart.Command(a, c),
+                ["sea"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -38,6 +43,7 @@ namespace ImmersiveTrader
             () => StateBackup.Handle("", null, false),
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
+            () => new[] { "it event help - the sea's commands (events, pirate ships, corsairs, Rowan, dens)" },
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
         };
 

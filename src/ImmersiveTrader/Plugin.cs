@@ -44,6 +44,8 @@ namespace ImmersiveTrader
             Bind(Config);
             ActivitySettings.Bind(Config);
             Dungeons.Module.Init(this);
+            // sea: events, pirates, Rowan and the dens (patches its own classes)
+            SeaPart.Start(this, Harmony);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
@@ -90,7 +92,8 @@ namespace ImmersiveTrader
         private static void Patch()
         {
             foreach (Type type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly())
-                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0))
+                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0)
+                         .Where(t => t.Namespace != "ObriNia.Sea" && t.Namespace != "ObriNia.ItIsle"))
             {
                 try { Harmony.CreateClassProcessor(type).Patch(); }
                 catch (Exception e) { Log.LogError("Patch " + type.FullName + " could not be applied: " + e.Message); }
