@@ -40,6 +40,11 @@ namespace ImmersiveTrader
                 ["scenery"] = (a, c) => Quests.QuestMarkers.Command(a.Skip(1).ToArray(), c),
                 ["camps"] = (a, c) => { if (!Quests.GroundTools.Command(a.Skip(2).ToArray(), c)) Say(c, new[] { Quests.GroundTools.Help }); },
                 ["content"] = (a, c) => ContentCheck.Command(a.Skip(2).ToArray(), c),
+                // sea: SeaPart.Command reads args[1]; `it event x` and `it sea x` are handed on as `it x`
+                ["event"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
+                ["den"] = (a, c) => SeaPart.Command(a, c),
+                ["ship"] = (a, c) => SeaPart.Command(a, c),
+                ["sea"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -47,6 +52,7 @@ namespace ImmersiveTrader
             () => StateBackup.Handle("", null, false),
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
+            () => new[] { "it event help - the sea's commands (events, pirate ships, corsairs, Rowan, dens)" },
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
             () => new[] { Quests.QuestCommand.Help, Quests.QuestConsole.Help, Quests.QuestSpawn.Help, "it list quest | it goto quest <quest> | it scenery list|clear|<name>",
                 Quests.GroundTools.Help, "it content [dump]   (checks the mod's items, quests and dungeon templates; dump writes BepInEx/IT-content-dump.txt)" },
