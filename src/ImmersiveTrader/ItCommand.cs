@@ -38,13 +38,25 @@ namespace ImmersiveTrader
                 ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else Say(c, new[] { "it list quest" }); },
                 ["goto"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Goto(Rest(a, 3), c); else Say(c, new[] { "Usage: it goto quest <quest>" }); },
                 ["scenery"] = (a, c) => Quests.QuestMarkers.Command(a.Skip(1).ToArray(), c),
-                ["camps"] = (a, c) => { if (!Quests.GroundTools.Command(a.Skip(2).ToArray(), c)) Say(c, new[] { Quests.GroundTools.Help }); },
                 ["content"] = (a, c) => ContentCheck.Command(a.Skip(2).ToArray(), c),
                 // sea: SeaPart.Command reads args[1]; `it event x` and `it sea x` are handed on as `it x`
                 ["event"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
                 ["den"] = (a, c) => SeaPart.Command(a, c),
                 ["ship"] = (a, c) => SeaPart.Command(a, c),
                 ["sea"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
+                // camps: it camp edit|save|cancel|remove|add [prefab]|undo, it blueprint build <name>, it camps force|status|build
+                ["camp"] = (a, c) => { if (!CampEditor.Command(a.Skip(1).ToArray(), c)) Say(c, CampUsage); },
+                ["blueprint"] = (a, c) => Say(c, new[] { At(a, 2) == "build" && At(a, 3) != null && Player.m_localPlayer != null
+                    ? BlueprintLibrary.Preview(Rest(a, 3), Player.m_localPlayer, 5f) : "it blueprint build <name> - preview a blueprint in front of you" }),
+                // quests: "it camps ground ..." goes to GroundTools first
+                ["camps"] = (a, c) => { if (!Quests.GroundTools.Command(a.Skip(2).ToArray(), c)) Say(c, (At(a, 2) ?? "").ToLowerInvariant() switch
+                {
+                    "force" => new[] { ExistingWorldCampGeneration.Start(m => Say(c, new[] { m })) },
+                    "status" => ExistingWorldCampGeneration.Status().Split('\n'),
+                    "build" => new[] { Patches.CampBuilding.Set(At(a, 3) ?? "") },
+                    "refresh" => new[] { Components.TraderCampBlueprint.RebuildAll() + " loaded camps rebuilt from ImmersiveTrader-camps.cfg." },
+                    _ => new[] { "it camps force|status|refresh|build [on|off]" },
+                }); },
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -56,7 +68,10 @@ namespace ImmersiveTrader
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
             () => new[] { Quests.QuestCommand.Help, Quests.QuestConsole.Help, Quests.QuestSpawn.Help, "it list quest | it goto quest <quest> | it scenery list|clear|<name>",
                 Quests.GroundTools.Help, "it content [dump]   (checks the mod's items, quests and dungeon templates; dump writes BepInEx/IT-content-dump.txt)" },
+            () => CampUsage.Concat(new[] { "it blueprint build <name>", "it camps force|status|refresh|build [on|off]" }),
         };
+
+        private static readonly string[] CampUsage = { "it camp edit|save|cancel|remove|add [prefab]|undo - edit the nearest trader camp" };
 
         internal static void Register()
         {
