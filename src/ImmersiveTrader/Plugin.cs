@@ -43,7 +43,12 @@ namespace ImmersiveTrader
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
             ActivitySettings.Bind(Config);
+            // quests: the module (config, runners, RPCs, prefab hooks) and RuneheimUI's quest page
+            Quests.QuestModule.Init(this);
+            RuneheimQuestLog.Setup();
             Dungeons.Module.Init(this);
+            // sea: events, pirates, Rowan and the dens (patches its own classes)
+            SeaPart.Start(this, Harmony);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
@@ -91,7 +96,8 @@ namespace ImmersiveTrader
         private static void Patch()
         {
             foreach (Type type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly())
-                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0))
+                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0)
+                         .Where(t => t.Namespace != "ObriNia.Sea" && t.Namespace != "ObriNia.ItIsle"))
             {
                 try { Harmony.CreateClassProcessor(type).Patch(); }
                 catch (Exception e) { Log.LogError("Patch " + type.FullName + " could not be applied: " + e.Message); }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ImmersiveTrader.Garden;
 using ImmersiveTrader.Models;
 using Splatform;
 using UnityEngine;
@@ -632,6 +631,19 @@ namespace ImmersiveTrader.Quests
         QuestProgress.SetVar(q, "laid", "1");
         Plugin.Instance.LoggerGarden($"Quest {q.Id}: the {n} signs and the remains of the home stand beside the clan's place ({walls.Length} wall pieces within {HomeReach:F0} m): {second} of them {HomeWallMin:F1}-{HomePlace:F0} m from a wall (of {near.Count} such spots), {rule} further from the walls, {want - second - rule} by the rule of free ground; {string.Join(", ", picks.Select(w => FromRuin(ruin, w)))} from the middle of the place.");
         return true;
+    }
+
+    // A spot is kept only when it stands HomeApart from every spot already picked (flat distance).
+    private static bool KeepsApart(List<Vector3> picks, Vector3 candidate) =>
+        picks.All(p => new Vector2(p.x - candidate.x, p.z - candidate.z).magnitude >= HomeApart);
+
+    // For the log: distance and compass direction of a spot from the middle of the ruin.
+    private static string FromRuin(Vector3 ruin, Vector3 spot)
+    {
+        var d = new Vector2(spot.x - ruin.x, spot.z - ruin.z);
+        var dirs = new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
+        var i = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(d.x, d.y) * Mathf.Rad2Deg, 360f) / 45f) % 8;
+        return $"{d.magnitude:F1} m {dirs[i]}";
     }
 
     // === A route: n points at chain steps, each one inside a cone ======
