@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ImmersiveTrader.Garden;
 using ImmersiveTrader.Models;
-using ImmersiveTrader.UI;
 using Splatform;
 using UnityEngine;
 
