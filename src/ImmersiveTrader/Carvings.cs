@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using HarmonyLib;
 using ImmersiveTrader.Quests;
-using ItemKitExt;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;

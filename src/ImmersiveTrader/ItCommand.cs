@@ -34,7 +34,8 @@ namespace ImmersiveTrader
                 // quests: QuestConsole, the scenery, camp-ground and goto handlers and the content check, each with the words it reads
                 ["quest"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
                 ["encounter"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
-                ["spawn"] = (a, c) => { if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) Say(c, new[] { Quests.QuestConsole.Help, Quests.QuestSpawn.Help }); },
+                // bench: it spawn relic ... (RelicCommands reads its args from "relic" on); quests: the other spawns
+                ["spawn"] = (a, c) => { if (At(a, 2) == "relic") Commands.RelicCommands.Run(a.Skip(2).ToArray(), c); else if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) Say(c, new[] { Quests.QuestConsole.Help, Quests.QuestSpawn.Help }); },
                 ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else Say(c, new[] { "it list quest" }); },
                 ["goto"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Goto(Rest(a, 3), c); else Say(c, new[] { "Usage: it goto quest <quest>" }); },
                 ["scenery"] = (a, c) => Quests.QuestMarkers.Command(a.Skip(1).ToArray(), c),
@@ -47,6 +48,7 @@ namespace ImmersiveTrader
             () => StateBackup.Handle("", null, false),
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
+            () => new[] { "it spawn relic [list] | it spawn relic all | it spawn relic <id or prefab> [count up to the item's stack limit]" },
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
             () => new[] { Quests.QuestCommand.Help, Quests.QuestConsole.Help, Quests.QuestSpawn.Help, "it list quest | it goto quest <quest> | it scenery list|clear|<name>",
                 Quests.GroundTools.Help, "it content [dump]   (checks the mod's items, quests and dungeon templates; dump writes BepInEx/IT-content-dump.txt)" },

@@ -47,6 +47,19 @@ namespace ImmersiveTrader
             Quests.QuestModule.Init(this);
             RuneheimQuestLog.Setup();
             Dungeons.Module.Init(this);
+            // bench: enhancement scrolls and relics first (the ship, banner and carving scrolls copy the embers scroll), then
+            // banners, carvings, ship upgrades, scroll effects, shells, depots, trophy chains and the traders' bench
+            EnhancementScrollItems.Start();
+            RelicItems.Start();
+            Banners.Start(this);
+            Carvings.Start(this);
+            ShipUpgrades.Start(this);
+            ScrollEffects.Start(this);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ShellItems.Register;
+            Depots.Depot.Start();
+            Chains.TrophyChains.Start();
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += TraderWorkbench.Register;
+            TraderTable.Define();
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 

@@ -24,7 +24,6 @@ using UnityEngine.UI;
 using static Player;
 using static Terminal;
 using JetBrains.Annotations;
-using GUIFramework;
 using Object = UnityEngine.Object;
 using TMPro;
 using Newtonsoft.Json;

@@ -528,7 +528,7 @@ public partial class Humanoid
         if (!inventory.ContainsItem(item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
-            if (this is Player p && p.CanEat(item, true) && p.EatFood(item)) inventory.RemoveOneItem(item);
+            if (this is Player p) p.ConsumeItem(inventory, item);
             else if (item.m_shared.m_consumeStatusEffect != null) { m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true); inventory.RemoveOneItem(item); }
             return;
         }

@@ -212,7 +212,7 @@ public partial class InventoryGui : MonoBehaviour
     public RectTransform m_craftingStationLevelRoot;
     public RectTransform m_repairPanel;
     public RectTransform m_infoPanel;
-    public GameObject m_craftProgressPanel;
+    public Transform m_craftProgressPanel;
     public GuiBar m_craftProgressBar;
     public Button m_tabCraft, m_tabUpgrade, m_craftButton, m_repairButton;
     public TMP_Text m_recipeDecription, m_recipeName, m_containerWeight;

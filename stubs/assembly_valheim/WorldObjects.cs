@@ -214,7 +214,7 @@ public partial class CraftingStation
     public int m_useAnimation;
     public bool m_canRepair = true;
     public bool m_hasCraftTab = true;
-    public GameObject m_upgrader;
+    public bool m_upgrader;
     public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
     [NonSerialized] public List<StationExtension> m_attachedExtensions = new List<StationExtension>();
     public virtual void Start() { if (!s_allStations.Contains(this)) s_allStations.Add(this); }

@@ -5,7 +5,7 @@ using ImmersiveTrader.Quests;
 using UnityEngine;
 using UnityEngine.UI;
 using Image = UnityEngine.UI.Image;
-using static Tr;
+using static ImmersiveTrader.Tr;
 
 namespace ImmersiveTrader.Components
 {

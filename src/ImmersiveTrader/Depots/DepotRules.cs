@@ -10,7 +10,7 @@ using UnityEngine;
 using ImmersiveTrader;
 using ImmersiveTrader.Components;
 using ImmersiveTrader.Models;
-using static Tr;
+using static ImmersiveTrader.Tr;
 
 namespace ImmersiveTrader.Depots
 {
