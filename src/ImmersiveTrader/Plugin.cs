@@ -42,6 +42,8 @@ namespace ImmersiveTrader
             ReportErrors.Start();
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
+            ActivitySettings.Bind(Config);
+            Dungeons.Module.Init(this);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
