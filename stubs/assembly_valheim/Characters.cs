@@ -209,7 +209,7 @@ public partial class Character
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public Vector3 GetLookDir() => m_lookDir;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
-    public float GetLookYaw() => Quaternion.LookRotation(m_lookDir).eulerAngles.y;
+    public Quaternion GetLookYaw() => Quaternion.Euler(0f, Quaternion.LookRotation(m_lookDir).eulerAngles.y, 0f);
     public void SetRun(bool run) { m_run = run; }
     public void SetWalk(bool walk) { m_walk = walk; }
     public bool IsRunning() => m_run;

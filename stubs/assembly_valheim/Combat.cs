@@ -798,7 +798,7 @@ public partial class Projectile
     public bool m_attachToRigidBody;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_hitWaterEffects = new EffectList();
-    public Action m_onHit;
+    public Action<Collider, Vector3, bool> m_onHit;
     [NonSerialized] public Character m_owner;
     [NonSerialized] public Vector3 m_vel;
     [NonSerialized] public ItemDrop.ItemData m_weapon;

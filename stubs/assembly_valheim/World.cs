@@ -84,7 +84,14 @@ public partial class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
+    // A key may carry a value after a space ("name value"); setting it again replaces the value.
+    public bool GetGlobalKey(string name, out string value)
+    {
+        string k = m_globalKeys.FirstOrDefault(x => string.Equals(x.Split(' ')[0], name, StringComparison.OrdinalIgnoreCase));
+        value = k != null && k.Length > name.Length ? k.Substring(name.Length + 1) : "";
+        return k != null;
+    }
+    public void SetGlobalKey(string name) { string n = name.Split(' ')[0]; m_globalKeys.RemoveWhere(x => string.Equals(x.Split(' ')[0], n, StringComparison.OrdinalIgnoreCase)); m_globalKeys.Add(name); }
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
     public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString());

@@ -565,7 +565,7 @@ public partial class Pickable
     public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
-    public int m_respawnTimeMinutes;
+    public float m_respawnTimeMinutes;
     public float m_respawnTimeInitMin;
     public float m_respawnTimeInitMax;
     public float m_spawnOffset = 0.5f;
@@ -579,7 +579,7 @@ public partial class Pickable
     public bool m_harvestable;
     public Skills.SkillType m_pickRaiseSkill = Skills.SkillType.None;
     public float m_maxLevelBonusChance = 0.25f;
-    public Vector3 m_hoverOffset;
+    public float m_hoverOffset;
     [NonSerialized] private bool m_picked;
     public bool GetPicked() => m_picked;
     public bool CanBePicked() => !m_picked;
@@ -828,7 +828,7 @@ public partial class Trader
     public EffectList m_randomStartTradeFX = new EffectList();
     public EffectList m_randomBuyFX = new EffectList();
     public EffectList m_randomSellFX = new EffectList();
-    public Vector3 m_hoverOffset;
+    public float m_hoverOffset;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { }
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact";

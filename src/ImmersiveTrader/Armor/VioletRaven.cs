@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using Jotunn.Managers;
 using Jotunn.Entities;
-using ItemDrop = global::ItemDrop;
 
 namespace ImmersiveTrader.Armor {
     /// <summary>

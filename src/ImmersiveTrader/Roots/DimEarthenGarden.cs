@@ -291,10 +291,10 @@ internal static class GardenVisual
         }
         using GZipStream gz = new(new MemoryStream(Resource(name + ".mesh.gz")), CompressionMode.Decompress);
         using BinaryReader r = new(gz);
-        // The stream layout is a four-byte tag, vertex count, submesh count, then positions,
+        // The stream layout is a nine-byte tag, vertex count, submesh count, then positions,
         // normals and UVs as separate arrays, then per submesh a material key and triangle
         // indices.
-        if (Encoding.ASCII.GetString(r.ReadBytes(4)) != "DRARINOR2")
+        if (Encoding.ASCII.GetString(r.ReadBytes(9)) != "DRARINOR2")
         {
             throw new System.Exception("Unsupported garden mesh format: " + name);
         }

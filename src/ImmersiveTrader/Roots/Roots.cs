@@ -202,6 +202,8 @@ public sealed class DrarinorChestRefresh : MonoBehaviour {
 }
 
 // Where the materials come from.
+internal enum ItemSource { Quests, World, Both }
+
 internal static class ItemSources {
   /// <summary>
   /// Falls back to Quests until the setting exists.
