@@ -60,10 +60,11 @@ namespace ImmersiveTrader
             Chains.TrophyChains.Start();
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += TraderWorkbench.Register;
             TraderTable.Define();
+            // sea: events, pirates, Rowan and the dens (patches its own classes)
+            SeaPart.Start(this, Harmony);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
-            HubPart.Register();
             ObriNia.ModReport.RegisterCommand();
             ItCommand.Register();
             WorldStore.Register();
@@ -71,6 +72,8 @@ namespace ImmersiveTrader
             RewardRegistry.Initialize();
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ContractRegistry.Register;
             Jotunn.Managers.ItemManager.OnItemsRegistered += RewardRegistry.Validate;
+            // camps: the camp and Mieteg site locations and the trader NPCs
+            CampLocations.Register();
             Patch();
             ObriNia.Compat.Report(Logger, "ImmersiveTrader");
             ObriNia.HubConsole.PrintStart();
@@ -106,7 +109,8 @@ namespace ImmersiveTrader
         private static void Patch()
         {
             foreach (Type type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly())
-                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0))
+                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0)
+                         .Where(t => t.Namespace != "ObriNia.Sea" && t.Namespace != "ObriNia.ItIsle"))
             {
                 try { Harmony.CreateClassProcessor(type).Patch(); }
                 catch (Exception e) { Log.LogError("Patch " + type.FullName + " could not be applied: " + e.Message); }
@@ -122,6 +126,9 @@ namespace ImmersiveTrader
             CustomStock.Tick();
             // contracts: the legendary trader's schedule (server picks his site, clients follow it)
             LegendaryMietegSchedule.Tick();
+            // camps: the server places camps missing from an existing world and watches the placed ones
+            if (ZoneSystem.instance != null) ExistingWorldCampGeneration.AutoForce(ZoneSystem.instance);
+            CampWatchdog.Tick();
         }
     }
 }
