@@ -31,6 +31,11 @@ namespace ImmersiveTrader
                 ["stock"] = (a, c) => Say(c, CustomStock.Report().Concat(CustomPrices.Report())),
                 // dungeons: Module.Command reads its own args from "dung" on (unknown sub-commands print its help)
                 ["dung"] = (a, c) => Dungeons.Module.Command(a.Skip(1).ToArray(), c),
+                // roots: foods, plants, garden, world refresh and the dumps, admin-only (Roots.AdminGate); handlers read args from the verb on
+                ["spawn"] = RootsVerb, ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
+                ["dumpnear"] = RootsVerb, ["dumploc"] = RootsVerb, ["dumpsprites"] = RootsVerb,
+                ["list"] = (a, c) => { if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) c.AddString("it list food|plants|garden"); else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c); },
+                ["world"] = (a, c) => { if (Roots.AdminGate.Allowed(c)) Roots.WorldRefresh.Command(a.Skip(1).ToArray(), c); },
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -38,6 +43,7 @@ namespace ImmersiveTrader
             () => StateBackup.Handle("", null, false),
             () => PlayerCheck.Build("").Concat(PlayerCheck.Reset("", "")).Concat(PlayerCheck.Clear("cooldown", "", ""))
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
+            () => Roots.FoodsCommand.Help.Split(new[] { " | " }, StringSplitOptions.None).Append("it world refresh"),
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
         };
 
@@ -53,6 +59,12 @@ namespace ImmersiveTrader
                 }
                 route(words, args.Context);
             });
+        }
+
+        private static void RootsVerb(string[] a, Terminal c)
+        {
+            if (!Roots.AdminGate.Allowed(c)) return;
+            if (!Roots.FoodsCommand.Handle(a.Skip(1).ToArray(), c)) c.AddString(Roots.FoodsCommand.Help);
         }
 
         private static string At(string[] words, int i) => i < words.Length ? words[i] : null;

@@ -43,6 +43,13 @@ namespace ImmersiveTrader
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
             ActivitySettings.Bind(Config);
+            // roots and remedies (foods, plants, garden; registered once the game's prefabs exist), armour sets, item kit, weapons
+            Roots.RootsModule.Bind(Config);
+            Roots.RootsModule.Init(this);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Roots.RootsModule.Register;
+            Armor.ArmorSets.Start();
+            ObriNia.ItemKit.Kit.Start();
+            Weapons.WeaponSets.Start(gameObject);
             Dungeons.Module.Init(this);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);

@@ -36,7 +36,7 @@ internal static class WorldRefresh {
   internal static bool Command(string[] args, Terminal context) {
     if (args.Length < 1 || args[0] != "world") return false;
     if (args.Length < 2 || args[1] != "refresh" || ZoneSystem.instance == null) {
-      context.AddString("it world force - explored land gets the seed plants, wild bushes, mushrooms and chest items of this mod (refreshes so far: " + Generation + ")");
+      context.AddString("it world refresh - explored land gets the seed plants, wild bushes, mushrooms and chest items of this mod (refreshes so far: " + Generation + ")");
       return true;
     }
     // Raising the counter is the whole start: each zone and chest compares its own stamp with it

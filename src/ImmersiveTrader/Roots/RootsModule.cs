@@ -89,7 +89,7 @@ internal static class RootsModule {
       int order, params string[] prefabs) {
     var entry = Synced(config, "Open world - " + label, percent,
       "Chance (%) that one " + label + (label == "Green mushroom" ? " pair" : "") +
-      " spawns in each newly generated 64x64 m zone of its biome (also with 'it world force'). 0 = never.",
+      " spawns in each newly generated 64x64 m zone of its biome (also with 'it world refresh'). 0 = never.",
       order, new AcceptableValueRange<float>(0f, 99f));
     // Several prefabs can share one entry, so changing the Rowan chance affects both bushes
     // together.
