@@ -54,7 +54,6 @@ namespace ImmersiveTrader
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
-            HubPart.Register();
             ObriNia.ModReport.RegisterCommand();
             ItCommand.Register();
             WorldStore.Register();
