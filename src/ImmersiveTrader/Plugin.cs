@@ -46,6 +46,13 @@ namespace ImmersiveTrader
             // quests: the module (config, runners, RPCs, prefab hooks) and RuneheimUI's quest page
             Quests.QuestModule.Init(this);
             RuneheimQuestLog.Setup();
+            // roots and remedies (foods, plants, garden; registered once the game's prefabs exist), armour sets, item kit, weapons
+            Roots.RootsModule.Bind(Config);
+            Roots.RootsModule.Init(this);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Roots.RootsModule.Register;
+            Armor.ArmorSets.Start();
+            ObriNia.ItemKit.Kit.Start();
+            Weapons.WeaponSets.Start(gameObject);
             Dungeons.Module.Init(this);
             // bench: enhancement scrolls and relics first (the ship, banner and carving scrolls copy the embers scroll), then
             // banners, carvings, ship upgrades, scroll effects, shells, depots, trophy chains and the traders' bench
