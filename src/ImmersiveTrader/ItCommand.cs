@@ -46,7 +46,9 @@ namespace ImmersiveTrader
                 ["ship"] = (a, c) => SeaPart.Command(a, c),
                 ["sea"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
                 // camps: it camp edit|save|cancel|remove|add [prefab]|undo, it blueprint build <name>, it camps force|status|build
-                ["camp"] = (a, c) => { if (!CampEditor.Command(a.Skip(1).ToArray(), c)) Say(c, CampUsage); },
+                // pack: it camp dummy [reset] goes to DummyCommands.Save (args from "camp" on), it dummy help|place|remove|list to Handle (args from "dummy" on)
+                ["camp"] = (a, c) => { if (string.Equals(At(a, 2), "dummy", StringComparison.OrdinalIgnoreCase)) AfkTraining.DummyCommands.Save(a.Skip(1).ToArray(), c); else if (!CampEditor.Command(a.Skip(1).ToArray(), c)) Say(c, CampUsage); },
+                ["dummy"] = (a, c) => AfkTraining.DummyCommands.Handle(a.Skip(1).ToArray(), c),
                 ["blueprint"] = (a, c) => Say(c, new[] { At(a, 2) == "build" && At(a, 3) != null && Player.m_localPlayer != null
                     ? BlueprintLibrary.Preview(Rest(a, 3), Player.m_localPlayer, 5f) : "it blueprint build <name> - preview a blueprint in front of you" }),
                 // quests: "it camps ground ..." goes to GroundTools first
@@ -57,9 +59,6 @@ namespace ImmersiveTrader
                     "build" => new[] { Patches.CampBuilding.Set(At(a, 3) ?? "") },
                     "refresh" => new[] { Components.TraderCampBlueprint.RebuildAll() + " loaded camps rebuilt from ImmersiveTrader-camps.cfg." },
                     _ => new[] { "it camps force|status|refresh|build [on|off]" },
-                }),
-                // dungeons: Module.Command reads its own args from "dung" on (unknown sub-commands print its help)
-                ["dung"] = (a, c) => Dungeons.Module.Command(a.Skip(1).ToArray(), c),
                 }); },
                 // roots: foods, plants, garden, world refresh and the dumps, admin-only (Roots.AdminGate); handlers read args from the verb on
                 ["spawn"] = RootsVerb, ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
@@ -76,6 +75,7 @@ namespace ImmersiveTrader
             () => new[] { "it spawn relic [list] | it spawn relic all | it spawn relic <id or prefab> [count up to the item's stack limit]" },
             () => new[] { "it event help - the sea's commands (events, pirate ships, corsairs, Rowan, dens)" },
             () => Roots.FoodsCommand.Help.Split(new[] { " | " }, StringSplitOptions.None).Append("it world refresh"),
+            () => new[] { "it dummy help|place|remove|list - training dummies ('it dummy help' for more)", "it camp dummy [reset] - save the dummy next to you as the nearest camp's dummy place" },
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
             () => new[] { Quests.QuestCommand.Help, Quests.QuestConsole.Help, Quests.QuestSpawn.Help, "it list quest | it goto quest <quest> | it scenery list|clear|<name>",
                 Quests.GroundTools.Help, "it content [dump]   (checks the mod's items, quests and dungeon templates; dump writes BepInEx/IT-content-dump.txt)" },

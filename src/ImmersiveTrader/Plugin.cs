@@ -43,6 +43,7 @@ namespace ImmersiveTrader
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
             ActivitySettings.Bind(Config);
+            AfkTraining.DummyConfig.Bind(Config);
             // quests: the module (config, runners, RPCs, prefab hooks) and RuneheimUI's quest page
             Quests.QuestModule.Init(this);
             RuneheimQuestLog.Setup();
@@ -54,6 +55,8 @@ namespace ImmersiveTrader
             ObriNia.ItemKit.Kit.Start();
             Weapons.WeaponSets.Start(gameObject);
             Dungeons.Module.Init(this);
+            // pack: the pack animals' keys, their bar and upkeep (PackManager) and their items
+            Mounts.MountsPart.Start(this);
             // bench: enhancement scrolls and relics first (the ship, banner and carving scrolls copy the embers scroll), then
             // banners, carvings, ship upgrades, scroll effects, shells, depots, trophy chains and the traders' bench
             EnhancementScrollItems.Start();
@@ -128,6 +131,10 @@ namespace ImmersiveTrader
         {
             ObriNia.HubConsole.Tick();
             ConfigSections.Update();
+            // pack: the training dummy's session and its window
+            ObriNia.Dummy.Training.Tick();
+            ObriNia.Dummy.Training.Hold();
+            ObriNia.Dummy.TrainingWindow.Tick();
             // traders: the server watches its stock and price files
             CustomPrices.Tick();
             CustomStock.Tick();

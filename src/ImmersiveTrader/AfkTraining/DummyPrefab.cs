@@ -9,7 +9,7 @@ namespace ImmersiveTrader.AfkTraining
     /// Makes the trader dummy prefab as a copy of the game's own training dummy and registers it in
     /// the scene.
     /// </summary>
-    internal static class DummyPrefab
+    internal static partial class DummyPrefab
     {
         internal const string Name = "TD_TraderDummy";
         internal const string Vanilla = "piece_TrainingDummy";

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ObriNia.Dungeons.Host;
+using static ObriNia.Dungeons.Host;
 using UnityEngine;
 
 namespace ObriNia.Pack;

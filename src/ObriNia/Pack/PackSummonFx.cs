@@ -156,7 +156,7 @@ internal sealed class PackSummonFx : MonoBehaviour {
             FxKit.Try("juki summon", "sparks " + j, () => {
                 ParticleSystem flame = HandFlames.Layer("fx_fenring_frost_hand", "pixel_unlit", point);
                 if (flame == null) return;
-                HandFlames.Setup(flame, 0.020f + 0.016f * radius, 0.35f, 0.70f, 140f, 0.015f * radius, 0.08f, false, ramp);
+                HandFlames.Setup(flame, 0.020f + 0.016f * radius, 0.35f, 0.70f, 140f, 0.015f * radius, 0.08f, false, ramp, 0f, 0f, 0f, null);
                 sparks.Add(flame);
             });
             ticks.Add(t => {
