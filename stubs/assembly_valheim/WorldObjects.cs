@@ -1089,9 +1089,9 @@ public partial class EffectArea
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
         => s_allAreas.FirstOrDefault(a => a != null && (a.m_type & type) != 0 && Vector3.Distance(a.transform.position, p) < a.m_radius + radius);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool IsPointInsideNoMonsterArea(Vector3 p) => IsPointInsideArea(p, Type.NoMonsters) != null;
+    public static EffectArea IsPointInsideNoMonsterArea(Vector3 p) => IsPointInsideArea(p, Type.NoMonsters);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool IsPointCloseToNoMonsterArea(Vector3 p, float maxDistance = 2f) => IsPointInsideArea(p, Type.NoMonsters, maxDistance) != null;
+    public static EffectArea IsPointCloseToNoMonsterArea(Vector3 p, float maxDistance = 2f) => IsPointInsideArea(p, Type.NoMonsters, maxDistance);
 }
 public partial class CinderSpawner
 {
