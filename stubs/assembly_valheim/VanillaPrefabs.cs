@@ -218,7 +218,9 @@ public static class VanillaPrefabs
         go.AddComponent<CharacterDrop>();
         go.AddComponent<VisEquipment>();
         if (name == "Leviathan") go.AddComponent<Leviathan>();
-        if (name == "Lox" || name == "Asksvin") go.AddComponent<Tameable>();
+        // Tameable as in the game: boars, wolves, lox and asksvin; the two last carry a saddle child (shown once saddled).
+        if (name == "Lox" || name == "Asksvin" || name == "Boar" || name == "Wolf") go.AddComponent<Tameable>();
+        if (name == "Lox" || name == "Asksvin") { var seat = new GameObject("Saddle"); seat.transform.SetParent(go.transform, false); go.GetComponent<Tameable>().m_saddle = seat.AddComponent<Sadle>(); seat.SetActive(false); }
         return go;
     }
 }
