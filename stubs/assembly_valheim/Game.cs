@@ -67,7 +67,7 @@ public static class FileHelpers
 public static partial class Utils
 {
     public enum IterativeSearchType { BreadthFirst, DepthFirst }
-    public static string persistantDataPath => Path.Combine(Environment.CurrentDirectory, "run");
+    public static string persistantDataPath => string.IsNullOrEmpty(Environment.GetEnvironmentVariable("IT_RUN_DIR")) ? Path.Combine(Environment.CurrentDirectory, "run") : Path.GetFullPath(Environment.GetEnvironmentVariable("IT_RUN_DIR"));
     public static string GetSaveDataPath(FileHelpers.FileSource fileSource)
     {
         string sub = fileSource == FileHelpers.FileSource.Cloud ? "worlds_cloud" : fileSource == FileHelpers.FileSource.Legacy ? "legacy" : "worlds_local";
@@ -167,9 +167,10 @@ namespace SoftReferenceableAssets
         public bool IsLoaded => m_asset != null;
         public T Asset => m_asset;
         public string name => m_asset != null ? m_asset.name : m_assetID.ToString();
-        public void Load() { if (m_asset == null) m_asset = Runtime.Find(m_assetID) as T; }
+        public LoadResult Load() { if (m_asset == null) m_asset = Runtime.Find(m_assetID) as T; return m_asset != null ? LoadResult.Succeeded : LoadResult.Failed; }
         public void Release() { }
     }
+    public enum LoadResult { Succeeded, Failed }
     public static class Runtime
     {
         private static readonly Dictionary<string, AssetID> s_paths = new Dictionary<string, AssetID>();
@@ -203,3 +204,8 @@ namespace MagicaCloth2
 }
 
 namespace GUIFramework { }
+
+public static class Version
+{
+    public static string GetVersionString(bool includeMercurialHash = false) => "0.220.5";
+}
