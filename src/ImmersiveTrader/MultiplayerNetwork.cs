@@ -233,6 +233,10 @@ namespace ImmersiveTrader
             _handshakeAt = Time.time;
             var package = Pack(player.GetPlayerID(), CharacterScope.ReportedFor());
             WriteStrings(package, PassportStore.All(player));
+            // The personal boss keys the character holds, for the server's progression ledger.
+            WriteStrings(package, Enumerable.Range(1, 6).Select(ProgressionGate.RequiredBossKey).Where(k => k != null)
+                .Select(PersonalBossProgression.Personal).Where(k => CharacterScope.HasUnique(player, k))
+                .Concat(ProgressionGate.HeldBeforeWorlds(player)).Distinct());
             ToServer("Handshake", package);
         }
 
@@ -241,6 +245,7 @@ namespace ImmersiveTrader
             long who = p.ReadLong();
             p.ReadString();
             List<string> passports = ReadStrings(p);
+            MultiplayerProgressionLedger.Report(who, ReadStrings(p));
             PassportService.ClaimResult claim = PassportService.Process(who, passports);
             string passport = claim.Deferred ? null : PassportService.Issue(who);
             var reply = Pack(WorldScope.Own() ?? string.Empty, WorldScope.Kind(), passport ?? string.Empty,
