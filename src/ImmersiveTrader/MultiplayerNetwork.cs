@@ -124,7 +124,7 @@ namespace ImmersiveTrader
             ["CampEdit"] = (s, p) =>
             {
                 string token = p.ReadString(), trader = p.ReadString(), message = p.ReadString(); bool ok = p.ReadBool();
-                if (!IsServerAuthority) TraderCampBlueprint.RebuildAll();
+                if (!IsServerAuthority) Components.TraderCampBlueprint.RebuildAll();
                 if (token.Length > 0) CampEditor.Saved(token, ok);
                 if (message.Length > 0) Local?.Message(MessageHud.MessageType.TopLeft, message);
             },
@@ -320,7 +320,7 @@ namespace ImmersiveTrader
             try
             {
                 string backup = CampEdits.Save(trader, revision, snapshots);
-                TraderCampBlueprint.RebuildAll();
+                Components.TraderCampBlueprint.RebuildAll();
                 Plugin.Log.LogInfo("Camp and board layout of " + trader + " saved by peer " + sender + "; backup " + backup + ".");
                 ToAll("CampEdit", Pack(token, trader, Tr.T("Camp layout saved."), true));
             }
