@@ -215,7 +215,6 @@ namespace ImmersiveTrader
                 for (int i = 0; i < n; i++) prices[p.ReadString()] = p.ReadInt();
                 if (!IsServerAuthority) { CustomStock.SetSynced(offers); CustomPrices.SetSynced(prices); }
             },
-            ["StormHere"] = (s, p) => Storms.StormServer.Instance?.Here(s, p.ReadInt(), p.ReadInt(), p.ReadInt(), p.ReadInt()),
             ["Order"] = (s, p) => QuestIssuing.ServerOrder(s, p),
             ["Ordered"] = (s, p) => QuestIssuing.ClientOrdered(p),
             ["Settle"] = (s, p) => QuestIssuing.ServerSettle(s, p),
@@ -301,7 +300,7 @@ namespace ImmersiveTrader
             ToServer("DungeonSync", package);
         }
 
-        // ---------------------------------------------------------------- camps, Mieteg, locations, storms
+        // ---------------------------------------------------------------- camps, Mieteg, locations
 
         internal static void BroadcastCampEdit(string token, string traderId, string message) => ToAll("CampEdit", Pack(token, traderId, message, true));
 
@@ -357,17 +356,6 @@ namespace ImmersiveTrader
 
         internal static void BroadcastTraderLocations() => ToAll("Locations", LocationsPackage());
         internal static void RequestTraderLocations() => ToServer("LocationsAsk", new ZPackage());
-
-        internal static bool RequestStormHere(int step, int lightning, int kind, int fader) => ToServer("StormHere", Pack(step, lightning, kind, fader));
-
-        /// <summary>The server's storms for the clients (the host's own client is set by the storm server itself).</summary>
-        internal static void BroadcastStorms<T>(List<T> storms)
-        {
-            if (ZNet.instance == null || ZNet.instance.GetPeers().Count == 0) return;
-            var package = Pack(storms.Count);
-            foreach (var s in storms) package.Write(s.ToString());
-            ToAll("Storms", package);
-        }
 
         // ---------------------------------------------------------------- orders and contracts
 
