@@ -30,7 +30,6 @@ public static class GameWorld
         Root.AddComponent<ClutterSystem>();
         Root.SetActive(true);
         Object.DontDestroyOnLoad(Root);
-        new ZRoutedRpc(true);
         var gui = new GameObject("_GameMain");
         gui.AddComponent<Hud>();
         gui.AddComponent<Minimap>();
@@ -44,6 +43,7 @@ public static class GameWorld
         gui.AddComponent<Console>();
         gui.AddComponent<GameCamera>();
         Object.DontDestroyOnLoad(gui);
+        Localization.instance.SetupLanguage(Localization.instance.GetSelectedLanguage());
         ZNet.instance.LoadWorld();
         var ground = new GameObject("Terrain", typeof(Heightmap));
         ground.transform.position = Vector3.zero;
