@@ -234,7 +234,7 @@ internal sealed class RowanFisher : MonoBehaviour
             Transform visual = made.transform.Find("Visual");
             if (model == null || visual == null) throw new InvalidOperationException("the Player prefab has no body");
             // The player's own behaviours are stripped; only his VisEquipment stays.
-            foreach (MonoBehaviour gone in made.GetComponents<MonoBehaviour>().Reverse())
+            foreach (MonoBehaviour gone in Enumerable.Reverse(made.GetComponents<MonoBehaviour>()))
                 if (gone != null && gone != model) DestroyImmediate(gone);
             foreach (MonoBehaviour gone in visual.GetComponents<MonoBehaviour>())
                 if (gone != null) DestroyImmediate(gone);
