@@ -57,6 +57,9 @@ namespace ImmersiveTrader
                     "build" => new[] { Patches.CampBuilding.Set(At(a, 3) ?? "") },
                     "refresh" => new[] { Components.TraderCampBlueprint.RebuildAll() + " loaded camps rebuilt from ImmersiveTrader-camps.cfg." },
                     _ => new[] { "it camps force|status|refresh|build [on|off]" },
+                }),
+                // dungeons: Module.Command reads its own args from "dung" on (unknown sub-commands print its help)
+                ["dung"] = (a, c) => Dungeons.Module.Command(a.Skip(1).ToArray(), c),
                 }); },
                 // roots: foods, plants, garden, world refresh and the dumps, admin-only (Roots.AdminGate); handlers read args from the verb on
                 ["spawn"] = RootsVerb, ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
@@ -77,6 +80,7 @@ namespace ImmersiveTrader
             () => new[] { Quests.QuestCommand.Help, Quests.QuestConsole.Help, Quests.QuestSpawn.Help, "it list quest | it goto quest <quest> | it scenery list|clear|<name>",
                 Quests.GroundTools.Help, "it content [dump]   (checks the mod's items, quests and dungeon templates; dump writes BepInEx/IT-content-dump.txt)" },
             () => CampUsage.Concat(new[] { "it blueprint build <name>", "it camps force|status|refresh|build [on|off]" }),
+            () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
         };
 
         private static readonly string[] CampUsage = { "it camp edit|save|cancel|remove|add [prefab]|undo - edit the nearest trader camp" };
