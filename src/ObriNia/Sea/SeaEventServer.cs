@@ -154,7 +154,7 @@ namespace ObriNia.Sea
                 return;
             SeaDen den = wish.Kind == SeaKind.Den ? new SeaDen { Island = wish.Island, Middle = at } : null;
             // The event is made as if the ship came from 200 m behind the target along the course.
-            Make(at, dir, at - dir * 200f, wish.Storm, wish.Kind, asked, Now, wish, 0, den);
+            Make(at, dir, at - dir * 200f, wish.Storm, wish.Kind == SeaKind.Package ? SeaKind.Pirates : wish.Kind, asked, Now, wish, 0, den);
             Broadcast();
         }
 

@@ -3,9 +3,9 @@ using UnityEngine;
 
 namespace ObriNia.Sea
 {
-    /// <summary>What a sea event holds. Den is 4: DenPart writes the literal. A package contract is
-    /// pirates carrying the cargo, so Package is Pirates.</summary>
-    internal enum SeaKind { Monsters = 0, Wrecks = 1, Pirates = 2, Shoal = 3, Den = 4, Package = Pirates }
+    /// <summary>What a sea event holds. Den is 4: DenPart writes the literal. Package is a contract's
+    /// wish only: the server makes it as pirates carrying the cargo.</summary>
+    internal enum SeaKind { Monsters = 0, Wrecks = 1, Pirates = 2, Shoal = 3, Den = 4, Package = 5 }
 
     /// <summary>How a pirate ship fights; the values are PirateSpawner.Ram/Side/Circle.</summary>
     internal enum SeaTactic { Ram = PirateSpawner.Ram, Board = PirateSpawner.Side, Patrol = PirateSpawner.Circle }
