@@ -36,6 +36,18 @@ namespace ImmersiveTrader
                 ["den"] = (a, c) => SeaPart.Command(a, c),
                 ["ship"] = (a, c) => SeaPart.Command(a, c),
                 ["sea"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
+                // camps: it camp edit|save|cancel|remove|add [prefab]|undo, it blueprint build <name>, it camps force|status|build
+                ["camp"] = (a, c) => { if (!CampEditor.Command(a.Skip(1).ToArray(), c)) Say(c, CampUsage); },
+                ["blueprint"] = (a, c) => Say(c, new[] { At(a, 2) == "build" && At(a, 3) != null && Player.m_localPlayer != null
+                    ? BlueprintLibrary.Preview(Rest(a, 3), Player.m_localPlayer, 5f) : "it blueprint build <name> - preview a blueprint in front of you" }),
+                ["camps"] = (a, c) => Say(c, (At(a, 2) ?? "").ToLowerInvariant() switch
+                {
+                    "force" => new[] { ExistingWorldCampGeneration.Start(m => Say(c, new[] { m })) },
+                    "status" => ExistingWorldCampGeneration.Status().Split('\n'),
+                    "build" => new[] { Patches.CampBuilding.Set(At(a, 3) ?? "") },
+                    "refresh" => new[] { Components.TraderCampBlueprint.RebuildAll() + " loaded camps rebuilt from ImmersiveTrader-camps.cfg." },
+                    _ => new[] { "it camps force|status|refresh|build [on|off]" },
+                }),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
@@ -45,7 +57,10 @@ namespace ImmersiveTrader
                 .Concat(PlayerCheck.Clear("", "", "")).Concat(PlayerCheck.Rep("", "", 0, "", 0L)),
             () => new[] { "it event help - the sea's commands (events, pirate ships, corsairs, Rowan, dens)" },
             () => new[] { "it dung help - the dungeon runs' commands (start, back, cooldown, reset, warrior, test_brothers, test_wraith, env)" },
+            () => CampUsage.Concat(new[] { "it blueprint build <name>", "it camps force|status|refresh|build [on|off]" }),
         };
+
+        private static readonly string[] CampUsage = { "it camp edit|save|cancel|remove|add [prefab]|undo - edit the nearest trader camp" };
 
         internal static void Register()
         {
