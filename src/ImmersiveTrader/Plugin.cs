@@ -43,7 +43,33 @@ namespace ImmersiveTrader
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
             ActivitySettings.Bind(Config);
+            AfkTraining.DummyConfig.Bind(Config);
+            // quests: the module (config, runners, RPCs, prefab hooks) and RuneheimUI's quest page
+            Quests.QuestModule.Init(this);
+            RuneheimQuestLog.Setup();
+            // roots and remedies (foods, plants, garden; registered once the game's prefabs exist), armour sets, item kit, weapons
+            Roots.RootsModule.Bind(Config);
+            Roots.RootsModule.Init(this);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Roots.RootsModule.Register;
+            Armor.ArmorSets.Start();
+            ObriNia.ItemKit.Kit.Start();
+            Weapons.WeaponSets.Start(gameObject);
             Dungeons.Module.Init(this);
+            // pack: the pack animals' keys, their bar and upkeep (PackManager) and their items
+            Mounts.MountsPart.Start(this);
+            // bench: enhancement scrolls and relics first (the ship, banner and carving scrolls copy the embers scroll), then
+            // banners, carvings, ship upgrades, scroll effects, shells, depots, trophy chains and the traders' bench
+            EnhancementScrollItems.Start();
+            RelicItems.Start();
+            Banners.Start(this);
+            Carvings.Start(this);
+            ShipUpgrades.Start(this);
+            ScrollEffects.Start(this);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ShellItems.Register;
+            Depots.Depot.Start();
+            Chains.TrophyChains.Start();
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += TraderWorkbench.Register;
+            TraderTable.Define();
             // sea: events, pirates, Rowan and the dens (patches its own classes)
             SeaPart.Start(this, Harmony);
             ConfigPersistence.AfterBind(Config);
@@ -105,6 +131,10 @@ namespace ImmersiveTrader
         {
             ObriNia.HubConsole.Tick();
             ConfigSections.Update();
+            // pack: the training dummy's session and its window
+            ObriNia.Dummy.Training.Tick();
+            ObriNia.Dummy.Training.Hold();
+            ObriNia.Dummy.TrainingWindow.Tick();
             // traders: the server watches its stock and price files
             CustomPrices.Tick();
             CustomStock.Tick();
