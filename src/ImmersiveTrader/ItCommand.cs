@@ -58,7 +58,6 @@ namespace ImmersiveTrader
                     "build" => new[] { Patches.CampBuilding.Set(At(a, 3) ?? "") },
                     "refresh" => new[] { Components.TraderCampBlueprint.RebuildAll() + " loaded camps rebuilt from ImmersiveTrader-camps.cfg." },
                     _ => new[] { "it camps force|status|refresh|build [on|off]" },
-                }),
                 }); },
                 // roots: foods, plants, garden, world refresh and the dumps, admin-only (Roots.AdminGate); handlers read args from the verb on
                 ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
