@@ -63,7 +63,6 @@ namespace ImmersiveTrader
                 ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
                 ["dumpnear"] = RootsVerb, ["dumploc"] = RootsVerb, ["dumpsprites"] = RootsVerb,
                 // quests: it list quest
-                ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) c.AddString("it list food|plants|garden|quest"); else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c); },
                 ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) c.AddString("it list quest|food|plants|garden"); else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c); },
                 ["world"] = (a, c) => { if (Roots.AdminGate.Allowed(c)) Roots.WorldRefresh.Command(a.Skip(1).ToArray(), c); },
             };
