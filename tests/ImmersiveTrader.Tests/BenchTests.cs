@@ -1,0 +1,136 @@
+using System.Linq;
+using ImmersiveTrader.Components;
+using UnityEngine;
+using Xunit;
+
+namespace ImmersiveTrader.Tests
+{
+    /// <summary>The traders' bench, ship upgrades, carvings, relics, enhancement scrolls, depots and trophy chains.</summary>
+    [Collection("game")]
+    public class BenchTests
+    {
+        private static Player Me => Player.m_localPlayer;
+        private static GameFixture Game => GameFixture.Game;
+        public BenchTests() { _ = Game; }
+
+        private static ItemDrop.ItemData Give(string prefab)
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
+            return Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
+        }
+
+        private static int Count(string prefab) => Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        [Fact]
+        public void TheBenchOfACampServesFromReputationTwoWithItsTrader()
+        {
+            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
+            camp.TraderId = "midka";
+            var bench = new GameObject("bench");
+            bench.transform.SetParent(camp.transform, false);
+            var station = bench.AddComponent<CraftingStation>();
+            TraderTable.Attach(bench);
+            TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 4);
+            Assert.False(station.CheckUsable(Me, false));
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 8);
+            Assert.True(station.CheckUsable(Me, false));
+            Object.DestroyImmediate(camp.gameObject);
+        }
+
+        [Fact]
+        public void TheBenchCarriesConversionDepotChainAndShipRecipes()
+        {
+            var names = ObjectDB.instance.m_recipes.Where(r => r && r.name.StartsWith("IT_Table_")).Select(r => r.name).ToList();
+            Assert.Contains("IT_Table_Meadows_Shards", names);
+            Assert.Contains("IT_Table_Meadows_Break", names);
+            Recipe shards = ObjectDB.instance.m_recipes.First(r => r && r.name == "IT_Table_Meadows_Shards");
+            Assert.Equal("IT_MeadowsCore", shards.m_item.name);
+            Assert.Equal(TraderTable.ShardsPerCore, shards.m_resources.Single().m_amount);
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name == "IT_Depot");
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name.StartsWith("IT_Ship_"));
+        }
+
+        [Fact]
+        public void ReadingAShipScrollUnlocksItAndTheFittedSetIsStampedOnShips()
+        {
+            ItemDrop.ItemData scroll = Give("IT_Ship_sail_speed_1_meadows");
+            Me.UseItem(Me.GetInventory(), scroll, true);
+            var sail = new ShipUpgrade(ShipPart.Sail, "speed", 1, "meadows");
+            Assert.True(ShipUpgrades.IsUnlocked(Me, sail));
+            Assert.Equal(0, Count("IT_Ship_sail_speed_1_meadows"));
+            ShipUpgrades.Choose(Me, sail);
+            Assert.Contains("sail=", ShipUpgrades.StampOf(Me));
+            // a second copy of a known scroll is refused and kept
+            Me.UseItem(Me.GetInventory(), Give("IT_Ship_sail_speed_1_meadows"), true);
+            Assert.Equal(1, Count("IT_Ship_sail_speed_1_meadows"));
+            ShipUpgrades.Remove(Me, ShipPart.Sail);
+        }
+
+        [Fact]
+        public void SpawnRelicListsGivesAndRefusesBadInput()
+        {
+            Assert.Equal(RelicCatalog.All.Length, Game.Run("it spawn relic").Count(l => l.Contains("registered=True")));
+            int before = Count("IT_SwampCore");
+            Assert.Contains("Given 1/1 relic types, 3 of each.", Game.Run("it spawn relic SwampCore 3"));
+            Assert.Equal(before + 3, Count("IT_SwampCore"));
+            Assert.Contains("Unknown relic. Use: it spawn relic", Game.Run("it spawn relic nothing"));
+            Assert.Contains("Usage:", Game.Run("it spawn relic IT_SwampShard 999").Last());
+            Assert.Contains("Usage:", Game.Run("it spawn relic all 2").Last());
+        }
+
+        [Fact]
+        public void RelicCoresHangOnItemStandsButShardsDoNot()
+        {
+            Assert.True(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsCore"));
+            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsShard"));
+            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("SurtlingCore"));
+        }
+
+        [Fact]
+        public void ReadingACarvingScrollTeachesThePiece()
+        {
+            Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Claw"), true);
+            Assert.True(Me.HaveUniqueKey("IT_Carving_claw"));
+        }
+
+        [Fact]
+        public void AnEnhancementScrollGivesItsEffectAndKeepsItThroughDeath()
+        {
+            Me.UseItem(Me.GetInventory(), Give(EnhancementScrollItems.PrefabName("burden")), true);
+            Assert.True(EnhancementStatusRegistry.Has(Me, "burden"));
+            float limit = 300f;
+            Me.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
+            Assert.Equal(330f, limit, 1);
+            EnhancementStatusSession.Snapshot(Me);
+            Me.GetSEMan().RemoveAllStatusEffects();
+            Assert.False(EnhancementStatusRegistry.Has(Me, "burden"));
+            EnhancementStatusSession.Restore(Me);
+            Assert.True(EnhancementStatusRegistry.Has(Me, "burden"));
+            Me.GetSEMan().RemoveAllStatusEffects();
+        }
+
+        [Fact]
+        public void AWardTakesATenthOffItsOwnDamageTypeOnly()
+        {
+            var ward = ScriptableObject.CreateInstance<SE_EnhancementWard>();
+            ward.WardKind = WardScrolls.Kind.Fire;
+            var hit = new HitData();
+            hit.m_damage.m_fire = 100f;
+            hit.m_damage.m_slash = 100f;
+            ward.OnDamaged(hit, null);
+            Assert.Equal(90f, hit.m_damage.m_fire, 2);
+            Assert.Equal(100f, hit.m_damage.m_slash, 2);
+            Assert.True(EnhancementStatusRegistry.IsRegistered("ward_fire"));
+        }
+
+        [Fact]
+        public void TheScrollPainterStampsOneStrokePerLevel()
+        {
+            var cell = new float[128 * 128 * 4];
+            float[] one = ShipScrollPainter.Paint(cell, 0, 1, 0, true), three = ShipScrollPainter.Paint(cell, 0, 3, 0, true);
+            Assert.True(three.Count(v => v > 0.9f) > one.Count(v => v > 0.9f));
+            Assert.All(cell, v => Assert.Equal(0f, v));
+        }
+    }
+}
