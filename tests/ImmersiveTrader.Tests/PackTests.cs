@@ -125,6 +125,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ACampPutsItsTradersDummyDown()
+        {
+            var site = ZoneSystem.instance.m_locations.First(l => l.m_prefabName == "ImmersiveTrader_Location_midka");
+            var root = ZoneSystem.instance.SpawnLocation(site, 0, new Vector3(-600f, 30f, 600f), Quaternion.identity, ZoneSystem.SpawnMode.Full, new System.Collections.Generic.List<GameObject>());
+            EngineLoop.Run(300);
+            var spot = root.GetComponentInChildren<DummySpot>();
+            Assert.Equal("midka", spot.TraderId);
+            Assert.Contains(DummyUse.All, d => d.TraderId == "midka" && Vector3.Distance(d.transform.position, spot.transform.position) < 3f);
+            Object.Destroy(root);
+        }
+
+        [Fact]
         public void ACampDummyWantsReputationFive()
         {
             var dummy = PlaceDummy();
