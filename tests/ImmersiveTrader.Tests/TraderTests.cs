@@ -32,15 +32,18 @@ namespace ImmersiveTrader.Tests
             return npc;
         }
 
-        private static void Boss(string key, bool down)
+        // Sets a boss key; gives back whether it was set before, so the test can put it back.
+        private static bool Boss(string key, bool down)
         {
+            bool was = ZoneSystem.instance.GetGlobalKey(key);
             if (down) ZoneSystem.instance.SetGlobalKey(key); else ZoneSystem.instance.RemoveGlobalKey(key);
+            return was;
         }
 
         [Fact]
         public void UsingALockedTraderNamesTheBossToDefeat()
         {
-            Boss("defeated_eikthyr", false);
+            bool was = Boss("defeated_eikthyr", false);
             TraderNpc npc = Npc("grimvald");
             Assert.Contains("Locked: defeat Eikthyr.", npc.GetHoverText());
             Assert.True(npc.Interact(Me, false, false));
@@ -48,7 +51,7 @@ namespace ImmersiveTrader.Tests
             Assert.False(npc.Interact(Me, true, false));
             Boss("defeated_eikthyr", true);
             Assert.Contains("Trade", npc.GetHoverText());
-            Boss("defeated_eikthyr", false);
+            Boss("defeated_eikthyr", was);
             Object.Destroy(npc.gameObject);
         }
 
@@ -145,8 +148,9 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void CheckplayerShowsLocksReputationAndOrders()
         {
-            Boss("defeated_eikthyr", false);
+            bool was = Boss("defeated_eikthyr", false);
             List<string> said = Game.Run("it checkplayer " + MyId);
+            Boss("defeated_eikthyr", was);
             Assert.StartsWith("== ", said[0]);
             Assert.Contains("online, world", said[0]);
             Assert.Contains(said, l => l.StartsWith("Grimvald (tier 1, Black Forest): LOCKED (defeat Eikthyr)"));
