@@ -13,7 +13,7 @@ namespace ImmersiveTrader.Tests
     [Collection("game")]
     public class SeaTests
     {
-        private static string Say(string line) => string.Join("\n", Game.Run(line));
+        private static string Say(string line) => string.Join("\n", GameFixture.Game.Run(line));
 
         [Fact]
         public void EventCommandAsksTheServerAndTheListAnswers()
@@ -65,7 +65,7 @@ namespace ImmersiveTrader.Tests
             var info = Harmony.GetPatchInfo(AccessTools.Method(typeof(Ship), "Start"));
             Assert.NotNull(info);
             Assert.Equal(1, info.Postfixes.Count(p => p.PatchMethod.DeclaringType == typeof(SeaShipPatches.ShipStart)));
-            Assert.Equal(1, info.Postfixes.Count(p => p.PatchMethod.DeclaringType == typeof(RowanFisher.Patches.ShipStart)));
+            Assert.Equal(1, info.Postfixes.Count(p => p.PatchMethod.DeclaringType == typeof(RowanFisher.ShipStart)));
         }
 
         [Fact]
