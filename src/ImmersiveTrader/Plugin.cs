@@ -65,7 +65,9 @@ namespace ImmersiveTrader
             Carvings.Start(this);
             ShipUpgrades.Start(this);
             ScrollEffects.Start(this);
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ShellItems.Register;
+            // the shells put their effect into the world's object database, so they are made once it exists
+            void Shells() { Jotunn.Managers.ItemManager.OnItemsRegistered -= Shells; ShellItems.Register(); }
+            Jotunn.Managers.ItemManager.OnItemsRegistered += Shells;
             Depots.Depot.Start();
             Chains.TrophyChains.Start();
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += TraderWorkbench.Register;

@@ -132,5 +132,23 @@ namespace ImmersiveTrader.Tests
             Assert.True(three.Count(v => v > 0.9f) > one.Count(v => v > 0.9f));
             Assert.All(cell, v => Assert.Equal(0f, v));
         }
+
+        [Fact]
+        public void ReadingAShellTellsOfMietegOrThatTheSeaIsSilent()
+        {
+            Me.UseItem(Me.GetInventory(), Give("ImmersiveTrader_shell_reef"), true);
+            Assert.Equal(0, Count("ImmersiveTrader_shell_reef"));
+            string said = MessageHud.instance.m_messages.Last();
+            Assert.True(said.StartsWith("Sail ") || said.Contains("The shell falls silent"), said);
+        }
+
+        [Fact]
+        public void TrophyChainsAndDepotsAreUtilitiesFromTheirReputation()
+        {
+            Recipe chain = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.name.StartsWith("IT_TrophyChain_"));
+            Recipe depot = ObjectDB.instance.m_recipes.First(r => r && r.m_item && r.m_item.name == "IT_Depot");
+            Assert.Contains(depot.m_resources, q => q.m_resItem.name.EndsWith("Core") && q.m_amount == 2);
+            if (chain != null) Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
+        }
     }
 }
