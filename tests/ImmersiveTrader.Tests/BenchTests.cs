@@ -150,5 +150,24 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(depot.m_resources, q => q.m_resItem.name.EndsWith("Core") && q.m_amount == 2);
             if (chain != null) Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
         }
+
+        [Fact]
+        public void HunterSavesBowStaminaAndEnduranceMeleeStaminaOnly()
+        {
+            ItemDrop.ItemData bow = Give("Bow");
+            bow.m_shared.m_skillType = Skills.SkillType.Bows; // as the game's bow has it
+            Me.EquipItem(bow, false);
+            Assert.True(EnhancementStatusRegistry.Apply(Me, "endurance", 60f, out _));
+            float use = 20f;
+            Me.GetSEMan().ModifyAttackStaminaUsage(20f, ref use);
+            Assert.Equal(20f, use, 2);
+            Assert.True(EnhancementStatusRegistry.Apply(Me, "hunter", 60f, out _));
+            use = 20f;
+            Me.GetSEMan().ModifyAttackStaminaUsage(20f, ref use);
+            Assert.Equal(18f, use, 2);
+            Assert.False(EnhancementStatusRegistry.Apply(Me, "nothing", 60f, out _));
+            Me.UnequipItem(bow, false);
+            Me.GetSEMan().RemoveAllStatusEffects();
+        }
     }
 }
