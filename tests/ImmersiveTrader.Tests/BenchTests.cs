@@ -132,5 +132,42 @@ namespace ImmersiveTrader.Tests
             Assert.True(three.Count(v => v > 0.9f) > one.Count(v => v > 0.9f));
             Assert.All(cell, v => Assert.Equal(0f, v));
         }
+
+        [Fact]
+        public void ReadingAShellTellsOfMietegOrThatTheSeaIsSilent()
+        {
+            Me.UseItem(Me.GetInventory(), Give("ImmersiveTrader_shell_reef"), true);
+            Assert.Equal(0, Count("ImmersiveTrader_shell_reef"));
+            string said = MessageHud.instance.m_messages.Last();
+            Assert.True(said.StartsWith("Sail ") || said.Contains("The shell falls silent"), said);
+        }
+
+        [Fact]
+        public void TrophyChainsAndDepotsAreUtilitiesFromTheirReputation()
+        {
+            Recipe chain = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.name.StartsWith("IT_TrophyChain_"));
+            Recipe depot = ObjectDB.instance.m_recipes.First(r => r && r.m_item && r.m_item.name == "IT_Depot");
+            Assert.Contains(depot.m_resources, q => q.m_resItem.name.EndsWith("Core") && q.m_amount == 2);
+            if (chain != null) Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
+        }
+
+        [Fact]
+        public void HunterSavesBowStaminaAndEnduranceMeleeStaminaOnly()
+        {
+            ItemDrop.ItemData bow = Give("Bow");
+            bow.m_shared.m_skillType = Skills.SkillType.Bows; // as the game's bow has it
+            Me.EquipItem(bow, false);
+            Assert.True(EnhancementStatusRegistry.Apply(Me, "endurance", 60f, out _));
+            float use = 20f;
+            Me.GetSEMan().ModifyAttackStaminaUsage(20f, ref use);
+            Assert.Equal(20f, use, 2);
+            Assert.True(EnhancementStatusRegistry.Apply(Me, "hunter", 60f, out _));
+            use = 20f;
+            Me.GetSEMan().ModifyAttackStaminaUsage(20f, ref use);
+            Assert.Equal(18f, use, 2);
+            Assert.False(EnhancementStatusRegistry.Apply(Me, "nothing", 60f, out _));
+            Me.UnequipItem(bow, false);
+            Me.GetSEMan().RemoveAllStatusEffects();
+        }
     }
 }
