@@ -35,6 +35,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void GardenItemsAndSeedsSpawnAndTheirAmountsAreChecked()
+        {
+            Assert.Contains("IT_Clay", GameFixture.Game.Run("it list garden"));
+            Assert.Contains("Plant items spawned: 2", GameFixture.Game.Run("it spawn seeds 3"));
+            Assert.Contains("it spawn garden [1–50]", GameFixture.Game.Run("it spawn garden 99"));
+            Assert.Contains("No traps within 20 m.", GameFixture.Game.Run("it garden nearby"));
+        }
+
+        [Fact]
         public void WorldRefreshCountsUpAndOnlyRefreshStartsOne()
         {
             int before = WorldRefresh.Generation;
