@@ -44,11 +44,6 @@ namespace ImmersiveTrader
                 ["den"] = (a, c) => SeaPart.Command(a, c),
                 ["ship"] = (a, c) => SeaPart.Command(a, c),
                 ["sea"] = (a, c) => SeaPart.Command(a.Skip(1).ToArray(), c),
-                // roots: foods, plants, garden, world refresh and the dumps, admin-only (Roots.AdminGate); handlers read args from the verb on
-                ["spawn"] = RootsVerb, ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
-                ["dumpnear"] = RootsVerb, ["dumploc"] = RootsVerb, ["dumpsprites"] = RootsVerb,
-                ["list"] = (a, c) => { if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) c.AddString("it list food|plants|garden"); else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c); },
-                ["world"] = (a, c) => { if (Roots.AdminGate.Allowed(c)) Roots.WorldRefresh.Command(a.Skip(1).ToArray(), c); },
                 // camps: it camp edit|save|cancel|remove|add [prefab]|undo, it blueprint build <name>, it camps force|status|build
                 // pack: it camp dummy [reset] goes to DummyCommands.Save (args from "camp" on), it dummy help|place|remove|list to Handle (args from "dummy" on)
                 ["camp"] = (a, c) => { if (string.Equals(At(a, 2), "dummy", StringComparison.OrdinalIgnoreCase)) AfkTraining.DummyCommands.Save(a.Skip(1).ToArray(), c); else if (!CampEditor.Command(a.Skip(1).ToArray(), c)) Say(c, CampUsage); },
@@ -70,7 +65,6 @@ namespace ImmersiveTrader
                 // quests: it list quest
                 ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) c.AddString("it list quest|food|plants|garden"); else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c); },
                 ["world"] = (a, c) => { if (Roots.AdminGate.Allowed(c)) Roots.WorldRefresh.Command(a.Skip(1).ToArray(), c); },
-                }),
             };
 
         private static readonly List<Func<IEnumerable<string>>> Usage = new List<Func<IEnumerable<string>>>
