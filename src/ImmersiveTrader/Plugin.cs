@@ -42,11 +42,50 @@ namespace ImmersiveTrader
             ReportErrors.Start();
             ConfigPersistence.BeforeBind(Config);
             Bind(Config);
+            ActivitySettings.Bind(Config);
+            AfkTraining.DummyConfig.Bind(Config);
+            // quests: the module (config, runners, RPCs, prefab hooks) and RuneheimUI's quest page
+            Quests.QuestModule.Init(this);
+            RuneheimQuestLog.Setup();
+            // roots and remedies (foods, plants, garden; registered once the game's prefabs exist), armour sets, item kit, weapons
+            Roots.RootsModule.Bind(Config);
+            Roots.RootsModule.Init(this);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Roots.RootsModule.Register;
+            Armor.ArmorSets.Start();
+            ObriNia.ItemKit.Kit.Start();
+            Weapons.WeaponSets.Start(gameObject);
+            Dungeons.Module.Init(this);
+            // pack: the pack animals' keys, their bar and upkeep (PackManager) and their items
+            Mounts.MountsPart.Start(this);
+            // bench: enhancement scrolls and relics first (the ship, banner and carving scrolls copy the embers scroll), then
+            // banners, carvings, ship upgrades, scroll effects, shells, depots, trophy chains and the traders' bench
+            EnhancementScrollItems.Start();
+            RelicItems.Start();
+            Banners.Start(this);
+            Carvings.Start(this);
+            ShipUpgrades.Start(this);
+            ScrollEffects.Start(this);
+            // the shells put their effect into the world's object database, so they are made once it exists
+            void Shells() { Jotunn.Managers.ItemManager.OnItemsRegistered -= Shells; ShellItems.Register(); }
+            Jotunn.Managers.ItemManager.OnItemsRegistered += Shells;
+            Depots.Depot.Start();
+            Chains.TrophyChains.Start();
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += TraderWorkbench.Register;
+            TraderTable.Define();
+            // sea: events, pirates, Rowan and the dens (patches its own classes)
+            SeaPart.Start(this, Harmony);
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
             ObriNia.ModReport.RegisterCommand();
             ItCommand.Register();
+            WorldStore.Register();
+            // contracts: the cargo routes, then the contract scrolls and shipments once the game's prefabs exist
+            RewardRegistry.Initialize();
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ContractRegistry.Register;
+            Jotunn.Managers.ItemManager.OnItemsRegistered += RewardRegistry.Validate;
+            // camps: the camp and Mieteg site locations and the trader NPCs
+            CampLocations.Register();
             Patch();
             ObriNia.Compat.Report(Logger, "ImmersiveTrader");
             ObriNia.HubConsole.PrintStart();
@@ -82,7 +121,8 @@ namespace ImmersiveTrader
         private static void Patch()
         {
             foreach (Type type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly())
-                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0))
+                         .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0)
+                         .Where(t => t.Namespace != "ObriNia.Sea" && t.Namespace != "ObriNia.ItIsle"))
             {
                 try { Harmony.CreateClassProcessor(type).Patch(); }
                 catch (Exception e) { Log.LogError("Patch " + type.FullName + " could not be applied: " + e.Message); }
@@ -93,6 +133,18 @@ namespace ImmersiveTrader
         {
             ObriNia.HubConsole.Tick();
             ConfigSections.Update();
+            // pack: the training dummy's session and its window
+            ObriNia.Dummy.Training.Tick();
+            ObriNia.Dummy.Training.Hold();
+            ObriNia.Dummy.TrainingWindow.Tick();
+            // traders: the server watches its stock and price files
+            CustomPrices.Tick();
+            CustomStock.Tick();
+            // contracts: the legendary trader's schedule (server picks his site, clients follow it)
+            LegendaryMietegSchedule.Tick();
+            // camps: the server places camps missing from an existing world and watches the placed ones
+            if (ZoneSystem.instance != null) ExistingWorldCampGeneration.AutoForce(ZoneSystem.instance);
+            CampWatchdog.Tick();
         }
     }
 }

@@ -21,16 +21,13 @@ using Jotunn.Managers;
 using Jotunn.Configs;
 using UnityEngine.UI;
 
-using static ImmersiveTrader.Localization;
 using static Player;
 using static Terminal;
 using JetBrains.Annotations;
-using GUIFramework;
 using Object = UnityEngine.Object;
 using TMPro;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using static ImmersiveTrader.ImmersiveTrader;
 
 namespace ImmersiveTrader;
 

@@ -209,7 +209,7 @@ public partial class Character
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public Vector3 GetLookDir() => m_lookDir;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
-    public float GetLookYaw() => Quaternion.LookRotation(m_lookDir).eulerAngles.y;
+    public Quaternion GetLookYaw() => Quaternion.Euler(0f, Quaternion.LookRotation(m_lookDir).eulerAngles.y, 0f);
     public void SetRun(bool run) { m_run = run; }
     public void SetWalk(bool walk) { m_walk = walk; }
     public bool IsRunning() => m_run;
@@ -528,7 +528,7 @@ public partial class Humanoid
         if (!inventory.ContainsItem(item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
-            if (this is Player p && p.CanEat(item, true) && p.EatFood(item)) inventory.RemoveOneItem(item);
+            if (this is Player p) p.ConsumeItem(inventory, item);
             else if (item.m_shared.m_consumeStatusEffect != null) { m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true); inventory.RemoveOneItem(item); }
             return;
         }
