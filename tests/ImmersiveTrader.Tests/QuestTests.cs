@@ -1,10 +1,8 @@
 using System.Linq;
-using ImmersiveTrader.Components;
 using ImmersiveTrader.Quests;
 using ImmersiveTrader.Quests.Wyrm;
 using UnityEngine;
 using Xunit;
-using static ImmersiveTrader.Tests.GameFixture;
 
 namespace ImmersiveTrader.Tests
 {
@@ -17,7 +15,7 @@ namespace ImmersiveTrader.Tests
 
         private static void Fresh()
         {
-            Game.Run("it quest reset");
+            GameFixture.Game.Run("it quest reset");
             TraderReputation.Add(Me.GetPlayerID(), "midka", 4);
             EngineLoop.Run(200); // the reputation cache lasts 3 s
         }
@@ -32,10 +30,8 @@ namespace ImmersiveTrader.Tests
 
             Fresh();
             var go = new GameObject("ImmersiveTrader_midka");
-            go.transform.position = Me.transform.position + Vector3.forward * 2f;
-            var npc = go.AddComponent<TraderNpc>();
-            npc.TraderId = "midka";
-            Assert.True(npc.Interact(Me, false, false));
+            TraderQuestApi.TryGetTrader("midka", out TraderInfo info);
+            Assert.True(TraderQuestApi.Raise(new TraderQuestContext(Me, info, go.transform)));
             Assert.True(QuestWindow.IsOpen);
             QuestWindow.Close();
             Object.Destroy(go);
@@ -49,13 +45,13 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(QuestState.Available, QuestProgress.GetState(first));
             Assert.Equal(QuestState.Locked, QuestProgress.GetState(second));
             Assert.True(QuestProgress.Accept(first, Me.transform.position));
-            Assert.Contains("midka_q1_supplies [midka] Active step 0", Game.Run("it list quest"));
-            Game.Run("it quest step");
+            Assert.Contains("midka_q1_supplies [midka] Active step 0", GameFixture.Game.Run("it list quest"));
+            GameFixture.Game.Run("it quest step");
             Assert.Equal(1, QuestProgress.Step(first));
-            Game.Run("it quest complete midka_q1");
+            GameFixture.Game.Run("it quest complete midka_q1");
             Assert.Equal(QuestState.Done, QuestProgress.GetState(first));
             Assert.Equal(QuestState.Available, QuestProgress.GetState(second));
-            Assert.Contains("No tracked quest.", Game.Run("it quest step"));
+            Assert.Contains("No tracked quest.", GameFixture.Game.Run("it quest step"));
         }
 
         [Fact]
@@ -82,27 +78,32 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void QuestItemsAndCreaturesAreRegisteredAndSpawnByCommand()
+        public void TheQuestItemsAreRegisteredAndSpawnByCommand()
         {
             Assert.Equal(27, QuestItems.Registered);
             Assert.True(QuestItems.Readable.ContainsKey("IT_MikiLetter"));
-            Assert.Contains("Spawned 27 quest items in front of you.", Game.Run("it spawn quest"));
-            Assert.Contains("Spawned Sea Dragon 25 m ahead of you.", Game.Run("it spawn seadragon"));
+            Assert.Contains("Spawned 27 quest items in front of you.", GameFixture.Game.Run("it spawn quest"));
+        }
+
+        [Fact]
+        public void TheQuestCreaturesSpawnByCommand()
+        {
+            Assert.Contains("Spawned 2 x IT_StoneStag.", GameFixture.Game.Run("it spawn stag 2"));
+            Assert.Contains("Test encounter 40 m ahead of you: shoal now, then stay within 15 m for 5 s.", GameFixture.Game.Run("it encounter"));
+            Assert.Contains("Spawned Sea Dragon 25 m ahead of you.", GameFixture.Game.Run("it spawn seadragon"));
             Assert.NotNull(SeaDragon.Prefab.GetComponent<SeaDragonBrain>());
-            Assert.Contains("Spawned 2 x IT_StoneStag.", Game.Run("it spawn stag 2"));
-            Assert.Contains("Test encounter 40 m ahead of you: shoal now, then stay within 15 m for 5 s.", Game.Run("it encounter"));
         }
 
         [Fact]
         public void TheCommandsAnswerWithTheirUsage()
         {
-            Assert.Contains(QuestSpawn.Help, Game.Run("it spawn quest 11"));
-            Assert.Contains("Usage: it goto quest <quest>   (ids: it check quest)", Game.Run("it goto quest"));
-            Assert.Contains("No quest matches 'nosuch'.", Game.Run("it goto quest nosuch"));
-            Assert.Contains(GroundTools.Help, Game.Run("it camps ground 70"));
-            Assert.Contains(Game.Run("it scenery list"), l => l.StartsWith("it scenery <name> puts the object in front of you"));
-            Assert.Contains("The list of the quests: it list quest", Game.Run("it quest"));
-            Assert.Contains(Game.Run("it content"), l => l.StartsWith("Content check: "));
+            Assert.Contains(QuestSpawn.Help, GameFixture.Game.Run("it spawn quest 11"));
+            Assert.Contains("Usage: it goto quest <quest>   (ids: it check quest)", GameFixture.Game.Run("it goto quest"));
+            Assert.Contains("No quest matches 'nosuch'.", GameFixture.Game.Run("it goto quest nosuch"));
+            Assert.Contains(GroundTools.Help, GameFixture.Game.Run("it camps ground 70"));
+            Assert.Contains(GameFixture.Game.Run("it scenery list"), l => l.StartsWith("it scenery <name> puts the object in front of you"));
+            Assert.Contains("The list of the quests: it list quest", GameFixture.Game.Run("it quest"));
+            Assert.Contains(GameFixture.Game.Run("it content"), l => l.StartsWith("Content check: "));
         }
 
         [Fact]

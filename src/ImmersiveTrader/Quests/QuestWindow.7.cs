@@ -314,6 +314,8 @@ namespace ImmersiveTrader.Quests
         private static List<(string Name, string Text)> StoryPages(QuestDef q)
         {
             var a = new PageScope { pages = new List<(string Title, string Text)>(), q = q };
+            // The log shows no quest when none is chosen.
+            if (q == null) return a.pages;
             QuestState state = QuestProgress.GetState(q);
             if (state != QuestState.Active && state != QuestState.Done) return a.pages;
             foreach (RewardDef r in q.GiveOnAccept) AddReadablePage(r.Prefab, ref a);
