@@ -88,10 +88,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void ReadingACarvingScrollTeachesThePiece()
+        public void ReadingABannerOrCarvingScrollTeachesThePieceOnce()
         {
             Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Claw"), true);
             Assert.True(Me.HaveUniqueKey("IT_Carving_claw"));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
+            Assert.True(Me.HaveUniqueKey("IT_Banner_meadows"));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
+            Assert.Equal(1, Count("IT_BannerScroll_meadows"));
+            Assert.StartsWith("You already know how to build", MessageHud.instance.m_messages.Last());
         }
 
         [Fact]
