@@ -174,5 +174,20 @@ namespace ImmersiveTrader.Tests
             Me.UnequipItem(bow, false);
             Me.GetSEMan().RemoveAllStatusEffects();
         }
+
+        [Fact]
+        public void DepotPlansNeverGoIntoChestsNorIntoAnotherPlayersPack()
+        {
+            var chest = new GameObject("chest").AddComponent<Container>();
+            var plans = ObjectDB.instance.GetItemPrefab("IT_Depot").GetComponent<ItemDrop>().m_itemData.Clone();
+            plans.m_stack = 1;
+            Assert.False(chest.GetInventory().AddItem(plans));
+            Depots.Depot.Mark(plans, Me.GetPlayerID() + 1, "midka");
+            Assert.False(Me.GetInventory().AddItem(plans));
+            Depots.Depot.Mark(plans, Me.GetPlayerID(), "midka");
+            Assert.True(Me.GetInventory().AddItem(plans));
+            Me.GetInventory().RemoveItem(plans);
+            Object.DestroyImmediate(chest.gameObject);
+        }
     }
 }
