@@ -3,7 +3,7 @@
 // game console; what the console and the log print goes to standard output.
 using UnityEngine;
 
-public static class Host
+public static class GameHost
 {
     public static ImmersiveTrader.Plugin Start()
     {

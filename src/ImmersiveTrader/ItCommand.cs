@@ -35,8 +35,14 @@ namespace ImmersiveTrader
                 ["quest"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
                 ["encounter"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
                 // bench: it spawn relic ... (RelicCommands reads its args from "relic" on); quests: the other spawns
-                ["spawn"] = (a, c) => { if (At(a, 2) == "relic") Commands.RelicCommands.Run(a.Skip(2).ToArray(), c); else if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) Say(c, new[] { Quests.QuestConsole.Help, Quests.QuestSpawn.Help }); },
-                ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else Say(c, new[] { "it list quest" }); },
+                // roots: the foods, plants and garden spawns and lists
+                ["spawn"] = (a, c) => { if (At(a, 2) == "relic") Commands.RelicCommands.Run(a.Skip(2).ToArray(), c); else if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) RootsVerb(a, c); },
+                ["list"] = (a, c) =>
+                {
+                    if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c);
+                    else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) Say(c, new[] { "it list quest|food|plants|garden" });
+                    else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c);
+                },
                 ["goto"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Goto(Rest(a, 3), c); else Say(c, new[] { "Usage: it goto quest <quest>" }); },
                 ["scenery"] = (a, c) => Quests.QuestMarkers.Command(a.Skip(1).ToArray(), c),
                 ["content"] = (a, c) => ContentCheck.Command(a.Skip(2).ToArray(), c),
@@ -61,9 +67,8 @@ namespace ImmersiveTrader
                     _ => new[] { "it camps force|status|refresh|build [on|off]" },
                 }); },
                 // roots: foods, plants, garden, world refresh and the dumps, admin-only (Roots.AdminGate); handlers read args from the verb on
-                ["spawn"] = RootsVerb, ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
+                ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
                 ["dumpnear"] = RootsVerb, ["dumploc"] = RootsVerb, ["dumpsprites"] = RootsVerb,
-                ["list"] = (a, c) => { if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) c.AddString("it list food|plants|garden"); else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c); },
                 ["world"] = (a, c) => { if (Roots.AdminGate.Allowed(c)) Roots.WorldRefresh.Command(a.Skip(1).ToArray(), c); },
             };
 

@@ -4,6 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using ImmersiveTrader.Models;
 using UnityEngine;
+using ImmersiveTrader.Components;
 
 namespace ImmersiveTrader
 {
@@ -215,7 +216,6 @@ namespace ImmersiveTrader
                 for (int i = 0; i < n; i++) prices[p.ReadString()] = p.ReadInt();
                 if (!IsServerAuthority) { CustomStock.SetSynced(offers); CustomPrices.SetSynced(prices); }
             },
-            ["StormHere"] = (s, p) => Storms.StormServer.Instance?.Here(s, p.ReadInt(), p.ReadInt(), p.ReadInt(), p.ReadInt()),
             ["Order"] = (s, p) => QuestIssuing.ServerOrder(s, p),
             ["Ordered"] = (s, p) => QuestIssuing.ClientOrdered(p),
             ["Settle"] = (s, p) => QuestIssuing.ServerSettle(s, p),
@@ -358,7 +358,6 @@ namespace ImmersiveTrader
         internal static void BroadcastTraderLocations() => ToAll("Locations", LocationsPackage());
         internal static void RequestTraderLocations() => ToServer("LocationsAsk", new ZPackage());
 
-        internal static bool RequestStormHere(int step, int lightning, int kind, int fader) => ToServer("StormHere", Pack(step, lightning, kind, fader));
 
         /// <summary>The server's storms for the clients (the host's own client is set by the storm server itself).</summary>
         internal static void BroadcastStorms<T>(List<T> storms)

@@ -75,6 +75,7 @@ namespace ImmersiveTrader
             ConfigPersistence.AfterBind(Config);
             ConfigSections.Start(Config);
 
+            HubPart.Register();
             ObriNia.ModReport.RegisterCommand();
             ItCommand.Register();
             WorldStore.Register();

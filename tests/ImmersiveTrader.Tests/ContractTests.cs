@@ -4,7 +4,6 @@ using HarmonyLib;
 using ImmersiveTrader.Models;
 using UnityEngine;
 using Xunit;
-using static ImmersiveTrader.Tests.GameFixture;
 
 namespace ImmersiveTrader.Tests
 {
@@ -12,6 +11,8 @@ namespace ImmersiveTrader.Tests
     [Collection("game")]
     public class ContractTests
     {
+        private static GameFixture Game => GameFixture.Game;
+
         private static Player Me => Player.m_localPlayer;
         private static long MyId => Me.GetPlayerID();
         private static TraderDefinition Trader(string id) => TraderRegistry.Traders.First(t => t.Id == id);

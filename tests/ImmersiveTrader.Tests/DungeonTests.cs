@@ -4,7 +4,6 @@ using ImmersiveTrader.Dungeons;
 using ObriNia.Dungeons;
 using UnityEngine;
 using Xunit;
-using static ImmersiveTrader.Tests.GameFixture;
 
 namespace ImmersiveTrader.Tests
 {
@@ -12,6 +11,8 @@ namespace ImmersiveTrader.Tests
     [Collection("game")]
     public class DungeonTests
     {
+        private static GameFixture Game => GameFixture.Game;
+
         private static Player Me => Player.m_localPlayer;
 
         // A run of the template, in and standing; the caller ends it.

@@ -18,7 +18,7 @@ namespace ImmersiveTrader.Tests
             RunDir = Path.Combine(Path.GetTempPath(), "it-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(RunDir);
             Environment.SetEnvironmentVariable("IT_RUN_DIR", RunDir);
-            Host.Start();
+            GameHost.Start();
         }
 
         /// <summary>Runs one console line and gives back the lines the console printed for it.</summary>
@@ -26,7 +26,7 @@ namespace ImmersiveTrader.Tests
         {
             var console = global::Console.instance;
             int before = console.m_chatBuffer.Count;
-            Host.Run(line);
+            GameHost.Run(line);
             return console.m_chatBuffer.GetRange(before, console.m_chatBuffer.Count - before);
         }
     }

@@ -4,7 +4,6 @@ using ImmersiveTrader.Quests;
 using ImmersiveTrader.Quests.Wyrm;
 using UnityEngine;
 using Xunit;
-using static ImmersiveTrader.Tests.GameFixture;
 
 namespace ImmersiveTrader.Tests
 {
@@ -12,6 +11,8 @@ namespace ImmersiveTrader.Tests
     [Collection("game")]
     public class QuestTests
     {
+        private static GameFixture Game => GameFixture.Game;
+
         private static Player Me => Player.m_localPlayer;
         private static QuestDef Q(string id) => QuestCatalog.Get(id);
 
