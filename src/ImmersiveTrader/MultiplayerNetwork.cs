@@ -4,7 +4,6 @@ using System.Linq;
 using HarmonyLib;
 using ImmersiveTrader.Models;
 using UnityEngine;
-using ImmersiveTrader.Components;
 
 namespace ImmersiveTrader
 {
@@ -301,7 +300,7 @@ namespace ImmersiveTrader
             ToServer("DungeonSync", package);
         }
 
-        // ---------------------------------------------------------------- camps, Mieteg, locations, storms
+        // ---------------------------------------------------------------- camps, Mieteg, locations
 
         internal static void BroadcastCampEdit(string token, string traderId, string message) => ToAll("CampEdit", Pack(token, traderId, message, true));
 
@@ -357,16 +356,6 @@ namespace ImmersiveTrader
 
         internal static void BroadcastTraderLocations() => ToAll("Locations", LocationsPackage());
         internal static void RequestTraderLocations() => ToServer("LocationsAsk", new ZPackage());
-
-
-        /// <summary>The server's storms for the clients (the host's own client is set by the storm server itself).</summary>
-        internal static void BroadcastStorms<T>(List<T> storms)
-        {
-            if (ZNet.instance == null || ZNet.instance.GetPeers().Count == 0) return;
-            var package = Pack(storms.Count);
-            foreach (var s in storms) package.Write(s.ToString());
-            ToAll("Storms", package);
-        }
 
         // ---------------------------------------------------------------- orders and contracts
 
