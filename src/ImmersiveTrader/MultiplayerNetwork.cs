@@ -4,6 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using ImmersiveTrader.Models;
 using UnityEngine;
+using ImmersiveTrader.Components;
 
 namespace ImmersiveTrader
 {
