@@ -36,6 +36,14 @@ namespace ImmersiveTrader
                 ["encounter"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
                 // bench: it spawn relic ... (RelicCommands reads its args from "relic" on); quests: the other spawns
                 ["spawn"] = (a, c) => { if (At(a, 2) == "relic") Commands.RelicCommands.Run(a.Skip(2).ToArray(), c); else if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) RootsVerb(a, c); },
+                // roots: the foods, plants and garden spawns and lists
+                ["spawn"] = (a, c) => { if (At(a, 2) == "relic") Commands.RelicCommands.Run(a.Skip(2).ToArray(), c); else if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) RootsVerb(a, c); },
+                ["list"] = (a, c) =>
+                {
+                    if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c);
+                    else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) Say(c, new[] { "it list quest|food|plants|garden" });
+                    else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c);
+                },
                 ["goto"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Goto(Rest(a, 3), c); else Say(c, new[] { "Usage: it goto quest <quest>" }); },
                 ["scenery"] = (a, c) => Quests.QuestMarkers.Command(a.Skip(1).ToArray(), c),
                 ["content"] = (a, c) => ContentCheck.Command(a.Skip(2).ToArray(), c),
