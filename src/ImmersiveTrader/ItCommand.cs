@@ -35,7 +35,6 @@ namespace ImmersiveTrader
                 ["quest"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
                 ["encounter"] = (a, c) => Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c),
                 // bench: it spawn relic ... (RelicCommands reads its args from "relic" on); quests: the other spawns
-                ["spawn"] = (a, c) => { if (At(a, 2) == "relic") Commands.RelicCommands.Run(a.Skip(2).ToArray(), c); else if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) RootsVerb(a, c); },
                 // roots: the foods, plants and garden spawns and lists
                 ["spawn"] = (a, c) => { if (At(a, 2) == "relic") Commands.RelicCommands.Run(a.Skip(2).ToArray(), c); else if (!Quests.QuestConsole.Handle(a.Skip(1).ToArray(), c)) RootsVerb(a, c); },
                 ["list"] = (a, c) =>
@@ -70,8 +69,6 @@ namespace ImmersiveTrader
                 // roots: foods, plants, garden, world refresh and the dumps, admin-only (Roots.AdminGate); handlers read args from the verb on
                 ["garden"] = RootsVerb, ["status"] = RootsVerb, ["paste"] = RootsVerb, ["copyarea"] = RootsVerb,
                 ["dumpnear"] = RootsVerb, ["dumploc"] = RootsVerb, ["dumpsprites"] = RootsVerb,
-                // quests: it list quest
-                ["list"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c); else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) c.AddString("it list quest|food|plants|garden"); else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c); },
                 ["world"] = (a, c) => { if (Roots.AdminGate.Allowed(c)) Roots.WorldRefresh.Command(a.Skip(1).ToArray(), c); },
             };
 
