@@ -10,6 +10,8 @@ namespace ImmersiveTrader.Tests
     [Collection("game")]
     public class QuestTests
     {
+        private static GameFixture Game => GameFixture.Game;
+
         private static Player Me => Player.m_localPlayer;
         private static QuestDef Q(string id) => QuestCatalog.Get(id);
 

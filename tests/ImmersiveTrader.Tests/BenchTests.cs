@@ -1,0 +1,193 @@
+using System.Linq;
+using ImmersiveTrader.Components;
+using UnityEngine;
+using Xunit;
+
+namespace ImmersiveTrader.Tests
+{
+    /// <summary>The traders' bench, ship upgrades, carvings, relics, enhancement scrolls, depots and trophy chains.</summary>
+    [Collection("game")]
+    public class BenchTests
+    {
+        private static Player Me => Player.m_localPlayer;
+        private static GameFixture Game => GameFixture.Game;
+        public BenchTests() { _ = Game; }
+
+        private static ItemDrop.ItemData Give(string prefab)
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
+            return Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
+        }
+
+        private static int Count(string prefab) => Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        [Fact]
+        public void TheBenchOfACampServesFromReputationTwoWithItsTrader()
+        {
+            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
+            camp.TraderId = "midka";
+            var bench = new GameObject("bench");
+            bench.transform.SetParent(camp.transform, false);
+            var station = bench.AddComponent<CraftingStation>();
+            TraderTable.Attach(bench);
+            TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 4);
+            Assert.False(station.CheckUsable(Me, false));
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 8);
+            Assert.True(station.CheckUsable(Me, false));
+            Object.DestroyImmediate(camp.gameObject);
+        }
+
+        [Fact]
+        public void TheBenchCarriesConversionDepotChainAndShipRecipes()
+        {
+            var names = ObjectDB.instance.m_recipes.Where(r => r && r.name.StartsWith("IT_Table_")).Select(r => r.name).ToList();
+            Assert.Contains("IT_Table_Meadows_Shards", names);
+            Assert.Contains("IT_Table_Meadows_Break", names);
+            Recipe shards = ObjectDB.instance.m_recipes.First(r => r && r.name == "IT_Table_Meadows_Shards");
+            Assert.Equal("IT_MeadowsCore", shards.m_item.name);
+            Assert.Equal(TraderTable.ShardsPerCore, shards.m_resources.Single().m_amount);
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name == "IT_Depot");
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name.StartsWith("IT_Ship_"));
+        }
+
+        [Fact]
+        public void ReadingAShipScrollUnlocksItAndTheFittedSetIsStampedOnShips()
+        {
+            ItemDrop.ItemData scroll = Give("IT_Ship_sail_speed_1_meadows");
+            Me.UseItem(Me.GetInventory(), scroll, true);
+            var sail = new ShipUpgrade(ShipPart.Sail, "speed", 1, "meadows");
+            Assert.True(ShipUpgrades.IsUnlocked(Me, sail));
+            Assert.Equal(0, Count("IT_Ship_sail_speed_1_meadows"));
+            ShipUpgrades.Choose(Me, sail);
+            Assert.Contains("sail=", ShipUpgrades.StampOf(Me));
+            // a second copy of a known scroll is refused and kept
+            Me.UseItem(Me.GetInventory(), Give("IT_Ship_sail_speed_1_meadows"), true);
+            Assert.Equal(1, Count("IT_Ship_sail_speed_1_meadows"));
+            ShipUpgrades.Remove(Me, ShipPart.Sail);
+        }
+
+        [Fact]
+        public void SpawnRelicListsGivesAndRefusesBadInput()
+        {
+            Assert.Equal(RelicCatalog.All.Length, Game.Run("it spawn relic").Count(l => l.Contains("registered=True")));
+            int before = Count("IT_SwampCore");
+            Assert.Contains("Given 1/1 relic types, 3 of each.", Game.Run("it spawn relic SwampCore 3"));
+            Assert.Equal(before + 3, Count("IT_SwampCore"));
+            Assert.Contains("Unknown relic. Use: it spawn relic", Game.Run("it spawn relic nothing"));
+            Assert.Contains("Usage:", Game.Run("it spawn relic IT_SwampShard 999").Last());
+            Assert.Contains("Usage:", Game.Run("it spawn relic all 2").Last());
+        }
+
+        [Fact]
+        public void RelicCoresHangOnItemStandsButShardsDoNot()
+        {
+            Assert.True(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsCore"));
+            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsShard"));
+            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("SurtlingCore"));
+        }
+
+        [Fact]
+        public void ReadingABannerOrCarvingScrollTeachesThePieceOnce()
+        {
+            Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Claw"), true);
+            Assert.True(Me.HaveUniqueKey("IT_Carving_claw"));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
+            Assert.True(Me.HaveUniqueKey("IT_Banner_meadows"));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
+            Assert.Equal(1, Count("IT_BannerScroll_meadows"));
+            Assert.StartsWith("You already know how to build", MessageHud.instance.m_messages.Last());
+        }
+
+        [Fact]
+        public void AnEnhancementScrollGivesItsEffectAndKeepsItThroughDeath()
+        {
+            Me.UseItem(Me.GetInventory(), Give(EnhancementScrollItems.PrefabName("burden")), true);
+            Assert.True(EnhancementStatusRegistry.Has(Me, "burden"));
+            float limit = 300f;
+            Me.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
+            Assert.Equal(330f, limit, 1);
+            EnhancementStatusSession.Snapshot(Me);
+            Me.GetSEMan().RemoveAllStatusEffects();
+            Assert.False(EnhancementStatusRegistry.Has(Me, "burden"));
+            EnhancementStatusSession.Restore(Me);
+            Assert.True(EnhancementStatusRegistry.Has(Me, "burden"));
+            Me.GetSEMan().RemoveAllStatusEffects();
+        }
+
+        [Fact]
+        public void AWardTakesATenthOffItsOwnDamageTypeOnly()
+        {
+            var ward = ScriptableObject.CreateInstance<SE_EnhancementWard>();
+            ward.WardKind = WardScrolls.Kind.Fire;
+            var hit = new HitData();
+            hit.m_damage.m_fire = 100f;
+            hit.m_damage.m_slash = 100f;
+            ward.OnDamaged(hit, null);
+            Assert.Equal(90f, hit.m_damage.m_fire, 2);
+            Assert.Equal(100f, hit.m_damage.m_slash, 2);
+            Assert.True(EnhancementStatusRegistry.IsRegistered("ward_fire"));
+        }
+
+        [Fact]
+        public void TheScrollPainterStampsOneStrokePerLevel()
+        {
+            var cell = new float[128 * 128 * 4];
+            float[] one = ShipScrollPainter.Paint(cell, 0, 1, 0, true), three = ShipScrollPainter.Paint(cell, 0, 3, 0, true);
+            Assert.True(three.Count(v => v > 0.9f) > one.Count(v => v > 0.9f));
+            Assert.All(cell, v => Assert.Equal(0f, v));
+        }
+
+        [Fact]
+        public void ReadingAShellTellsOfMietegOrThatTheSeaIsSilent()
+        {
+            Me.UseItem(Me.GetInventory(), Give("ImmersiveTrader_shell_reef"), true);
+            Assert.Equal(0, Count("ImmersiveTrader_shell_reef"));
+            string said = MessageHud.instance.m_messages.Last();
+            Assert.True(said.StartsWith("Sail ") || said.Contains("The shell falls silent"), said);
+        }
+
+        [Fact]
+        public void TrophyChainsAndDepotsAreUtilitiesFromTheirReputation()
+        {
+            Recipe chain = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.name.StartsWith("IT_TrophyChain_"));
+            Recipe depot = ObjectDB.instance.m_recipes.First(r => r && r.m_item && r.m_item.name == "IT_Depot");
+            Assert.Contains(depot.m_resources, q => q.m_resItem.name.EndsWith("Core") && q.m_amount == 2);
+            if (chain != null) Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
+        }
+
+        [Fact]
+        public void HunterSavesBowStaminaAndEnduranceMeleeStaminaOnly()
+        {
+            ItemDrop.ItemData bow = Give("Bow");
+            bow.m_shared.m_skillType = Skills.SkillType.Bows; // as the game's bow has it
+            Me.EquipItem(bow, false);
+            Assert.True(EnhancementStatusRegistry.Apply(Me, "endurance", 60f, out _));
+            float use = 20f;
+            Me.GetSEMan().ModifyAttackStaminaUsage(20f, ref use);
+            Assert.Equal(20f, use, 2);
+            Assert.True(EnhancementStatusRegistry.Apply(Me, "hunter", 60f, out _));
+            use = 20f;
+            Me.GetSEMan().ModifyAttackStaminaUsage(20f, ref use);
+            Assert.Equal(18f, use, 2);
+            Assert.False(EnhancementStatusRegistry.Apply(Me, "nothing", 60f, out _));
+            Me.UnequipItem(bow, false);
+            Me.GetSEMan().RemoveAllStatusEffects();
+        }
+
+        [Fact]
+        public void DepotPlansNeverGoIntoChestsNorIntoAnotherPlayersPack()
+        {
+            var chest = new GameObject("chest").AddComponent<Container>();
+            var plans = ObjectDB.instance.GetItemPrefab("IT_Depot").GetComponent<ItemDrop>().m_itemData.Clone();
+            plans.m_stack = 1;
+            Assert.False(chest.GetInventory().AddItem(plans));
+            Depots.Depot.Mark(plans, Me.GetPlayerID() + 1, "midka");
+            Assert.False(Me.GetInventory().AddItem(plans));
+            Depots.Depot.Mark(plans, Me.GetPlayerID(), "midka");
+            Assert.True(Me.GetInventory().AddItem(plans));
+            Me.GetInventory().RemoveItem(plans);
+            Object.DestroyImmediate(chest.gameObject);
+        }
+    }
+}
