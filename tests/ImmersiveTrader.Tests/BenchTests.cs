@@ -88,10 +88,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void ReadingACarvingScrollTeachesThePiece()
+        public void ReadingABannerOrCarvingScrollTeachesThePieceOnce()
         {
             Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Claw"), true);
             Assert.True(Me.HaveUniqueKey("IT_Carving_claw"));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
+            Assert.True(Me.HaveUniqueKey("IT_Banner_meadows"));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
+            Assert.Equal(1, Count("IT_BannerScroll_meadows"));
+            Assert.StartsWith("You already know how to build", MessageHud.instance.m_messages.Last());
         }
 
         [Fact]
@@ -168,6 +173,21 @@ namespace ImmersiveTrader.Tests
             Assert.False(EnhancementStatusRegistry.Apply(Me, "nothing", 60f, out _));
             Me.UnequipItem(bow, false);
             Me.GetSEMan().RemoveAllStatusEffects();
+        }
+
+        [Fact]
+        public void DepotPlansNeverGoIntoChestsNorIntoAnotherPlayersPack()
+        {
+            var chest = new GameObject("chest").AddComponent<Container>();
+            var plans = ObjectDB.instance.GetItemPrefab("IT_Depot").GetComponent<ItemDrop>().m_itemData.Clone();
+            plans.m_stack = 1;
+            Assert.False(chest.GetInventory().AddItem(plans));
+            Depots.Depot.Mark(plans, Me.GetPlayerID() + 1, "midka");
+            Assert.False(Me.GetInventory().AddItem(plans));
+            Depots.Depot.Mark(plans, Me.GetPlayerID(), "midka");
+            Assert.True(Me.GetInventory().AddItem(plans));
+            Me.GetInventory().RemoveItem(plans);
+            Object.DestroyImmediate(chest.gameObject);
         }
     }
 }
