@@ -118,12 +118,12 @@ namespace ImmersiveTrader
                 new ConfigDescription("The Quest Log gets a tab in SeneaL's character window.", null, ConfigLayout.Attr(0)));
         }
 
-        // Every patch class of the assembly, once; those the sea and den parts apply themselves are left to them.
+        // Every patch class of the assembly, once; those the sea and den parts and the item kit apply themselves are left to them.
         private static void Patch()
         {
             foreach (Type type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly())
                          .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0)
-                         .Where(t => t.Namespace != "ObriNia.Sea" && t.Namespace != "ObriNia.ItIsle"))
+                         .Where(t => t.Namespace != "ObriNia.Sea" && t.Namespace != "ObriNia.ItIsle" && t != typeof(ObriNia.ItemKit.GenderSwitch)))
             {
                 try { Harmony.CreateClassProcessor(type).Patch(); }
                 catch (Exception e) { Log.LogError("Patch " + type.FullName + " could not be applied: " + e.Message); }
