@@ -383,6 +383,15 @@ public partial class ZNetScene : MonoBehaviour
         return go;
     }
     public Dictionary<ZDO, ZNetView> Instances => m_instances;
+    // As the game's Update → CreateObjects/RemoveObjects (no sectors here): every ZDO of a known net prefab without an
+    // instance gets one; an object whose ZDO was destroyed goes.
+    private void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (var zdo in ZDOMan.instance.GetAllZDOs())
+            if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab())?.GetComponent<ZNetView>() != null) CreateObject(zdo);
+        foreach (var kv in m_instances.Where(kv => !kv.Key.IsValid()).ToList()) { m_instances.Remove(kv.Key); if (kv.Value != null) UnityEngine.Object.Destroy(kv.Value.gameObject); }
+    }
 }
 
 public partial class ZRoutedRpc

@@ -9,9 +9,14 @@ namespace ImmersiveTrader.Tests
 {
     /// <summary>The dungeon runs: started by command and from the trader, inside, the rooms' mechanisms, the bosses.</summary>
     [Collection("game")]
-    public class DungeonTests
+    public class DungeonTests : System.IDisposable
     {
         private static GameFixture Game => GameFixture.Game;
+
+        public DungeonTests() => _ = Game;
+
+        // No run stays open for the next test.
+        public void Dispose() { if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); }
 
         private static Player Me => Player.m_localPlayer;
 
@@ -102,7 +107,7 @@ namespace ImmersiveTrader.Tests
             Assert.StartsWith("IT dung room " + template + ": ", TemplateRoom.LastReport);
             var made = go.GetComponentsInChildren<Component>(true);
             foreach (System.Type part in parts) Assert.True(made.Any(part.IsInstanceOfType), part.Name + " in " + template);
-            Object.Destroy(go);
+            ZNetScene.instance.Destroy(go);
             EngineLoop.Run(1);
         }
 
