@@ -27,6 +27,7 @@ namespace UnityEngine
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
     public enum ParticleSystemInheritVelocityMode { Initial, Current }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))] // as in the engine: a particle system comes with its renderer
     public partial class ParticleSystem
     {
         readonly Dictionary<string, object> m_settings = new Dictionary<string, object>();

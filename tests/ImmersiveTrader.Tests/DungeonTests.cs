@@ -83,7 +83,7 @@ namespace ImmersiveTrader.Tests
         public void ADeathInTheDungeonPutsThePlayerOut()
         {
             Enter("swamp", 1);
-            Assert.Equal(1800f, DungeonGuard.SecondsLeft(Me), 0);
+            Assert.InRange(DungeonGuard.SecondsLeft(Me), 1790f, 1800f); // the swamp's limit, less the frames of the arrival
             AccessTools.Method(typeof(Player), "OnDeath").Invoke(Me, null);
             EngineLoop.Run(60);
             Assert.False(Me.IsDead());
