@@ -51,6 +51,7 @@ namespace ImmersiveTrader.Tests
         {
             TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
             Game.Run("it dung cooldown");
+            int had = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
             EngineLoop.Run(200); // the reputation cache lasts 3 s
             Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
@@ -63,6 +64,8 @@ namespace ImmersiveTrader.Tests
             Game.Run("it dung back");
             Assert.Contains("Every dungeon's cooldown is reset for you.", Game.Run("it dung cooldown"));
             Assert.Equal(0, TraderDungeonApi.DaysLeft(Me, crypt));
+            TraderReputation.Reset(Me.GetPlayerID(), "midka"); // the standing the other tests found
+            TraderReputation.Add(Me, "midka", had);
         }
 
         [Fact]
