@@ -7,7 +7,7 @@ using UnityEngine;
 public static class VanillaPrefabs
 {
     private const string Items =
-        "Material:Coins,Wood,Stone,Resin,Flint,LeatherScraps,DeerHide,Feathers,TrollHide,WolfPelt,LoxPelt,GreydwarfEye,BoneFragments,"
+        "Material:Coins,Wood,CharredCogwheel,Stone,Resin,Flint,LeatherScraps,DeerHide,Feathers,TrollHide,WolfPelt,LoxPelt,GreydwarfEye,BoneFragments,"
         + "Thistle,YggdrasilWood,ElderBark,Ooze,Needle,Entrails,Bloodbag,SurtlingCore,Sap,Obsidian,Crystal,Blackwood,Softtissue,RoyalJelly,"
         + "Grausten,CelestialFeather,BlackMarble,FineWood,RoundLog,Copper,Tin,Bronze,Iron,Silver,BlackMetal,FlametalNew,Flametal,Coal,IronScrap,"
         + "CopperOre,TinOre,IronOre,SilverOre,BlackMetalScrap,BronzeNails,IronNails,LinenThread,Flax,Barley,Guck,GuckSack,WolfHairBundle,"
@@ -67,7 +67,7 @@ public static class VanillaPrefabs
         + "fx_footstep_grass_land,vfx_swamp_mist,vfx_SawDust,vfx_FireAddFuel,vfx_BloodHit,sfx_gui_button,sfx_gui_mouse_over,Serpent_taunt,"
         + "fx_DvergerMage_Nova_ring,fx_Torch_Basic,fx_aspect_death,fx_boar_pet,fx_creature_tamed,fx_Potion_fireresist,fx_Potion_frostresist,"
         + "vfx_Potion_eitr_minor,vfx_Potion_health_medium,vfx_Potion_stamina_medium,vfx_Poison,vfx_ocean_clouds,skeleton_ribcage,mud_road,"
-        + "staff_fireball_projectile,Spawner_GreydwarfNest";
+        + "staff_fireball_projectile,Spawner_GreydwarfNest,Spawner_Skeleton,dungeon_sunkencrypt_irongate";
 
     private static Sprite s_icon;
 
@@ -102,6 +102,7 @@ public static class VanillaPrefabs
             else if (name.Contains("projectile")) go.AddComponent<Projectile>();
             else if (name.Contains("_aoe")) go.AddComponent<Aoe>();
             else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") { go.AddComponent<SpawnArea>(); go.AddComponent<Destructible>(); }
+            else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             list.Add(go);
         }
         return list;
