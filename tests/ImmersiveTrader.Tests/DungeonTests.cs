@@ -9,9 +9,14 @@ namespace ImmersiveTrader.Tests
 {
     /// <summary>The dungeon runs: started by command and from the trader, inside, the rooms' mechanisms, the bosses.</summary>
     [Collection("game")]
-    public class DungeonTests
+    public class DungeonTests : System.IDisposable
     {
         private static GameFixture Game => GameFixture.Game;
+
+        public DungeonTests() => _ = Game;
+
+        // No run stays open for the next test.
+        public void Dispose() { if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); }
 
         private static Player Me => Player.m_localPlayer;
 
@@ -46,6 +51,7 @@ namespace ImmersiveTrader.Tests
         {
             TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
             Game.Run("it dung cooldown");
+            int had = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
             EngineLoop.Run(200); // the reputation cache lasts 3 s
             Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
@@ -58,6 +64,8 @@ namespace ImmersiveTrader.Tests
             Game.Run("it dung back");
             Assert.Contains("Every dungeon's cooldown is reset for you.", Game.Run("it dung cooldown"));
             Assert.Equal(0, TraderDungeonApi.DaysLeft(Me, crypt));
+            TraderReputation.Reset(Me.GetPlayerID(), "midka"); // the standing the other tests found
+            TraderReputation.Add(Me, "midka", had);
         }
 
         [Fact]
@@ -78,7 +86,7 @@ namespace ImmersiveTrader.Tests
         public void ADeathInTheDungeonPutsThePlayerOut()
         {
             Enter("swamp", 1);
-            Assert.Equal(1800f, DungeonGuard.SecondsLeft(Me), 0);
+            Assert.InRange(DungeonGuard.SecondsLeft(Me), 1790f, 1800f); // the swamp's limit, less the frames of the arrival
             AccessTools.Method(typeof(Player), "OnDeath").Invoke(Me, null);
             EngineLoop.Run(60);
             Assert.False(Me.IsDead());
@@ -102,7 +110,7 @@ namespace ImmersiveTrader.Tests
             Assert.StartsWith("IT dung room " + template + ": ", TemplateRoom.LastReport);
             var made = go.GetComponentsInChildren<Component>(true);
             foreach (System.Type part in parts) Assert.True(made.Any(part.IsInstanceOfType), part.Name + " in " + template);
-            Object.Destroy(go);
+            ZNetScene.instance.Destroy(go);
             EngineLoop.Run(1);
         }
 
