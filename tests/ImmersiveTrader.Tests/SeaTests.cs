@@ -5,7 +5,6 @@ using ObriNia.ItIsle;
 using ObriNia.Sea;
 using UnityEngine;
 using Xunit;
-using static ImmersiveTrader.Tests.GameFixture;
 
 namespace ImmersiveTrader.Tests
 {
@@ -13,6 +12,8 @@ namespace ImmersiveTrader.Tests
     [Collection("game")]
     public class SeaTests
     {
+        private static GameFixture Game => GameFixture.Game;
+
         private static string Say(string line) => string.Join("\n", GameFixture.Game.Run(line));
 
         [Fact]
