@@ -40,7 +40,7 @@ namespace ImmersiveTrader
                 ["list"] = (a, c) =>
                 {
                     if (At(a, 2) == "quest") Quests.QuestCommand.Run(new[] { "list" }, c);
-                    else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) Say(c, new[] { "it list quest|food|plants|garden" });
+                    else if (Array.IndexOf(new[] { "food", "plants", "garden" }, At(a, 2)) < 0) Say(c, new[] { "it list quest", "it list food|plants|garden" });
                     else if (Roots.AdminGate.Allowed(c)) Roots.FoodsCommand.ListKind(a[2], c);
                 },
                 ["goto"] = (a, c) => { if (At(a, 2) == "quest") Quests.QuestCommand.Goto(Rest(a, 3), c); else Say(c, new[] { "Usage: it goto quest <quest>" }); },

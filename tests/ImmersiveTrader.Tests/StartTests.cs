@@ -52,5 +52,28 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("Usage: it backup | it backup list | it restore <copy name> | it check state", Game.Run("it"));
             Assert.Equal(Game.Run("it"), Game.Run("it help"));
         }
+
+        [Fact]
+        public void TheSettingsTabWritesOnOkAndDiscardsOnBack()
+        {
+            bool Toggle(bool value, bool ok)
+            {
+                var settings = GameWorld.OpenSettings();
+                UnityEngine.EngineLoop.Run(2);
+                var tab = settings.GetComponentInChildren<TabHandler>().m_tabs.Last();
+                Assert.Equal("HypnoModsTab", tab.m_button.name);
+                tab.m_button.onClick.Invoke();
+                tab.m_page.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == "Side Visual").onClick.Invoke();
+                var row = tab.m_page.GetComponentsInChildren<UnityEngine.Transform>(true).First(t => t.name == "Row Fireflies");
+                row.GetComponentInChildren<UnityEngine.UI.Toggle>(true).isOn = value;
+                (ok ? settings.m_okButton : settings.m_backButton).onClick.Invoke();
+                UnityEngine.EngineLoop.Run(2);
+                return Plugin.FirefliesEnabled.Value;
+            }
+            Assert.False(Toggle(false, ok: true));
+            Assert.Contains("Fireflies = false", File.ReadAllText(Plugin.SettingsFile.ConfigFilePath));
+            Assert.False(Toggle(true, ok: false));
+            Plugin.FirefliesEnabled.Value = true;
+        }
     }
 }
