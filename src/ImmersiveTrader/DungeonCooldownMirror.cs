@@ -93,10 +93,10 @@ internal static class DungeonCooldownMirror
                 string[] p;
                 try
                 {
-                    // Keys are read as Base64 of world|player|dungeon|group; the group may itself
-                    // contain '|', so everything from the fourth part on is rejoined. Keys that
-                    // are not Base64 are skipped.
-                    p = Encoding.UTF8.GetString(Convert.FromBase64String(item.Key)).Split('|');
+                    // Keys are world|player|dungeon|group, plain (as KeyIn writes them) or as Base64;
+                    // the group may itself contain '|', so everything from the fourth part on is
+                    // rejoined. Keys in neither form are skipped.
+                    p = (item.Key.IndexOf('|') < 0 ? Encoding.UTF8.GetString(Convert.FromBase64String(item.Key)) : item.Key).Split('|');
                 }
                 catch (FormatException)
                 {

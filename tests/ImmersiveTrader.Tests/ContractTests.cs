@@ -25,8 +25,12 @@ namespace ImmersiveTrader.Tests
         private static TraderActivityDefinition Take(string trader, int index = 0)
         {
             TraderActivityDefinition task = TraderActivityRegistry.OfferedBy(trader).Where(a => !ContractTargets.IsComposite(a.TargetPrefab)).ElementAt(index);
+            // Black Forest traders wait for Eikthyr: the key is down for the issue only, then put back.
+            bool was = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
             NativeContractBridge.TryIssue(Me, Trader(trader), task);
             EngineLoop.Run(2);
+            if (!was) ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
             return task;
         }
 
@@ -103,6 +107,8 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void AShipmentIsBoughtCarriedAndDeliveredForItsRoute()
         {
+            // Garvinia takes the first shipment with a route to her: none other than this one may be carried.
+            foreach (var other in InventoryTreasureService.GetCarried(Me).ToList()) Me.GetInventory().RemoveItem(other.Item);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 30);
             int coins = Me.GetInventory().CountItems("$item_coins");
             TreasureDefinition cargo = TreasureRegistry.GetForTrader("mokra_dzika").First();

@@ -164,7 +164,9 @@ namespace ImmersiveTrader.Tests
         public void ResetAndClearEndCooldowns()
         {
             Assert.Contains(Game.Run("it reset task all"), l => l.StartsWith("Cooldowns of hunting tasks reset for everybody: "));
+            DungeonCooldownMirror.Set(MyId, "it_chasm", 5);
             Assert.Contains(Game.Run("it reset dungeon " + MyId), l => l.StartsWith("Cooldowns of dungeons reset for "));
+            Assert.Empty(DungeonCooldownMirror.Of(MyId, new[] { "it_chasm" }));
             Assert.Contains(PlayerCheck.ResetUsage, Game.Run("it reset Task all"));
             Assert.Contains(Game.Run("it clear cooldown all"), l => l.StartsWith("Cooldowns of everybody ended: "));
             Assert.Contains(PlayerCheck.CooldownUsage, Game.Run("it clear cooldown all midka"));
