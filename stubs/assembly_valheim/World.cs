@@ -7,6 +7,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+// The mod is built against a publicized game assembly: it names the game's private members.
+[assembly: InternalsVisibleTo("ImmersiveTrader")]
+[assembly: InternalsVisibleTo("ImmersiveTrader.Tests")]
 
 public enum GlobalKeys { PlayerDamage, EnemyDamage, WorldLevel, EventRate, Fire, DeathPenalty, Preset, NoPortals, NoMap, NoBuildCost, AllPiecesUnlocked, NonServerOption }
 
@@ -61,6 +64,8 @@ public partial class ZoneSystem : MonoBehaviour
     public Dictionary<string, List<LocationInstance>> m_locationMaxGroupCache = new Dictionary<string, List<LocationInstance>>();
     public Dictionary<int, List<LocationInstance>> m_locationIDCache = new Dictionary<int, List<LocationInstance>>();
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
+    private readonly List<ClearArea> m_tempClearAreas = new List<ClearArea>();
+    private readonly List<GameObject> m_tempSpawnedObjects = new List<GameObject>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public bool LocationsGenerated { get; private set; }
 
@@ -104,7 +109,7 @@ public partial class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg) { yield break; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
+    internal void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
     {
         var zone = GetZone(pos);
         var li = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
@@ -119,10 +124,10 @@ public partial class ZoneSystem : MonoBehaviour
         }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveLocationInRange(string prefabName, string group, Vector3 p, float radius, bool maxGroup = false)
+    internal bool HaveLocationInRange(SoftReferenceableAssets.AssetID prefab, string group, Vector3 p, float radius, bool maxGroup = false)
     {
         foreach (var li in m_locationInstances.Values)
-            if ((li.m_location.m_prefabName == prefabName || (group.Length > 0 && group == li.m_location.m_group)) && Vector3.Distance(li.m_position, p) < radius) return true;
+            if (((prefab.IsValid && li.m_location.m_prefab.m_assetID.Equals(prefab)) || (group.Length > 0 && group == (maxGroup ? li.m_location.m_groupMax : li.m_location.m_group))) && Vector3.Distance(li.m_position, p) < radius) return true;
         return false;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -136,13 +141,20 @@ public partial class ZoneSystem : MonoBehaviour
     {
         root = null;
         if (!m_generatedZones.Add(zoneID)) return false;
-        if (m_locationInstances.TryGetValue(zoneID, out var li) && !li.m_placed)
-        {
-            SpawnLocation(li.m_location, 0, li.m_position, Quaternion.identity, mode, new List<GameObject>());
-            li.m_placed = true; m_locationInstances[zoneID] = li;
-        }
-        PlaceVegetation(zoneID, GetZonePos(zoneID), null, null, new List<ClearArea>(), mode, new List<GameObject>());
+        m_tempClearAreas.Clear(); m_tempSpawnedObjects.Clear();
+        PlaceLocations(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);
+        PlaceVegetation(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);
         return true;
+    }
+    // Spawns the zone's listed location that is not placed yet and keeps its ground clear of vegetation.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void PlaceLocations(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)
+    {
+        if (!m_locationInstances.TryGetValue(zoneID, out var li) || li.m_placed) return;
+        if (li.m_location.m_clearArea) clearAreas.Add(new ClearArea(li.m_position, li.m_location.m_exteriorRadius));
+        var go = SpawnLocation(li.m_location, 0, li.m_position, Quaternion.identity, mode, spawnedObjects);
+        if (go != null && parent != null) go.transform.SetParent(parent, true);
+        li.m_placed = true; m_locationInstances[zoneID] = li;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects) { }

@@ -92,9 +92,9 @@ namespace ImmersiveTrader.Tests
             zones.RegisterLocation(Location("ImmersiveTrader_Location_ylva_frost"), camp, false);
             TraderCampSpacingPatch.Forget();
             // another biome's camp must keep 600 m, the same biome's only its own spacing
-            Assert.True(zones.HaveLocationInRange("x", "ImmersiveTrader_garvinia", camp + Vector3.right * 500f, 0f));
-            Assert.False(zones.HaveLocationInRange("x", "ImmersiveTrader_garvinia", camp + Vector3.right * 700f, 0f));
-            Assert.False(zones.HaveLocationInRange("x", "ImmersiveTrader_hrothgar", camp + Vector3.right * 500f, 0f));
+            Assert.True(zones.HaveLocationInRange(default, "ImmersiveTrader_garvinia", camp + Vector3.right * 500f, 0f));
+            Assert.False(zones.HaveLocationInRange(default, "ImmersiveTrader_garvinia", camp + Vector3.right * 700f, 0f));
+            Assert.False(zones.HaveLocationInRange(default, "ImmersiveTrader_hrothgar", camp + Vector3.right * 500f, 0f));
             zones.RegisterLocation(Location("ImmersiveTrader_Location_bjarki_goldtooth"), camp + Vector3.forward * 200f, false);
             Assert.Contains(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION ImmersiveTrader_Location_ylva_frost and ImmersiveTrader_Location_bjarki_goldtooth"));
         }
