@@ -222,6 +222,7 @@ public partial class Character
     public bool IsEncumbered() => false;
     public virtual bool IsAttached() => false;
     public virtual bool InAttack() => false;
+    protected bool m_blocking;
     public virtual bool IsBlocking() => false;
     public virtual bool HaveStamina(float amount = 0f) => true;
     public virtual bool HaveEitr(float amount = 0f) => true;

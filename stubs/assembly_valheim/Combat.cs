@@ -804,6 +804,8 @@ public partial class Projectile
     [NonSerialized] public ItemDrop.ItemData m_weapon;
     [NonSerialized] public ItemDrop.ItemData m_ammo;
     [NonSerialized] public HitData m_originalHitData;
+    private bool m_didHit;
+    private GameObject m_attachParent;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)

@@ -474,6 +474,7 @@ public partial class Gibber
 public partial class RandomFlyingBird { public float m_flyRange = 20f; public float m_speed = 10f; }
 public partial class Fish
 {
+    private float m_baseHookChance = 0.5f;
     public string m_name = "";
     public float m_speed = 10f;
     public EffectList m_jumpEffects = new EffectList();
