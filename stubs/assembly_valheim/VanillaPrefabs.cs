@@ -25,9 +25,10 @@ public static class VanillaPrefabs
         + "BloodPudding,Eyescream,BarleyWine,Dandelion;"
         + "OneHandedWeapon:SwordBronze,SwordIron,SwordSilver,SwordBlackmetal,SwordDyrnwyn,SwordNiedhoggLightning,AxeStone,AxeFlint,AxeBronze,"
         + "AxeIron,AxeBlackMetal,AxeBerzerkr,MaceBronze,MaceIron,MaceSilver,MaceEldner,Club,KnifeFlint,KnifeCopper,KnifeChitin,KnifeBlackMetal,"
-        + "SpearFlint,SpearBronze,SpearElderbark,SpearChitin,SpearWolfFang,StaffIceShards,StaffFireball,FistBjornClaw,Torch;"
+        + "SpearFlint,SpearBronze,SpearElderbark,SpearChitin,SpearWolfFang,StaffIceShards,StaffFireball,FistBjornClaw,Torch,"
+        + "Serpent_attack,Greyling_attack,Moose_attack;"
         + "TwoHandedWeapon:AtgeirBronze,AtgeirIron,AtgeirBlackmetal,Battleaxe,SledgeStagbreaker,SledgeIron,THSwordKrom,PickaxeAntler,PickaxeBronze,PickaxeIron;"
-        + "Bow:Bow,BowFineWood,BowHuntsman,BowDraugrFang,CrossbowArbalest;"
+        + "Bow:Bow,BowFineWood,BowHuntsman,BowDraugrFang,CrossbowArbalest,hatchling_spit_cold;"
         + "Ammo:ArrowWood,ArrowFlint,ArrowBronze,ArrowIron,ArrowFire,ArrowPoison,ArrowSilver,ArrowObsidian,ArrowNeedle,BoltBone,BoltIron;"
         + "Shield:ShieldWood,ShieldWoodTower,ShieldBronzeBuckler,ShieldBanded,ShieldIronBuckler,ShieldSilver,ShieldBlackmetal;"
         + "Helmet:HelmetLeather,HelmetBronze,HelmetIron,HelmetDrake,HelmetPadded,HelmetMage,HelmetCarapace,HelmetBerserkerHood,HelmetPointyHat,"
@@ -56,7 +57,7 @@ public static class VanillaPrefabs
         + "BonemawSerpent,Wolf,Fenring,Fenring_Cultist,Fenring_Cultist_Hildir,Ulv,StoneGolem,Hatchling,Lox,Deathsquito,Goblin,GoblinBrute,"
         + "GoblinShaman,GoblinBrute_Hildir,GoblinShaman_Hildir,Seeker,SeekerBrute,Tick,Gjall,Dverger,DvergerMage,DvergerMageFire,DvergerMageSupport,"
         + "Hare,Hen,Asksvin,Morgen,Charred_Melee,Charred_Archer,Charred_Mage,FallenValkyrie,Volture,Wisp,LuredWisp,Eikthyr,gd_king,"
-        + "Bonemass,Dragon,GoblinKing,SeekerQueen,Fader,Leviathan,JotunWarrior;"
+        + "Bonemass,Dragon,GoblinKing,SeekerQueen,Fader,Leviathan,JotunWarrior,Moose;"
         + "Trader:Haldor,Hildir,BogWitch;"
         + "Player:Player";
     private const string Others =
@@ -70,6 +71,7 @@ public static class VanillaPrefabs
         + "staff_fireball_projectile,Spawner_GreydwarfNest,Spawner_Skeleton,dungeon_sunkencrypt_irongate";
 
     private static Sprite s_icon;
+    private static readonly Dictionary<string, GameObject> s_items = new Dictionary<string, GameObject>();
 
     public static List<GameObject> Build()
     {
@@ -151,6 +153,7 @@ public static class VanillaPrefabs
         if (name == "Hammer" || name == "Hoe" || name == "Cultivator") s.m_buildPieces = go.AddComponent<PieceTable>();
         drop.m_itemData.m_durability = s.m_maxDurability;
         drop.m_itemData.m_dropPrefab = go;
+        s_items[name] = go;
         return go;
     }
 
@@ -215,10 +218,13 @@ public static class VanillaPrefabs
             claw.m_shared.m_damages.m_blunt = h.m_boss ? 40f : 10f;
             claw.m_shared.m_attack.m_attackStamina = 0f;
             h.m_unarmedWeapon = claw;
+            if (s_items.TryGetValue(name + "_attack", out GameObject attack)) h.m_defaultItems = new[] { attack };
         }
         go.AddComponent<CharacterDrop>();
         go.AddComponent<VisEquipment>();
         if (name == "Leviathan") go.AddComponent<Leviathan>();
+        // The moose's model: an animated Visual holding its spine, neck and head bones.
+        if (name == "Moose") { Transform bone = new GameObject("Visual").AddComponent<Animator>().transform; bone.SetParent(go.transform, false); foreach (string b in "DEF-spine.006,DEF-neck.001,DEF-neck.004,DEF-head".Split(',')) { var t = new GameObject(b).transform; t.SetParent(bone, false); bone = t; } }
         // Tameable as in the game: boars, wolves, lox and asksvin; the two last carry a saddle child (shown once saddled).
         if (name == "Lox" || name == "Asksvin" || name == "Boar" || name == "Wolf") go.AddComponent<Tameable>();
         if (name == "Lox" || name == "Asksvin") { var seat = new GameObject("Saddle"); seat.transform.SetParent(go.transform, false); go.GetComponent<Tameable>().m_saddle = seat.AddComponent<Sadle>(); seat.SetActive(false); }
