@@ -40,6 +40,14 @@ namespace ImmersiveTrader
 
         internal static string BossName(int tier) => Tr.T(tier > 0 && tier < Bosses.Length ? Bosses[tier] : "the boss of the land before");
 
+        /// <summary>True, with the trader's refusal shown to the player, when the trader is still locked for him.</summary>
+        internal static bool Refuses(Player player, TraderDefinition def)
+        {
+            if (ProgressionGate.CanAccessTrader(player, def)) return false;
+            player.Message(MessageHud.MessageType.Center, ForPlayer(def.Name, Progress(player, def), Tr.F("{0}: You're not ready to deal with me yet.", def.Name)));
+            return true;
+        }
+
         /// <summary>What is still to be done, empty when nothing holds the trader back.</summary>
         internal static string Progress(Player player, TraderDefinition trader) =>
             ProgressionGate.CanAccessTrader(player, trader) ? "" : Tr.F("defeat {0}", BossName(trader.BiomeTier));

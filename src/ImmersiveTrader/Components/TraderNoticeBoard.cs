@@ -73,12 +73,7 @@ namespace ImmersiveTrader.Components
             if (hold || !(user is Player player)) return false;
             TraderDefinition def = Definition;
             if (def == null) return false;
-            if (!ProgressionGate.CanAccessTrader(player, def))
-            {
-                player.Message(MessageHud.MessageType.Center, RefusalReason.ForPlayer(def.Name,
-                    RefusalReason.Progress(player, def), Tr.F("{0}: You're not ready to deal with me yet.", def.Name)));
-                return true;
-            }
+            if (RefusalReason.Refuses(player, def)) return true;
             // Without the wheel, what the trader himself has ready is offered instead.
             // ... the board's own contracts panel (hunting tasks and sea contracts) when it opens.
             System.Action fallback = () => { if (!Quests.QuestWindow.OpenContracts(def.Id, def.Name, transform)) TraderInteraction.Handle(player, def, transform.position); };

@@ -41,12 +41,7 @@ namespace ImmersiveTrader.Components
             if (hold || !(user is Player player)) return false;
             TraderDefinition def = Definition;
             if (def == null) return false;
-            if (!ProgressionGate.CanAccessTrader(player, def))
-            {
-                player.Message(MessageHud.MessageType.Center, RefusalReason.ForPlayer(def.Name,
-                    RefusalReason.Progress(player, def), Tr.F("{0}: You're not ready to deal with me yet.", def.Name)));
-                return true;
-            }
+            if (RefusalReason.Refuses(player, def)) return true;
             if (!TraderQuestApi.HasListeners)
             {
                 TraderInteraction.Handle(player, def, transform.position);
