@@ -50,7 +50,7 @@ public static class GameWorld
         ZoneSystem.instance.SpawnZone(new Vector2s(0, 0), ZoneSystem.SpawnMode.Full, out _);
         var go = new GameObject("Player");
         go.SetActive(false);
-        go.transform.position = new Vector3(5f, 30f, 5f);
+        go.transform.position = new Vector3(5f, ZoneSystem.instance.GetGroundHeight(new Vector3(5f, 0f, 5f)), 5f);
         go.AddComponent<ZNetView>();
         var player = go.AddComponent<Player>();
         go.SetActive(true);

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's world systems (assembly_valheim): ZoneSystem, WorldGenerator, Heightmap, terrain,
-// locations, dungeons, spawn lists, environment, water and pathfinding. Flat plain world: meadows, height 30.
+// locations, dungeons, spawn lists, environment, water and pathfinding. The world's layout is in Needed.World.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -82,8 +82,8 @@ public partial class ZoneSystem : MonoBehaviour
     public bool ZonesWithinRadius(Vector2s center, Vector2s zone, int radius, bool inclusive) => Math.Abs(center.x - zone.x) <= radius && Math.Abs(center.y - zone.y) <= radius;
     public float GetGroundHeight(Vector3 p) => Heightmap.FindHeightmap(p) is Heightmap h && h ? h.GetWorldHeight(p) : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 30f;
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = GetGroundHeight(p); return true; }
-    public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal) { height = GetGroundHeight(p); normal = Vector3.up; return true; }
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = SolidHeight(p, heightMargin, out _); return true; }
+    public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal) { height = SolidHeight(p, 1000, out normal); return true; }
     public static bool IsLavaPreHeightmap(Vector3 p, float lavaValue) => false;
     public bool IsBlocked(Vector3 p) => false;
 
@@ -182,19 +182,19 @@ public partial class WorldGenerator
     public int GetSeed() => m_world != null ? m_world.m_seed : 0;
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.Meadows;
-    public Heightmap.BiomeArea GetBiomeArea(Vector3 point) => Heightmap.BiomeArea.Median;
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => BiomeAt(wx, wy);
+    public Heightmap.BiomeArea GetBiomeArea(Vector3 point) => AreaAt(point);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public BiomeSector GetBiomeSector(int gridx, int gridy, bool waterAlwaysOcean = false) => BiomeSector.EmptyMeadows;
-    public float GetHeight(float wx, float wy) => 30f + GetBiomeHeight(Heightmap.Biome.Meadows, wx, wy, out _);
-    public float GetHeight(float wx, float wy, out Color mask) { mask = Color.black; return GetHeight(wx, wy); }
+    public BiomeSector GetBiomeSector(int gridx, int gridy, bool waterAlwaysOcean = false) => SectorAt(gridx, gridy);
+    public float GetHeight(float wx, float wy) => GetHeight(wx, wy, out _);
+    public float GetHeight(float wx, float wy, out Color mask) => GetBiomeHeight(GetBiome(wx, wy), wx, wy, out mask);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration = false) { mask = Color.black; return 1f; }
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration = false) { float h = BaseHeight(wx, wy, out float v); mask = new Color(0f, 0f, 0f, v); return h; }
     public static float GetForestFactor(Vector3 pos) => 1f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GetTerrainDelta(Vector3 center, float radius, out float delta, out Vector3 slopeDirection) { delta = 0f; slopeDirection = Vector3.forward; }
-    public static bool IsAshlands(float x, float y) => false;
-    public static bool IsDeepnorth(float x, float y) => false;
+    public void GetTerrainDelta(Vector3 center, float radius, out float delta, out Vector3 slopeDirection) => TerrainDelta(center, radius, out delta, out slopeDirection);
+    public static bool IsAshlands(float x, float y) => new Vector2(x, y - 4000f).magnitude > 12000f;
+    public static bool IsDeepnorth(float x, float y) => new Vector2(x, y + 4000f).magnitude > 12000f;
 }
 
 public class AltBiome
@@ -236,9 +236,9 @@ public partial class Heightmap : MonoBehaviour
     private List<float> m_heights;
     private Texture2D m_paintMask;
 
-    private void Awake() { s_heightmaps.Add(this); Init(); }
+    private void Awake() { s_heightmaps.Add(this); SetupCollider(); }
     private void OnDestroy() => s_heightmaps.Remove(this);
-    private void Init() { int n = m_width + 1; m_heights = Enumerable.Repeat(30f, n * n).ToList(); }
+    private void Init() { int n = m_width + 1; m_heights = Enumerable.Range(0, n * n).Select(i => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(transform.position.x + (i % n - m_width / 2) * m_scale, transform.position.z + (i / n - m_width / 2) * m_scale) : 30f).ToList(); }
     public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h => h && h.IsPointInside(point));
     public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps)
@@ -256,7 +256,7 @@ public partial class Heightmap : MonoBehaviour
         height = h != null ? h.GetWorldHeight(worldPos) : 0f;
         return h != null;
     }
-    public float GetWorldHeight(Vector3 p) { WorldToVertex(p, out int x, out int y); return GetHeight(x, y); }
+    public float GetWorldHeight(Vector3 p) => Interpolated(p);
     public bool GetWorldHeight(Vector3 p, out float height) { height = GetWorldHeight(p); return true; }
     public void WorldToVertex(Vector3 worldPos, out int x, out int y)
     { var local = worldPos - transform.position; x = Mathf.FloorToInt(local.x / m_scale + 0.5f) + m_width / 2; y = Mathf.FloorToInt(local.z / m_scale + 0.5f) + m_width / 2; }

@@ -68,9 +68,10 @@ namespace ImmersiveTrader.Tests
             var site = Location("ImmersiveTrader_MietegSite_01");
             var at = new Vector3(-2000f, 31f, 2000f);
             ZoneSystem.instance.RegisterLocation(site, at, false);
+            var sites = LegendaryMietegSchedule.GeneratedSites().ToList();
+            Assert.Contains(sites, s => s.Value == at);
             Assert.True(LegendaryMietegSchedule.Relocate(LegendaryMietegSchedule.CurrentDay(), null));
-            Assert.True(LegendaryMietegSchedule.IsActiveNear(at, 5f));
-            Assert.False(LegendaryMietegSchedule.IsActiveNear(at + Vector3.right * 50f, 5f));
+            Assert.Single(sites, s => LegendaryMietegSchedule.IsActiveNear(s.Value, 5f));
         }
 
         [Fact]

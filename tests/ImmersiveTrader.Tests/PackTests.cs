@@ -37,9 +37,13 @@ namespace ImmersiveTrader.Tests
             foreach (PackKind kind in PackKind.All) Assert.NotNull(ObjectDB.instance.GetItemPrefab(kind.Item));
             Assert.Contains(ObjectDB.instance.m_recipes, MountsPart.IsRecipe);
             var boar = Give("TD_JukiItem_boar");
+            // A block of rock round the player leaves no spot 2-8 m ahead free.
+            var rock = new GameObject("Rock", typeof(BoxCollider));
+            rock.transform.position = Me.transform.position;
+            rock.GetComponent<BoxCollider>().size = new Vector3(30f, 6f, 30f);
             Me.UseItem(Me.GetInventory(), boar, true);
             EngineLoop.Run(240);
-            // The stand-in world's rays hit no ground, so no spot 2-8 m ahead is free.
+            Object.Destroy(rock);
             Assert.Equal("There is no room for it here.", LastMessage);
             Assert.Equal(0L, PackItem.Out(boar));
             Me.GetInventory().RemoveItem(boar);
