@@ -189,7 +189,7 @@ public partial class Minimap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Sprite GetLocationIcon(string name) => m_locationIcons.FirstOrDefault(l => l.m_name == name)?.m_icon;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateLocationPins(float dt) { }
+    public void UpdateLocationPins(float dt) => LocationPins(dt);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePins() { }
     [MethodImpl(MethodImplOptions.NoInlining)]

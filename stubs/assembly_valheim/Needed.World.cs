@@ -1,7 +1,8 @@
 // Stand-in for Valheim's world layout (assembly_valheim: WorldGenerator, Heightmap, ZoneSystem): a plain world made
 // from the seed. Biomes lie in rings round the centre (Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands),
 // the Ashlands past the south edge and the Deep North past the north edge, world radius 10 km; the sea is where the
-// height falls below the water level (30). Heights are smooth per biome; the origin stays dry, flat meadows at 31.
+// height falls below the water level (30), but for the swamp's pools. Heights are smooth per biome; the origin stays
+// dry, flat meadows at 31.
 // The terrain is handed to the physics stand-in as the height field rays and overlaps hit.
 using System.Collections.Generic;
 using UnityEngine;
@@ -13,7 +14,7 @@ public partial class WorldGenerator
     private static readonly (Heightmap.Biome biome, float outer, float height)[] s_rings =
     {
         (Heightmap.Biome.Meadows, 1000f, 6f), (Heightmap.Biome.BlackForest, 2000f, 12f), (Heightmap.Biome.Swamp, 3000f, 1.5f),
-        (Heightmap.Biome.Mountain, 4500f, 90f), (Heightmap.Biome.Plains, 6000f, 8f), (Heightmap.Biome.Mistlands, 100000f, 25f),
+        (Heightmap.Biome.Mountain, 4500f, 130f), (Heightmap.Biome.Plains, 6000f, 8f), (Heightmap.Biome.Mistlands, 100000f, 25f),
     };
     private static readonly Dictionary<Heightmap.Biome, BiomeSector> s_sectors = new Dictionary<Heightmap.Biome, BiomeSector>();
 
@@ -29,40 +30,48 @@ public partial class WorldGenerator
 
     private static float EdgeAmount(float x, float z, float yOffset) => Mathf.InverseLerp(-Blend, Blend, new Vector2(x, z + yOffset).magnitude - 12000f);
 
-    // The land's height above the water by the rings, blended over 300 m at each border.
-    private float RingHeight(float x, float z)
+    // The land's height above the water by the rings, blended over 300 m at each border; how much of it is swamp.
+    private float RingHeight(float x, float z, out float swamp)
     {
         float r = RingDistance(x, z), sum = 0f, inner = 0f;
+        swamp = 0f;
         foreach (var ring in s_rings)
         {
-            sum += ring.height * Mathf.Max(0f, Mathf.Min(ring.outer, r + Blend) - Mathf.Max(inner, r - Blend));
+            float part = Mathf.Max(0f, Mathf.Min(ring.outer, r + Blend) - Mathf.Max(inner, r - Blend)) / (2f * Blend);
+            sum += ring.height * part;
+            if (ring.biome == Heightmap.Biome.Swamp) swamp = part;
             inner = ring.outer;
         }
-        float h = sum / (2f * Blend);
+        float h = sum;
         h = Mathf.Lerp(h, 10f, EdgeAmount(x, -z, 4000f));  // Ashlands
         return Mathf.Lerp(h, 40f, EdgeAmount(x, z, 4000f));  // Deep North
     }
 
-    // The world height before biome patches: sea floor below 30 where the land noise is low, the rings' land above.
-    private float BaseHeight(float x, float z, out float vegetation)
+    // The world height before biome patches: sea floor below 30 where the land noise is low, the rings' land above
+    // (the swamp with pools of standing water).
+    private float BaseHeight(float x, float z, out float vegetation) => BaseHeight(x, z, out vegetation, out _);
+    private float BaseHeight(float x, float z, out float vegetation, out float land)
     {
         float r = new Vector2(x, z).magnitude;
-        float land = Noise(x, z, 1600f, 2) + 0.25f * (Noise(x, z, 400f, 3) - 0.5f) - 0.36f;
+        land = Noise(x, z, 1600f, 2) + 0.25f * (Noise(x, z, 400f, 3) - 0.5f) - 0.36f;
         land += 0.5f * (1f - Mathf.InverseLerp(600f, 1200f, r)) - Mathf.Max(0f, (r - 9500f) / 500f);
         vegetation = Noise(x, z, 90f, 5);
         float h;
         if (land < 0f) h = WaterLevel + Mathf.Max(land * 250f, -80f);
         else
         {
-            float top = RingHeight(x, z);
-            h = WaterLevel + Mathf.SmoothStep(0f, 1f, land / 0.08f) * (0.5f + top + (Noise(x, z, 300f, 4) - 0.5f) * top * 0.4f);
+            float top = RingHeight(x, z, out float swamp);
+            h = WaterLevel + Mathf.SmoothStep(0f, 1f, land / 0.08f) * (0.5f + top + (Noise(x, z, 300f, 4) - 0.5f) * top * 0.8f
+                - swamp * Mathf.Max(0f, Noise(x, z, 60f, 6) - 0.45f) * 25f);
         }
+        land = Mathf.Max(land, 1f - Mathf.InverseLerp(60f, 300f, r));
         return Mathf.Lerp(31f, h, Mathf.InverseLerp(60f, 300f, r));
     }
 
     private Heightmap.Biome BiomeAt(float x, float z)
     {
-        if (BaseHeight(x, z, out _) < WaterLevel) return Heightmap.Biome.Ocean;
+        BaseHeight(x, z, out _, out float land);
+        if (land < 0f) return Heightmap.Biome.Ocean;
         if (IsAshlands(x, z)) return Heightmap.Biome.AshLands;
         if (IsDeepnorth(x, z)) return Heightmap.Biome.DeepNorth;
         float r = RingDistance(x, z);
