@@ -1,7 +1,9 @@
 // Stand-in for Valheim's zone loading round the player and the map's location pins (assembly_valheim: ZoneSystem,
-// Minimap): the zones round the local player are spawned (their locations placed) as he moves; the minimap keeps a pin
+// Minimap): a new world's locations are generated; the zones round the local player are spawned (their locations placed) as he moves; the minimap keeps a pin
 // with the location's icon for every location that shows one.
+using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using UnityEngine;
 
@@ -11,6 +13,8 @@ public partial class ZoneSystem
 
     private void Update()
     {
+        // The server generates a new world's locations once the world has started.
+        if (!LocationsGenerated && ZNet.instance != null && ZNet.instance.IsServer()) GenerateLocations();
         if (Player.m_localPlayer == null) return;
         var centre = GetZone(Player.m_localPlayer.transform.position);
         for (int y = -m_activeArea; y <= m_activeArea; y++)
@@ -43,5 +47,58 @@ public partial class Minimap
             pin.m_icon = icon;
             m_locationPins[kv.Key] = pin;
         }
+    }
+}
+
+// A new world's locations: each location is tried in random zones (within its distance band) and at random points in
+// a zone, by its biome and biome area, altitude, forest, terrain delta, nearby locations and vegetation, till its
+// quantity stands.
+public partial class ZoneSystem
+{
+    private void GenerateAll()
+    {
+        foreach (var location in m_locations.Where(l => l.m_enable).OrderByDescending(l => l.m_prioritized).ToList())
+        {
+            var run = GenerateLocationsTimeSliced(location, Stopwatch.StartNew(), new ZPackage());
+            while (run.MoveNext()) { }
+        }
+        LocationsGenerated = true;
+    }
+
+    private IEnumerator PlaceTimeSliced(ZoneLocation location)
+    {
+        var gen = WorldGenerator.instance;
+        var random = new System.Random(gen.GetSeed() + location.m_prefabName.GetStableHashCode());
+        float min = location.m_minDistance, max = location.m_maxDistance > 0f ? location.m_maxDistance : 10000f;
+        float R() => (float)random.NextDouble();
+        int placed = m_locationInstances.Values.Count(i => i.m_location.m_prefabName == location.m_prefabName);
+        int range = Mathf.CeilToInt(max / c_ZoneSize);
+        for (int attempt = 0; attempt < 20000 && placed < location.m_quantity; attempt++)
+        {
+            if (attempt % 500 == 499) yield return null;
+            var zone = new Vector2s(random.Next(-range, range + 1), random.Next(-range, range + 1));
+            if (m_locationInstances.ContainsKey(zone)) continue;
+            var centre = GetZonePos(zone);
+            if ((location.m_biomeArea & gen.GetBiomeArea(centre)) == 0) continue;
+            float spread = Mathf.Max(0f, 32f - location.m_exteriorRadius);
+            for (int i = 0; i < 20; i++)
+            {
+                var p = centre + new Vector3((R() * 2f - 1f) * spread, 0f, (R() * 2f - 1f) * spread);
+                float distance = new Vector2(p.x, p.z).magnitude;
+                if (distance < min || distance > max || (location.m_biome & gen.GetBiome(p)) == 0) continue;
+                p.y = gen.GetHeight(p.x, p.z, out Color mask);
+                float altitude = p.y - m_waterLevel;
+                if (altitude < location.m_minAltitude || altitude > location.m_maxAltitude) continue;
+                if (location.m_inForest && (WorldGenerator.GetForestFactor(p) < location.m_forestTresholdMin || WorldGenerator.GetForestFactor(p) > location.m_forestTresholdMax)) continue;
+                gen.GetTerrainDelta(p, location.m_exteriorRadius, out float delta, out _);
+                if (delta > location.m_maxTerrainDelta || delta < location.m_minTerrainDelta) continue;
+                if (HaveLocationInRange(location.m_prefab.m_assetID, location.m_group, p, location.m_minDistanceFromSimilar)) continue;
+                if (mask.a < location.m_minimumVegetation || mask.a > location.m_maximumVegetation) continue;
+                RegisterLocation(location, p, false);
+                placed++;
+                break;
+            }
+        }
+        if (placed < location.m_quantity) UnityEngine.Debug.LogWarning("Failed to place all " + location.m_prefabName + ", placed " + placed + " out of " + location.m_quantity);
     }
 }

@@ -2,7 +2,7 @@
 // from the seed. Biomes lie in rings round the centre (Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands),
 // the Ashlands past the south edge and the Deep North past the north edge, world radius 10 km; the sea is where the
 // height falls below the water level (30), but for the swamp's pools. Heights are smooth per biome; the origin stays
-// dry, flat meadows at 31.
+// dry, flat meadows at 31; lava lies in patches in the Ashlands.
 // The terrain is handed to the physics stand-in as the height field rays and overlaps hit.
 using System.Collections.Generic;
 using UnityEngine;
@@ -78,6 +78,9 @@ public partial class WorldGenerator
         foreach (var ring in s_rings) if (r < ring.outer) return ring.biome;
         return Heightmap.Biome.Mistlands;
     }
+
+    // How much lava lies at the point: patches of it in the Ashlands' land, none elsewhere.
+    internal float Lava(float x, float z) => GetBiome(x, z) == Heightmap.Biome.AshLands ? Mathf.Clamp01((Noise(x, z, 80f, 7) - 0.55f) * 4f) : 0f;
 
     // A zone is at a biome's edge when the biome differs one zone away.
     private Heightmap.BiomeArea AreaAt(Vector3 p)

@@ -70,9 +70,8 @@ public partial class ZoneSystem : MonoBehaviour
     public bool LocationsGenerated { get; private set; }
 
     private void Awake() => instance = this;
-    // The server generates the world's locations when the world starts, as a new world does.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { if (ZNet.instance != null && ZNet.instance.IsServer() && !LocationsGenerated) GenerateLocations(); }
+    private void Start() { }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
@@ -84,7 +83,7 @@ public partial class ZoneSystem : MonoBehaviour
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = SolidHeight(p, heightMargin, out _); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal) { height = SolidHeight(p, 1000, out normal); return true; }
-    public static bool IsLavaPreHeightmap(Vector3 p, float lavaValue) => false;
+    public static bool IsLavaPreHeightmap(Vector3 p, float lavaValue) => WorldGenerator.instance != null && WorldGenerator.instance.Lava(p.x, p.z) > lavaValue;
     public bool IsBlocked(Vector3 p) => false;
 
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
@@ -105,9 +104,9 @@ public partial class ZoneSystem : MonoBehaviour
     public ZoneLocation GetLocation(string name) => m_locations.FirstOrDefault(l => l.m_prefabName == name);
     public ZoneLocation GetLocation(int hash) => m_locations.FirstOrDefault(l => l.m_prefabName.GetStableHashCode() == hash);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GenerateLocations() { LocationsGenerated = true; }
+    public void GenerateLocations() => GenerateAll();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg) { yield break; }
+    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg) => PlaceTimeSliced(location);
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
     {

@@ -222,12 +222,11 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void CampPinAppearsWithin300Metres()
         {
-            TraderLocationDirectory.SetFromServer(new Dictionary<string, Vector3>
-            {
-                ["ylva_frost"] = Me.transform.position + new Vector3(200f, 0f, 0f),
-                ["ragnar_turnipson"] = Me.transform.position + new Vector3(0f, 0f, 900f),
-            });
+            // The world's camps: the player goes 250 m from Ylva's (no zone of her camp loads), far from Ragnar's.
+            Vector3 home = Me.transform.position;
+            Me.transform.position = TraderLocationDirectory.Known()["ylva_frost"] + new Vector3(250f, 0f, 0f);
             EngineLoop.Run(200);
+            Me.transform.position = home;
             string found = Me.m_customData.First(p => p.Key.StartsWith("it.camps.found.")).Value;
             Assert.Contains("ylva_frost", found);
             Assert.DoesNotContain("ragnar_turnipson", found);
