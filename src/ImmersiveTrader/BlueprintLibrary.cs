@@ -920,6 +920,10 @@ internal static class BlueprintLibrary
                 }
             }
 
+            // The camp editor works on these pieces: the prefab and its own scale.
+            var editable = instance.AddComponent<CampEditablePiece>();
+            editable.Prefab = piece.Prefab;
+            editable.BaseScale = instance.transform.localScale;
             // The blueprint's scale multiplies the prefab's own.
             if (piece.Scale != Vector3.one)
             {

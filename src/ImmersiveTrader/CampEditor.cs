@@ -380,6 +380,9 @@ internal static class CampEditor
       return false;
     }
 
+    var editable = spawned.AddComponent<CampEditablePiece>();
+    editable.Prefab = prefab;
+    editable.BaseScale = spawned.transform.localScale;
     // The exact pose is applied after spawning, overriding the pose from the spawn path.
     spawned.transform.SetPositionAndRotation(at, rotation);
 

@@ -1,6 +1,6 @@
-// Stand-in for Valheim's zone loading round the player and the map's location pins (assembly_valheim: ZoneSystem,
-// Minimap): a new world's locations are generated; the zones round the local player are spawned (their locations placed) as he moves; the minimap keeps a pin
-// with the location's icon for every location that shows one.
+// Stand-in for Valheim's locations, zone loading and the map's location pins (assembly_valheim: ZoneSystem, Minimap):
+// the game's own locations the mod uses are set up and a new world's locations generated; the zones round the local
+// player are spawned (their locations placed) as he moves; the minimap keeps a pin for every location showing an icon.
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -100,5 +100,33 @@ public partial class ZoneSystem
             }
         }
         if (placed < location.m_quantity) UnityEngine.Debug.LogWarning("Failed to place all " + location.m_prefabName + ", placed " + placed + " out of " + location.m_quantity);
+    }
+}
+
+// The game's own locations the mod copies parts of: Haldor's camp (its force field dome) and Hildir's camp (her music),
+// blank placeholders with those parts.
+public partial class ZoneSystem
+{
+    private GameObject m_vanillaLocations;
+
+    private void VanillaLocations()
+    {
+        if (m_vanillaLocations != null) return;
+        m_vanillaLocations = new GameObject("_VanillaLocations");
+        m_vanillaLocations.SetActive(false);
+        GameObject Part(GameObject parent, string name) { var go = new GameObject(name); go.transform.SetParent(parent.transform, false); return go; }
+        GameObject Add(string name, Heightmap.Biome biome, int quantity)
+        {
+            var prefab = Part(m_vanillaLocations, name);
+            prefab.AddComponent<Location>().m_exteriorRadius = 20f;
+            m_locations.Add(new ZoneLocation { m_prefabName = name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(prefab), m_biome = biome, m_quantity = quantity, m_prioritized = true, m_iconPlaced = true, m_exteriorRadius = 20f, m_interiorRadius = 20f, m_minDistance = 1000f, m_maxTerrainDelta = 6f });
+            return prefab;
+        }
+        var field = Part(Add("Vendor_BlackForest", Heightmap.Biome.BlackForest, 3), "ForceField");
+        field.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+        field.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        var music = Part(Add("Hildir_camp", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, 1), "Music_Hildir");
+        music.AddComponent<MusicLocation>();
+        music.AddComponent<AudioSource>();
     }
 }

@@ -50,7 +50,7 @@ public static class VanillaPrefabs
         + "piece_table,piece_throne01,sapling_carrot,sapling_turnip,sapling_onion,Bush01,RaspberryBush,BlueberryBush,Pickable_Mushroom,"
         + "Pickable_SeedCarrot,Pickable_SeedTurnip,TreasureChest_meadows,TreasureChest_meadows_combat,TreasureChest_blackforest,"
         + "TreasureChest_swamp,TreasureChest_mountains,TreasureChest_plains_stone,TreasureChest_trollcave,iron_grate,piece_TrainingDummy,"
-        + "piece_trap_troll,BatteringRam";
+        + "piece_trap_troll,BatteringRam,piece_chair03,piece_bathtub";
     private const string Creatures =
         "Monster:Boar,Deer,Neck,Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,Troll,Skeleton,Skeleton_Poison,Skeleton_NoArcher,"
         + "Skeleton_Hildir,Draugr,Draugr_Elite,Draugr_Ranged,Ghost,Wraith,Abomination,Leech,Blob,BlobElite,BlobTar,BlobLava,Serpent,"
@@ -165,6 +165,9 @@ public static class VanillaPrefabs
         piece.m_name = "$piece_" + name.ToLowerInvariant().Replace("piece_", "");
         piece.m_icon = Icon();
         go.AddComponent<WearNTear>();
+        // A built piece is solid: a one-metre box on the piece layer.
+        go.layer = LayerMask.NameToLayer("piece");
+        go.AddComponent<BoxCollider>().center = Vector3.up * 0.5f;
         if (name.Contains("chest") || name.Contains("Chest") || name == "CargoCrate" || name.StartsWith("barrel")) { Container c = go.AddComponent<Container>(); c.m_name = piece.m_name; c.m_width = 5; c.m_height = 2; }
         else if (name == "piece_workbench" || name == "forge" || name == "piece_stonecutter" || name == "piece_artisanstation" || name == "blackforge" || name == "piece_magetable" || name == "piece_preptable" || name == "piece_cauldron")
             go.AddComponent<CraftingStation>().m_name = name == "piece_workbench" ? "$piece_workbench" : piece.m_name;
@@ -176,7 +179,7 @@ public static class VanillaPrefabs
         else if (name.StartsWith("sapling_")) go.AddComponent<Plant>().m_name = piece.m_name;
         else if (name == "guard_stone") go.AddComponent<PrivateArea>();
         else if (name.StartsWith("Bush") || name.EndsWith("Bush") || name.StartsWith("Pickable_")) go.AddComponent<Pickable>().m_overrideName = piece.m_name;
-        else if (name == "piece_chair" || name == "piece_bench01" || name == "piece_throne01") go.AddComponent<Chair>().m_name = piece.m_name;
+        else if (name == "piece_chair" || name == "piece_chair03" || name == "piece_bathtub" || name == "piece_bench01" || name == "piece_throne01") go.AddComponent<Chair>().m_name = piece.m_name;
         return go;
     }
 

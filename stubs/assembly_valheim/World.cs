@@ -69,7 +69,7 @@ public partial class ZoneSystem : MonoBehaviour
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public bool LocationsGenerated { get; private set; }
 
-    private void Awake() => instance = this;
+    private void Awake() { instance = this; SetupLocations(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -158,7 +158,7 @@ public partial class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetupLocations() { }
+    private void SetupLocations() => VanillaLocations();
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool InsideClearArea(List<ClearArea> areas, Vector3 point) => areas.Any(a => Utils.DistanceXZ(a.m_center, point) < a.m_radius);
     [MethodImpl(MethodImplOptions.NoInlining)]

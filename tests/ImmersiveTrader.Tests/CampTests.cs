@@ -16,13 +16,6 @@ namespace ImmersiveTrader.Tests
 
         private static ZoneSystem.ZoneLocation Location(string name) => ZoneSystem.instance.m_locations.First(l => l.m_prefabName == name);
 
-        private static GameObject Spawn(string name, Vector3 at)
-        {
-            var root = ZoneSystem.instance.SpawnLocation(Location(name), 0, at, Quaternion.identity, ZoneSystem.SpawnMode.Full, new List<GameObject>());
-            EngineLoop.Run(10);
-            return root;
-        }
-
         [Fact]
         public void TheWorldKnowsEveryCampSiteAndNpcAndForceReportsThem()
         {
@@ -38,19 +31,115 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Game.Run("it camps force"), l => l.Contains("locations") || l.Contains("camp"));
         }
 
-        [Fact]
-        public void ALoadedCampBuildsItsHouseAndBringsItsTrader()
+        private static Player Me => Player.m_localPlayer;
+
+        // The player goes beside a camp of the world (its zone loads), and the trader there is given back.
+        private static TraderNpc GoTo(string trader, float off = 3f)
         {
-            var root = Spawn("ImmersiveTrader_Location_midka", new Vector3(300f, 30f, 300f));
-            var camp = root.GetComponentInChildren<TraderCampBlueprint>();
-            Assert.NotNull(camp.Buildings);
+            var at = ZoneSystem.instance.m_locationInstances.Values.First(i => i.m_location.m_prefabName == "ImmersiveTrader_Location_" + trader).m_position;
+            Me.transform.position = at + new Vector3(off, 0f, off);
+            EngineLoop.Run(60);
+            return Object.FindObjectsByType<TraderNpc>(FindObjectsSortMode.None).First(n => n.TraderId == trader);
+        }
+
+        private static void Home() { Me.transform.position = new Vector3(5f, 31f, 5f); EngineLoop.Run(2); }
+
+        [Fact]
+        public void ANewWorldHasEveryCampPlacedByItsRules()
+        {
+            var camps = ZoneSystem.instance.m_locationInstances.Values.Where(i => TraderCampSpacingPatch.IsCamp(i.m_location)).ToList();
+            Assert.Equal(14, camps.Select(c => c.m_location.m_prefabName).Distinct().Count());
+            Assert.All(camps.Where(c => c.m_position.y > 0f), c => Assert.NotEqual(0, (int)(c.m_location.m_biome & WorldGenerator.instance.GetBiome(c.m_position))));
+            Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("LAVA") || l.StartsWith("WET"));
+            var grimvald = camps.First(c => c.m_location.m_prefabName.EndsWith("grimvald")).m_position;
+            Assert.True(CoastalCampPlacement.Accept("ImmersiveTrader_grimvald", grimvald, 30f));
+            Assert.False(CoastalCampPlacement.Accept("ImmersiveTrader_grimvald", new Vector3(5f, 31f, 5f), 30f));
+            Assert.False(CoastalCampPlacement.Accept("ImmersiveTrader_mokra_dzika", new Vector3(5f, 31f, 5f), 30f));
+        }
+
+        [Fact]
+        public void NoAshlandsCampOnLava()
+        {
+            var lava = Enumerable.Range(0, 4000).Select(i => new Vector3(-3000f + i % 100 * 60f, 0f, -8600f - i / 100 * 30f)).First(p => ZoneSystem.IsLavaPreHeightmap(p, 0.25f));
+            Assert.False(AshlandsCampPlacement.Accept("ImmersiveTrader_skjold_cinderborn", lava));
+            Assert.True(AshlandsCampPlacement.Accept("ImmersiveTrader_midka", lava));
+        }
+
+        [Fact]
+        public void ForceBringsBackMissingCamps()
+        {
+            var zones = ZoneSystem.instance;
+            var gone = zones.m_locationInstances.Where(kv => kv.Value.m_location.m_prefabName is "ImmersiveTrader_Location_garvinia" or "ImmersiveTrader_MietegSite_05").ToList();
+            foreach (var kv in gone) zones.m_locationInstances.Remove(kv.Key);
+            Assert.Contains(Game.Run("it camps status"), l => l.Contains("camps 13/14"));
+            Assert.Contains(Game.Run("it camps force"), l => l.StartsWith("Force-searching for 2 missing locations"));
+            for (int i = 0; i < 60 && !Game.Log.Any(l => l.StartsWith("ImmersiveTrader force: registered 2/2")); i++) EngineLoop.Run(100);
+            Assert.Contains(Game.Run("it camps status"), l => l.Contains("camps 14/14, Mieteg sites 16/16"));
+        }
+
+        [Fact]
+        public void AWorldCampStandsWithBoardCaravanWagonDomeAndMusic()
+        {
+            var npc = GoTo("bjarki_goldtooth");
+            var camp = Object.FindObjectsByType<TraderCampBlueprint>(FindObjectsSortMode.None).First(c => c.TraderId == "bjarki_goldtooth");
+            var root = camp.transform.root;
             Assert.NotEmpty(camp.Buildings.GetComponentsInChildren<CampEditSlot>(true));
-            var npc = Object.FindObjectsByType<TraderNpc>(FindObjectsSortMode.None).First(n => n.TraderId == "midka");
-            Assert.True(Vector3.Distance(npc.transform.position, root.transform.position) < 40f);
-            Assert.NotNull(npc.GetComponent<TraderSeated>());
+            foreach (string part in new[] { "ImmersiveTrader_NoticeBoard", "ImmersiveTrader_Caravan", "ImmersiveTrader_Wagon", CampDome.BubbleName, "ImmersiveTrader_SafeZone" })
+                Assert.NotNull(root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part));
+            Assert.Contains(Object.FindObjectsByType<MusicLocation>(FindObjectsSortMode.None), m => Vector3.Distance(m.transform.position, npc.transform.position) < 40f);
             Assert.True(TraderSafeZone.TryNearest(root.transform.position, 50f, out _, out float radius) && radius >= 14f);
-            Assert.Equal("midka", TraderLocationAnchor.NearestTraderId(npc.transform.position, 10f));
-            Object.Destroy(root);
+            Assert.Equal("bjarki_goldtooth", TraderLocationAnchor.NearestTraderId(npc.transform.position, 10f));
+            Home();
+        }
+
+        [Fact]
+        public void TheSeatedTraderStandsAndFacesThePlayerWhileTheShopIsOpen()
+        {
+            var npc = GoTo("bjarki_goldtooth");
+            var seated = npc.GetComponent<TraderSeated>();
+            Assert.False(seated.Standing);
+            Assert.True(NativeTraderWindow.Open(Me, npc.gameObject, TraderRegistry.Traders.First(t => t.Id == "bjarki_goldtooth")));
+            EngineLoop.Run(30);
+            Assert.True(seated.Standing);
+            var toMe = Me.transform.position - npc.transform.position; toMe.y = 0f;
+            Assert.True(Vector3.Angle(npc.transform.forward, toMe) < 5f);
+            NativeTraderWindow.Close();
+            EngineLoop.Run(120);
+            Assert.False(seated.Standing);
+            Home();
+        }
+
+        [Fact]
+        public void TheTrollRoamsHisCamp()
+        {
+            var troll = GoTo("troldad", 12f);
+            var start = troll.transform.position;
+            EngineLoop.Run(1200);
+            Assert.True(Utils.DistanceXZ(start, troll.transform.position) > 0.5f);
+            Assert.True(Utils.DistanceXZ(start, troll.transform.position) < 40f);
+            Home();
+        }
+
+        [Fact]
+        public void CampEditorAddsUndoesAndSavesAPiece()
+        {
+            GoTo("midka", 6f);
+            Assert.Contains(Game.Run("it camp edit"), l => l.StartsWith("Editing midka"));
+            Assert.Contains(Game.Run("it camp add piece_bench01"), l => l.StartsWith("piece_bench01 added to the draft"));
+            Assert.Contains(Game.Run("it camp undo"), l => l == "No removed piece to restore.");
+            var bench = Object.FindObjectsByType<CampEditablePiece>(FindObjectsSortMode.None).First(p => p.Prefab == "piece_bench01");
+            GameCamera.instance.transform.position = Me.GetEyePoint();
+            GameCamera.instance.transform.rotation = Quaternion.LookRotation(bench.transform.position + Vector3.up * 0.5f - Me.GetEyePoint());
+            Assert.Contains(Game.Run("it camp remove"), l => l == "Piece removed from the draft.");
+            Assert.False(bench.gameObject.activeSelf);
+            Assert.Contains(Game.Run("it camp undo"), l => l == "Last removed piece restored.");
+            Assert.Contains(Game.Run("it camp save"), l => l.StartsWith("midka: layout saved."));
+            Assert.Contains(System.IO.File.ReadAllLines(CampBlueprintConfig.FilePath), l => l.StartsWith("edit ; midka ;"));
+            EngineLoop.Run(10);
+            Assert.Contains(Object.FindObjectsByType<CampEditablePiece>(FindObjectsSortMode.None), p => p.Prefab == "piece_bench01");
+            Assert.Contains(Game.Run("it camp edit"), l => l.StartsWith("Editing midka"));
+            Assert.Contains(Game.Run("it camp cancel"), l => l == "Draft discarded; saved layout restored.");
+            Home();
         }
 
         [Fact]
@@ -71,7 +160,16 @@ namespace ImmersiveTrader.Tests
             var sites = LegendaryMietegSchedule.GeneratedSites().ToList();
             Assert.Contains(sites, s => s.Value == at);
             Assert.True(LegendaryMietegSchedule.Relocate(LegendaryMietegSchedule.CurrentDay(), null));
-            Assert.Single(sites, s => LegendaryMietegSchedule.IsActiveNear(s.Value, 5f));
+            var active = sites.Single(s => LegendaryMietegSchedule.IsActiveNear(s.Value, 5f));
+            // the next window of days takes him to another site; near him a pin shows
+            Assert.True(LegendaryMietegSchedule.Relocate(LegendaryMietegSchedule.CurrentDay(), active.Key));
+            var next = sites.Single(s => LegendaryMietegSchedule.IsActiveNear(s.Value, 5f));
+            Assert.NotEqual(active.Key, next.Key);
+            Me.transform.position = next.Value + new Vector3(40f, 0f, 40f);
+            EngineLoop.Run(400);
+            Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == "Legendary Mieteg" && Utils.DistanceXZ(p.m_pos, next.Value) < 1f);
+            Home();
+            ZoneSystem.instance.m_locationInstances.Remove(ZoneSystem.GetZone(at));
         }
 
         [Fact]
@@ -98,6 +196,9 @@ namespace ImmersiveTrader.Tests
             Assert.False(zones.HaveLocationInRange(default, "ImmersiveTrader_hrothgar", camp + Vector3.right * 500f, 0f));
             zones.RegisterLocation(Location("ImmersiveTrader_Location_bjarki_goldtooth"), camp + Vector3.forward * 200f, false);
             Assert.Contains(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION ImmersiveTrader_Location_ylva_frost and ImmersiveTrader_Location_bjarki_goldtooth"));
+            zones.m_locationInstances.Remove(ZoneSystem.GetZone(camp));
+            zones.m_locationInstances.Remove(ZoneSystem.GetZone(camp + Vector3.forward * 200f));
+            TraderCampSpacingPatch.Forget();
         }
     }
 }
