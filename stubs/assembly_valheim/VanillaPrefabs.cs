@@ -83,6 +83,10 @@ public static class VanillaPrefabs
             var type = (ItemDrop.ItemData.ItemType)System.Enum.Parse(typeof(ItemDrop.ItemData.ItemType), kv[0]);
             foreach (string name in kv[1].Split(',')) list.Add(MakeItem(name, type));
         }
+        // The thistle glows: a particle system with its material.
+        var glow = new GameObject("glow", typeof(ParticleSystem));
+        glow.transform.SetParent(list.Find(g => g.name == "Thistle").transform, false);
+        glow.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit"));
         foreach (string name in Pieces.Split(',')) list.Add(MakePiece(name));
         foreach (string group in Creatures.Split(';'))
         {

@@ -110,6 +110,21 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void FirefliesShowOverACampAtNight()
+        {
+            GoTo("midka", 10f);
+            double now = ZNet.instance.GetTimeSeconds(), day = (EnvMan.instance.GetDay() + 1) * EnvMan.instance.m_dayLengthSec;
+            ZNet.instance.SetNetTime(day + 900.0);
+            EngineLoop.Run(180);
+            Assert.DoesNotContain(Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), p => p.name == "ImmersiveTrader_Fireflies");
+            ZNet.instance.SetNetTime(day + 1860.0);
+            EngineLoop.Run(180);
+            Assert.Contains(Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), p => p.name == "ImmersiveTrader_Fireflies");
+            ZNet.instance.SetNetTime(now);
+            Home();
+        }
+
+        [Fact]
         public void TheTrollRoamsHisCamp()
         {
             var troll = GoTo("troldad", 12f);
