@@ -2,7 +2,7 @@
 // from the seed. Biomes lie in rings round the centre (Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands),
 // the Ashlands past the south edge and the Deep North past the north edge, world radius 10 km; the sea is where the
 // height falls below the water level (30), but for the swamp's pools. Heights are smooth per biome; the origin stays
-// dry, flat meadows at 31; lava lies in patches in the Ashlands.
+// dry, flat meadows at 31; lava lies in patches in the Ashlands. Terrain modifiers level the ground they stand on.
 // The terrain is handed to the physics stand-in as the height field rays and overlaps hit.
 using System.Collections.Generic;
 using UnityEngine;
@@ -124,9 +124,9 @@ public partial class Heightmap
     {
         var p = new Vector3(x, 0f, z);
         var h = FindHeightmap(p);
-        if (h) return (h.GetComponent<Collider>(), h.GetWorldHeight(p));
+        if (h) return (h.GetComponent<Collider>(), TerrainModifier.Apply(x, z, h.GetWorldHeight(p)));
         h = s_heightmaps.Find(m => m);
-        return h && WorldGenerator.instance != null ? (h.GetComponent<Collider>(), WorldGenerator.instance.GetHeight(x, z)) : (null, 0f);
+        return h && WorldGenerator.instance != null ? (h.GetComponent<Collider>(), TerrainModifier.Apply(x, z, WorldGenerator.instance.GetHeight(x, z))) : (null, 0f);
     };
 
     // The terrain lies on the "terrain" layer with a collider, as the game's heightmaps do.
@@ -144,6 +144,24 @@ public partial class Heightmap
         int x = Mathf.FloorToInt(fx), y = Mathf.FloorToInt(fy);
         float tx = fx - x, ty = fy - y;
         return Mathf.Lerp(Mathf.Lerp(GetHeight(x, y), GetHeight(x + 1, y), tx), Mathf.Lerp(GetHeight(x, y + 1), GetHeight(x + 1, y + 1), tx), ty);
+    }
+}
+
+public partial class TerrainModifier
+{
+    // The ground under the world's levelling modifiers: at each one's height (plus offset) within its level radius,
+    // blended back to the ground over its smoothing radius.
+    internal static float Apply(float x, float z, float h)
+    {
+        foreach (var m in s_instances)
+        {
+            if (!m || !m.isActiveAndEnabled || !m.m_level) continue;
+            var p = m.transform.position;
+            float dx = Mathf.Abs(x - p.x), dz = Mathf.Abs(z - p.z), d = m.m_square ? Mathf.Max(dx, dz) : Mathf.Sqrt(dx * dx + dz * dz), level = p.y + m.m_levelOffset;
+            if (d <= m.m_levelRadius) h = level;
+            else if (m.m_smooth && d < m.m_smoothRadius) h = Mathf.Lerp(level, h, Mathf.SmoothStep(0f, 1f, (d - m.m_levelRadius) / (m.m_smoothRadius - m.m_levelRadius)));
+        }
+        return h;
     }
 }
 

@@ -79,7 +79,7 @@ public partial class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zone) => true;
     public bool ZonesWithinRadius(Vector2s center, Vector2s zone, int radius, bool inclusive) => Math.Abs(center.x - zone.x) <= radius && Math.Abs(center.y - zone.y) <= radius;
-    public float GetGroundHeight(Vector3 p) => Heightmap.FindHeightmap(p) is Heightmap h && h ? h.GetWorldHeight(p) : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 30f;
+    public float GetGroundHeight(Vector3 p) => TerrainModifier.Apply(p.x, p.z, Heightmap.FindHeightmap(p) is Heightmap h && h ? h.GetWorldHeight(p) : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 30f);
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = SolidHeight(p, heightMargin, out _); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal) { height = SolidHeight(p, 1000, out normal); return true; }

@@ -89,6 +89,10 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Object.FindObjectsByType<MusicLocation>(FindObjectsSortMode.None), m => Vector3.Distance(m.transform.position, npc.transform.position) < 40f);
             Assert.True(TraderSafeZone.TryNearest(root.transform.position, 50f, out _, out float radius) && radius >= 14f);
             Assert.Equal("bjarki_goldtooth", TraderLocationAnchor.NearestTraderId(npc.transform.position, 10f));
+            // the ground under the camp's levelling pads is level
+            var pads = root.GetComponentsInChildren<TerrainModifier>().Where(m => m.m_level).ToList();
+            Assert.NotEmpty(pads);
+            Assert.All(pads, m => Assert.Equal(m.transform.position.y + m.m_levelOffset, ZoneSystem.instance.GetGroundHeight(m.transform.position), 2));
             Home();
         }
 
