@@ -129,6 +129,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ACampIsPinnedAndOldPinsOfItsTraderGiveWay()
+        {
+            GoTo("midka");
+            var at = ZoneSystem.instance.m_locationInstances.Values.First(i => i.m_location.m_prefabName == "ImmersiveTrader_Location_midka").m_position;
+            var old = Minimap.instance.AddPin(at + new Vector3(20f, 0f, 0f), Minimap.PinType.Icon3, "Midka", true, false);
+            EngineLoop.Run(400);
+            Assert.DoesNotContain(old, Minimap.instance.GetPins());
+            Assert.Contains(Minimap.instance.GetPins(), p => p.m_icon != null && p.m_icon == TraderMapIcon.Sprite && Utils.DistanceXZ(p.m_pos, at) < 1f);
+            Home();
+        }
+
+        [Fact]
         public void TheTrollRoamsHisCamp()
         {
             var troll = GoTo("troldad", 12f);
