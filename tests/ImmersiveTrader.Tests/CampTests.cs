@@ -68,6 +68,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ForceBringsBackMissingCamps()
         {
+            Assert.Contains(Game.Run("it camps force"), l => l.StartsWith("All ImmersiveTrader camps and Mieteg sites already exist"));
             var zones = ZoneSystem.instance;
             var gone = zones.m_locationInstances.Where(kv => kv.Value.m_location.m_prefabName is "ImmersiveTrader_Location_garvinia" or "ImmersiveTrader_MietegSite_05").ToList();
             foreach (var kv in gone) zones.m_locationInstances.Remove(kv.Key);
@@ -80,15 +81,19 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void AWorldCampStandsWithBoardCaravanWagonDomeAndMusic()
         {
-            var npc = GoTo("bjarki_goldtooth");
-            var camp = Object.FindObjectsByType<TraderCampBlueprint>(FindObjectsSortMode.None).First(c => c.TraderId == "bjarki_goldtooth");
+            var npc = GoTo("midka");
+            var camp = Object.FindObjectsByType<TraderCampBlueprint>(FindObjectsSortMode.None).First(c => c.TraderId == "midka");
             var root = camp.transform.root;
             Assert.NotEmpty(camp.Buildings.GetComponentsInChildren<CampEditSlot>(true));
             foreach (string part in new[] { "ImmersiveTrader_NoticeBoard", "ImmersiveTrader_Caravan", "ImmersiveTrader_Wagon", CampDome.BubbleName, "ImmersiveTrader_SafeZone" })
                 Assert.NotNull(root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part));
             Assert.Contains(Object.FindObjectsByType<MusicLocation>(FindObjectsSortMode.None), m => Vector3.Distance(m.transform.position, npc.transform.position) < 40f);
+            // the caravan opens the cargo page
+            Assert.True(root.GetComponentInChildren<TraderCaravan>().Interact(Me, false, false));
+            Assert.True(Quests.QuestWindow.IsOpen);
+            Quests.QuestWindow.Close();
             Assert.True(TraderSafeZone.TryNearest(root.transform.position, 50f, out _, out float radius) && radius >= 14f);
-            Assert.Equal("bjarki_goldtooth", TraderLocationAnchor.NearestTraderId(npc.transform.position, 10f));
+            Assert.Equal("midka", TraderLocationAnchor.NearestTraderId(npc.transform.position, 10f));
             // the ground under the camp's levelling pads is level
             var pads = root.GetComponentsInChildren<TerrainModifier>().Where(m => m.m_level).ToList();
             Assert.NotEmpty(pads);
