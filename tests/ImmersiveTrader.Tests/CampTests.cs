@@ -50,7 +50,7 @@ namespace ImmersiveTrader.Tests
             var camps = ZoneSystem.instance.m_locationInstances.Values.Where(i => TraderCampSpacingPatch.IsCamp(i.m_location)).ToList();
             Assert.Equal(14, camps.Select(c => c.m_location.m_prefabName).Distinct().Count());
             Assert.All(camps.Where(c => c.m_position.y > 0f), c => Assert.NotEqual(0, (int)(c.m_location.m_biome & WorldGenerator.instance.GetBiome(c.m_position))));
-            Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("LAVA") || l.StartsWith("WET"));
+            Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION") || l.StartsWith("LAVA") || l.StartsWith("WET"));
             var grimvald = camps.First(c => c.m_location.m_prefabName.EndsWith("grimvald")).m_position;
             Assert.True(CoastalCampPlacement.Accept("ImmersiveTrader_grimvald", grimvald, 30f));
             Assert.False(CoastalCampPlacement.Accept("ImmersiveTrader_grimvald", new Vector3(5f, 31f, 5f), 30f));
