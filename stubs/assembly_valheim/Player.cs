@@ -438,7 +438,16 @@ public partial class Player
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) { }
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        // the hovered piece, if it may be worked on and is worn, back to full health
+        Piece piece = m_hoveringPiece;
+        WearNTear wear = piece != null && CheckCanRemovePiece(piece) ? piece.GetComponent<WearNTear>() : null;
+        if (wear == null) return;
+        if (wear.GetHealthPercentage() >= 1f) { Message(MessageHud.MessageType.Center, piece.m_name + " $msg_doesnotneedrepair"); return; }
+        wear.Repair();
+        Message(MessageHud.MessageType.Center, "$msg_repaired " + piece.m_name);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {

@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class VanillaPrefabs
+public static partial class VanillaPrefabs
 {
     private const string Items =
         "Material:Coins,Wood,CharredCogwheel,Stone,Resin,Flint,LeatherScraps,DeerHide,Feathers,TrollHide,WolfPelt,LoxPelt,GreydwarfEye,BoneFragments,"
@@ -39,6 +39,7 @@ public static class VanillaPrefabs
         + "ArmorCarapaceLegs,ArmorBerserkerLegs,ArmorMageLegs_Ashlands,ArmorAshlandsMediumlegs,ArmorRootLegs,ArmorFenringLegs;"
         + "Shoulder:CapeDeerHide,CapeTrollHide,CapeWolf,CapeLox,CapeLinen,CapeFeather,CapeAsksvin,CapeAsh;"
         + "Tool:Hammer,Hoe,Cultivator,FishingRod,Tankard,Saddle,SaddleAsksvin;"
+        + "Material:Wisp;"
         + "Utility:BeltStrength,Demister";
     private const string Pieces =
         "piece_workbench,forge,piece_stonecutter,piece_artisanstation,blackforge,piece_magetable,piece_preptable,piece_cauldron,"
@@ -107,6 +108,7 @@ public static class VanillaPrefabs
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             list.Add(go);
         }
+        DressBench(list);
         return list;
     }
 
