@@ -1,5 +1,6 @@
 // Stand-in for more of the game's prefabs (assembly_valheim), the parts the traders' bench part reads: the banner's
-// cloth child "default", the wooden pole's material and the hammer's repair tool (piece_repair, first in its table).
+// cloth child "default", the wooden pole's material, the hammer's repair tool (piece_repair, first in its table), the
+// lured wisp's glowing ball and the wisp lure's force field (the ship lantern's wisps copy them).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -27,5 +28,14 @@ public static partial class VanillaPrefabs
         piece.m_category = Piece.PieceCategory.Misc;
         Find("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Insert(0, repair);
         list.Add(repair);
+        var ball = new GameObject("demister_ball");
+        ball.transform.SetParent(Find("LuredWisp").transform, false);
+        ball.AddComponent<ParticleSystem>();
+        ball.AddComponent<Light>().range = 4f;
+        var nearby = new GameObject("WispsNearby");
+        nearby.transform.SetParent(Find("piece_wisplure").transform, false);
+        var field = new GameObject("Particle System Force Field");
+        field.transform.SetParent(nearby.transform, false);
+        field.AddComponent<ParticleSystemForceField>().endRange = 10f;
     }
 }

@@ -88,15 +88,43 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void ReadingABannerOrCarvingScrollTeachesThePieceOnce()
+        public void ABannerAndACarvingAreBuiltOnceTheirScrollsAreRead()
         {
-            Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Claw"), true);
-            Assert.True(Me.HaveUniqueKey("IT_Carving_claw"));
-            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
-            Assert.True(Me.HaveUniqueKey("IT_Banner_meadows"));
-            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
-            Assert.Equal(1, Count("IT_BannerScroll_meadows"));
+            Piece banner = Jotunn.Managers.PrefabManager.Instance.GetPrefab("it_bannerswamp").GetComponent<Piece>();
+            Piece carving = Jotunn.Managers.PrefabManager.Instance.GetPrefab("IT_Deco_Warden").GetComponent<Piece>();
+            GameObject cutter = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_stonecutter"), Me.transform.position, Quaternion.identity);
+            Me.AddKnownStation(cutter.GetComponent<CraftingStation>());
+            EngineLoop.Run(1);
+            Assert.False(Me.HaveRequirements(banner, Player.RequirementMode.IsKnown));
+            Assert.False(Me.HaveRequirements(carving, Player.RequirementMode.IsKnown));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_swamp"), true);
+            Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Warden"), true);
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_swamp"), true);
+            Assert.Equal(1, Count("IT_BannerScroll_swamp"));
             Assert.StartsWith("You already know how to build", MessageHud.instance.m_messages.Last());
+            int before = Count("IT_SwampShard") + Count("IT_MountainsShard") + Count("Stone");
+            foreach (var (item, amount) in new[] { ("FineWood", 2), ("LeatherScraps", 6), ("IT_SwampShard", 1), ("Stone", 50), ("IT_MountainsShard", 1) })
+                Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
+            GameObject built = Build(banner), carved = Build(carving);
+            Assert.NotNull(built);
+            Assert.NotNull(carved);
+            Assert.Equal(before, Count("IT_SwampShard") + Count("IT_MountainsShard") + Count("Stone"));
+            Me.GetInventory().RemoveItem(Give("IT_BannerScroll_swamp").m_shared.m_name, 2);
+            foreach (GameObject o in new[] { built, carved, cutter }) Object.DestroyImmediate(o);
+        }
+
+        private static GameObject Build(Piece piece)
+        {
+            var ghost = new GameObject("ghost");
+            ghost.transform.position = Me.transform.position + Vector3.forward * 3f;
+            var me = HarmonyLib.Traverse.Create(Me);
+            me.Field("m_placementGhost").SetValue(ghost);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Valid);
+            bool placed = Me.TryPlacePiece(piece);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Invalid);
+            me.Field("m_placementGhost").SetValue(null);
+            Object.DestroyImmediate(ghost);
+            return placed ? Piece.GetAllPieces().Last(p => p.name.StartsWith(piece.name)).gameObject : null;
         }
 
         [Fact]
@@ -188,6 +216,49 @@ namespace ImmersiveTrader.Tests
             Assert.True(Me.GetInventory().AddItem(plans));
             Me.GetInventory().RemoveItem(plans);
             Object.DestroyImmediate(chest.gameObject);
+        }
+            [Fact]
+        public void AShipThePlayerBuildsCarriesTheFittedSet()
+        {
+            var set = new[] { new ShipUpgrade(ShipPart.Sail, "speed", 2, "meadows"), new ShipUpgrade(ShipPart.Oars, "maneuver", 1), new ShipUpgrade(ShipPart.Hull, "health", 3), new ShipUpgrade(ShipPart.Bow, "ram", 3), new ShipUpgrade(ShipPart.Lantern, "lantern", 2) };
+            foreach (var u in set) { ShipUpgrades.UpgradeTo(Me, u, u.Level); ShipUpgrades.Choose(Me, u); }
+            GameObject prefab = ZNetScene.instance.GetPrefab("Karve");
+            GameObject ship = Object.Instantiate(prefab, Me.transform.position + Vector3.right * 30f, Quaternion.identity);
+            ship.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+            foreach (var u in set) ShipUpgrades.Remove(Me, u.Part);
+            Ship s = ship.GetComponent<Ship>(), plain = prefab.GetComponent<Ship>();
+            Assert.True(s.m_sailForceFactor > plain.m_sailForceFactor && s.m_stearForce > plain.m_stearForce);
+            Assert.True(ship.GetComponent<WearNTear>().m_health > prefab.GetComponent<WearNTear>().m_health);
+            Assert.NotNull(ship.GetComponent<ShipUpgrades.ShipRam>());
+            Assert.NotNull(ship.GetComponentInChildren<Light>());
+            Assert.NotNull(ship.GetComponentInChildren<ShipLanternWisps>());
+            Object.DestroyImmediate(ship);
+        }
+            [Fact]
+        public void TheRepairKitMendsOneShipForOneKitAndNothingElse()
+        {
+            int before = Count("IT_ShipRepairKit");
+            ItemDrop.ItemData kit = Give("IT_ShipRepairKit");
+            Give("IT_ShipRepairKit");
+            Me.EquipItem(kit, false);
+            Piece tool = kit.m_shared.m_buildPieces.m_pieces.Single().GetComponent<Piece>();
+            var hover = HarmonyLib.AccessTools.Field(typeof(Player), "m_hoveringPiece");
+            GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), Me.transform.position + Vector3.right * 30f, Quaternion.identity);
+            GameObject wall = Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), Me.transform.position + Vector3.left * 5f, Quaternion.identity);
+            foreach (GameObject piece in new[] { wall, ship })
+            {
+                piece.GetComponent<WearNTear>().ApplyDamage(20f);
+                hover.SetValue(Me, piece.GetComponent<Piece>());
+                Me.Repair(kit, tool);
+            }
+            Assert.True(wall.GetComponent<WearNTear>().GetHealthPercentage() < 1f);
+            Assert.Equal(1f, ship.GetComponent<WearNTear>().GetHealthPercentage());
+            Assert.Equal(before + 1, Count("IT_ShipRepairKit"));
+            hover.SetValue(Me, null);
+            Me.UnequipItem(kit, false);
+            Me.GetInventory().RemoveItem(kit.m_shared.m_name, Count("IT_ShipRepairKit") - before);
+            Object.DestroyImmediate(ship);
+            Object.DestroyImmediate(wall);
         }
     }
 }
