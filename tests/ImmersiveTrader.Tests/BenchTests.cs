@@ -260,5 +260,33 @@ namespace ImmersiveTrader.Tests
             Object.DestroyImmediate(ship);
             Object.DestroyImmediate(wall);
         }
+            [Fact]
+        public void TheBenchWindowShowsItsPagesStandingAndShipUpgradeTab()
+        {
+            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
+            camp.TraderId = "midka";
+            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position, Quaternion.identity, camp.transform);
+            TraderTable.Attach(bench);
+            var station = bench.GetComponent<CraftingStation>();
+            TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 12);
+            Assert.True(station.Interact(Me, false, false));
+            var gui = InventoryGui.instance;
+            gui.Show(null);
+            EngineLoop.Run(1);
+            UnityEngine.UI.Button Tab(string name) => gui.m_crafting.Find(name).GetComponent<UnityEngine.UI.Button>();
+            Tab("HC_Tab_" + station.m_name + "2").onClick.Invoke();
+            var listed = new System.Collections.Generic.List<Recipe>();
+            Me.GetAvailableRecipes(ref listed);
+            Assert.NotEmpty(listed);
+            Assert.All(listed, r => Assert.StartsWith("IT_Ship", r.m_item.name));
+            Tab("HC_ExtraTab_" + station.m_name).onClick.Invoke();
+            EngineLoop.Run(1);
+            Assert.True(gui.m_crafting.Find("IT_ShipAddons").gameObject.activeSelf);
+            Assert.StartsWith("Reputation 2", gui.m_crafting.GetComponentsInChildren<UnityEngine.UI.Text>().First(t => t.name == "Standing").text);
+            gui.Hide();
+            Me.SetCraftingStation(null);
+            Object.DestroyImmediate(camp.gameObject);
+        }
     }
 }
