@@ -116,6 +116,7 @@ public partial class Player
     {
         base.Awake();
         s_players.Add(this);
+        if (m_eye == null) { m_eye = new GameObject("Eye").transform; m_eye.SetParent(transform, false); m_eye.localPosition = Vector3.up * 1.6f; }
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         if (m_playerID == 0L) m_playerID = 1L;
         if (string.IsNullOrEmpty(m_playerName)) m_playerName = "Player";

@@ -288,5 +288,56 @@ namespace ImmersiveTrader.Tests
             Me.SetCraftingStation(null);
             Object.DestroyImmediate(camp.gameObject);
         }
+            [Fact]
+        public void ADepotStandsOnlyInItsTradersDomeAndIsTakenBackEmptyByItsOwner()
+        {
+            var site = new GameObject("site");
+            site.transform.position = Me.transform.position;
+            new GameObject("ImmersiveTrader_SafeZone").AddComponent<TraderSafeZone>().transform.SetParent(site.transform, false);
+            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
+            camp.TraderId = "grimvald";
+            camp.transform.SetParent(site.transform, false);
+            int before = Count("IT_Depot");
+            ItemDrop.ItemData plans = Give("IT_Depot");
+            Depots.Depot.Mark(plans, Me.GetPlayerID(), "grimvald");
+            Me.EquipItem(plans, false);
+            Piece depot = plans.m_shared.m_buildPieces.m_pieces.Single().GetComponent<Piece>();
+            Assert.False(Place(depot, Vector3.forward * 40f));
+            Assert.Contains("only stand inside the dome of", MessageHud.instance.m_messages.Last());
+            Assert.True(Place(depot, Vector3.forward * 3f));
+            Assert.Equal(before, Count("IT_Depot"));
+            Depots.DepotChest chest = Depots.DepotChest.All.Last(c => c != null);
+            Assert.Equal("grimvald", chest.Trader);
+            Inventory inside = chest.GetComponent<Container>().GetInventory();
+            inside.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
+            Transform eye = GameCamera.instance.transform;
+            eye.position = chest.transform.position + new Vector3(0f, 0.5f, -2.5f);
+            eye.rotation = Quaternion.LookRotation(Vector3.forward);
+            Assert.False(Me.RemovePiece());
+            Assert.Equal("Empty your Depot first.", MessageHud.instance.m_messages.Last());
+            inside.RemoveAll();
+            Assert.True(Me.RemovePiece());
+            Assert.Equal(before + 1, Count("IT_Depot"));
+            EngineLoop.Run(1);
+            Assert.True(chest == null);
+            Me.GetInventory().RemoveItem(plans.m_shared.m_name, 1);
+            Object.DestroyImmediate(site);
+        }
+
+        // The game's placing: the ghost stands at the spot, its update judges it, then the piece is placed and the placement updated.
+        private static bool Place(Piece piece, Vector3 offset)
+        {
+            var me = HarmonyLib.Traverse.Create(Me);
+            GameObject ghost = Object.Instantiate(piece.gameObject, Me.transform.position + offset, Quaternion.identity);
+            me.Field("m_placementGhost").SetValue(ghost);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Valid);
+            Me.UpdatePlacementGhost(false);
+            bool placed = Me.TryPlacePiece(piece);
+            Me.UpdatePlacement(false, 0.02f);
+            me.Field("m_placementGhost").SetValue(null);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Invalid);
+            Object.DestroyImmediate(ghost);
+            return placed;
+        }
     }
 }
