@@ -1,7 +1,8 @@
 // Stand-in for more of the game's prefabs (assembly_valheim), the parts the traders' bench part reads: the banner's
 // cloth child "default", the wooden pole's material, the hammer's repair tool (piece_repair, first in its table), the
 // lured wisp's glowing ball and the wisp lure's force field (the ship lantern's wisps copy them), the black metal chest's
-// collider (the depot copies the chest and is aimed at to be taken back).
+// collider (the depot copies the chest and is aimed at to be taken back), and each trophy's model under "attach" (the
+// trophy chains copy it).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -41,5 +42,19 @@ public static partial class VanillaPrefabs
         var box = Find("piece_chest_blackmetal").AddComponent<BoxCollider>();
         box.center = Vector3.up * 0.5f;
         box.size = new Vector3(1.6f, 1f, 1f);
+        var head = new Mesh
+        {
+            vertices = new[] { new Vector3(-0.2f, 0f, -0.2f), new Vector3(0.2f, 0f, -0.2f), new Vector3(0f, 0f, 0.2f), new Vector3(0f, 0.4f, 0f) },
+            triangles = new[] { 0, 1, 2, 0, 3, 1, 1, 3, 2, 2, 3, 0 }
+        };
+        head.RecalculateBounds();
+        foreach (GameObject item in list)
+        {
+            if (item == null || item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Trophy) continue;
+            var model = new GameObject("attach");
+            model.transform.SetParent(item.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = head;
+            model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "trophy" };
+        }
     }
 }

@@ -263,32 +263,81 @@ namespace ImmersiveTrader.Tests
             [Fact]
         public void TheBenchWindowShowsItsPagesStandingAndShipUpgradeTab()
         {
-            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
-            camp.TraderId = "midka";
-            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position, Quaternion.identity, camp.transform);
-            TraderTable.Attach(bench);
-            var station = bench.GetComponent<CraftingStation>();
-            TraderReputation.Reset(Me.GetPlayerID(), "midka");
-            TraderReputation.Add(Me.GetPlayerID(), "midka", 12);
-            Assert.True(station.Interact(Me, false, false));
+            var camp = OpenBench(12, out CraftingStation station);
             var gui = InventoryGui.instance;
-            gui.Show(null);
-            EngineLoop.Run(1);
-            UnityEngine.UI.Button Tab(string name) => gui.m_crafting.Find(name).GetComponent<UnityEngine.UI.Button>();
             Tab("HC_Tab_" + station.m_name + "2").onClick.Invoke();
-            var listed = new System.Collections.Generic.List<Recipe>();
-            Me.GetAvailableRecipes(ref listed);
-            Assert.NotEmpty(listed);
-            Assert.All(listed, r => Assert.StartsWith("IT_Ship", r.m_item.name));
+            Assert.NotEmpty(Listed());
+            Assert.All(Listed(), r => Assert.StartsWith("IT_Ship", r.m_item.name));
             Tab("HC_ExtraTab_" + station.m_name).onClick.Invoke();
             EngineLoop.Run(1);
             Assert.True(gui.m_crafting.Find("IT_ShipAddons").gameObject.activeSelf);
             Assert.StartsWith("Reputation 2", gui.m_crafting.GetComponentsInChildren<UnityEngine.UI.Text>().First(t => t.name == "Standing").text);
-            gui.Hide();
-            Me.SetCraftingStation(null);
-            Object.DestroyImmediate(camp.gameObject);
+            CloseBench(camp);
         }
-            [Fact]
+
+        [Fact]
+        public void ATrophyChainIsMadeFromReputationThreeAndWornFromTheKeychainTab()
+        {
+            var camp = OpenBench(12, out CraftingStation station);
+            Tab("HC_Tab_" + station.m_name + "4").onClick.Invoke();
+            Recipe recipe = Listed().Single(r => r.m_item.name == "IT_TrophyChain_Eikthyr");
+            foreach (Piece.Requirement cost in recipe.m_resources) Me.GetInventory().AddItem(cost.m_resItem.gameObject, cost.m_amount);
+            Assert.False(Me.HaveRequirements(recipe, false, 1));
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 12);
+            Assert.True(Me.HaveRequirements(recipe, false, 1));
+            foreach (Piece.Requirement cost in recipe.m_resources) Me.GetInventory().RemoveItem(cost.m_resItem.m_itemData.m_shared.m_name, cost.m_amount);
+            ItemDrop.ItemData chain = Give("IT_TrophyChain_Eikthyr");
+            InventoryGui.instance.m_craftButton.onClick.Invoke();
+            chain = Chains.Keychains.Available(Me).GetAllItems().Single(i => i.m_dropPrefab.name == "IT_TrophyChain_Eikthyr");
+            Assert.Equal(0, Count("IT_TrophyChain_Eikthyr"));
+            Assert.DoesNotContain(Listed(), r => r.m_item.name == "IT_TrophyChain_Eikthyr");
+            EngineLoop.Run(1);
+            Tab("IT_KeychainsTab").onClick.Invoke();
+            Chains.Keychains.Of(Me).MoveItemToThis(Chains.Keychains.Available(Me), chain, 1, 0, 0);
+            EngineLoop.Run(20);
+            Assert.True(InventoryGui.instance.m_crafting.Find("IT_Keychains").gameObject.activeSelf);
+            Assert.Contains(Me.GetSEMan().GetStatusEffects(), e => e is SE_Stats st && st.m_runStaminaDrainModifier < 0f);
+            Assert.Equal("IT_TrophyChain_Eikthyr", Me.GetComponent<ZNetView>().GetZDO().GetString("it_trophychains").Split('|')[0]);
+            Chains.Keychains.Of(Me).RemoveAll();
+            EngineLoop.Run(20);
+            Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), e => e is SE_Stats st && st.m_runStaminaDrainModifier < 0f);
+            CloseBench(camp);
+        }
+
+        // A camp of midka's with its bench, the player at it with the given reputation, the window open.
+        private static GameObject OpenBench(int points, out CraftingStation station)
+        {
+            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
+            camp.TraderId = "midka";
+            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position, Quaternion.identity, camp.transform);
+            TraderTable.Attach(bench);
+            station = bench.GetComponent<CraftingStation>();
+            TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me.GetPlayerID(), "midka", points);
+            Assert.True(station.Interact(Me, false, false));
+            InventoryGui.instance.Show(null);
+            EngineLoop.Run(1);
+            return camp.gameObject;
+        }
+
+        private static void CloseBench(GameObject camp)
+        {
+            InventoryGui.instance.Hide();
+            Me.SetCraftingStation(null);
+            TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            Object.DestroyImmediate(camp);
+        }
+
+        private static UnityEngine.UI.Button Tab(string name) => InventoryGui.instance.m_crafting.Find(name).GetComponent<UnityEngine.UI.Button>();
+
+        private static System.Collections.Generic.List<Recipe> Listed()
+        {
+            var listed = new System.Collections.Generic.List<Recipe>();
+            Me.GetAvailableRecipes(ref listed);
+            return listed;
+        }
+
+        [Fact]
         public void ADepotStandsOnlyInItsTradersDomeAndIsTakenBackEmptyByItsOwner()
         {
             var site = new GameObject("site");
