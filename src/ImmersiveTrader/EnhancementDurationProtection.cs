@@ -57,7 +57,7 @@ namespace ImmersiveTrader
         }
     }
 
-    [HarmonyPatch(typeof(Character), "OnDeath")]
+    [HarmonyPatch(typeof(Player), "OnDeath")]
     internal static class EnhancementDeathPersistencePatch
     {
         /// <summary>

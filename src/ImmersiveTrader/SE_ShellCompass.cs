@@ -32,7 +32,7 @@ internal sealed class SE_ShellCompass : StatusEffect
         {
             ShellItems.Tier.Reef => Tr.F("Sail {0}; the sea holds something extraordinary there.", sea),
             ShellItems.Tier.Deep => Tr.F("Sail {0} towards the {1}; something extraordinary waits there.", sea, Biome(state.Position)),
-            _ => Tr.F("Sail {0} towards the {1}. Something extraordinary is {2} away.",
+            _ => Tr.F("Sail {0} towards the {1}. Something extraordinary is {2}.",
                       sea, Biome(state.Position), DistanceBand(to.magnitude))
         };
         player.Message(MessageHud.MessageType.Center, reading);

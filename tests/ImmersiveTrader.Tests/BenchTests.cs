@@ -80,11 +80,16 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void RelicCoresHangOnItemStandsButShardsDoNot()
+        public void ARelicCoreHangsOnAnItemStandButAShardDoesNot()
         {
-            Assert.True(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsCore"));
-            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsShard"));
-            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("SurtlingCore"));
+            GameObject stand = Object.Instantiate(ZNetScene.instance.GetPrefab("itemstand"), Me.transform.position + Vector3.back * 3f, Quaternion.identity);
+            var holder = stand.GetComponent<ItemStand>();
+            ItemDrop.ItemData shard = Give("IT_PlainsShard");
+            Assert.False(holder.UseItem(Me, shard));
+            Assert.True(holder.UseItem(Me, Give("IT_PlainsCore")));
+            Assert.Equal("IT_PlainsCore", holder.GetAttachedItem());
+            Me.GetInventory().RemoveItem(shard.m_shared.m_name, 1);
+            Object.DestroyImmediate(stand);
         }
 
         [Fact]
@@ -135,10 +140,10 @@ namespace ImmersiveTrader.Tests
             float limit = 300f;
             Me.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
             Assert.Equal(330f, limit, 1);
-            EnhancementStatusSession.Snapshot(Me);
-            Me.GetSEMan().RemoveAllStatusEffects();
+            Me.OnDeath();
             Assert.False(EnhancementStatusRegistry.Has(Me, "burden"));
-            EnhancementStatusSession.Restore(Me);
+            HarmonyLib.Traverse.Create(Me).Field("m_dead").SetValue(false);
+            Me.OnSpawned(false);
             Assert.True(EnhancementStatusRegistry.Has(Me, "burden"));
             Me.GetSEMan().RemoveAllStatusEffects();
         }
@@ -167,12 +172,20 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void ReadingAShellTellsOfMietegOrThatTheSeaIsSilent()
+        public void AShellTellsTheWayToMietegWhatLiesThereAndHowFar()
         {
-            Me.UseItem(Me.GetInventory(), Give("ImmersiveTrader_shell_reef"), true);
-            Assert.Equal(0, Count("ImmersiveTrader_shell_reef"));
-            string said = MessageHud.instance.m_messages.Last();
-            Assert.True(said.StartsWith("Sail ") || said.Contains("The shell falls silent"), said);
+            var server = HarmonyLib.Traverse.Create(typeof(LegendaryMietegSchedule)).Field("_server");
+            object kept = server.GetValue();
+            long day = LegendaryMietegSchedule.CurrentDay();
+            server.SetValue(new LegendaryMietegSchedule.State { Site = "east", Position = Me.transform.position + new Vector3(3000f, 0f, 0f), StartDay = day, EndDay = day + 1 });
+            string Read(string shell) { EngineLoop.Run(10); Me.UseItem(Me.GetInventory(), Give(shell), true); return MessageHud.instance.m_messages.Last(); }
+            Assert.Equal("Sail east; the sea holds something extraordinary there.", Read("ImmersiveTrader_shell_reef"));
+            Assert.Matches("^Sail east towards the [A-Z][a-z ]+; something extraordinary waits there\\.$", Read("ImmersiveTrader_shell_deep"));
+            Assert.EndsWith(". Something extraordinary is some distance away.", Read("ImmersiveTrader_shell_pearl"));
+            Assert.Equal(0, Count("ImmersiveTrader_shell_pearl"));
+            server.SetValue(null);
+            Assert.Contains("The shell falls silent", Read("ImmersiveTrader_shell_reef"));
+            server.SetValue(kept);
         }
 
         [Fact]
