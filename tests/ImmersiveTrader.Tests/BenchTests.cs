@@ -149,17 +149,17 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void AWardTakesATenthOffItsOwnDamageTypeOnly()
+        public void AWardScrollTakesATenthOffItsOwnDamageTypeOnly()
         {
-            var ward = ScriptableObject.CreateInstance<SE_EnhancementWard>();
-            ward.WardKind = WardScrolls.Kind.Fire;
+            Me.UseItem(Me.GetInventory(), Give(EnhancementScrollItems.PrefabName("ward_fire")), true);
+            Assert.True(EnhancementStatusRegistry.Has(Me, "ward_fire"));
             var hit = new HitData();
             hit.m_damage.m_fire = 100f;
             hit.m_damage.m_slash = 100f;
-            ward.OnDamaged(hit, null);
+            Me.GetSEMan().OnDamaged(hit, null);
             Assert.Equal(90f, hit.m_damage.m_fire, 2);
             Assert.Equal(100f, hit.m_damage.m_slash, 2);
-            Assert.True(EnhancementStatusRegistry.IsRegistered("ward_fire"));
+            Me.GetSEMan().RemoveAllStatusEffects();
         }
 
         [Fact]
@@ -194,7 +194,7 @@ namespace ImmersiveTrader.Tests
             Recipe chain = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.name.StartsWith("IT_TrophyChain_"));
             Recipe depot = ObjectDB.instance.m_recipes.First(r => r && r.m_item && r.m_item.name == "IT_Depot");
             Assert.Contains(depot.m_resources, q => q.m_resItem.name.EndsWith("Core") && q.m_amount == 2);
-            if (chain != null) Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
+            Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
         }
 
         [Fact]
