@@ -281,9 +281,20 @@ namespace ImmersiveTrader.Tests
             Tab("HC_Tab_" + station.m_name + "2").onClick.Invoke();
             Assert.NotEmpty(Listed());
             Assert.All(Listed(), r => Assert.StartsWith("IT_Ship", r.m_item.name));
+            var oars = new ShipUpgrade(ShipPart.Oars, "speed", 1);
+            ShipUpgrades.UpgradeTo(Me, oars, 1);
             Tab("HC_ExtraTab_" + station.m_name).onClick.Invoke();
             EngineLoop.Run(1);
-            Assert.True(gui.m_crafting.Find("IT_ShipAddons").gameObject.activeSelf);
+            Transform addons = gui.m_crafting.Find("IT_ShipAddons");
+            Assert.True(addons.gameObject.activeSelf);
+            // the Oars slot, then its one unlocked choice
+            foreach (int slot in new[] { 1, 5 })
+            {
+                addons.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.name == "Slot").ElementAt(slot).onClick.Invoke();
+                EngineLoop.Run(1);
+            }
+            Assert.Equal(oars, ShipUpgrades.FittedOf(Me, ShipPart.Oars));
+            ShipUpgrades.Remove(Me, ShipPart.Oars);
             Assert.StartsWith("Reputation 2", gui.m_crafting.GetComponentsInChildren<UnityEngine.UI.Text>().First(t => t.name == "Standing").text);
             CloseBench(camp);
         }
