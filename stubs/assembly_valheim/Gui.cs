@@ -281,6 +281,11 @@ public partial class InventoryGui : MonoBehaviour
         if (station == null) return;
         var nview = station.GetComponent<ZNetView>();
         if (nview.GetZDO().GetBool(ZDOVars.s_inUse, false)) return;
+        // the chosen recipe, when its costs are there: they are spent and what it makes goes into the pack
+        Recipe recipe = m_selectedRecipe?.Recipe;
+        if (recipe == null || recipe.m_item == null || !player.HaveRequirements(recipe, false, 1)) return;
+        player.ConsumeResources(recipe.m_resources, 1);
+        player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod) { }

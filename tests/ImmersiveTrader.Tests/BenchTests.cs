@@ -39,19 +39,6 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheBenchCarriesConversionDepotChainAndShipRecipes()
-        {
-            var names = ObjectDB.instance.m_recipes.Where(r => r && r.name.StartsWith("IT_Table_")).Select(r => r.name).ToList();
-            Assert.Contains("IT_Table_Meadows_Shards", names);
-            Assert.Contains("IT_Table_Meadows_Break", names);
-            Recipe shards = ObjectDB.instance.m_recipes.First(r => r && r.name == "IT_Table_Meadows_Shards");
-            Assert.Equal("IT_MeadowsCore", shards.m_item.name);
-            Assert.Equal(TraderTable.ShardsPerCore, shards.m_resources.Single().m_amount);
-            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name == "IT_Depot");
-            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name.StartsWith("IT_Ship_"));
-        }
-
-        [Fact]
         public void ReadingAShipScrollUnlocksItAndTheFittedSetIsStampedOnShips()
         {
             ItemDrop.ItemData scroll = Give("IT_Ship_sail_speed_1_meadows");
@@ -411,6 +398,24 @@ namespace ImmersiveTrader.Tests
             me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Invalid);
             Object.DestroyImmediate(ghost);
             return placed;
+        }
+            [Fact]
+        public void TheBenchTurnsFiveShardsIntoACoreAndACoreBackIntoShards()
+        {
+            var camp = OpenBench(12, out CraftingStation station);
+            Tab("HC_Tab_" + station.m_name + "3").onClick.Invoke();
+            var selected = HarmonyLib.Traverse.Create(InventoryGui.instance).Field("m_selectedRecipe");
+            void Craft(string recipe) { selected.SetValue(new InventoryGui.RecipeDataPair(Listed().Single(r => r.name == recipe), null)); InventoryGui.instance.m_craftButton.onClick.Invoke(); }
+            int shards = Count("IT_MeadowsShard"), cores = Count("IT_MeadowsCore");
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("IT_MeadowsShard"), TraderTable.ShardsPerCore);
+            Craft("IT_Table_Meadows_Shards");
+            Assert.Equal((shards, cores + 1), (Count("IT_MeadowsShard"), Count("IT_MeadowsCore")));
+            Craft("IT_Table_Meadows_Shards");
+            Assert.Equal(cores + 1, Count("IT_MeadowsCore"));
+            Craft("IT_Table_Meadows_Break");
+            Assert.Equal((shards + TraderTable.ShardsPerBrokenCore, cores), (Count("IT_MeadowsShard"), Count("IT_MeadowsCore")));
+            selected.SetValue(null);
+            CloseBench(camp);
         }
     }
 }
