@@ -145,9 +145,12 @@ public partial class Character
         if (m_currentVel.sqrMagnitude > 0f) transform.position += m_currentVel * dt;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateRotation(float turnSpeed, float dt)
+    public float UpdateRotation(float turnSpeed, float dt)
     {
+        // Gives the angle turned, in degrees (the stand-in turns to the look direction at once).
+        Quaternion before = transform.rotation;
         if (m_lookDir.sqrMagnitude > 0.001f) transform.rotation = Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized == Vector3.zero ? Vector3.forward : new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized);
+        return Quaternion.Angle(before, transform.rotation);
     }
     private float GetJogSpeedFactor() => 1f;
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class VanillaPrefabs
+public static partial class VanillaPrefabs
 {
     private const string Items =
         "Material:Coins,Wood,CharredCogwheel,Stone,Resin,Flint,LeatherScraps,DeerHide,Feathers,TrollHide,WolfPelt,LoxPelt,GreydwarfEye,BoneFragments,"
@@ -105,6 +105,7 @@ public static class VanillaPrefabs
             else if (name.Contains("_aoe")) go.AddComponent<Aoe>();
             else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") { go.AddComponent<SpawnArea>(); go.AddComponent<Destructible>(); }
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
+            QuestBodies(go, name);
             list.Add(go);
         }
         return list;
@@ -227,6 +228,7 @@ public static class VanillaPrefabs
         if (name == "Moose") { Transform bone = new GameObject("Visual").AddComponent<Animator>().transform; bone.SetParent(go.transform, false); foreach (string b in "DEF-spine.006,DEF-neck.001,DEF-neck.004,DEF-head".Split(',')) { var t = new GameObject(b).transform; t.SetParent(bone, false); bone = t; } }
         // Tameable as in the game: boars, wolves, lox and asksvin; the two last carry a saddle child (shown once saddled).
         if (name == "Lox" || name == "Asksvin" || name == "Boar" || name == "Wolf") go.AddComponent<Tameable>();
+        QuestBodies(go, name);
         if (name == "Lox" || name == "Asksvin") { var seat = new GameObject("Saddle"); seat.transform.SetParent(go.transform, false); go.GetComponent<Tameable>().m_saddle = seat.AddComponent<Sadle>(); seat.SetActive(false); }
         return go;
     }

@@ -294,8 +294,8 @@ public partial class TerrainComp : MonoBehaviour
     private void OnDestroy() => s_instances.Remove(this);
     public static TerrainComp FindTerrainCompiler(Vector3 pos) => s_instances.FirstOrDefault(c => c && c.m_hmap && c.m_hmap.IsPointInside(pos));
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DoOperation(Vector3 pos, TerrainOp.Settings modifier) { }
-    public void ApplyOperation(TerrainOp modifier) => DoOperation(modifier.transform.position, modifier.m_settings);
+    private void DoOperation(Vector3 pos, Vector3 scale, TerrainOp.Settings modifier) { }
+    public void ApplyOperation(TerrainOp modifier) => DoOperation(modifier.transform.position, modifier.transform.lossyScale, modifier.m_settings);
 }
 
 public partial class TerrainOp : MonoBehaviour

@@ -52,7 +52,7 @@ namespace ImmersiveTrader.Quests
             using (GZipStream gzip = new GZipStream(new MemoryStream(Resource(name + ".mesh.gz")), CompressionMode.Decompress))
             using (BinaryReader reader = new BinaryReader(gzip))
             {
-                if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "DRARINOR2")
+                if (Encoding.ASCII.GetString(reader.ReadBytes(9)) != "DRARINOR2")
                     throw new Exception("Unsupported mesh format: " + name);
                 int vertexCount = reader.ReadInt32();
                 int subMeshCount = reader.ReadInt32();
