@@ -240,6 +240,7 @@ public partial class InventoryGui : MonoBehaviour
         if (m_craftingStationLevelRoot == null) m_craftingStationLevelRoot = GuiParts.Part<RectTransform>(m_crafting, "StationLevel");
         if (m_repairPanel == null) m_repairPanel = GuiParts.Part<RectTransform>(m_crafting, "RepairPanel");
         if (m_infoPanel == null) m_infoPanel = GuiParts.Part<RectTransform>(transform, "Info");
+        if (m_infoPanel.childCount == 0) GuiParts.Part<Button>(m_infoPanel, "Trophies"); // the info panel's trophies button
         if (m_tabCraft == null) m_tabCraft = GuiParts.Part<Button>(m_crafting, "TabCraft");
         if (m_tabUpgrade == null) m_tabUpgrade = GuiParts.Part<Button>(m_crafting, "TabUpgrade");
         if (m_craftButton == null) m_craftButton = GuiParts.Part<Button>(m_crafting, "Craft");

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.Linq;
 using ImmersiveTrader.Quests;
 using ImmersiveTrader.Quests.Wyrm;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 namespace ImmersiveTrader.Tests
@@ -15,6 +18,12 @@ namespace ImmersiveTrader.Tests
         private static Player Me => Player.m_localPlayer;
         private static QuestDef Q(string id) => QuestCatalog.Get(id);
 
+        private static int Count(string prefab) => QuestObjectives.ItemCount(prefab);
+        private static void Give(string prefab, int n) => Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), n);
+        private static Button Find(string name) => QuestWindow.Root.GetComponentsInChildren<Button>(true).First(b => b.name == name);
+        private static string Label(Button b) => b.GetComponentInChildren<Text>(true).text;
+        private static void Press(KeyCode key) { Input.SimulateKey(key, true); EngineLoop.Run(1); Input.SimulateKey(key, false); EngineLoop.Run(1); }
+
         private static void Fresh()
         {
             GameFixture.Game.Run("it quest reset");
@@ -23,20 +32,87 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheLogOpensAndClosesAndTheTraderOpensHisQuestPage()
+        public void TheLogOpensOnItsKeyButNotWhileTypingAndFromTheInventoryButton()
         {
-            QuestWindow.OpenLog();
+            Press(KeyCode.J);
             Assert.True(QuestWindow.IsOpen);
-            QuestWindow.Close();
+            Press(KeyCode.J);
+            Assert.False(QuestWindow.IsOpen);
+            var field = new GameObject("Field", typeof(RectTransform));
+            field.AddComponent<TMPro.TMP_InputField>();
+            var events = new GameObject("EventSystem").AddComponent<EventSystem>();
+            events.SetSelectedGameObject(field);
+            Press(KeyCode.J);
+            Object.Destroy(events.gameObject);
+            Object.Destroy(field);
             Assert.False(QuestWindow.IsOpen);
 
+            InventoryGui.instance.Show(null);
+            EngineLoop.Run(130); // the button is looked for every 2 s
+            InventoryGui.instance.m_infoPanel.GetComponentsInChildren<Button>(true).First(b => b.name == "IT_QuestLog").onClick.Invoke();
+            InventoryGui.instance.Hide();
+            Assert.True(QuestWindow.IsOpen);
+            QuestWindow.Close();
+        }
+
+        [Fact]
+        public void TheTraderOpensHisQuestPageWithItsQuestsAndDungeonsTabs()
+        {
             Fresh();
             var go = new GameObject("ImmersiveTrader_midka");
             TraderQuestApi.TryGetTrader("midka", out TraderInfo info);
             Assert.True(TraderQuestApi.Raise(new TraderQuestContext(Me, info, go.transform)));
             Assert.True(QuestWindow.IsOpen);
+            Assert.Equal("Accept", Label(Find("Accept")));
+            Find("PageDungeons").onClick.Invoke();
+            Assert.Equal("Start", Label(Find("Accept")));
+            Find("PageQuests").onClick.Invoke();
+            Assert.Equal("Accept", Label(Find("Accept")));
             QuestWindow.Close();
             Object.Destroy(go);
+        }
+
+        [Fact]
+        public void AQuestIsAcceptedWithItsGiftsAndGatheredThenStepsBackWhenTheGoodsAreGone()
+        {
+            Fresh();
+            Game.Run("it quest complete midka_q2");
+            QuestDef q = Q("midka_q3_rudy");
+            QuestWindow.Open("midka", "Midka", null, q.Id);
+            Find("Accept").onClick.Invoke();
+            QuestWindow.Close();
+            Assert.Equal(QuestState.Active, QuestProgress.GetState(q));
+            Assert.Contains(Me.m_customData, kv => kv.Key.EndsWith("." + q.Id) && kv.Value == "active");
+            Assert.Equal(1, Count("IT_MidkaSupplies"));
+            Give("Raspberry", 10); Give("Mushroom", 10); Give("Thistle", 2);
+            EngineLoop.Run(20);
+            Assert.Equal(1, QuestProgress.Step(q)); // gathered: on to Rudy
+            Me.GetInventory().RemoveItem("$item_thistle", 2);
+            EngineLoop.Run(20);
+            Assert.Equal(0, QuestProgress.Step(q)); // the goods gone: back to gathering
+            Game.Run("it quest reset");
+            Me.GetInventory().RemoveItem("$item_raspberry", 10); Me.GetInventory().RemoveItem("$item_mushroom", 10);
+        }
+
+        [Fact]
+        public void ADeliveryIsTakenByItsTraderAndTheTurnInPaysTheRewards()
+        {
+            Fresh();
+            Game.Run("it quest complete midka_q2");
+            QuestDef q = Q("midka_q3_rudy");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            Give("Raspberry", 10); Give("Mushroom", 10); Give("Thistle", 2);
+            QuestProgress.SetStep(q, 2);
+            Assert.Null(QuestObjectives.TryDeliver("midka", out _)); // not Midka's to take
+            Assert.Same(q, QuestObjectives.TryDeliver("rudy_warg", out string said));
+            Assert.False(string.IsNullOrEmpty(said));
+            Assert.Equal(0, Count("IT_MidkaSupplies") + Count("Raspberry") + Count("Thistle"));
+            int coins = Me.GetInventory().CountItems("$item_coins");
+            Assert.True(QuestObjectives.TurnIn(q));
+            Assert.Equal(QuestState.Done, QuestProgress.GetState(q));
+            Assert.Equal(coins + 100, Me.GetInventory().CountItems("$item_coins"));
+            Assert.Equal(3, Count("IT_SunflowerSeeds"));
+            Game.Run("it quest reset");
         }
 
         [Fact]
@@ -47,6 +123,7 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(QuestState.Available, QuestProgress.GetState(first));
             Assert.Equal(QuestState.Locked, QuestProgress.GetState(second));
             Assert.True(QuestProgress.Accept(first, Me.transform.position));
+            QuestProgress.SetVec(first, "c0", new Vector2(Me.transform.position.x + 500f, Me.transform.position.z));
             Assert.Contains("midka_q1_supplies [midka] Active step 0", GameFixture.Game.Run("it list quest"));
             GameFixture.Game.Run("it quest step");
             Assert.Equal(1, QuestProgress.Step(first));
@@ -57,26 +134,91 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void AnAbortedQuestIsOfferedAgainAndUntracked()
+        public void AMarkerStepIsDoneWithinItsRadiusOnly()
         {
             Fresh();
             QuestDef q = Q("midka_q1_supplies");
             Assert.True(QuestProgress.Accept(q, Me.transform.position));
-            Assert.True(QuestProgress.IsTracked(q));
-            QuestProgress.Abort(q);
-            Assert.Equal(QuestState.Available, QuestProgress.GetState(q));
-            Assert.False(QuestProgress.IsTracked(q));
-            Assert.False(QuestProgress.Accept(Q("midka_q2_miki"), Me.transform.position)); // still locked
+            Vector3 p = Me.transform.position;
+            QuestProgress.SetVec(q, "c0", new Vector2(p.x + 80f, p.z));
+            QuestObjectives.Tick(Me, q, 0);
+            Assert.Equal(0, QuestProgress.Step(q));
+            QuestProgress.SetVec(q, "c0", new Vector2(p.x + 40f, p.z));
+            QuestObjectives.Tick(Me, q, 0);
+            Assert.Equal(1, QuestProgress.Step(q));
+            Game.Run("it quest reset");
         }
 
         [Fact]
-        public void TheContractsPanelOpensOnTheHuntingPage()
+        public void AnAbortedQuestIsOfferedAgainUntrackedAndItsItemsArePurged()
         {
+            Fresh();
+            Game.Run("it quest complete midka_q2");
+            QuestDef q = Q("midka_q3_rudy");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            Assert.Equal(1, Count("IT_MidkaSupplies"));
+            Assert.True(QuestProgress.IsTracked(q));
+            QuestProgress.Abort(q);
+            EngineLoop.Run(70);
+            Assert.Equal(QuestState.Available, QuestProgress.GetState(q));
+            Assert.False(QuestProgress.IsTracked(q));
+            Assert.Equal(0, Count("IT_MidkaSupplies"));
+            Assert.False(QuestProgress.Accept(Q("midka_q5_ectoplasm"), Me.transform.position)); // still locked
+        }
+
+        [Fact]
+        public void TheHudCompassAndMapPinFollowTheTrackedQuest()
+        {
+            Fresh();
+            QuestDef q = Q("midka_q1_supplies");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            Vector3 p = Me.transform.position;
+            QuestProgress.SetVec(q, "c0", new Vector2(p.x + 300f, p.z));
+            EngineLoop.Run(30);
+            var pins = (List<Minimap.PinData>)HarmonyLib.AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
+            Assert.Contains(pins, pin => pin.m_type == Minimap.PinType.EventArea && Mathf.Abs(pin.m_pos.x - (p.x + 300f)) < 1f);
+            Assert.Single(Object.FindObjectsByType<QuestCompass>(FindObjectsSortMode.None));
+            Assert.Contains(GameObject.Find("IT_QuestHud").GetComponentsInChildren<Text>(), t => t.text.Contains("Search for Midka's old hiding place"));
+            Game.Run("it quest reset");
+            EngineLoop.Run(30);
+            Assert.DoesNotContain(pins, pin => pin.m_type == Minimap.PinType.EventArea);
+            Assert.Empty(Object.FindObjectsByType<QuestCompass>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
+        public void TheContractsPanelShowsTheHuntingTasksAndTakesAndCancelsASeaContract()
+        {
+            Fresh();
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 8); // sea contracts ask for level 2
+            EngineLoop.Run(200);
             Assert.True(QuestWindow.OpenContracts("midka", "Midka", null));
-            Assert.True(QuestWindow.IsOpen);
-            EngineLoop.Run(10);
+            Assert.Equal("Take", Label(Find("Accept")));
+            Find("PageContracts").onClick.Invoke();
+            Give("Coins", 200);
+            Find("Accept").onClick.Invoke();
+            Assert.Equal("Complete", Label(Find("Accept")));
+            Assert.Single(SeaContracts.Held(Me));
+            Find("Abort").onClick.Invoke();
+            Find("ConfirmYes").onClick.Invoke();
+            Assert.Empty(SeaContracts.Held(Me));
             QuestWindow.Close();
-            Assert.False(QuestWindow.IsOpen);
+            TraderReputation.Add(Me.GetPlayerID(), "midka", -8);
+        }
+
+        [Fact]
+        public void TheCaravanOpensTheCargoPage()
+        {
+            Fresh();
+            var npc = new GameObject("npc").AddComponent<ImmersiveTrader.Components.TraderNpc>();
+            npc.TraderId = "midka";
+            var caravan = new GameObject("caravan").AddComponent<ImmersiveTrader.Components.TraderCaravan>();
+            caravan.TraderId = "midka";
+            Assert.True(caravan.Interact(Me, false, false));
+            Assert.True(QuestWindow.IsOpen);
+            Assert.Equal("Buy", Label(Find("Accept")));
+            QuestWindow.Close();
+            Object.Destroy(npc.gameObject);
+            Object.Destroy(caravan.gameObject);
         }
 
         [Fact]
@@ -90,10 +232,35 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TheQuestCreaturesSpawnByCommand()
         {
-            Assert.Contains("Spawned 2 x IT_StoneStag.", GameFixture.Game.Run("it spawn stag 2"));
-            Assert.Contains("Test encounter 40 m ahead of you: shoal now, then stay within 15 m for 5 s.", GameFixture.Game.Run("it encounter"));
-            Assert.Contains("Spawned Sea Dragon 25 m ahead of you.", GameFixture.Game.Run("it spawn seadragon"));
-            Assert.NotNull(SeaDragon.Prefab.GetComponent<SeaDragonBrain>());
+            Assert.Contains("Spawned 2 x IT_StoneStag.", Game.Run("it spawn stag 2"));
+            Assert.Contains("Spawned 3 x IT_StoneGreyling.", Game.Run("it spawn greyling 3"));
+            Assert.Contains("Spawned Bilewyrm (water) 25 m ahead of you.", Game.Run("it spawn bilewyrm"));
+            Assert.Contains("Spawned Bilewyrm (air) 25 m ahead of you.", Game.Run("it spawn bilewyrm air"));
+            Assert.Contains("Spawned Sea Dragon 25 m ahead of you.", Game.Run("it spawn seadragon"));
+            var made = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.name.StartsWith("IT_")).ToList();
+            Assert.Equal(8, made.Count);
+            Assert.Single(made, c => c.GetComponent<SeaDragonBrain>());
+            Assert.Equal(2, made.Count(c => c.GetComponent<WyrmBrain>()));
+            made.ForEach(c => Object.Destroy(c.gameObject));
+        }
+
+        [Fact]
+        public void TheTestEncounterWaitsGathersBoilsFightsAndEnds()
+        {
+            Assert.Contains("Test encounter 40 m ahead of you: shoal now, then stay within 15 m for 5 s.", Game.Run("it encounter"));
+            Vector3 home = Me.transform.position, centre = home + Me.transform.forward * 40f;
+            System.Func<List<Character>> serpents = () => Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.name.StartsWith("Serpent") && !c.IsDead()).ToList();
+            EngineLoop.Run(400);
+            Assert.Empty(Object.FindObjectsByType<Boil>(FindObjectsSortMode.None)); // waiting, 40 m out
+            Me.transform.position = new Vector3(centre.x, home.y, centre.z);
+            EngineLoop.Run(340);
+            Assert.NotEmpty(Object.FindObjectsByType<Boil>(FindObjectsSortMode.None)); // gathered 5 s: the water boils
+            EngineLoop.Run(340);
+            Assert.Equal(3, serpents().Count); // 5 s more: three serpents surface
+            serpents().ForEach(c => c.ApplyDamage(new HitData { m_damage = { m_blunt = 1e6f } }, false, false));
+            EngineLoop.Run(600);
+            Assert.Empty(serpents()); // all dead: done, nothing more surfaces
+            Me.transform.position = home;
         }
 
         [Fact]

@@ -88,7 +88,8 @@ namespace ImmersiveTrader.Quests
         internal Stage State;
         internal bool Preview, Restored, KeepSurvivors, Missed;
         internal int Step, Key, Expected, Replaced;
-        internal float TriggerRadius, Timer;
+        // 15 m is the test encounter's ('it encounter' says so); a quest's site sets its own every frame.
+        internal float TriggerRadius = 15f, Timer;
         internal Shoal Fish;
         internal Boil Bubbles;
         internal readonly List<Character> Monsters = new List<Character>();
