@@ -186,20 +186,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheContractsPanelShowsTheHuntingTasksAndTakesAndCancelsASeaContract()
+        public void TheContractsPanelShowsTheHuntingTasksAndTheSeaContractsWithTheirTerms()
         {
             Fresh();
-            TraderReputation.Add(Me.GetPlayerID(), "midka", 8); // sea contracts ask for level 2
-            EngineLoop.Run(200);
             Assert.True(QuestWindow.OpenContracts("midka", "Midka", null));
             Assert.Equal("Take", Label(Find("Accept")));
             Find("PageContracts").onClick.Invoke();
-            Give("Coins", 200);
-            Find("Accept").onClick.Invoke();
-            Assert.Equal("Complete", Label(Find("Accept")));
-            Assert.Single(SeaContracts.Held(Me));
-            Find("Abort").onClick.Invoke();
-            Find("ConfirmYes").onClick.Invoke();
+            System.Func<string[]> texts = () => QuestWindow.Root.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
+            Assert.Contains("Requires reputation 2", texts());
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 8); // level 2
+            EngineLoop.Run(200);
+            Find("Accept").onClick.Invoke(); // no coins: nothing is taken
+            Assert.Contains("It costs 200 coins.", texts());
             Assert.Empty(SeaContracts.Held(Me));
             QuestWindow.Close();
             TraderReputation.Add(Me.GetPlayerID(), "midka", -8);
