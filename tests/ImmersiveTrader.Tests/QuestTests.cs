@@ -24,11 +24,18 @@ namespace ImmersiveTrader.Tests
         private static string Label(Button b) => b.GetComponentInChildren<Text>(true).text;
         private static void Press(KeyCode key) { Input.SimulateKey(key, true); EngineLoop.Run(1); Input.SimulateKey(key, false); EngineLoop.Run(1); }
 
+        private static int Standing(int points)
+        {
+            int found = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me.GetPlayerID(), "midka", points - found);
+            EngineLoop.Run(200); // the reputation cache lasts 3 s
+            return found;
+        }
+
         private static void Fresh()
         {
             GameFixture.Game.Run("it quest reset");
-            TraderReputation.Add(Me.GetPlayerID(), "midka", 4);
-            EngineLoop.Run(200); // the reputation cache lasts 3 s
+            Standing(System.Math.Max(4, TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka"))); // level 1 at least
         }
 
         [Fact]
@@ -189,18 +196,21 @@ namespace ImmersiveTrader.Tests
         public void TheContractsPanelShowsTheHuntingTasksAndTheSeaContractsWithTheirTerms()
         {
             Fresh();
+            int found = Standing(4); // level 1
             Assert.True(QuestWindow.OpenContracts("midka", "Midka", null));
             Assert.Equal("Take", Label(Find("Accept")));
             Find("PageContracts").onClick.Invoke();
             System.Func<string[]> texts = () => QuestWindow.Root.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
             Assert.Contains("Requires reputation 2", texts());
-            TraderReputation.Add(Me.GetPlayerID(), "midka", 8); // level 2
-            EngineLoop.Run(200);
+            Standing(12); // level 2
+            int coins = Me.GetInventory().CountItems("$item_coins");
+            Me.GetInventory().RemoveItem("$item_coins", coins);
             Find("Accept").onClick.Invoke(); // no coins: nothing is taken
             Assert.Contains("It costs 200 coins.", texts());
             Assert.Empty(SeaContracts.Held(Me));
             QuestWindow.Close();
-            TraderReputation.Add(Me.GetPlayerID(), "midka", -8);
+            Give("Coins", coins);
+            Standing(found);
         }
 
         [Fact]
