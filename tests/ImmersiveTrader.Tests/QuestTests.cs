@@ -230,26 +230,76 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheQuestItemsAreRegisteredAndSpawnByCommand()
+        public void TheQuestItemsAreRegisteredSpawnByCommandAndCarryTheirMarkers()
         {
             Assert.Equal(27, QuestItems.Registered);
             Assert.True(QuestItems.Readable.ContainsKey("IT_MikiLetter"));
-            Assert.Contains("Spawned 27 quest items in front of you.", GameFixture.Game.Run("it spawn quest"));
+            var before = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None);
+            Assert.Contains("Spawned 27 quest items in front of you.", Game.Run("it spawn quest 3"));
+            var drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Except(before).ToList();
+            Assert.Equal(27, drops.Count);
+            ItemDrop supplies = drops.Single(d => d.name.StartsWith("IT_MidkaSupplies"));
+            Assert.Equal(3, supplies.m_itemData.m_stack);
+            Assert.NotNull(supplies.GetComponent<QuestMarker>());
+            Assert.NotNull(supplies.GetComponent<QuestItemTake>());
+            drops.ForEach(d => Object.Destroy(d.gameObject));
+        }
+
+        [Fact]
+        public void TheQuestCommandsDoTheirJobs()
+        {
+            Fresh();
+            QuestDef q = Q("midka_q1_supplies");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            Vector3 home = Me.transform.position;
+            QuestProgress.SetVec(q, "t", new Vector2(home.x + 100f, home.z));
+            Assert.Contains(Game.Run("it quest status"), l => l.StartsWith("midka_q1_supplies: step 0/4 \"Search for Midka's old hiding place\", target "));
+            Assert.Contains("Teleporting to the target of midka_q1_supplies (" + (home.x + 100f).ToString("F0") + ", " + home.z.ToString("F0") + ").", Game.Run("it goto quest midka_q1"));
+            Me.TeleportTo(home, Me.transform.rotation, true);
+            Assert.Contains("Reset midka_q1_supplies (0 quest object(s) removed). Talk to the trader to take it again.", Game.Run("it quest reset midka_q1"));
+            Game.Run("it quest open midka");
+            Assert.True(QuestWindow.IsOpen);
+            QuestWindow.Close();
+            Assert.Contains("'The Missing Caravan' is not active. Take it from Grelka first (it quest reset grelka_03).", Game.Run("it quest caravan"));
+            Assert.Contains("Showing 24 scenery look(s); 'it quest scenery clear' removes them.", Game.Run("it quest scenery all"));
+            Assert.Empty(Game.Run("it quest scenery clear"));
+            Assert.Contains(Game.Run("it quest dumpui"), l => l.StartsWith("Dumped "));
+            Assert.Contains(Game.Run("it quest dumpprefabs Serpent"), l => l.StartsWith("Wrote ") && l.EndsWith("it_prefabs.txt"));
+            Assert.Contains("Scenery 'satchel' stands in front of you; the effect appears in a moment. 'it scenery clear' removes it.", Game.Run("it scenery satchel"));
+            Assert.Contains("Test scenery removed.", Game.Run("it scenery clear"));
+            Assert.Contains(Game.Run("it camps ground 10"), l => l.StartsWith("Ground 10 x 10 m levelled at "));
+            Assert.Contains(Game.Run("it camps ground fill 5"), l => l.StartsWith("Ground inside 5 m raised up to "));
         }
 
         [Fact]
         public void TheQuestCreaturesSpawnByCommand()
         {
+            var before = Object.FindObjectsByType<Character>(FindObjectsSortMode.None);
             Assert.Contains("Spawned 2 x IT_StoneStag.", Game.Run("it spawn stag 2"));
             Assert.Contains("Spawned 3 x IT_StoneGreyling.", Game.Run("it spawn greyling 3"));
             Assert.Contains("Spawned Bilewyrm (water) 25 m ahead of you.", Game.Run("it spawn bilewyrm"));
             Assert.Contains("Spawned Bilewyrm (air) 25 m ahead of you.", Game.Run("it spawn bilewyrm air"));
             Assert.Contains("Spawned Sea Dragon 25 m ahead of you.", Game.Run("it spawn seadragon"));
-            var made = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.name.StartsWith("IT_")).ToList();
+            var made = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Except(before).ToList();
             Assert.Equal(8, made.Count);
             Assert.Single(made, c => c.GetComponent<SeaDragonBrain>());
             Assert.Equal(2, made.Count(c => c.GetComponent<WyrmBrain>()));
             made.ForEach(c => Object.Destroy(c.gameObject));
+        }
+
+        [Fact]
+        public void TheStoneGreylingTurnsToStoneWhenLowAndMendsToThreeQuarters()
+        {
+            Fresh();
+            var greyling = Object.Instantiate(ZNetScene.instance.GetPrefab("IT_StoneGreyling"), Me.transform.position + Vector3.forward * 30f, Quaternion.identity).GetComponent<Humanoid>();
+            EngineLoop.Run(2);
+            greyling.ApplyDamage(new HitData { m_damage = { m_blunt = greyling.GetMaxHealth() * 0.85f } }, false, false);
+            EngineLoop.Run(10);
+            Assert.True(greyling.GetComponent<ZNetView>().GetZDO().GetBool("it_stone"));
+            EngineLoop.Run(60 * 8);
+            Assert.False(greyling.GetComponent<ZNetView>().GetZDO().GetBool("it_stone"));
+            Assert.Equal(0.75f, greyling.GetHealthPercentage(), 2);
+            Object.Destroy(greyling.gameObject);
         }
 
         [Fact]
@@ -269,6 +319,34 @@ namespace ImmersiveTrader.Tests
             EngineLoop.Run(600);
             Assert.Empty(serpents()); // all dead: done, nothing more surfaces
             Me.transform.position = home;
+        }
+
+        [Fact]
+        public void TheBrinewyrmSurfacesWithTheSeaDragonAndTheQuestMovesOnWhenBothDie()
+        {
+            Fresh();
+            bool was = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr"); // Grimvald waits for Eikthyr
+            int found = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "grimvald");
+            TraderReputation.Add(Me.GetPlayerID(), "grimvald", 12 - found); // the fourth quest asks for level 2
+            EngineLoop.Run(200);
+            Game.Run("it quest complete grimvald_q3_shoal");
+            QuestDef q = Q("grimvald_q4_brinewyrm");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            QuestProgress.SetVec(q, "t", new Vector2(Me.transform.position.x, Me.transform.position.z));
+            QuestProgress.SetStep(q, 1); // waiting at the spot
+            EngineLoop.Run(720);
+            Assert.Equal(2, QuestProgress.Step(q)); // the water boiled, the monsters are up: now kill them
+            var monsters = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => !c.IsDead() && (c.name.StartsWith("IT_SeaDragon") || c.name.StartsWith("Serpent"))).ToList();
+            Assert.Single(monsters, c => c.GetComponent<SeaDragonBrain>());
+            Assert.Equal(2, monsters.Count);
+            monsters.ForEach(c => c.ApplyDamage(new HitData { m_damage = { m_blunt = 1e6f } }, false, false));
+            EngineLoop.Run(300);
+            Assert.Equal(3, QuestProgress.Step(q));
+            Assert.Equal("killed", QuestProgress.Var(q, "outcome"));
+            Game.Run("it quest reset");
+            TraderReputation.Add(Me.GetPlayerID(), "grimvald", found - 12);
+            if (!was) ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
         }
 
         [Fact]
