@@ -157,6 +157,29 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheHidingPlaceIsReachedWithinSightAndTheCratePickedUpThenTurnedIn()
+        {
+            Fresh();
+            QuestDef q = Q("midka_q1_supplies");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            QuestProgress.SetStep(q, 1);
+            Vector3 p = Me.transform.position;
+            QuestProgress.SetVec(q, "t", new Vector2(p.x + 45f, p.z));
+            QuestObjectives.Tick(Me, q, 1);
+            Assert.Equal(1, QuestProgress.Step(q)); // 45 m: out of sight (30 m)
+            QuestProgress.SetVec(q, "t", new Vector2(p.x + 25f, p.z));
+            QuestObjectives.Tick(Me, q, 1);
+            Assert.Equal(2, QuestProgress.Step(q));
+            Give("IT_MidkaSupplies", 1);
+            QuestObjectives.Tick(Me, q, 2);
+            Assert.Equal(3, QuestProgress.Step(q));
+            Assert.True(QuestObjectives.TurnIn(q));
+            Assert.Equal(QuestState.Done, QuestProgress.GetState(q));
+            Assert.Equal(0, Count("IT_MidkaSupplies"));
+            Game.Run("it quest reset");
+        }
+
+        [Fact]
         public void AnAbortedQuestIsOfferedAgainUntrackedAndItsItemsArePurged()
         {
             Fresh();
@@ -211,6 +234,24 @@ namespace ImmersiveTrader.Tests
             QuestWindow.Close();
             Give("Coins", coins);
             Standing(found);
+        }
+
+        [Fact]
+        public void AHuntingTaskIsTakenFromItsPageAndCancelled()
+        {
+            Fresh();
+            System.Func<int> held = () => MultiplayerIssuedLedger.CountActive(Me.GetPlayerID(), "contract", "troldad");
+            Assert.True(QuestWindow.OpenContracts("troldad", "Troldad", null));
+            Find("Accept").onClick.Invoke();
+            EngineLoop.Run(200); // the order book asks for the new order (every 3 s)
+            Assert.Equal(1, held());
+            Assert.Contains(Me.GetInventory().GetAllItems(), i => ContractMetadata.TryRead(i, out _, out string trader, out _) && trader == "troldad");
+            Find("Abort").onClick.Invoke();
+            Assert.Equal("Confirm cancellation", Label(Find("ConfirmYes")));
+            Find("ConfirmYes").onClick.Invoke();
+            EngineLoop.Run(10);
+            Assert.Equal(0, held());
+            QuestWindow.Close();
         }
 
         [Fact]
