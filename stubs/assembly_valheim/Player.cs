@@ -116,6 +116,7 @@ public partial class Player
     {
         base.Awake();
         s_players.Add(this);
+        if (m_eye == null) { m_eye = new GameObject("Eye").transform; m_eye.SetParent(transform, false); m_eye.localPosition = Vector3.up * 1.6f; }
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         if (m_playerID == 0L) m_playerID = 1L;
         if (string.IsNullOrEmpty(m_playerName)) m_playerName = "Player";
@@ -392,7 +393,9 @@ public partial class Player
         if (m_noPlacementCost) return true;
         foreach (Piece.Requirement req in recipe.m_resources)
             if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel) * amount) return false;
-        return true;
+        // a station's recipe needs that station near, at the recipe's level
+        CraftingStation near = recipe.m_craftingStation != null ? CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, transform.position) : null;
+        return recipe.m_craftingStation == null || (near != null && near.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel));
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
@@ -438,7 +441,16 @@ public partial class Player
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) { }
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        // the hovered piece, if it may be worked on and is worn, back to full health
+        Piece piece = m_hoveringPiece;
+        WearNTear wear = piece != null && CheckCanRemovePiece(piece) ? piece.GetComponent<WearNTear>() : null;
+        if (wear == null) return;
+        if (wear.GetHealthPercentage() >= 1f) { Message(MessageHud.MessageType.Center, piece.m_name + " $msg_doesnotneedrepair"); return; }
+        wear.Repair();
+        Message(MessageHud.MessageType.Center, "$msg_repaired " + piece.m_name);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {

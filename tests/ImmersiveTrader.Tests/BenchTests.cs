@@ -39,19 +39,6 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheBenchCarriesConversionDepotChainAndShipRecipes()
-        {
-            var names = ObjectDB.instance.m_recipes.Where(r => r && r.name.StartsWith("IT_Table_")).Select(r => r.name).ToList();
-            Assert.Contains("IT_Table_Meadows_Shards", names);
-            Assert.Contains("IT_Table_Meadows_Break", names);
-            Recipe shards = ObjectDB.instance.m_recipes.First(r => r && r.name == "IT_Table_Meadows_Shards");
-            Assert.Equal("IT_MeadowsCore", shards.m_item.name);
-            Assert.Equal(TraderTable.ShardsPerCore, shards.m_resources.Single().m_amount);
-            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name == "IT_Depot");
-            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name.StartsWith("IT_Ship_"));
-        }
-
-        [Fact]
         public void ReadingAShipScrollUnlocksItAndTheFittedSetIsStampedOnShips()
         {
             ItemDrop.ItemData scroll = Give("IT_Ship_sail_speed_1_meadows");
@@ -80,23 +67,56 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void RelicCoresHangOnItemStandsButShardsDoNot()
+        public void ARelicCoreHangsOnAnItemStandButAShardDoesNot()
         {
-            Assert.True(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsCore"));
-            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("IT_PlainsShard"));
-            Assert.False(Patches.RelicStandCanAttachPatch.IsCore("SurtlingCore"));
+            GameObject stand = Object.Instantiate(ZNetScene.instance.GetPrefab("itemstand"), Me.transform.position + Vector3.back * 3f, Quaternion.identity);
+            var holder = stand.GetComponent<ItemStand>();
+            ItemDrop.ItemData shard = Give("IT_PlainsShard");
+            Assert.False(holder.UseItem(Me, shard));
+            Assert.True(holder.UseItem(Me, Give("IT_PlainsCore")));
+            Assert.Equal("IT_PlainsCore", holder.GetAttachedItem());
+            Me.GetInventory().RemoveItem(shard.m_shared.m_name, 1);
+            Object.DestroyImmediate(stand);
         }
 
         [Fact]
-        public void ReadingABannerOrCarvingScrollTeachesThePieceOnce()
+        public void ABannerAndACarvingAreBuiltOnceTheirScrollsAreRead()
         {
-            Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Claw"), true);
-            Assert.True(Me.HaveUniqueKey("IT_Carving_claw"));
-            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
-            Assert.True(Me.HaveUniqueKey("IT_Banner_meadows"));
-            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_meadows"), true);
-            Assert.Equal(1, Count("IT_BannerScroll_meadows"));
+            Piece banner = Jotunn.Managers.PrefabManager.Instance.GetPrefab("it_bannerswamp").GetComponent<Piece>();
+            Piece carving = Jotunn.Managers.PrefabManager.Instance.GetPrefab("IT_Deco_Warden").GetComponent<Piece>();
+            GameObject cutter = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_stonecutter"), Me.transform.position, Quaternion.identity);
+            Me.AddKnownStation(cutter.GetComponent<CraftingStation>());
+            EngineLoop.Run(1);
+            Assert.False(Me.HaveRequirements(banner, Player.RequirementMode.IsKnown));
+            Assert.False(Me.HaveRequirements(carving, Player.RequirementMode.IsKnown));
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_swamp"), true);
+            Me.UseItem(Me.GetInventory(), Give("IT_CarvingScroll_Warden"), true);
+            Me.UseItem(Me.GetInventory(), Give("IT_BannerScroll_swamp"), true);
+            Assert.Equal(1, Count("IT_BannerScroll_swamp"));
             Assert.StartsWith("You already know how to build", MessageHud.instance.m_messages.Last());
+            int before = Count("IT_SwampShard") + Count("IT_MountainsShard") + Count("Stone");
+            foreach (var (item, amount) in new[] { ("FineWood", 2), ("LeatherScraps", 6), ("IT_SwampShard", 1), ("Stone", 50), ("IT_MountainsShard", 1) })
+                Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
+            GameObject built = Build(banner), carved = Build(carving);
+            Assert.NotNull(built);
+            Assert.NotNull(carved);
+            Assert.Equal(before, Count("IT_SwampShard") + Count("IT_MountainsShard") + Count("Stone"));
+            Me.GetInventory().RemoveItem(Give("IT_BannerScroll_swamp").m_shared.m_name, 2);
+            foreach (GameObject o in new[] { built, carved, cutter }) Object.DestroyImmediate(o);
+        }
+
+        private static GameObject Build(Piece piece)
+        {
+            var ghost = new GameObject("ghost");
+            ghost.transform.position = Me.transform.position + Vector3.forward * 3f;
+            var me = HarmonyLib.Traverse.Create(Me);
+            me.Field("m_placementGhost").SetValue(ghost);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Valid);
+            bool placed = Me.TryPlacePiece(piece);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Invalid);
+            me.Field("m_placementGhost").SetValue(null);
+            Object.DestroyImmediate(ghost);
+            return placed ? Piece.GetAllPieces().Last(p => p.name.StartsWith(piece.name)).gameObject : null;
         }
 
         [Fact]
@@ -107,26 +127,26 @@ namespace ImmersiveTrader.Tests
             float limit = 300f;
             Me.GetSEMan().ModifyMaxCarryWeight(300f, ref limit);
             Assert.Equal(330f, limit, 1);
-            EnhancementStatusSession.Snapshot(Me);
-            Me.GetSEMan().RemoveAllStatusEffects();
+            Me.OnDeath();
             Assert.False(EnhancementStatusRegistry.Has(Me, "burden"));
-            EnhancementStatusSession.Restore(Me);
+            HarmonyLib.Traverse.Create(Me).Field("m_dead").SetValue(false);
+            Me.OnSpawned(false);
             Assert.True(EnhancementStatusRegistry.Has(Me, "burden"));
             Me.GetSEMan().RemoveAllStatusEffects();
         }
 
         [Fact]
-        public void AWardTakesATenthOffItsOwnDamageTypeOnly()
+        public void AWardScrollTakesATenthOffItsOwnDamageTypeOnly()
         {
-            var ward = ScriptableObject.CreateInstance<SE_EnhancementWard>();
-            ward.WardKind = WardScrolls.Kind.Fire;
+            Me.UseItem(Me.GetInventory(), Give(EnhancementScrollItems.PrefabName("ward_fire")), true);
+            Assert.True(EnhancementStatusRegistry.Has(Me, "ward_fire"));
             var hit = new HitData();
             hit.m_damage.m_fire = 100f;
             hit.m_damage.m_slash = 100f;
-            ward.OnDamaged(hit, null);
+            Me.GetSEMan().OnDamaged(hit, null);
             Assert.Equal(90f, hit.m_damage.m_fire, 2);
             Assert.Equal(100f, hit.m_damage.m_slash, 2);
-            Assert.True(EnhancementStatusRegistry.IsRegistered("ward_fire"));
+            Me.GetSEMan().RemoveAllStatusEffects();
         }
 
         [Fact]
@@ -139,12 +159,20 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void ReadingAShellTellsOfMietegOrThatTheSeaIsSilent()
+        public void AShellTellsTheWayToMietegWhatLiesThereAndHowFar()
         {
-            Me.UseItem(Me.GetInventory(), Give("ImmersiveTrader_shell_reef"), true);
-            Assert.Equal(0, Count("ImmersiveTrader_shell_reef"));
-            string said = MessageHud.instance.m_messages.Last();
-            Assert.True(said.StartsWith("Sail ") || said.Contains("The shell falls silent"), said);
+            var server = HarmonyLib.Traverse.Create(typeof(LegendaryMietegSchedule)).Field("_server");
+            object kept = server.GetValue();
+            long day = LegendaryMietegSchedule.CurrentDay();
+            server.SetValue(new LegendaryMietegSchedule.State { Site = "east", Position = Me.transform.position + new Vector3(3000f, 0f, 0f), StartDay = day, EndDay = day + 1 });
+            string Read(string shell) { EngineLoop.Run(10); Me.UseItem(Me.GetInventory(), Give(shell), true); return MessageHud.instance.m_messages.Last(); }
+            Assert.Equal("Sail east; the sea holds something extraordinary there.", Read("ImmersiveTrader_shell_reef"));
+            Assert.Matches("^Sail east towards the [A-Z][a-z ]+; something extraordinary waits there\\.$", Read("ImmersiveTrader_shell_deep"));
+            Assert.EndsWith(". Something extraordinary is some distance away.", Read("ImmersiveTrader_shell_pearl"));
+            Assert.Equal(0, Count("ImmersiveTrader_shell_pearl"));
+            server.SetValue(null);
+            Assert.Contains("The shell falls silent", Read("ImmersiveTrader_shell_reef"));
+            server.SetValue(kept);
         }
 
         [Fact]
@@ -153,7 +181,7 @@ namespace ImmersiveTrader.Tests
             Recipe chain = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.name.StartsWith("IT_TrophyChain_"));
             Recipe depot = ObjectDB.instance.m_recipes.First(r => r && r.m_item && r.m_item.name == "IT_Depot");
             Assert.Contains(depot.m_resources, q => q.m_resItem.name.EndsWith("Core") && q.m_amount == 2);
-            if (chain != null) Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
+            Assert.Contains(chain.m_resources, q => q.m_resItem.name.EndsWith("Core"));
         }
 
         [Fact]
@@ -188,6 +216,206 @@ namespace ImmersiveTrader.Tests
             Assert.True(Me.GetInventory().AddItem(plans));
             Me.GetInventory().RemoveItem(plans);
             Object.DestroyImmediate(chest.gameObject);
+        }
+            [Fact]
+        public void AShipThePlayerBuildsCarriesTheFittedSet()
+        {
+            var set = new[] { new ShipUpgrade(ShipPart.Sail, "speed", 2, "meadows"), new ShipUpgrade(ShipPart.Oars, "maneuver", 1), new ShipUpgrade(ShipPart.Hull, "health", 3), new ShipUpgrade(ShipPart.Bow, "ram", 3), new ShipUpgrade(ShipPart.Lantern, "lantern", 2) };
+            foreach (var u in set) { ShipUpgrades.UpgradeTo(Me, u, u.Level); ShipUpgrades.Choose(Me, u); }
+            GameObject prefab = ZNetScene.instance.GetPrefab("Karve");
+            GameObject ship = Object.Instantiate(prefab, Me.transform.position + Vector3.right * 30f, Quaternion.identity);
+            ship.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
+            foreach (var u in set) ShipUpgrades.Remove(Me, u.Part);
+            Ship s = ship.GetComponent<Ship>(), plain = prefab.GetComponent<Ship>();
+            Assert.True(s.m_sailForceFactor > plain.m_sailForceFactor && s.m_stearForce > plain.m_stearForce);
+            Assert.True(ship.GetComponent<WearNTear>().m_health > prefab.GetComponent<WearNTear>().m_health);
+            Assert.NotNull(ship.GetComponent<ShipUpgrades.ShipRam>());
+            Assert.NotNull(ship.GetComponentInChildren<Light>());
+            Assert.NotNull(ship.GetComponentInChildren<ShipLanternWisps>());
+            Object.DestroyImmediate(ship);
+        }
+            [Fact]
+        public void TheRepairKitMendsOneShipForOneKitAndNothingElse()
+        {
+            int before = Count("IT_ShipRepairKit");
+            ItemDrop.ItemData kit = Give("IT_ShipRepairKit");
+            Give("IT_ShipRepairKit");
+            Me.EquipItem(kit, false);
+            Piece tool = kit.m_shared.m_buildPieces.m_pieces.Single().GetComponent<Piece>();
+            var hover = HarmonyLib.AccessTools.Field(typeof(Player), "m_hoveringPiece");
+            GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), Me.transform.position + Vector3.right * 30f, Quaternion.identity);
+            GameObject wall = Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), Me.transform.position + Vector3.left * 5f, Quaternion.identity);
+            foreach (GameObject piece in new[] { wall, ship })
+            {
+                piece.GetComponent<WearNTear>().ApplyDamage(20f);
+                hover.SetValue(Me, piece.GetComponent<Piece>());
+                Me.Repair(kit, tool);
+            }
+            Assert.True(wall.GetComponent<WearNTear>().GetHealthPercentage() < 1f);
+            Assert.Equal(1f, ship.GetComponent<WearNTear>().GetHealthPercentage());
+            Assert.Equal(before + 1, Count("IT_ShipRepairKit"));
+            hover.SetValue(Me, null);
+            Me.UnequipItem(kit, false);
+            Me.GetInventory().RemoveItem(kit.m_shared.m_name, Count("IT_ShipRepairKit") - before);
+            Object.DestroyImmediate(ship);
+            Object.DestroyImmediate(wall);
+        }
+            [Fact]
+        public void TheBenchWindowShowsItsPagesStandingAndShipUpgradeTab()
+        {
+            var camp = OpenBench(12, out CraftingStation station);
+            var gui = InventoryGui.instance;
+            Tab("HC_Tab_" + station.m_name + "2").onClick.Invoke();
+            Assert.NotEmpty(Listed());
+            Assert.All(Listed(), r => Assert.StartsWith("IT_Ship", r.m_item.name));
+            var oars = new ShipUpgrade(ShipPart.Oars, "speed", 1);
+            ShipUpgrades.UpgradeTo(Me, oars, 1);
+            Tab("HC_ExtraTab_" + station.m_name).onClick.Invoke();
+            EngineLoop.Run(1);
+            Transform addons = gui.m_crafting.Find("IT_ShipAddons");
+            Assert.True(addons.gameObject.activeSelf);
+            // the Oars slot, then its one unlocked choice
+            foreach (int slot in new[] { 1, 5 })
+            {
+                addons.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.name == "Slot").ElementAt(slot).onClick.Invoke();
+                EngineLoop.Run(1);
+            }
+            Assert.Equal(oars, ShipUpgrades.FittedOf(Me, ShipPart.Oars));
+            ShipUpgrades.Remove(Me, ShipPart.Oars);
+            Assert.StartsWith("Reputation 2", gui.m_crafting.GetComponentsInChildren<UnityEngine.UI.Text>().First(t => t.name == "Standing").text);
+            CloseBench(camp);
+        }
+
+        [Fact]
+        public void ATrophyChainIsMadeFromReputationThreeAndWornFromTheKeychainTab()
+        {
+            var camp = OpenBench(12, out CraftingStation station);
+            Tab("HC_Tab_" + station.m_name + "4").onClick.Invoke();
+            Recipe recipe = Listed().Single(r => r.m_item.name == "IT_TrophyChain_Eikthyr");
+            foreach (Piece.Requirement cost in recipe.m_resources) Me.GetInventory().AddItem(cost.m_resItem.gameObject, cost.m_amount);
+            Assert.False(Me.HaveRequirements(recipe, false, 1));
+            TraderReputation.Add(Me.GetPlayerID(), "midka", 12);
+            Assert.True(Me.HaveRequirements(recipe, false, 1));
+            foreach (Piece.Requirement cost in recipe.m_resources) Me.GetInventory().RemoveItem(cost.m_resItem.m_itemData.m_shared.m_name, cost.m_amount);
+            ItemDrop.ItemData chain = Give("IT_TrophyChain_Eikthyr");
+            InventoryGui.instance.m_craftButton.onClick.Invoke();
+            chain = Chains.Keychains.Available(Me).GetAllItems().Single(i => i.m_dropPrefab.name == "IT_TrophyChain_Eikthyr");
+            Assert.Equal(0, Count("IT_TrophyChain_Eikthyr"));
+            Assert.DoesNotContain(Listed(), r => r.m_item.name == "IT_TrophyChain_Eikthyr");
+            EngineLoop.Run(1);
+            Tab("IT_KeychainsTab").onClick.Invoke();
+            Chains.Keychains.Of(Me).MoveItemToThis(Chains.Keychains.Available(Me), chain, 1, 0, 0);
+            EngineLoop.Run(20);
+            Assert.True(InventoryGui.instance.m_crafting.Find("IT_Keychains").gameObject.activeSelf);
+            Assert.Contains(Me.GetSEMan().GetStatusEffects(), e => e is SE_Stats st && st.m_runStaminaDrainModifier < 0f);
+            Assert.Equal("IT_TrophyChain_Eikthyr", Me.GetComponent<ZNetView>().GetZDO().GetString("it_trophychains").Split('|')[0]);
+            Chains.Keychains.Of(Me).RemoveAll();
+            EngineLoop.Run(20);
+            Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), e => e is SE_Stats st && st.m_runStaminaDrainModifier < 0f);
+            CloseBench(camp);
+        }
+
+        // A camp of midka's with its bench, the player at it with the given reputation, the window open.
+        private static GameObject OpenBench(int points, out CraftingStation station)
+        {
+            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
+            camp.TraderId = "midka";
+            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position, Quaternion.identity, camp.transform);
+            TraderTable.Attach(bench);
+            station = bench.GetComponent<CraftingStation>();
+            TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me.GetPlayerID(), "midka", points);
+            Assert.True(station.Interact(Me, false, false));
+            InventoryGui.instance.Show(null);
+            EngineLoop.Run(1);
+            return camp.gameObject;
+        }
+
+        private static void CloseBench(GameObject camp)
+        {
+            InventoryGui.instance.Hide();
+            Me.SetCraftingStation(null);
+            TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            Object.DestroyImmediate(camp);
+        }
+
+        private static UnityEngine.UI.Button Tab(string name) => InventoryGui.instance.m_crafting.Find(name).GetComponent<UnityEngine.UI.Button>();
+
+        private static System.Collections.Generic.List<Recipe> Listed()
+        {
+            var listed = new System.Collections.Generic.List<Recipe>();
+            Me.GetAvailableRecipes(ref listed);
+            return listed;
+        }
+
+        [Fact]
+        public void ADepotStandsOnlyInItsTradersDomeAndIsTakenBackEmptyByItsOwner()
+        {
+            var site = new GameObject("site");
+            site.transform.position = Me.transform.position;
+            new GameObject("ImmersiveTrader_SafeZone").AddComponent<TraderSafeZone>().transform.SetParent(site.transform, false);
+            var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
+            camp.TraderId = "grimvald";
+            camp.transform.SetParent(site.transform, false);
+            int before = Count("IT_Depot");
+            ItemDrop.ItemData plans = Give("IT_Depot");
+            Depots.Depot.Mark(plans, Me.GetPlayerID(), "grimvald");
+            Me.EquipItem(plans, false);
+            Piece depot = plans.m_shared.m_buildPieces.m_pieces.Single().GetComponent<Piece>();
+            Assert.False(Place(depot, Vector3.forward * 40f));
+            Assert.Contains("only stand inside the dome of", MessageHud.instance.m_messages.Last());
+            Assert.True(Place(depot, Vector3.forward * 3f));
+            Assert.Equal(before, Count("IT_Depot"));
+            Depots.DepotChest chest = Depots.DepotChest.All.Last(c => c != null);
+            Assert.Equal("grimvald", chest.Trader);
+            Inventory inside = chest.GetComponent<Container>().GetInventory();
+            inside.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
+            Transform eye = GameCamera.instance.transform;
+            eye.position = chest.transform.position + new Vector3(0f, 0.5f, -2.5f);
+            eye.rotation = Quaternion.LookRotation(Vector3.forward);
+            Assert.False(Me.RemovePiece());
+            Assert.Equal("Empty your Depot first.", MessageHud.instance.m_messages.Last());
+            inside.RemoveAll();
+            Assert.True(Me.RemovePiece());
+            Assert.Equal(before + 1, Count("IT_Depot"));
+            EngineLoop.Run(1);
+            Assert.True(chest == null);
+            Me.GetInventory().RemoveItem(plans.m_shared.m_name, 1);
+            Object.DestroyImmediate(site);
+        }
+
+        // The game's placing: the ghost stands at the spot, its update judges it, then the piece is placed and the placement updated.
+        private static bool Place(Piece piece, Vector3 offset)
+        {
+            var me = HarmonyLib.Traverse.Create(Me);
+            GameObject ghost = Object.Instantiate(piece.gameObject, Me.transform.position + offset, Quaternion.identity);
+            me.Field("m_placementGhost").SetValue(ghost);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Valid);
+            Me.UpdatePlacementGhost(false);
+            bool placed = Me.TryPlacePiece(piece);
+            Me.UpdatePlacement(false, 0.02f);
+            me.Field("m_placementGhost").SetValue(null);
+            me.Field("m_placementStatus").SetValue(Player.PlacementStatus.Invalid);
+            Object.DestroyImmediate(ghost);
+            return placed;
+        }
+            [Fact]
+        public void TheBenchTurnsFiveShardsIntoACoreAndACoreBackIntoShards()
+        {
+            var camp = OpenBench(12, out CraftingStation station);
+            Tab("HC_Tab_" + station.m_name + "3").onClick.Invoke();
+            var selected = HarmonyLib.Traverse.Create(InventoryGui.instance).Field("m_selectedRecipe");
+            void Craft(string recipe) { selected.SetValue(new InventoryGui.RecipeDataPair(Listed().Single(r => r.name == recipe), null)); InventoryGui.instance.m_craftButton.onClick.Invoke(); }
+            int shards = Count("IT_MeadowsShard"), cores = Count("IT_MeadowsCore");
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("IT_MeadowsShard"), TraderTable.ShardsPerCore);
+            Craft("IT_Table_Meadows_Shards");
+            Assert.Equal((shards, cores + 1), (Count("IT_MeadowsShard"), Count("IT_MeadowsCore")));
+            Craft("IT_Table_Meadows_Shards");
+            Assert.Equal(cores + 1, Count("IT_MeadowsCore"));
+            Craft("IT_Table_Meadows_Break");
+            Assert.Equal((shards + TraderTable.ShardsPerBrokenCore, cores), (Count("IT_MeadowsShard"), Count("IT_MeadowsCore")));
+            selected.SetValue(null);
+            CloseBench(camp);
         }
     }
 }
