@@ -50,7 +50,7 @@ namespace UnityEngine
         static AssetBundle Open(string name) { var b = new AssetBundle { name = name }; s_loaded.Add(b); return b; }
         public static AssetBundle LoadFromFile(string path) { return File.Exists(path) ? Open(Path.GetFileName(path)) : null; }
         public static AssetBundle LoadFromFile(string path, uint crc) { return LoadFromFile(path); }
-        public static AssetBundle LoadFromMemory(byte[] binary) { return binary == null || binary.Length == 0 ? null : Open("bundle" + s_loaded.Count); }
+        public static AssetBundle LoadFromMemory(byte[] binary) { return binary == null || binary.Length == 0 ? null : Open("bundle" + s_loaded.Count).Read(binary); }
         public static AssetBundle LoadFromMemory(byte[] binary, uint crc) { return LoadFromMemory(binary); }
         public static AssetBundle LoadFromStream(Stream stream) { return stream == null ? null : Open("bundle" + s_loaded.Count); }
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() { return s_loaded.Where(b => b).ToArray(); }

@@ -26,7 +26,7 @@ public static class VanillaPrefabs
         + "OneHandedWeapon:SwordBronze,SwordIron,SwordSilver,SwordBlackmetal,SwordDyrnwyn,SwordNiedhoggLightning,AxeStone,AxeFlint,AxeBronze,"
         + "AxeIron,AxeBlackMetal,AxeBerzerkr,MaceBronze,MaceIron,MaceSilver,MaceEldner,Club,KnifeFlint,KnifeCopper,KnifeChitin,KnifeBlackMetal,"
         + "SpearFlint,SpearBronze,SpearElderbark,SpearChitin,SpearWolfFang,StaffIceShards,StaffFireball,FistBjornClaw,Torch,"
-        + "Serpent_attack,Greyling_attack,Moose_attack;"
+        + "Serpent_attack,Greyling_attack,Moose_attack,skeleton_sword,skeleton_mace;"
         + "TwoHandedWeapon:AtgeirBronze,AtgeirIron,AtgeirBlackmetal,Battleaxe,SledgeStagbreaker,SledgeIron,THSwordKrom,PickaxeAntler,PickaxeBronze,PickaxeIron;"
         + "Bow:Bow,BowFineWood,BowHuntsman,BowDraugrFang,CrossbowArbalest,hatchling_spit_cold;"
         + "Ammo:ArrowWood,ArrowFlint,ArrowBronze,ArrowIron,ArrowFire,ArrowPoison,ArrowSilver,ArrowObsidian,ArrowNeedle,BoltBone,BoltIron;"
@@ -107,6 +107,7 @@ public static class VanillaPrefabs
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             list.Add(go);
         }
+        GameBodies.Dress(list);
         return list;
     }
 

@@ -117,14 +117,26 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TheBossesAndTheirTrophiesAreMadeAndTheTestCommandsSpawnThem()
         {
-            foreach (string prefab in new[] { Items.Warden, Items.WardenTrophy, Items.Mire, Items.MireTrophy, Items.Wraith, Items.BroSeer, Items.BroGhoul, Items.BroDelver })
+            foreach (string prefab in new[] { Items.Warden, Items.WardenTrophy, Items.Mire, Items.MireTrophy, Items.Wraith, Items.BroSeer, Items.BroGhoul, Items.BroDelver, Items.Warrior, Items.FrostGuardian, Draugmar.PrefabName })
                 Assert.True(ZNetScene.instance.GetPrefab(prefab) != null, prefab);
+            Assert.Contains(ZNetScene.instance.GetPrefab(Items.Warrior).GetComponent<CharacterDrop>().m_drops, d => d.m_prefab.name == "ITD_TrophyDraugmar");
             Assert.Contains(ObjectDB.instance.m_items, i => i != null && i.name == Items.MireTrophy);
             Assert.NotEmpty(Game.Run("it dung test_brothers 2"));
             Assert.Equal(3, Object.FindObjectsByType<Brother>(FindObjectsSortMode.None).Length);
             Assert.NotEmpty(Game.Run("it dung test_wraith 2"));
             Assert.NotEmpty(Object.FindObjectsByType<MireWraith>(FindObjectsSortMode.None));
-            Assert.NotEmpty(Game.Run("it dung warrior 2"));
+            Assert.Contains("Draugmar the Hollow Knight (a boss of run level 2) is 16 m ahead.", Game.Run("it dung warrior 2"));
+        }
+
+        [Fact]
+        public void TheChasmsBossStandsUpWithTheStarsOfTheRunLevel()
+        {
+            MobGroup boss = Enter("chasm", 3).GetComponentsInChildren<MobGroup>(true).Single(m => m.Id == "boss");
+            Me.transform.position = boss.transform.position;
+            EngineLoop.Run(60);
+            Draugmar knight = Object.FindObjectsByType<Draugmar>(FindObjectsSortMode.None).Single();
+            Assert.Equal(Difficulty.BossStars(3) + 1, knight.GetComponent<Character>().GetLevel());
+            ZNetScene.instance.Destroy(knight.gameObject);
         }
 
         [Fact]
