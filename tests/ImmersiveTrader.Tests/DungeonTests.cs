@@ -57,8 +57,11 @@ namespace ImmersiveTrader.Tests
             Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
             TraderReputation.Add(Me, "midka", 100000);
             EngineLoop.Run(200);
-            Assert.True(TraderDungeonApi.TryStart(Me, crypt, null, 1));
+            ImmersiveTrader.Quests.QuestWindow.Open("midka", "Midka", null); // the trader's Dungeons tab, its first dungeon, Start
+            foreach (string button in new[] { "pageDungeons", "acceptButton" })
+                ((UnityEngine.UI.Button)AccessTools.Field(typeof(ImmersiveTrader.Quests.QuestWindow), button).GetValue(null)).onClick.Invoke();
             EngineLoop.Run(400);
+            Assert.True(DungeonRun.OnRunPlot(Me));
             Assert.True(TraderDungeonApi.DaysLeft(Me, crypt) > 0);
             Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
             Game.Run("it dung back");
@@ -93,6 +96,39 @@ namespace ImmersiveTrader.Tests
             Assert.True(Me.transform.position.y < 2500f);
             Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
             Assert.Equal(-1, DungeonGuard.SecondsLeft(Me));
+        }
+
+        [Fact]
+        public void TheTimeLimitWarnsShowsTheClockAndPutsThePlayerOut()
+        {
+            Enter("crypt", 1);
+            long now = ZNet.instance.GetTime().Ticks;
+            Me.m_customData["itdung_entered"] = (now - System.TimeSpan.FromSeconds(1200 - 290).Ticks).ToString();
+            EngineLoop.Run(90);
+            Assert.Contains("5 minutes left in the crypt.", MessageHud.instance.m_messages);
+            var clock = Object.FindObjectsByType<DungeonClock>(FindObjectsSortMode.None).Single().GetComponentInChildren<UnityEngine.UI.Text>(true);
+            Assert.StartsWith("04:", clock.text);
+            Me.m_customData["itdung_entered"] = (now - System.TimeSpan.FromSeconds(1300).Ticks).ToString();
+            EngineLoop.Run(90);
+            Assert.Contains("Your time in the crypt is over.", MessageHud.instance.m_messages);
+            Assert.True(Me.transform.position.y < 2500f);
+            Assert.False(Me.m_customData.ContainsKey(DungeonRun.RunKey));
+        }
+
+        [Fact]
+        public void ARoomThatNeverStandsSendsThePlayerBackAndRefundsTheCooldown()
+        {
+            TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
+            TraderDungeonApi.Adopt(Me, (string)AccessTools.Method(typeof(TraderDungeonApi), "GroupOf").Invoke(null, new object[] { crypt }), TraderDungeonApi.Today());
+            Assert.True(TraderDungeonApi.DaysLeft(Me, crypt) > 0);
+            Game.Run("it dung start crypt 1");
+            EngineLoop.Run(2);
+            string[] run = Me.m_customData[DungeonRun.RunKey].Split(':');
+            ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(new ZDOID(long.Parse(run[0]), uint.Parse(run[1]))));
+            EngineLoop.Run(140, 0.5f); // past the 60 s the arrival waits for the room
+            Assert.Contains("The dungeon would not open.", MessageHud.instance.m_messages);
+            Assert.True(Me.transform.position.y < 2500f);
+            Assert.Equal(0, TraderDungeonApi.DaysLeft(Me, crypt));
         }
 
         [Theory]
