@@ -131,11 +131,30 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(0, TraderDungeonApi.DaysLeft(Me, crypt));
         }
 
+        [Fact]
+        public void TheSwitchOpensTheLockedGateAndTheKeyGateTakesTheKey()
+        {
+            TemplateRoom room = Enter("crypt", 1);
+            ZDO Z(Door d) => d.GetComponent<ZNetView>().GetZDO();
+            var doors = Object.FindObjectsByType<Door>(FindObjectsSortMode.None).Where(d => Vector3.Distance(d.transform.position, room.transform.position) < 30f).ToList();
+            Door locked = doors.Single(d => Z(d).GetBool("itd_locked", false)), keyed = doors.Single(d => Z(d).GetString("itd_key", "") != "");
+            locked.Interact(Me, false, false);
+            Assert.Contains("It will not move. A lever somewhere opens it.", MessageHud.instance.m_messages);
+            room.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Lever_sw").GetComponentInChildren<Use>(true).Interact(Me, false, false);
+            Assert.False(Z(locked).GetBool("itd_locked", false));
+            keyed.Interact(Me, false, false);
+            Assert.Contains("It is locked. You need a key.", MessageHud.instance.m_messages);
+            Me.GetInventory().AddItem(Items.CryptKey, 1, 1, 0, 0L, "", false, false);
+            keyed.Interact(Me, false, false);
+            Assert.Contains("The key turns.", MessageHud.instance.m_messages);
+            Assert.Equal(0, Me.GetInventory().CountItems(Items.CryptKey));
+        }
+
         [Theory]
         [InlineData("d_crypt", new[] { typeof(TorchPuzzle), typeof(RuneWall), typeof(Lever), typeof(Mover), typeof(SpikeZone), typeof(SpikePlate), typeof(TrapWatch), typeof(SwingingAxe), typeof(Boulder), typeof(MobGroup) })]
         [InlineData("d_swamp", new[] { typeof(FloodVolume), typeof(FloodPlate), typeof(WaterFace), typeof(WallFall), typeof(PoisonVent), typeof(GreenRain), typeof(MobGroup), typeof(RoomEnvironment) })]
         [InlineData("d_chasm", new[] { typeof(LavaSurface), typeof(FireJet), typeof(CatapultRig), typeof(TargetZone), typeof(BallistaRig), typeof(Lift), typeof(MobGroup) })]
-        [InlineData("d_ice", new[] { typeof(TpPortal), typeof(WallNumber), typeof(Halo), typeof(WispSwarm), typeof(MobGroup) })]
+        [InlineData("d_ice", new[] { typeof(TabletPuzzle), typeof(TpPortal), typeof(WallNumber), typeof(Halo), typeof(WispSwarm), typeof(MobGroup) })]
         public void EachTemplateBuildsItsMechanisms(string template, System.Type[] parts)
         {
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(TemplateRoom.PrefabName), new Vector3(0f, 4000f, 2000f), Quaternion.identity);

@@ -555,6 +555,7 @@ namespace ObriNia.Dungeons
             List<TemplateObject> levers = new List<TemplateObject>();
             Dictionary<string, TemplateObject[]> ropes = new Dictionary<string, TemplateObject[]>();
             Dictionary<string, TemplateObject[]> boulders = new Dictionary<string, TemplateObject[]>();
+            Dictionary<string, TabletSet> tablets = new Dictionary<string, TabletSet>();
 
             foreach (TemplateObject obj in marks)
             {
@@ -888,6 +889,16 @@ namespace ObriNia.Dungeons
                     case "spawner":
                         spawns.Add(new SpawnRequest { Prefab = Info.Str(info, "prefab", Host.SpawnerPrefab.Value), Position = obj.Position, Rotation = obj.Rotation });
                         break;
+                    case "tablet":
+                        {
+                            // view=k shows the k-th tablet of the order, slot=k is the k-th pedestal
+                            string tid = Info.Str(info, "id", "tab");
+                            if (!tablets.ContainsKey(tid)) tablets[tid] = new TabletSet();
+                            bool view = info.ContainsKey("view");
+                            (view ? tablets[tid].Views : tablets[tid].Slots)[(int)Info.Num(info, view ? "view" : "slot", 1f)] = obj;
+                            tablets[tid].Gate = Info.Str(info, "gate", tablets[tid].Gate);
+                            break;
+                        }
                 }
             }
             // the gates saved beside the template
@@ -938,6 +949,21 @@ namespace ObriNia.Dungeons
                 rig.Base = set[0].Position;
                 rig.Anchor = set[1].Position;
                 rig.RopeItem = "ITD_Rope";
+            }
+
+            // the tablet puzzles: the gate mark of their gate id is where the red fires shoot
+            foreach (KeyValuePair<string, TabletSet> set in tablets)
+            {
+                TemplateObject gateMark = marks.Find(m => m.Prefab.EndsWith("_gate", StringComparison.OrdinalIgnoreCase) && Info.Str(Info.Parse(m.Info), "id", "") == set.Value.Gate);
+                set.Value.GateAt = gateMark != null ? gateMark.Position : Vector3.zero;
+                TabletPuzzle tablet = new GameObject("Tablets_" + set.Key).AddComponent<TabletPuzzle>();
+                tablet.transform.SetParent(root, false);
+                tablet.State = State;
+                tablet.Id = set.Key;
+                tablet.GateId = set.Value.Gate;
+                tablet.GateAt = set.Value.GateAt;
+                foreach (KeyValuePair<int, TemplateObject> v in set.Value.Views) tablet.Views[v.Key] = new KeyValuePair<Vector3, Quaternion>(v.Value.Position, v.Value.Rotation);
+                foreach (KeyValuePair<int, TemplateObject> v in set.Value.Slots) tablet.Slots[v.Key] = new KeyValuePair<Vector3, Quaternion>(v.Value.Position, v.Value.Rotation);
             }
 
             // Levers run after every mark so their targets, puzzles and movers all exist.

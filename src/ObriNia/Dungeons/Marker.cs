@@ -21,7 +21,7 @@ public sealed class Marker : MonoBehaviour, Hoverable
 		"exit", "plever", "env", "fire", "waterface", "runes", "tp",
 		"tpspot", "ironwall", "abyss", "lava", "trapplate", "trap", "kill",
 		"barrier", "grate", "rain", "number", "halo", "vent", "gate",
-		"stalactite", "slide", "runeboard", "circuit",
+		"stalactite", "slide", "runeboard", "circuit", "tablet",
 	};
 
 	private void Start()
