@@ -1,6 +1,6 @@
 // Stand-in for two game prefabs' bodies (assembly_valheim's scene assets), the parts the dungeon's bosses are built
-// on: the Skeleton's animated Visual (its controller's clips, the attack ones with their Hit event, and a
-// CharacterAnimEvent), bone chain, EyePos, capsule, rigidbody and ragdoll among its death effects; the stone floor's
+// on: every creature's rigidbody and capsule; the Skeleton's animated Visual (its controller's clips, the attack ones with their Hit event, and a
+// CharacterAnimEvent), bone chain, EyePos and ragdoll among its death effects; the stone floor's
 // renderer with its stone material (the dungeon's material template).
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +15,12 @@ internal static class GameBodies
         floor.AddComponent<MeshFilter>();
         floor.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "stonefloor" };
         Skeleton(prefabs.First(p => p.name == "Skeleton"));
+        // as in the game, every creature's body is a rigidbody with a capsule
+        foreach (var c in prefabs.Where(p => p.GetComponent<Character>() != null && p.GetComponent<Rigidbody>() == null))
+        {
+            c.AddComponent<Rigidbody>();
+            if (c.GetComponent<CapsuleCollider>() == null) c.AddComponent<CapsuleCollider>();
+        }
     }
 
     static void Skeleton(GameObject go)
@@ -31,8 +37,6 @@ internal static class GameBodies
         Transform bone = visual.transform;
         foreach (string b in new[] { "Armature", "Hips", "Spine", "Head" }) { var t = new GameObject(b).transform; t.SetParent(bone, false); t.localPosition = Vector3.up * (b == "Hips" ? 1f : 0.4f); bone = t; }
         new GameObject("EyePos").transform.SetParent(go.transform, false);
-        go.AddComponent<CapsuleCollider>();
-        go.AddComponent<Rigidbody>();
         var ragdoll = new GameObject("Skeleton_ragdoll");
         ragdoll.transform.SetParent(go.transform.parent, false);
         ragdoll.AddComponent<Ragdoll>();

@@ -15,8 +15,14 @@ namespace ImmersiveTrader.Tests
 
         public DungeonTests() => _ = Game;
 
-        // No run stays open for the next test.
-        public void Dispose() { if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); }
+        // No run stays open for the next test, no test creature or obelisk stays in the world.
+        public void Dispose()
+        {
+            if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back");
+            foreach (Component c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.GetComponent<Brother>() || c.GetComponent<MireWraith>() || c.name.StartsWith(Items.Warrior))
+                .Concat<Component>(Object.FindObjectsByType<BogObelisk>(FindObjectsSortMode.None))) ZNetScene.instance.Destroy(c.gameObject);
+            EngineLoop.Run(1);
+        }
 
         private static Player Me => Player.m_localPlayer;
 
@@ -183,15 +189,38 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("Draugmar the Hollow Knight (a boss of run level 2) is 16 m ahead.", Game.Run("it dung warrior 2"));
         }
 
-        [Fact]
-        public void TheChasmsBossStandsUpWithTheStarsOfTheRunLevel()
+        [Theory]
+        [InlineData("crypt", "ITD_meadowsboss")]
+        [InlineData("swamp", "ITD_swampboss")]
+        [InlineData("chasm", "ITD_CryptWarden_Draugmar")]
+        [InlineData("ice", "ITD_mountainboss")]
+        public void EachRoomsBossStandsUpWithTheStarsOfTheRunLevel(string dungeon, string prefab)
         {
-            MobGroup boss = Enter("chasm", 3).GetComponentsInChildren<MobGroup>(true).Single(m => m.Id == "boss");
+            MobGroup boss = Enter(dungeon, 3).GetComponentsInChildren<MobGroup>(true).Single(m => m.Id == "boss");
             Me.transform.position = boss.transform.position;
-            EngineLoop.Run(60);
-            Draugmar knight = Object.FindObjectsByType<Draugmar>(FindObjectsSortMode.None).Single();
-            Assert.Equal(Difficulty.BossStars(3) + 1, knight.GetComponent<Character>().GetLevel());
+            EngineLoop.Run(300);
+            Character knight = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Single(c => c.name == prefab + "(Clone)");
+            Assert.Equal(Difficulty.BossStars(3) + 1, knight.GetLevel());
             ZNetScene.instance.Destroy(knight.gameObject);
+        }
+
+        [Fact]
+        public void ABrotherUnderAThirdOfItsHealthRaisesTheObelisk()
+        {
+            Game.Run("it dung test_brothers 1");
+            Brother one = Object.FindObjectsByType<Brother>(FindObjectsSortMode.None).First();
+            Character body = one.GetComponent<Character>();
+            body.SetHealth(body.GetMaxHealth() * 0.2f);
+            EngineLoop.Run(300);
+            Assert.NotEmpty(Object.FindObjectsByType<BogObelisk>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
+        public void TheMireWraithRingsItselfWithDecoys()
+        {
+            Game.Run("it dung test_wraith 1");
+            for (int second = 0; second < 60 && Object.FindObjectsByType<WraithDecoy>(FindObjectsSortMode.None).Length == 0; second++) EngineLoop.Run(60);
+            Assert.NotEmpty(Object.FindObjectsByType<WraithDecoy>(FindObjectsSortMode.None));
         }
 
         [Fact]
