@@ -157,6 +157,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Theory]
+        [InlineData(1, 30, 1, 1)] // loot: Coins:30|@any:1:SilverNecklace/Ruby|@scroll:1
+        [InlineData(4, 60, 0, 2)] // loot4: Coins:60|@scroll:2
+        public void TheChestHoldsTheLootOfTheRunLevel(int level, int coins, int jewels, int scrolls)
+        {
+            TemplateRoom room = Enter("crypt", level);
+            Inventory chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, room.transform.position) < 30f).GetInventory();
+            Assert.Equal(coins, chest.CountItems("$item_coins"));
+            Assert.Equal(jewels, chest.GetAllItems().Count(i => i.m_dropPrefab.name == "Ruby" || i.m_dropPrefab.name == "SilverNecklace"));
+            Assert.Equal(scrolls, chest.GetAllItems().Count(i => i.m_dropPrefab.name.StartsWith("ImmersiveTrader_ContractScroll_")));
+        }
+
+        [Theory]
         [InlineData("d_crypt", new[] { typeof(TorchPuzzle), typeof(RuneWall), typeof(Lever), typeof(Mover), typeof(SpikeZone), typeof(SpikePlate), typeof(TrapWatch), typeof(SwingingAxe), typeof(Boulder), typeof(MobGroup) })]
         [InlineData("d_swamp", new[] { typeof(FloodVolume), typeof(FloodPlate), typeof(WaterFace), typeof(WallFall), typeof(PoisonVent), typeof(GreenRain), typeof(MobGroup), typeof(RoomEnvironment) })]
         [InlineData("d_chasm", new[] { typeof(LavaSurface), typeof(FireJet), typeof(CatapultRig), typeof(TargetZone), typeof(BallistaRig), typeof(Lift), typeof(MobGroup) })]
