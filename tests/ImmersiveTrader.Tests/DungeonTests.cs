@@ -156,6 +156,35 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(0, Me.GetInventory().CountItems(Items.CryptKey));
         }
 
+        [Fact]
+        public void TheTorchesLitInTheirOrderOpenTheDoorAndAWrongOneStartsAgain()
+        {
+            TemplateRoom room = Enter("crypt", 1);
+            TorchPuzzle puzzle = room.GetComponentsInChildren<TorchPuzzle>(true).Single(p => p.Id == "torch");
+            foreach (int n in new[] { 1, 1, 1, 2, 1, 2 }) // the second 1 is out of the order 1212
+                room.GetComponentsInChildren<Use>(true).Single(u => u.GetHoverText().Contains($"Light the torch ({n})")).Interact(Me, false, false);
+            Assert.True(puzzle.Solved);
+            EngineLoop.Run(300);
+            Assert.True(room.GetComponentsInChildren<Mover>(true).Single(m => m.Id == "door").IsOpen);
+        }
+
+        [Fact]
+        public void TheTabletsSwappedOntoTheirPedestalsSolveThePuzzle()
+        {
+            TabletPuzzle puzzle = Enter("ice", 1).GetComponentsInChildren<TabletPuzzle>(true).Single();
+            EngineLoop.Run(5);
+            var tablets = (Transform[])AccessTools.Field(typeof(TabletPuzzle), "tablets").GetValue(puzzle);
+            void Press(int station) { tablets[station].GetComponentInChildren<Use>(true).Interact(Me, false, false); EngineLoop.Run(1); }
+            for (int slot = 0; slot < 5; slot++)
+            {
+                int[] perm = puzzle.State.GetString(puzzle.State.K("tab", "perm"), "").Split(',').Select(int.Parse).ToArray();
+                if (perm[slot] == slot) continue;
+                Press(perm[slot]); // picked up from this pedestal
+                Press(slot);       // swapped with the one that belongs here
+            }
+            Assert.True(puzzle.Solved);
+        }
+
         [Theory]
         [InlineData(1, 30, 1, 1)] // loot: Coins:30|@any:1:SilverNecklace/Ruby|@scroll:1
         [InlineData(4, 60, 0, 2)] // loot4: Coins:60|@scroll:2
