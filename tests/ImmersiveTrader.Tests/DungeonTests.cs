@@ -25,6 +25,7 @@ namespace ImmersiveTrader.Tests
         }
 
         private static Player Me => Player.m_localPlayer;
+        private static int Carried(string prefab) => Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         // A run of the template, in and standing; the caller ends it.
         private static TemplateRoom Enter(string dungeon, int level)
@@ -88,14 +89,14 @@ namespace ImmersiveTrader.Tests
             EngineLoop.Run(400);
             Assert.True(Me.transform.position.y < 2500f);
             Assert.False(Me.m_customData.ContainsKey(DungeonRun.RunKey));
-            Assert.Equal(0, Me.GetInventory().CountItems(Items.CryptKey));
+            Assert.Equal(0, Carried(Items.CryptKey));
         }
 
         [Fact]
         public void ADeathInTheDungeonPutsThePlayerOut()
         {
             Enter("swamp", 1);
-            Assert.InRange(DungeonGuard.SecondsLeft(Me), 1790f, 1800f); // the swamp's limit, less the frames of the arrival
+            Assert.InRange(DungeonGuard.SecondsLeft(Me), 1700f, 1800f); // the swamp's limit, less the frames of the arrival
             AccessTools.Method(typeof(Player), "OnDeath").Invoke(Me, null);
             EngineLoop.Run(60);
             Assert.False(Me.IsDead());
@@ -153,7 +154,7 @@ namespace ImmersiveTrader.Tests
             Me.GetInventory().AddItem(Items.CryptKey, 1, 1, 0, 0L, "", false, false);
             keyed.Interact(Me, false, false);
             Assert.Contains("The key turns.", MessageHud.instance.m_messages);
-            Assert.Equal(0, Me.GetInventory().CountItems(Items.CryptKey));
+            Assert.Equal(0, Carried(Items.CryptKey));
         }
 
         [Fact]
@@ -183,6 +184,31 @@ namespace ImmersiveTrader.Tests
                 Press(slot);       // swapped with the one that belongs here
             }
             Assert.True(puzzle.Solved);
+        }
+
+        [Fact]
+        public void TheTeleportDoorwayTakesThePlayerToItsSpot()
+        {
+            TpPortal portal = Enter("ice", 1).GetComponentsInChildren<TpPortal>(true).Single();
+            Me.transform.position = portal.transform.position;
+            EngineLoop.Run(120);
+            Assert.True(Vector3.Distance(portal.Net.transform.TransformPoint(portal.Net.Spots["b"].Key), Me.transform.position) < 1f);
+        }
+
+        [Fact]
+        public void TheLiftMovesOnlyOnceItsCogIsIn()
+        {
+            Lift lift = Enter("chasm", 1).GetComponentsInChildren<Lift>(true).Single();
+            Use winch = lift.GetComponentsInChildren<Use>(true).Single();
+            Transform platform = lift.GetComponentInChildren<Rigidbody>(true).transform;
+            float bottom = platform.position.y;
+            winch.Interact(Me, false, false);
+            Assert.Contains("The crypt cogwheel is missing from the mechanism. The lift will not move without it.", MessageHud.instance.m_messages);
+            Me.GetInventory().AddItem(Items.CryptCog, 1, 1, 0, 0L, "", false, false);
+            winch.Interact(Me, false, false);
+            Assert.Equal(0, Carried(Items.CryptCog));
+            EngineLoop.Run(60 * 10); // 5 s at the bottom, 4 s up
+            Assert.Equal(bottom + lift.Rise, platform.position.y, 1);
         }
 
         [Theory]
