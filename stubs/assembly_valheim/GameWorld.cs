@@ -52,6 +52,7 @@ public static class GameWorld
         go.SetActive(false);
         go.transform.position = new Vector3(5f, ZoneSystem.instance.GetGroundHeight(new Vector3(5f, 0f, 5f)), 5f);
         go.AddComponent<ZNetView>();
+        GameBodies.Body(go);
         var player = go.AddComponent<Player>();
         go.SetActive(true);
         Player.m_localPlayer = player;

@@ -1,5 +1,5 @@
 // Stand-in for two game prefabs' bodies (assembly_valheim's scene assets), the parts the dungeon's bosses are built
-// on: every creature's rigidbody and capsule; the Skeleton's animated Visual (its controller's clips, the attack ones with their Hit event, and a
+// on: every creature's (and the local player's) rigidbody and capsule on the character layer; the Skeleton's animated Visual (its controller's clips, the attack ones with their Hit event, and a
 // CharacterAnimEvent), bone chain, EyePos and ragdoll among its death effects; the stone floor's
 // renderer with its stone material (the dungeon's material template).
 using System.Collections.Generic;
@@ -15,12 +15,15 @@ internal static class GameBodies
         floor.AddComponent<MeshFilter>();
         floor.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "stonefloor" };
         Skeleton(prefabs.First(p => p.name == "Skeleton"));
-        // as in the game, every creature's body is a rigidbody with a capsule
-        foreach (var c in prefabs.Where(p => p.GetComponent<Character>() != null && p.GetComponent<Rigidbody>() == null))
-        {
-            c.AddComponent<Rigidbody>();
-            if (c.GetComponent<CapsuleCollider>() == null) c.AddComponent<CapsuleCollider>();
-        }
+        // as in the game, every creature's body is a rigidbody with a capsule, on the character layer
+        foreach (var c in prefabs.Where(p => p.GetComponent<Character>() != null)) Body(c);
+    }
+
+    internal static void Body(GameObject c)
+    {
+        c.layer = LayerMask.NameToLayer("character");
+        if (c.GetComponent<Rigidbody>() == null) c.AddComponent<Rigidbody>();
+        if (c.GetComponent<CapsuleCollider>() == null) c.AddComponent<CapsuleCollider>();
     }
 
     static void Skeleton(GameObject go)

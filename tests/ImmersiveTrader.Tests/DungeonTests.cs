@@ -211,6 +211,18 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(bottom + lift.Rise, platform.position.y, 1);
         }
 
+        [Fact]
+        public void StandingOnTheFloodPlateRaisesTheWaterAndOpensTheSluice()
+        {
+            TemplateRoom room = Enter("swamp", 1);
+            FloodVolume water = room.GetComponentsInChildren<FloodVolume>(true).Single();
+            Assert.Equal(0f, water.Target);
+            Me.transform.position = room.GetComponentsInChildren<FloodPlate>(true).Single().transform.position;
+            EngineLoop.Run(120);
+            Assert.True(water.Target > 0f);
+            Assert.True(room.GetComponentsInChildren<Mover>(true).Single(m => m.Id == "sluice").IsOpen);
+        }
+
         [Theory]
         [InlineData(1, 30, 1, 1)] // loot: Coins:30|@any:1:SilverNecklace/Ruby|@scroll:1
         [InlineData(4, 60, 0, 2)] // loot4: Coins:60|@scroll:2
