@@ -26,7 +26,7 @@ public static partial class VanillaPrefabs
         + "OneHandedWeapon:SwordBronze,SwordIron,SwordSilver,SwordBlackmetal,SwordDyrnwyn,SwordNiedhoggLightning,AxeStone,AxeFlint,AxeBronze,"
         + "AxeIron,AxeBlackMetal,AxeBerzerkr,MaceBronze,MaceIron,MaceSilver,MaceEldner,Club,KnifeFlint,KnifeCopper,KnifeChitin,KnifeBlackMetal,"
         + "SpearFlint,SpearBronze,SpearElderbark,SpearChitin,SpearWolfFang,StaffIceShards,StaffFireball,FistBjornClaw,Torch,"
-        + "Serpent_attack,Greyling_attack,Moose_attack;"
+        + "Serpent_attack,Greyling_attack,Moose_attack,skeleton_sword,skeleton_mace;"
         + "TwoHandedWeapon:AtgeirBronze,AtgeirIron,AtgeirBlackmetal,Battleaxe,SledgeStagbreaker,SledgeIron,THSwordKrom,PickaxeAntler,PickaxeBronze,PickaxeIron;"
         + "Bow:Bow,BowFineWood,BowHuntsman,BowDraugrFang,CrossbowArbalest,hatchling_spit_cold;"
         + "Ammo:ArrowWood,ArrowFlint,ArrowBronze,ArrowIron,ArrowFire,ArrowPoison,ArrowSilver,ArrowObsidian,ArrowNeedle,BoltBone,BoltIron;"
@@ -115,6 +115,7 @@ public static partial class VanillaPrefabs
             list.Add(go);
         }
         DressBench(list);
+        GameBodies.Dress(list);
         return list;
     }
 

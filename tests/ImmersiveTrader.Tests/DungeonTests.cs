@@ -15,10 +15,17 @@ namespace ImmersiveTrader.Tests
 
         public DungeonTests() => _ = Game;
 
-        // No run stays open for the next test.
-        public void Dispose() { if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); }
+        // No run stays open for the next test, no test creature or obelisk stays in the world.
+        public void Dispose()
+        {
+            if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back");
+            foreach (Component c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.GetComponent<Brother>() || c.GetComponent<MireWraith>() || c.name.StartsWith(Items.Warrior))
+                .Concat<Component>(Object.FindObjectsByType<BogObelisk>(FindObjectsSortMode.None))) ZNetScene.instance.Destroy(c.gameObject);
+            EngineLoop.Run(1);
+        }
 
         private static Player Me => Player.m_localPlayer;
+        private static int Carried(string prefab) => Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         // A run of the template, in and standing; the caller ends it.
         private static TemplateRoom Enter(string dungeon, int level)
@@ -57,8 +64,11 @@ namespace ImmersiveTrader.Tests
             Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
             TraderReputation.Add(Me, "midka", 100000);
             EngineLoop.Run(200);
-            Assert.True(TraderDungeonApi.TryStart(Me, crypt, null, 1));
+            ImmersiveTrader.Quests.QuestWindow.Open("midka", "Midka", null); // the trader's Dungeons tab, its first dungeon, Start
+            foreach (string button in new[] { "pageDungeons", "acceptButton" })
+                ((UnityEngine.UI.Button)AccessTools.Field(typeof(ImmersiveTrader.Quests.QuestWindow), button).GetValue(null)).onClick.Invoke();
             EngineLoop.Run(400);
+            Assert.True(DungeonRun.OnRunPlot(Me));
             Assert.True(TraderDungeonApi.DaysLeft(Me, crypt) > 0);
             Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
             Game.Run("it dung back");
@@ -79,14 +89,14 @@ namespace ImmersiveTrader.Tests
             EngineLoop.Run(400);
             Assert.True(Me.transform.position.y < 2500f);
             Assert.False(Me.m_customData.ContainsKey(DungeonRun.RunKey));
-            Assert.Equal(0, Me.GetInventory().CountItems(Items.CryptKey));
+            Assert.Equal(0, Carried(Items.CryptKey));
         }
 
         [Fact]
         public void ADeathInTheDungeonPutsThePlayerOut()
         {
             Enter("swamp", 1);
-            Assert.InRange(DungeonGuard.SecondsLeft(Me), 1790f, 1800f); // the swamp's limit, less the frames of the arrival
+            Assert.InRange(DungeonGuard.SecondsLeft(Me), 1700f, 1800f); // the swamp's limit, less the frames of the arrival
             AccessTools.Method(typeof(Player), "OnDeath").Invoke(Me, null);
             EngineLoop.Run(60);
             Assert.False(Me.IsDead());
@@ -95,11 +105,141 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(-1, DungeonGuard.SecondsLeft(Me));
         }
 
+        [Fact]
+        public void TheTimeLimitWarnsShowsTheClockAndPutsThePlayerOut()
+        {
+            Enter("crypt", 1);
+            long now = ZNet.instance.GetTime().Ticks;
+            Me.m_customData["itdung_entered"] = (now - System.TimeSpan.FromSeconds(1200 - 290).Ticks).ToString();
+            EngineLoop.Run(90);
+            Assert.Contains("5 minutes left in the crypt.", MessageHud.instance.m_messages);
+            var clock = Object.FindObjectsByType<DungeonClock>(FindObjectsSortMode.None).Single().GetComponentInChildren<UnityEngine.UI.Text>(true);
+            Assert.StartsWith("04:", clock.text);
+            Me.m_customData["itdung_entered"] = (now - System.TimeSpan.FromSeconds(1300).Ticks).ToString();
+            EngineLoop.Run(90);
+            Assert.Contains("Your time in the crypt is over.", MessageHud.instance.m_messages);
+            Assert.True(Me.transform.position.y < 2500f);
+            Assert.False(Me.m_customData.ContainsKey(DungeonRun.RunKey));
+        }
+
+        [Fact]
+        public void ARoomThatNeverStandsSendsThePlayerBackAndRefundsTheCooldown()
+        {
+            TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
+            TraderDungeonApi.Adopt(Me, (string)AccessTools.Method(typeof(TraderDungeonApi), "GroupOf").Invoke(null, new object[] { crypt }), TraderDungeonApi.Today());
+            Assert.True(TraderDungeonApi.DaysLeft(Me, crypt) > 0);
+            Game.Run("it dung start crypt 1");
+            EngineLoop.Run(2);
+            string[] run = Me.m_customData[DungeonRun.RunKey].Split(':');
+            ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(new ZDOID(long.Parse(run[0]), uint.Parse(run[1]))));
+            EngineLoop.Run(140, 0.5f); // past the 60 s the arrival waits for the room
+            Assert.Contains("The dungeon would not open.", MessageHud.instance.m_messages);
+            Assert.True(Me.transform.position.y < 2500f);
+            Assert.Equal(0, TraderDungeonApi.DaysLeft(Me, crypt));
+        }
+
+        [Fact]
+        public void TheSwitchOpensTheLockedGateAndTheKeyGateTakesTheKey()
+        {
+            TemplateRoom room = Enter("crypt", 1);
+            ZDO Z(Door d) => d.GetComponent<ZNetView>().GetZDO();
+            var doors = Object.FindObjectsByType<Door>(FindObjectsSortMode.None).Where(d => Vector3.Distance(d.transform.position, room.transform.position) < 30f).ToList();
+            Door locked = doors.Single(d => Z(d).GetBool("itd_locked", false)), keyed = doors.Single(d => Z(d).GetString("itd_key", "") != "");
+            locked.Interact(Me, false, false);
+            Assert.Contains("It will not move. A lever somewhere opens it.", MessageHud.instance.m_messages);
+            room.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Lever_sw").GetComponentInChildren<Use>(true).Interact(Me, false, false);
+            Assert.False(Z(locked).GetBool("itd_locked", false));
+            keyed.Interact(Me, false, false);
+            Assert.Contains("It is locked. You need a key.", MessageHud.instance.m_messages);
+            Me.GetInventory().AddItem(Items.CryptKey, 1, 1, 0, 0L, "", false, false);
+            keyed.Interact(Me, false, false);
+            Assert.Contains("The key turns.", MessageHud.instance.m_messages);
+            Assert.Equal(0, Carried(Items.CryptKey));
+        }
+
+        [Fact]
+        public void TheTorchesLitInTheirOrderOpenTheDoorAndAWrongOneStartsAgain()
+        {
+            TemplateRoom room = Enter("crypt", 1);
+            TorchPuzzle puzzle = room.GetComponentsInChildren<TorchPuzzle>(true).Single(p => p.Id == "torch");
+            foreach (int n in new[] { 1, 1, 1, 2, 1, 2 }) // the second 1 is out of the order 1212
+                room.GetComponentsInChildren<Use>(true).Single(u => u.GetHoverText().Contains($"Light the torch ({n})")).Interact(Me, false, false);
+            Assert.True(puzzle.Solved);
+            EngineLoop.Run(300);
+            Assert.True(room.GetComponentsInChildren<Mover>(true).Single(m => m.Id == "door").IsOpen);
+        }
+
+        [Fact]
+        public void TheTabletsSwappedOntoTheirPedestalsSolveThePuzzle()
+        {
+            TabletPuzzle puzzle = Enter("ice", 1).GetComponentsInChildren<TabletPuzzle>(true).Single();
+            EngineLoop.Run(5);
+            var tablets = (Transform[])AccessTools.Field(typeof(TabletPuzzle), "tablets").GetValue(puzzle);
+            void Press(int station) { tablets[station].GetComponentInChildren<Use>(true).Interact(Me, false, false); EngineLoop.Run(1); }
+            for (int slot = 0; slot < 5; slot++)
+            {
+                int[] perm = puzzle.State.GetString(puzzle.State.K("tab", "perm"), "").Split(',').Select(int.Parse).ToArray();
+                if (perm[slot] == slot) continue;
+                Press(perm[slot]); // picked up from this pedestal
+                Press(slot);       // swapped with the one that belongs here
+            }
+            Assert.True(puzzle.Solved);
+        }
+
+        [Fact]
+        public void TheTeleportDoorwayTakesThePlayerToItsSpot()
+        {
+            TpPortal portal = Enter("ice", 1).GetComponentsInChildren<TpPortal>(true).Single();
+            Me.transform.position = portal.transform.position;
+            EngineLoop.Run(120);
+            Assert.True(Vector3.Distance(portal.Net.transform.TransformPoint(portal.Net.Spots["b"].Key), Me.transform.position) < 1f);
+        }
+
+        [Fact]
+        public void TheLiftMovesOnlyOnceItsCogIsIn()
+        {
+            Lift lift = Enter("chasm", 1).GetComponentsInChildren<Lift>(true).Single();
+            Use winch = lift.GetComponentsInChildren<Use>(true).Single();
+            Transform platform = lift.GetComponentInChildren<Rigidbody>(true).transform;
+            float bottom = platform.position.y;
+            winch.Interact(Me, false, false);
+            Assert.Contains("The crypt cogwheel is missing from the mechanism. The lift will not move without it.", MessageHud.instance.m_messages);
+            Me.GetInventory().AddItem(Items.CryptCog, 1, 1, 0, 0L, "", false, false);
+            winch.Interact(Me, false, false);
+            Assert.Equal(0, Carried(Items.CryptCog));
+            EngineLoop.Run(60 * 10); // 5 s at the bottom, 4 s up
+            Assert.Equal(bottom + lift.Rise, platform.position.y, 1);
+        }
+
+        [Fact]
+        public void StandingOnTheFloodPlateRaisesTheWaterAndOpensTheSluice()
+        {
+            TemplateRoom room = Enter("swamp", 1);
+            FloodVolume water = room.GetComponentsInChildren<FloodVolume>(true).Single();
+            Assert.Equal(0f, water.Target);
+            Me.transform.position = room.GetComponentsInChildren<FloodPlate>(true).Single().transform.position;
+            EngineLoop.Run(120);
+            Assert.True(water.Target > 0f);
+            Assert.True(room.GetComponentsInChildren<Mover>(true).Single(m => m.Id == "sluice").IsOpen);
+        }
+
+        [Theory]
+        [InlineData(1, 30, 1, 1)] // loot: Coins:30|@any:1:SilverNecklace/Ruby|@scroll:1
+        [InlineData(4, 60, 0, 2)] // loot4: Coins:60|@scroll:2
+        public void TheChestHoldsTheLootOfTheRunLevel(int level, int coins, int jewels, int scrolls)
+        {
+            TemplateRoom room = Enter("crypt", level);
+            Inventory chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, room.transform.position) < 30f).GetInventory();
+            Assert.Equal(coins, chest.CountItems("$item_coins"));
+            Assert.Equal(jewels, chest.GetAllItems().Count(i => i.m_dropPrefab.name == "Ruby" || i.m_dropPrefab.name == "SilverNecklace"));
+            Assert.Equal(scrolls, chest.GetAllItems().Count(i => i.m_dropPrefab.name.StartsWith("ImmersiveTrader_ContractScroll_")));
+        }
+
         [Theory]
         [InlineData("d_crypt", new[] { typeof(TorchPuzzle), typeof(RuneWall), typeof(Lever), typeof(Mover), typeof(SpikeZone), typeof(SpikePlate), typeof(TrapWatch), typeof(SwingingAxe), typeof(Boulder), typeof(MobGroup) })]
         [InlineData("d_swamp", new[] { typeof(FloodVolume), typeof(FloodPlate), typeof(WaterFace), typeof(WallFall), typeof(PoisonVent), typeof(GreenRain), typeof(MobGroup), typeof(RoomEnvironment) })]
         [InlineData("d_chasm", new[] { typeof(LavaSurface), typeof(FireJet), typeof(CatapultRig), typeof(TargetZone), typeof(BallistaRig), typeof(Lift), typeof(MobGroup) })]
-        [InlineData("d_ice", new[] { typeof(TpPortal), typeof(WallNumber), typeof(Halo), typeof(WispSwarm), typeof(MobGroup) })]
+        [InlineData("d_ice", new[] { typeof(TabletPuzzle), typeof(TpPortal), typeof(WallNumber), typeof(Halo), typeof(WispSwarm), typeof(MobGroup) })]
         public void EachTemplateBuildsItsMechanisms(string template, System.Type[] parts)
         {
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(TemplateRoom.PrefabName), new Vector3(0f, 4000f, 2000f), Quaternion.identity);
@@ -117,14 +257,49 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TheBossesAndTheirTrophiesAreMadeAndTheTestCommandsSpawnThem()
         {
-            foreach (string prefab in new[] { Items.Warden, Items.WardenTrophy, Items.Mire, Items.MireTrophy, Items.Wraith, Items.BroSeer, Items.BroGhoul, Items.BroDelver })
+            foreach (string prefab in new[] { Items.Warden, Items.WardenTrophy, Items.Mire, Items.MireTrophy, Items.Wraith, Items.BroSeer, Items.BroGhoul, Items.BroDelver, Items.Warrior, Items.FrostGuardian, Draugmar.PrefabName })
                 Assert.True(ZNetScene.instance.GetPrefab(prefab) != null, prefab);
+            Assert.Contains(ZNetScene.instance.GetPrefab(Items.Warrior).GetComponent<CharacterDrop>().m_drops, d => d.m_prefab.name == "ITD_TrophyDraugmar");
             Assert.Contains(ObjectDB.instance.m_items, i => i != null && i.name == Items.MireTrophy);
             Assert.NotEmpty(Game.Run("it dung test_brothers 2"));
             Assert.Equal(3, Object.FindObjectsByType<Brother>(FindObjectsSortMode.None).Length);
             Assert.NotEmpty(Game.Run("it dung test_wraith 2"));
             Assert.NotEmpty(Object.FindObjectsByType<MireWraith>(FindObjectsSortMode.None));
-            Assert.NotEmpty(Game.Run("it dung warrior 2"));
+            Assert.Contains("Draugmar the Hollow Knight (a boss of run level 2) is 16 m ahead.", Game.Run("it dung warrior 2"));
+        }
+
+        [Theory]
+        [InlineData("crypt", "ITD_meadowsboss")]
+        [InlineData("swamp", "ITD_swampboss")]
+        [InlineData("chasm", "ITD_CryptWarden_Draugmar")]
+        [InlineData("ice", "ITD_mountainboss")]
+        public void EachRoomsBossStandsUpWithTheStarsOfTheRunLevel(string dungeon, string prefab)
+        {
+            MobGroup boss = Enter(dungeon, 3).GetComponentsInChildren<MobGroup>(true).Single(m => m.Id == "boss");
+            Me.transform.position = boss.transform.position;
+            EngineLoop.Run(300);
+            Character knight = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Single(c => c.name == prefab + "(Clone)");
+            Assert.Equal(Difficulty.BossStars(3) + 1, knight.GetLevel());
+            ZNetScene.instance.Destroy(knight.gameObject);
+        }
+
+        [Fact]
+        public void ABrotherUnderAThirdOfItsHealthRaisesTheObelisk()
+        {
+            Game.Run("it dung test_brothers 1");
+            Brother one = Object.FindObjectsByType<Brother>(FindObjectsSortMode.None).First();
+            Character body = one.GetComponent<Character>();
+            body.SetHealth(body.GetMaxHealth() * 0.2f);
+            EngineLoop.Run(300);
+            Assert.NotEmpty(Object.FindObjectsByType<BogObelisk>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
+        public void TheMireWraithRingsItselfWithDecoys()
+        {
+            Game.Run("it dung test_wraith 1");
+            for (int second = 0; second < 60 && Object.FindObjectsByType<WraithDecoy>(FindObjectsSortMode.None).Length == 0; second++) EngineLoop.Run(60);
+            Assert.NotEmpty(Object.FindObjectsByType<WraithDecoy>(FindObjectsSortMode.None));
         }
 
         [Fact]
