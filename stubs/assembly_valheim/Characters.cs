@@ -495,7 +495,14 @@ public partial class Humanoid
         if (m_currentAttack.IsDone()) m_currentAttack = null;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool BlockAttack(HitData hit, Character attacker) => false;
+    public bool BlockAttack(HitData hit, Character attacker)
+    {
+        if (!(this is Player p) || !m_blocking) return false;
+        float use = m_blockStaminaDrain;
+        m_seman.ModifyBlockStaminaUsage(m_blockStaminaDrain, ref use);
+        p.UseStamina(use);
+        return true;
+    }
     public override bool IsBlocking() => false;
     public Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     [MethodImpl(MethodImplOptions.NoInlining)]

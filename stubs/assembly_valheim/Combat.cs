@@ -233,6 +233,7 @@ public partial class Attack
             if (!p.HaveStamina(stamina)) return false;
             p.UseStamina(stamina);
         }
+        if (character is Player user) user.UseEitr(GetAttackEitr(character, weapon));
         return true;
     }
     [NonSerialized] private float m_time;

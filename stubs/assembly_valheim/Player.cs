@@ -152,6 +152,7 @@ public partial class Player
         float regen = 1f;
         m_seman.ModifyStaminaRegen(ref regen);
         if (!InAttack()) AddStamina(6f * regen * dt);
+        if (IsRunning()) { float drain = m_runStaminaDrain * dt; m_seman.ModifyRunStaminaDrain(m_runStaminaDrain * dt, ref drain); UseStamina(drain); }
         UpdateAttackBowDraw(GetCurrentWeapon(), dt);
         if (m_rightItem?.m_shared.m_buildPieces != null) UpdatePlacement(takeInput, dt);
         UpdateFood(dt);

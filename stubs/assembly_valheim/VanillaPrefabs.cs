@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class VanillaPrefabs
+public static partial class VanillaPrefabs
 {
     private const string Items =
         "Material:Coins,Wood,CharredCogwheel,Stone,Resin,Flint,LeatherScraps,DeerHide,Feathers,TrollHide,WolfPelt,LoxPelt,GreydwarfEye,BoneFragments,"
@@ -14,6 +14,7 @@ public static class VanillaPrefabs
         + "ScaleHide,Chitin,Carapace,Mandible,Eitr,Ectoplasm,AncientSeed,Chain,CryptKey,Wishbone,DragonTear,Amber,AmberPearl,Ruby,"
         + "SilverNecklace,FishingBait,CarrotSeeds,TurnipSeeds,OnionSeeds,JuteRed,JuteBlue,Tar,Charcoal,Candle_resin,BarleyFlour,"
         + "Bilebag,Bell,DragonEgg,WitheredBone,Fish1,Fish2,Fish3,Fish5,Fish6,Fish7,Fish8,Fish9,Fish11,Fish12;"
+        + "Material:UndeadBjornRibcage,BjornHide,Root,WolfFang,AskHide,CharredBone,BeechSeeds;"
         + "Trophy:TrophyDeer,TrophyBoar,TrophyNeck,TrophyGreydwarf,TrophyGreydwarfBrute,TrophyGreydwarfShaman,TrophyTroll,TrophySkeleton,"
         + "TrophySkeletonHildir,TrophyDraugr,TrophyDraugrElite,TrophyWraith,TrophyAbomination,TrophyLeech,TrophyBlob,TrophySerpent,TrophyWolf,"
         + "TrophyFenring,TrophyHatchling,TrophyLox,TrophyDeathsquito,TrophyGoblin,TrophyGoblinBrute,TrophyGoblinShaman,TrophyBonemass,"
@@ -23,6 +24,7 @@ public static class VanillaPrefabs
         + "Cloudberry,Mushroom,MushroomYellow,MushroomMagecap,Honey,Carrot,Turnip,Onion,RawMeat,CookedMeat,DeerMeat,CookedDeerMeat,NeckTail,"
         + "FishCooked,FishRaw,FishWraps,SerpentStew,CarrotSoup,TurnipStew,Sausages,QueensJam,LoxPie,HoneyGlazedChicken,HareMeat,Bread,"
         + "BloodPudding,Eyescream,BarleyWine,Dandelion;"
+        + "Consumable:BoarJerky,MinceMeatSauce,DeerStew,ShocklateSmoothie,BlackSoup,WolfJerky,WolfMeatSkewer,MeatPlatter,MisthareSupreme,Salad,MushroomOmelette,FishAndBread,MagicallyStuffedShroom,YggdrasilPorridge,SeekerAspic,FierySvinstew,MashedMeat,PiquantPie,SpicyMarmalade,ScorchingMedley,RoastedCrustPie,SizzlingBerryBroth,SparklingShroomshake,MarinatedGreens,CookedSealBlubber,CookedMooseMeat,KaleChips,BakedPoteitr,OatMilk,Lingondricka,SmokedMooseMeat,SmokedFish,MeatballsMashedPoteitr,MooseKebab,FishSoup,SealSoup,OatmealLingonberryJam,Pancakes,OvenPancake,MeadTasty,MeadSwimmer,MeadTrollPheromones,MeadStrength,MeadHasty,MeadBzerker,MeadTamer,MeadBugRepellent,MeadLightfoot,MeadStaminaLingering,MeadHealthMajor,MeadEitrMinor,MeadEitrLingering,MeadHealthLingering;"
         + "OneHandedWeapon:SwordBronze,SwordIron,SwordSilver,SwordBlackmetal,SwordDyrnwyn,SwordNiedhoggLightning,AxeStone,AxeFlint,AxeBronze,"
         + "AxeIron,AxeBlackMetal,AxeBerzerkr,MaceBronze,MaceIron,MaceSilver,MaceEldner,Club,KnifeFlint,KnifeCopper,KnifeChitin,KnifeBlackMetal,"
         + "SpearFlint,SpearBronze,SpearElderbark,SpearChitin,SpearWolfFang,StaffIceShards,StaffFireball,FistBjornClaw,Torch,"
@@ -50,7 +52,8 @@ public static class VanillaPrefabs
         + "piece_table,piece_throne01,sapling_carrot,sapling_turnip,sapling_onion,Bush01,RaspberryBush,BlueberryBush,Pickable_Mushroom,"
         + "Pickable_SeedCarrot,Pickable_SeedTurnip,TreasureChest_meadows,TreasureChest_meadows_combat,TreasureChest_blackforest,"
         + "TreasureChest_swamp,TreasureChest_mountains,TreasureChest_plains_stone,TreasureChest_trollcave,iron_grate,piece_TrainingDummy,"
-        + "piece_trap_troll,BatteringRam";
+        + "piece_trap_troll,BatteringRam"
+        + ",piece_oven,cauldron_ext5_mortarandpestle,Pickable_Carrot,Pickable_Mushroom_yellow,Beech_small1,Beech_small2,Beech_Sapling,wood_pole_log,wood_roof,darkwood_beam";
     private const string Creatures =
         "Monster:Boar,Deer,Neck,Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,Troll,Skeleton,Skeleton_Poison,Skeleton_NoArcher,"
         + "Skeleton_Hildir,Draugr,Draugr_Elite,Draugr_Ranged,Ghost,Wraith,Abomination,Leech,Blob,BlobElite,BlobTar,BlobLava,Serpent,"
@@ -107,6 +110,7 @@ public static class VanillaPrefabs
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             list.Add(go);
         }
+        foreach (GameObject go in list) DressRoots(go);
         return list;
     }
 

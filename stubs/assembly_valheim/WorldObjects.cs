@@ -551,7 +551,7 @@ public partial class Plant
     public GameObject m_healthyGrown;
     public GameObject m_unhealthyGrown;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
+    public void Start() { Planted(); }
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 }
