@@ -481,9 +481,11 @@ public partial class Humanoid
         if (weapon == null || InAttack()) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack)?.Clone();
         if (attack == null) return false;
+        float since = Time.time - weapon.m_lastAttackTime;
         weapon.m_lastAttackTime = Time.time;
         m_currentAttack = attack;
-        if (!attack.Start(this, m_body, null, GetComponent<CharacterAnimEvent>(), m_visEquipment, weapon, null, 0f, 0f)) { m_currentAttack = null; return false; }
+        if (!attack.Start(this, m_body, null, GetComponent<CharacterAnimEvent>(), m_visEquipment, weapon, since < 2f ? m_previousAttack : null, since, 0f)) { m_currentAttack = null; return false; }
+        m_previousAttack = attack;
         return true;
     }
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();

@@ -226,6 +226,7 @@ public partial class Attack
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
         m_character = character; m_weapon = weapon; m_done = false; m_time = 0f; m_triggered = false;
+        m_currentAttackCainLevel = previousAttack != null && m_attackChainLevels > 1 ? (previousAttack.m_currentAttackCainLevel + 1) % m_attackChainLevels : 0;
         if (character is Player p && m_attackStamina > 0f)
         {
             float stamina = m_attackStamina;
@@ -255,7 +256,7 @@ public partial class Attack
     {
         if (m_character == null || m_attackProjectile == null) return;
         GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir);
-        for (int i = 0; i < Mathf.Max(1, m_projectiles); i++)
+        for (int i = 0; i < Mathf.Max(1, m_projectiles) * Mathf.Max(1, m_projectileBursts); i++)
         {
             GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, spawnPoint, Quaternion.LookRotation(aimDir));
             go.SetActive(true);

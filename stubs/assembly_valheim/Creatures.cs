@@ -428,7 +428,7 @@ public partial class VisEquipment
         if (chest != m_currentChestItemHash) { m_currentChestItemHash = chest; if (chest != 0) AttachArmor(chest); }
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool SetRightHandEquipped(int hash) { bool changed = m_currentRightItemHash != hash; m_currentRightItemHash = hash; return changed; }
+    public bool SetRightHandEquipped(int hash) { bool changed = m_currentRightItemHash != hash; m_currentRightItemHash = hash; if (changed) { if (m_rightItemInstance != null) UnityEngine.Object.Destroy(m_rightItemInstance); m_rightItemInstance = AttachItem(hash, 0, m_rightHand); } return changed; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetLeftHandEquipped(int hash, int variant) { bool changed = m_currentLeftItemHash != hash; m_currentLeftItemHash = hash; return changed; }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -16,6 +16,13 @@ public partial class Attack
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackEitr(Character character, ItemDrop.ItemData weapon) => m_attackEitr;
+    // The blow of a combo this attack is (0 for the first); the game spells the field so.
+    public int m_currentAttackCainLevel;
+}
+
+public partial class Humanoid
+{
+    [System.NonSerialized] private Attack m_previousAttack;
 }
 
 public partial class Player
@@ -38,6 +45,20 @@ public partial class Plant
     }
 }
 
+// A hand shows a copy of the held item's "attach" model.
+public partial class VisEquipment
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects = true, bool backAttach = false)
+    {
+        Transform model = ObjectDB.instance?.GetItemPrefab(itemHash)?.transform.Find("attach");
+        if (model == null) return null;
+        GameObject shown = Object.Instantiate(model.gameObject, joint != null ? joint : transform, false);
+        shown.SetActive(true);
+        return shown;
+    }
+}
+
 public static partial class VanillaPrefabs
 {
     // prefab -> "child path:material" of a renderer it carries (a path ending in '*' is a skinned renderer).
@@ -47,7 +68,7 @@ public static partial class VanillaPrefabs
         "darkwood_beam=new:DarkWood_mat", "wood_pole_log=new:logwall", "IronNails=log:ironnails", "BlueberryBush=bush:Bush01",
         "RaspberryBush=bush:Bush01", "THSwordKrom=attach/default:krom", "AxeBerzerkr=attach/default:axeberzerkr",
         "FistBjornClaw=attach_skin/claws*:bjornclaw", "Raspberry=attach:raspberry", "HoneyGlazedChicken=attach:chicken", "SerpentStew=attach:stew",
-        "Mushroom=attach:mushroom", "MushroomYellow=attach:mushroom", "Pickable_Mushroom=cluster:mushroom", "Pickable_Mushroom_yellow=cluster:mushroom", "Beech_small1=beech:beech", "Beech_small2=beech:beech",
+        "Mushroom=attach:mushroom", "MushroomYellow=attach:mushroom", "Pickable_Mushroom=cluster:mushroom", "Pickable_Mushroom_yellow=cluster:mushroom", "Beech_small1=beech:beech", "Beech_small2=beech:beech", "TrophyBjornUndead=attach/default:bjornundead",
     };
 
     private static void DressRoots(GameObject go)
@@ -65,6 +86,10 @@ public static partial class VanillaPrefabs
             foreach (string m in pm[1].Split(',')) mats.Add(new Material(Shader.Find("Standard")) { name = m });
             r.sharedMaterials = mats.ToArray();
         }
+        // The grappling point draws its rope with a line.
+        if (go.name == "GrapplingPoint") go.AddComponent<LineRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "rope" };
+        // Bjorn's claws strike in a combo of three blows.
+        if (go.name == "FistBjornClaw") go.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackChainLevels = 3;
         var pick = go.GetComponent<Pickable>();
         Transform shown = go.transform.Find("bush") ?? go.transform.Find("cluster");
         if (pick != null && shown != null) pick.m_hideWhenPicked = shown.gameObject;

@@ -14,7 +14,7 @@ public static partial class VanillaPrefabs
         + "ScaleHide,Chitin,Carapace,Mandible,Eitr,Ectoplasm,AncientSeed,Chain,CryptKey,Wishbone,DragonTear,Amber,AmberPearl,Ruby,"
         + "SilverNecklace,FishingBait,CarrotSeeds,TurnipSeeds,OnionSeeds,JuteRed,JuteBlue,Tar,Charcoal,Candle_resin,BarleyFlour,"
         + "Bilebag,Bell,DragonEgg,WitheredBone,Fish1,Fish2,Fish3,Fish5,Fish6,Fish7,Fish8,Fish9,Fish11,Fish12;"
-        + "Material:UndeadBjornRibcage,BjornHide,Root,WolfFang,AskHide,CharredBone,BeechSeeds;"
+        + "Material:UndeadBjornRibcage,BjornHide,Root,WolfFang,AskHide,CharredBone,BeechSeeds,FreezeGland;"
         + "Trophy:TrophyDeer,TrophyBoar,TrophyNeck,TrophyGreydwarf,TrophyGreydwarfBrute,TrophyGreydwarfShaman,TrophyTroll,TrophySkeleton,"
         + "TrophySkeletonHildir,TrophyDraugr,TrophyDraugrElite,TrophyWraith,TrophyAbomination,TrophyLeech,TrophyBlob,TrophySerpent,TrophyWolf,"
         + "TrophyFenring,TrophyHatchling,TrophyLox,TrophyDeathsquito,TrophyGoblin,TrophyGoblinBrute,TrophyGoblinShaman,TrophyBonemass,"

@@ -47,6 +47,7 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(QuestState.Available, QuestProgress.GetState(first));
             Assert.Equal(QuestState.Locked, QuestProgress.GetState(second));
             Assert.True(QuestProgress.Accept(first, Me.transform.position));
+            QuestProgress.SetVec(first, "c0", new Vector2(Me.transform.position.x + 500f, Me.transform.position.z));
             Assert.Contains("midka_q1_supplies [midka] Active step 0", GameFixture.Game.Run("it list quest"));
             GameFixture.Game.Run("it quest step");
             Assert.Equal(1, QuestProgress.Step(first));

@@ -108,5 +108,137 @@ namespace ImmersiveTrader.Tests
             for (int i = 0; i < 60 && burst.GetComponent<BjornBolts>() != null; i++) EngineLoop.Run(1);
             Assert.Null(burst.GetComponent<BjornBolts>());
         }
+
+        private static Player Me => Player.m_localPlayer;
+        private static ItemDrop.ItemData Item(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        private static GameObject Place(string prefab) { var go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Me.transform.position + Vector3.forward * 3f, Quaternion.identity); go.SetActive(true); EngineLoop.Run(1); return go; }
+        private static void Later(double seconds) { ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds); EngineLoop.Run(70); }
+
+        [Fact]
+        public void TheArmourSetsStandOnTheBenchWithTheirSetEffects()
+        {
+            var chest = ObjectDB.instance.GetItemPrefab("IT_IronSentinelChest").GetComponent<ItemDrop>().m_itemData.m_shared;
+            Assert.Equal(("IronSentinel", 3, "SetEffect_IronSentinel"), (chest.m_setName, chest.m_setSize, chest.m_setStatusEffect.name));
+            Assert.Equal(ItemDrop.ItemData.ItemType.Chest, chest.m_itemType);
+            var recipe = ArmorRecipes.All(ObjectDB.instance).Single(r => r.Key == "Armor_IT_IronSentinelChest");
+            Assert.Equal("IT_WhiteBronzeChest", recipe.CostsByQuality[0].Key.name);
+            Assert.Equal(48, ArmorRecipes.AllPieces().Count(p => ArmorRecipes.All(ObjectDB.instance).Any(r => r.Result.name == p)));
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name.StartsWith("IT_Table_") && r.m_item.name == "IT_EmberboneLegs");
+        }
+
+        [Fact]
+        public void AFoodTierLowersItsCostAndOnlyOneTierOfAFamilyIsEaten()
+        {
+            Me.GetFoods().Clear();
+            float cost = 20f;
+            Assert.True(Me.EatFood(Item("IT_F01_SmokedBoarJerky_T2")));
+            Me.GetSEMan().ModifyAttackStaminaUsage(20f, ref cost);
+            Assert.Equal(20f * (1f - FoodRules.Percent(2)), cost, 3);
+            Assert.False(Me.CanEat(Item("IT_F01_SmokedBoarJerky_T3"), false));
+            Assert.True(Me.CanEat(Item("IT_F03_DriedQueensJam_T3"), false));
+            Me.GetFoods().Clear();
+        }
+
+        [Fact]
+        public void FoodRulesSumTheBestTierOfTheThreeBestSources()
+        {
+            var eaten = new Dictionary<string, int> { ["A"] = 3, ["B"] = 2, ["C"] = 1, ["D"] = 1 }.ToList();
+            eaten.Add(new KeyValuePair<string, int>("A", 1));
+            Assert.Equal(0.05f, FoodRules.Percent(eaten), 4);
+            Assert.Equal(0f, FoodRules.Reduce(1f, 50f, 0.05f));
+        }
+
+        [Fact]
+        public void ACropGrowsIntoItsMaturePlantOverTime()
+        {
+            var crop = Place("IT_Crop0");
+            Vector3 at = crop.transform.position;
+            Later(crop.GetComponent<Plant>().m_growTime + 1);
+            Assert.False(crop);
+            Assert.Contains(Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None), p => p.name.StartsWith("IT_Crop0_Mature") && p.transform.position == at);
+        }
+
+        [Fact]
+        public void AMosquitoTrapFillsOverTimeAndTwoTrapsTooCloseStop()
+        {
+            var trap = Place("IT_MosquitoTrap");
+            EngineLoop.Run(5);
+            Later(GardenRules.SecondsPerUnit / 2);
+            Later(GardenRules.SecondsPerUnit / 2 + 1);
+            Assert.Contains(GameFixture.Game.Run("it garden nearby"), l => l.StartsWith("Mosquito Trap: 1/4;") && l.Contains("Working"));
+            var twin = Place("IT_MosquitoTrap");
+            EngineLoop.Run(2);
+            Assert.Equal("Mosquito traps are too close together.", twin.GetComponent<DrarinorInsectProducer>().Blocked());
+            ZNetScene.instance.Destroy(trap); ZNetScene.instance.Destroy(twin); EngineLoop.Run(1);
+        }
+
+        [Fact]
+        public void TheSmokehouseSmokesAFoodWithWood()
+        {
+            var house = Place("IT_Smokehouse").GetComponent<Smelter>();
+            Assert.Contains(house.m_conversion, c => c.m_from.name == "BoarJerky" && c.m_to.name.StartsWith("IT_F01_SmokedBoarJerky"));
+            Assert.True(house.m_secPerProduct >= 5 * 60f);
+            ZNetScene.instance.Destroy(house.gameObject);
+        }
+
+        [Fact]
+        public void TheImprovedMeadsLastLongerOrShorterByTheirRule()
+        {
+            var minor = ObjectDB.instance.GetItemPrefab("IT_MeadHealthMinor").GetComponent<ItemDrop>().m_itemData.m_shared;
+            var frost = ObjectDB.instance.GetItemPrefab("IT_MeadFrostResist").GetComponent<ItemDrop>().m_itemData.m_shared;
+            float baseTtl = ObjectDB.instance.GetItemPrefab("MeadFrostResist").GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect.m_ttl;
+            Assert.Equal(baseTtl * 0.8f, minor.m_consumeStatusEffect.m_ttl, 2);
+            Assert.Equal(baseTtl * 1.2f, frost.m_consumeStatusEffect.m_ttl, 2);
+        }
+
+        [Fact]
+        public void WildPlantsRowanAndMushroomsAreInTheWorldsVegetation()
+        {
+            var wild = ZoneSystem.instance.m_vegetation.Where(v => v.m_prefab).Select(v => v.m_prefab.name).ToList();
+            Assert.Contains("IT_RowanBush1", wild);
+            Assert.Contains("IT_WildMushroomGreen", wild);
+            Assert.Contains("IT_Crop4_Mature", wild);
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("IT_Khachapuri"));
+        }
+
+        [Fact]
+        public void TheDumpsWriteTheirFilesAndPasteNeedsACopy()
+        {
+            Assert.Contains(GameFixture.Game.Run("it dumpnear 10"), l => l.StartsWith("Near 10 m: "));
+            Assert.Contains(GameFixture.Game.Run("it paste nothing"), l => l.StartsWith("No ") && l.EndsWith("copy-nothing.txt (it copyarea first)."));
+            Assert.Contains(GameFixture.Game.Run("it dumploc NoSuchPlace"), l => l.StartsWith("No location 'NoSuchPlace'."));
+            Assert.Contains(GameFixture.Game.Run("it dumpsprites status"), l => l.StartsWith("Status effect icons: "));
+        }
+
+        [Fact]
+        public void TheRimeclawPawsThrowTwoShardsOnTheLastBlowOfTheCombo()
+        {
+            var paws = Item("IT_RimeclawPaws");
+            Me.GetInventory().AddItem(paws);
+            Me.EquipItem(paws);
+            int Shards() => Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Count(p => p.name.StartsWith("staff_iceshard_projectile"));
+            int before = Shards();
+            for (int blow = 0; blow < 3; blow++) { Assert.True(Me.StartAttack(null, false)); EngineLoop.Run(60); }
+            Assert.Equal(1 + 1 + 2, Shards() - before);
+            Me.UnequipItem(paws); Me.GetInventory().RemoveItem(paws);
+            Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_RimeclawPaws");
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("IT_RimeberryBroth"));
+        }
+
+        [Fact]
+        public void TheTetheredStormThrowsItsSkullThatBurstsWithLightning()
+        {
+            var staff = Item("IT_BjornStormchain");
+            Me.GetInventory().AddItem(staff);
+            Me.EquipItem(staff);
+            EngineLoop.Run(5);
+            int before = GameFixture.Game.Log.Count;
+            Assert.True(Me.StartAttack(null, false));
+            EngineLoop.Run(200);
+            Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the skull ends at the ground or the air"));
+            Assert.Contains(Object.FindObjectsByType<Aoe>(FindObjectsSortMode.None), a => a.name.StartsWith("IT_BjornStormBang"));
+            Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
+            Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_BjornStormchain");
+        }
     }
 }
