@@ -484,9 +484,11 @@ public partial class Humanoid
         if (weapon == null || InAttack()) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack)?.Clone();
         if (attack == null) return false;
+        float since = Time.time - weapon.m_lastAttackTime;
         weapon.m_lastAttackTime = Time.time;
         m_currentAttack = attack;
-        if (!attack.Start(this, m_body, null, GetComponent<CharacterAnimEvent>(), m_visEquipment, weapon, null, 0f, 0f)) { m_currentAttack = null; return false; }
+        if (!attack.Start(this, m_body, null, GetComponent<CharacterAnimEvent>(), m_visEquipment, weapon, since < 2f ? m_previousAttack : null, since, 0f)) { m_currentAttack = null; return false; }
+        m_previousAttack = attack;
         return true;
     }
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
@@ -498,7 +500,14 @@ public partial class Humanoid
         if (m_currentAttack.IsDone()) m_currentAttack = null;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool BlockAttack(HitData hit, Character attacker) => false;
+    public bool BlockAttack(HitData hit, Character attacker)
+    {
+        if (!(this is Player p) || !m_blocking) return false;
+        float use = m_blockStaminaDrain;
+        m_seman.ModifyBlockStaminaUsage(m_blockStaminaDrain, ref use);
+        p.UseStamina(use);
+        return true;
+    }
     public override bool IsBlocking() => false;
     public Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -53,6 +53,7 @@ public static class GameWorld
         go.transform.position = new Vector3(5f, ZoneSystem.instance.GetGroundHeight(new Vector3(5f, 0f, 5f)), 5f);
         go.AddComponent<ZNetView>();
         GameBodies.Body(go);
+        go.AddComponent<VisEquipment>().m_isPlayer = true;
         var player = go.AddComponent<Player>();
         go.SetActive(true);
         Player.m_localPlayer = player;
