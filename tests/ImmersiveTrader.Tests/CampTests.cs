@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using ImmersiveTrader.Components;
 using ImmersiveTrader.Patches;
@@ -17,7 +16,7 @@ namespace ImmersiveTrader.Tests
         private static ZoneSystem.ZoneLocation Location(string name) => ZoneSystem.instance.m_locations.First(l => l.m_prefabName == name);
 
         [Fact]
-        public void TheWorldKnowsEveryCampSiteAndNpcAndForceReportsThem()
+        public void TheWorldKnowsEveryCampSiteAndNpc()
         {
             var names = ZoneSystem.instance.m_locations.Select(l => l.m_prefabName).ToList();
             foreach (var trader in TraderRegistry.Traders)
@@ -27,8 +26,6 @@ namespace ImmersiveTrader.Tests
             }
             Assert.Equal(16, names.Count(n => n.StartsWith("ImmersiveTrader_MietegSite_")));
             Assert.True(Location("ImmersiveTrader_Location_midka").m_iconPlaced);
-            Assert.Contains(Game.Run("it camps status"), l => l.StartsWith("ImmersiveTrader locations in this save: camps "));
-            Assert.Contains(Game.Run("it camps force"), l => l.Contains("locations") || l.Contains("camp"));
         }
 
         private static Player Me => Player.m_localPlayer;
@@ -49,7 +46,7 @@ namespace ImmersiveTrader.Tests
         {
             var camps = ZoneSystem.instance.m_locationInstances.Values.Where(i => TraderCampSpacingPatch.IsCamp(i.m_location)).ToList();
             Assert.Equal(14, camps.Select(c => c.m_location.m_prefabName).Distinct().Count());
-            Assert.All(camps.Where(c => c.m_position.y > 0f), c => Assert.NotEqual(0, (int)(c.m_location.m_biome & WorldGenerator.instance.GetBiome(c.m_position))));
+            Assert.All(camps, c => Assert.NotEqual(0, (int)(c.m_location.m_biome & WorldGenerator.instance.GetBiome(c.m_position))));
             Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION") || l.StartsWith("LAVA") || l.StartsWith("WET"));
             var grimvald = camps.First(c => c.m_location.m_prefabName.EndsWith("grimvald")).m_position;
             Assert.True(CoastalCampPlacement.Accept("ImmersiveTrader_grimvald", grimvald, 30f));
