@@ -1,8 +1,7 @@
 // Stand-in for more of the game's prefabs (assembly_valheim), the parts the traders' bench part reads: the banner's
 // cloth child "default", the wooden pole's material, the hammer's repair tool (piece_repair, first in its table), the
-// lured wisp's glowing ball and the wisp lure's force field (the ship lantern's wisps copy them), the black metal chest's
-// collider (the depot copies the chest and is aimed at to be taken back), and each trophy's model under "attach" (the
-// trophy chains copy it).
+// lured wisp's glowing ball and the wisp lure's force field (the ship lantern's wisps copy them), and each trophy's
+// model under "attach" (the trophy chains copy it).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -39,9 +38,6 @@ public static partial class VanillaPrefabs
         var field = new GameObject("Particle System Force Field");
         field.transform.SetParent(nearby.transform, false);
         field.AddComponent<ParticleSystemForceField>().endRange = 10f;
-        var box = Find("piece_chest_blackmetal").AddComponent<BoxCollider>();
-        box.center = Vector3.up * 0.5f;
-        box.size = new Vector3(1.6f, 1f, 1f);
         var head = new Mesh
         {
             vertices = new[] { new Vector3(-0.2f, 0f, -0.2f), new Vector3(0.2f, 0f, -0.2f), new Vector3(0f, 0f, 0.2f), new Vector3(0f, 0.4f, 0f) },

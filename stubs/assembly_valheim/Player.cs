@@ -72,7 +72,7 @@ public partial class Player
     [NonSerialized] protected float m_maxEitr;
     [NonSerialized] protected bool m_teleporting;
     [NonSerialized] protected bool m_autoRun;
-    [NonSerialized] protected int m_removeRayMask = 1;
+    [NonSerialized] protected int m_removeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
     [NonSerialized] protected float m_teleportTimer;
     [NonSerialized] protected Vector3 m_teleportTargetPos;
     [NonSerialized] protected Quaternion m_teleportTargetRot = Quaternion.identity;
