@@ -364,7 +364,7 @@ namespace ImmersiveTrader.Tests
             Piece depot = plans.m_shared.m_buildPieces.m_pieces.Single().GetComponent<Piece>();
             Assert.False(Place(depot, Vector3.forward * 40f));
             Assert.Contains("only stand inside the dome of", MessageHud.instance.m_messages.Last());
-            Assert.True(Place(depot, Vector3.forward * 3f));
+            Assert.True(Place(depot, Vector3.left * 3f)); // aside from what other tests left in front of the player
             Assert.Equal(before, Count("IT_Depot"));
             Depots.DepotChest chest = Depots.DepotChest.All.Last(c => c != null);
             Assert.Equal("grimvald", chest.Trader);
@@ -406,7 +406,8 @@ namespace ImmersiveTrader.Tests
             Tab("HC_Tab_" + station.m_name + "3").onClick.Invoke();
             var selected = HarmonyLib.Traverse.Create(InventoryGui.instance).Field("m_selectedRecipe");
             void Craft(string recipe) { selected.SetValue(new InventoryGui.RecipeDataPair(Listed().Single(r => r.name == recipe), null)); InventoryGui.instance.m_craftButton.onClick.Invoke(); }
-            int shards = Count("IT_MeadowsShard"), cores = Count("IT_MeadowsCore");
+            Me.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab("IT_MeadowsShard").GetComponent<ItemDrop>().m_itemData.m_shared.m_name, Count("IT_MeadowsShard"));
+            int shards = 0, cores = Count("IT_MeadowsCore");
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("IT_MeadowsShard"), TraderTable.ShardsPerCore);
             Craft("IT_Table_Meadows_Shards");
             Assert.Equal((shards, cores + 1), (Count("IT_MeadowsShard"), Count("IT_MeadowsCore")));
