@@ -45,6 +45,26 @@ public partial class Plant
     }
 }
 
+// A smelter keeps its fuel and its queue of items in its ZDO, as the game does ("fuel", "queued", "item0".."itemN").
+public partial class Smelter
+{
+    private ZDO Zdo { get { var v = GetComponent<ZNetView>(); return v != null && v.IsValid() ? v.GetZDO() : null; } }
+    private float m_fuel { get => Zdo?.GetFloat(ZDOVars.s_fuel, 0f) ?? 0f; set => Zdo?.Set(ZDOVars.s_fuel, value); }
+    private Queue m_queue => new Queue(Zdo);
+    // One piece of fuel put in (the owner writes it).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_AddFuel(long sender) { m_fuel += 1f; m_fuelAddedEffects.Create(transform.position, transform.rotation, transform); }
+    private sealed class Queue
+    {
+        private readonly ZDO z;
+        internal Queue(ZDO zdo) { z = zdo; }
+        public int Count => z?.GetInt(ZDOVars.s_queued, 0) ?? 0;
+        public string this[int i] => z.GetString("item" + i, "");
+        public void Add(string item) { z.Set("item" + Count, item); z.Set(ZDOVars.s_queued, Count + 1); }
+        public void RemoveAt(int at) { int n = Count; for (int i = at; i < n - 1; i++) z.Set("item" + i, this[i + 1]); z.Set(ZDOVars.s_queued, n - 1); }
+    }
+}
+
 // A hand shows a copy of the held item's "attach" model.
 public partial class VisEquipment
 {

@@ -397,8 +397,6 @@ public partial class Smelter
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
     public EffectList m_produceEffects = new EffectList();
-    [NonSerialized] private float m_fuel;
-    [NonSerialized] private readonly List<string> m_queue = new List<string>();
     [NonSerialized] private float m_progress;
     [NonSerialized] private int m_processed;
 
@@ -406,6 +404,7 @@ public partial class Smelter
     {
         if (m_addWoodSwitch != null) { m_addWoodSwitch.m_onUse = OnAddFuel; m_addWoodSwitch.m_onHover = OnHoverAddFuel; }
         if (m_addOreSwitch != null) m_addOreSwitch.m_onUse = OnAddOre;
+        GetComponent<ZNetView>()?.Register("RPC_AddFuel", RPC_AddFuel);
     }
     public virtual void Update() { UpdateSmelter(); }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -173,12 +173,36 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheSmokehouseSmokesAFoodWithWood()
+        public void TheSmokehouseSmokesAFoodWithWoodOverTime()
         {
             var house = Place("IT_Smokehouse").GetComponent<Smelter>();
-            Assert.Contains(house.m_conversion, c => c.m_from.name == "BoarJerky" && c.m_to.name.StartsWith("IT_F01_SmokedBoarJerky"));
-            Assert.True(house.m_secPerProduct >= 5 * 60f);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 8);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BoarJerky"), 1);
+            for (int i = 0; i < 8; i++) house.m_addWoodSwitch.m_onUse(house.m_addWoodSwitch, Me, null);
+            Assert.True(house.m_addOreSwitch.m_onUse(house.m_addOreSwitch, Me, null));
+            int Smoked() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d.name.StartsWith("IT_F01_SmokedBoarJerky"));
+            int before = Smoked();
+            EngineLoop.Run(40, 60f);
+            Assert.Equal(before + 1, Smoked());
             ZNetScene.instance.Destroy(house.gameObject);
+        }
+
+        [Fact]
+        public void TheStaffBendsTheSpineToTheAimWhileSwinging()
+        {
+            var spine = new GameObject("Spine1").transform;
+            spine.SetParent(Me.transform, false);
+            var staff = Item("IT_BjornStormchain");
+            Me.GetInventory().AddItem(staff);
+            Me.EquipItem(staff);
+            Me.SetLookDir(new Vector3(0f, 0.5f, 1f));
+            Assert.True(Me.StartAttack(null, false));
+            EngineLoop.Run(10);
+            Assert.True(Quaternion.Angle(spine.localRotation, Quaternion.identity) > 5f);
+            EngineLoop.Run(200);
+            Assert.Equal(0f, Quaternion.Angle(spine.localRotation, Quaternion.identity), 1);
+            Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff); Object.Destroy(spine.gameObject);
+            Me.SetLookDir(Vector3.forward);
         }
 
         [Fact]
