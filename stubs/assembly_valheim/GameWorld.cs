@@ -52,8 +52,8 @@ public static class GameWorld
         go.SetActive(false);
         go.transform.position = new Vector3(5f, 30f, 5f);
         go.AddComponent<ZNetView>();
-        go.AddComponent<VisEquipment>().m_isPlayer = true;
         var player = go.AddComponent<Player>();
+        go.AddComponent<VisEquipment>().m_isPlayer = true;
         go.SetActive(true);
         Player.m_localPlayer = player;
         player.OnSpawned(false);

@@ -136,6 +136,8 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(20f * (1f - FoodRules.Percent(2)), cost, 3);
             Assert.False(Me.CanEat(Item("IT_F01_SmokedBoarJerky_T3"), false));
             Assert.True(Me.CanEat(Item("IT_F03_DriedQueensJam_T3"), false));
+            Assert.True(Me.EatFood(Item("IT_F17_SmokedEyescream")));
+            Assert.Equal(10f * (1f - FoodRules.Percent(1)), new Attack { m_attackEitr = 10f }.GetAttackEitr(Me, null), 3);
             Me.GetFoods().Clear();
         }
 
