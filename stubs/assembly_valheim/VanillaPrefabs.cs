@@ -29,7 +29,7 @@ public static class VanillaPrefabs
         + "Serpent_attack,Greyling_attack,Moose_attack,skeleton_sword,skeleton_mace;"
         + "TwoHandedWeapon:AtgeirBronze,AtgeirIron,AtgeirBlackmetal,Battleaxe,SledgeStagbreaker,SledgeIron,THSwordKrom,PickaxeAntler,PickaxeBronze,PickaxeIron;"
         + "Bow:Bow,BowFineWood,BowHuntsman,BowDraugrFang,CrossbowArbalest,hatchling_spit_cold;"
-        + "Ammo:ArrowWood,ArrowFlint,ArrowBronze,ArrowIron,ArrowFire,ArrowPoison,ArrowSilver,ArrowObsidian,ArrowNeedle,BoltBone,BoltIron;"
+        + "Ammo:ArrowWood,ArrowFlint,ArrowBronze,ArrowIron,ArrowFire,ArrowPoison,ArrowSilver,ArrowObsidian,ArrowNeedle,BoltBone,BoltIron,TurretBolt;"
         + "Shield:ShieldWood,ShieldWoodTower,ShieldBronzeBuckler,ShieldBanded,ShieldIronBuckler,ShieldSilver,ShieldBlackmetal;"
         + "Helmet:HelmetLeather,HelmetBronze,HelmetIron,HelmetDrake,HelmetPadded,HelmetMage,HelmetCarapace,HelmetBerserkerHood,HelmetPointyHat,"
         + "HelmetDverger,HelmetTrollLeather,HelmetRoot,HelmetFenring,HelmetMage_Ashlands,HelmetAshlandsMediumHood,HelmetYule;"

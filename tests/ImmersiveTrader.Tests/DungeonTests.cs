@@ -223,6 +223,21 @@ namespace ImmersiveTrader.Tests
             Assert.True(room.GetComponentsInChildren<Mover>(true).Single(m => m.Id == "sluice").IsOpen);
         }
 
+        [Fact]
+        public void TheBallistaShootsOnlyARopeAndStringsItAcross()
+        {
+            BallistaRig ballista = Enter("chasm", 1).GetComponentsInChildren<BallistaRig>(true).Single();
+            Use body = ballista.GetComponentsInChildren<Use>(true).Single();
+            body.Interact(Me, false, false);
+            Assert.Contains("The ballista needs a rope to shoot: find a ITD_Rope.", MessageHud.instance.m_messages);
+            Me.GetInventory().AddItem(Items.Rope, 1, 1, 0, 0L, "", false, false);
+            body.Interact(Me, false, false); // loads
+            Assert.Equal(0, Carried(Items.Rope));
+            body.Interact(Me, false, false); // fires
+            EngineLoop.Run(120);
+            Assert.Equal(1, ballista.State.GetInt(ballista.State.K(ballista.Id, "rope"), 0));
+        }
+
         [Theory]
         [InlineData(1, 30, 1, 1)] // loot: Coins:30|@any:1:SilverNecklace/Ruby|@scroll:1
         [InlineData(4, 60, 0, 2)] // loot4: Coins:60|@scroll:2
