@@ -16,13 +16,15 @@ namespace ImmersiveTrader.Tests
         public DungeonTests() => _ = Game;
 
         // No run stays open for the next test.
-        public void Dispose() { if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); }
+        public void Dispose() { Me.SetGodMode(false); if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); }
 
         private static Player Me => Player.m_localPlayer;
 
-        // A run of the template, in and standing; the caller ends it.
+        // A run of the template, in and standing; the caller ends it. The room's creatures hit for real: the player
+        // is kept from dying of them while the run is looked at.
         private static TemplateRoom Enter(string dungeon, int level)
         {
+            Me.SetGodMode(true);
             Assert.Contains($"Starting d_{dungeon} (level {level}); 'it dung back' takes you out.", Game.Run($"it dung start {dungeon} {level}"));
             EngineLoop.Run(400);
             Assert.True(Me.transform.position.y > 2500f);
