@@ -114,14 +114,7 @@ public partial class Character
         if (m_maxHealth < 0f) SetupMaxHealth();
     }
     public virtual void OnDestroy() { s_characters.Remove(this); }
-    public virtual void FixedUpdate()
-    {
-        float dt = Time.fixedDeltaTime;
-        if (m_dead) return;
-        m_seman.Update(dt);
-        if (m_staggerTimer > 0f) m_staggerTimer -= dt;
-        UpdateMotion(dt);
-    }
+    public virtual void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMotion(float dt)
     {

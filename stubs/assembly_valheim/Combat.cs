@@ -253,6 +253,7 @@ public partial class Attack
     private void FireProjectiles()
     {
         if (m_character == null || m_attackProjectile == null) return;
+        m_projectileBurstsFired++;
         GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir);
         for (int i = 0; i < Mathf.Max(1, m_projectiles); i++)
         {

@@ -188,6 +188,8 @@ public partial class MonsterAI
         if (h != null && UpdateConsumeItem(h, dt)) return true;
         if (h != null) UpdateTarget(h, dt, out bool canHear, out bool canSee);
         if (m_targetCreature != null && (m_targetCreature.IsDead() || m_targetCreature == null)) m_targetCreature = null;
+        if (m_targetCreature != null && m_fleeIfLowHealth > 0f && m_character.GetHealthPercentage() < m_fleeIfLowHealth && m_timeSinceHurt < m_fleeTimeSinceHurt)
+        { Flee(dt, m_targetCreature.transform.position); return true; }
         if (m_targetCreature != null)
         {
             Vector3 d = m_targetCreature.transform.position - transform.position;

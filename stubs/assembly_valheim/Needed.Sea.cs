@@ -1,7 +1,90 @@
-// Stand-in for the game members the sea part reaches (assembly_valheim): Attack's count of fired bursts.
+// Stand-in for the game members the sea part patches or reaches (assembly_valheim): Attack's count of fired bursts,
+// Character.CustomFixedUpdate (the physics step FixedUpdate hands on), BaseAI.Flee (MonsterAI runs from its target
+// at low health), Projectile's flight (FixedUpdate moves it, its ray or the water hits it: OnHit).
 using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
 
 public partial class Attack
 {
     [NonSerialized] private int m_projectileBurstsFired;
+}
+
+public partial class Character
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        if (m_dead) return;
+        m_seman.Update(fixedDeltaTime);
+        if (m_staggerTimer > 0f) m_staggerTimer -= fixedDeltaTime;
+        UpdateMotion(fixedDeltaTime);
+    }
+}
+
+public partial class BaseAI
+{
+    // Runs straight away from the point; true while it moves.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected bool Flee(float dt, Vector3 from)
+    {
+        Vector3 away = transform.position - from;
+        away.y = 0f;
+        if (away.sqrMagnitude < 1e-4f) away = transform.forward;
+        MoveTowards(away.normalized, true);
+        return true;
+    }
+}
+
+public partial class Projectile
+{
+    [NonSerialized] private float m_flown;
+    [NonSerialized] private readonly RaycastHit[] m_rayHits = new RaycastHit[16];
+
+    public void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        if (m_didHit) return;
+        m_flown += dt;
+        if (m_flown > m_ttl) { Destroy(gameObject); return; }
+        m_vel += Vector3.down * m_gravity * dt;
+        Vector3 from = transform.position, step = m_vel * dt;
+        float len = step.magnitude;
+        if (len > 0f)
+        {
+            int n = Physics.RaycastNonAlloc(from, step / len, m_rayHits, len);
+            RaycastHit best = default; float near = float.MaxValue;
+            for (int i = 0; i < n; i++)
+            {
+                var h = m_rayHits[i];
+                if (h.collider == null || (m_owner != null && h.collider.GetComponentInParent<Character>() == m_owner)) continue;
+                if (h.distance < near) { near = h.distance; best = h; }
+            }
+            if (best.collider != null) { transform.position = best.point; OnHit(best.collider, best.point, false, best.normal); return; }
+            transform.position = from + step;
+            if (len > 0.01f) transform.rotation = Quaternion.LookRotation(step);
+        }
+        if (m_canHitWater && transform.position.y < Floating.GetLiquidLevel(transform.position)) OnHit(null, transform.position, true, Vector3.up);
+    }
+
+    // Damages what it hit (a character or anything destructible), tells m_onHit, plays its effects and goes.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+        m_didHit = true;
+        GameObject go = collider != null ? FindHitObject(collider) : null;
+        IDestructible target = go != null ? go.GetComponent<IDestructible>() : null;
+        if (target != null)
+        {
+            HitData hit = new HitData { m_damage = m_damage, m_point = hitPoint, m_dir = m_vel.normalized, m_pushForce = m_attackForce };
+            hit.SetAttacker(m_owner);
+            target.Damage(hit);
+        }
+        m_onHit?.Invoke(collider, hitPoint, water);
+        (water ? m_hitWaterEffects : m_hitEffects).Create(hitPoint, Quaternion.identity);
+        if (m_spawnOnHit != null && UnityEngine.Random.value <= m_spawnOnHitChance) Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview != null && nview.GetZDO() != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
 }

@@ -127,6 +127,9 @@ namespace ImmersiveTrader.Tests
             Assert.NotEmpty(Game.Run("it dung test_wraith 2"));
             Assert.NotEmpty(Object.FindObjectsByType<MireWraith>(FindObjectsSortMode.None));
             Assert.NotEmpty(Game.Run("it dung warrior 2"));
+            // They hit for real: none is left to the next test.
+            foreach (var c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && c.name.StartsWith("ITD_")).ToList())
+                ZNetScene.instance.Destroy(c.gameObject);
         }
 
         [Fact]

@@ -94,6 +94,9 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("Test encounter 40 m ahead of you: shoal now, then stay within 15 m for 5 s.", GameFixture.Game.Run("it encounter"));
             Assert.Contains("Spawned Sea Dragon 25 m ahead of you.", GameFixture.Game.Run("it spawn seadragon"));
             Assert.NotNull(SeaDragon.Prefab.GetComponent<SeaDragonBrain>());
+            // They hit for real: none is left to the next test.
+            foreach (var c in Character.GetAllCharacters().Where(c => c.name.StartsWith("IT_StoneStag") || c.name.StartsWith("IT_SeaDragon")).ToList())
+                ZNetScene.instance.Destroy(c.gameObject);
         }
 
         [Fact]
