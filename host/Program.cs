@@ -15,9 +15,19 @@ public static class GameHost
         return plugin;
     }
 
+    // Two lines are the host's own, the rest go to the game console: "board [hull] [x z]" puts a ship on the sea
+    // (deep water north-west of the start unless told) with the player at its helm, sailing on; "wait <seconds>" lets
+    // game time pass.
     public static void Run(string line)
     {
-        global::Console.instance.TryRunCommand(line);
+        string[] w = line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        if (w[0] == "board")
+        {
+            var at = w.Length >= 4 ? new Vector3(float.Parse(w[2]), 0f, float.Parse(w[3])) : new Vector3(-880f, 0f, 880f);
+            System.Console.WriteLine(GameWorld.Board(w.Length > 1 ? w[1] : "Karve", at, new Vector3(-1f, 0f, 1f)) != null ? "aboard at " + at : "no such ship");
+        }
+        else if (w[0] == "wait" && w.Length > 1) EngineLoop.Run((int)(float.Parse(w[1]) * 60f));
+        else global::Console.instance.TryRunCommand(line);
         EngineLoop.Run(5);
     }
 

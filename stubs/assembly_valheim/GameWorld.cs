@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 
-public static class GameWorld
+public static partial class GameWorld
 {
     public static GameObject Root { get; private set; }
 

@@ -88,3 +88,32 @@ public partial class Projectile
         else Destroy(gameObject);
     }
 }
+
+public partial class Character
+{
+    // Set by the ground under the character in the game (a ship's deck); here by the one who puts him aboard.
+    internal void SetStandingOnShip(Ship ship) { m_standingOnShip = ship; }
+}
+
+// What a player does to go to sea: a ship put on deep water, the player aboard it (the ship's volume holds him, he
+// stands on its deck) at its helm, the sail set full.
+public static partial class GameWorld
+{
+    public static Ship Board(string hull, Vector3 at, Vector3 heading)
+    {
+        at.y = ZoneSystem.instance.m_waterLevel;
+        GameObject prefab = ZNetScene.instance.GetPrefab(hull);
+        if (prefab == null || prefab.GetComponent<Ship>() == null) return null;
+        var go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.LookRotation(heading));
+        if (!go.activeSelf) go.SetActive(true);
+        var ship = go.GetComponent<Ship>();
+        Player player = Player.m_localPlayer;
+        player.transform.position = at + Vector3.up;
+        player.transform.rotation = go.transform.rotation;
+        player.SetStandingOnShip(ship);
+        ship.AddPlayer(player);
+        ship.m_shipControlls.Interact(player, false, false);
+        ship.SetSpeed(Ship.Speed.Full);
+        return ship;
+    }
+}

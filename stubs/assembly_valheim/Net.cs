@@ -249,7 +249,8 @@ public partial class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double t) => m_netTime = t;
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-    public List<ZDO> GetAllCharacterZDOS() => new List<ZDO>();
+    // Every player's character: here the one local player (no peers).
+    public List<ZDO> GetAllCharacterZDOS() { var z = Player.m_localPlayer != null && ZDOMan.instance != null ? ZDOMan.instance.GetZDO(Player.m_localPlayer.GetZDOID()) : null; return z != null ? new List<ZDO> { z } : new List<ZDO>(); }
     public List<string> GetAdminList() => m_adminList.GetList();
     public bool IsAdmin(string hostName) => true;
     private bool ListContainsId(SyncedList list, string id) => list.Contains(id);

@@ -118,6 +118,7 @@ public partial class Player
         s_players.Add(this);
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         if (m_playerID == 0L) m_playerID = 1L;
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, m_playerID); // as SetPlayerID does
         if (string.IsNullOrEmpty(m_playerName)) m_playerName = "Player";
         m_faction = Faction.Players;
         if (m_health <= 10f) m_health = m_baseHP;
@@ -192,7 +193,7 @@ public partial class Player
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID != 0L ? m_playerID : (m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong("playerID", 0L) : 0L);
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
+    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); }
     public string GetPlayerName() => m_playerName;
     public Skills GetSkills() => m_skills;
     public override float GetSkillLevel(Skills.SkillType skill)
