@@ -16,15 +16,16 @@ public static class GameHost
     }
 
     // Two lines are the host's own, the rest go to the game console: "board [hull] [x z]" puts a ship on the sea
-    // (deep water north-west of the start unless told) with the player at its helm, sailing on; "wait <seconds>" lets
+    // (the nearest deep open water unless told, heading out to sea) with the player at its helm, sailing on; "wait <seconds>" lets
     // game time pass.
     public static void Run(string line)
     {
         string[] w = line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
         if (w[0] == "board")
         {
-            var at = w.Length >= 4 ? new Vector3(float.Parse(w[2]), 0f, float.Parse(w[3])) : new Vector3(-880f, 0f, 880f);
-            System.Console.WriteLine(GameWorld.Board(w.Length > 1 ? w[1] : "Karve", at, new Vector3(-1f, 0f, 1f)) != null ? "aboard at " + at : "no such ship");
+            var at = GameWorld.DeepWater(out Vector3 heading);
+            if (w.Length >= 4) at = new Vector3(float.Parse(w[2]), 0f, float.Parse(w[3]));
+            System.Console.WriteLine(GameWorld.Board(w.Length > 1 ? w[1] : "Karve", at, heading) != null ? "aboard at " + at : "no such ship");
         }
         else if (w[0] == "wait" && w.Length > 1) EngineLoop.Run((int)(float.Parse(w[1]) * 60f));
         else global::Console.instance.TryRunCommand(line);

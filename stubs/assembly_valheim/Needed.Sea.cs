@@ -99,6 +99,26 @@ public partial class Character
 // stands on its deck) at its helm, the sail set full.
 public static partial class GameWorld
 {
+    // The nearest deep open water to the world's centre (14 m deep or more over 250 m round it and 600 m on outward),
+    // and the heading out to sea from there.
+    public static Vector3 DeepWater(out Vector3 heading)
+    {
+        float level = ZoneSystem.instance.m_waterLevel;
+        bool Deep(Vector3 p) => WorldGenerator.instance.GetBiome(p.x, p.z) == Heightmap.Biome.Ocean && WorldGenerator.instance.GetHeight(p.x, p.z) < level - 14f;
+        for (float r = 300f; r < 8000f; r += 150f)
+            for (float a = 0f; a < 360f; a += 10f)
+            {
+                heading = new Vector3(Mathf.Cos(a * Mathf.Deg2Rad), 0f, Mathf.Sin(a * Mathf.Deg2Rad));
+                Vector3 p = heading * r, side = Vector3.Cross(Vector3.up, heading);
+                bool open = true;
+                for (float d = -250f; d <= 850f && open; d += 50f)
+                    open = Deep(p + heading * d) && Deep(p + heading * d + side * 250f) && Deep(p + heading * d - side * 250f);
+                if (open) return p;
+            }
+        heading = Vector3.forward;
+        return Vector3.zero;
+    }
+
     public static Ship Board(string hull, Vector3 at, Vector3 heading)
     {
         at.y = ZoneSystem.instance.m_waterLevel;
@@ -115,5 +135,33 @@ public static partial class GameWorld
         ship.m_shipControlls.Interact(player, false, false);
         ship.SetSpeed(Ship.Speed.Full);
         return ship;
+    }
+}
+
+public partial class MonsterAI
+{
+    [NonSerialized] private float m_timeSinceAttacking;
+}
+
+public partial class Character
+{
+    [NonSerialized] protected Rigidbody m_lastGroundBody;
+    [NonSerialized] protected Rigidbody m_lastAttachBody;
+    [NonSerialized] protected float m_groundForceTimer;
+}
+
+// The flash of a thunderstorm: every few seconds DoFlash sets where it lights and when its thunder follows.
+public partial class Thunder
+{
+    public float m_flashDistanceMin = 50f, m_flashDistanceMax = 200f, m_flashIntervalMin = 10f, m_flashIntervalMax = 30f;
+    [NonSerialized] private float m_flashTimer = 10f;
+    [NonSerialized] private float m_thunderTimer = -1f;
+    [NonSerialized] private Vector3 m_flashPos;
+
+    private void Update()
+    {
+        m_flashTimer -= Time.deltaTime;
+        if (m_flashTimer <= 0f) { m_flashTimer = UnityEngine.Random.Range(m_flashIntervalMin, m_flashIntervalMax); DoFlash(); }
+        if (m_thunderTimer > 0f && (m_thunderTimer -= Time.deltaTime) <= 0f) m_thunderEffect.Create(m_flashPos, Quaternion.identity);
     }
 }

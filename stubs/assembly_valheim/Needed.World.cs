@@ -64,7 +64,7 @@ public partial class WorldGenerator
             h = WaterLevel + Mathf.SmoothStep(0f, 1f, land / 0.08f) * (0.5f + top + (Noise(x, z, 300f, 4) - 0.5f) * top * 0.8f
                 - swamp * Mathf.Max(0f, Noise(x, z, 60f, 6) - 0.45f) * 25f);
         }
-        land = Mathf.Max(land, 1f - Mathf.InverseLerp(60f, 300f, r));
+        if (r < 300f) land = Mathf.Max(land, 1f - Mathf.InverseLerp(60f, 300f, r)); // dry round the origin only
         return Mathf.Lerp(31f, h, Mathf.InverseLerp(60f, 300f, r));
     }
 

@@ -503,7 +503,14 @@ public partial class Thunder : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DoFlash() { }
+    private void DoFlash()
+    {
+        Vector3 around = Camera.main != null ? Camera.main.transform.position : Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+        Vector2 off = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(m_flashDistanceMin, m_flashDistanceMax);
+        m_flashPos = around + new Vector3(off.x, m_flashAltitude, off.y);
+        m_flashEffect.Create(m_flashPos, Quaternion.identity);
+        m_thunderTimer = UnityEngine.Random.Range(m_thunderDelayMin, m_thunderDelayMax);
+    }
 }
 
 public partial class Pathfinding : MonoBehaviour
