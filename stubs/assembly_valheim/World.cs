@@ -69,7 +69,7 @@ public partial class ZoneSystem : MonoBehaviour
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public bool LocationsGenerated { get; private set; }
 
-    private void Awake() => instance = this;
+    private void Awake() { instance = this; SetupLocations(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -79,7 +79,7 @@ public partial class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zone) => true;
     public bool ZonesWithinRadius(Vector2s center, Vector2s zone, int radius, bool inclusive) => Math.Abs(center.x - zone.x) <= radius && Math.Abs(center.y - zone.y) <= radius;
-    public float GetGroundHeight(Vector3 p) => Heightmap.FindHeightmap(p) is Heightmap h && h ? h.GetWorldHeight(p) : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 30f;
+    public float GetGroundHeight(Vector3 p) => TerrainModifier.Apply(p.x, p.z, Heightmap.FindHeightmap(p) is Heightmap h && h ? h.GetWorldHeight(p) : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 30f);
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = SolidHeight(p, heightMargin, out _); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal) { height = SolidHeight(p, 1000, out normal); return true; }
@@ -158,7 +158,7 @@ public partial class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetupLocations() { }
+    private void SetupLocations() => VanillaLocations();
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool InsideClearArea(List<ClearArea> areas, Vector3 point) => areas.Any(a => Utils.DistanceXZ(a.m_center, point) < a.m_radius);
     [MethodImpl(MethodImplOptions.NoInlining)]
