@@ -165,3 +165,28 @@ public partial class Thunder
         if (m_thunderTimer > 0f && (m_thunderTimer -= Time.deltaTime) <= 0f) m_thunderEffect.Create(m_flashPos, Quaternion.identity);
     }
 }
+
+// The game's mist and ocean cloud effects carry their particle system on a child of that name, drawn with a
+// material of that name (the sea's fog and storm clouds clone it).
+public static partial class VanillaPrefabs
+{
+    private static void Mist(GameObject go, string name)
+    {
+        var child = new GameObject(name, typeof(ParticleSystem), typeof(ParticleSystemRenderer));
+        child.transform.SetParent(go.transform, false);
+        child.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material((Shader)null) { name = name };
+    }
+}
+
+// The game's zone prefab: a zone root with its terrain (a heightmap) as a child, as ZoneSystem.m_zonePrefab holds it.
+public static partial class VanillaPrefabs
+{
+    public static GameObject Zone()
+    {
+        var zone = Make("_Zone");
+        UnityEngine.Object.DestroyImmediate(zone.GetComponent<ZNetView>());
+        var terrain = new GameObject("Terrain", typeof(Heightmap));
+        terrain.transform.SetParent(zone.transform, false);
+        return zone;
+    }
+}

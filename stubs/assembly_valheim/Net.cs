@@ -389,8 +389,13 @@ public partial class ZNetScene : MonoBehaviour
     private void Update()
     {
         if (ZDOMan.instance == null) return;
+        // As ZDOMan.ReleaseNearbyZDOS: a persistent object with no owner in this peer's active area is taken by it.
+        Vector2s here = ZoneSystem.GetZone(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero);
         foreach (var zdo in ZDOMan.instance.GetAllZDOs())
+        {
+            if (zdo.Persistent && zdo.GetOwner() == 0L && InActiveArea(zdo.GetPosition(), here)) zdo.SetOwner(ZDOMan.GetSessionID());
             if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab())?.GetComponent<ZNetView>() != null) CreateObject(zdo);
+        }
         foreach (var kv in m_instances.Where(kv => !kv.Key.IsValid()).ToList()) { m_instances.Remove(kv.Key); if (kv.Value != null) UnityEngine.Object.Destroy(kv.Value.gameObject); }
     }
 }

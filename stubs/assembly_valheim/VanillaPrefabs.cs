@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class VanillaPrefabs
+public static partial class VanillaPrefabs
 {
     private const string Items =
         "Material:Coins,Wood,CharredCogwheel,Stone,Resin,Flint,LeatherScraps,DeerHide,Feathers,TrollHide,WolfPelt,LoxPelt,GreydwarfEye,BoneFragments,"
@@ -109,6 +109,7 @@ public static class VanillaPrefabs
             else if (name.Contains("projectile")) go.AddComponent<Projectile>();
             else if (name.Contains("_aoe")) go.AddComponent<Aoe>();
             else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") { go.AddComponent<SpawnArea>(); go.AddComponent<Destructible>(); }
+            else if (name == "vfx_ocean_clouds" || name == "vfx_swamp_mist") Mist(go, name == "vfx_ocean_clouds" ? "swamp_mist" : "mist");
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             list.Add(go);
         }

@@ -1,0 +1,108 @@
+using System.Linq;
+using ObriNia.ItIsle;
+using ObriNia.Sea;
+using UnityEngine;
+using Xunit;
+
+namespace ImmersiveTrader.Tests
+{
+    /// <summary>The sea's jobs at sea: the player at the helm of a ship on deep water, as host/'s "board" puts him.</summary>
+    [Collection("game")]
+    public class SeaJobTests : System.IDisposable
+    {
+        private static GameFixture Game => GameFixture.Game;
+        private static Player Me => Player.m_localPlayer;
+        private readonly Vector3 home;
+        private readonly Ship ship;
+
+        public SeaJobTests()
+        {
+            _ = Game;
+            home = Me.transform.position;
+            ship = GameWorld.Board("Karve", GameWorld.DeepWater(out Vector3 heading), heading);
+        }
+
+        // Ashore again, the ship and whatever the sea left gone with the time of every event.
+        public void Dispose()
+        {
+            Me.StopDoodadControl();
+            ship.RemovePlayer(Me);
+            Me.SetStandingOnShip(null);
+            Me.transform.position = home;
+            ZNetScene.instance.Destroy(ship.gameObject);
+            Game.Run("it event cargo off");
+            Game.Run("it event ship clear");
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 901d);
+            EngineLoop.Run(1900);
+        }
+
+        private static string Said(string line) => string.Join("\n", Game.Run(line));
+        private int Logged(string part) => Game.Log.Count(l => l.Contains(part));
+
+        [Fact]
+        public void SailingWithCargoDrawsAnEventThatEndsAndIsSwept()
+        {
+            int had = Logged("ahead of a ship with cargo");
+            Game.Run("it event cargo on");
+            // Entering a new zone of the ocean each second (the ship turns about now and then): 7.5 % a zone.
+            for (int i = 0; i < 150 && Logged("ahead of a ship with cargo") == had; i++)
+            {
+                ship.transform.position += ship.transform.forward * 60f * ((i / 8) % 2 == 0 ? 1f : -1f);
+                EngineLoop.Run(60);
+            }
+            Assert.Equal(had + 1, Logged("ahead of a ship with cargo"));
+            Assert.Contains("event #", Said("it event list"));
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 901d);
+            EngineLoop.Run(70);
+            Assert.Contains(Game.Log, l => l.Contains("events: the time of event #"));
+            Me.transform.position = home; // away: its parts are no longer loaded
+            EngineLoop.Run(1900);
+            Assert.Contains(Game.Log, l => l.Contains(" is gone."));
+        }
+
+        [Fact]
+        public void APirateShipWhoseCrewIsDeadIsCaptured()
+        {
+            Assert.Contains("A pirate ship of tier 3 comes for the Karve.", Said("it event ship karve ram 3"));
+            EngineLoop.Run(120);
+            PirateShip pirate = PirateShip.All.Single();
+            var crew = Character.GetAllCharacters().Where(c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, pirate.transform.position) < 30f).ToList();
+            Assert.NotEmpty(crew);
+            Assert.False(pirate.Taken);
+            foreach (Character man in crew) man.SetHealth(0f);
+            EngineLoop.Run(300); // the crew counts as dead after 2 s
+            Assert.True(pirate.Taken);
+            Assert.Contains(Game.Log, l => l.Contains("is taken (the whole crew is dead)"));
+        }
+
+        [Fact]
+        public void AStormAheadWearsTheHullOfAShipInsideIt()
+        {
+            Assert.Contains("asked the server for a storm event (wrecks)", Said("it event storm wrecks discharge fog 2"));
+            var hull = ship.GetComponent<WearNTear>();
+            float before = hull.GetHealthPercentage();
+            EngineLoop.Run(2400); // 200 m to the storm's edge, then some seconds in it
+            Assert.Contains(Game.Log, l => l.Contains("events: you are in the storm of event #"));
+            Assert.True(hull.GetHealthPercentage() < before);
+        }
+
+        [Fact]
+        public void ADenIsRaisedWithItsKeeperAndChestAndGoesWhenLeft()
+        {
+            int castles = LevCastle.All.Count;
+            Assert.Contains("asked the server for a calm den (island1, tier 2)", Said("it event calm den island1 2"));
+            EngineLoop.Run(1300); // sailing up to it: the nearer peer takes it over and stamps the template's pieces
+            LevCastle castle = LevCastle.All.Last();
+            Assert.Equal(castles + 1, LevCastle.All.Count);
+            Container chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name.StartsWith(LevCastle.ChestName));
+            Assert.Equal(0, castle.KeeperStage());
+            chest.Interact(Me, false, false); // asking at the chest calls its keeper
+            EngineLoop.Run(60);
+            Assert.Equal(1, castle.KeeperStage());
+            Me.transform.position = home;
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 901d);
+            EngineLoop.Run(300);
+            Assert.Equal(castles, LevCastle.All.Count);
+        }
+    }
+}
