@@ -70,7 +70,9 @@ namespace ImmersiveTrader.Tests
             Assert.NotEmpty(crew);
             Assert.False(pirate.Taken);
             foreach (Character man in crew) man.SetHealth(0f);
-            EngineLoop.Run(300); // the crew counts as dead after 2 s
+            EngineLoop.Run(60);
+            Assert.False(pirate.Taken); // the crew counts as dead after 2 s
+            EngineLoop.Run(240);
             Assert.True(pirate.Taken);
             Assert.Contains(Game.Log, l => l.Contains("is taken (the whole crew is dead)"));
         }
@@ -103,6 +105,37 @@ namespace ImmersiveTrader.Tests
             ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 901d);
             EngineLoop.Run(300);
             Assert.Equal(castles, LevCastle.All.Count);
+        }
+
+        // A console event wants open water with no Leviathan within 300 m, and takes away one running within 600 m.
+        [Fact]
+        public void ConsoleEventsAvoidLeviathansAndReplaceANearOne()
+        {
+            ZDO leviathan = ZDOMan.instance.CreateNewZDO(ship.transform.position + ship.transform.forward * 250f, "Leviathan".GetStableHashCode());
+            Game.Run("it event calm wrecks");
+            Assert.Contains(Game.Log, l => l.Contains("the console asked for a Wrecks, but a Leviathan is within 300 m"));
+            ZDOMan.instance.DestroyZDO(leviathan);
+            Game.Run("it event calm wrecks");
+            Game.Run("it event calm monsters");
+            Assert.Contains(Game.Log, l => l.Contains("(calm, wrecks, tier") && l.Contains("is taken away: the console makes another there."));
+        }
+
+        // The castle takes no damage, and its chest stays shut while the keeper it called lives.
+        [Fact]
+        public void ADensCastleIsIndestructibleAndItsChestShutWhileTheKeeperLives()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1300);
+            Container chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name.StartsWith(LevCastle.ChestName));
+            WearNTear wall = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).First(w => w.name.StartsWith("stone_wall_4x2") && Vector3.Distance(w.transform.position, chest.transform.position) < 60f);
+            float health = wall.GetHealthPercentage();
+            wall.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5000f } });
+            Assert.Equal(health, wall.GetHealthPercentage());
+            chest.Interact(Me, false, false);
+            EngineLoop.Run(60);
+            Assert.True(chest.Interact(Me, false, false));
+            Assert.False(InventoryGui.IsVisible());
+            Assert.Equal("The chest will not open while its keeper lives.", MessageHud.instance.m_messages.LastOrDefault());
         }
     }
 }
