@@ -15,9 +15,20 @@ public static class GameHost
         return plugin;
     }
 
+    // Two lines are the host's own, the rest go to the game console: "board [hull] [x z]" puts a ship on the sea
+    // (the nearest deep open water unless told, heading out to sea) with the player at its helm, sailing on; "wait <seconds>" lets
+    // game time pass.
     public static void Run(string line)
     {
-        global::Console.instance.TryRunCommand(line);
+        string[] w = line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        if (w[0] == "board")
+        {
+            var at = GameWorld.DeepWater(out Vector3 heading);
+            if (w.Length >= 4) at = new Vector3(float.Parse(w[2]), 0f, float.Parse(w[3]));
+            System.Console.WriteLine(GameWorld.Board(w.Length > 1 ? w[1] : "Karve", at, heading) != null ? "aboard at " + at : "no such ship");
+        }
+        else if (w[0] == "wait" && w.Length > 1) EngineLoop.Run((int)(float.Parse(w[1]) * 60f));
+        else global::Console.instance.TryRunCommand(line);
         EngineLoop.Run(5);
     }
 

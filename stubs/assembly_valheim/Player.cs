@@ -119,6 +119,7 @@ public partial class Player
         if (m_eye == null) { m_eye = new GameObject("Eye").transform; m_eye.SetParent(transform, false); m_eye.localPosition = Vector3.up * 1.6f; }
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         if (m_playerID == 0L) m_playerID = 1L;
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, m_playerID); // as SetPlayerID does
         if (string.IsNullOrEmpty(m_playerName)) m_playerName = "Player";
         m_faction = Faction.Players;
         if (m_health <= 10f) m_health = m_baseHP;
@@ -194,7 +195,7 @@ public partial class Player
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID != 0L ? m_playerID : (m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong("playerID", 0L) : 0L);
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
+    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); }
     public string GetPlayerName() => m_playerName;
     public Skills GetSkills() => m_skills;
     public override float GetSkillLevel(Skills.SkillType skill)

@@ -113,6 +113,7 @@ public static partial class VanillaPrefabs
             else if (name.Contains("projectile")) go.AddComponent<Projectile>();
             else if (name.Contains("_aoe")) go.AddComponent<Aoe>();
             else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") { go.AddComponent<SpawnArea>(); go.AddComponent<Destructible>(); }
+            else if (name == "vfx_ocean_clouds" || name == "vfx_swamp_mist") Mist(go, name == "vfx_ocean_clouds" ? "swamp_mist" : "mist");
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             QuestBodies(go, name);
             list.Add(go);

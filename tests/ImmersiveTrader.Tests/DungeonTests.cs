@@ -13,11 +13,13 @@ namespace ImmersiveTrader.Tests
     {
         private static GameFixture Game => GameFixture.Game;
 
-        public DungeonTests() => _ = Game;
+        // The rooms' creatures hit for real: the player is kept from dying of them while the tests look at a run.
+        public DungeonTests() { _ = Game; Me.SetGodMode(true); }
 
         // No run stays open for the next test, no test creature or obelisk stays in the world.
         public void Dispose()
         {
+            Me.SetGodMode(false);
             if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back");
             foreach (Component c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.GetComponent<Brother>() || c.GetComponent<MireWraith>() || c.name.StartsWith(Items.Warrior))
                 .Concat<Component>(Object.FindObjectsByType<BogObelisk>(FindObjectsSortMode.None))) ZNetScene.instance.Destroy(c.gameObject);
