@@ -53,6 +53,7 @@ public static class GameWorld
         go.transform.position = new Vector3(5f, 30f, 5f);
         go.AddComponent<ZNetView>();
         var player = go.AddComponent<Player>();
+        go.AddComponent<PlayerController>();
         go.SetActive(true);
         Player.m_localPlayer = player;
         player.OnSpawned(false);

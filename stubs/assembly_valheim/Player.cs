@@ -181,7 +181,7 @@ public partial class Player
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
-        SetMoveDir(movedir);
+        SetMoveDir(GetLookYaw() * movedir); // movedir is the player's own (forward = where he looks)
         SetRun(run);
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);

@@ -102,25 +102,65 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Game.Run("it camp dummy reset"), l => l == "No camp within 120 m.");
         }
 
-        [Fact]
-        public void TheDummyOpensItsWindowTakesFuelAndTrainsUntilTheMinutesRunOut()
+        private static GameObject Window => GameObject.Find("TD_Window");
+        private static void Click(string button) => Window.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == button).onClick.Invoke();
+        private static float TimerMinutes()
+        {
+            string[] t = Window.GetComponentsInChildren<TMPro.TMP_Text>(true).First(x => x.name == "timer").text.Split(':');
+            return int.Parse(t[0]) + int.Parse(t[1].Substring(0, 2)) / 60f;
+        }
+
+        private static DummyUse StartAxeTraining()
         {
             var dummy = PlaceDummy();
             DummyStore.Set(0f);
             Assert.True(dummy.Interact(Me, false, false));
-            Assert.True(TrainingWindow.IsOpen);
-            Assert.False(Training.Start(dummy, false));
-            Assert.Equal(DummySettings.NeedMaterials, LastMessage);
             Assert.True(TrainingWindow.TryMoveToSlot(Give("SurtlingCore")));
-            AccessTools.Method(typeof(TrainingWindow), "AddFuel").Invoke(null, null);
-            Assert.Equal(2f, dummy.Stored, 2);
-            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("AxeBronze"), 1);
-            Me.EquipItem(Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == "AxeBronze"));
-            Assert.True(Training.Start(dummy, false));
+            Click("add");
+            Assert.Equal(2f, TimerMinutes(), 2);
+            Me.EquipItem(Give("AxeBronze"));
+            Click("start");
+            Assert.True(Training.Active);
+            Assert.False(TrainingWindow.IsOpen);
+            return dummy;
+        }
+
+        [Fact]
+        public void TheDummysWindowTakesFuelStartsTrainingAndCountsDown()
+        {
+            var dummy = StartAxeTraining();
             EngineLoop.Run(600);
-            Assert.True(Training.Remaining < 2f);
-            Training.Stop("");
-            TrainingWindow.Close();
+            Assert.True(Training.Gains > 0);
+            Assert.True(dummy.Interact(Me, false, false));
+            float before = TimerMinutes();
+            EngineLoop.Run(600);
+            Assert.True(TimerMinutes() < before);
+            Click("stop");
+            Click("close");
+            Assert.False(Training.Active);
+            Game.Run("it dummy remove");
+        }
+
+        [Fact]
+        public void TrainingRaisesSkillsFasterRestsAtLowStaminaAndStopsWithAScoldOnMoving()
+        {
+            StartAxeTraining();
+            EngineLoop.Run(120);
+            var skill = Me.GetSkills().GetSkill(Skills.SkillType.Fishing);
+            skill.m_level = 50f;
+            skill.m_accumulator = 0f;
+            Me.RaiseSkill(Skills.SkillType.Fishing, 1f);
+            Assert.Equal(DummySettings.SkillBonus.Value, skill.m_accumulator, 3);
+            skill.m_level = skill.m_accumulator = 0f;
+            Me.UseStamina(Me.GetStamina());
+            EngineLoop.Run(2);
+            Assert.True(Training.Resting);
+            int chat = Chat.instance.m_chatBuffer.Count;
+            Input.SimulateKey(KeyCode.W, true);
+            EngineLoop.Run(2);
+            Input.SimulateKey(KeyCode.W, false);
+            Assert.False(Training.Active);
+            Assert.Contains(Chat.instance.m_chatBuffer.Skip(chat), l => l.Contains("COWARD") || l.Contains("QUITTER") || l.Contains("SOLDIER"));
             Game.Run("it dummy remove");
         }
 
