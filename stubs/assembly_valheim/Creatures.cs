@@ -123,8 +123,9 @@ public partial class BaseAI
         Vector3 center = m_patrol ? m_patrolPoint : m_spawnPoint;
         RandomMovementArroundPoint(dt, center, m_randomMoveRange, false);
     }
-    public void SetPatrolPoint() { m_patrol = true; m_patrolPoint = transform.position; }
-    public void ResetPatrolPoint() { m_patrol = false; }
+    public void SetPatrolPoint() { m_patrol = true; m_patrolPoint = transform.position; Zdo()?.Set(ZDOVars.s_patrol, true); Zdo()?.Set(ZDOVars.s_patrolPoint, m_patrolPoint); }
+    public void ResetPatrolPoint() { m_patrol = false; Zdo()?.Set(ZDOVars.s_patrol, false); }
+    private ZDO Zdo() => m_nview != null ? m_nview.GetZDO() : null; // the patrol is kept in the creature's data, as in the game
     public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
     public bool CanHearTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_hearRange;
     public bool IsSleeping() => false;
@@ -270,7 +271,15 @@ public partial class Tameable
     public bool m_dropSaddleOnDeath = true;
     [NonSerialized] private Character m_character;
     [NonSerialized] private float m_fedTimer = -1f;
-    public virtual void Awake() { m_character = GetComponent<Character>(); if (m_startsTamed && m_character != null) m_character.SetTamed(true); }
+    public virtual void Awake()
+    {
+        m_character = GetComponent<Character>(); if (m_startsTamed && m_character != null) m_character.SetTamed(true);
+        // The saddle is shown when the beast's data says it has one, and on the "SetSaddle" call, as in the game.
+        var nview = GetComponent<ZNetView>();
+        if (nview == null || m_saddle == null) return;
+        nview.Register<bool>("SetSaddle", (sender, on) => m_saddle.gameObject.SetActive(on));
+        if (nview.GetZDO() != null && nview.GetZDO().GetBool(ZDOVars.s_haveSaddleHash, false)) m_saddle.gameObject.SetActive(true);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_character != null ? m_character.GetHoverName() : "";
     public string GetHoverName() => m_character != null ? m_character.GetHoverName() : "";

@@ -249,7 +249,8 @@ public partial class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double t) => m_netTime = t;
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-    public List<ZDO> GetAllCharacterZDOS() => new List<ZDO>();
+    // The players' own data (this machine is the server and its one client).
+    public List<ZDO> GetAllCharacterZDOS() => Player.GetAllPlayers().Select(p => p.GetComponent<ZNetView>()).Where(v => v != null && v.GetZDO() != null).Select(v => v.GetZDO()).ToList();
     public List<string> GetAdminList() => m_adminList.GetList();
     public bool IsAdmin(string hostName) => true;
     private bool ListContainsId(SyncedList list, string id) => list.Contains(id);

@@ -118,6 +118,7 @@ public partial class Player
         s_players.Add(this);
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         if (m_playerID == 0L) m_playerID = 1L;
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, m_playerID);
         if (string.IsNullOrEmpty(m_playerName)) m_playerName = "Player";
         m_faction = Faction.Players;
         if (m_health <= 10f) m_health = m_baseHP;

@@ -19,7 +19,7 @@ public static class VanillaPrefabs
         + "TrophyFenring,TrophyHatchling,TrophyLox,TrophyDeathsquito,TrophyGoblin,TrophyGoblinBrute,TrophyGoblinShaman,TrophyBonemass,"
         + "TrophyEikthyr,TrophyTheElder,TrophyDragonQueen,TrophyGoblinKing,TrophySeeker,TrophySeekerBrute,TrophyTick,TrophyGjall,TrophyDvergr,"
         + "TrophyAsksvin,TrophyBjornUndead,TrophyBjorn,TrophyUlv,TrophyCultist,TrophyMorgen,TrophyCharredMelee,TrophyFallenValkyrie,TrophyVolture,TrophyStoneGolem;"
-        + "Consumable:MeadHealthMinor,MeadHealthMedium,MeadStaminaMinor,MeadStaminaMedium,MeadPoisonResist,MeadFrostResist,Raspberry,Blueberries,"
+        + "Consumable:MeadHealthMinor,MeadHealthMedium,MeadStaminaMinor,MeadStaminaMedium,MeadPoisonResist,MeadFrostResist,Raspberry,Blueberries,Vineberry,"
         + "Cloudberry,Mushroom,MushroomYellow,MushroomMagecap,Honey,Carrot,Turnip,Onion,RawMeat,CookedMeat,DeerMeat,CookedDeerMeat,NeckTail,"
         + "FishCooked,FishRaw,FishWraps,SerpentStew,CarrotSoup,TurnipStew,Sausages,QueensJam,LoxPie,HoneyGlazedChicken,HareMeat,Bread,"
         + "BloodPudding,Eyescream,BarleyWine,Dandelion;"
@@ -38,7 +38,7 @@ public static class VanillaPrefabs
         + "Legs:ArmorRagsLegs,ArmorLeatherLegs,ArmorTrollLeatherLegs,ArmorBronzeLegs,ArmorIronLegs,ArmorWolfLegs,ArmorPaddedGreaves,ArmorMageLegs,"
         + "ArmorCarapaceLegs,ArmorBerserkerLegs,ArmorMageLegs_Ashlands,ArmorAshlandsMediumlegs,ArmorRootLegs,ArmorFenringLegs;"
         + "Shoulder:CapeDeerHide,CapeTrollHide,CapeWolf,CapeLox,CapeLinen,CapeFeather,CapeAsksvin,CapeAsh;"
-        + "Tool:Hammer,Hoe,Cultivator,FishingRod,Tankard,Saddle,SaddleAsksvin;"
+        + "Tool:Hammer,Hoe,Cultivator,FishingRod,Tankard,Saddle,SaddleLox,SaddleAsksvin;"
         + "Utility:BeltStrength,Demister";
     private const string Pieces =
         "piece_workbench,forge,piece_stonecutter,piece_artisanstation,blackforge,piece_magetable,piece_preptable,piece_cauldron,"
@@ -100,7 +100,7 @@ public static class VanillaPrefabs
                 ctl.m_ship = go.GetComponent<Ship>();
                 go.GetComponent<Ship>().m_shipControlls = ctl;
             }
-            else if (name == "Cart") { go.AddComponent<Vagon>(); go.AddComponent<Piece>().m_name = "$tool_cart"; go.AddComponent<WearNTear>(); }
+            else if (name == "Cart") { go.AddComponent<Rigidbody>(); go.AddComponent<Vagon>(); go.AddComponent<Piece>().m_name = "$tool_cart"; go.AddComponent<WearNTear>(); }
             else if (name.Contains("projectile")) go.AddComponent<Projectile>();
             else if (name.Contains("_aoe")) go.AddComponent<Aoe>();
             else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") { go.AddComponent<SpawnArea>(); go.AddComponent<Destructible>(); }
@@ -209,10 +209,14 @@ public static class VanillaPrefabs
             : name.StartsWith("Seeker") || name == "Tick" || name == "Gjall" ? Character.Faction.MistlandsMonsters
             : name == "Serpent" || name == "BonemawSerpent" || name == "Leviathan" ? Character.Faction.SeaMonsters
             : h.m_boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
-        if (h.m_faction == Character.Faction.AnimalsVeg) go.AddComponent<AnimalAI>();
+        // The tameable boar, lox and asksvin think as monsters do (MonsterAI: follow, eat); the other animals flee.
+        if (h.m_faction == Character.Faction.AnimalsVeg && name != "Boar" && name != "Lox" && name != "Asksvin") go.AddComponent<AnimalAI>();
         else
         {
-            go.AddComponent<MonsterAI>();
+            var brain = go.AddComponent<MonsterAI>();
+            // What the tameable beasts eat, as in the game.
+            foreach (string food in name == "Lox" ? new[] { "Cloudberry", "Barley", "Flax" } : name == "Asksvin" ? new[] { "Vineberry" } : name == "Boar" ? new[] { "Raspberry", "Blueberries", "Carrot" } : name == "Wolf" ? new[] { "RawMeat", "DeerMeat" } : new string[0])
+                if (s_items.TryGetValue(food, out GameObject eaten)) brain.m_consumeItems.Add(eaten.GetComponent<ItemDrop>());
             var claw = new ItemDrop.ItemData();
             claw.m_shared.m_name = name.ToLowerInvariant() + "_attack";
             claw.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
@@ -227,7 +231,15 @@ public static class VanillaPrefabs
         // The moose's model: an animated Visual holding its spine, neck and head bones.
         if (name == "Moose") { Transform bone = new GameObject("Visual").AddComponent<Animator>().transform; bone.SetParent(go.transform, false); foreach (string b in "DEF-spine.006,DEF-neck.001,DEF-neck.004,DEF-head".Split(',')) { var t = new GameObject(b).transform; t.SetParent(bone, false); bone = t; } }
         // Tameable as in the game: boars, wolves, lox and asksvin; the two last carry a saddle child (shown once saddled).
-        if (name == "Lox" || name == "Asksvin" || name == "Boar" || name == "Wolf") go.AddComponent<Tameable>();
+        if (name == "Lox" || name == "Asksvin" || name == "Boar" || name == "Wolf")
+        {
+            go.AddComponent<Tameable>();
+            // Their body, a capsule on the character layer, as the game's creatures have.
+            go.layer = LayerMask.NameToLayer("character");
+            var body = go.AddComponent<CapsuleCollider>();
+            body.radius = name == "Lox" ? 1.2f : 0.5f;
+            body.center = Vector3.up * body.radius * 1.5f;
+        }
         if (name == "Lox" || name == "Asksvin") { var seat = new GameObject("Saddle"); seat.transform.SetParent(go.transform, false); go.GetComponent<Tameable>().m_saddle = seat.AddComponent<Sadle>(); seat.SetActive(false); }
         return go;
     }

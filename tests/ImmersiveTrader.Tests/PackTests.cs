@@ -31,27 +31,125 @@ namespace ImmersiveTrader.Tests
             return DummyUse.All.OrderBy(d => (d.transform.position - Me.transform.position).sqrMagnitude).First();
         }
 
-        [Fact]
-        public void PackItemsAreSoldAtTheBenchAndASummonWantsFreeGround()
+        // No beast out and no pack item carried: each pack test starts from this.
+        private static void Clear()
         {
-            foreach (PackKind kind in PackKind.All) Assert.NotNull(ObjectDB.instance.GetItemPrefab(kind.Item));
-            Assert.Contains(ObjectDB.instance.m_recipes, MountsPart.IsRecipe);
+            foreach (var b in PackBeast.All.ToArray()) if (b) ZNetScene.instance.Destroy(b.gameObject);
+            foreach (var i in Me.GetInventory().GetAllItems().Where(i => PackKind.Of(i) != null).ToList()) Me.GetInventory().RemoveItem(i);
+            EngineLoop.Run(2);
+        }
+
+        private static PackBeast Summon(string key, out ItemDrop.ItemData item)
+        {
+            Clear();
+            item = Give("TD_JukiItem_" + key);
+            Me.UseItem(Me.GetInventory(), item, true);
+            EngineLoop.Run(200);
+            return PackBeast.Find(PackItem.Out(item));
+        }
+
+        private static void ClickBar(string action) =>
+            GameObject.Find("td_juki_bar").GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == action).onClick.Invoke();
+
+        [Fact]
+        public void PackItemsAreSoldAtTheBenchAndASummonWantsRoom()
+        {
+            foreach (PackKind kind in PackKind.All)
+                Assert.Contains(ObjectDB.instance.m_recipes, r => r && r.name == "IT_Table_Mount_" + kind.Key && r.m_item.name == kind.Item);
+            Clear();
+            var wall = new GameObject("wall");
+            wall.transform.position = Me.transform.position;
+            wall.AddComponent<BoxCollider>().size = new Vector3(40f, 20f, 40f);
             var boar = Give("TD_JukiItem_boar");
-            // A block of rock round the player leaves no spot 2-8 m ahead free.
-            var rock = new GameObject("Rock", typeof(BoxCollider));
-            rock.transform.position = Me.transform.position;
-            rock.GetComponent<BoxCollider>().size = new Vector3(30f, 6f, 30f);
             Me.UseItem(Me.GetInventory(), boar, true);
-            EngineLoop.Run(240);
-            Object.Destroy(rock);
             Assert.Equal("There is no room for it here.", LastMessage);
+            Object.Destroy(wall);
+            Clear();
+        }
+
+        [Fact]
+        public void ABeastComesAfterItsCastAndObeysTheBarAndItsKeys()
+        {
+            Clear();
+            var boar = Give("TD_JukiItem_boar");
+            Me.UseItem(Me.GetInventory(), boar, true);
+            EngineLoop.Run(60);
+            Assert.Null(PackBeast.Find(PackItem.Out(boar)));
+            EngineLoop.Run(140);
+            var beast = PackBeast.Find(PackItem.Out(boar));
+            Assert.Equal(Me.gameObject, beast.GetComponent<MonsterAI>().GetFollowTarget());
+            Assert.True(GameObject.Find("td_juki_bar").activeSelf);
+            ClickBar("Stop");
+            EngineLoop.Run(2);
+            Assert.True(beast.Standing);
+            ClickBar("Call");
+            EngineLoop.Run(2);
+            Assert.Equal(Me.gameObject, beast.GetComponent<MonsterAI>().GetFollowTarget());
+            var keys = (BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut>[])AccessTools.Field(typeof(PackManager), "keys").GetValue(null);
+            keys[0].Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.F9);
+            Input.SimulateKey(KeyCode.F9, true);
+            EngineLoop.Run(200);
+            Input.SimulateKey(KeyCode.F9, false);
+            keys[0].Value = BepInEx.Configuration.KeyboardShortcut.Empty;
             Assert.Equal(0L, PackItem.Out(boar));
-            Me.GetInventory().RemoveItem(boar);
+            Assert.False(beast);
+            Clear();
+        }
+
+        [Fact]
+        public void TheBagsOpenFromTheBarAndADeadBeastDropsThemAndTakesItsItem()
+        {
+            var beast = Summon("boar", out var boar);
+            ClickBar("Bags");
+            Assert.True(InventoryGui.instance.IsContainerOpen(), LastMessage + beast.DistanceTo(Me.transform.position) + "/" + beast.Colliders?.Length);
+            InventoryGui.instance.Hide();
+            Assert.True(beast.Eq.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 3));
+            int stones = Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Stone"));
+            beast.GetComponent<ZNetView>().GetZDO().Set(PackBeast.ExpireKey, ZNet.instance.GetTime().Ticks - 1);
+            EngineLoop.Run(150);
+            Assert.True(Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Stone")) > stones);
+            Assert.DoesNotContain(boar, Me.GetInventory().GetAllItems());
+            Clear();
+        }
+
+        [Fact]
+        public void ASaddledLoxIsRiddenFromTheBar()
+        {
+            Summon("lox_siodlo", out _);
+            ClickBar("Mount");
+            Assert.True(Me.IsRiding());
+            ClickBar("Mount");
+            Assert.False(Me.IsRiding());
+            Clear();
+        }
+
+        [Fact]
+        public void TheBeastWaitsAtTheGraveIsBroughtWhenFarAndGoesBackAtLogout()
+        {
+            var beast = Summon("wolf", out var wolf);
+            AccessTools.Method(typeof(Player), "OnDeath").Invoke(Me, null);
+            EngineLoop.Run(5);
+            Me.Resurrect();
+            Assert.True(beast.GetComponent<ZNetView>().GetZDO().GetBool(PackBeast.GraveKey));
+            PackBar.Do(Me, PackAction.Call);
+            PackBar.Do(Me, PackAction.Stop);
+            Vector3 home = Me.transform.position;
+            Me.transform.position = home + new Vector3(80f, 0f, 0f);
+            EngineLoop.Run(200);
+            Assert.True(Vector3.Distance(beast.transform.position, Me.transform.position) < 10f);
+            Me.transform.position = home;
+            AccessTools.Method(typeof(global::Game), "Shutdown").Invoke(global::Game.instance, new object[] { true });
+            AccessTools.Field(typeof(global::Game), "m_shuttingDown").SetValue(global::Game.instance, false);
+            EngineLoop.Run(5);
+            Assert.Equal(0L, PackItem.Out(wolf));
+            Assert.False(beast);
+            Clear();
         }
 
         [Fact]
         public void ASummonIsRefusedWhileAnotherIsOutOrDuringTheCooldown()
         {
+            Clear();
             var boar = Give("TD_JukiItem_boar");
             var wolf = Give("TD_JukiItem_wolf");
             PackItem.SetOut(boar, 42L, ZNet.instance.GetWorldUID());
