@@ -69,10 +69,9 @@ public partial class ZoneSystem : MonoBehaviour
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public bool LocationsGenerated { get; private set; }
 
-    private void Awake() => instance = this;
-    // The server generates the world's locations when the world starts, as a new world does.
+    private void Awake() { instance = this; SetupLocations(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { if (ZNet.instance != null && ZNet.instance.IsServer() && !LocationsGenerated) GenerateLocations(); }
+    private void Start() { }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
@@ -80,11 +79,11 @@ public partial class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zone) => true;
     public bool ZonesWithinRadius(Vector2s center, Vector2s zone, int radius, bool inclusive) => Math.Abs(center.x - zone.x) <= radius && Math.Abs(center.y - zone.y) <= radius;
-    public float GetGroundHeight(Vector3 p) => Heightmap.FindHeightmap(p) is Heightmap h && h ? h.GetWorldHeight(p) : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 30f;
+    public float GetGroundHeight(Vector3 p) => TerrainModifier.Apply(p.x, p.z, Heightmap.FindHeightmap(p) is Heightmap h && h ? h.GetWorldHeight(p) : WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 30f);
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = SolidHeight(p, heightMargin, out _); return true; }
     public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal) { height = SolidHeight(p, 1000, out normal); return true; }
-    public static bool IsLavaPreHeightmap(Vector3 p, float lavaValue) => false;
+    public static bool IsLavaPreHeightmap(Vector3 p, float lavaValue) => WorldGenerator.instance != null && WorldGenerator.instance.Lava(p.x, p.z) > lavaValue;
     public bool IsBlocked(Vector3 p) => false;
 
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
@@ -105,9 +104,9 @@ public partial class ZoneSystem : MonoBehaviour
     public ZoneLocation GetLocation(string name) => m_locations.FirstOrDefault(l => l.m_prefabName == name);
     public ZoneLocation GetLocation(int hash) => m_locations.FirstOrDefault(l => l.m_prefabName.GetStableHashCode() == hash);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GenerateLocations() { LocationsGenerated = true; }
+    public void GenerateLocations() => GenerateAll();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg) { yield break; }
+    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg) => PlaceTimeSliced(location);
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
     {
@@ -159,7 +158,7 @@ public partial class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetupLocations() { }
+    private void SetupLocations() => VanillaLocations();
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool InsideClearArea(List<ClearArea> areas, Vector3 point) => areas.Any(a => Utils.DistanceXZ(a.m_center, point) < a.m_radius);
     [MethodImpl(MethodImplOptions.NoInlining)]
