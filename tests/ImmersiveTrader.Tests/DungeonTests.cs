@@ -16,13 +16,15 @@ namespace ImmersiveTrader.Tests
         public DungeonTests() => _ = Game;
 
         // No run stays open for the next test.
-        public void Dispose() { if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); }
+        public void Dispose() { if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back"); Me.SetMaxHealth(Me.m_baseHP); Me.SetHealth(Me.m_baseHP); }
 
         private static Player Me => Player.m_localPlayer;
 
         // A run of the template, in and standing; the caller ends it.
         private static TemplateRoom Enter(string dungeon, int level)
         {
+            Me.SetMaxHealth(100000f); // the room's guards really strike: the player outlasts them while a test looks round
+            Me.SetHealth(100000f);
             Assert.Contains($"Starting d_{dungeon} (level {level}); 'it dung back' takes you out.", Game.Run($"it dung start {dungeon} {level}"));
             EngineLoop.Run(400);
             Assert.True(Me.transform.position.y > 2500f);

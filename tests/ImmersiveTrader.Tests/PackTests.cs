@@ -25,8 +25,21 @@ namespace ImmersiveTrader.Tests
             return Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
         }
 
+        // Alive, alone, on the meadows at the start, looking north.
+        private static void Home()
+        {
+            Me.Resurrect();
+            Me.transform.position = new Vector3(5f, ZoneSystem.instance.GetGroundHeight(new Vector3(5f, 0f, 5f)), 5f);
+            Me.SetLookDir(Vector3.forward);
+            // Nobody else's creatures (nor dummies) left standing round it.
+            foreach (var c in Character.GetAllCharacters().ToList())
+                if (c != Me && Vector3.Distance(c.transform.position, Me.transform.position) < 60f) ZNetScene.instance.Destroy(c.gameObject);
+            EngineLoop.Run(1);
+        }
+
         private static DummyUse PlaceDummy()
         {
+            Home();
             Assert.Contains(Game.Run("it dummy place"), l => l.StartsWith("A dummy stands at"));
             return DummyUse.All.OrderBy(d => (d.transform.position - Me.transform.position).sqrMagnitude).First();
         }
@@ -34,6 +47,7 @@ namespace ImmersiveTrader.Tests
         // No beast out and no pack item carried: each pack test starts from this.
         private static void Clear()
         {
+            Home();
             foreach (var b in PackBeast.All.ToArray()) if (b) ZNetScene.instance.Destroy(b.gameObject);
             foreach (var i in Me.GetInventory().GetAllItems().Where(i => PackKind.Of(i) != null).ToList()) Me.GetInventory().RemoveItem(i);
             EngineLoop.Run(2);
