@@ -289,6 +289,10 @@ namespace ImmersiveTrader.Tests
             var spot = root.GetComponentInChildren<DummySpot>();
             Assert.Equal("midka", spot.TraderId);
             Assert.Contains(DummyUse.All, d => d.TraderId == "midka" && Vector3.Distance(d.transform.position, spot.transform.position) < 3f);
+            Me.transform.position = spot.transform.position + new Vector3(4f, 0f, 0f);
+            Assert.Contains(Game.Run("it camp dummy"), l => l.StartsWith("Saved: dummy    ; midka"));
+            Assert.Contains(Game.Run("it camp dummy reset"), l => l.StartsWith("midka: the dummy goes back to the place beside the notice board"));
+            Home();
             Object.Destroy(root);
         }
 
