@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using ImmersiveTrader.Components;
 using ImmersiveTrader.Patches;
@@ -17,7 +16,7 @@ namespace ImmersiveTrader.Tests
         private static ZoneSystem.ZoneLocation Location(string name) => ZoneSystem.instance.m_locations.First(l => l.m_prefabName == name);
 
         [Fact]
-        public void TheWorldKnowsEveryCampSiteAndNpcAndForceReportsThem()
+        public void TheWorldKnowsEveryCampSiteAndNpc()
         {
             var names = ZoneSystem.instance.m_locations.Select(l => l.m_prefabName).ToList();
             foreach (var trader in TraderRegistry.Traders)
@@ -27,8 +26,6 @@ namespace ImmersiveTrader.Tests
             }
             Assert.Equal(16, names.Count(n => n.StartsWith("ImmersiveTrader_MietegSite_")));
             Assert.True(Location("ImmersiveTrader_Location_midka").m_iconPlaced);
-            Assert.Contains(Game.Run("it camps status"), l => l.StartsWith("ImmersiveTrader locations in this save: camps "));
-            Assert.Contains(Game.Run("it camps force"), l => l.Contains("locations") || l.Contains("camp"));
         }
 
         private static Player Me => Player.m_localPlayer;
@@ -49,8 +46,8 @@ namespace ImmersiveTrader.Tests
         {
             var camps = ZoneSystem.instance.m_locationInstances.Values.Where(i => TraderCampSpacingPatch.IsCamp(i.m_location)).ToList();
             Assert.Equal(14, camps.Select(c => c.m_location.m_prefabName).Distinct().Count());
-            Assert.All(camps.Where(c => c.m_position.y > 0f), c => Assert.NotEqual(0, (int)(c.m_location.m_biome & WorldGenerator.instance.GetBiome(c.m_position))));
-            Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("LAVA") || l.StartsWith("WET"));
+            Assert.All(camps, c => Assert.NotEqual(0, (int)(c.m_location.m_biome & WorldGenerator.instance.GetBiome(c.m_position))));
+            Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION") || l.StartsWith("LAVA") || l.StartsWith("WET"));
             var grimvald = camps.First(c => c.m_location.m_prefabName.EndsWith("grimvald")).m_position;
             Assert.True(CoastalCampPlacement.Accept("ImmersiveTrader_grimvald", grimvald, 30f));
             Assert.False(CoastalCampPlacement.Accept("ImmersiveTrader_grimvald", new Vector3(5f, 31f, 5f), 30f));
@@ -68,6 +65,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ForceBringsBackMissingCamps()
         {
+            Assert.Contains(Game.Run("it camps force"), l => l.StartsWith("All ImmersiveTrader camps and Mieteg sites already exist"));
             var zones = ZoneSystem.instance;
             var gone = zones.m_locationInstances.Where(kv => kv.Value.m_location.m_prefabName is "ImmersiveTrader_Location_garvinia" or "ImmersiveTrader_MietegSite_05").ToList();
             foreach (var kv in gone) zones.m_locationInstances.Remove(kv.Key);
@@ -80,15 +78,19 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void AWorldCampStandsWithBoardCaravanWagonDomeAndMusic()
         {
-            var npc = GoTo("bjarki_goldtooth");
-            var camp = Object.FindObjectsByType<TraderCampBlueprint>(FindObjectsSortMode.None).First(c => c.TraderId == "bjarki_goldtooth");
+            var npc = GoTo("midka");
+            var camp = Object.FindObjectsByType<TraderCampBlueprint>(FindObjectsSortMode.None).First(c => c.TraderId == "midka");
             var root = camp.transform.root;
             Assert.NotEmpty(camp.Buildings.GetComponentsInChildren<CampEditSlot>(true));
             foreach (string part in new[] { "ImmersiveTrader_NoticeBoard", "ImmersiveTrader_Caravan", "ImmersiveTrader_Wagon", CampDome.BubbleName, "ImmersiveTrader_SafeZone" })
                 Assert.NotNull(root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part));
             Assert.Contains(Object.FindObjectsByType<MusicLocation>(FindObjectsSortMode.None), m => Vector3.Distance(m.transform.position, npc.transform.position) < 40f);
+            // the caravan opens the cargo page
+            Assert.True(root.GetComponentInChildren<TraderCaravan>().Interact(Me, false, false));
+            Assert.True(Quests.QuestWindow.IsOpen);
+            Quests.QuestWindow.Close();
             Assert.True(TraderSafeZone.TryNearest(root.transform.position, 50f, out _, out float radius) && radius >= 14f);
-            Assert.Equal("bjarki_goldtooth", TraderLocationAnchor.NearestTraderId(npc.transform.position, 10f));
+            Assert.Equal("midka", TraderLocationAnchor.NearestTraderId(npc.transform.position, 10f));
             // the ground under the camp's levelling pads is level
             var pads = root.GetComponentsInChildren<TerrainModifier>().Where(m => m.m_level).ToList();
             Assert.NotEmpty(pads);
@@ -125,6 +127,18 @@ namespace ImmersiveTrader.Tests
             EngineLoop.Run(180);
             Assert.Contains(Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), p => p.name == "ImmersiveTrader_Fireflies");
             ZNet.instance.SetNetTime(now);
+            Home();
+        }
+
+        [Fact]
+        public void ACampIsPinnedAndOldPinsOfItsTraderGiveWay()
+        {
+            GoTo("midka");
+            var at = ZoneSystem.instance.m_locationInstances.Values.First(i => i.m_location.m_prefabName == "ImmersiveTrader_Location_midka").m_position;
+            var old = Minimap.instance.AddPin(at + new Vector3(20f, 0f, 0f), Minimap.PinType.Icon3, "Midka", true, false);
+            EngineLoop.Run(400);
+            Assert.DoesNotContain(old, Minimap.instance.GetPins());
+            Assert.Contains(Minimap.instance.GetPins(), p => p.m_icon != null && p.m_icon == TraderMapIcon.Sprite && Utils.DistanceXZ(p.m_pos, at) < 1f);
             Home();
         }
 
