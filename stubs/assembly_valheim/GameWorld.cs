@@ -55,6 +55,7 @@ public static partial class GameWorld
         GameBodies.Body(go);
         var player = go.AddComponent<Player>();
         go.AddComponent<VisEquipment>().m_isPlayer = true;
+        go.AddComponent<PlayerController>();
         go.SetActive(true);
         Player.m_localPlayer = player;
         player.OnSpawned(false);
