@@ -17,9 +17,3 @@ public partial class PlayerController : MonoBehaviour
     }
 }
 
-// The attack's private counters that the sea's and the claws' patches on Attack.Update/Start read by field reference.
-public partial class Attack
-{
-    [System.NonSerialized] private int m_projectileBurstsFired;
-    [System.NonSerialized] private int m_currentAttackCainLevel;
-}
