@@ -137,5 +137,26 @@ namespace ImmersiveTrader.Tests
             Assert.False(InventoryGui.IsVisible());
             Assert.Equal("The chest will not open while its keeper lives.", MessageHud.instance.m_messages.LastOrDefault());
         }
+
+        // A wrecks contract taken at a trader: at its spot the player's client asks the server, which makes the event.
+        [Fact]
+        public void ASeaContractsSpotAsksTheServerForItsEvent()
+        {
+            int had = ImmersiveTrader.TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
+            ImmersiveTrader.TraderReputation.Add(Me, "midka", 100000);
+            EngineLoop.Run(200);
+            Me.GetInventory().AddItem("Coins", 200, 1, 0, 0L, "");
+            ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
+            var order = ImmersiveTrader.Quests.SeaContracts.Get(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
+            Assert.NotNull(order);
+            ship.transform.position = new Vector3(order.Target.x, ship.transform.position.y, order.Target.z) - ship.transform.forward * 60f;
+            Me.transform.position = ship.transform.position + Vector3.up;
+            EngineLoop.Run(400);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 2."));
+            Assert.Contains(", wrecks, tier", Said("it event list"));
+            ImmersiveTrader.Quests.SeaContracts.Cancel(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
+            ImmersiveTrader.TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            ImmersiveTrader.TraderReputation.Add(Me, "midka", had);
+        }
     }
 }
