@@ -190,3 +190,17 @@ public static partial class VanillaPrefabs
         return zone;
     }
 }
+
+// A ship's storage: the chest on its deck (Raft has none), a child Container as the game's longships carry.
+public static partial class VanillaPrefabs
+{
+    private static void Storage(GameObject ship)
+    {
+        var chest = new GameObject("piece_chest");
+        chest.transform.SetParent(ship.transform, false);
+        var box = chest.AddComponent<Container>();
+        box.m_name = "$msg_stored";
+        box.m_width = ship.name == "Karve" ? 2 : 6;
+        box.m_height = ship.name == "Karve" ? 2 : 3;
+    }
+}

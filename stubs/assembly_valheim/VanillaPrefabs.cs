@@ -104,6 +104,7 @@ public static partial class VanillaPrefabs
                 var ctl = go.AddComponent<ShipControlls>();
                 ctl.m_ship = go.GetComponent<Ship>();
                 go.GetComponent<Ship>().m_shipControlls = ctl;
+                if (name != "Raft") Storage(go);
             }
             else if (name == "Cart") { go.AddComponent<Vagon>(); go.AddComponent<Piece>().m_name = "$tool_cart"; go.AddComponent<WearNTear>(); }
             else if (name.Contains("projectile")) go.AddComponent<Projectile>();
