@@ -18,6 +18,7 @@ namespace ImmersiveTrader.Tests
         // No run stays open for the next test, no test creature or obelisk stays in the world.
         public void Dispose()
         {
+            Me.SetGodMode(false);
             if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back");
             foreach (Component c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.GetComponent<Brother>() || c.GetComponent<MireWraith>() || c.name.StartsWith(Items.Warrior))
                 .Concat<Component>(Object.FindObjectsByType<BogObelisk>(FindObjectsSortMode.None))) ZNetScene.instance.Destroy(c.gameObject);
@@ -27,9 +28,11 @@ namespace ImmersiveTrader.Tests
         private static Player Me => Player.m_localPlayer;
         private static int Carried(string prefab) => Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
-        // A run of the template, in and standing; the caller ends it.
+        // A run of the template, in and standing; the caller ends it. The room's creatures hit for real: the player
+        // is kept from dying of them while the run is looked at.
         private static TemplateRoom Enter(string dungeon, int level)
         {
+            Me.SetGodMode(true);
             Assert.Contains($"Starting d_{dungeon} (level {level}); 'it dung back' takes you out.", Game.Run($"it dung start {dungeon} {level}"));
             EngineLoop.Run(400);
             Assert.True(Me.transform.position.y > 2500f);
@@ -272,6 +275,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TheBossesAndTheirTrophiesAreMadeAndTheTestCommandsSpawnThem()
         {
+            Me.SetGodMode(true); // the test creatures hit for real
             foreach (string prefab in new[] { Items.Warden, Items.WardenTrophy, Items.Mire, Items.MireTrophy, Items.Wraith, Items.BroSeer, Items.BroGhoul, Items.BroDelver, Items.Warrior, Items.FrostGuardian, Draugmar.PrefabName })
                 Assert.True(ZNetScene.instance.GetPrefab(prefab) != null, prefab);
             Assert.Contains(ZNetScene.instance.GetPrefab(Items.Warrior).GetComponent<CharacterDrop>().m_drops, d => d.m_prefab.name == "ITD_TrophyDraugmar");
@@ -301,6 +305,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ABrotherUnderAThirdOfItsHealthRaisesTheObelisk()
         {
+            Me.SetGodMode(true); // the test creatures hit for real
             Game.Run("it dung test_brothers 1");
             Brother one = Object.FindObjectsByType<Brother>(FindObjectsSortMode.None).First();
             Character body = one.GetComponent<Character>();
@@ -312,6 +317,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TheMireWraithRingsItselfWithDecoys()
         {
+            Me.SetGodMode(true); // the test creatures hit for real
             Game.Run("it dung test_wraith 1");
             for (int second = 0; second < 60 && Object.FindObjectsByType<WraithDecoy>(FindObjectsSortMode.None).Length == 0; second++) EngineLoop.Run(60);
             Assert.NotEmpty(Object.FindObjectsByType<WraithDecoy>(FindObjectsSortMode.None));
