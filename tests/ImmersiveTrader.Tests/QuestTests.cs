@@ -11,9 +11,13 @@ namespace ImmersiveTrader.Tests
 {
     /// <summary>The quests: the log and the trader's page, a quest's course, the contracts panel, the quest creatures and items, the commands.</summary>
     [Collection("game")]
-    public class QuestTests
+    public class QuestTests : System.IDisposable
     {
         private static GameFixture Game => GameFixture.Game;
+
+        // The quest creatures hit for real: the player is kept from dying of them while the tests look at a quest.
+        public QuestTests() { _ = Game; Me.SetGodMode(true); }
+        public void Dispose() => Me.SetGodMode(false);
 
         private static Player Me => Player.m_localPlayer;
         private static QuestDef Q(string id) => QuestCatalog.Get(id);
