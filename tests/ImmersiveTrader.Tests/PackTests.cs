@@ -62,6 +62,9 @@ namespace ImmersiveTrader.Tests
             return PackBeast.Find(PackItem.Out(item));
         }
 
+        // The beast comes up to a random spot near its owner; the owner steps up to it, as the bar's bags and saddle want.
+        private static void StepUpTo(PackBeast beast) { Me.transform.position = beast.transform.position - Me.transform.forward; EngineLoop.Run(1); }
+
         private static void ClickBar(string action) =>
             GameObject.Find("td_juki_bar").GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == action).onClick.Invoke();
 
@@ -114,6 +117,7 @@ namespace ImmersiveTrader.Tests
         public void TheBagsOpenFromTheBarAndADeadBeastDropsThemAndTakesItsItem()
         {
             var beast = Summon("boar", out var boar);
+            StepUpTo(beast);
             ClickBar("Bags");
             Assert.True(InventoryGui.instance.IsContainerOpen(), LastMessage + beast.DistanceTo(Me.transform.position) + "/" + beast.Colliders?.Length);
             InventoryGui.instance.Hide();
@@ -129,7 +133,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ASaddledLoxIsRiddenFromTheBar()
         {
-            Summon("lox_siodlo", out _);
+            StepUpTo(Summon("lox_siodlo", out _));
             ClickBar("Mount");
             Assert.True(Me.IsRiding());
             ClickBar("Mount");

@@ -157,7 +157,9 @@ namespace ImmersiveTrader.Tests
             Vector3 at = crop.transform.position;
             Later(crop.GetComponent<Plant>().m_growTime + 1);
             Assert.False(crop);
-            Assert.Contains(Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None), p => p.name.StartsWith("IT_Crop0_Mature") && p.transform.position == at);
+            Pickable mature = Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).FirstOrDefault(p => p.name.StartsWith("IT_Crop0_Mature") && p.transform.position == at);
+            Assert.NotNull(mature);
+            ZNetScene.instance.Destroy(mature.gameObject);
         }
 
         [Fact]
