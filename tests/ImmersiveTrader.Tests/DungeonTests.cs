@@ -59,6 +59,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TraderStartNeedsReputationAndSpendsTheCooldown()
         {
+            Me.SetGodMode(true); // the room's creatures and traps hit for real
             TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
             Game.Run("it dung cooldown");
             int had = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
@@ -128,6 +129,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ARoomThatNeverStandsSendsThePlayerBackAndRefundsTheCooldown()
         {
+            Me.SetGodMode(true); // held in the air where no room comes
             TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
             TraderDungeonApi.Adopt(Me, (string)AccessTools.Method(typeof(TraderDungeonApi), "GroupOf").Invoke(null, new object[] { crypt }), TraderDungeonApi.Today());
             Assert.True(TraderDungeonApi.DaysLeft(Me, crypt) > 0);
