@@ -240,6 +240,7 @@ public partial class InventoryGui : MonoBehaviour
         if (m_craftingStationLevelRoot == null) m_craftingStationLevelRoot = GuiParts.Part<RectTransform>(m_crafting, "StationLevel");
         if (m_repairPanel == null) m_repairPanel = GuiParts.Part<RectTransform>(m_crafting, "RepairPanel");
         if (m_infoPanel == null) m_infoPanel = GuiParts.Part<RectTransform>(transform, "Info");
+        if (m_infoPanel.childCount == 0) GuiParts.Part<Button>(m_infoPanel, "Trophies"); // the info panel's trophies button
         if (m_tabCraft == null) m_tabCraft = GuiParts.Part<Button>(m_crafting, "TabCraft");
         if (m_tabUpgrade == null) m_tabUpgrade = GuiParts.Part<Button>(m_crafting, "TabUpgrade");
         if (m_craftButton == null) m_craftButton = GuiParts.Part<Button>(m_crafting, "Craft");
@@ -281,6 +282,11 @@ public partial class InventoryGui : MonoBehaviour
         if (station == null) return;
         var nview = station.GetComponent<ZNetView>();
         if (nview.GetZDO().GetBool(ZDOVars.s_inUse, false)) return;
+        // the chosen recipe, when its costs are there: they are spent and what it makes goes into the pack
+        Recipe recipe = m_selectedRecipe?.Recipe;
+        if (recipe == null || recipe.m_item == null || !player.HaveRequirements(recipe, false, 1)) return;
+        player.ConsumeResources(recipe.m_resources, 1);
+        player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod) { }
