@@ -11,10 +11,12 @@ namespace ImmersiveTrader.Tests
 {
     /// <summary>The pack animals (juki) and the traders' training dummy.</summary>
     [Collection("game")]
-    public class PackTests
+    public class PackTests : System.IDisposable
     {
         private static GameFixture Game => GameFixture.Game;
-        public PackTests() { _ = Game; }
+        // Creatures hit for real: the player is kept from dying of one left by another test while he casts.
+        public PackTests() { _ = Game; Me.SetGodMode(true); }
+        public void Dispose() => Me.SetGodMode(false);
 
         private static Player Me => Player.m_localPlayer;
         private static string LastMessage => MessageHud.instance.m_messages.LastOrDefault();
@@ -264,6 +266,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TrainingRaisesSkillsFasterRestsAtLowStaminaAndStopsWithAScoldOnMoving()
         {
+            Me.SetGodMode(false); // god mode never runs out of stamina
             StartAxeTraining();
             EngineLoop.Run(120);
             var skill = Me.GetSkills().GetSkill(Skills.SkillType.Fishing);
