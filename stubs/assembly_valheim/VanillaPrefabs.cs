@@ -122,6 +122,7 @@ public static partial class VanillaPrefabs
         DressBench(list);
         GameBodies.Dress(list);
         foreach (GameObject go in list) DressRoots(go);
+        RodFloat(list);
         return list;
     }
 
@@ -207,6 +208,7 @@ public static partial class VanillaPrefabs
             p.m_name = "Human";
             go.AddComponent<Skills>();
             go.AddComponent<VisEquipment>();
+            PlayerBody(go);
             return go;
         }
         if (kind == "Trader")

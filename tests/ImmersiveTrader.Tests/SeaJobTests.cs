@@ -138,6 +138,21 @@ namespace ImmersiveTrader.Tests
             Assert.Equal("The chest will not open while its keeper lives.", MessageHud.instance.m_messages.LastOrDefault());
         }
 
+        // Rowan's raft comes ahead (his clothes exist), and his shop offers the fish, the rod and the first bait.
+        [Fact]
+        public void RowanComesAndHisShopOffersHisGoods()
+        {
+            Assert.Contains("The raft is anchored. Go to Rowan and press E.", Said("it event rowan"));
+            EngineLoop.Run(10);
+            Trader rowan = Object.FindObjectsByType<RowanMan>(FindObjectsSortMode.None).Single().GetComponent<Trader>();
+            rowan.Interact(Me, false, false);
+            Assert.Same(rowan, StoreGui.instance.ShownTrader);
+            string[] offered = rowan.m_items.Select(i => i.m_prefab.name).ToArray();
+            StoreGui.instance.Hide();
+            ZNetScene.instance.Destroy(rowan.GetComponent<RowanMan>().Raft.gameObject);
+            Assert.Equal(new[] { "Fish5", "Fish2", "Fish1", "FishingRod", "FishingBait" }, offered);
+        }
+
         // A wrecks contract taken at a trader: at its spot the player's client asks the server, which makes the event.
         [Fact]
         public void ASeaContractsSpotAsksTheServerForItsEvent()
