@@ -12,7 +12,7 @@ public static partial class VanillaPrefabs
         + "Grausten,CelestialFeather,BlackMarble,FineWood,RoundLog,Copper,Tin,Bronze,Iron,Silver,BlackMetal,FlametalNew,Flametal,Coal,IronScrap,"
         + "CopperOre,TinOre,IronOre,SilverOre,BlackMetalScrap,BronzeNails,IronNails,LinenThread,Flax,Barley,Guck,GuckSack,WolfHairBundle,"
         + "ScaleHide,Chitin,Carapace,Mandible,Eitr,Ectoplasm,AncientSeed,Chain,CryptKey,Wishbone,DragonTear,Amber,AmberPearl,Ruby,"
-        + "SilverNecklace,FishingBait,CarrotSeeds,TurnipSeeds,OnionSeeds,JuteRed,JuteBlue,Tar,Charcoal,Candle_resin,BarleyFlour,"
+        + "SilverNecklace,FishingBait,FishingBaitOcean,CarrotSeeds,TurnipSeeds,OnionSeeds,JuteRed,JuteBlue,Tar,Charcoal,Candle_resin,BarleyFlour,"
         + "Bilebag,Bell,DragonEgg,WitheredBone,Fish1,Fish2,Fish3,Fish5,Fish6,Fish7,Fish8,Fish9,Fish11,Fish12;"
         + "Material:UndeadBjornRibcage,BjornHide,Root,WolfFang,AskHide,CharredBone,BeechSeeds,FreezeGland;"
         + "Trophy:TrophyDeer,TrophyBoar,TrophyNeck,TrophyGreydwarf,TrophyGreydwarfBrute,TrophyGreydwarfShaman,TrophyTroll,TrophySkeleton,"

@@ -138,7 +138,7 @@ namespace ImmersiveTrader.Tests
             Assert.Equal("The chest will not open while its keeper lives.", MessageHud.instance.m_messages.LastOrDefault());
         }
 
-        // Rowan's raft comes ahead (his clothes exist), and his shop offers the fish, the rod and the first bait.
+        // Rowan's raft comes ahead (his clothes exist), and his shop offers the fish, the rod and the baits open to all.
         [Fact]
         public void RowanComesAndHisShopOffersHisGoods()
         {
@@ -150,7 +150,7 @@ namespace ImmersiveTrader.Tests
             string[] offered = rowan.m_items.Select(i => i.m_prefab.name).ToArray();
             StoreGui.instance.Hide();
             ZNetScene.instance.Destroy(rowan.GetComponent<RowanMan>().Raft.gameObject);
-            Assert.Equal(new[] { "Fish5", "Fish2", "Fish1", "FishingRod", "FishingBait" }, offered);
+            Assert.Equal(new[] { "Fish5", "Fish2", "Fish1", "FishingRod", "FishingBait", "FishingBaitOcean" }, offered);
         }
 
         // A wrecks contract taken at a trader: at its spot the player's client asks the server, which makes the event.
