@@ -12,7 +12,7 @@ public static partial class VanillaPrefabs
         + "Grausten,CelestialFeather,BlackMarble,FineWood,RoundLog,Copper,Tin,Bronze,Iron,Silver,BlackMetal,FlametalNew,Flametal,Coal,IronScrap,"
         + "CopperOre,TinOre,IronOre,SilverOre,BlackMetalScrap,BronzeNails,IronNails,LinenThread,Flax,Barley,Guck,GuckSack,WolfHairBundle,"
         + "ScaleHide,Chitin,Carapace,Mandible,Eitr,Ectoplasm,AncientSeed,Chain,CryptKey,Wishbone,DragonTear,Amber,AmberPearl,Ruby,"
-        + "SilverNecklace,FishingBait,CarrotSeeds,TurnipSeeds,OnionSeeds,JuteRed,JuteBlue,Tar,Charcoal,Candle_resin,BarleyFlour,"
+        + "SilverNecklace,FishingBait,FishingBaitOcean,CarrotSeeds,TurnipSeeds,OnionSeeds,JuteRed,JuteBlue,Tar,Charcoal,Candle_resin,BarleyFlour,"
         + "Bilebag,Bell,DragonEgg,WitheredBone,Fish1,Fish2,Fish3,Fish5,Fish6,Fish7,Fish8,Fish9,Fish11,Fish12;"
         + "Material:UndeadBjornRibcage,BjornHide,Root,WolfFang,AskHide,CharredBone,BeechSeeds,FreezeGland;"
         + "Trophy:TrophyDeer,TrophyBoar,TrophyNeck,TrophyGreydwarf,TrophyGreydwarfBrute,TrophyGreydwarfShaman,TrophyTroll,TrophySkeleton,"
@@ -122,6 +122,7 @@ public static partial class VanillaPrefabs
         DressBench(list);
         GameBodies.Dress(list);
         foreach (GameObject go in list) DressRoots(go);
+        RodFloat(list);
         return list;
     }
 
@@ -207,6 +208,7 @@ public static partial class VanillaPrefabs
             p.m_name = "Human";
             go.AddComponent<Skills>();
             go.AddComponent<VisEquipment>();
+            PlayerBody(go);
             return go;
         }
         if (kind == "Trader")
