@@ -260,10 +260,18 @@ namespace ImmersiveTrader.Tests
             Me.GetInventory().AddItem(staff);
             Me.EquipItem(staff);
             EngineLoop.Run(5);
+            // A foe stands still two metres beside where the skull ends; the chain lightning hits it.
+            Vector3 end = BjornPendulum.Of(Me).TrophyPosition + BjornAttacks.AimDir(Me, BjornPendulum.Of(Me).TrophyPosition) * 14f;
+            var foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), end + Vector3.right * 2f, Quaternion.identity).GetComponent<Character>();
+            foe.GetComponent<BaseAI>().enabled = false;
+            Me.SetGodMode(true);
             int before = GameFixture.Game.Log.Count;
             Assert.True(Me.StartAttack(null, false));
             EngineLoop.Run(200);
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the skull ends at the ground or the air"));
+            Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the lightning jumps to Greyling"));
+            Assert.True(foe.GetHealth() < foe.GetMaxHealth());
+            Object.Destroy(foe.gameObject); Me.SetGodMode(false);
             Assert.Contains(Object.FindObjectsByType<Aoe>(FindObjectsSortMode.None), a => a.name.StartsWith("IT_BjornStormBang"));
             Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_BjornStormchain");
