@@ -254,9 +254,9 @@ public static partial class VanillaPrefabs
         if (name == "Lox" || name == "Asksvin" || name == "Boar" || name == "Wolf")
         {
             go.AddComponent<Tameable>();
-            // Their body, a capsule on the character layer, as the game's creatures have.
-            go.layer = LayerMask.NameToLayer("character");
-            var body = go.AddComponent<CapsuleCollider>();
+            // Their body, a capsule on the character layer as every creature's (GameBodies.Body), sized to the beast.
+            GameBodies.Body(go);
+            var body = go.GetComponent<CapsuleCollider>();
             body.radius = name == "Lox" ? 1.2f : 0.5f;
             body.center = Vector3.up * body.radius * 1.5f;
         }

@@ -29,8 +29,8 @@ namespace ImmersiveTrader.Components
             string text = Tr.T(def.Name);
             if (!ProgressionGate.CanAccessTrader(Player.m_localPlayer, def))
                 return Tr.F("{0}\nLocked: defeat {1}.", text, RefusalReason.BossName(def.BiomeTier));
-            text += Tr.F("\nReputation {0}  -  {1}", TraderReputation.GetLevel(Player.m_localPlayer, def.Id),
-                TraderReputation.NameOf(TraderReputation.GetLevel(Player.m_localPlayer, def.Id)));
+            int level = TraderReputation.GetLevel(Player.m_localPlayer, def.Id);
+            text += Tr.F("\nReputation {0}  -  {1}", level, TraderReputation.NameOf(level));
             text += Tr.T("\n[<color=yellow><b>E</b></color>] Trade");
             ProfessionGate.Hint(ref text, def.Name);
             return text;
