@@ -15,9 +15,9 @@ public static class GameHost
         return plugin;
     }
 
-    // Two lines are the host's own, the rest go to the game console: "board [hull] [x z]" puts a ship on the sea
-    // (the nearest deep open water unless told, heading out to sea) with the player at its helm, sailing on; "wait <seconds>" lets
-    // game time pass.
+    // Three lines are the host's own, the rest go to the game console: "board [hull] [x z]" puts a ship on the sea
+    // (the nearest deep open water unless told, heading out to sea) with the player at its helm, sailing on; "sail
+    // stop|slow|half|full" sets the sail of the ship he steers; "wait <seconds>" lets game time pass.
     public static void Run(string line)
     {
         string[] w = line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
@@ -28,6 +28,7 @@ public static class GameHost
             System.Console.WriteLine(GameWorld.Board(w.Length > 1 ? w[1] : "Karve", at, heading) != null ? "aboard at " + at : "no such ship");
         }
         else if (w[0] == "wait" && w.Length > 1) EngineLoop.Run((int)(float.Parse(w[1]) * 60f));
+        else if (w[0] == "sail" && w.Length > 1 && Ship.GetLocalShip() != null) Ship.GetLocalShip().SetSpeed((Ship.Speed)System.Enum.Parse(typeof(Ship.Speed), w[1], true));
         else global::Console.instance.TryRunCommand(line);
         EngineLoop.Run(5);
     }

@@ -254,6 +254,7 @@ namespace UnityEngine
             var frameDelta = Time.deltaTime;
             Time.deltaTime = Time.fixedDeltaTime; Time.fixedTime += Time.fixedDeltaTime; Time.inFixedTimeStep = true;
             foreach (var b in snapshot) if (b.m_started && b.hooks.FixedUpdate != null && b.isActiveAndEnabled) b.Call(b.hooks.FixedUpdate);
+            Physics.StepBodies(Time.fixedDeltaTime);
             RunCoroutines(1);
             Time.inFixedTimeStep = false; Time.deltaTime = frameDelta;
 

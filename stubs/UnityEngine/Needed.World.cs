@@ -1,5 +1,5 @@
 // Stand-in for Unity's physics queries (UnityEngine.PhysicsModule): rays, sphere/capsule casts and overlaps hit the
-// active colliders by their bounds (on the layers in the mask; triggers only when asked with Collide; a cast that
+// active colliders by their bounds (rays hit a box collider's turned box itself) (on the layers in the mask; triggers only when asked with Collide; a cast that
 // starts inside a collider does not see it) and the game's terrain, a height field the world stand-in hands in.
 using System;
 using System.Collections.Generic;
@@ -45,6 +45,7 @@ namespace UnityEngine
             var ray = new Ray(origin, dir);
             foreach (var c in Colliders(mask, q))
             {
+                if (radius == 0f && c is BoxCollider box) { if (box.TurnedRay(ray, out var at, out var face) && at <= maxDistance) hits.Add(new RaycastHit { point = ray.GetPoint(at), normal = face, distance = at, collider = c }); continue; }
                 var b = c.bounds; b.Expand(radius * 2f);
                 if (b.Contains(origin) || !b.IntersectRay(ray, out float d) || d > maxDistance) continue;
                 var p = ray.GetPoint(d); var n = Vector3.zero; float best = float.MaxValue;

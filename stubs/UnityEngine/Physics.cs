@@ -1,5 +1,5 @@
 // Stand-in for Unity's physics (UnityEngine.PhysicsModule): colliders, rigidbodies and joints hold their settings;
-// queries hit the active colliders and the terrain (Needed.World.cs; no physics world is simulated).
+// queries hit the active colliders and the terrain (Needed.World.cs); the bodies' plain step is in Needed.SeaShips.cs.
 using System;
 using System.Collections.Generic;
 
@@ -71,7 +71,7 @@ namespace UnityEngine
 
     public partial class Collision
     {
-        readonly ContactPoint[] m_contacts = new ContactPoint[0];
+        internal ContactPoint[] m_contacts = new ContactPoint[0];
         public Collider collider { get; set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public GameObject gameObject => collider != null ? collider.gameObject : null;
@@ -163,7 +163,7 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxDepenetrationVelocity { get; set; } = 1e32f;
         public Vector3 centerOfMass { get; set; }
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public Vector3 inertiaTensor { get => m_inertia ?? Inertia(); set => m_inertia = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -182,13 +182,13 @@ namespace UnityEngine
             }
         }
         public void AddForce(float x, float y, float z) { AddForce(new Vector3(x, y, z)); }
-        public void AddForceAtPosition(Vector3 force, Vector3 position) { AddForce(force, ForceMode.Force); }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) { AddForce(force, mode); }
+        public void AddForceAtPosition(Vector3 force, Vector3 position) { AddForceAtPosition(force, position, ForceMode.Force); }
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) { AddForce(force, mode); Torque(force, position, mode); }
         public Vector3 GetPointVelocity(Vector3 worldPoint) { return m_velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass); }
         public bool IsSleeping() { return m_velocity.sqrMagnitude < 1e-8f && angularVelocity.sqrMagnitude < 1e-8f; }
         public void WakeUp() { }
         public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
-        public void ResetInertiaTensor() { inertiaTensor = Vector3.one; }
+        public void ResetInertiaTensor() { m_inertia = null; }
     }
 
     public partial struct SoftJointLimit { public float limit { get; set; } public float bounciness { get; set; } public float contactDistance { get; set; } }

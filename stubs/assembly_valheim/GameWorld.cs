@@ -23,6 +23,7 @@ public static partial class GameWorld
         scene.m_nonNetViewPrefabs.AddRange(list.Where(p => p.GetComponent<ZNetView>() == null));
         var db = Root.AddComponent<ObjectDB>();
         db.m_items.AddRange(list.Where(p => p.GetComponent<ItemDrop>() != null));
+        db.m_StatusEffects.AddRange(VanillaPrefabs.StatusEffects());
         Root.AddComponent<ZoneSystem>().m_zonePrefab = VanillaPrefabs.Zone();
         Root.AddComponent<EnvMan>();
         Root.AddComponent<Game>();

@@ -1,6 +1,7 @@
 // Stand-in for the game members the sea part patches or reaches (assembly_valheim): Attack's count of fired bursts,
 // Character.CustomFixedUpdate (the physics step FixedUpdate hands on), BaseAI.Flee (MonsterAI runs from its target
-// at low health), Projectile's flight (FixedUpdate moves it, its ray or the water hits it: OnHit).
+// at low health), Projectile's flight (FixedUpdate moves it, its ray or the water hits it: OnHit; one that stays after
+// a hit sticks there for its time).
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -19,6 +20,8 @@ public partial class Character
         m_seman.Update(fixedDeltaTime);
         if (m_staggerTimer > 0f) m_staggerTimer -= fixedDeltaTime;
         UpdateMotion(fixedDeltaTime);
+        // He walks by his transform and stands where he is: his body only keeps what others give it after this.
+        if (m_body != null && !m_body.isKinematic) m_body.linearVelocity = m_body.useGravity ? -Physics.gravity * fixedDeltaTime : Vector3.zero;
     }
 }
 
@@ -83,6 +86,14 @@ public partial class Projectile
         m_onHit?.Invoke(collider, hitPoint, water);
         (water ? m_hitWaterEffects : m_hitEffects).Create(hitPoint, Quaternion.identity);
         if (m_spawnOnHit != null && UnityEngine.Random.value <= m_spawnOnHitChance) Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
+        Rigidbody struck = collider != null ? collider.attachedRigidbody : null; // one that stays sticks where it hit for its time
+        if (collider != null && (struck != null ? m_stayAfterHitDynamic : m_stayAfterHitStatic))
+        { if (m_attachToRigidBody && struck != null) transform.SetParent(struck.transform, true); Invoke(nameof(Gone), m_stayTTL); return; }
+        Gone();
+    }
+
+    private void Gone()
+    {
         ZNetView nview = GetComponent<ZNetView>();
         if (nview != null && nview.GetZDO() != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);

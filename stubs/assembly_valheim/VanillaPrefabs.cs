@@ -103,6 +103,7 @@ public static partial class VanillaPrefabs
             if (name == "Raft" || name == "Karve" || name.StartsWith("VikingShip"))
             {
                 go.AddComponent<Ship>().m_floatCollider = go.AddComponent<BoxCollider>();
+                Hull(go, name);
                 go.AddComponent<WearNTear>();
                 go.AddComponent<Piece>().m_name = "$ship_" + name.ToLowerInvariant();
                 var ctl = go.AddComponent<ShipControlls>();

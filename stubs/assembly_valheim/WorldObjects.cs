@@ -894,9 +894,11 @@ public partial class Ship : IMonoUpdater
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         float v = m_speed == Speed.Full ? 8f : m_speed == Speed.Half ? 5f : m_speed == Speed.Slow ? 2f : m_speed == Speed.Back ? -1f : 0f;
-        if (v == 0f || !HaveControllingPlayer()) return;
+        if (!HaveControllingPlayer()) return;
         Vector3 step = transform.forward * v * fixedDeltaTime;
-        transform.position += step;
+        var body = GetComponent<Rigidbody>(); // a hull with a body sails by it (the physics step moves it)
+        if (body != null && !body.isKinematic) body.linearVelocity = transform.forward * v + Vector3.up * body.linearVelocity.y;
+        else transform.position += step;
         foreach (Player p in m_players) p.transform.position += step; // those aboard ride with the hull
     }
     public void CustomUpdate(float deltaTime, float time) { }
