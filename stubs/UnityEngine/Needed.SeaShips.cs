@@ -13,6 +13,15 @@ namespace UnityEngine
     public partial class Rigidbody
     {
         Vector3? m_inertia;
+        Collider[] m_own;
+        int m_ownFrame = -1000;
+
+        // Its own colliders (looked up again each second), the enabled solid ones.
+        internal IEnumerable<Collider> Own()
+        {
+            if (Time.frameCount - m_ownFrame >= 60 || m_own.Any(c => c == null)) { m_own = GetComponentsInChildren<Collider>().Where(c => c.attachedRigidbody == this).ToArray(); m_ownFrame = Time.frameCount; }
+            return m_own.Where(c => c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy);
+        }
         internal bool m_asleep;
         internal Vector3 m_restAt;
 
@@ -72,9 +81,16 @@ namespace UnityEngine
         internal static Func<Rigidbody, float> s_floor;
         static readonly HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
 
+        static List<Rigidbody> s_bodies = new List<Rigidbody>();
+        static int s_bodiesSeen = -1;
+        static Object s_bodiesLast;
+
         internal static void StepBodies(float dt)
         {
-            var bodies = Object.s_live.OfType<Rigidbody>().Where(b => b.m_alive && !b.m_dying && !b.isKinematic && b.gameObject.activeInHierarchy && !Object.InAsset(b)).ToList();
+            var live = Object.s_live;
+            if (live.Count != s_bodiesSeen || live.Count > 0 && !ReferenceEquals(live[live.Count - 1], s_bodiesLast))
+            { s_bodies = live.OfType<Rigidbody>().ToList(); s_bodiesSeen = live.Count; s_bodiesLast = live.Count > 0 ? live[live.Count - 1] : null; }
+            var bodies = s_bodies.Where(b => b.m_alive && !b.m_dying && !b.isKinematic && b.gameObject.activeInHierarchy && !Object.InAsset(b)).ToList();
             var moved = new List<Rigidbody>();
             foreach (var b in bodies)
             {
@@ -91,28 +107,30 @@ namespace UnityEngine
                 if ((k & RigidbodyConstraints.FreezeRotation) != 0) w = Vector3.zero;
                 var t = b.transform;
                 var to = t.position + v * dt;
-                if (v.y < 0f && Rest(b, t.position, ref to)) v.y = 0f;
+                bool walker = b.gameObject.layer == LayerMask.NameToLayer("character");
+                if (v.y < 0f && !walker && Rest(b, t.position, ref to)) v.y = 0f;
                 if (w.sqrMagnitude > 1e-10f) t.rotation = Quaternion.AngleAxis(w.magnitude * Mathf.Rad2Deg * dt, w.normalized) * t.rotation;
                 t.position = to;
                 b.linearVelocity = v; b.angularVelocity = w;
-                if (v.sqrMagnitude > 1e-8f) { if (b.gameObject.layer != LayerMask.NameToLayer("character")) moved.Add(b); }
+                if (v.sqrMagnitude > 1e-8f) { if (!walker) moved.Add(b); }
                 else if (w.sqrMagnitude < 1e-8f) { b.m_asleep = true; b.m_restAt = t.position; }
             }
-            Contacts(bodies, moved);
+            if (moved.Count > 0 || s_touching.Count > 0) Contacts(bodies, moved);
         }
 
         // Comes to rest on the floor it floats at, the terrain or a collider under it, instead of going below.
         static bool Rest(Rigidbody b, Vector3 from, ref Vector3 to)
         {
-            float bottom = from.y, floor = s_floor != null ? s_floor(b) : float.NegativeInfinity;
-            var own = b.GetComponentsInChildren<Collider>().Where(c => c.attachedRigidbody == b && !c.isTrigger && c.enabled).ToList();
+            float bottom = from.y, floats = s_floor != null ? s_floor(b) : float.NegativeInfinity, floor = floats;
+            var own = b.Own().ToList();
             if (own.Count > 0) bottom = own.Min(c => c.bounds.min.y);
             float lift = from.y - bottom;
             var ground = s_ground != null ? s_ground(to.x, to.z) : (null, 0f);
             if (ground.collider != null) floor = Math.Max(floor, ground.height + lift);
             var start = new Vector3(to.x, bottom + 0.05f, to.z);
-            foreach (var hit in Cast(start, 0f, Vector3.down, from.y - to.y + 0.05f, AllLayers, QueryTriggerInteraction.Ignore))
-                if (hit.collider.attachedRigidbody != b && !hit.collider.transform.IsChildOf(b.transform)) { floor = Math.Max(floor, hit.point.y + lift); break; }
+            if (float.IsNegativeInfinity(floats)) // a floating body rests on its floor or the ground only
+                foreach (var hit in Cast(start, 0f, Vector3.down, from.y - to.y + 0.05f, AllLayers, QueryTriggerInteraction.Ignore))
+                    if (hit.collider.attachedRigidbody != b && !hit.collider.transform.IsChildOf(b.transform)) { floor = Math.Max(floor, hit.point.y + lift); break; }
             if (to.y >= floor) return false;
             to.y = floor;
             return true;
@@ -122,7 +140,7 @@ namespace UnityEngine
         static void Contacts(List<Rigidbody> bodies, List<Rigidbody> moved)
         {
             int character = LayerMask.NameToLayer("character");
-            Collider[] Solid(Rigidbody r) => r.GetComponentsInChildren<Collider>().Where(c => c.attachedRigidbody == r && c.enabled && !c.isTrigger && c.bounds.size != Vector3.zero).ToArray();
+            Collider[] Solid(Rigidbody r) => r.Own().Where(c => c.bounds.size != Vector3.zero).ToArray();
             var now = new HashSet<(Collider, Collider)>();
             var others = bodies.Where(r => r.gameObject.layer != character).Select(r => (r, Solid(r))).Where(p => p.Item2.Length > 0).ToList();
             foreach (var a in moved)
@@ -166,7 +184,13 @@ namespace UnityEngine
             var c = new Collision { collider = other, relativeVelocity = relative, impulse = normal * impulse };
             if (fresh != null) c.m_contacts = new[] { new ContactPoint { point = point, normal = normal, thisCollider = self, otherCollider = other } };
             string message = fresh == null ? "OnCollisionExit" : fresh.Value ? "OnCollisionEnter" : "OnCollisionStay";
-            foreach (var mb in to.GetComponents<MonoBehaviour>()) if (mb.m_alive && mb.isActiveAndEnabled) mb.CallByName(message, c);
+            foreach (var mb in to.GetComponents<MonoBehaviour>())
+            {
+                var key = (mb.GetType(), message);
+                if (!s_messages.TryGetValue(key, out var m)) s_messages[key] = m = MonoBehaviour.Find(key.Item1, message, 1) ?? MonoBehaviour.Find(key.Item1, message, 0);
+                if (m != null && mb.m_alive && mb.isActiveAndEnabled) mb.Call(m, m.GetParameters().Length == 1 ? new object[] { c } : new object[0]);
+            }
         }
+        static readonly Dictionary<(Type, string), System.Reflection.MethodInfo> s_messages = new Dictionary<(Type, string), System.Reflection.MethodInfo>();
     }
 }

@@ -25,6 +25,7 @@ namespace ImmersiveTrader.Tests
         // Ashore again, the ship and whatever the sea left gone with the time of every event.
         public void Dispose()
         {
+            Me.SetGodMode(false);
             Me.StopDoodadControl();
             ship.RemovePlayer(Me);
             Me.SetStandingOnShip(null);
@@ -38,6 +39,56 @@ namespace ImmersiveTrader.Tests
 
         private static string Said(string line) => string.Join("\n", Game.Run(line));
         private int Logged(string part) => Game.Log.Count(l => l.Contains(part));
+        private static bool Until(System.Func<bool> done, int seconds) { for (int i = 0; i < seconds && !done(); i++) EngineLoop.Run(60); return done(); }
+
+        // A boarding pirate ship comes up to the ship, which sails on towards her and then stops (the corsairs' blows miss a god).
+        private void MeetABoardingShip()
+        {
+            Me.SetGodMode(true);
+            Said("it event ship karve board 3");
+            EngineLoop.Run(720);
+            ship.SetSpeed(Ship.Speed.Stop);
+        }
+
+        [Fact]
+        public void APirateShipSailsAfterTheShipAndRamsIt()
+        {
+            Me.SetGodMode(true);
+            var hull = ship.GetComponent<WearNTear>();
+            float before = hull.GetHealthPercentage();
+            Said("it event ship karve ram 3");
+            Assert.True(Until(() => hull.GetHealthPercentage() < before, 60));
+            Assert.Contains("rams 1", Said("it event ship status"));
+        }
+
+        [Fact]
+        public void ABoardingPirateShipHarpoonsTheShipAndItsRopeHolds()
+        {
+            int had = Logged("the rope holds now");
+            MeetABoardingShip();
+            Assert.True(Until(() => Logged("the rope holds now") > had, 60));
+            var pirate = PirateShip.All.Single().GetComponent<ZNetView>();
+            Assert.Contains(Object.FindObjectsByType<LineConnect>(FindObjectsSortMode.None), l => l.m_peer == pirate);
+        }
+
+        [Fact]
+        public void TheCrewOfAShipDrawnAlongsideBoardsIt()
+        {
+            int had = Logged("landed on the deck of Karve");
+            MeetABoardingShip();
+            Assert.True(Until(() => Logged("landed on the deck of Karve") > had, 90));
+            Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
+        }
+
+        // A ship that sails on before the rope holds gets away: the rope is lost.
+        [Fact]
+        public void AShipSailingOffBeforeTheRopeHoldsLosesTheHarpoon()
+        {
+            int had = Logged("the harpoon rope is gone (the other ship");
+            Me.SetGodMode(true);
+            Said("it event ship karve board 3");
+            Assert.True(Until(() => Logged("the harpoon rope is gone (the other ship") > had, 60));
+        }
 
         [Fact]
         public void SailingWithCargoDrawsAnEventThatEndsAndIsSwept()
