@@ -119,6 +119,7 @@ public static partial class VanillaPrefabs
             QuestBodies(go, name);
             list.Add(go);
         }
+        SeaDen(list);
         DressBench(list);
         GameBodies.Dress(list);
         foreach (GameObject go in list) DressRoots(go);

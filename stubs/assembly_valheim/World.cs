@@ -443,14 +443,14 @@ public partial class EnvMan : MonoBehaviour
     private string m_forceEnv = "";
     private EnvSetup m_currentEnv;
     public static bool s_isDay = true;
-    private void Awake() { instance = this; if (m_environments.Count == 0) m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }); }
+    private void Awake() { instance = this; if (m_environments.Count == 0) m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }); AddThunderStorm(); }
     private void OnDestroy() { if (instance == this) instance = null; }
     public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public EnvSetup GetCurrentEnvironment() => m_currentEnv ?? (m_forceEnv.Length > 0 ? GetEnv(m_forceEnv) : null) ?? m_environments.FirstOrDefault();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt) => m_currentEnv = env;
+    private void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt) { m_currentEnv = env; ShowEnvObject(env); }
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; m_currentEnv = null; if (m_forceEnv.Length > 0) SetEnv(GetEnv(m_forceEnv), 1f, 0f, 0f, 0f, 0f); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public BiomeSector GetBiome() => Player.m_localPlayer != null && WorldGenerator.instance != null ? WorldGenerator.instance.GetBiomeSector(0, 0) : BiomeSector.EmptyMeadows;

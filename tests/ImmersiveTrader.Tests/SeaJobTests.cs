@@ -83,7 +83,25 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("asked the server for a storm event (wrecks)", Said("it event storm wrecks discharge fog 2"));
             var hull = ship.GetComponent<WearNTear>();
             float before = hull.GetHealthPercentage();
-            EngineLoop.Run(2400); // 200 m to the storm's edge, then some seconds in it
+            SeaEventClient client = SeaEventClient.Instance;
+            for (int i = 0; i < 100 && client.Inside < 0; i++) EngineLoop.Run(30); // 200 m to the storm's edge
+            ship.SetSpeed(Ship.Speed.Stop); // hove to in it
+            // Its discharges strike the water 14 to 40 m from the ship (the storm's own bolts fall anywhere in it) under
+            // the thunderstorm's lightning, the spot lit after.
+            float Off(Vector3? p) => p.HasValue ? Vector2.Distance(new Vector2(p.Value.x, p.Value.z), new Vector2(ship.transform.position.x, ship.transform.position.z)) : 1e6f;
+            Vector3? last = client.LastDischarge;
+            for (int i = 0; i < 600 && (client.LastDischarge == last || Off(client.LastDischarge) > 40.5f); i++) EngineLoop.Run(1);
+            Vector3 at = client.LastDischarge.Value;
+            Assert.InRange(Off(at), 14f, 40.5f);
+            Thunder thunder = SeaStormLightning.Find();
+            Assert.True(thunder != null && thunder.gameObject.activeInHierarchy);
+            Assert.Contains(Object.FindObjectsByType<Light>(FindObjectsSortMode.None), l => l.name.StartsWith("vfx_lightning_flash"));
+            EngineLoop.Run(15);
+            Assert.NotNull(GameObject.Find("IT storm spot"));
+            // The game's own flash is moved to the last discharge.
+            HarmonyLib.AccessTools.Method(typeof(Thunder), "DoFlash").Invoke(thunder, null);
+            Assert.Equal(at + Vector3.up * thunder.m_flashAltitude, HarmonyLib.Traverse.Create(thunder).Field<Vector3>("m_flashPos").Value);
+            EngineLoop.Run(300);
             Assert.Contains(Game.Log, l => l.Contains("events: you are in the storm of event #"));
             Assert.True(hull.GetHealthPercentage() < before);
         }
