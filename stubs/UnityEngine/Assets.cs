@@ -52,7 +52,7 @@ namespace UnityEngine
         public static AssetBundle LoadFromFile(string path, uint crc) { return LoadFromFile(path); }
         public static AssetBundle LoadFromMemory(byte[] binary) { return binary == null || binary.Length == 0 ? null : Open("bundle" + s_loaded.Count).Read(binary); }
         public static AssetBundle LoadFromMemory(byte[] binary, uint crc) { return LoadFromMemory(binary); }
-        public static AssetBundle LoadFromStream(Stream stream) { return stream == null ? null : Open("bundle" + s_loaded.Count); }
+        public static AssetBundle LoadFromStream(Stream stream) { return stream == null ? null : Open("bundle" + s_loaded.Count).ReadStream(stream); }
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() { return s_loaded.Where(b => b).ToArray(); }
 
         internal static Object Blank(Type type, string name)
@@ -85,6 +85,7 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("The input asset name cannot be null or empty.");
             var shortName = Path.GetFileNameWithoutExtension(name);
             var key = type.FullName + ":" + shortName.ToLowerInvariant();
+            if (m_exact) return Exact(shortName, type);
             if (!m_assets.TryGetValue(key, out var o) || !o) m_assets[key] = o = Blank(type, shortName);
             return o;
         }

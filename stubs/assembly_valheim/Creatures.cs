@@ -435,15 +435,15 @@ public partial class VisEquipment
         if (h == null) return;
         SetRightHandEquipped(Hash(h.RightItem));
         SetLeftHandEquipped(Hash(h.LeftItem), h.LeftItem?.m_variant ?? 0);
-        int chest = Hash(h.GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped && i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Chest));
-        if (chest != m_currentChestItemHash) { m_currentChestItemHash = chest; if (chest != 0) AttachArmor(chest); }
+        m_currentChestItemHash = Wear(h, ItemDrop.ItemData.ItemType.Chest, m_currentChestItemHash, m_chestItemInstances);
+        m_currentLegItemHash = Wear(h, ItemDrop.ItemData.ItemType.Legs, m_currentLegItemHash, m_legItemInstances);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetRightHandEquipped(int hash) { bool changed = m_currentRightItemHash != hash; m_currentRightItemHash = hash; if (changed) { if (m_rightItemInstance != null) UnityEngine.Object.Destroy(m_rightItemInstance); m_rightItemInstance = AttachItem(hash, 0, m_rightHand); } return changed; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetLeftHandEquipped(int hash, int variant) { bool changed = m_currentLeftItemHash != hash; m_currentLeftItemHash = hash; return changed; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public List<GameObject> AttachArmor(int itemHash, int variant = -1) => new List<GameObject>();
+    public List<GameObject> AttachArmor(int itemHash, int variant = -1) => WornModels(itemHash);
 }
 
 public partial class FootStep

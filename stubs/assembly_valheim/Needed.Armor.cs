@@ -1,0 +1,70 @@
+// Stand-in for the game's worn armour (assembly_valheim): the armour items' rigidbody (VanillaPrefabs.MakeItem), the Player prefab's "body" skinned renderer under its Visual,
+// bound to the 53-bone player skeleton, and VisEquipment wearing a chest or legs piece: each child of the item's
+// "attach_skin" is copied onto the wearer and skinned to his body's bones (the copies are what AttachArmor returns).
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public static partial class VanillaPrefabs
+{
+    internal static readonly string[] PlayerBones = new[] { "Hips", "Spine", "Spine1", "Spine2", "Neck", "Head", "Jaw" }
+        .Concat(new[] { "Left", "Right" }.SelectMany(s => new[] { "Shoulder", "Arm", "ForeArm", "Hand" }
+            .Concat(new[] { "Thumb", "Index", "Middle", "Ring", "Pinky" }.SelectMany(f => new[] { "1", "2", "3" }.Select(n => "Hand" + f + n)))
+            .Select(b => s + b)))
+        .Concat(new[] { "Left", "Right" }.SelectMany(s => new[] { "UpLeg", "Leg", "Foot", "ToeBase" }.Select(b => s + b))).ToArray();
+
+    private static void ArmorBody(GameObject player)
+    {
+        Transform visual = player.transform.Find("Visual");
+        var armature = new GameObject("Armature").transform;
+        armature.SetParent(visual, false);
+        Transform[] bones = PlayerBones.Select(n => { var b = new GameObject(n).transform; b.SetParent(armature, false); return b; }).ToArray();
+        var body = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
+        body.transform.SetParent(visual, false);
+        body.sharedMesh = new Mesh { name = "body", vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 }, bindposes = Enumerable.Repeat(Matrix4x4.identity, bones.Length).ToArray() };
+        body.bones = bones;
+        body.rootBone = bones[0];
+        player.GetComponent<VisEquipment>().m_bodyModel = body;
+    }
+}
+
+public partial class VisEquipment
+{
+    [System.NonSerialized] private List<GameObject> m_chestItemInstances = new List<GameObject>();
+    [System.NonSerialized] private List<GameObject> m_legItemInstances = new List<GameObject>();
+
+    private int Wear(Humanoid h, ItemDrop.ItemData.ItemType slot, int current, List<GameObject> worn)
+    {
+        int hash = Hash(h.GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped && i.m_shared.m_itemType == slot));
+        if (hash == current) return current;
+        foreach (GameObject old in worn) if (old != null) Object.Destroy(old);
+        worn.Clear();
+        if (hash != 0) worn.AddRange(AttachArmor(hash) ?? new List<GameObject>());
+        return hash;
+    }
+
+    private List<GameObject> WornModels(int itemHash)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
+        var list = new List<GameObject>();
+        if (prefab == null) return list;
+        foreach (Transform skin in prefab.transform)
+        {
+            if (!skin.name.StartsWith("attach_skin")) continue;
+            foreach (Transform part in skin)
+            {
+                GameObject copy = Object.Instantiate(part.gameObject, transform, false);
+                copy.name = part.name;
+                copy.SetActive(true);
+                foreach (SkinnedMeshRenderer smr in copy.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                {
+                    if (m_bodyModel == null) continue;
+                    smr.rootBone = m_bodyModel.rootBone;
+                    smr.bones = m_bodyModel.bones;
+                }
+                list.Add(copy);
+            }
+        }
+        return list;
+    }
+}
