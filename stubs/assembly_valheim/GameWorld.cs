@@ -18,11 +18,11 @@ public static partial class GameWorld
         Root = new GameObject("_NetScene");
         Root.SetActive(false);
         Root.AddComponent<ZNet>();
+        var db = Root.AddComponent<ObjectDB>();
+        db.m_items.AddRange(list.Where(p => p.GetComponent<ItemDrop>() != null));
         var scene = Root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(list.Where(p => p.GetComponent<ZNetView>() != null));
         scene.m_nonNetViewPrefabs.AddRange(list.Where(p => p.GetComponent<ZNetView>() == null));
-        var db = Root.AddComponent<ObjectDB>();
-        db.m_items.AddRange(list.Where(p => p.GetComponent<ItemDrop>() != null));
         Root.AddComponent<ZoneSystem>().m_zonePrefab = VanillaPrefabs.Zone();
         Root.AddComponent<EnvMan>();
         Root.AddComponent<Game>();

@@ -1,4 +1,5 @@
-// Stand-in for the game's worn armour (assembly_valheim): the armour items' rigidbody (VanillaPrefabs.MakeItem), the Player prefab's "body" skinned renderer under its Visual,
+// Stand-in for the game's armour (assembly_valheim; the world's database wakes before its scene, GameWorld.Start): an armour item's rigidbody, its model on the ground ("log", a
+// mesh with the game's Custom/Creature material) and the body material a chest or legs piece paints (VanillaPrefabs.MakeItem), the Player prefab's "body" skinned renderer under its Visual,
 // bound to the 53-bone player skeleton, and VisEquipment wearing a chest or legs piece: each child of the item's
 // "attach_skin" is copied onto the wearer and skinned to his body's bones (the copies are what AttachArmor returns).
 using System.Collections.Generic;
@@ -12,6 +13,17 @@ public static partial class VanillaPrefabs
             .Concat(new[] { "Thumb", "Index", "Middle", "Ring", "Pinky" }.SelectMany(f => new[] { "1", "2", "3" }.Select(n => "Hand" + f + n)))
             .Select(b => s + b)))
         .Concat(new[] { "Left", "Right" }.SelectMany(s => new[] { "UpLeg", "Leg", "Foot", "ToeBase" }.Select(b => s + b))).ToArray();
+
+    private static void ArmorItem(GameObject item)
+    {
+        item.AddComponent<Rigidbody>();
+        var log = new GameObject("log");
+        log.transform.SetParent(item.transform, false);
+        log.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = item.name, vertices = new[] { Vector3.zero, new Vector3(0.4f, 0f, 0f), new Vector3(0f, 0.3f, 0f), new Vector3(0f, 0f, 0.5f) }, triangles = new[] { 0, 1, 2, 0, 2, 3, 0, 3, 1, 1, 3, 2 } };
+        log.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = item.name };
+        ItemDrop.ItemData.SharedData shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
+        if (shared.m_itemType != ItemDrop.ItemData.ItemType.Helmet) shared.m_armorMaterial = new Material(Shader.Find("Custom/Player")) { name = item.name };
+    }
 
     private static void ArmorBody(GameObject player)
     {

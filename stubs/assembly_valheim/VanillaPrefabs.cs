@@ -153,7 +153,7 @@ public static partial class VanillaPrefabs
         s.m_description = s.m_name + "_description";
         s.m_itemType = type;
         s.m_icons = new[] { Icon() };
-        if (type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs) go.AddComponent<Rigidbody>();
+        if (type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs) ArmorItem(go);
         bool stacks = type == ItemDrop.ItemData.ItemType.Material || type == ItemDrop.ItemData.ItemType.Consumable || type == ItemDrop.ItemData.ItemType.Ammo || type == ItemDrop.ItemData.ItemType.Trophy;
         s.m_maxStackSize = name == "Coins" ? 999 : type == ItemDrop.ItemData.ItemType.Trophy ? 20 : type == ItemDrop.ItemData.ItemType.Ammo ? 100 : stacks ? 50 : 1;
         s.m_weight = name == "Coins" ? 0f : stacks ? 0.5f : 1f;
