@@ -1,4 +1,4 @@
-// Stand-in for the game's armour (assembly_valheim; the world's database wakes before its scene, GameWorld.Start): an armour item's rigidbody, its model on the ground ("log", a
+// Stand-in for the game's armour (assembly_valheim; the world's database wakes before its scene, GameWorld.Start): an armour item's rigidbody and collider, its model on the ground ("log", a
 // mesh with the game's Custom/Creature material) and the body material a chest or legs piece paints (VanillaPrefabs.MakeItem), the Player prefab's "body" skinned renderer under its Visual,
 // bound to the 53-bone player skeleton, and VisEquipment wearing a chest or legs piece: each child of the item's
 // "attach_skin" is copied onto the wearer and skinned to his body's bones (the copies are what AttachArmor returns).
@@ -17,6 +17,7 @@ public static partial class VanillaPrefabs
     private static void ArmorItem(GameObject item)
     {
         item.AddComponent<Rigidbody>();
+        item.AddComponent<BoxCollider>();
         var log = new GameObject("log");
         log.transform.SetParent(item.transform, false);
         log.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = item.name, vertices = new[] { Vector3.zero, new Vector3(0.4f, 0f, 0f), new Vector3(0f, 0.3f, 0f), new Vector3(0f, 0f, 0.5f) }, triangles = new[] { 0, 1, 2, 0, 2, 3, 0, 3, 1, 1, 3, 2 } };
