@@ -8,7 +8,7 @@ using UnityEngine;
 
 public static partial class VanillaPrefabs
 {
-    internal static readonly string[] PlayerBones = new[] { "Hips", "Spine", "Spine1", "Spine2", "Neck", "Head", "Jaw" }
+    private static readonly string[] PlayerBones = new[] { "Hips", "Spine", "Spine1", "Spine2", "Neck", "Head", "Jaw" }
         .Concat(new[] { "Left", "Right" }.SelectMany(s => new[] { "Shoulder", "Arm", "ForeArm", "Hand" }
             .Concat(new[] { "Thumb", "Index", "Middle", "Ring", "Pinky" }.SelectMany(f => new[] { "1", "2", "3" }.Select(n => "Hand" + f + n)))
             .Select(b => s + b)))

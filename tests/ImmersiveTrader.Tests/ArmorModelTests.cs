@@ -55,6 +55,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ARobeProfileOverItsTriangleBudgetIsRefused()
+        {
+            var profile = Newtonsoft.Json.Linq.JObject.Parse(ExternalAssets.Text("frostbound_wanderer.armor.json"));
+            var bundle = ExternalAssets.File((string)profile["bundle"]);
+            ArmorLowBudget.Validate(bundle, profile, 12);
+            Assert.Contains("12/12/12 > 11", Assert.Throws<System.InvalidOperationException>(() => ArmorLowBudget.Validate(bundle, profile, 11)).Message);
+        }
+
+        [Fact]
         public void ABundleTheModDoesNotShipIsRefused()
         {
             Assert.Throws<FileNotFoundException>(() => ExternalAssets.Bundle("tdl_nowhere"));
