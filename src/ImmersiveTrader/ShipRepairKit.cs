@@ -221,7 +221,7 @@ namespace ImmersiveTrader {
             plank.transform.localScale = new Vector3(-1f, 1f, 1f);
             nails.transform.localPosition = new Vector3(hammerBounds.center.x, nailsTop - nailsHeight / 2f, hammerBounds.center.z);
             Bounds all = hammerBounds;
-            foreach (var filter in new[] { plank, nails }.Select(p => p.GetComponentInChildren<MeshFilter>()))
+            foreach (var filter in new[] { plank, nails }.Select(p => p.GetComponentInChildren<MeshFilter>(true)))
                 all.Encapsulate(BoundsIn(filter.sharedMesh, root.worldToLocalMatrix * filter.transform.localToWorldMatrix));
             // The collider's transform is reset so that center and size, taken in root space,
             // apply unchanged.

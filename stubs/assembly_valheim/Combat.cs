@@ -843,17 +843,20 @@ public partial class Aoe
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
+        m_attackHit = hitData;
         if (hitData != null && m_useAttackSettings) m_damage = hitData.m_damage;
     }
     public string GetTooltipString(int itemQuality) => "";
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnHit(Collider collider, Vector3 hitPoint)
     {
-        Character c = collider != null ? collider.GetComponentInParent<Character>() : null;
-        if (c == null || (c == m_owner && !m_hitOwner)) return false;
-        HitData hit = new HitData { m_damage = m_damage, m_point = hitPoint, m_pushForce = m_attackForce };
+        GameObject go = Projectile.FindHitObject(collider);
+        IDestructible target = go != null ? go.GetComponent<IDestructible>() : null;
+        if (target == null || (go == (m_owner != null ? m_owner.gameObject : null) && !m_hitOwner)) return false;
+        HitData hit = m_attackHit != null ? m_attackHit.Clone() : new HitData();
+        hit.m_damage = m_damage; hit.m_point = hitPoint; hit.m_dir = (hitPoint - transform.position).normalized; hit.m_pushForce = m_attackForce;
         hit.SetAttacker(m_owner);
-        c.Damage(hit);
+        target.Damage(hit);
         return true;
     }
 }

@@ -89,6 +89,16 @@ public static partial class VanillaPrefabs
         "RaspberryBush=bush:Bush01", "THSwordKrom=attach/default:krom", "AxeBerzerkr=attach/default:axeberzerkr",
         "FistBjornClaw=attach_skin/claws*:bjornclaw", "Raspberry=attach:raspberry", "HoneyGlazedChicken=attach:chicken", "SerpentStew=attach:stew",
         "Mushroom=attach:mushroom", "MushroomYellow=attach:mushroom", "Pickable_Mushroom=cluster:mushroom", "Pickable_Mushroom_yellow=cluster:mushroom", "Beech_small1=beech:beech", "Beech_small2=beech:beech", "TrophyBjornUndead=attach/default:bjornundead",
+        // The game's effects whose particle systems (~) and materials the mod copies: the torch's flare and flame, the
+        // potions' glows, flakes and trails, the lightning's ribbon, the sparkle, the puff, the frost hand, the poison.
+        "fx_Torch_Basic=flare~:light_glow", "fx_Torch_Basic=flames~:flameball_flipbook_gradient", "vfx_Potion_health_medium=trail~:waystone_Trail",
+        "vfx_Potion_stamina_medium=flare~:light_glow", "vfx_Potion_stamina_medium=flakes~:gnista", "vfx_Potion_stamina_medium=trails~:ashrain_cinder",
+        "fx_Potion_frostresist=flare~:light_glow", "fx_Potion_frostresist=flakes~:gnista", "fx_JotunWitch_LightningBolt_Charge=bolt~:fireworks_trail",
+        "fx_Adrenaline1=sparks~:pixel_additive", "vfx_Firework_Rocket=poof~:fireworks_poof", "fx_fenring_frost_hand=sparks~:pixel_unlit",
+        "fx_fenring_frost_hand=flames~:flameball_flipbook_gradient", "vfx_Poison=smoke_world~:poison",
+        // The plank, the nails and the hammer the ship repair kit's model on the ground is made of.
+        "FineWood=attach:finewood", "BronzeNails=model:bronzenails", "Hammer=attach/hammer:hammer",
+        "staff_iceshard_projectile=shard:iceshard",
     };
 
     private static void DressRoots(GameObject go)
@@ -99,8 +109,8 @@ public static partial class VanillaPrefabs
             if (kv[0] != go.name) continue;
             string[] pm = kv[1].Split(':');
             Transform at = go.transform;
-            foreach (string n in pm[0].TrimEnd('*').Split('/')) { var c = at.Find(n); if (c == null) { c = new GameObject(n).transform; c.SetParent(at, false); } at = c; }
-            Renderer r = pm[0].EndsWith("*") ? at.gameObject.AddComponent<SkinnedMeshRenderer>() : (Renderer)at.gameObject.AddComponent<MeshRenderer>();
+            foreach (string n in pm[0].TrimEnd('*', '~').Split('/')) { var c = at.Find(n); if (c == null) { c = new GameObject(n).transform; c.SetParent(at, false); } at = c; }
+            Renderer r = pm[0].EndsWith("*") ? at.gameObject.AddComponent<SkinnedMeshRenderer>() : pm[0].EndsWith("~") ? at.gameObject.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>() : (Renderer)at.gameObject.AddComponent<MeshRenderer>();
             if (r is MeshRenderer) at.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
             var mats = new System.Collections.Generic.List<Material>();
             foreach (string m in pm[1].Split(',')) mats.Add(new Material(Shader.Find("Standard")) { name = m });
@@ -143,4 +153,33 @@ public static partial class VanillaPrefabs
         "barleywine=BarleyWine", "stamina_medium=MeadStaminaMedium", "LightFoot=MeadLightfoot", "stamina_lingering=MeadStaminaLingering",
         "health_major=MeadHealthMajor", "eitr_minor=MeadEitrMinor", "eitr_lingering=MeadEitrLingering", "health_lingering=MeadHealthLingering",
     };
+}
+
+// An area of damage (the staffs' blasts, the fields they leave): each physics step of its life it follows its caster
+// when attached, and on its first step (no hit interval) or once per hit interval it hits every character or
+// destructible within its radius once (OnHit) with its damage, its attack force and the attack's hit (skill, tier).
+public partial class Aoe
+{
+    [System.NonSerialized] private HitData m_attackHit;
+    [System.NonSerialized] private float m_age;
+    [System.NonSerialized] private float m_hitTimer;
+    [System.NonSerialized] private bool m_hitOnce;
+
+    public void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        if (m_attachToCaster && m_owner != null) transform.position = m_owner.transform.position;
+        if (m_hitInterval > 0f ? (m_hitTimer -= dt) <= 0f : !m_hitOnce)
+        {
+            m_hitTimer = m_hitInterval;
+            m_hitOnce = true;
+            var hit = new System.Collections.Generic.HashSet<GameObject>();
+            foreach (Collider c in Physics.OverlapSphere(transform.position, m_radius, Physics.AllLayers, m_useTriggers ? QueryTriggerInteraction.Collide : QueryTriggerInteraction.Ignore))
+                if (hit.Add(Projectile.FindHitObject(c))) OnHit(c, c.bounds.center);
+        }
+        if ((m_age += dt) < m_ttl) return;
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview != null && nview.GetZDO() != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
 }

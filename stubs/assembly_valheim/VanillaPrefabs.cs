@@ -42,6 +42,7 @@ public static partial class VanillaPrefabs
         + "Shoulder:CapeDeerHide,CapeTrollHide,CapeWolf,CapeLox,CapeLinen,CapeFeather,CapeAsksvin,CapeAsh;"
         + "Tool:Hammer,Hoe,Cultivator,FishingRod,Tankard,Saddle,SaddleLox,SaddleAsksvin;"
         + "Material:Wisp;"
+        + "Material:SerpentMeat,BoneMawSerpentMeat,WolfMeat,ChickenEgg;Consumable:SerpentMeatCooked,CookedLoxMeat;"
         + "Utility:BeltStrength,Demister";
     private const string Pieces =
         "piece_workbench,forge,piece_stonecutter,piece_artisanstation,blackforge,piece_magetable,piece_preptable,piece_cauldron,"
@@ -73,7 +74,8 @@ public static partial class VanillaPrefabs
         + "fx_DvergerMage_Nova_ring,fx_Torch_Basic,fx_aspect_death,fx_boar_pet,fx_creature_tamed,fx_Potion_fireresist,fx_Potion_frostresist,"
         + "vfx_Potion_eitr_minor,vfx_Potion_health_medium,vfx_Potion_stamina_medium,vfx_Poison,vfx_ocean_clouds,skeleton_ribcage,mud_road,"
         + "staff_fireball_projectile,Spawner_GreydwarfNest,Spawner_Skeleton,dungeon_sunkencrypt_irongate,"
-        + "Bush01_heath,shrub_2,shrub_2_heath,Bush02_en,AshlandsBush1,Beech1,Birch1,Birch1_aut,Pinetree_01,FirTree,FirTree_small,FirTree_small_dead,YggaShoot_small1,AshlandsTree4";
+        + "Bush01_heath,shrub_2,shrub_2_heath,Bush02_en,AshlandsBush1,Beech1,Birch1,Birch1_aut,Pinetree_01,FirTree,FirTree_small,FirTree_small_dead,YggaShoot_small1,AshlandsTree4"
+        + ",fx_JotunWitch_LightningBolt_Charge,fx_Adrenaline1,vfx_Firework_Rocket,fx_fenring_frost_hand";
 
     private static Sprite s_icon;
     private static readonly Dictionary<string, GameObject> s_items = new Dictionary<string, GameObject>();

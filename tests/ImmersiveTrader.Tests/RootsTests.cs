@@ -254,6 +254,20 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheStormBlastHitsAFoeInItsRadiusOnceAndGoes()
+        {
+            Vector3 at = Me.transform.position + new Vector3(40f, 0f, 40f);
+            Character Foe(float x) { var c = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), at + Vector3.right * x, Quaternion.identity).GetComponent<Character>(); c.GetComponent<BaseAI>().enabled = false; return c; }
+            Character near = Foe(2f), far = Foe(5f);
+            var blast = Object.Instantiate(ZNetScene.instance.GetPrefab("IT_BjornStormBang"), at, Quaternion.identity).GetComponent<Aoe>();
+            blast.Setup(Me, Vector3.zero, 0f, new HitData { m_damage = { m_lightning = 5f } }, null, null);
+            EngineLoop.Run(60);
+            Assert.Equal((near.GetMaxHealth() - 5f, far.GetMaxHealth()), (near.GetHealth(), far.GetHealth()));
+            Assert.False(blast);
+            Object.Destroy(near.gameObject); Object.Destroy(far.gameObject);
+        }
+
+        [Fact]
         public void TheTetheredStormThrowsItsSkullThatBurstsWithLightning()
         {
             var staff = Item("IT_BjornStormchain");
@@ -272,7 +286,6 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the lightning jumps to Greyling"));
             Assert.True(foe.GetHealth() < foe.GetMaxHealth());
             Object.Destroy(foe.gameObject); Me.SetGodMode(false);
-            Assert.Contains(Object.FindObjectsByType<Aoe>(FindObjectsSortMode.None), a => a.name.StartsWith("IT_BjornStormBang"));
             Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_BjornStormchain");
         }

@@ -22,6 +22,7 @@ namespace ImmersiveTrader.Weapons {
             try {
                 ItemKit.Declare(Paws, ItemRole.Loot);
                 ItemKit.Declare(Storm, ItemRole.Loot);
+                ItemKit.Declare(WinterClaws.FoodId, ItemRole.Loot);
                 WinterClaws.Start(host);
                 BjornStaff.Start();
             } catch (Exception e) { Plugin.Log.LogError("The weapons failed to start: " + e); }
