@@ -22,6 +22,7 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(3, RootsModule.Registered.Values.Count(f => f.Id == "F03"));
             Assert.Contains("Spawned 1 kinds of food in front of the player.", GameFixture.Game.Run("it spawn food F03 2 3"));
             Assert.Contains(GameFixture.Game.Run("it list food"), l => l.StartsWith("F03 — "));
+            Assert.Contains(GameFixture.Game.Run("it spawn raw 1"), l => l.StartsWith("Spawned ") && l.EndsWith(" raw foods."));
         }
 
         [Fact]
@@ -236,6 +237,40 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(GameFixture.Game.Run("it paste nothing"), l => l.StartsWith("No ") && l.EndsWith("copy-nothing.txt (it copyarea first)."));
             Assert.Contains(GameFixture.Game.Run("it dumploc NoSuchPlace"), l => l.StartsWith("No location 'NoSuchPlace'."));
             Assert.Contains(GameFixture.Game.Run("it dumpsprites status"), l => l.StartsWith("Status effect icons: "));
+        }
+
+        [Fact]
+        public void ACopiedAreaPastesInFrontOfThePlayerAndClears()
+        {
+            var bench = Place("piece_workbench");
+            Vector3 p = bench.transform.position;
+            Assert.Contains(GameFixture.Game.Run(System.FormattableString.Invariant($"it copyarea rwtest {p.x} {p.y} {p.z} 3 piece_workbench")), l => l.StartsWith("Saved 1 objects to "));
+            Assert.Contains(GameFixture.Game.Run("it paste rwtest"), l => l.StartsWith("Pasted rwtest: 1 parts, 8 m in front of you"));
+            Assert.Contains("Removed 1 pasted copies.", GameFixture.Game.Run("it paste clear"));
+            ZNetScene.instance.Destroy(bench);
+        }
+
+        private sealed class Socket : ISocket { public string Host; public string GetHostName() => Host; public bool IsConnected() => true; }
+
+        [Fact]
+        public void TheServerAnswersAnAdminAskFromItsAdminFile()
+        {
+            var peer = new ZNetPeer { m_uid = ZRoutedRpc.instance.m_id, m_socket = new Socket { Host = "Steam_76561190000000042" } };
+            string file = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "admin.txt");
+            bool? Ask()
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.m_id, "IT_RootsAdminCheck (server)", new ZPackage());
+                EngineLoop.Run(3);
+                return (bool?)typeof(AdminGate).GetField("answer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            }
+            ZNet.instance.GetPeers().Add(peer);
+            try
+            {
+                Assert.False(Ask());
+                System.IO.File.WriteAllLines(file, new[] { "# admins", "76561190000000042" });
+                Assert.True(Ask());
+            }
+            finally { ZNet.instance.GetPeers().Remove(peer); System.IO.File.Delete(file); }
         }
 
         [Fact]

@@ -761,7 +761,7 @@ internal static class DumpTools
             var f = line.Split('\t');
             // Lines starting with '#' are the header written by CopyArea. Empty lines are ignored
             // too.
-            if (f.Length < 5) continue;
+            if (f.Length < 4) continue;
             GameObject prefab = ZNetScene.instance.GetPrefab(f[0]);
             if (prefab == null) { unknown++; unknownNames.Add(f[0]); continue; }
             var pc = Parse(f[1]); var rc = Parse(f[2]); var sc = Parse(f[3]);
