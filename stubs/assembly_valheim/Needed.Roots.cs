@@ -183,3 +183,27 @@ public partial class Aoe
         else Destroy(gameObject);
     }
 }
+
+// A pickable regrows as in the game: one that starts picked (m_defaultPicked) or was picked is whole again, its
+// picked model shown, once its respawn minutes of net time have passed (UpdateRespawn, repeated every minute).
+public partial class Pickable
+{
+    [System.NonSerialized] private double m_pickedAt = -1.0;
+
+    private void Awake()
+    {
+        if (m_defaultPicked) { m_picked = true; if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(false); }
+        InvokeRepeating(nameof(UpdateRespawn), Random.Range(1f, 5f), 60f);
+    }
+
+    private void UpdateRespawn()
+    {
+        if (!m_picked || m_respawnTimeMinutes <= 0f || ZNet.instance == null) { m_pickedAt = -1.0; return; }
+        double now = ZNet.instance.GetTimeSeconds();
+        if (m_pickedAt < 0.0) m_pickedAt = now;
+        if (now - m_pickedAt < m_respawnTimeMinutes * 60.0) return;
+        m_picked = false;
+        m_pickedAt = -1.0;
+        if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(true);
+    }
+}

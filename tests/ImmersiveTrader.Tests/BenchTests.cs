@@ -164,7 +164,7 @@ namespace ImmersiveTrader.Tests
             var server = HarmonyLib.Traverse.Create(typeof(LegendaryMietegSchedule)).Field("_server");
             object kept = server.GetValue();
             long day = LegendaryMietegSchedule.CurrentDay();
-            server.SetValue(new LegendaryMietegSchedule.State { Site = "east", Position = Me.transform.position + new Vector3(3000f, 0f, 0f), StartDay = day, EndDay = day + 1 });
+            server.SetValue(new LegendaryMietegSchedule.State { Site = LegendaryMietegSchedule.GeneratedSites().First().Key, Position = Me.transform.position + new Vector3(3000f, 0f, 0f), StartDay = day, EndDay = day + 1 });
             string Read(string shell) { EngineLoop.Run(10); Me.UseItem(Me.GetInventory(), Give(shell), true); return MessageHud.instance.m_messages.Last(); }
             Assert.Equal("Sail east; the sea holds something extraordinary there.", Read("ImmersiveTrader_shell_reef"));
             Assert.Matches("^Sail east towards the [A-Z][a-z ]+; something extraordinary waits there\\.$", Read("ImmersiveTrader_shell_deep"));

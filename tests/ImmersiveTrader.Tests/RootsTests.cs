@@ -178,6 +178,21 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ARosemaryPlanterStartsTrimmedAndGivesLeavesOnceRegrown()
+        {
+            var planter = Place("IT_RosemaryPlanter").GetComponent<Pickable>();
+            Assert.False(planter.Interact(Me, false, false));
+            EngineLoop.Run(300);
+            Later(RootsModule.RosemaryRegrowMinutes.Value * 60f + 1);
+            string leaves = Item("IT_RosemaryLeaves").m_shared.m_name;
+            int before = Me.GetInventory().CountItems(leaves);
+            Assert.True(planter.Interact(Me, false, false));
+            Assert.Equal(before + 3, Me.GetInventory().CountItems(leaves));
+            Me.GetInventory().RemoveItem(leaves, 3);
+            ZNetScene.instance.Destroy(planter.gameObject);
+        }
+
+        [Fact]
         public void TheSmokehouseSmokesAFoodWithWoodOverTime()
         {
             var house = Place("IT_Smokehouse").GetComponent<Smelter>();
