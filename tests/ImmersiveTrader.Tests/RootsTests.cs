@@ -22,6 +22,7 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(3, RootsModule.Registered.Values.Count(f => f.Id == "F03"));
             Assert.Contains("Spawned 1 kinds of food in front of the player.", GameFixture.Game.Run("it spawn food F03 2 3"));
             Assert.Contains(GameFixture.Game.Run("it list food"), l => l.StartsWith("F03 — "));
+            Assert.Contains(GameFixture.Game.Run("it spawn raw 1"), l => l.StartsWith("Spawned ") && l.EndsWith(" raw foods."));
         }
 
         [Fact]
@@ -177,6 +178,21 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ARosemaryPlanterStartsTrimmedAndGivesLeavesOnceRegrown()
+        {
+            var planter = Place("IT_RosemaryPlanter").GetComponent<Pickable>();
+            Assert.False(planter.Interact(Me, false, false));
+            EngineLoop.Run(300);
+            Later(RootsModule.RosemaryRegrowMinutes.Value * 60f + 1);
+            string leaves = Item("IT_RosemaryLeaves").m_shared.m_name;
+            int before = Me.GetInventory().CountItems(leaves);
+            Assert.True(planter.Interact(Me, false, false));
+            Assert.Equal(before + 3, Me.GetInventory().CountItems(leaves));
+            Me.GetInventory().RemoveItem(leaves, 3);
+            ZNetScene.instance.Destroy(planter.gameObject);
+        }
+
+        [Fact]
         public void TheSmokehouseSmokesAFoodWithWoodOverTime()
         {
             var house = Place("IT_Smokehouse").GetComponent<Smelter>();
@@ -239,6 +255,40 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ACopiedAreaPastesInFrontOfThePlayerAndClears()
+        {
+            var bench = Place("piece_workbench");
+            Vector3 p = bench.transform.position;
+            Assert.Contains(GameFixture.Game.Run(System.FormattableString.Invariant($"it copyarea rwtest {p.x} {p.y} {p.z} 3 piece_workbench")), l => l.StartsWith("Saved 1 objects to "));
+            Assert.Contains(GameFixture.Game.Run("it paste rwtest"), l => l.StartsWith("Pasted rwtest: 1 parts, 8 m in front of you"));
+            Assert.Contains("Removed 1 pasted copies.", GameFixture.Game.Run("it paste clear"));
+            ZNetScene.instance.Destroy(bench);
+        }
+
+        private sealed class Socket : ISocket { public string Host; public string GetHostName() => Host; public bool IsConnected() => true; }
+
+        [Fact]
+        public void TheServerAnswersAnAdminAskFromItsAdminFile()
+        {
+            var peer = new ZNetPeer { m_uid = ZRoutedRpc.instance.m_id, m_socket = new Socket { Host = "Steam_76561190000000042" } };
+            string file = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "admin.txt");
+            bool? Ask()
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.m_id, "IT_RootsAdminCheck (server)", new ZPackage());
+                EngineLoop.Run(3);
+                return (bool?)typeof(AdminGate).GetField("answer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            }
+            ZNet.instance.GetPeers().Add(peer);
+            try
+            {
+                Assert.False(Ask());
+                System.IO.File.WriteAllLines(file, new[] { "# admins", "76561190000000042" });
+                Assert.True(Ask());
+            }
+            finally { ZNet.instance.GetPeers().Remove(peer); System.IO.File.Delete(file); }
+        }
+
+        [Fact]
         public void TheRimeclawPawsThrowTwoShardsOnTheLastBlowOfTheCombo()
         {
             var paws = Item("IT_RimeclawPaws");
@@ -251,6 +301,20 @@ namespace ImmersiveTrader.Tests
             Me.UnequipItem(paws); Me.GetInventory().RemoveItem(paws);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_RimeclawPaws");
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("IT_RimeberryBroth"));
+        }
+
+        [Fact]
+        public void TheStormBlastHitsAFoeInItsRadiusOnceAndGoes()
+        {
+            Vector3 at = Me.transform.position + new Vector3(40f, 0f, 40f);
+            Character Foe(float x) { var c = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), at + Vector3.right * x, Quaternion.identity).GetComponent<Character>(); c.GetComponent<BaseAI>().enabled = false; return c; }
+            Character near = Foe(2f), far = Foe(5f);
+            var blast = Object.Instantiate(ZNetScene.instance.GetPrefab("IT_BjornStormBang"), at, Quaternion.identity).GetComponent<Aoe>();
+            blast.Setup(Me, Vector3.zero, 0f, new HitData { m_damage = { m_lightning = 5f } }, null, null);
+            EngineLoop.Run(60);
+            Assert.Equal((near.GetMaxHealth() - 5f, far.GetMaxHealth()), (near.GetHealth(), far.GetHealth()));
+            Assert.False(blast);
+            Object.Destroy(near.gameObject); Object.Destroy(far.gameObject);
         }
 
         [Fact]
@@ -272,7 +336,6 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the lightning jumps to Greyling"));
             Assert.True(foe.GetHealth() < foe.GetMaxHealth());
             Object.Destroy(foe.gameObject); Me.SetGodMode(false);
-            Assert.Contains(Object.FindObjectsByType<Aoe>(FindObjectsSortMode.None), a => a.name.StartsWith("IT_BjornStormBang"));
             Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_BjornStormchain");
         }
