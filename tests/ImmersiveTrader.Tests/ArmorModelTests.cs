@@ -30,15 +30,6 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheSelfCheckFindsEveryPieceWithItsWornModel()
-        {
-            ArmorSelfCheck.Forget();
-            ArmorSelfCheck.Run();
-            Assert.Empty(ArmorSelfCheck.Wrong);
-            Assert.Equal((48, 48), (ArmorSelfCheck.Pieces, ArmorSelfCheck.PiecesGood));
-        }
-
-        [Fact]
         public void TheSelfCheckNamesAWornMeshOfAnotherSkeleton()
         {
             var skin = ObjectDB.instance.GetItemPrefab("IT_IronSentinelChest").GetComponentInChildren<SkinnedMeshRenderer>(true);

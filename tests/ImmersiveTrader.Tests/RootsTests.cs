@@ -59,7 +59,8 @@ namespace ImmersiveTrader.Tests
             ArmorSelfCheck.Run();
             Assert.Equal(48, ArmorSelfCheck.Pieces);
             Assert.Equal(2, ArmorSelfCheck.WeaponCount);
-            Assert.Equal(ArmorSelfCheck.Pieces - ArmorSelfCheck.PiecesGood + ArmorSelfCheck.WeaponCount - ArmorSelfCheck.WeaponsGood, ArmorSelfCheck.Wrong.Count);
+            Assert.Equal((48, 2), (ArmorSelfCheck.PiecesGood, ArmorSelfCheck.WeaponsGood));
+            Assert.Empty(ArmorSelfCheck.Wrong);
         }
 
         [Fact]
