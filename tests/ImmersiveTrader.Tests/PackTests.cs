@@ -116,6 +116,23 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AHurtBeastFleesFromItsAttacker()
+        {
+            var beast = Summon("boar", out _);
+            var body = beast.GetComponent<Character>();
+            var foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), beast.transform.position + Vector3.right * 2f, Quaternion.identity).GetComponent<Character>();
+            foe.GetComponent<BaseAI>().enabled = false;
+            var hit = new HitData { m_point = beast.transform.position };
+            hit.m_damage.m_damage = body.GetMaxHealth() * 0.3f;
+            hit.SetAttacker(foe);
+            body.Damage(hit);
+            EngineLoop.Run(240);
+            Assert.True(beast.DistanceTo(foe.transform.position) > 6f, "it runs from the greyling");
+            ZNetScene.instance.Destroy(foe.gameObject);
+            Clear();
+        }
+
+        [Fact]
         public void TheBagsOpenFromTheBarAndADeadBeastDropsThemAndTakesItsItem()
         {
             var beast = Summon("boar", out var boar);

@@ -228,7 +228,7 @@ internal static class PackPatches
     internal static class Flight
     {
         private static readonly Func<BaseAI, float, bool> Base =
-            AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.DeclaredMethod(typeof(BaseAI), "UpdateAI"), null, false);
+            AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.DeclaredMethod(typeof(BaseAI), "UpdateAI"), null, false, new[] { typeof(BaseAI), typeof(float) });
 
         private static bool Prefix(MonsterAI __instance, float dt, ref bool __result)
         {
