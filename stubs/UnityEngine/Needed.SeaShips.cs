@@ -15,6 +15,8 @@ namespace UnityEngine
         Vector3? m_inertia;
         Collider[] m_own;
         int m_ownFrame = -1000;
+        internal bool m_asleep;
+        internal Vector3 m_restAt;
 
         // Its own colliders (looked up again each second), the enabled solid ones.
         internal IEnumerable<Collider> Own()
@@ -22,16 +24,17 @@ namespace UnityEngine
             if (Time.frameCount - m_ownFrame >= 60 || m_own.Any(c => c == null)) { m_own = GetComponentsInChildren<Collider>().Where(c => c.attachedRigidbody == this).ToArray(); m_ownFrame = Time.frameCount; }
             return m_own.Where(c => c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy);
         }
-        internal bool m_asleep;
-        internal Vector3 m_restAt;
 
         // Unless set, the inertia of the box round its colliders (in its own frame), as the engine works it out.
         Vector3 Inertia()
         {
             var box = new Bounds(Vector3.zero, Vector3.zero);
             var inv = transform.worldToLocalMatrix;
-            foreach (var c in GetComponentsInChildren<Collider>())
-                if (c.attachedRigidbody == this && !c.isTrigger) { var b = c.bounds; box.Encapsulate(inv.MultiplyPoint3x4(b.min)); box.Encapsulate(inv.MultiplyPoint3x4(b.max)); }
+            foreach (var c in Own())
+            {
+                Bounds lb = c.LocalBounds; var m = inv * c.transform.localToWorldMatrix;
+                for (int i = 0; i < 8; i++) box.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+            }
             var s = Vector3.Max(box.size, Vector3.one * 0.2f);
             return mass / 12f * new Vector3(s.y * s.y + s.z * s.z, s.x * s.x + s.z * s.z, s.x * s.x + s.y * s.y);
         }
@@ -94,7 +97,7 @@ namespace UnityEngine
             var moved = new List<Rigidbody>();
             foreach (var b in bodies)
             {
-                if (b.m_asleep && b.transform.position == b.m_restAt && b.linearVelocity == Vector3.zero) continue;
+                if (b.m_asleep && b.transform.position == b.m_restAt && b.linearVelocity == Vector3.zero && b.angularVelocity == Vector3.zero) continue;
                 b.m_asleep = false;
                 var v = b.linearVelocity;
                 if (b.useGravity) v += gravity * dt;
