@@ -84,10 +84,11 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void AShipSailingOffBeforeTheRopeHoldsLosesTheHarpoon()
         {
-            int had = Logged("the harpoon rope is gone (the other ship");
+            int Lost() => Game.Log.Count(l => l.Contains("the harpoon rope is gone (the other ship") && !l.Contains("changed"));
+            int had = Lost();
             Me.SetGodMode(true);
             Said("it event ship karve board 3");
-            Assert.True(Until(() => Logged("the harpoon rope is gone (the other ship") > had, 60));
+            Assert.True(Until(() => Lost() > had, 60));
         }
 
         [Fact]
