@@ -100,7 +100,7 @@ namespace ImmersiveTrader.Tests
             Assert.NotNull(GameObject.Find("IT storm spot"));
             // The game's own flash is moved to the last discharge.
             HarmonyLib.AccessTools.Method(typeof(Thunder), "DoFlash").Invoke(thunder, null);
-            Assert.Equal(at + Vector3.up * thunder.m_flashAltitude, HarmonyLib.Traverse.Create(thunder).Field<Vector3>("m_flashPos").Value);
+            Assert.Equal(client.LastDischarge.Value + Vector3.up * thunder.m_flashAltitude, HarmonyLib.Traverse.Create(thunder).Field<Vector3>("m_flashPos").Value);
             EngineLoop.Run(300);
             Assert.Contains(Game.Log, l => l.Contains("events: you are in the storm of event #"));
             Assert.True(hull.GetHealthPercentage() < before);
@@ -149,11 +149,45 @@ namespace ImmersiveTrader.Tests
             float health = wall.GetHealthPercentage();
             wall.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5000f } });
             Assert.Equal(health, wall.GetHealthPercentage());
+            // Its log drawbridge is barred: no hand opens it and it shows no prompt.
+            Door bridge = Object.FindObjectsByType<Door>(FindObjectsSortMode.None).First(d => d.name.StartsWith(LevBridge.Prefab) && Vector3.Distance(d.transform.position, chest.transform.position) < 60f);
+            Assert.False(bridge.Interact(Me, false, false));
+            Assert.Equal("", bridge.GetHoverText());
+            Assert.Equal(0, bridge.GetState());
             chest.Interact(Me, false, false);
             EngineLoop.Run(60);
             Assert.True(chest.Interact(Me, false, false));
             Assert.False(InventoryGui.IsVisible());
             Assert.Equal("The chest will not open while its keeper lives.", MessageHud.instance.m_messages.LastOrDefault());
+        }
+
+        // The castle's lift rides lever 3's cycle on its log rails, hung on chains of the game's chain links.
+        [Fact]
+        public void ADensLiftRidesItsLeversCycle()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1300);
+            LevCastle castle = LevCastle.All.Last();
+            Transform floor = castle.transform.Find("floor");
+            Assert.Equal(castle.Lift, floor.localPosition.y, 2);
+            Assert.NotNull(floor.Find("wood_wall_log_4x0.5"));
+            int links = castle.transform.Cast<Transform>().Count(t => t.name == "chain" && t.gameObject.activeSelf);
+            castle.Record.Set(LevCastle.K("pulled3"), ZNet.instance.GetTime().Ticks - 9 * System.TimeSpan.TicksPerSecond); // 3 s wait, 6 s up
+            EngineLoop.Run(3);
+            Assert.Equal(castle.Lift + 8f, floor.localPosition.y, 1);
+            Assert.True(castle.transform.Cast<Transform>().Count(t => t.name == "chain" && t.gameObject.activeSelf) < links);
+        }
+
+        // A wrecks event's wrecks are the game's shipwreck pieces and whole wrecks, set afloat in the water as they load.
+        [Fact]
+        public void AWrecksEventsWrecksFloat()
+        {
+            Assert.Contains("asked the server for a calm event (wrecks)", Said("it event calm wrecks nofog 2"));
+            EngineLoop.Run(900);
+            WreckBob[] wrecks = Object.FindObjectsByType<WreckBob>(FindObjectsSortMode.None);
+            Assert.NotEmpty(wrecks);
+            Assert.All(wrecks, w => Assert.True(w.name.StartsWith("shipwreck_") || w.name.StartsWith("ShipWreck0")));
+            Assert.All(wrecks, w => Assert.True(w.GetComponentsInChildren<Renderer>().Min(r => r.bounds.min.y) < ZoneSystem.instance.m_waterLevel));
         }
 
         // Rowan's raft comes ahead (his clothes exist), and his shop offers the fish, the rod and the baits open to all.
