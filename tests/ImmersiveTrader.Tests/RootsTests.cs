@@ -300,7 +300,8 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(1 + 1 + 2, Shards() - before);
             Me.UnequipItem(paws); Me.GetInventory().RemoveItem(paws);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_RimeclawPaws");
-            Assert.NotNull(ObjectDB.instance.GetItemPrefab("IT_RimeberryBroth"));
+            var broth = ObjectDB.instance.m_recipes.Single(r => r && r.m_item && r.m_item.name == "IT_RimeberryBroth");
+            Assert.Equal(("piece_cauldron", 62f), (broth.m_craftingStation.name, broth.m_item.m_itemData.m_shared.m_foodEitr));
         }
 
         [Fact]
