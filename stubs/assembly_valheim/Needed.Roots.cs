@@ -1,6 +1,7 @@
 // Stand-in for the game's members and vanilla prefab parts that the roots, armour and weapons code reads: the run and
 // block stamina modifiers of SEMan, the attack's eitr cost and its use, and the children, materials and components
-// of the vanilla prefabs the mod copies (the oven's switches, the weapons' attach nodes, the meads' effects, ...).
+// of the vanilla prefabs the mod copies (the oven's switches, the weapons' attach nodes, the meads' effects, the game
+// effects' particle systems, ...); the staffs' area damage (Aoe) and the pickables' regrowth.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
