@@ -102,8 +102,13 @@ public static partial class VanillaPrefabs
         "staff_iceshard_projectile=shard:iceshard",
     };
 
+    // The fish's English names (the screw press tells by them how much bile a fish gives).
+    private const string FishNames = "Fish1=Perch,Fish2=Pike,Fish3=Tuna,Fish5=Troll fish,Fish6=Giant herring,Fish7=Grouper,Fish8=Coral cod,Fish9=Anglerfish,Fish11=Magmafish,Fish12=Pufferfish";
+
     private static void DressRoots(GameObject go)
     {
+        foreach (string fish in FishNames.Split(','))
+            if (fish.StartsWith(go.name + "=")) Localization.instance.AddWord("item_" + go.name.ToLowerInvariant(), fish.Substring(go.name.Length + 1));
         foreach (string part in Parts)
         {
             string[] kv = part.Split('=');

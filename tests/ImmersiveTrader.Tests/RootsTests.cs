@@ -193,6 +193,14 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheScrewPressGivesBileByTheFishAndFiveForSerpentMeat()
+        {
+            string[] Fish(int bile) => ObjectDB.instance.m_recipes.Single(r => r && r.name == "IT_Recipe_FishBile_x" + bile).m_resources.Select(q => q.m_resItem.name).ToArray();
+            Assert.Equal(new[] { "Fish1", "Fish5" }, Fish(2));
+            Assert.Equal(new[] { "Fish3", "Fish9", "Fish11", "SerpentMeat", "BoneMawSerpentMeat" }, Fish(5));
+        }
+
+        [Fact]
         public void TheSmokehouseSmokesAFoodWithWoodOverTime()
         {
             var house = Place("IT_Smokehouse").GetComponent<Smelter>();
