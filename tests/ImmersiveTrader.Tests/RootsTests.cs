@@ -194,6 +194,14 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheScrewPressGivesBileByTheFishAndFiveForSerpentMeat()
+        {
+            string[] Fish(int bile) => ObjectDB.instance.m_recipes.Single(r => r && r.name == "IT_Recipe_FishBile_x" + bile).m_resources.Select(q => q.m_resItem.name).ToArray();
+            Assert.Equal(new[] { "Fish1", "Fish5" }, Fish(2));
+            Assert.Equal(new[] { "Fish3", "Fish9", "Fish11", "SerpentMeat", "BoneMawSerpentMeat" }, Fish(5));
+        }
+
+        [Fact]
         public void TheSmokehouseSmokesAFoodWithWoodOverTime()
         {
             var house = Place("IT_Smokehouse").GetComponent<Smelter>();
@@ -301,7 +309,8 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(1 + 1 + 2, Shards() - before);
             Me.UnequipItem(paws); Me.GetInventory().RemoveItem(paws);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_RimeclawPaws");
-            Assert.NotNull(ObjectDB.instance.GetItemPrefab("IT_RimeberryBroth"));
+            var broth = ObjectDB.instance.m_recipes.Single(r => r && r.m_item && r.m_item.name == "IT_RimeberryBroth");
+            Assert.Equal(("piece_cauldron", 62f), (broth.m_craftingStation.name, broth.m_item.m_itemData.m_shared.m_foodEitr));
         }
 
         [Fact]
