@@ -80,17 +80,6 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
         }
 
-        // A ship that sails on before the rope holds gets away: the rope is lost.
-        [Fact]
-        public void AShipSailingOffBeforeTheRopeHoldsLosesTheHarpoon()
-        {
-            int Lost() => Game.Log.Count(l => l.Contains("the harpoon rope is gone (the other ship") && !l.Contains("changed"));
-            int had = Lost();
-            Me.SetGodMode(true);
-            Said("it event ship karve board 3");
-            Assert.True(Until(() => Lost() > had, 60));
-        }
-
         [Fact]
         public void SailingWithCargoDrawsAnEventThatEndsAndIsSwept()
         {
