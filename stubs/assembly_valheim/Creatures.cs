@@ -437,6 +437,7 @@ public partial class VisEquipment
         SetLeftHandEquipped(Hash(h.LeftItem), h.LeftItem?.m_variant ?? 0);
         m_currentChestItemHash = Wear(h, ItemDrop.ItemData.ItemType.Chest, m_currentChestItemHash, m_chestItemInstances);
         m_currentLegItemHash = Wear(h, ItemDrop.ItemData.ItemType.Legs, m_currentLegItemHash, m_legItemInstances);
+        m_currentHelmetItemHash = Wear(h, ItemDrop.ItemData.ItemType.Helmet, m_currentHelmetItemHash, m_helmetItemInstances);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetRightHandEquipped(int hash) { bool changed = m_currentRightItemHash != hash; m_currentRightItemHash = hash; if (changed) { if (m_rightItemInstance != null) UnityEngine.Object.Destroy(m_rightItemInstance); m_rightItemInstance = AttachItem(hash, 0, m_rightHand); } return changed; }

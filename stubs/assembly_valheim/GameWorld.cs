@@ -56,6 +56,7 @@ public static partial class GameWorld
         GameBodies.Body(go);
         var player = go.AddComponent<Player>();
         go.AddComponent<VisEquipment>().m_isPlayer = true;
+        VanillaPrefabs.LocalPlayerBody(go);
         go.AddComponent<PlayerController>();
         go.SetActive(true);
         Player.m_localPlayer = player;

@@ -1,7 +1,9 @@
 // Stand-in for the game's armour (assembly_valheim; the world's database wakes before its scene, GameWorld.Start): an armour item's rigidbody and collider, its model on the ground ("log", a
 // mesh with the game's Custom/Creature material) and the body material a chest or legs piece paints (VanillaPrefabs.MakeItem), the Player prefab's "body" skinned renderer under its Visual,
-// bound to the 53-bone player skeleton, and VisEquipment wearing a chest or legs piece: each child of the item's
-// "attach_skin" is copied onto the wearer and skinned to his body's bones (the copies are what AttachArmor returns).
+// bound to the 53-bone player skeleton (the local player has the same body, its helmet joint the Head bone), and
+// VisEquipment wearing a chest, legs or helmet piece: each child of the item's "attach_skin" is copied onto the wearer
+// and skinned to his body's bones (the copies are what AttachArmor returns); a helmet with a rigid "attach" model shows
+// a copy of it on the helmet joint (AttachItem).
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -38,13 +40,17 @@ public static partial class VanillaPrefabs
         body.bones = bones;
         body.rootBone = bones[0];
         player.GetComponent<VisEquipment>().m_bodyModel = body;
+        player.GetComponent<VisEquipment>().m_helmet = bones[5];
     }
+
+    internal static void LocalPlayerBody(GameObject player) { PlayerBody(player); ArmorBody(player); }
 }
 
 public partial class VisEquipment
 {
     [System.NonSerialized] private List<GameObject> m_chestItemInstances = new List<GameObject>();
     [System.NonSerialized] private List<GameObject> m_legItemInstances = new List<GameObject>();
+    [System.NonSerialized] private List<GameObject> m_helmetItemInstances = new List<GameObject>();
 
     private int Wear(Humanoid h, ItemDrop.ItemData.ItemType slot, int current, List<GameObject> worn)
     {
@@ -52,7 +58,9 @@ public partial class VisEquipment
         if (hash == current) return current;
         foreach (GameObject old in worn) if (old != null) Object.Destroy(old);
         worn.Clear();
-        if (hash != 0) worn.AddRange(AttachArmor(hash) ?? new List<GameObject>());
+        GameObject rigid = hash != 0 && slot == ItemDrop.ItemData.ItemType.Helmet ? AttachItem(hash, 0, m_helmet) : null;
+        if (rigid != null) worn.Add(rigid);
+        else if (hash != 0) worn.AddRange(AttachArmor(hash) ?? new List<GameObject>());
         return hash;
     }
 

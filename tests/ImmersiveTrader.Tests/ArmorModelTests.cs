@@ -14,19 +14,52 @@ namespace ImmersiveTrader.Tests
         private static Player Me => Player.m_localPlayer;
         public ArmorModelTests() { _ = GameFixture.Game; }
 
+        private static ItemDrop.ItemData Wear(string id)
+        {
+            var item = ObjectDB.instance.GetItemPrefab(id).GetComponent<ItemDrop>().m_itemData.Clone();
+            Me.GetInventory().AddItem(item);
+            Me.EquipItem(item);
+            return item;
+        }
+
+        private static void TakeOff(params ItemDrop.ItemData[] items)
+        {
+            foreach (var item in items) { Me.UnequipItem(item); Me.GetInventory().RemoveItem(item); }
+            EngineLoop.Run(2);
+        }
+
         [Fact]
         public void WearingASetPieceShowsItsOwnModel()
         {
-            var jerkin = ObjectDB.instance.GetItemPrefab("IT_SwampLightJerkin").GetComponent<ItemDrop>().m_itemData.Clone();
-            Me.GetInventory().AddItem(jerkin);
-            Me.EquipItem(jerkin);
+            var (jerkin, helmet) = (Wear("IT_SwampLightJerkin"), Wear("IT_WhiteBronzeHelmet"));
             EngineLoop.Run(2);
             var worn = Me.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(s => s.sharedMesh != null && s.sharedMesh.name.StartsWith("IT_SwampLightJerkin")).ToList();
-            Me.UnequipItem(jerkin); Me.GetInventory().RemoveItem(jerkin);
-            EngineLoop.Run(2);
+            Mesh own = ObjectDB.instance.GetItemPrefab("IT_WhiteBronzeHelmet").transform.Find("attach").GetComponentInChildren<MeshFilter>(true).sharedMesh;
+            Transform head = Me.GetComponent<VisEquipment>().m_helmet;
+            bool hatOn = head.GetComponentsInChildren<MeshFilter>(true).Any(f => f.sharedMesh == own);
+            TakeOff(jerkin, helmet);
             Assert.Equal(new[] { "IT_SwampLightJerkin_female", "IT_SwampLightJerkin_male" }, worn.Select(s => s.sharedMesh.name).OrderBy(n => n));
-            Assert.All(worn, s => Assert.Equal(53, s.sharedMesh.bindposes.Length));
+            Assert.All(worn, s => Assert.Same(Me.GetComponent<VisEquipment>().m_bodyModel.bones[0], s.bones[0]));
+            Assert.True(hatOn);
             Assert.DoesNotContain(Me.GetComponentsInChildren<SkinnedMeshRenderer>(true), s => s.sharedMesh != null && s.sharedMesh.name.StartsWith("IT_SwampLightJerkin"));
+            Assert.Empty(head.GetComponentsInChildren<MeshFilter>(true));
+        }
+
+        [Fact]
+        public void AWarlordsLegsWornOnThePlayerGetTheirKneecapsOnHisLegs()
+        {
+            var legs = Wear("IT_FrostboundWarlordLegs");
+            EngineLoop.Run(2);
+            var skin = Me.GetComponentsInChildren<SkinnedMeshRenderer>(true).First(s => s.bones.Length == 55);
+            var (knee, name) = (skin.bones[53], skin.bones[53].name);
+            Transform leftLeg = Me.GetComponent<VisEquipment>().m_bodyModel.bones[46];
+            leftLeg.position += Vector3.up;
+            EngineLoop.Run(1);
+            Vector3 moved = knee.position;
+            leftLeg.position -= Vector3.up;
+            TakeOff(legs);
+            Assert.Equal("TDG_FW_Kneecap_L", name);
+            Assert.True(Vector3.Distance(leftLeg.position + Vector3.up, moved) < 0.001f);
         }
 
         [Fact]

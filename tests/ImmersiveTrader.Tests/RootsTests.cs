@@ -211,8 +211,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TheStaffBendsTheSpineToTheAimWhileSwinging()
         {
-            var spine = new GameObject("Spine1").transform;
-            spine.SetParent(Me.transform, false);
+            var spine = Me.GetComponent<VisEquipment>().m_bodyModel.bones.First(b => b.name == "Spine1");
             var staff = Item("IT_BjornStormchain");
             Me.GetInventory().AddItem(staff);
             Me.EquipItem(staff);
@@ -222,7 +221,7 @@ namespace ImmersiveTrader.Tests
             Assert.True(Quaternion.Angle(spine.localRotation, Quaternion.identity) > 5f);
             EngineLoop.Run(200);
             Assert.Equal(0f, Quaternion.Angle(spine.localRotation, Quaternion.identity), 1);
-            Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff); Object.Destroy(spine.gameObject);
+            Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
             Me.SetLookDir(Vector3.forward);
         }
 
