@@ -127,11 +127,11 @@ namespace ImmersiveTrader.Tests
             SeaEventClient client = SeaEventClient.Instance;
             for (int i = 0; i < 100 && client.Inside < 0; i++) EngineLoop.Run(30); // 200 m to the storm's edge
             ship.SetSpeed(Ship.Speed.Stop); // hove to in it
-            // Its discharges strike the water 14 to 40 m from the ship (the storm's own bolts fall anywhere in it) under
-            // the thunderstorm's lightning, the spot lit after.
+            // Its discharges strike the water 14 to 40 m from the ship under the thunderstorm's lightning, the spot lit
+            // after (the storm's own bolts fall anywhere in it, so the first strike in that ring is waited for).
             float Off(Vector3? p) => p.HasValue ? Vector2.Distance(new Vector2(p.Value.x, p.Value.z), new Vector2(ship.transform.position.x, ship.transform.position.z)) : 1e6f;
             Vector3? last = client.LastDischarge;
-            for (int i = 0; i < 600 && (client.LastDischarge == last || Off(client.LastDischarge) > 40.5f); i++) EngineLoop.Run(1);
+            for (int i = 0; i < 600 && (client.LastDischarge == last || Off(client.LastDischarge) < 14f || Off(client.LastDischarge) > 40.5f); i++) EngineLoop.Run(1);
             Vector3 at = client.LastDischarge.Value;
             Assert.InRange(Off(at), 14f, 40.5f);
             Thunder thunder = SeaStormLightning.Find();
