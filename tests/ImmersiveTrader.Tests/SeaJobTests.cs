@@ -14,11 +14,14 @@ namespace ImmersiveTrader.Tests
         private static Player Me => Player.m_localPlayer;
         private readonly Vector3 home;
         private readonly Ship ship;
+        private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> contracts;
+        private int rep = -1;
 
         public SeaJobTests()
         {
             _ = Game;
             home = Me.transform.position;
+            contracts = Me.m_customData.Where(p => p.Key.StartsWith("it.sea.")).ToList();
             ship = GameWorld.Board("Karve", GameWorld.DeepWater(out Vector3 heading), heading);
         }
 
@@ -29,6 +32,11 @@ namespace ImmersiveTrader.Tests
             ship.RemovePlayer(Me);
             Me.SetStandingOnShip(null);
             Me.transform.position = home;
+            // The sea contracts taken here (and their waits) go.
+            foreach (var o in ImmersiveTrader.Quests.SeaContracts.Held(Me)) ImmersiveTrader.Quests.SeaContracts.Cancel(Me, o.TraderId, o.Job);
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("it.sea.")).ToList()) Me.m_customData.Remove(key);
+            foreach (var p in contracts) Me.m_customData[p.Key] = p.Value;
+            if (rep >= 0) { ImmersiveTrader.TraderReputation.Reset(Me.GetPlayerID(), "midka"); ImmersiveTrader.TraderReputation.Add(Me, "midka", rep); }
             ZNetScene.instance.Destroy(ship.gameObject);
             Game.Run("it event cargo off");
             Game.Run("it event ship clear");
@@ -38,6 +46,22 @@ namespace ImmersiveTrader.Tests
 
         private static string Said(string line) => string.Join("\n", Game.Run(line));
         private int Logged(string part) => Game.Log.Count(l => l.Contains(part));
+
+        // A sea contract taken at Midka (reputation and coins given for it), the ship hove to 60 m short of its spot.
+        private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job)
+        {
+            rep = ImmersiveTrader.TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
+            ImmersiveTrader.TraderReputation.Add(Me, "midka", 100000);
+            EngineLoop.Run(200);
+            Me.GetInventory().AddItem("Coins", 200, 1, 0, 0L, "");
+            ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", job);
+            var order = ImmersiveTrader.Quests.SeaContracts.Get(Me, "midka", job);
+            Assert.NotNull(order);
+            ship.transform.position = new Vector3(order.Target.x, ship.transform.position.y, order.Target.z) - ship.transform.forward * 60f;
+            Me.transform.position = ship.transform.position + Vector3.up;
+            ship.SetSpeed(Ship.Speed.Stop);
+            return order;
+        }
 
         [Fact]
         public void SailingWithCargoDrawsAnEventThatEndsAndIsSwept()
@@ -209,21 +233,66 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ASeaContractsSpotAsksTheServerForItsEvent()
         {
-            int had = ImmersiveTrader.TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
-            ImmersiveTrader.TraderReputation.Add(Me, "midka", 100000);
-            EngineLoop.Run(200);
-            Me.GetInventory().AddItem("Coins", 200, 1, 0, 0L, "");
-            ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
-            var order = ImmersiveTrader.Quests.SeaContracts.Get(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
-            Assert.NotNull(order);
-            ship.transform.position = new Vector3(order.Target.x, ship.transform.position.y, order.Target.z) - ship.transform.forward * 60f;
-            Me.transform.position = ship.transform.position + Vector3.up;
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Wrecks);
             EngineLoop.Run(400);
             Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 2."));
             Assert.Contains(", wrecks, tier", Said("it event list"));
-            ImmersiveTrader.Quests.SeaContracts.Cancel(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
-            ImmersiveTrader.TraderReputation.Reset(Me.GetPlayerID(), "midka");
-            ImmersiveTrader.TraderReputation.Add(Me, "midka", had);
+        }
+
+        // A monsters contract: its wave comes when the ship reaches the spot, and with every monster of it dead the
+        // server reports the contract cleared (its last step).
+        [Fact]
+        public void AMonstersContractIsClearedWhenItsWaveIsDead()
+        {
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Monsters);
+            for (int i = 0; i < 60 && !Game.Log.Any(l => l.Contains("events: the wave of event #")); i++) EngineLoop.Run(60);
+            EngineLoop.Run(60);
+            var wave = Character.GetAllCharacters().Where(c => c.GetComponent<SeaEventMonster>() != null).ToList();
+            Assert.NotEmpty(wave);
+            foreach (Character monster in wave) monster.SetHealth(0f);
+            EngineLoop.Run(400);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 3."));
+        }
+
+        // A den contract: at its spot the den is raised, and once the keeper its chest called is dead the server
+        // reports the contract cleared.
+        [Fact]
+        public void ADenContractIsClearedWhenItsKeeperIsDead()
+        {
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Den);
+            Container chest = null;
+            for (int i = 0; i < 40 && chest == null; i++)
+            {
+                EngineLoop.Run(60);
+                chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).FirstOrDefault(c => c.name.StartsWith(LevCastle.ChestName));
+            }
+            Assert.NotNull(chest);
+            chest.Interact(Me, false, false);
+            EngineLoop.Run(60);
+            LevCastle castle = LevCastle.All.Last();
+            ZDO keeper = ZDOMan.instance.GetZDO(castle.Record.GetZDOID(LevCastle.K("keeper")));
+            ZNetScene.instance.FindInstance(keeper.m_uid).GetComponent<Character>().SetHealth(0f);
+            EngineLoop.Run(600);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 3."));
+        }
+
+        // A cargo contract: its pirates come, and once their crews are dead the captured ships give up the cargo, which,
+        // taken aboard, brings the contract to its last step.
+        [Fact]
+        public void ACargoContractsCargoComesFromItsPirates()
+        {
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Package);
+            for (int i = 0; i < 30 && PirateShip.All.Count == 0; i++) EngineLoop.Run(60);
+            EngineLoop.Run(120);
+            foreach (Character man in Character.GetAllCharacters().Where(c => c.GetComponent<SeaCorsair>() != null).ToList()) man.SetHealth(0f);
+            EngineLoop.Run(400);
+            string key = order.Key(Me);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + key + ": step 3."));
+            ItemDrop cargo = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).First(d => d.m_itemData.m_customData.TryGetValue("it_sea", out string k) && k == key);
+            Assert.True(Me.GetInventory().AddItem(cargo.m_itemData.Clone()));
+            ZNetScene.instance.Destroy(cargo.gameObject);
+            EngineLoop.Run(120);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + key + ": step 4."));
         }
     }
 }
