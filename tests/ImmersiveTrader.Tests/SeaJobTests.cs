@@ -185,6 +185,26 @@ namespace ImmersiveTrader.Tests
             Assert.Equal("The chest will not open while its keeper lives.", MessageHud.instance.m_messages.LastOrDefault());
         }
 
+        // A player's building on a den's island breaks when the den goes (here the console makes another there), and
+        // what it drops floats.
+        [Fact]
+        public void APlayersBuildingOnAGoneDenBreaksIntoFloatingDrops()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1300);
+            LevCastle castle = LevCastle.All.Last();
+            GameObject floor = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"), castle.transform.TransformPoint(new Vector3(0f, 4.5f, 0f)), Quaternion.identity);
+            floor.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 77L); // a player's (the castle's own carry 1)
+            floor.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 2, m_recover = true } };
+            Vector3 at = floor.transform.position;
+            Game.Run("it event calm den island1 2");
+            Assert.True(floor == null);
+            var drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("Wood") && Vector3.Distance(d.transform.position, at) < 5f).ToList();
+            Assert.NotEmpty(drops);
+            Assert.All(drops, d => Assert.NotNull(d.GetComponent<Floating>()));
+            foreach (ItemDrop d in drops) ZNetScene.instance.Destroy(d.gameObject);
+        }
+
         // The castle's lift rides lever 3's cycle on its log rails, hung on chains of the game's chain links.
         [Fact]
         public void ADensLiftRidesItsLeversCycle()
