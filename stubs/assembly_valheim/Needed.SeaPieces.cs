@@ -1,8 +1,8 @@
 // Stand-in for the game's prefabs that the sea's wrecks, its corsairs and the pirate dens copy (assembly_valheim's
 // scene prefabs): the log walls the den's lift is built from, the log drawbridge a den bars, Morkhalla's drawbridge
 // with its tall chain and the chain link the cranes and the lift hang on, the fence, gate and standing lights of each
-// land, the moving grate's beams, the shipwreck pieces and whole wrecks an event sets afloat, the crate and barrel
-// models, the weapons and armour of the corsairs' tiers, the baits and bolts; and the game's thunderstorm weather
+// land, the moving grate's beams, the shipwreck pieces and whole wrecks an event sets afloat, the crate, barrel and
+// fish models, the weapons and armour of the corsairs' tiers, the baits and bolts; and the game's thunderstorm weather
 // (EnvMan's "ThunderStorm" with its Thunder object, shown while it is the weather, as EnvMan shows each weather's object).
 using System.Collections.Generic;
 using System.Linq;
@@ -69,6 +69,9 @@ public static partial class VanillaPrefabs
         // The crate and the barrel have a model (the sea's barrel crate copies the barrel's into the crate).
         foreach (GameObject go in list.Where(g => g.name == "CargoCrate" || g.name == "barrell" || g.name == "barrel"))
             Model("model", go.transform, go.name == "CargoCrate" ? Vector3.one : new Vector3(0.8f, 1.2f, 0.8f), go.name == "CargoCrate" ? "crate" : "barrel");
+        // The fish have a model (a shoal draws its fish with it).
+        foreach (GameObject go in list.Where(g => g.name.StartsWith("Fish") && g.name.Substring(4).All(char.IsDigit)))
+            Model("model", go.transform, new Vector3(0.2f, 0.25f, 0.8f), "fish");
         // The effects the den's moving parts and the storm's discharges play.
         foreach (string name in new[] { "sfx_stonedoor_sliding_open", "sfx_rock_destroyed", "fx_lightningweapon_hit" }) list.Add(Make(name));
     }

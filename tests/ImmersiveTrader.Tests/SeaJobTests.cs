@@ -67,6 +67,9 @@ namespace ImmersiveTrader.Tests
         public void SailingWithCargoDrawsAnEventThatEndsAndIsSwept()
         {
             int had = Logged("ahead of a ship with cargo");
+            // By day (before Eikthyr falls only day-time shoals are drawn): the next noon.
+            double day = EnvMan.instance.m_dayLengthSec, now = ZNet.instance.GetTimeSeconds();
+            ZNet.instance.SetNetTime((System.Math.Floor(now / day) + (now % day < day / 2 ? 0.5 : 1.5)) * day);
             Game.Run("it event cargo on");
             // Entering a new zone of the ocean each second (the ship turns about now and then): 7.5 % a zone.
             for (int i = 0; i < 150 && Logged("ahead of a ship with cargo") == had; i++)
@@ -110,6 +113,10 @@ namespace ImmersiveTrader.Tests
             SeaEventClient client = SeaEventClient.Instance;
             for (int i = 0; i < 100 && client.Inside < 0; i++) EngineLoop.Run(30); // 200 m to the storm's edge
             ship.SetSpeed(Ship.Speed.Stop); // hove to in it
+            // Its clouds and the drowned hanging in its nets are drawn round the ship.
+            var drawn = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
+            Assert.Contains(drawn, t => t.GetComponent<ParticleSystem>() != null && t.root.name.StartsWith("Sea event "));
+            Assert.Contains(drawn, t => t.name.StartsWith("IT drowned "));
             // Its discharges strike the water 14 to 40 m from the ship (the storm's own bolts fall anywhere in it) under
             // the thunderstorm's lightning, the spot lit after.
             float Off(Vector3? p) => p.HasValue ? Vector2.Distance(new Vector2(p.Value.x, p.Value.z), new Vector2(ship.transform.position.x, ship.transform.position.z)) : 1e6f;
@@ -222,16 +229,28 @@ namespace ImmersiveTrader.Tests
             Assert.True(castle.transform.Cast<Transform>().Count(t => t.name == "chain" && t.gameObject.activeSelf) < links);
         }
 
-        // A wrecks event's wrecks are the game's shipwreck pieces and whole wrecks, set afloat in the water as they load.
+        // A wrecks event (with its fog) has the game's shipwreck pieces and whole wrecks, set afloat in the water as they load.
         [Fact]
         public void AWrecksEventsWrecksFloat()
         {
-            Assert.Contains("asked the server for a calm event (wrecks)", Said("it event calm wrecks nofog 2"));
+            Assert.Contains("asked the server for a calm event (wrecks)", Said("it event calm wrecks fog 2"));
             EngineLoop.Run(900);
+            Assert.NotNull(GameObject.Find("Sea fog"));
             WreckBob[] wrecks = Object.FindObjectsByType<WreckBob>(FindObjectsSortMode.None);
             Assert.NotEmpty(wrecks);
             Assert.All(wrecks, w => Assert.True(w.name.StartsWith("shipwreck_") || w.name.StartsWith("ShipWreck0")));
             Assert.All(wrecks, w => Assert.True(w.GetComponentsInChildren<Renderer>().Min(r => r.bounds.min.y) < ZoneSystem.instance.m_waterLevel));
+        }
+
+        // A calm day-time shoal: its fish are drawn round its middle as the ship comes near.
+        [Fact]
+        public void AShoalIsDrawnWithItsFish()
+        {
+            Assert.Contains("asked the server for a calm event (shoal)", Said("it event calm shoal"));
+            EngineLoop.Run(600);
+            GameObject shoal = GameObject.Find("SeaShoal");
+            Assert.NotNull(shoal);
+            Assert.Contains(shoal.GetComponentsInChildren<Transform>(), t => t.name == "fish");
         }
 
         // Rowan's raft comes ahead (his clothes exist), and his shop offers the fish, the rod and the baits open to all.
