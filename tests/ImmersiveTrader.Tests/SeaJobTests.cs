@@ -14,11 +14,14 @@ namespace ImmersiveTrader.Tests
         private static Player Me => Player.m_localPlayer;
         private readonly Vector3 home;
         private readonly Ship ship;
+        private readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> contracts;
+        private int rep = -1;
 
         public SeaJobTests()
         {
             _ = Game;
             home = Me.transform.position;
+            contracts = Me.m_customData.Where(p => p.Key.StartsWith("it.sea.")).ToList();
             ship = GameWorld.Board("Karve", GameWorld.DeepWater(out Vector3 heading), heading);
         }
 
@@ -30,6 +33,11 @@ namespace ImmersiveTrader.Tests
             ship.RemovePlayer(Me);
             Me.SetStandingOnShip(null);
             Me.transform.position = home;
+            // The sea contracts taken here (and their waits) go.
+            foreach (var o in ImmersiveTrader.Quests.SeaContracts.Held(Me)) ImmersiveTrader.Quests.SeaContracts.Cancel(Me, o.TraderId, o.Job);
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("it.sea.")).ToList()) Me.m_customData.Remove(key);
+            foreach (var p in contracts) Me.m_customData[p.Key] = p.Value;
+            if (rep >= 0) { ImmersiveTrader.TraderReputation.Reset(Me.GetPlayerID(), "midka"); ImmersiveTrader.TraderReputation.Add(Me, "midka", rep); }
             ZNetScene.instance.Destroy(ship.gameObject);
             Game.Run("it event cargo off");
             Game.Run("it event ship clear");
@@ -80,10 +88,29 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
         }
 
+        // A sea contract taken at Midka (reputation and coins given for it), the ship hove to 60 m short of its spot.
+        private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job)
+        {
+            rep = ImmersiveTrader.TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
+            ImmersiveTrader.TraderReputation.Add(Me, "midka", 100000);
+            EngineLoop.Run(200);
+            Me.GetInventory().AddItem("Coins", 200, 1, 0, 0L, "");
+            ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", job);
+            var order = ImmersiveTrader.Quests.SeaContracts.Get(Me, "midka", job);
+            Assert.NotNull(order);
+            ship.transform.position = new Vector3(order.Target.x, ship.transform.position.y, order.Target.z) - ship.transform.forward * 60f;
+            Me.transform.position = ship.transform.position + Vector3.up;
+            ship.SetSpeed(Ship.Speed.Stop);
+            return order;
+        }
+
         [Fact]
         public void SailingWithCargoDrawsAnEventThatEndsAndIsSwept()
         {
             int had = Logged("ahead of a ship with cargo");
+            // By day (before Eikthyr falls only day-time shoals are drawn): the next noon.
+            double day = EnvMan.instance.m_dayLengthSec, now = ZNet.instance.GetTimeSeconds();
+            ZNet.instance.SetNetTime((System.Math.Floor(now / day) + (now % day < day / 2 ? 0.5 : 1.5)) * day);
             Game.Run("it event cargo on");
             // Entering a new zone of the ocean each second (the ship turns about now and then): 7.5 % a zone.
             for (int i = 0; i < 150 && Logged("ahead of a ship with cargo") == had; i++)
@@ -127,6 +154,10 @@ namespace ImmersiveTrader.Tests
             SeaEventClient client = SeaEventClient.Instance;
             for (int i = 0; i < 100 && client.Inside < 0; i++) EngineLoop.Run(30); // 200 m to the storm's edge
             ship.SetSpeed(Ship.Speed.Stop); // hove to in it
+            // Its clouds and the drowned hanging in its nets are drawn round the ship.
+            var drawn = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
+            Assert.Contains(drawn, t => t.GetComponent<ParticleSystem>() != null && t.root.name.StartsWith("Sea event "));
+            Assert.Contains(drawn, t => t.name.StartsWith("IT drowned "));
             // Its discharges strike the water 14 to 40 m from the ship under the thunderstorm's lightning, the spot lit
             // after (the storm's own bolts fall anywhere in it, so the first strike in that ring is waited for).
             float Off(Vector3? p) => p.HasValue ? Vector2.Distance(new Vector2(p.Value.x, p.Value.z), new Vector2(ship.transform.position.x, ship.transform.position.z)) : 1e6f;
@@ -202,6 +233,26 @@ namespace ImmersiveTrader.Tests
             Assert.Equal("The chest will not open while its keeper lives.", MessageHud.instance.m_messages.LastOrDefault());
         }
 
+        // A player's building on a den's island breaks when the den goes (here the console makes another there), and
+        // what it drops floats.
+        [Fact]
+        public void APlayersBuildingOnAGoneDenBreaksIntoFloatingDrops()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1300);
+            LevCastle castle = LevCastle.All.Last();
+            GameObject floor = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"), castle.transform.TransformPoint(new Vector3(0f, 4.5f, 0f)), Quaternion.identity);
+            floor.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 77L); // a player's (the castle's own carry 1)
+            floor.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 2, m_recover = true } };
+            Vector3 at = floor.transform.position;
+            Game.Run("it event calm den island1 2");
+            Assert.True(floor == null);
+            var drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("Wood") && Vector3.Distance(d.transform.position, at) < 5f).ToList();
+            Assert.NotEmpty(drops);
+            Assert.All(drops, d => Assert.NotNull(d.GetComponent<Floating>()));
+            foreach (ItemDrop d in drops) ZNetScene.instance.Destroy(d.gameObject);
+        }
+
         // The castle's lift rides lever 3's cycle on its log rails, hung on chains of the game's chain links.
         [Fact]
         public void ADensLiftRidesItsLeversCycle()
@@ -219,16 +270,28 @@ namespace ImmersiveTrader.Tests
             Assert.True(castle.transform.Cast<Transform>().Count(t => t.name == "chain" && t.gameObject.activeSelf) < links);
         }
 
-        // A wrecks event's wrecks are the game's shipwreck pieces and whole wrecks, set afloat in the water as they load.
+        // A wrecks event (with its fog) has the game's shipwreck pieces and whole wrecks, set afloat in the water as they load.
         [Fact]
         public void AWrecksEventsWrecksFloat()
         {
-            Assert.Contains("asked the server for a calm event (wrecks)", Said("it event calm wrecks nofog 2"));
+            Assert.Contains("asked the server for a calm event (wrecks)", Said("it event calm wrecks fog 2"));
             EngineLoop.Run(900);
+            Assert.NotNull(GameObject.Find("Sea fog"));
             WreckBob[] wrecks = Object.FindObjectsByType<WreckBob>(FindObjectsSortMode.None);
             Assert.NotEmpty(wrecks);
             Assert.All(wrecks, w => Assert.True(w.name.StartsWith("shipwreck_") || w.name.StartsWith("ShipWreck0")));
             Assert.All(wrecks, w => Assert.True(w.GetComponentsInChildren<Renderer>().Min(r => r.bounds.min.y) < ZoneSystem.instance.m_waterLevel));
+        }
+
+        // A calm day-time shoal: its fish are drawn round its middle as the ship comes near.
+        [Fact]
+        public void AShoalIsDrawnWithItsFish()
+        {
+            Assert.Contains("asked the server for a calm event (shoal)", Said("it event calm shoal"));
+            EngineLoop.Run(600);
+            GameObject shoal = GameObject.Find("SeaShoal");
+            Assert.NotNull(shoal);
+            Assert.Contains(shoal.GetComponentsInChildren<Transform>(), t => t.name == "fish");
         }
 
         // Rowan's raft comes ahead (his clothes exist), and his shop offers the fish, the rod and the baits open to all.
@@ -250,21 +313,66 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void ASeaContractsSpotAsksTheServerForItsEvent()
         {
-            int had = ImmersiveTrader.TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
-            ImmersiveTrader.TraderReputation.Add(Me, "midka", 100000);
-            EngineLoop.Run(200);
-            Me.GetInventory().AddItem("Coins", 200, 1, 0, 0L, "");
-            ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
-            var order = ImmersiveTrader.Quests.SeaContracts.Get(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
-            Assert.NotNull(order);
-            ship.transform.position = new Vector3(order.Target.x, ship.transform.position.y, order.Target.z) - ship.transform.forward * 60f;
-            Me.transform.position = ship.transform.position + Vector3.up;
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Wrecks);
             EngineLoop.Run(400);
             Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 2."));
             Assert.Contains(", wrecks, tier", Said("it event list"));
-            ImmersiveTrader.Quests.SeaContracts.Cancel(Me, "midka", ImmersiveTrader.Quests.SeaJob.Wrecks);
-            ImmersiveTrader.TraderReputation.Reset(Me.GetPlayerID(), "midka");
-            ImmersiveTrader.TraderReputation.Add(Me, "midka", had);
+        }
+
+        // A monsters contract: its wave comes when the ship reaches the spot, and with every monster of it dead the
+        // server reports the contract cleared (its last step).
+        [Fact]
+        public void AMonstersContractIsClearedWhenItsWaveIsDead()
+        {
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Monsters);
+            for (int i = 0; i < 60 && !Game.Log.Any(l => l.Contains("events: the wave of event #")); i++) EngineLoop.Run(60);
+            EngineLoop.Run(60);
+            var wave = Character.GetAllCharacters().Where(c => c.GetComponent<SeaEventMonster>() != null).ToList();
+            Assert.NotEmpty(wave);
+            foreach (Character monster in wave) monster.SetHealth(0f);
+            EngineLoop.Run(400);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 3."));
+        }
+
+        // A den contract: at its spot the den is raised, and once the keeper its chest called is dead the server
+        // reports the contract cleared.
+        [Fact]
+        public void ADenContractIsClearedWhenItsKeeperIsDead()
+        {
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Den);
+            Container chest = null;
+            for (int i = 0; i < 40 && chest == null; i++)
+            {
+                EngineLoop.Run(60);
+                chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).FirstOrDefault(c => c.name.StartsWith(LevCastle.ChestName));
+            }
+            Assert.NotNull(chest);
+            chest.Interact(Me, false, false);
+            EngineLoop.Run(60);
+            LevCastle castle = LevCastle.All.Last();
+            ZDO keeper = ZDOMan.instance.GetZDO(castle.Record.GetZDOID(LevCastle.K("keeper")));
+            ZNetScene.instance.FindInstance(keeper.m_uid).GetComponent<Character>().SetHealth(0f);
+            EngineLoop.Run(600);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 3."));
+        }
+
+        // A cargo contract: its pirates come, and once their crews are dead the captured ships give up the cargo, which,
+        // taken aboard, brings the contract to its last step.
+        [Fact]
+        public void ACargoContractsCargoComesFromItsPirates()
+        {
+            var order = Contract(ImmersiveTrader.Quests.SeaJob.Package);
+            for (int i = 0; i < 30 && PirateShip.All.Count == 0; i++) EngineLoop.Run(60);
+            EngineLoop.Run(120);
+            foreach (Character man in Character.GetAllCharacters().Where(c => c.GetComponent<SeaCorsair>() != null).ToList()) man.SetHealth(0f);
+            EngineLoop.Run(400);
+            string key = order.Key(Me);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + key + ": step 3."));
+            ItemDrop cargo = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).First(d => d.m_itemData.m_customData.TryGetValue("it_sea", out string k) && k == key);
+            Assert.True(Me.GetInventory().AddItem(cargo.m_itemData.Clone()));
+            ZNetScene.instance.Destroy(cargo.gameObject);
+            EngineLoop.Run(120);
+            Assert.Contains(Game.Log, l => l.Contains("Sea contract " + key + ": step 4."));
         }
     }
 }
