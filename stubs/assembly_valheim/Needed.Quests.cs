@@ -48,3 +48,33 @@ public static partial class VanillaPrefabs
         return t;
     }
 }
+
+// Stand-in for the game's own locations the quests look for by name (ZoneSystem's location list): the dungeons,
+// ruins, camps and the boss altar, each a blank Location in its biome, placed when a new world's locations are generated.
+public partial class ZoneSystem
+{
+    private void QuestLocations()
+    {
+        if (m_questLocations != null) return;
+        m_questLocations = new GameObject("_QuestLocations");
+        m_questLocations.SetActive(false);
+        const string list = "BlackForest:TrollCave02=12,Crypt2=8,Crypt3=8,Crypt4=8;Swamp:SunkenCrypt4=20,SwampRuin1=12,SwampHut1=12,Grave1=12,Bonemass=3;"
+            + "Mountain:MountainCave02=8,AbandonedLogCabin02=4,AbandonedLogCabin03=4,AbandonedLogCabin04=4,StoneTowerRuins04=5,StoneTowerRuins05=5;"
+            + "Meadows:WoodFarm1=4;Plains:GoblinCamp2=8,TarPit1=6;Mistlands:Mistlands_DvergrTownEntrance1=5,Mistlands_DvergrTownEntrance2=5,"
+            + "Mistlands_Excavation1=5,Mistlands_Excavation2=5,Mistlands_GuardTower1_ruined_new=4,Mistlands_GuardTower1_ruined_new2=4,Mistlands_GuardTower3_ruined_new=4";
+        foreach (string group in list.Split(';'))
+        {
+            string[] kv = group.Split(':');
+            var biome = (Heightmap.Biome)System.Enum.Parse(typeof(Heightmap.Biome), kv[0]);
+            foreach (string entry in kv[1].Split(','))
+            {
+                string[] nq = entry.Split('=');
+                var prefab = new GameObject(nq[0]);
+                prefab.transform.SetParent(m_questLocations.transform, false);
+                prefab.AddComponent<Location>().m_exteriorRadius = 12f;
+                m_locations.Add(new ZoneLocation { m_prefabName = nq[0], m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(prefab), m_biome = biome, m_quantity = int.Parse(nq[1]), m_exteriorRadius = 12f, m_interiorRadius = 12f, m_minDistance = 300f, m_maxTerrainDelta = 12f });
+            }
+        }
+    }
+    private GameObject m_questLocations;
+}

@@ -43,6 +43,7 @@ public static partial class VanillaPrefabs
         + "Tool:Hammer,Hoe,Cultivator,FishingRod,Tankard,Saddle,SaddleLox,SaddleAsksvin;"
         + "Material:Wisp;"
         + "Material:SerpentMeat,BoneMawSerpentMeat,WolfMeat,ChickenEgg;Consumable:SerpentMeatCooked,CookedLoxMeat;"
+        + "Material:GoblinTotem;"
         + "Utility:BeltStrength,Demister";
     private const string Pieces =
         "piece_workbench,forge,piece_stonecutter,piece_artisanstation,blackforge,piece_magetable,piece_preptable,piece_cauldron,"
@@ -63,6 +64,7 @@ public static partial class VanillaPrefabs
         + "GoblinShaman,GoblinBrute_Hildir,GoblinShaman_Hildir,Seeker,SeekerBrute,Tick,Gjall,Dverger,DvergerMage,DvergerMageFire,DvergerMageSupport,"
         + "Hare,Hen,Asksvin,Morgen,Charred_Melee,Charred_Archer,Charred_Mage,FallenValkyrie,Volture,Wisp,LuredWisp,Eikthyr,gd_king,"
         + "Bonemass,Dragon,GoblinKing,SeekerQueen,Fader,Leviathan,JotunWarrior,Moose;"
+        + "Monster:Bat;"
         + "Trader:Haldor,Hildir,BogWitch;"
         + "Player:Player";
     private const string Others =

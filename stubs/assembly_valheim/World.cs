@@ -158,7 +158,7 @@ public partial class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetupLocations() => VanillaLocations();
+    private void SetupLocations() { VanillaLocations(); QuestLocations(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool InsideClearArea(List<ClearArea> areas, Vector3 point) => areas.Any(a => Utils.DistanceXZ(a.m_center, point) < a.m_radius);
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -127,6 +127,25 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AQuestsOwnItemIsGivenOnAcceptAndTakenByTheTraderItGoesTo()
+        {
+            Fresh();
+            Game.Run("it quest complete troldad_05");
+            int was = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "troldad");
+            TraderReputation.Add(Me.GetPlayerID(), "troldad", 40 - was); // level 4
+            EngineLoop.Run(200); // the reputation cache lasts 3 s
+            QuestDef q = Q("troldad_06_fish_recipe");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            Assert.Equal(1, Count("IT_TroldadRecipe")); // the recipe, readable as a letter
+            Assert.True(QuestItems.Readable.ContainsKey("IT_TroldadRecipe"));
+            QuestProgress.SetStep(q, 1);
+            Assert.Same(q, QuestObjectives.TryDeliver("grimvald", out _));
+            Assert.Equal(0, Count("IT_TroldadRecipe"));
+            Game.Run("it quest reset");
+            TraderReputation.Add(Me.GetPlayerID(), "troldad", was - 40);
+        }
+
+        [Fact]
         public void AQuestIsAcceptedStepsOnCompletesAndUnlocksTheNext()
         {
             Fresh();
@@ -290,7 +309,7 @@ namespace ImmersiveTrader.Tests
         [Fact]
         public void TheQuestItemsAreRegisteredSpawnByCommandAndCarryTheirMarkers()
         {
-            Assert.Equal(27, QuestItems.Registered);
+            Assert.Equal(42, QuestItems.Registered);
             Assert.True(QuestItems.Readable.ContainsKey("IT_MikiLetter"));
             var before = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None);
             Assert.Contains("Spawned 27 quest items in front of you.", Game.Run("it spawn quest 3"));

@@ -42,6 +42,21 @@ namespace ImmersiveTrader.Quests
             ("IT_TyrronLetter", "LeatherScraps", "Tyrron's letter", "A letter from Tyrron.", Look.Letter),
             ("IT_TyrronBanner", "JuteBlue", "Tyrron's banner", "Tyrron's banner.", Look.Plain),
             ("IT_ZenekSupplies", "LeatherScraps", "Zenek's supplies", "A sack of supplies from Zenek.", Look.Sack),
+            ("IT_TroldadRecipe", "LeatherScraps", "Troldad's recipe", "His mother's fish stew, written down the old way, with a smear of berries in the corner.", Look.Letter),
+            ("IT_MokraSalve", "Resin", "Mokra's salve", "Mokra Dzika's salve for Rudy's knee.", Look.Plain),
+            ("IT_GarviniaOrder", "LeatherScraps", "Garvinia's order", "Garvinia's order for arrows, to go into Hrothgar's hand.", Look.Letter),
+            ("IT_YlvaObsidian", "Obsidian", "Ylva's obsidian", "A shard of mountain glass from Ylva Frost, for Mokra's cutting.", Look.Plain),
+            ("IT_StolenPlans", "LeatherScraps", "Stolen plans", "The plans taken from the cultists' library.", Look.Book),
+            ("IT_HrothgarEgg", "DragonEgg", "Hrothgar's egg", "A heavy egg that belongs back in its nest up the slope.", Look.Warm),
+            ("IT_YlvaFrostMead", "MeadFrostResist", "Ylva's frost brew", "A frost brew from Ylva Frost, for Hrothgar.", Look.Plain),
+            ("IT_RagnarMoonshine", "BarleyWine", "Ragnar's moonshine", "Moonshine stolen from Ragnar's table.", Look.Plain),
+            ("IT_RiteHerbs", "Thistle", "Rite herbs", "Ylva's rite herbs, from Midka.", Look.Plain),
+            ("IT_CalmingRecipe", "LeatherScraps", "The Rite of Calm", "An old parchment: the Rite of Calm, as it was sung above the tree line.", Look.Letter),
+            ("IT_BjarkiHerbs", "Dandelion", "Bjarki's calming herbs", "Bjarki Goldtooth's calming herbs, for the mountain.", Look.Plain),
+            ("IT_GrelkaMistCore", "Crystal", "Mist core", "A faint cyan light from the hollow of a Dvergr rune stone.", Look.Glow),
+            ("IT_GrelkaSapCollector", "Bronze", "Sap collector", "A Dvergr sap collector, to set at the roots.", Look.Plain),
+            ("IT_GrelkaGrandfatherLetter", "LeatherScraps", "A weekly letter", "Weekly word for Grelka, from her grandfather's outpost.", Look.Letter),
+            ("IT_GrelkaFirebug", "SurtlingCore", "Firebug", "Grelka's firebug, for lighting signal fires. It will not run out.", Look.Glow),
         };
 
         /// <summary>Readable items: prefab -> (title, text), shown as pages of the quest story.</summary>
