@@ -304,7 +304,7 @@ public partial class ZNetView : MonoBehaviour
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
     private void OnDestroy() { if (ZNetScene.instance != null && m_zdo != null) ZNetScene.instance.RemoveInstance(m_zdo); }
-    private void LateUpdate() { if (m_zdo != null && m_zdo.IsValid() && m_zdo.IsOwner()) { m_zdo.SetPosition(transform.position); m_zdo.SetRotation(transform.rotation); } }
+    private void LateUpdate() { if (m_zdo != null && m_zdo.IsValid() && m_zdo.IsOwner() && !(m_still ??= GetComponent<Piece>() && !GetComponent<Rigidbody>())) { m_zdo.SetPosition(transform.position); m_zdo.SetRotation(transform.rotation); } }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();

@@ -237,7 +237,7 @@ public partial class Heightmap : MonoBehaviour
 
     private void Awake() { s_heightmaps.Add(this); SetupCollider(); }
     private void OnDestroy() => s_heightmaps.Remove(this);
-    private void Init() { int n = m_width + 1; m_heights = Enumerable.Range(0, n * n).Select(i => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(transform.position.x + (i % n - m_width / 2) * m_scale, transform.position.z + (i / n - m_width / 2) * m_scale) : 30f).ToList(); }
+    private void Init() { int n = m_width + 1; m_heights = m_buildData?.m_baseHeights?.Count == n * n ? new List<float>(m_buildData.m_baseHeights) : Enumerable.Range(0, n * n).Select(i => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(transform.position.x + (i % n - m_width / 2) * m_scale, transform.position.z + (i / n - m_width / 2) * m_scale) : 30f).ToList(); }
     public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h => h && h.IsPointInside(point));
     public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps)

@@ -270,6 +270,71 @@ namespace ImmersiveTrader.Tests
             Assert.True(castle.transform.Cast<Transform>().Count(t => t.name == "chain" && t.gameObject.activeSelf) < links);
         }
 
+        // The den's first lever raises its grate 3.5 m; the second swings the high bridge's halves level, and the
+        // cranes' chains pay out with them.
+        [Fact]
+        public void ADensLeversRaiseItsGrateAndLowerItsBridge()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1300);
+            LevCastle castle = LevCastle.All.Last();
+            var levers = castle.GetComponentsInChildren<ObriNia.Dungeons.Lever>().Select(l => l.GetComponentInChildren<ObriNia.Dungeons.Use>()).ToList();
+            Transform Piece(string name, Vector3 local) => Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
+                .Single(w => w.name.StartsWith(name) && Vector3.Distance(w.transform.position, castle.transform.TransformPoint(local)) < 0.3f).transform;
+            Transform grate = Piece("wood_beam_1", new Vector3(9.61f, 7f, 14.19f)), half = Piece("wood_floor", new Vector3(-10.29f, 13f, 17.237f));
+            var chains = castle.transform.Cast<Transform>().Where(t => t.name == "chain" && t.gameObject.activeSelf).ToDictionary(t => t, t => t.localPosition.y);
+            float low = grate.position.y, hanging = half.position.y;
+            Assert.Equal(3, levers.Count);
+            Assert.True(levers[0].Interact(Me, false, false));
+            Assert.False(levers[0].Interact(Me, false, false)); // a lever is pulled once
+            EngineLoop.Run(240);
+            Assert.Equal(low + 3.5f, grate.position.y, 1);
+            Assert.Equal(hanging, half.position.y, 2);
+            levers[1].Interact(Me, false, false);
+            EngineLoop.Run(300);
+            Assert.Equal(castle.transform.position.y + 20.11f, half.position.y, 1);
+            Assert.Contains(chains, c => c.Key.localPosition.y < c.Value - 1f);
+        }
+
+        // The den's crew: the ones on its hall walk its floor, the ones outside keep their posts on the island's ground.
+        [Fact]
+        public void ADensCrewWalksItsHallAndKeepsItsPosts()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1400);
+            LevCastle castle = LevCastle.All.Last();
+            var walkers = Object.FindObjectsByType<LevWalker>(FindObjectsSortMode.None).Where(w => w.Castle == castle).ToList();
+            var posts = Object.FindObjectsByType<LevPost>(FindObjectsSortMode.None).Where(p => castle.OnLand(p.transform.position)).ToList();
+            Assert.NotEmpty(walkers);
+            Assert.NotEmpty(posts);
+            var from = walkers.Select(w => w.transform.position).ToList();
+            EngineLoop.Run(900);
+            Assert.Contains(walkers, w => Vector3.Distance(w.transform.position, from[walkers.IndexOf(w)]) > 1f);
+            Assert.All(walkers, w => Assert.InRange(w.transform.position.y - castle.transform.position.y, 20f, 21f)); // on the hall's floor
+        }
+
+        // A Mistvale den's passage is dark and shut until its room's lever is pulled; then it glows and takes the
+        // player to its landing in the hall.
+        [Fact]
+        public void AMistvaleDensPassageTakesThePlayerToItsHallOnceItsRoomIsSolved()
+        {
+            Game.Run("it event calm den island5");
+            EngineLoop.Run(1300);
+            LevCastle castle = LevCastle.All.Last();
+            MistvalePassage passage = castle.GetComponentInChildren<MistvalePassage>();
+            var enter = HarmonyLib.AccessTools.Method(typeof(MistvalePassage), "OnTriggerStay");
+            Me.StopDoodadControl();
+            Vector3 at = Me.transform.position;
+            enter.Invoke(passage, new object[] { Me.GetCollider() });
+            Assert.Equal(at, Me.transform.position);
+            Assert.False(passage.transform.Find("glow").gameObject.activeSelf);
+            castle.GetComponentInChildren<ObriNia.Dungeons.Lever>().GetComponentInChildren<ObriNia.Dungeons.Use>().Interact(Me, false, false);
+            EngineLoop.Run(2);
+            Assert.True(passage.transform.Find("glow").gameObject.activeSelf);
+            enter.Invoke(passage, new object[] { Me.GetCollider() });
+            Assert.InRange(Vector3.Distance(castle.transform.TransformPoint(new Vector3(12f, 20.5f, 12f)), Me.transform.position), 0f, 1.5f);
+        }
+
         // A wrecks event (with its fog) has the game's shipwreck pieces and whole wrecks, set afloat in the water as they load.
         [Fact]
         public void AWrecksEventsWrecksFloat()

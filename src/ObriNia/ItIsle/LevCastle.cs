@@ -153,9 +153,75 @@ namespace ObriNia.ItIsle
                 var moving = gameObject.AddComponent<LevMoving>();
                 moving.Steady = true;
                 moving.Init(this, Lever(0), Lever(1));
-                gameObject.AddComponent<LevChains>().Init(this, 2, 4f);
+                var chains = gameObject.AddComponent<LevChains>();
+                chains.Init(this, 2, 4f);
+                // Each bridge half (hinged 20 m up, 6.79 m and 8.53 m along the hall) hangs from a
+                // crane 4 m over its hinge, whose chain pays out to where the half's end lands.
+                foreach (Vector4 half in new[] { new Vector4(-6.79f, 20.11f, 10.21f, 1f), new Vector4(8.53f, 20.08f, 8.18f, -1f) })
+                {
+                    Vector3 along = new Vector3(0.981f, 0f, 0.192f), hinge = along * half.x + new Vector3(-0.192f, 0f, 0.981f) * 18.9f + Vector3.up * (half.y + Lift);
+                    Vector3 crane = hinge + Vector3.up * 4f, tip = crane + along * (half.w * half.z);
+                    chains.Fixed(hinge, crane);
+                    chains.Hang(tip, tip + Vector3.down, crane, Quaternion.identity, 3f);
+                }
                 gameObject.AddComponent<LevLift>().Init(this, Lift, Lift + 8f, Lift + 12f);
             }
+            Levers();
+            if (Layout == LevLayout.Mistvale) Passage();
+        }
+
+        /// <summary>The Mistvale passage: a portal at the template's passage mark that, once the room is
+        /// solved (its lever, lever 1, pulled), moves the player to the landing mark in the hall.</summary>
+        private void Passage()
+        {
+            int door = Template == null ? -1 : Template.Pieces.FindIndex(p => p.Prefab == Marks + "passage");
+            int landing = Template == null ? -1 : Template.Pieces.FindIndex(p => p.Prefab == Marks + "landing");
+            if (door < 0 || landing < 0) return;
+            var portal = new GameObject("mistvale passage");
+            portal.transform.SetParent(transform, false);
+            portal.transform.localPosition = Template.Pieces[door].Position + Vector3.up * Lift;
+            portal.transform.localRotation = Template.Pieces[door].Rotation;
+            var trigger = portal.AddComponent<BoxCollider>();
+            trigger.isTrigger = true;
+            trigger.size = new Vector3(2f, 2.5f, 1f);
+            trigger.center = Vector3.up * 1.25f;
+            var glow = new GameObject("glow");
+            glow.transform.SetParent(portal.transform, false);
+            glow.AddComponent<Light>().color = new Color(0.5f, 0.7f, 1f);
+            glow.SetActive(false);
+            var passage = portal.AddComponent<MistvalePassage>();
+            passage.Init(new RoomState(view), K("pulled1"), glow, transform, Template.Pieces[landing].Position + Vector3.up * Lift, Template.Pieces[landing].Rotation);
+            passage.ExitTrigger = trigger;
+        }
+
+        /// <summary>The template's marks (levers, the passage and its landing): places, not pieces.</summary>
+        private const string Marks = "it_lev_";
+
+        private static bool IsLever(string prefab) => prefab.IndexOf("lever", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The template's lever marks, in their order levers 1, 2, 3 (the grate, the bridge,
+        /// the lift): each a lever of the dungeons' kind whose pull is stamped on the castle's record.</summary>
+        private void Levers()
+        {
+            if (Template == null) return;
+            int n = 0;
+            foreach (StampPiece p in Template.Pieces)
+            {
+                if (!IsLever(p.Prefab)) continue;
+                int number = ++n;
+                ObriNia.Dungeons.Lever lever = ObriNia.Dungeons.Lever.Make(transform, "pull", p.Position + Vector3.up * Lift, p.Rotation * Vector3.forward, null, "lev" + number,
+                    "Lever", () => PulledAt(number) == 0L ? "Pull the lever" : "", user => Pull(number));
+                lever.Drive = () => PulledAt(number) != 0L ? 1f : 0f;
+            }
+        }
+
+        /// <summary>A lever is pulled once: its time is kept on the castle's record.</summary>
+        internal bool Pull(int lever)
+        {
+            if (Record == null || PulledAt(lever) != 0L) return false;
+            if (!view.IsOwner()) view.ClaimOwnership();
+            Record.Set(K("pulled" + lever), Now);
+            return true;
         }
 
         private void OnDestroy() => All.Remove(this);
@@ -165,7 +231,7 @@ namespace ObriNia.ItIsle
         {
             if (Template == null) return Vector3.zero;
             foreach (StampPiece p in Template.Pieces)
-                if (p.Prefab.IndexOf("lever", StringComparison.OrdinalIgnoreCase) >= 0 && n-- == 0) return p.Position;
+                if (IsLever(p.Prefab) && n-- == 0) return p.Position;
             return Vector3.zero;
         }
 
@@ -194,6 +260,7 @@ namespace ObriNia.ItIsle
             var crops = new List<StampPiece>();
             foreach (StampPiece p in Template.Pieces)
             {
+                if (p.Prefab.StartsWith(Marks, StringComparison.Ordinal)) continue;
                 string name = LevLook.For(p.Prefab, Land, Layout.InBuilding(p.Position));
                 var go = SeaPieces.Spawn(name, transform.TransformPoint(p.Position + Vector3.up * Lift), transform.rotation * p.Rotation, Site, false, p.Scale);
                 if (go == null) { missing++; continue; }
