@@ -287,8 +287,10 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(3, levers.Count);
             Assert.True(levers[0].Interact(Me, false, false));
             Assert.False(levers[0].Interact(Me, false, false)); // a lever is pulled once
+            Transform winch = castle.transform.Cast<Transform>().First(t => t.name == "chain" && Vector3.Distance(t.localPosition, new Vector3(9.61f, 14.8f, 14.19f)) < 0.5f);
             EngineLoop.Run(240);
             Assert.Equal(low + 3.5f, grate.position.y, 1);
+            Assert.Equal(16.55f, winch.localPosition.y, 1); // the grate's chain is wound up with it
             Assert.Equal(hanging, half.position.y, 2);
             levers[1].Interact(Me, false, false);
             EngineLoop.Run(300);

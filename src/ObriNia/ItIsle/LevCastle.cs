@@ -37,6 +37,10 @@ namespace ObriNia.ItIsle
         private ZNetView view;
         private readonly Dictionary<int, LevGrid> grids = new Dictionary<int, LevGrid>();
         private float nextLook;
+        private LevChains chains;
+        /// <summary>The grate's chain, from its winch 17 m up down to the grate's top (12.6 m, raised 3.5 m by lever 1 in 3 s).</summary>
+        private readonly List<Transform> grateChain = new List<Transform>();
+        private static readonly Vector3 Grate = new Vector3(9.61f, 12.6f, 14.19f);
 
         internal static string K(string name) => "it_lev_" + name;
 
@@ -153,8 +157,9 @@ namespace ObriNia.ItIsle
                 var moving = gameObject.AddComponent<LevMoving>();
                 moving.Steady = true;
                 moving.Init(this, Lever(0), Lever(1));
-                var chains = gameObject.AddComponent<LevChains>();
+                chains = gameObject.AddComponent<LevChains>();
                 chains.Init(this, 2, 4f);
+                chains.Loose(grateChain, 6);
                 // Each bridge half (hinged 20 m up, 6.79 m and 8.53 m along the hall) hangs from a
                 // crane 4 m over its hinge, whose chain pays out to where the half's end lands.
                 foreach (Vector4 half in new[] { new Vector4(-6.79f, 20.11f, 10.21f, 1f), new Vector4(8.53f, 20.08f, 8.18f, -1f) })
@@ -239,7 +244,13 @@ namespace ObriNia.ItIsle
 
         private void Update()
         {
-            if (Record == null || !view.IsValid() || Time.time < nextLook) return;
+            if (Record == null || !view.IsValid()) return;
+            if (grateChain.Count > 0)
+            {
+                float rise = PulledAt(1) != 0L ? 3.5f * Mathf.SmoothStep(0f, 1f, Elapsed(PulledAt(1)) / 3f) : 0f;
+                chains.Reach(grateChain, Grate + Vector3.up * (Lift + rise), Grate + Vector3.up * (Lift + 4.4f));
+            }
+            if (Time.time < nextLook) return;
             nextLook = Time.time + 2f;
             Player me = Player.m_localPlayer;
             if (me != null && Record.GetInt(K("visited")) == 0 && OnLand(me.transform.position)) Record.Set(K("visited"), 1);
