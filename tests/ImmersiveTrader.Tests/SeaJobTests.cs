@@ -21,6 +21,7 @@ namespace ImmersiveTrader.Tests
         {
             _ = Game;
             home = Me.transform.position;
+            Me.SetGodMode(true); // the blows of corsairs, a den's crew and monsters at sea miss a god
             contracts = Me.m_customData.Where(p => p.Key.StartsWith("it.sea.")).ToList();
             ship = GameWorld.Board("Karve", GameWorld.DeepWater(out Vector3 heading), heading);
         }
@@ -42,7 +43,8 @@ namespace ImmersiveTrader.Tests
             Game.Run("it event cargo off");
             Game.Run("it event ship clear");
             ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 901d);
-            EngineLoop.Run(1900);
+            // Their time up, the events end on the server's next tick, and each is gone 25 s (of its time) after.
+            for (int i = 0; i < 10; i++) { EngineLoop.Run(120); if (Said("it event list").Contains("no event runs.")) break; ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 30d); }
         }
 
         private static string Said(string line) => string.Join("\n", Game.Run(line));
