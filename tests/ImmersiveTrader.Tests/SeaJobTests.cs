@@ -315,6 +315,35 @@ namespace ImmersiveTrader.Tests
             Assert.All(walkers, w => Assert.InRange(w.transform.position.y - castle.transform.position.y, 20f, 21f)); // on the hall's floor
         }
 
+        // A Belmont den has the written castle's moving parts (its first lever raises the grate) and its crew on the hall.
+        [Fact]
+        public void ABelmontDensLeverRaisesItsGrateAndItsCrewWalksItsHall()
+        {
+            Game.Run("it event calm den island2");
+            EngineLoop.Run(1400);
+            LevCastle castle = LevCastle.All.Last();
+            Assert.Same(LevLayout.Belmont, castle.Layout);
+            Transform grate = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
+                .Single(w => w.name.StartsWith("wood_beam_1") && Vector3.Distance(w.transform.position, castle.transform.TransformPoint(new Vector3(9.61f, 7f, 14.19f))) < 0.3f).transform;
+            float low = grate.position.y;
+            castle.GetComponentInChildren<ObriNia.Dungeons.Lever>().GetComponentInChildren<ObriNia.Dungeons.Use>().Interact(Me, false, false);
+            EngineLoop.Run(240);
+            Assert.Equal(low + 3.5f, grate.position.y, 1);
+            Assert.Contains(Object.FindObjectsByType<LevWalker>(FindObjectsSortMode.None), w => w.Castle == castle);
+        }
+
+        // An ash den is raised only on the Ashlands' deep water (the south of the world, within 10 km of its middle).
+        [Fact]
+        public void AnAshDenIsRaisedOnTheAshlandsWater()
+        {
+            int raised = Logged("(land 6, variant 22) is raised");
+            Game.Run("it event calm den island1_ash");
+            Assert.Equal(raised, Logged("(land 6, variant 22) is raised")); // not on the temperate sea
+            ship.transform.SetPositionAndRotation(new Vector3(-3000f, ship.transform.position.y, -8200f), Quaternion.LookRotation(new Vector3(-0.342f, 0f, -0.94f)));
+            Game.Run("it event calm den island1_ash");
+            Assert.Equal(raised + 1, Logged("(land 6, variant 22) is raised"));
+        }
+
         // A Mistvale den's passage is dark and shut until its room's lever is pulled; then it glows and takes the
         // player to its landing in the hall.
         [Fact]

@@ -38,8 +38,10 @@ namespace ObriNia.ItIsle
         private readonly Dictionary<int, LevGrid> grids = new Dictionary<int, LevGrid>();
         private float nextLook;
         private LevChains chains;
-        /// <summary>The grate's chain, from its winch 17 m up down to the grate's top (12.6 m, raised 3.5 m by lever 1 in 3 s).</summary>
+        private LevMoving moving;
+        /// <summary>The grate's chain, from its winch 17 m up down to the grate's top (12.6 m, raised with the grate by lever 1).</summary>
         private readonly List<Transform> grateChain = new List<Transform>();
+        private float wound = -1f;
         private static readonly Vector3 Grate = new Vector3(9.61f, 12.6f, 14.19f);
 
         internal static string K(string name) => "it_lev_" + name;
@@ -152,9 +154,10 @@ namespace ObriNia.ItIsle
         {
             if (Record == null) return;
             All.Add(this);
-            if (Layout == LevLayout.Castle)
+            // The moving parts are the written castle's, in every layout but Mistvale's (whose lever solves its room).
+            if (Layout != LevLayout.Mistvale)
             {
-                var moving = gameObject.AddComponent<LevMoving>();
+                moving = gameObject.AddComponent<LevMoving>();
                 moving.Steady = true;
                 moving.Init(this, Lever(0), Lever(1));
                 chains = gameObject.AddComponent<LevChains>();
@@ -179,8 +182,8 @@ namespace ObriNia.ItIsle
         /// solved (its lever, lever 1, pulled), moves the player to the landing mark in the hall.</summary>
         private void Passage()
         {
-            int door = Template == null ? -1 : Template.Pieces.FindIndex(p => p.Prefab == Marks + "passage");
-            int landing = Template == null ? -1 : Template.Pieces.FindIndex(p => p.Prefab == Marks + "landing");
+            int door = Template == null ? -1 : Template.Pieces.FindIndex(p => p.Prefab == K("passage"));
+            int landing = Template == null ? -1 : Template.Pieces.FindIndex(p => p.Prefab == K("landing"));
             if (door < 0 || landing < 0) return;
             var portal = new GameObject("mistvale passage");
             portal.transform.SetParent(transform, false);
@@ -198,9 +201,6 @@ namespace ObriNia.ItIsle
             passage.Init(new RoomState(view), K("pulled1"), glow, transform, Template.Pieces[landing].Position + Vector3.up * Lift, Template.Pieces[landing].Rotation);
             passage.ExitTrigger = trigger;
         }
-
-        /// <summary>The template's marks (levers, the passage and its landing): places, not pieces.</summary>
-        private const string Marks = "it_lev_";
 
         private static bool IsLever(string prefab) => prefab.IndexOf("lever", StringComparison.OrdinalIgnoreCase) >= 0;
 
@@ -245,10 +245,10 @@ namespace ObriNia.ItIsle
         private void Update()
         {
             if (Record == null || !view.IsValid()) return;
-            if (grateChain.Count > 0)
+            if (grateChain.Count > 0 && moving.Progress(0) != wound)
             {
-                float rise = PulledAt(1) != 0L ? 3.5f * Mathf.SmoothStep(0f, 1f, Elapsed(PulledAt(1)) / 3f) : 0f;
-                chains.Reach(grateChain, Grate + Vector3.up * (Lift + rise), Grate + Vector3.up * (Lift + 4.4f));
+                wound = moving.Progress(0);
+                chains.Reach(grateChain, Grate + Vector3.up * (Lift + LevMoving.GateRise * wound), Grate + Vector3.up * (Lift + 4.4f));
             }
             if (Time.time < nextLook) return;
             nextLook = Time.time + 2f;
@@ -271,7 +271,7 @@ namespace ObriNia.ItIsle
             var crops = new List<StampPiece>();
             foreach (StampPiece p in Template.Pieces)
             {
-                if (p.Prefab.StartsWith(Marks, StringComparison.Ordinal)) continue;
+                if (p.Prefab.StartsWith(K(""), StringComparison.Ordinal)) continue; // the marks: places, not pieces
                 string name = LevLook.For(p.Prefab, Land, Layout.InBuilding(p.Position));
                 var go = SeaPieces.Spawn(name, transform.TransformPoint(p.Position + Vector3.up * Lift), transform.rotation * p.Rotation, Site, false, p.Scale);
                 if (go == null) { missing++; continue; }

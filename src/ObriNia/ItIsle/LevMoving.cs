@@ -26,7 +26,7 @@ namespace ObriNia.ItIsle
         static readonly Vector3 GateRun = new Vector3(0.832f, 0, -0.555f);
         const string Grinding = "sfx_stonedoor_sliding_open";
         const string Landing = "sfx_rock_destroyed";
-        const float GateRise = 3.5f;
+        internal const float GateRise = 3.5f;
 
         /// <summary>
         /// A group that sinks straight down by depth over the given seconds; at full progress the
@@ -343,6 +343,9 @@ namespace ObriNia.ItIsle
                 view.transform.SetPositionAndRotation(root.GetPosition() + rot * (move.Key + dropLocal), rot * move.Value * inv * zdo.GetRotation());
             }
         }
+
+        /// <summary>How far a group has moved, 0 (at rest) to 1.</summary>
+        internal float Progress(int group) => Mathf.Max(0f, groups[group].Shown);
 
         class Group
         {
