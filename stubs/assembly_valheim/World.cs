@@ -463,9 +463,6 @@ public partial class EnvMan : MonoBehaviour
     public static bool IsWet() => instance?.GetCurrentEnvironment()?.m_isWet ?? false;
     public static bool IsFreezing() => instance?.GetCurrentEnvironment()?.m_isFreezing ?? false;
     public static bool IsCold() => instance?.GetCurrentEnvironment()?.m_isCold ?? false;
-    public Vector3 GetWindForce() => Vector3.zero;
-    public Vector3 GetWindDir() => Vector3.forward;
-    public float GetWindIntensity() => 0f;
 }
 
 public partial class EnvZone : MonoBehaviour

@@ -893,7 +893,7 @@ public partial class Ship : IMonoUpdater
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
-        float v = m_speed == Speed.Full ? 8f : m_speed == Speed.Half ? 5f : m_speed == Speed.Slow ? 2f : m_speed == Speed.Back ? -1f : 0f;
+        float v = m_speed == Speed.Full ? 8f * SailWind() : m_speed == Speed.Half ? 5f * SailWind() : m_speed == Speed.Slow ? 2f : m_speed == Speed.Back ? -1f : 0f;
         if (!HaveControllingPlayer()) return;
         Vector3 step = transform.forward * v * fixedDeltaTime;
         var body = GetComponent<Rigidbody>(); // a hull with a body sails by it (the physics step moves it)
@@ -907,7 +907,6 @@ public partial class Ship : IMonoUpdater
     public Speed GetSpeedSetting() => m_speed;
     public void SetSpeed(Speed speed) { m_speed = speed; }
     public float GetRudderValue() => m_rudderValue;
-    public float GetWindAngleFactor() => 1f;
     public float GetSpeed() => 0f;
     public bool IsOwner() => m_nview == null || m_nview.GetZDO() == null || m_nview.IsOwner();
     public bool HasPlayerOnboard() => m_players.Count > 0 || Player.GetAllPlayers().Any(p => p.GetStandingOnShip() == this);

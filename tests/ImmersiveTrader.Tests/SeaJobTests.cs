@@ -23,11 +23,13 @@ namespace ImmersiveTrader.Tests
             home = Me.transform.position;
             contracts = Me.m_customData.Where(p => p.Key.StartsWith("it.sea.")).ToList();
             ship = GameWorld.Board("Karve", GameWorld.DeepWater(out Vector3 heading), heading);
+            GameWorld.Wind = Vector3.Cross(Vector3.up, heading); // a fresh wind on the beam: she sails at her best
         }
 
         // Ashore again, the ship and whatever the sea left gone with the time of every event.
         public void Dispose()
         {
+            GameWorld.Wind = null;
             Me.SetGodMode(false);
             Me.StopDoodadControl();
             ship.RemovePlayer(Me);
@@ -49,22 +51,26 @@ namespace ImmersiveTrader.Tests
         private int Logged(string part) => Game.Log.Count(l => l.Contains(part));
         private static bool Until(System.Func<bool> done, int seconds) { for (int i = 0; i < seconds && !done(); i++) EngineLoop.Run(60); return done(); }
 
-        // A boarding pirate ship comes up to the ship, which sails on towards her and then stops (the corsairs' blows miss a god).
-        private void MeetABoardingShip()
+        // A pirate ship comes up to the ship, which sails on towards her in a light wind and stops when she is near (the
+        // corsairs' blows miss a god).
+        private void Meet(string style)
         {
             Me.SetGodMode(true);
-            Said("it event ship karve board 3");
-            EngineLoop.Run(720);
+            GameWorld.Wind *= 0.2f;
+            Said("it event ship karve " + style + " 3");
+            Until(() => PirateShip.All.Any(p => Vector3.Distance(p.transform.position, ship.transform.position) < 65f), 60);
             ship.SetSpeed(Ship.Speed.Stop);
         }
 
         [Fact]
         public void APirateShipSailsAfterTheShipAndRamsIt()
         {
-            Me.SetGodMode(true);
             var hull = ship.GetComponent<WearNTear>();
             float before = hull.GetHealthPercentage();
-            Said("it event ship karve ram 3");
+            Meet("ram");
+            // She lies to leeward of the pirate: it runs down on her before a fresh wind.
+            Vector3 lee = ship.transform.position - PirateShip.All.Single().transform.position;
+            GameWorld.Wind = new Vector3(lee.x, 0f, lee.z).normalized;
             Assert.True(Until(() => hull.GetHealthPercentage() < before, 60));
             Assert.Contains("rams 1", Said("it event ship status"));
         }
@@ -73,17 +79,32 @@ namespace ImmersiveTrader.Tests
         public void ABoardingPirateShipHarpoonsTheShipAndItsRopeHolds()
         {
             int had = Logged("the rope holds now");
-            MeetABoardingShip();
+            Meet("board");
             Assert.True(Until(() => Logged("the rope holds now") > had, 60));
             var pirate = PirateShip.All.Single().GetComponent<ZNetView>();
             Assert.Contains(Object.FindObjectsByType<LineConnect>(FindObjectsSortMode.None), l => l.m_peer == pirate);
+        }
+
+        // In a light wind a pirate under full sail overhauls a ship sailing on under half sail, and harpoons her.
+        [Fact]
+        public void APirateShipUnderSailCatchesAShipSailingOn()
+        {
+            int had = Logged("the harpoon is in the other ship's rail");
+            GameWorld.Wind *= 0.2f;
+            Me.SetGodMode(true);
+            ship.SetSpeed(Ship.Speed.Half);
+            Vector3 from = ship.transform.position;
+            Said("it event ship karve board 3");
+            Assert.True(Until(() => Logged("the harpoon is in the other ship's rail") > had, 120));
+            Assert.Equal(Ship.Speed.Half, ship.GetSpeedSetting());
+            Assert.True(Vector3.Distance(from, ship.transform.position) > 40f);
         }
 
         [Fact]
         public void TheCrewOfAShipDrawnAlongsideBoardsIt()
         {
             int had = Logged("landed on the deck of Karve");
-            MeetABoardingShip();
+            Meet("board");
             Assert.True(Until(() => Logged("landed on the deck of Karve") > had, 90));
             Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
         }
