@@ -126,6 +126,7 @@ public static partial class VanillaPrefabs
         }
         SeaDen(list);
         DressBench(list);
+        Headdress(list);
         GameBodies.Dress(list);
         foreach (GameObject go in list) DressRoots(go);
         RodFloat(list);
@@ -170,6 +171,7 @@ public static partial class VanillaPrefabs
         bool weapon = type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon || type == ItemDrop.ItemData.ItemType.Bow;
         if (weapon) { s.m_damages.m_slash = 20f; s.m_attack.m_attackType = type == ItemDrop.ItemData.ItemType.Bow ? Attack.AttackType.Projectile : Attack.AttackType.Horizontal; }
         if (type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs || type == ItemDrop.ItemData.ItemType.Shoulder) s.m_armor = 4f;
+        if (type == ItemDrop.ItemData.ItemType.Consumable) FoodBody(go);
         if (type == ItemDrop.ItemData.ItemType.Consumable) { s.m_food = 20f; s.m_foodStamina = 20f; s.m_foodBurnTime = 1200f; }
         if (type == ItemDrop.ItemData.ItemType.Ammo) s.m_ammoType = name.StartsWith("Bolt") ? "$ammo_bolts" : "$ammo_arrows";
         if (name == "Bow" || name.StartsWith("BowF") || name.StartsWith("BowH") || name.StartsWith("BowD")) s.m_ammoType = "$ammo_arrows";

@@ -88,6 +88,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheMistlandsAndPlainsSetsAreBuiltAndThePlainsHelmTakesTheShamansTwoAntlers()
+        {
+            foreach (string id in new[] { "IT_MistlandsScaleHelm", "IT_MistlandsScaleJerkin", "IT_MistlandsScaleLegs", "IT_PlainsStuddedHelm", "IT_PlainsStuddedJerkin", "IT_PlainsStuddedLegs" })
+                Assert.NotNull(ZNetScene.instance.GetPrefab(id).GetComponentInChildren<SkinnedMeshRenderer>(true));
+            Mesh horns = ObjectDB.instance.GetItemPrefab("IT_PlainsStuddedHelm").GetComponentInChildren<PlGenderVariant>(true).maleHorns.sharedMesh;
+            Assert.Equal(2, horns.triangles.Length / 3);
+        }
+
+        [Fact]
         public void ABundleTheModDoesNotShipIsRefused()
         {
             Assert.Throws<FileNotFoundException>(() => ExternalAssets.Bundle("tdl_nowhere"));

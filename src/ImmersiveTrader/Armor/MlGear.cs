@@ -251,6 +251,7 @@ namespace ImmersiveTrader.Armor
             shared.m_description = pl ? it.DescPl : it.DescEn;
             shared.m_icons = new[] { LoadIcon(it.Icon) };
             SetPerks.Apply(shared, it.Id);
+            ItemKit.Declare(it.Id, ItemRole.Loot);
             // The drop prefab must be this clone, not the vanilla leather item, or dropping the
             // item would spawn the original.
             drop.m_itemData.m_dropPrefab = armor;

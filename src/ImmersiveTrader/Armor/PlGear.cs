@@ -417,6 +417,7 @@ namespace ImmersiveTrader.Armor
             sh.m_description = pl ? it.DescPl : it.DescEn;
             sh.m_icons = new[] { it.Slot == "helmet" ? HornIcon() : LoadIcon(it.Icon) };
             SetPerks.Apply(sh, it.Id);
+            ItemKit.Declare(it.Id, ItemRole.Loot);
             // The drop prefab must point at the copy itself, or a dropped item would spawn the
             // vanilla helmet.
             item.m_itemData.m_dropPrefab = go;
