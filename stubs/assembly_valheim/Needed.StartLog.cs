@@ -1,6 +1,9 @@
-// Stand-in for the game's food prefabs' bodies and the goblin shaman's headdress (assembly_valheim's prefabs):
-// a food lies in the world as a body with a solid box on the item layer, as the game's items do; the headdress
-// is an item whose skinned model holds its two antlers, one each side of the middle, with the band between them.
+// Stand-in for the game's food prefabs' bodies, the goblin shaman's headdress and more of the game's prefabs the mod
+// names (assembly_valheim's prefabs): a food lies in the world as a body with a solid box on the item layer, as the
+// game's items do; the headdress is an item whose skinned model holds its two antlers, one each side of the middle,
+// with the band between them; the Dvergr wall lantern shines with its light; the forest crypt's chest is drawn by
+// its stone base and its closed and open lids; the world store's rock, the proustite
+// powder, the Orb of Ahri's and the cluster bomb's projectiles, the orb's area and the frost orb's hit.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,6 +14,31 @@ public static partial class VanillaPrefabs
         item.AddComponent<Rigidbody>();
         item.AddComponent<BoxCollider>();
         item.layer = LayerMask.NameToLayer("item");
+    }
+
+    private static void StartPrefabs(List<GameObject> list)
+    {
+        Headdress(list);
+        list.Add(MakeItem("ProustitePowder", ItemDrop.ItemData.ItemType.Material));
+        foreach (string name in "Rock_3,fx_iceshard_hit,staff_OrbofAhri_aoe,staff_OrbofAhri_projectile,staff_OrbofAhri_projectile_return,staff_clusterbombstaff_splinter_projectile".Split(','))
+        {
+            GameObject go = Make(name);
+            if (name.Contains("projectile")) go.AddComponent<Projectile>();
+            else if (name.EndsWith("_aoe")) go.AddComponent<Aoe>();
+            list.Add(go);
+        }
+        var light = new GameObject("Point light");
+        light.transform.SetParent(list.Find(g => g.name == "piece_dvergr_lantern").transform, false);
+        light.AddComponent<Light>();
+        Transform shell = new GameObject("New").transform;
+        shell.SetParent(list.Find(g => g.name == "TreasureChest_forestcrypt").transform, false);
+        foreach (string part in new[] { "stonechest", "stonechesttop_closed", "stonechesttop_open" })
+        {
+            var go = new GameObject(part);
+            go.transform.SetParent(shell, false);
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = part };
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "stonechest" };
+        }
     }
 
     private static void Headdress(List<GameObject> list)

@@ -126,7 +126,7 @@ public static partial class VanillaPrefabs
         }
         SeaDen(list);
         DressBench(list);
-        Headdress(list);
+        StartPrefabs(list);
         GameBodies.Dress(list);
         foreach (GameObject go in list) DressRoots(go);
         RodFloat(list);

@@ -366,6 +366,13 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheRewardChestWearsTheDragonChestModel()
+        {
+            Transform model = ZNetScene.instance.GetPrefab(Items.CryptChest).transform.Find("New");
+            Assert.Equal(new[] { "dragon_chest_base", "dragon_chest_lid", "dragon_chest_lidopen" }.Select(ObriNia.Dungeons.Models.Mesh), model.GetComponentsInChildren<MeshFilter>(true).Select(f => f.sharedMesh));
+        }
+
+        [Fact]
         public void TemplatesTimeLimitsAndIds()
         {
             Assert.Equal(new[] { "it_crypt", "it_swamp", "it_chasm", "it_ice", null },
