@@ -216,9 +216,10 @@ public partial class MonsterAI
             {
                 if (c == m_character || c.IsDead() || !IsEnemy(c)) continue;
                 float d = Vector3.Distance(c.transform.position, transform.position);
-                if (d < bd && (m_alerted || m_huntPlayer || d < m_alertRange)) { bd = d; best = c; }
+                if (d < bd) { bd = d; best = c; }
             }
-            if (best != null) { m_targetCreature = best; Alert(); }
+            // The nearest enemy it sees is its target; seen within its alert range, it is alerted too.
+            if (best != null) { m_targetCreature = best; if (bd < m_alertRange) Alert(); }
         }
         canHearTarget = CanHearTarget(m_targetCreature);
         canSeeTarget = CanSeeTarget(m_targetCreature);

@@ -125,6 +125,7 @@ public static partial class VanillaPrefabs
             list.Add(go);
         }
         SeaDen(list);
+        DrownedBodies(list);
         DressBench(list);
         GameBodies.Dress(list);
         foreach (GameObject go in list) DressRoots(go);

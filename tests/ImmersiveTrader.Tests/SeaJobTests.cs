@@ -178,6 +178,36 @@ namespace ImmersiveTrader.Tests
             Assert.True(hull.GetHealthPercentage() < before);
         }
 
+        // A calm event's fog and a storm's clouds go 20 s after its time is up; the drowned in the storm's nets (Fader
+        // in his four chains) hang round the ship in it and go once it has left.
+        [Fact]
+        public void AStormsCloudsAndFogGoWhenItEndsAndItsDrownedWhenTheShipLeaves()
+        {
+            ship.SetSpeed(Ship.Speed.Stop);
+            void End() { ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 901d); EngineLoop.Run(1560); }
+            Said("it event calm wrecks fog nodrowned 2");
+            EngineLoop.Run(120);
+            Assert.NotNull(GameObject.Find("Sea fog"));
+            End();
+            Assert.Null(GameObject.Find("Sea fog"));
+            Said("it event storm wrecks fader 2");
+            EngineLoop.Run(60);
+            Vector3 middle = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Single(t => t.name.StartsWith("Sea event ")).position;
+            ship.transform.position = new Vector3(middle.x, ship.transform.position.y, middle.z);
+            Me.transform.position = ship.transform.position + Vector3.up;
+            EngineLoop.Run(120);
+            Transform[] drawn() => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
+            bool clouds() => drawn().Any(t => t.GetComponent<ParticleSystem>() != null && t.root.name.StartsWith("Sea event "));
+            Assert.True(clouds());
+            Assert.Contains(drawn(), t => t.name.StartsWith("IT drowned ") && t.GetComponentsInChildren<Transform>().Count(c => c.name == "Chain") == 4);
+            End();
+            Assert.False(clouds());
+            Assert.Contains(drawn(), t => t.name.StartsWith("IT drowned "));
+            ship.transform.position = Me.transform.position = home;
+            EngineLoop.Run(300);
+            Assert.DoesNotContain(drawn(), t => t.name.StartsWith("IT drowned "));
+        }
+
         [Fact]
         public void ADenIsRaisedWithItsKeeperAndChestAndGoesWhenLeft()
         {
