@@ -125,6 +125,7 @@ public static partial class VanillaPrefabs
             list.Add(go);
         }
         SeaDen(list);
+        DrownedBodies(list);
         DressBench(list);
         StartPrefabs(list);
         GameBodies.Dress(list);
