@@ -2,7 +2,7 @@
 // names (assembly_valheim's prefabs): a food lies in the world as a body with a solid box on the item layer, as the
 // game's items do; the headdress is an item whose skinned model holds its two antlers, one each side of the middle,
 // with the band between them; the Dvergr wall lantern shines with its light; the forest crypt's chest is drawn by
-// its stone base and its closed and open lids; the world store's rock, the proustite
+// its stone base and its closed and open lids; the Skeleton takes a sword or its bow; the world store's rock, the proustite
 // powder, the Orb of Ahri's and the cluster bomb's projectiles, the orb's area and the frost orb's hit.
 using System.Collections.Generic;
 using UnityEngine;
@@ -27,6 +27,9 @@ public static partial class VanillaPrefabs
             else if (name.EndsWith("_aoe")) go.AddComponent<Aoe>();
             list.Add(go);
         }
+        GameObject bow = MakeItem("skeleton_bow", ItemDrop.ItemData.ItemType.Bow);
+        list.Add(bow);
+        list.Find(g => g.name == "Skeleton").GetComponent<Humanoid>().m_randomWeapon = new[] { s_items["skeleton_sword"], bow };
         var light = new GameObject("Point light");
         light.transform.SetParent(list.Find(g => g.name == "piece_dvergr_lantern").transform, false);
         light.AddComponent<Light>();

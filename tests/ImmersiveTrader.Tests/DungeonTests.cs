@@ -373,6 +373,12 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheCryptArcherKeepsOnlyTheSkeletonsBow()
+        {
+            Assert.Equal(new[] { "skeleton_bow" }, ZNetScene.instance.GetPrefab(Vfx.SkeletonArcher).GetComponent<Humanoid>().m_randomWeapon.Select(w => w.name));
+        }
+
+        [Fact]
         public void TemplatesTimeLimitsAndIds()
         {
             Assert.Equal(new[] { "it_crypt", "it_swamp", "it_chasm", "it_ice", null },
