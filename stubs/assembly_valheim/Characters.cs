@@ -124,7 +124,7 @@ public partial class Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWalking(float dt)
     {
-        float speed = GetJogSpeedFactor() * (m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed);
+        float speed = m_swimming ? m_swimSpeed : GetJogSpeedFactor() * (m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed);
         m_seman.ModifySpeed(speed, ref speed, this, m_moveDir);
         m_currentVel = m_moveDir * speed;
         Vector3 vel = m_currentVel;
@@ -209,11 +209,11 @@ public partial class Character
     public void SetRun(bool run) { m_run = run; }
     public void SetWalk(bool walk) { m_walk = walk; }
     public bool IsRunning() => m_run;
-    public bool IsOnGround() => !m_flying;
+    public bool IsOnGround() => !m_flying && !m_inAir && !m_swimming;
     public bool IsFlying() => m_flying;
-    public bool IsSwimming() => false;
-    public bool InWater() => false;
-    public float GetLiquidLevel() => -10000f;
+    public bool IsSwimming() => m_swimming;
+    public bool InWater() => GetLiquidLevel() > transform.position.y;
+    public float GetLiquidLevel() => Floating.GetLiquidLevel(transform.position);
     public bool IsCrouching() => false;
     public bool IsEncumbered() => false;
     public virtual bool IsAttached() => false;

@@ -20,7 +20,8 @@ public partial class Character
         m_seman.Update(fixedDeltaTime);
         if (m_staggerTimer > 0f) m_staggerTimer -= fixedDeltaTime;
         UpdateMotion(fixedDeltaTime);
-        // He walks by his transform and stands where he is: his body only keeps what others give it after this.
+        Fall(fixedDeltaTime);
+        // He walks by his transform, falls and floats (Fall): his body only keeps what others give it after this.
         if (m_body != null && !m_body.isKinematic) m_body.linearVelocity = m_body.useGravity ? -Physics.gravity * fixedDeltaTime : Vector3.zero;
     }
 }

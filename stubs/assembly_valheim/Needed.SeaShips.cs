@@ -33,6 +33,7 @@ public static partial class VanillaPrefabs
             plank.size = new Vector3(0.15f, 0.6f, size.z * 0.9f);
             plank.center = new Vector3(side * (size.x - 0.15f) / 2f, 1.3f, 0f);
         }
+        Ladders(ship, size);
         var body = ship.AddComponent<Rigidbody>();
         body.mass = name == "Raft" ? 300f : name == "Karve" ? 1000f : name == "VikingShip" ? 2500f : 3500f;
         var hull = ship.GetComponent<Ship>();

@@ -735,9 +735,10 @@ public partial class Ladder
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold || m_targetPos == null || !(character is Player p)) return false;
+        if (hold || m_targetPos == null || character == null) return false;
         if (Vector3.Distance(character.transform.position, transform.position) > m_useDistance + 1f) return false;
-        p.TeleportTo(m_targetPos.position, m_targetPos.rotation, false);
+        if (character is Player p) p.TeleportTo(m_targetPos.position, m_targetPos.rotation, false);
+        else character.transform.SetPositionAndRotation(m_targetPos.position, m_targetPos.rotation);
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;

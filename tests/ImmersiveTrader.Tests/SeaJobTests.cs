@@ -88,6 +88,20 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
         }
 
+        // A pirate ship gone under her crew: they fall into the sea, swim to the ship's ladder and climb aboard.
+        [Fact]
+        public void TheCrewOfAPirateShipGoneUnderThemSwimsToTheShipsLadderAndClimbsAboard()
+        {
+            int had = Logged("climbs the ladder of Karve");
+            MeetABoardingShip();
+            ZNetScene.instance.Destroy(PirateShip.All.Single().gameObject);
+            var crew = Object.FindObjectsByType<SeaCorsair>(FindObjectsSortMode.None).Select(c => c.GetComponent<Character>()).ToList();
+            bool swam = Until(() => crew.Any(c => c.IsSwimming()), 10), climbed = Until(() => Logged("climbs the ladder of Karve") > had, 60);
+            bool aboard = crew.Any(c => !c.IsSwimming() && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
+            foreach (var c in crew) ZNetScene.instance.Destroy(c.gameObject);
+            Assert.True(swam && climbed && aboard);
+        }
+
         // A sea contract taken at Midka (reputation and coins given for it), the ship hove to 60 m short of its spot.
         private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job)
         {
