@@ -111,6 +111,20 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
         }
 
+        // A pirate ship gone under her crew: they fall into the sea, swim to the ship's ladder and climb aboard.
+        [Fact]
+        public void TheCrewOfAPirateShipGoneUnderThemSwimsToTheShipsLadderAndClimbsAboard()
+        {
+            int had = Logged("climbs the ladder of Karve");
+            MeetABoardingShip();
+            ZNetScene.instance.Destroy(PirateShip.All.Single().gameObject);
+            var crew = Object.FindObjectsByType<SeaCorsair>(FindObjectsSortMode.None).Select(c => c.GetComponent<Character>()).ToList();
+            bool swam = Until(() => crew.Any(c => c.IsSwimming()), 10), climbed = Until(() => Logged("climbs the ladder of Karve") > had, 60);
+            bool aboard = crew.Any(c => !c.IsSwimming() && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
+            foreach (var c in crew) ZNetScene.instance.Destroy(c.gameObject);
+            Assert.True(swam && climbed && aboard);
+        }
+
         // A sea contract taken at Midka (reputation and coins given for it), the ship hove to 60 m short of its spot.
         private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job)
         {
@@ -415,8 +429,11 @@ namespace ImmersiveTrader.Tests
             castle.GetComponentInChildren<ObriNia.Dungeons.Lever>().GetComponentInChildren<ObriNia.Dungeons.Use>().Interact(Me, false, false);
             EngineLoop.Run(2);
             Assert.True(passage.transform.Find("glow").gameObject.activeSelf);
+            Vector3 landing = castle.transform.TransformPoint(new Vector3(12f, 20.5f, 12f));
+            foreach (Character crew in Character.GetAllCharacters().ToList()) // a crewman walking the hall may stand on the landing
+                if (crew != Me && Vector3.Distance(crew.transform.position, landing) < 4f) ZNetScene.instance.Destroy(crew.gameObject);
             enter.Invoke(passage, new object[] { Me.GetCollider() });
-            Assert.InRange(Vector3.Distance(castle.transform.TransformPoint(new Vector3(12f, 20.5f, 12f)), Me.transform.position), 0f, 1.5f);
+            Assert.InRange(Vector3.Distance(landing, Me.transform.position), 0f, 1.5f);
         }
 
         // A wrecks event (with its fog) has the game's shipwreck pieces and whole wrecks, set afloat in the water as they load.
