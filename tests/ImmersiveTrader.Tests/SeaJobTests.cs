@@ -116,7 +116,7 @@ namespace ImmersiveTrader.Tests
         public void TheCrewOfAPirateShipGoneUnderThemSwimsToTheShipsLadderAndClimbsAboard()
         {
             int had = Logged("climbs the ladder of Karve");
-            MeetABoardingShip();
+            Meet("board");
             ZNetScene.instance.Destroy(PirateShip.All.Single().gameObject);
             var crew = Object.FindObjectsByType<SeaCorsair>(FindObjectsSortMode.None).Select(c => c.GetComponent<Character>()).ToList();
             bool swam = Until(() => crew.Any(c => c.IsSwimming()), 10), climbed = Until(() => Logged("climbs the ladder of Karve") > had, 60);
