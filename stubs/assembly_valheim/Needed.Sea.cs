@@ -19,8 +19,9 @@ public partial class Character
         if (m_dead) return;
         m_seman.Update(fixedDeltaTime);
         if (m_staggerTimer > 0f) m_staggerTimer -= fixedDeltaTime;
+        Vector3 was = transform.position;
         UpdateMotion(fixedDeltaTime);
-        Fall(fixedDeltaTime);
+        Fall(fixedDeltaTime, was);
         // He walks by his transform, falls and floats (Fall): his body only keeps what others give it after this.
         if (m_body != null && !m_body.isKinematic) m_body.linearVelocity = m_body.useGravity ? -Physics.gravity * fixedDeltaTime : Vector3.zero;
     }

@@ -3,7 +3,8 @@
 // his feet (he climbs up to a metre onto it); with nothing under him he falls; in water deeper than his swim depth he
 // floats with his feet that deep below the surface and swims. Where nothing is known under him (no terrain loaded,
 // he is inside it, or neither ground, collider nor water lies within 50 m below him: the stand-in's rooms high in the
-// sky are not all solid) he stays where he is.
+// sky are not all solid) he stays where he is. A creature's walk keeps to the ground as the game's paths do: it does not
+// step off where the ground under it drops more than 3 m.
 using System;
 using UnityEngine;
 
@@ -16,7 +17,7 @@ public partial class Character
     [NonSerialized] private Vector3 m_restedAt = new Vector3(float.NaN, 0f, 0f);
 
     // One physics step of falling, landing and floating, after his own walk has moved him.
-    private void Fall(float dt)
+    private void Fall(float dt, Vector3 was)
     {
         if (m_body == null || m_body.isKinematic || !m_body.useGravity || m_flying || IsAttached() || IsTeleporting())
         { m_inAir = m_swimming = false; m_fallSpeed = 0f; return; }
@@ -30,6 +31,7 @@ public partial class Character
             if (hit.collider.attachedRigidbody != m_body && !hit.collider.transform.IsChildOf(transform) && hit.point.y > floor) floor = hit.point.y;
         float swimAt = m_canSwim ? Floating.GetLiquidLevel(p) - m_swimDepth : float.NegativeInfinity;
         float stand = Math.Max(floor, swimAt);
+        if (!m_inAir && !m_swimming && !IsPlayer() && stand < p.y - 3f && (p.x != was.x || p.z != was.z)) { transform.position = was; Stay(was); return; }
         if (stand < p.y - Reach) { Stay(p); return; }
         if (p.y > stand + 0.01f) // nothing under his feet: he falls
         {
