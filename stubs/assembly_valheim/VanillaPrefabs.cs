@@ -126,6 +126,7 @@ public static partial class VanillaPrefabs
         }
         SeaDen(list);
         DrownedBodies(list);
+        DungeonDonors(list);
         DressBench(list);
         StartPrefabs(list);
         GameBodies.Dress(list);

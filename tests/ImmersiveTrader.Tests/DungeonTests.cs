@@ -305,6 +305,17 @@ namespace ImmersiveTrader.Tests
             ZNetScene.instance.Destroy(knight.gameObject);
         }
 
+        [Theory]
+        [InlineData("ITD_CryptWarden_BroGhoul", "horror")]
+        [InlineData("ITD_CryptWarden_BroSeer", "sentinel")]
+        [InlineData("ITD_CryptWarden_BroDelver", "burrower")]
+        [InlineData("ITD_CryptWarden_Wraith", "ghost")]
+        public void EachBrotherAndTheWraithWearTheirOwnSkinOnTheirDonor(string prefab, string skin)
+        {
+            SkinnedMeshRenderer body = ZNetScene.instance.GetPrefab(prefab).GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.enabled);
+            Assert.Equal("IT dung skin " + skin, body.sharedMesh.name);
+        }
+
         [Fact]
         public void ABrotherUnderAThirdOfItsHealthRaisesTheObelisk()
         {
