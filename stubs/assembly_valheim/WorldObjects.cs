@@ -893,11 +893,11 @@ public partial class Ship : IMonoUpdater
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
-        float v = m_speed == Speed.Full ? 8f * SailWind() : m_speed == Speed.Half ? 5f * SailWind() : m_speed == Speed.Slow ? 2f : m_speed == Speed.Back ? -1f : 0f;
+        float v = SettingSpeed();
         if (!HaveControllingPlayer()) return;
         Vector3 step = transform.forward * v * fixedDeltaTime;
-        var body = GetComponent<Rigidbody>(); // a hull with a body sails by it (the physics step moves it)
-        if (body != null && !body.isKinematic) body.linearVelocity = transform.forward * v + Vector3.up * body.linearVelocity.y;
+        var body = GetComponent<Rigidbody>(); // a hull with a body is driven by forces (the physics step moves it)
+        if (body != null && !body.isKinematic) { Drive(body, v, fixedDeltaTime); step = Vector3.Scale(body.linearVelocity, new Vector3(1f, 0f, 1f)) * fixedDeltaTime; }
         else transform.position += step;
         foreach (Player p in m_players) p.transform.position += step; // those aboard ride with the hull
     }

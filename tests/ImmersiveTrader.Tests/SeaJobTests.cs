@@ -64,6 +64,18 @@ namespace ImmersiveTrader.Tests
             ship.SetSpeed(Ship.Speed.Stop);
         }
 
+        // Her sail's speed upgrade (the bench's stamp on her) drives her faster under the same sail and wind.
+        [Fact]
+        public void HerSailSpeedUpgradeDrivesHerFaster()
+        {
+            float Way() => Vector3.Dot(ship.GetComponent<Rigidbody>().linearVelocity, ship.transform.forward);
+            EngineLoop.Run(180);
+            float plain = Way();
+            ship.GetComponent<ZNetView>().GetZDO().Set(ImmersiveTrader.ShipUpgrades.StampKey, "sail=speed:5:meadows");
+            EngineLoop.Run(180);
+            Assert.True(Way() > plain * 1.1f, plain + " -> " + Way());
+        }
+
         [Fact]
         public void APirateShipSailsAfterTheShipAndRamsIt()
         {
