@@ -898,6 +898,7 @@ public partial class Ship : IMonoUpdater
         if (!HaveControllingPlayer()) return;
         Vector3 step = transform.forward * v * fixedDeltaTime;
         var body = GetComponent<Rigidbody>(); // a hull with a body is driven by forces (the physics step moves it)
+        Steer(body, v, fixedDeltaTime); // her rudder turns her (Needed.Steer.cs)
         if (body != null && !body.isKinematic) { Drive(body, v, fixedDeltaTime); step = Vector3.Scale(body.linearVelocity, new Vector3(1f, 0f, 1f)) * fixedDeltaTime; }
         else transform.position += step;
         foreach (Player p in m_players) p.transform.position += step; // those aboard ride with the hull

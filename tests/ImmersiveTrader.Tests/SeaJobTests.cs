@@ -76,6 +76,23 @@ namespace ImmersiveTrader.Tests
             Assert.True(Way() > plain * 1.1f, plain + " -> " + Way());
         }
 
+        // Her oars' manoeuvre upgrade turns her faster under the same rudder (set as the pirates' helm sets it); the
+        // player at her helm turns with her about her centre.
+        [Fact]
+        public void HerOarTurnUpgradeTurnsHerFaster()
+        {
+            var rudder = HarmonyLib.AccessTools.Field(typeof(Ship), "m_rudderValue");
+            float Turn() { Vector3 f = ship.transform.forward; rudder.SetValue(ship, 1f); EngineLoop.Run(60); rudder.SetValue(ship, 0f); return Vector3.Angle(f, ship.transform.forward); }
+            ship.SetSpeed(Ship.Speed.Stop);
+            EngineLoop.Run(180);
+            float off = Vector3.Distance(Me.transform.position, ship.transform.position), plain = Turn();
+            ship.GetComponent<ZNetView>().GetZDO().Set(ImmersiveTrader.ShipUpgrades.StampKey, "oars=maneuver:3");
+            EngineLoop.Run(120);
+            float faster = Turn();
+            Assert.True(plain > 5f && faster > plain * 1.08f, plain + " -> " + faster);
+            Assert.InRange(Vector3.Distance(Me.transform.position, ship.transform.position), off - 0.3f, off + 0.3f);
+        }
+
         [Fact]
         public void APirateShipSailsAfterTheShipAndRamsIt()
         {
