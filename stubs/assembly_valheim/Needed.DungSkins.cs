@@ -15,10 +15,7 @@ public static partial class VanillaPrefabs
             visual.SetParent(go.transform, false);
             Transform hips = Bone("Hips", visual);
             if (go.name == "GoblinShaman") Bone("R_Hand", hips);
-            var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
-            body.transform.SetParent(visual, false);
-            body.sharedMesh = new Mesh { name = go.name, vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 2f, 0.5f) } };
-            body.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = go.name.ToLowerInvariant() };
+            BlankBody(go, visual, 2f);
         }
     }
 }

@@ -11,13 +11,18 @@ public static partial class VanillaPrefabs
         {
             if (go.name != "Draugr" && go.name != "GoblinBrute" && go.name != "Troll" && go.name != "Fader") continue;
             Transform visual = Bone("Visual", go.transform);
-            float tall = go.name == "Draugr" ? 2f : 4f;
-            var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
-            body.transform.SetParent(visual, false);
-            body.sharedMesh = new Mesh { name = go.name, vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, tall, 0.5f) } };
-            body.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = go.name.ToLowerInvariant() };
+            BlankBody(go, visual, go.name == "Draugr" ? 2f : 4f);
             if (go.name == "Fader")
                 foreach (string side in new[] { "l", "r" }) Bone("Wing2." + side, Bone("Wing1." + side, visual));
         }
+    }
+
+    // A blank skinned body under a creature's Visual, that tall, its mesh and material named after the creature.
+    private static void BlankBody(GameObject go, Transform visual, float tall)
+    {
+        var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+        body.transform.SetParent(visual, false);
+        body.sharedMesh = new Mesh { name = go.name, vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, tall, 0.5f) } };
+        body.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = go.name.ToLowerInvariant() };
     }
 }
