@@ -147,10 +147,6 @@ public partial class Character
     }
     private float GetJogSpeedFactor() => 1f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddPushbackForce(ref Vector3 velocity) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ApplyPushback(Vector3 dir, float pushForce) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyPushback(HitData hit) { ApplyPushback(hit.m_dir, hit.m_pushForce); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupMaxHealth()

@@ -15,14 +15,16 @@ internal static class GameBodies
         floor.AddComponent<MeshFilter>();
         floor.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "stonefloor" };
         Skeleton(prefabs.First(p => p.name == "Skeleton"));
-        // as in the game, every creature's body is a rigidbody with a capsule, on the character layer
+        // as in the game, every creature's body is a rigidbody with a capsule, on the character layer; it weighs what a
+        // grown man does, a boss ten times that (a blow's push is its force over that weight)
         foreach (var c in prefabs.Where(p => p.GetComponent<Character>() != null)) Body(c);
     }
 
     internal static void Body(GameObject c)
     {
         c.layer = LayerMask.NameToLayer("character");
-        if (c.GetComponent<Rigidbody>() == null) c.AddComponent<Rigidbody>();
+        var body = c.GetComponent<Rigidbody>() ?? c.AddComponent<Rigidbody>();
+        body.mass = c.GetComponent<Character>()?.m_boss == true ? 500f : 50f;
         if (c.GetComponent<CapsuleCollider>() == null) c.AddComponent<CapsuleCollider>();
     }
 

@@ -4,7 +4,7 @@
 // floats with his feet that deep below the surface and swims. Where nothing is known under him (no terrain loaded,
 // he is inside it, or neither ground, collider nor water lies within 50 m below him: the stand-in's rooms high in the
 // sky are not all solid) he stays where he is. A creature's walk keeps to the ground as the game's paths do: it does not
-// step off where the ground under it drops more than 3 m.
+// step off where the ground under it drops more than 3 m (a blow's push can still move it over).
 using System;
 using UnityEngine;
 
@@ -31,7 +31,7 @@ public partial class Character
             if (hit.collider.attachedRigidbody != m_body && !hit.collider.transform.IsChildOf(transform) && hit.point.y > floor) floor = hit.point.y;
         float swimAt = m_canSwim ? Floating.GetLiquidLevel(p) - m_swimDepth : float.NegativeInfinity;
         float stand = Math.Max(floor, swimAt);
-        if (!m_inAir && !m_swimming && !IsPlayer() && stand < p.y - 3f && (p.x != was.x || p.z != was.z)) { transform.position = was; Stay(was); return; }
+        if (!m_inAir && !m_swimming && !IsPlayer() && m_pushForce == Vector3.zero && stand < p.y - 3f && (p.x != was.x || p.z != was.z)) { transform.position = was; Stay(was); return; }
         if (stand < p.y - Reach) { Stay(p); return; }
         if (p.y > stand + 0.01f) // nothing under his feet: he falls
         {

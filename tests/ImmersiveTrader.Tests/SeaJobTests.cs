@@ -140,6 +140,25 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<SeaCorsair>() != null && Vector3.Distance(c.transform.position, ship.transform.position) < 6f);
         }
 
+        // Off the helm on her deck: a corsair's heavy blow pushes the player half a metre and marks him knocked; the game's
+        // own push from anyone else throws him over the rail into the sea, where he swims.
+        [Fact]
+        public void ACorsairsBlowKnocksThePlayerHalfAMetreAndAnothersPushesHimOverboard()
+        {
+            Meet("board");
+            Me.StopDoodadControl();
+            Vector3 Local() => ship.transform.InverseTransformPoint(Me.transform.position);
+            Vector3 was = Local();
+            var blow = new HitData { m_dir = ship.transform.right, m_pushForce = 200f };
+            blow.SetAttacker(Character.GetAllCharacters().First(c => c.GetComponent<SeaCorsair>() != null));
+            Me.Damage(blow);
+            bool knocked = SeaKnock.Is(Me);
+            EngineLoop.Run(60);
+            float moved = Local().x - was.x;
+            Me.Damage(new HitData { m_dir = ship.transform.right, m_pushForce = 300f });
+            Assert.True(knocked && moved > 0.3f && moved < 0.7f && Until(() => Me.IsSwimming(), 10), moved + " " + (Local() - was));
+        }
+
         // A pirate ship gone under her crew: they fall into the sea, swim to the ship's ladder and climb aboard.
         [Fact]
         public void TheCrewOfAPirateShipGoneUnderThemSwimsToTheShipsLadderAndClimbsAboard()
