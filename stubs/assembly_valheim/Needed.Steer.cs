@@ -9,11 +9,10 @@ public partial class Ship
     // Degrees per second a full rudder turns her per unit of steering force.
     private const float TurnRate = 20f;
 
-    private void Steer(Rigidbody body, float speed, float dt)
+    private void Steer(Rigidbody body, float way, float dt)
     {
         if (m_rudderValue == 0f) return;
-        if (body != null && !body.isKinematic) speed = Vector3.Dot(body.linearVelocity, transform.forward);
-        var turn = Quaternion.AngleAxis(TurnRate * m_rudderValue * (m_stearForce + speed * m_stearVelForceFactor) * dt, Vector3.up);
+        var turn = Quaternion.AngleAxis(TurnRate * m_rudderValue * (m_stearForce + way * m_stearVelForceFactor) * dt, Vector3.up);
         Vector3 centre = transform.position;
         transform.rotation = turn * transform.rotation;
         if (body != null && !body.isKinematic) body.linearVelocity = turn * body.linearVelocity;

@@ -898,8 +898,9 @@ public partial class Ship : IMonoUpdater
         if (!HaveControllingPlayer()) return;
         Vector3 step = transform.forward * v * fixedDeltaTime;
         var body = GetComponent<Rigidbody>(); // a hull with a body is driven by forces (the physics step moves it)
-        Steer(body, v, fixedDeltaTime); // her rudder turns her (Needed.Steer.cs)
-        if (body != null && !body.isKinematic) { Drive(body, v, fixedDeltaTime); step = Vector3.Scale(body.linearVelocity, new Vector3(1f, 0f, 1f)) * fixedDeltaTime; }
+        bool driven = body != null && !body.isKinematic;
+        Steer(body, driven ? Vector3.Dot(body.linearVelocity, transform.forward) : v, fixedDeltaTime); // her rudder turns her by her way (Needed.Steer.cs)
+        if (driven) { Drive(body, v, fixedDeltaTime); step = Vector3.Scale(body.linearVelocity, new Vector3(1f, 0f, 1f)) * fixedDeltaTime; }
         else transform.position += step;
         foreach (Player p in m_players) p.transform.position += step; // those aboard ride with the hull
     }
