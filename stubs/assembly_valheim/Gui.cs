@@ -141,7 +141,21 @@ public partial class Hud : MonoBehaviour
     public TextMeshProUGUI m_hoverName;
     public RectTransform m_gpRoot;
     public Valheim.UI.RadialBase m_radialMenu;
-    private void Awake() { instance = this; if (m_rootObject == null) m_rootObject = gameObject; }
+    private void Awake()
+    {
+        instance = this;
+        if (m_rootObject == null) m_rootObject = gameObject;
+        // The radial menu under the HUD, and the game's radial data: the element templates its wheels copy.
+        if (m_radialMenu == null) m_radialMenu = new GameObject("RadialMenu").AddComponent<Valheim.UI.RadialBase>();
+        m_radialMenu.transform.SetParent(transform, false);
+        if (Valheim.UI.RadialData.SO != null) return;
+        var data = ScriptableObject.CreateInstance<Valheim.UI.RadialDataSO>();
+        data.EmoteElement = new GameObject("EmoteElement").AddComponent<Valheim.UI.EmoteElement>();
+        data.ItemElement = new GameObject("ItemElement").AddComponent<Valheim.UI.ItemElement>();
+        data.EmoteElement.transform.SetParent(m_radialMenu.transform, false);
+        data.ItemElement.transform.SetParent(m_radialMenu.transform, false);
+        Valheim.UI.RadialData.Init(data);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsPieceSelectionVisible() => false;
     public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.IsOpen;
@@ -608,6 +622,11 @@ namespace Valheim.UI
             config?.InitRadialConfig(this);
         }
         public void Close() { IsOpen = false; CurrentConfig = null; }
+        // The player picks an element of the open wheel: it is used, and the wheel closes when the element says so.
+        public void Use(RadialMenuElement element)
+        {
+            if (IsOpen && element.Interact != null && element.Interact() && element.CloseOnInteract != null && element.CloseOnInteract()) Close();
+        }
     }
     public class RadialDataSO : ScriptableObject { public EmoteElement EmoteElement; public ItemElement ItemElement; }
     public static class RadialData

@@ -1,8 +1,9 @@
-using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
+using ImmersiveTrader.Components;
 using ImmersiveTrader.Models;
 using UnityEngine;
+using Valheim.UI;
 using Xunit;
 
 namespace ImmersiveTrader.Tests
@@ -81,16 +82,46 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(0, ItemPurchaseCooldown.DaysLeft(MyId, "troldad", "contract", task.Id, ActivitySettings.HuntingTaskCooldown.Value));
         }
 
-        [Fact]
-        public void CancellingThroughTheWheelsRequestsFreesTheSlotAndTakesTheScroll()
+        private static RadialBase Wheel => Hud.instance.m_radialMenu;
+
+        // The player goes to a trader's place (its zone loads) and finds the notice board there.
+        private static TraderNoticeBoard BoardAt(string trader, Vector3 at, int frames)
         {
-            TraderActivityDefinition task = Take("grimvald");
-            IReadOnlyList<MultiplayerIssuedLedger.ActiveJob> jobs = null;
-            MultiplayerNetwork.RequestCancellationList(Me, "contract", "grimvald", j => jobs = j);
-            Assert.Single(jobs);
-            MultiplayerNetwork.RequestCancellation(Me, jobs[0]);
-            Assert.Null(Scroll(task.Id));
-            Assert.Equal(0, MultiplayerIssuedLedger.CountActive(MyId, "contract", "grimvald"));
+            Me.transform.position = at + new Vector3(3f, 0f, 3f);
+            EngineLoop.Run(frames);
+            return Object.FindObjectsByType<TraderNoticeBoard>(FindObjectsSortMode.None).First(b => b.TraderId == trader && Utils.DistanceXZ(b.transform.position, at) < 30f);
+        }
+
+        private static void Use(TraderNoticeBoard board) { Assert.True(board.Interact(Me, false, false)); EngineLoop.Run(3); Assert.True(Hud.InRadial()); }
+
+        private static void Pick(string name) => Wheel.Use(Wheel.Elements.First(e => e.Name == name));
+
+        private static void Home() { Me.transform.position = new Vector3(5f, 31f, 5f); EngineLoop.Run(2); }
+
+        [Fact]
+        public void TheBoardsWheelTakesHandsInAndCancelsTasks()
+        {
+            var tasks = TraderActivityRegistry.OfferedBy("midka").Where(a => !ContractTargets.IsComposite(a.TargetPrefab)).ToList();
+            Vector3 camp = ZoneSystem.instance.m_locationInstances.Values.First(i => i.m_location.m_prefabName == "ImmersiveTrader_Location_midka").m_position;
+            TraderNoticeBoard board = BoardAt("midka", camp, 60);
+            Use(board);
+            Pick(tasks[1].Title);
+            Assert.False(Hud.InRadial());
+            for (int i = ContractMetadata.GetRequiredAmount(Scroll(tasks[1].Id), 0); i > 0; i--) Kill(tasks[1].TargetPrefab);
+            int reputation = TraderReputation.GetAuthoritative(MyId, "midka");
+            // opening the board hands the finished task in
+            Use(board);
+            Assert.Null(Scroll(tasks[1].Id));
+            Assert.Equal(reputation + QuestIssuing.ContractReputation, TraderReputation.GetAuthoritative(MyId, "midka"));
+            Pick(tasks[2].Title);
+            Assert.NotNull(Scroll(tasks[2].Id));
+            Use(board);
+            Pick("Cancel active contract");
+            Pick(tasks[2].Title);
+            Pick("Confirm cancellation");
+            Assert.Null(Scroll(tasks[2].Id));
+            Assert.Equal(0, MultiplayerIssuedLedger.CountActive(MyId, "contract", "midka"));
+            Home();
         }
 
         [Fact]
