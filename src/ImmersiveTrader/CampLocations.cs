@@ -175,6 +175,10 @@ namespace ImmersiveTrader
             root.transform.SetParent(Holder(), false);
             root.AddComponent<Location>().m_exteriorRadius = 10f;
             Child(root, "ImmersiveTrader_MietegAnchor").AddComponent<LegendaryMietegSiteAnchor>();
+            // His notice board, where his hunts are taken, as a camp has its trader's.
+            var board = Child(root, "ImmersiveTrader_NoticeBoard").AddComponent<TraderNoticeBoard>();
+            board.TraderId = LegendaryCargo.TraderId;
+            board.transform.localPosition = new Vector3(0f, 0f, 4f);
             var zone = Zone(root, "ImmersiveTrader_MietegSite", Lands[(number - 1) % Lands.Length], 10f);
             zone.m_minAltitude = 1f;
             return zone;

@@ -49,8 +49,9 @@ public static partial class VanillaPrefabs
     }
 }
 
-// Stand-in for the game's own locations the quests look for by name (ZoneSystem's location list): the dungeons,
-// ruins, camps and the boss altar, each a blank Location in its biome, placed when a new world's locations are generated.
+// Stand-in for the game's own locations the quests and Hildir's hunts look for by name (ZoneSystem's location list):
+// the dungeons (Hildir's three among them), ruins, camps and the boss altar, each a blank Location in its biome, placed
+// when a new world's locations are generated.
 public partial class ZoneSystem
 {
     private void QuestLocations()
@@ -58,9 +59,9 @@ public partial class ZoneSystem
         if (m_questLocations != null) return;
         m_questLocations = new GameObject("_QuestLocations");
         m_questLocations.SetActive(false);
-        const string list = "BlackForest:TrollCave02=12,Crypt2=8,Crypt3=8,Crypt4=8;Swamp:SunkenCrypt4=20,SwampRuin1=12,SwampHut1=12,Grave1=12,Bonemass=3;"
-            + "Mountain:MountainCave02=8,AbandonedLogCabin02=4,AbandonedLogCabin03=4,AbandonedLogCabin04=4,StoneTowerRuins04=5,StoneTowerRuins05=5;"
-            + "Meadows:WoodFarm1=4;Plains:GoblinCamp2=8,TarPit1=6;Mistlands:Mistlands_DvergrTownEntrance1=5,Mistlands_DvergrTownEntrance2=5,"
+        const string list = "BlackForest:TrollCave02=12,Crypt2=8,Crypt3=8,Crypt4=8,Hildir_crypt=3;Swamp:SunkenCrypt4=20,SwampRuin1=12,SwampHut1=12,Grave1=12,Bonemass=3;"
+            + "Mountain:MountainCave02=8,AbandonedLogCabin02=4,AbandonedLogCabin03=4,AbandonedLogCabin04=4,StoneTowerRuins04=5,StoneTowerRuins05=5,Hildir_cave=3;"
+            + "Meadows:WoodFarm1=4;Plains:GoblinCamp2=8,TarPit1=6,Hildir_plainsfortress=3;Mistlands:Mistlands_DvergrTownEntrance1=5,Mistlands_DvergrTownEntrance2=5,"
             + "Mistlands_Excavation1=5,Mistlands_Excavation2=5,Mistlands_GuardTower1_ruined_new=4,Mistlands_GuardTower1_ruined_new2=4,Mistlands_GuardTower3_ruined_new=4";
         foreach (string group in list.Split(';'))
         {

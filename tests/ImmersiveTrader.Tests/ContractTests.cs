@@ -125,6 +125,26 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AtMietegsActiveSiteALegendaryHuntIsTakenKilledAndHandedIn()
+        {
+            Assert.True(LegendaryMietegSchedule.Relocate(LegendaryMietegSchedule.CurrentDay(), null));
+            Assert.True(LegendaryMietegSchedule.TryGetActive(out LegendaryMietegSchedule.State site));
+            Use(BoardAt(LegendaryCargo.TraderId, site.Position, 400));
+            TraderActivityDefinition hunt = TraderActivityRegistry.Activities.First(a => a.TraderId == LegendaryCargo.TraderId && a.TargetPrefab.StartsWith("Skeleton"));
+            Pick(hunt.Title);
+            Assert.NotNull(Scroll(hunt.Id));
+            foreach (ContractTargets.Part part in ContractTargets.Parts(hunt.TargetPrefab))
+                for (int i = 0; i < part.Count; i++) Kill(part.Prefabs[0]);
+            float skill = Me.GetSkills().GetSkillLevel(hunt.RewardSkill);
+            TraderNpc mieteg = Object.FindObjectsByType<TraderNpc>(FindObjectsSortMode.None).Single(n => n.TraderId == LegendaryCargo.TraderId);
+            Assert.True(mieteg.Interact(Me, false, false));
+            EngineLoop.Run(2);
+            Assert.Null(Scroll(hunt.Id));
+            Assert.True(Me.GetSkills().GetSkillLevel(hunt.RewardSkill) > skill);
+            Home();
+        }
+
+        [Fact]
         public void ATaskRunsOutAfterItsLifetime()
         {
             TraderActivityDefinition task = Take("rudy_warg");
