@@ -84,6 +84,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheTradersPageListsHisOfferedQuestsThenTheReputationLockedOnesAsWaiting()
+        {
+            Fresh();
+            int was = Standing(0);
+            QuestWindow.Open("midka", "Midka", null, null);
+            var rows = QuestWindow.Root.GetComponentsInChildren<Text>().Where(t => t.name == "Sub").Select(t => t.transform.parent.Find("Text").GetComponent<Text>().text + " - " + t.text);
+            Assert.Equal(new[] { "For a Darker Day - Requires reputation level 1" }, rows);
+            QuestWindow.Close();
+            Standing(was);
+        }
+
+        [Fact]
         public void AQuestIsAcceptedWithItsGiftsAndGatheredThenStepsBackWhenTheGoodsAreGone()
         {
             Fresh();

@@ -19,8 +19,8 @@ namespace ImmersiveTrader.Quests
         RevealCaravan
     }
 
-    /// <summary>A quest's state for the player (QuestProgress.GetState).</summary>
-    internal enum QuestState { Locked, Available, Active, Done, Hidden }
+    /// <summary>A quest's state for the player (QuestProgress.GetState); a locked quest is the one a trader's page hides.</summary>
+    internal enum QuestState { Locked, Available, Active, Done, Hidden = Locked }
 
     /// <summary>Sea contract kind; its number is part of the saved slot key.</summary>
     internal enum SeaJob { Package, Monsters, Den, Wrecks, Pirates }
