@@ -158,6 +158,25 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AQuestLetterIsReadFromTheInventoryAndItsReadLetterStepIsDone()
+        {
+            Fresh();
+            Game.Run("it quest complete midka_q1");
+            QuestDef q = Q("midka_q2_miki");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            QuestProgress.SetStep(q, 4); // Miki's letter picked up: read it
+            Give("IT_MikiLetter", 1);
+            Me.UseItem(Me.GetInventory(), Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "IT_MikiLetter"), true);
+            EngineLoop.Run(20);
+            Assert.True(QuestReader.IsOpen);
+            Assert.Equal(5, QuestProgress.Step(q));
+            Assert.Equal(1, Count("IT_MikiLetter")); // kept for Midka
+            QuestReader.Hide();
+            Game.Run("it quest reset");
+            QuestObjectives.Take("IT_MikiLetter", 1); QuestObjectives.Take("IT_MidkaSupplies", 1);
+        }
+
+        [Fact]
         public void AQuestIsAcceptedStepsOnCompletesAndUnlocksTheNext()
         {
             Fresh();

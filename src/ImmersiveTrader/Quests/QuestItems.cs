@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using ImmersiveTrader.Quests.Wyrm;
 using Jotunn.Managers;
 using UnityEngine;
@@ -59,12 +60,31 @@ namespace ImmersiveTrader.Quests
             ("IT_GrelkaFirebug", "SurtlingCore", "Firebug", "Grelka's firebug, for lighting signal fires. It will not run out.", Look.Glow),
         };
 
-        /// <summary>Readable items: prefab -> (title, text), shown as pages of the quest story.</summary>
+        /// <summary>Readable items: prefab -> (title, text), shown as pages of the quest story and when used from the inventory.</summary>
         internal static readonly Dictionary<string, KeyValuePair<string, string>> Readable =
             Items.Where(i => i.Look == Look.Letter || i.Look == Look.Book)
                  .ToDictionary(i => i.Id, i => new KeyValuePair<string, string>(i.Name, i.Text));
 
         internal static int Registered;
+
+        /// <summary>Using a readable item shows its page in the reader; the active quest whose letter it is and whose step is ReadLetter notes it read.</summary>
+        [HarmonyPatch(typeof(Humanoid), "UseItem")]
+        private static class ReadPatch
+        {
+            private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
+            {
+                string prefab = item?.m_dropPrefab ? item.m_dropPrefab.name : null;
+                if (__instance != Player.m_localPlayer || prefab == null || !Readable.TryGetValue(prefab, out KeyValuePair<string, string> page)) return true;
+                // The inventory is closed first so the reader is not drawn behind it.
+                if (InventoryGui.instance != null && InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+                QuestReader.Show(Tr.T(page.Key), page.Value);
+                foreach (QuestDef q in QuestCatalog.All.Where(q => QuestProgress.GetState(q) == QuestState.Active
+                             && q.Objectives.ElementAtOrDefault(QuestProgress.Step(q))?.Kind == ObjectiveKind.ReadLetter
+                             && (q.GiveOnAccept.Any(r => r.Prefab == prefab) || q.Objectives.Any(o => o.Item == prefab))))
+                    QuestProgress.SetVar(q, "read", "1");
+                return false;
+            }
+        }
 
         internal static void Register()
         {
