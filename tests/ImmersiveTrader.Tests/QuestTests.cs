@@ -84,6 +84,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheTradersPageListsHisOfferedQuestsThenTheReputationLockedOnesAsWaiting()
+        {
+            Fresh();
+            int was = Standing(0);
+            QuestWindow.Open("midka", "Midka", null, null);
+            var rows = QuestWindow.Root.GetComponentsInChildren<Text>().Where(t => t.name == "Sub").Select(t => t.transform.parent.Find("Text").GetComponent<Text>().text + " - " + t.text);
+            Assert.Equal(new[] { "For a Darker Day - Requires reputation level 1" }, rows);
+            QuestWindow.Close();
+            Standing(was);
+        }
+
+        [Fact]
         public void AQuestIsAcceptedWithItsGiftsAndGatheredThenStepsBackWhenTheGoodsAreGone()
         {
             Fresh();
@@ -143,6 +155,25 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(0, Count("IT_TroldadRecipe"));
             Game.Run("it quest reset");
             TraderReputation.Add(Me.GetPlayerID(), "troldad", was - 40);
+        }
+
+        [Fact]
+        public void AQuestLetterIsReadFromTheInventoryAndItsReadLetterStepIsDone()
+        {
+            Fresh();
+            Game.Run("it quest complete midka_q1");
+            QuestDef q = Q("midka_q2_miki");
+            Assert.True(QuestProgress.Accept(q, Me.transform.position));
+            QuestProgress.SetStep(q, 4); // Miki's letter picked up: read it
+            Give("IT_MikiLetter", 1);
+            Me.UseItem(Me.GetInventory(), Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "IT_MikiLetter"), true);
+            EngineLoop.Run(20);
+            Assert.True(QuestReader.IsOpen);
+            Assert.Equal(5, QuestProgress.Step(q));
+            Assert.Equal(1, Count("IT_MikiLetter")); // kept for Midka
+            QuestReader.Hide();
+            Game.Run("it quest reset");
+            QuestObjectives.Take("IT_MikiLetter", 1); QuestObjectives.Take("IT_MidkaSupplies", 1);
         }
 
         [Fact]
