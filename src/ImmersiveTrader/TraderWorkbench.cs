@@ -102,6 +102,7 @@ namespace ImmersiveTrader
                 piece.Piece.m_icon = RenderManager.Instance.Render(prefab, RenderManager.IsometricRotation);
             }
             Icon = piece.Piece.m_icon;
+            TraderTable.Attach(prefab);
 
             // A failed registration stops Register here, so the hammer hook below is never added.
             if (!PieceManager.Instance.AddPiece(piece))

@@ -395,9 +395,9 @@ public partial class Player
         if (m_noPlacementCost) return true;
         foreach (Piece.Requirement req in recipe.m_resources)
             if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel) * amount) return false;
-        // a station's recipe needs that station near, at the recipe's level
-        CraftingStation near = recipe.m_craftingStation != null ? CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, transform.position) : null;
-        return recipe.m_craftingStation == null || (near != null && near.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel));
+        // a station's recipe needs that station to be the one the player works at, at the recipe's level
+        return recipe.m_craftingStation == null || (m_currentStation != null && m_currentStation.m_name == recipe.m_craftingStation.m_name
+            && m_currentStation.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel));
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)

@@ -26,15 +26,13 @@ namespace ImmersiveTrader.Tests
         {
             var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
             camp.TraderId = "midka";
-            var bench = new GameObject("bench");
-            bench.transform.SetParent(camp.transform, false);
-            var station = bench.AddComponent<CraftingStation>();
-            TraderTable.Attach(bench);
+            var station = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), camp.transform).GetComponent<CraftingStation>();
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
             TraderReputation.Add(Me.GetPlayerID(), "midka", 4);
             Assert.False(station.CheckUsable(Me, false));
             TraderReputation.Add(Me.GetPlayerID(), "midka", 8);
             Assert.True(station.CheckUsable(Me, false));
+            ZNetScene.instance.Destroy(station.gameObject);
             Object.DestroyImmediate(camp.gameObject);
         }
 
@@ -315,13 +313,13 @@ namespace ImmersiveTrader.Tests
             CloseBench(camp);
         }
 
-        // A camp of midka's with its bench, the player at it with the given reputation, the window open.
+        // A camp of midka's with its bench, the player working at it with the given reputation, the window open.
         private static GameObject OpenBench(int points, out CraftingStation station)
         {
             var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
             camp.TraderId = "midka";
-            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position, Quaternion.identity, camp.transform);
-            TraderTable.Attach(bench);
+            // the bench a step away, not under the player's feet
+            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position + Vector3.left * 2f, Quaternion.identity, camp.transform);
             station = bench.GetComponent<CraftingStation>();
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
             TraderReputation.Add(Me.GetPlayerID(), "midka", points);
@@ -336,6 +334,7 @@ namespace ImmersiveTrader.Tests
             InventoryGui.instance.Hide();
             Me.SetCraftingStation(null);
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            ZNetScene.instance.Destroy(camp.GetComponentInChildren<CraftingStation>().gameObject); // with its record, so the scene makes no new one
             Object.DestroyImmediate(camp);
         }
 
