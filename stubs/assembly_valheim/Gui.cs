@@ -241,6 +241,8 @@ public partial class InventoryGui : MonoBehaviour
         if (m_repairPanel == null) m_repairPanel = GuiParts.Part<RectTransform>(m_crafting, "RepairPanel");
         if (m_infoPanel == null) m_infoPanel = GuiParts.Part<RectTransform>(transform, "Info");
         if (m_infoPanel.childCount == 0) GuiParts.Part<Button>(m_infoPanel, "Trophies"); // the info panel's trophies button
+        if (m_craftProgressPanel == null) { m_craftProgressPanel = GuiParts.Part<RectTransform>(m_crafting, "CraftProgress"); m_craftProgressPanel.gameObject.SetActive(false); }
+        if (m_craftProgressBar == null) m_craftProgressBar = GuiParts.Part<GuiBar>(m_craftProgressPanel, "Bar");
         if (m_tabCraft == null) m_tabCraft = GuiParts.Part<Button>(m_crafting, "TabCraft");
         if (m_tabUpgrade == null) m_tabUpgrade = GuiParts.Part<Button>(m_crafting, "TabUpgrade");
         if (m_craftButton == null) m_craftButton = GuiParts.Part<Button>(m_crafting, "Craft");

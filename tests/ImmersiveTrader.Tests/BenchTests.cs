@@ -285,6 +285,34 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheShipUpgradeTabCraftsTheNextLevelOnTheCraftBar()
+        {
+            var kept = new System.Collections.Generic.Dictionary<string, string>(Me.m_customData);
+            var camp = OpenBench(64, out CraftingStation station);
+            ShipUpgrades.UpgradeTo(Me, new ShipUpgrade(ShipPart.Sail, "maneuver", 1, "meadows"), 1);
+            ShipUpgrade now = ShipUpgrades.Choices(Me, ShipPart.Sail).Single(c => c.Variant == "maneuver");
+            var cost = ShipUpgrades.CostOf(now, 2);
+            int Held() => cost.Sum(c => Count(c.item));
+            int before = Held();
+            foreach (var (item, count) in cost) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), count);
+            Tab("HC_ExtraTab_" + station.m_name).onClick.Invoke();
+            EngineLoop.Run(1);
+            Transform addons = InventoryGui.instance.m_crafting.Find("IT_ShipAddons");
+            void Click(string name, int at = 0) { addons.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.name == name).ElementAt(at).onClick.Invoke(); EngineLoop.Run(1); }
+            // the Sail slot, its maneuver choice, Upgrade, then Craft in the popup; the bar fills in about two seconds
+            Click("Slot", 0);
+            Click("Slot", 5 + ShipUpgrades.Choices(Me, ShipPart.Sail).IndexOf(now));
+            Click("Upgrade");
+            Click("Craft");
+            EngineLoop.Run(180);
+            Assert.True(ShipUpgrades.IsUnlocked(Me, new ShipUpgrade(ShipPart.Sail, "maneuver", 2, "meadows")));
+            Assert.Equal(before, Held());
+            CloseBench(camp);
+            Me.m_customData.Clear();
+            foreach (var pair in kept) Me.m_customData[pair.Key] = pair.Value;
+        }
+
+        [Fact]
         public void ATrophyChainIsMadeFromReputationThreeAndWornFromTheKeychainTab()
         {
             var camp = OpenBench(12, out CraftingStation station);
