@@ -328,8 +328,18 @@ public partial class InventoryGrid : MonoBehaviour
     private Inventory m_inventory;
     public Inventory GetInventory() => m_inventory;
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) => m_inventory = inventory;
+    // A drop puts the dragged item into the cell; an item of another kind there swaps into the dragged one's place.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos) => false;
+    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    {
+        ItemDrop.ItemData there = m_inventory.GetItemAt(pos.x, pos.y);
+        if (there == item) return true;
+        if (there == null || there.m_shared.m_name == item.m_shared.m_name) return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+        Vector2i back = item.m_gridPos;
+        fromInventory.RemoveItem(item);
+        m_inventory.RemoveItem(there);
+        return m_inventory.AddItem(item, pos) && fromInventory.AddItem(there, back);
+    }
 }
 
 public partial class StoreGui : MonoBehaviour

@@ -330,9 +330,11 @@ namespace ImmersiveTrader.Tests
             Assert.DoesNotContain(Listed(), r => r.m_item.name == "IT_TrophyChain_Eikthyr");
             EngineLoop.Run(1);
             Tab("IT_KeychainsTab").onClick.Invoke();
-            Chains.Keychains.Of(Me).MoveItemToThis(Chains.Keychains.Available(Me), chain, 1, 0, 0);
-            EngineLoop.Run(20);
+            EngineLoop.Run(1);
             Assert.True(InventoryGui.instance.m_crafting.Find("IT_Keychains").gameObject.activeSelf);
+            InventoryGrid inUse = InventoryGui.instance.m_crafting.Find("IT_Keychains/IT_KeychainGrid").GetComponent<InventoryGrid>();
+            Assert.True(inUse.DropItem(Chains.Keychains.Available(Me), chain, 1, new Vector2i(0, 0)));
+            EngineLoop.Run(20);
             Assert.Contains(Me.GetSEMan().GetStatusEffects(), e => e is SE_Stats st && st.m_runStaminaDrainModifier < 0f);
             Assert.Equal("IT_TrophyChain_Eikthyr", Me.GetComponent<ZNetView>().GetZDO().GetString("it_trophychains").Split('|')[0]);
             Chains.Keychains.Of(Me).RemoveAll();
