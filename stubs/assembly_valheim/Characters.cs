@@ -280,9 +280,9 @@ public partial class Character
     public virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (m_dead) return;
+        m_seman.OnDamaged(hit, hit.GetAttacker());
         float total = hit.GetTotalDamage();
         if (total <= 0f) return;
-        m_seman.OnDamaged(hit, hit.GetAttacker());
         float health = GetHealth() - total;
         m_currentHealth = Mathf.Max(0f, health);
         if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set("health", m_currentHealth);

@@ -139,11 +139,14 @@ namespace ImmersiveTrader.Tests
             Me.UseItem(Me.GetInventory(), Give(EnhancementScrollItems.PrefabName("ward_fire")), true);
             Assert.True(EnhancementStatusRegistry.Has(Me, "ward_fire"));
             var hit = new HitData();
-            hit.m_damage.m_fire = 100f;
-            hit.m_damage.m_slash = 100f;
-            Me.GetSEMan().OnDamaged(hit, null);
-            Assert.Equal(90f, hit.m_damage.m_fire, 2);
-            Assert.Equal(100f, hit.m_damage.m_slash, 2);
+            hit.m_damage.m_fire = 10f;
+            hit.m_damage.m_slash = 10f;
+            float health = Me.GetHealth();
+            Me.ApplyDamage(hit, false, false);
+            Assert.Equal(9f, hit.m_damage.m_fire, 2);
+            Assert.Equal(10f, hit.m_damage.m_slash, 2);
+            Assert.Equal(health - 19f, Me.GetHealth(), 2);
+            Me.SetHealth(health);
             Me.GetSEMan().RemoveAllStatusEffects();
         }
 
