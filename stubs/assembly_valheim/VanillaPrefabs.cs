@@ -176,7 +176,7 @@ public static partial class VanillaPrefabs
         if (type == ItemDrop.ItemData.ItemType.Consumable) FoodBody(go);
         if (type == ItemDrop.ItemData.ItemType.Consumable) { s.m_food = 20f; s.m_foodStamina = 20f; s.m_foodBurnTime = 1200f; }
         if (type == ItemDrop.ItemData.ItemType.Ammo) s.m_ammoType = name.StartsWith("Bolt") ? "$ammo_bolts" : "$ammo_arrows";
-        if (name == "Bow" || name.StartsWith("BowF") || name.StartsWith("BowH") || name.StartsWith("BowD")) s.m_ammoType = "$ammo_arrows";
+        if (name == "Bow" || name.StartsWith("BowF") || name.StartsWith("BowH") || name.StartsWith("BowD")) { s.m_ammoType = "$ammo_arrows"; s.m_skillType = Skills.SkillType.Bows; }
         if (name == "Hammer" || name == "Hoe" || name == "Cultivator") s.m_buildPieces = go.AddComponent<PieceTable>();
         drop.m_itemData.m_durability = s.m_maxDurability;
         drop.m_itemData.m_dropPrefab = go;

@@ -189,7 +189,6 @@ namespace ImmersiveTrader.Tests
         public void HunterSavesBowStaminaAndEnduranceMeleeStaminaOnly()
         {
             ItemDrop.ItemData bow = Give("Bow");
-            bow.m_shared.m_skillType = Skills.SkillType.Bows; // as the game's bow has it
             Me.EquipItem(bow, false);
             Assert.True(EnhancementStatusRegistry.Apply(Me, "endurance", 60f, out _));
             float use = 20f;
