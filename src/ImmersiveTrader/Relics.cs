@@ -86,6 +86,7 @@ namespace ImmersiveTrader
                     // The effects look for the model by the catalog's asset name.
                     MeshFilter model = go.GetComponentInChildren<MeshFilter>(true);
                     if (model) model.gameObject.name = r.Asset;
+                    RelicPhysics.Setup(go, model ? model.sharedMesh.bounds : new Bounds());
                     go.AddComponent<RelicVfx>().ItemId = r.Prefab;
                     Registered.Add(r.Prefab);
                 }

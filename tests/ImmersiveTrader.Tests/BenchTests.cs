@@ -65,6 +65,17 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ADroppedRelicFallsToTheGround()
+        {
+            Me.DropItem(Me.GetInventory(), Give("IT_SwampShard"), 1);
+            ItemDrop relic = ItemDrop.s_instances.Last(i => i.name.StartsWith("IT_SwampShard"));
+            float height = relic.transform.position.y;
+            EngineLoop.Run(120);
+            Assert.True(relic.transform.position.y < height - 0.5f);
+            Object.DestroyImmediate(relic.gameObject);
+        }
+
+        [Fact]
         public void ARelicCoreHangsOnAnItemStandButAShardDoesNot()
         {
             GameObject stand = Object.Instantiate(ZNetScene.instance.GetPrefab("itemstand"), Me.transform.position + Vector3.back * 3f, Quaternion.identity);
