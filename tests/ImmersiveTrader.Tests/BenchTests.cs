@@ -243,6 +243,7 @@ namespace ImmersiveTrader.Tests
             Assert.NotNull(ship.GetComponent<ShipUpgrades.ShipRam>());
             Assert.NotNull(ship.GetComponentInChildren<Light>());
             Assert.NotNull(ship.GetComponentInChildren<ShipLanternWisps>());
+            Assert.DoesNotContain(Game.Log, l => l.StartsWith("Ship emblem missing"));
             Object.DestroyImmediate(ship);
         }
             [Fact]
