@@ -357,6 +357,25 @@ namespace ImmersiveTrader.Tests
             CloseBench(camp);
         }
 
+        [Fact]
+        public void APackAnimalsItemIsBoughtOnTheBenchsUtilitiesPage()
+        {
+            var camp = OpenBench(24, out CraftingStation station);
+            Tab("HC_Tab_" + station.m_name + TraderTable.UtilitiesPage).onClick.Invoke();
+            Recipe boar = Listed().Single(r => r.name == "IT_Table_Mount_boar");
+            int Held() => boar.m_resources.Sum(cost => Count(cost.m_resItem.name));
+            int before = Held();
+            foreach (Piece.Requirement cost in boar.m_resources) Me.GetInventory().AddItem(cost.m_resItem.gameObject, cost.m_amount);
+            var selected = HarmonyLib.Traverse.Create(InventoryGui.instance).Field("m_selectedRecipe");
+            selected.SetValue(new InventoryGui.RecipeDataPair(boar, null));
+            InventoryGui.instance.m_craftButton.onClick.Invoke();
+            Assert.Equal(1, Count("TD_JukiItem_boar"));
+            Assert.Equal(before, Held());
+            Me.GetInventory().RemoveItem(Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "TD_JukiItem_boar"));
+            selected.SetValue(null);
+            CloseBench(camp);
+        }
+
         // A camp of midka's with its bench, the player working at it with the given reputation, the window open.
         private static GameObject OpenBench(int points, out CraftingStation station)
         {
