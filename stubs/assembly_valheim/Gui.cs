@@ -255,6 +255,8 @@ public partial class InventoryGui : MonoBehaviour
         if (m_repairPanel == null) m_repairPanel = GuiParts.Part<RectTransform>(m_crafting, "RepairPanel");
         if (m_infoPanel == null) m_infoPanel = GuiParts.Part<RectTransform>(transform, "Info");
         if (m_infoPanel.childCount == 0) GuiParts.Part<Button>(m_infoPanel, "Trophies"); // the info panel's trophies button
+        if (m_craftProgressPanel == null) { m_craftProgressPanel = GuiParts.Part<RectTransform>(m_crafting, "CraftProgress"); m_craftProgressPanel.gameObject.SetActive(false); }
+        if (m_craftProgressBar == null) m_craftProgressBar = GuiParts.Part<GuiBar>(m_craftProgressPanel, "Bar");
         if (m_tabCraft == null) m_tabCraft = GuiParts.Part<Button>(m_crafting, "TabCraft");
         if (m_tabUpgrade == null) m_tabUpgrade = GuiParts.Part<Button>(m_crafting, "TabUpgrade");
         if (m_craftButton == null) m_craftButton = GuiParts.Part<Button>(m_crafting, "Craft");
@@ -340,8 +342,18 @@ public partial class InventoryGrid : MonoBehaviour
     private Inventory m_inventory;
     public Inventory GetInventory() => m_inventory;
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) => m_inventory = inventory;
+    // A drop puts the dragged item into the cell; an item of another kind there swaps into the dragged one's place.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos) => false;
+    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    {
+        ItemDrop.ItemData there = m_inventory.GetItemAt(pos.x, pos.y);
+        if (there == item) return true;
+        if (there == null || there.m_shared.m_name == item.m_shared.m_name) return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+        Vector2i back = item.m_gridPos;
+        fromInventory.RemoveItem(item);
+        m_inventory.RemoveItem(there);
+        return m_inventory.AddItem(item, pos) && fromInventory.AddItem(there, back);
+    }
 }
 
 public partial class StoreGui : MonoBehaviour

@@ -26,15 +26,13 @@ namespace ImmersiveTrader.Tests
         {
             var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
             camp.TraderId = "midka";
-            var bench = new GameObject("bench");
-            bench.transform.SetParent(camp.transform, false);
-            var station = bench.AddComponent<CraftingStation>();
-            TraderTable.Attach(bench);
+            var station = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), camp.transform).GetComponent<CraftingStation>();
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
             TraderReputation.Add(Me.GetPlayerID(), "midka", 4);
             Assert.False(station.CheckUsable(Me, false));
             TraderReputation.Add(Me.GetPlayerID(), "midka", 8);
             Assert.True(station.CheckUsable(Me, false));
+            ZNetScene.instance.Destroy(station.gameObject);
             Object.DestroyImmediate(camp.gameObject);
         }
 
@@ -64,6 +62,17 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("Unknown relic. Use: it spawn relic", Game.Run("it spawn relic nothing"));
             Assert.Contains("Usage:", Game.Run("it spawn relic IT_SwampShard 999").Last());
             Assert.Contains("Usage:", Game.Run("it spawn relic all 2").Last());
+        }
+
+        [Fact]
+        public void ADroppedRelicFallsToTheGround()
+        {
+            Me.DropItem(Me.GetInventory(), Give("IT_SwampShard"), 1);
+            ItemDrop relic = ItemDrop.s_instances.Last(i => i.name.StartsWith("IT_SwampShard"));
+            float height = relic.transform.position.y;
+            EngineLoop.Run(120);
+            Assert.True(relic.transform.position.y < height - 0.5f);
+            Object.DestroyImmediate(relic.gameObject);
         }
 
         [Fact]
@@ -141,11 +150,14 @@ namespace ImmersiveTrader.Tests
             Me.UseItem(Me.GetInventory(), Give(EnhancementScrollItems.PrefabName("ward_fire")), true);
             Assert.True(EnhancementStatusRegistry.Has(Me, "ward_fire"));
             var hit = new HitData();
-            hit.m_damage.m_fire = 100f;
-            hit.m_damage.m_slash = 100f;
-            Me.GetSEMan().OnDamaged(hit, null);
-            Assert.Equal(90f, hit.m_damage.m_fire, 2);
-            Assert.Equal(100f, hit.m_damage.m_slash, 2);
+            hit.m_damage.m_fire = 10f;
+            hit.m_damage.m_slash = 10f;
+            float health = Me.GetHealth();
+            Me.ApplyDamage(hit, false, false);
+            Assert.Equal(9f, hit.m_damage.m_fire, 2);
+            Assert.Equal(10f, hit.m_damage.m_slash, 2);
+            Assert.Equal(health - 19f, Me.GetHealth(), 2);
+            Me.SetHealth(health);
             Me.GetSEMan().RemoveAllStatusEffects();
         }
 
@@ -188,7 +200,6 @@ namespace ImmersiveTrader.Tests
         public void HunterSavesBowStaminaAndEnduranceMeleeStaminaOnly()
         {
             ItemDrop.ItemData bow = Give("Bow");
-            bow.m_shared.m_skillType = Skills.SkillType.Bows; // as the game's bow has it
             Me.EquipItem(bow, false);
             Assert.True(EnhancementStatusRegistry.Apply(Me, "endurance", 60f, out _));
             float use = 20f;
@@ -232,6 +243,7 @@ namespace ImmersiveTrader.Tests
             Assert.NotNull(ship.GetComponent<ShipUpgrades.ShipRam>());
             Assert.NotNull(ship.GetComponentInChildren<Light>());
             Assert.NotNull(ship.GetComponentInChildren<ShipLanternWisps>());
+            Assert.DoesNotContain(Game.Log, l => l.StartsWith("Ship emblem missing"));
             Object.DestroyImmediate(ship);
         }
             [Fact]
@@ -287,6 +299,34 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheShipUpgradeTabCraftsTheNextLevelOnTheCraftBar()
+        {
+            var kept = new System.Collections.Generic.Dictionary<string, string>(Me.m_customData);
+            var camp = OpenBench(64, out CraftingStation station);
+            ShipUpgrades.UpgradeTo(Me, new ShipUpgrade(ShipPart.Sail, "maneuver", 1, "meadows"), 1);
+            ShipUpgrade now = ShipUpgrades.Choices(Me, ShipPart.Sail).Single(c => c.Variant == "maneuver");
+            var cost = ShipUpgrades.CostOf(now, 2);
+            int Held() => cost.Sum(c => Count(c.item));
+            int before = Held();
+            foreach (var (item, count) in cost) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), count);
+            Tab("HC_ExtraTab_" + station.m_name).onClick.Invoke();
+            EngineLoop.Run(1);
+            Transform addons = InventoryGui.instance.m_crafting.Find("IT_ShipAddons");
+            void Click(string name, int at = 0) { addons.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.name == name).ElementAt(at).onClick.Invoke(); EngineLoop.Run(1); }
+            // the Sail slot, its maneuver choice, Upgrade, then Craft in the popup; the bar fills in about two seconds
+            Click("Slot", 0);
+            Click("Slot", 5 + ShipUpgrades.Choices(Me, ShipPart.Sail).IndexOf(now));
+            Click("Upgrade");
+            Click("Craft");
+            EngineLoop.Run(180);
+            Assert.True(ShipUpgrades.IsUnlocked(Me, new ShipUpgrade(ShipPart.Sail, "maneuver", 2, "meadows")));
+            Assert.Equal(before, Held());
+            CloseBench(camp);
+            Me.m_customData.Clear();
+            foreach (var pair in kept) Me.m_customData[pair.Key] = pair.Value;
+        }
+
+        [Fact]
         public void ATrophyChainIsMadeFromReputationThreeAndWornFromTheKeychainTab()
         {
             var camp = OpenBench(12, out CraftingStation station);
@@ -304,9 +344,11 @@ namespace ImmersiveTrader.Tests
             Assert.DoesNotContain(Listed(), r => r.m_item.name == "IT_TrophyChain_Eikthyr");
             EngineLoop.Run(1);
             Tab("IT_KeychainsTab").onClick.Invoke();
-            Chains.Keychains.Of(Me).MoveItemToThis(Chains.Keychains.Available(Me), chain, 1, 0, 0);
-            EngineLoop.Run(20);
+            EngineLoop.Run(1);
             Assert.True(InventoryGui.instance.m_crafting.Find("IT_Keychains").gameObject.activeSelf);
+            InventoryGrid inUse = InventoryGui.instance.m_crafting.Find("IT_Keychains/IT_KeychainGrid").GetComponent<InventoryGrid>();
+            Assert.True(inUse.DropItem(Chains.Keychains.Available(Me), chain, 1, new Vector2i(0, 0)));
+            EngineLoop.Run(20);
             Assert.Contains(Me.GetSEMan().GetStatusEffects(), e => e is SE_Stats st && st.m_runStaminaDrainModifier < 0f);
             Assert.Equal("IT_TrophyChain_Eikthyr", Me.GetComponent<ZNetView>().GetZDO().GetString("it_trophychains").Split('|')[0]);
             Chains.Keychains.Of(Me).RemoveAll();
@@ -315,13 +357,32 @@ namespace ImmersiveTrader.Tests
             CloseBench(camp);
         }
 
-        // A camp of midka's with its bench, the player at it with the given reputation, the window open.
+        [Fact]
+        public void APackAnimalsItemIsBoughtOnTheBenchsUtilitiesPage()
+        {
+            var camp = OpenBench(24, out CraftingStation station);
+            Tab("HC_Tab_" + station.m_name + TraderTable.UtilitiesPage).onClick.Invoke();
+            Recipe boar = Listed().Single(r => r.name == "IT_Table_Mount_boar");
+            int Held() => boar.m_resources.Sum(cost => Count(cost.m_resItem.name));
+            int before = Held();
+            foreach (Piece.Requirement cost in boar.m_resources) Me.GetInventory().AddItem(cost.m_resItem.gameObject, cost.m_amount);
+            var selected = HarmonyLib.Traverse.Create(InventoryGui.instance).Field("m_selectedRecipe");
+            selected.SetValue(new InventoryGui.RecipeDataPair(boar, null));
+            InventoryGui.instance.m_craftButton.onClick.Invoke();
+            Assert.Equal(1, Count("TD_JukiItem_boar"));
+            Assert.Equal(before, Held());
+            Me.GetInventory().RemoveItem(Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "TD_JukiItem_boar"));
+            selected.SetValue(null);
+            CloseBench(camp);
+        }
+
+        // A camp of midka's with its bench, the player working at it with the given reputation, the window open.
         private static GameObject OpenBench(int points, out CraftingStation station)
         {
             var camp = new GameObject("camp").AddComponent<TraderCampBlueprint>();
             camp.TraderId = "midka";
-            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position, Quaternion.identity, camp.transform);
-            TraderTable.Attach(bench);
+            // the bench a step away, not under the player's feet
+            GameObject bench = Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(TraderWorkbench.Name), Me.transform.position + Vector3.left * 2f, Quaternion.identity, camp.transform);
             station = bench.GetComponent<CraftingStation>();
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
             TraderReputation.Add(Me.GetPlayerID(), "midka", points);
@@ -336,6 +397,7 @@ namespace ImmersiveTrader.Tests
             InventoryGui.instance.Hide();
             Me.SetCraftingStation(null);
             TraderReputation.Reset(Me.GetPlayerID(), "midka");
+            ZNetScene.instance.Destroy(camp.GetComponentInChildren<CraftingStation>().gameObject); // with its record, so the scene makes no new one
             Object.DestroyImmediate(camp);
         }
 
