@@ -215,6 +215,22 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AStackDroppedIntoNearlyFullBagsLeavesWhatDoesNotGoInWithThePlayer()
+        {
+            var bags = Summon("lox_siodlo", out _).Eq.GetInventory();
+            bags.AddItem("Stone", 1075, 1, 0, 0L, "");
+            var stones = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
+            stones.m_stack = 50;
+            Assert.True(Me.GetInventory().AddItem(stones, Me.GetInventory().FindEmptySlot(true)));
+            Assert.True(bags.MoveItemToThis(Me.GetInventory(), stones, 50, 5, 3));
+            Assert.Equal(550f, bags.GetTotalWeight());
+            Assert.Contains(stones, Me.GetInventory().GetAllItems());
+            Assert.Equal(25, stones.m_stack);
+            Me.GetInventory().RemoveItem(stones);
+            Clear();
+        }
+
+        [Fact]
         public void TheJukiWordsAreEnglishAndFilled()
         {
             Assert.Equal("Wait 12 s before calling it again.", PackText.T("$td_juki_wait", 12));

@@ -50,9 +50,9 @@ internal static class PackPatches
         }
     }
 
-    // An amount that does not fit whole is cut down to what does.
-    [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem),
-        new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int), typeof(bool) })]
+    // An amount moved in that does not fit whole is cut down to what does.
+    [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis),
+        new[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int) })]
     internal static class AddAmount
     {
         private static bool Prefix(Inventory __instance, ItemDrop.ItemData item, ref int amount, ref bool __result)
@@ -63,7 +63,7 @@ internal static class PackPatches
             if (fits >= wanted) return true;          // the base takes it all
             PackStore.Refuse();
             if (fits <= 0) { __result = false; return false; }
-            amount = fits;                             // ...part, and AddItem places that first
+            amount = fits;                             // ...part: the move takes only that from where it comes
             return true;
         }
     }
