@@ -495,6 +495,7 @@ public partial class Humanoid
         float use = m_blockStaminaDrain;
         m_seman.ModifyBlockStaminaUsage(m_blockStaminaDrain, ref use);
         p.UseStamina(use);
+        p.RaiseSkill(Skills.SkillType.Blocking);
         return true;
     }
     public override bool IsBlocking() => false;

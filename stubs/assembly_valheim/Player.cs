@@ -186,6 +186,7 @@ public partial class Player
     {
         SetMoveDir(GetLookYaw() * movedir); // movedir is the player's own (forward = where he looks)
         SetRun(run);
+        m_blocking = blockHold;
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
         if (jump) OnJump();

@@ -265,7 +265,8 @@ namespace ImmersiveTrader.Tests
             return int.Parse(t[0]) + int.Parse(t[1].Substring(0, 2)) / 60f;
         }
 
-        private static DummyUse StartAxeTraining()
+        private static DummyUse StartAxeTraining() => StartTraining("AxeBronze");
+        private static DummyUse StartTraining(string held)
         {
             var dummy = PlaceDummy();
             DummyStore.Set(0f);
@@ -273,7 +274,8 @@ namespace ImmersiveTrader.Tests
             Assert.True(TrainingWindow.TryMoveToSlot(Give("SurtlingCore")));
             Click("add");
             Assert.Equal(2f, TimerMinutes(), 2);
-            Me.EquipItem(Give("AxeBronze"));
+            Me.EquipItem(Give(held));
+            if (held.StartsWith("Shield")) Click("mode");
             Click("start");
             Assert.True(Training.Active);
             Assert.False(TrainingWindow.IsOpen);
@@ -317,6 +319,22 @@ namespace ImmersiveTrader.Tests
             Input.SimulateKey(KeyCode.W, false);
             Assert.False(Training.Active);
             Assert.Contains(Chat.instance.m_chatBuffer.Skip(chat), l => l.Contains("COWARD") || l.Contains("QUITTER") || l.Contains("SOLDIER"));
+            Game.Run("it dummy remove");
+        }
+
+        [Fact]
+        public void BlockTrainingTakesBlockedHitsThatRaiseBlocking()
+        {
+            var dummy = StartTraining("ShieldWood");
+            EngineLoop.Run(200);
+            var skill = Me.GetSkills().GetSkill(Skills.SkillType.Blocking);
+            Assert.True(skill.m_accumulator > 0f);
+            skill.m_level = skill.m_accumulator = 0f;
+            Assert.True(dummy.Interact(Me, false, false));
+            Click("stop");
+            Click("mode");
+            Click("close");
+            Me.UnequipItem(Me.LeftItem);
             Game.Run("it dummy remove");
         }
 

@@ -476,6 +476,11 @@ internal static class Training
                 Resting = false;
                 Note = DummySettings.T("Training.");
             }
+            if (BlockMode && !Resting && Time.time >= nextBlock)
+            {
+                nextBlock = Time.time + 1.5f;
+                TakeBlockedHit(player);
+            }
 
             remaining -= Time.deltaTime / 60f;
             if (Time.time >= nextSave)
