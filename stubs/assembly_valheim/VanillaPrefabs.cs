@@ -204,7 +204,7 @@ public static partial class VanillaPrefabs
         else if (name == "wood_door") go.AddComponent<Door>().m_name = piece.m_name;
         else if (name.StartsWith("sapling_")) go.AddComponent<Plant>().m_name = piece.m_name;
         else if (name == "guard_stone") go.AddComponent<PrivateArea>();
-        else if (name == "piece_TrainingDummy") go.AddComponent<Character>().m_faction = Character.Faction.TrainingDummy;
+        else if (name == "piece_TrainingDummy") { go.AddComponent<Character>().m_faction = Character.Faction.TrainingDummy; go.AddComponent<Rigidbody>().isKinematic = true; } // a fixed piece
         else if (name.StartsWith("Bush") || name.EndsWith("Bush") || name.StartsWith("Pickable_")) go.AddComponent<Pickable>().m_overrideName = piece.m_name;
         else if (name == "piece_chair" || name == "piece_chair03" || name == "piece_bathtub" || name == "piece_bench01" || name == "piece_throne01") go.AddComponent<Chair>().m_name = piece.m_name;
         return go;

@@ -339,6 +339,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheDummyStandsFastUnderTheBlows()
+        {
+            var dummy = StartAxeTraining();
+            Vector3 at = dummy.transform.position;
+            EngineLoop.Run(600);
+            Assert.Equal(at, dummy.transform.position);
+            Assert.True(Training.Active);
+            Training.Stop("");
+            Game.Run("it dummy remove");
+        }
+
+        [Fact]
         public void ACampPutsItsTradersDummyDown()
         {
             var site = ZoneSystem.instance.m_locations.First(l => l.m_prefabName == "ImmersiveTrader_Location_midka");
