@@ -171,6 +171,8 @@ namespace ImmersiveTrader.Tests
             Assert.EndsWith(". Something extraordinary is some distance away.", Read("ImmersiveTrader_shell_pearl"));
             Assert.Equal(0, Count("ImmersiveTrader_shell_pearl"));
             server.SetValue(null);
+            // The schedule's 5 s tick would place him anew at once: it is not due while the shell is read.
+            HarmonyLib.Traverse.Create(typeof(LegendaryMietegSchedule)).Field("_nextTick").SetValue(Time.time + 5f);
             Assert.Contains("The shell falls silent", Read("ImmersiveTrader_shell_reef"));
             server.SetValue(kept);
         }
