@@ -215,6 +215,22 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AStackDroppedIntoNearlyFullBagsLeavesWhatDoesNotGoInWithThePlayer()
+        {
+            var bags = Summon("lox_siodlo", out _).Eq.GetInventory();
+            bags.AddItem("Stone", 1075, 1, 0, 0L, "");
+            var stones = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
+            stones.m_stack = 50;
+            Assert.True(Me.GetInventory().AddItem(stones, Me.GetInventory().FindEmptySlot(true)));
+            Assert.True(bags.MoveItemToThis(Me.GetInventory(), stones, 50, 5, 3));
+            Assert.Equal(550f, bags.GetTotalWeight());
+            Assert.Contains(stones, Me.GetInventory().GetAllItems());
+            Assert.Equal(25, stones.m_stack);
+            Me.GetInventory().RemoveItem(stones);
+            Clear();
+        }
+
+        [Fact]
         public void TheJukiWordsAreEnglishAndFilled()
         {
             Assert.Equal("Wait 12 s before calling it again.", PackText.T("$td_juki_wait", 12));
@@ -249,7 +265,8 @@ namespace ImmersiveTrader.Tests
             return int.Parse(t[0]) + int.Parse(t[1].Substring(0, 2)) / 60f;
         }
 
-        private static DummyUse StartAxeTraining()
+        private static DummyUse StartAxeTraining() => StartTraining("AxeBronze");
+        private static DummyUse StartTraining(string held)
         {
             var dummy = PlaceDummy();
             DummyStore.Set(0f);
@@ -257,7 +274,8 @@ namespace ImmersiveTrader.Tests
             Assert.True(TrainingWindow.TryMoveToSlot(Give("SurtlingCore")));
             Click("add");
             Assert.Equal(2f, TimerMinutes(), 2);
-            Me.EquipItem(Give("AxeBronze"));
+            Me.EquipItem(Give(held));
+            if (held.StartsWith("Shield")) Click("mode");
             Click("start");
             Assert.True(Training.Active);
             Assert.False(TrainingWindow.IsOpen);
@@ -301,6 +319,34 @@ namespace ImmersiveTrader.Tests
             Input.SimulateKey(KeyCode.W, false);
             Assert.False(Training.Active);
             Assert.Contains(Chat.instance.m_chatBuffer.Skip(chat), l => l.Contains("COWARD") || l.Contains("QUITTER") || l.Contains("SOLDIER"));
+            Game.Run("it dummy remove");
+        }
+
+        [Fact]
+        public void BlockTrainingTakesBlockedHitsThatRaiseBlocking()
+        {
+            var dummy = StartTraining("ShieldWood");
+            EngineLoop.Run(200);
+            var skill = Me.GetSkills().GetSkill(Skills.SkillType.Blocking);
+            Assert.True(skill.m_accumulator > 0f);
+            skill.m_level = skill.m_accumulator = 0f;
+            Assert.True(dummy.Interact(Me, false, false));
+            Click("stop");
+            Click("mode");
+            Click("close");
+            Me.UnequipItem(Me.LeftItem);
+            Game.Run("it dummy remove");
+        }
+
+        [Fact]
+        public void TheDummyStandsFastUnderTheBlows()
+        {
+            var dummy = StartAxeTraining();
+            Vector3 at = dummy.transform.position;
+            EngineLoop.Run(600);
+            Assert.Equal(at, dummy.transform.position);
+            Assert.True(Training.Active);
+            Training.Stop("");
             Game.Run("it dummy remove");
         }
 
