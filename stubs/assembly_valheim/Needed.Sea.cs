@@ -141,6 +141,8 @@ public static partial class GameWorld
         if (!go.activeSelf) go.SetActive(true);
         var ship = go.GetComponent<Ship>();
         Player player = Player.m_localPlayer;
+        Ship left = player.GetStandingOnShip(); // he leaves the helm and the deck of the ship he was on
+        if (left != null) { left.m_shipControlls.OnUseStop(player); left.RemovePlayer(player); }
         player.transform.position = at + Vector3.up;
         player.transform.rotation = go.transform.rotation;
         player.SetStandingOnShip(ship);

@@ -173,6 +173,18 @@ namespace ImmersiveTrader.Tests
             Assert.True(swam && climbed && aboard);
         }
 
+        // host/'s "board" again: the player leaves the ship he was on (her deck and helm) for the new one.
+        [Fact]
+        public void BoardingAgainTakesThePlayerOffHisFirstShip()
+        {
+            Said("board");
+            Ship second = Ship.GetLocalShip();
+            bool left = !ship.IsPlayerInBoat(Me) && !ship.HaveControllingPlayer();
+            second.RemovePlayer(Me);
+            ZNetScene.instance.Destroy(second.gameObject);
+            Assert.True(left);
+        }
+
         // A sea contract taken at Midka (reputation and coins given for it), the ship hove to 60 m short of its spot.
         private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job)
         {
