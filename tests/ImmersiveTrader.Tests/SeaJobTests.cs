@@ -560,6 +560,23 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 3."));
         }
 
+        // A den's chest, once the keeper it called is dead, opens on the treasure of the den's tier.
+        [Fact]
+        public void ADensChestOpensOnItsTreasureOnceItsKeeperIsDead()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1300);
+            Container chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name.StartsWith(LevCastle.ChestName));
+            chest.Interact(Me, false, false); // asking at the chest calls its keeper
+            EngineLoop.Run(60);
+            ZDO keeper = ZDOMan.instance.GetZDO(LevCastle.All.Last().Record.GetZDOID(LevCastle.K("keeper")));
+            ZNetScene.instance.FindInstance(keeper.m_uid).GetComponent<Character>().SetHealth(0f);
+            EngineLoop.Run(400);
+            Assert.True(chest.Interact(Me, false, false));
+            InventoryGui.instance.Hide();
+            Assert.NotEmpty(chest.GetInventory().GetAllItems());
+        }
+
         // A den contract: at its spot the den is raised, and once the keeper its chest called is dead the server
         // reports the contract cleared.
         [Fact]

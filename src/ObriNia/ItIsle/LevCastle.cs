@@ -279,6 +279,7 @@ namespace ObriNia.ItIsle
                 ZDO z = go.GetComponent<ZNetView>().GetZDO();
                 z.Set(K("site"), Site);
                 if (name == LevBridge.Prefab) z.Set(LevBridge.Key, 1);
+                if (name == ChestName) go.AddComponent<SeaLootFill>().Tier = Mathf.Clamp(Biome + 1, 1, 7); // the treasure of the den's tier
                 if (p.Health > 0f && p.Health < 0.99f) SeaPieces.SetHealth(go, p.Health);
                 if (LevLook.Wild(name) && Island.Ground != null) crops.Add(p);
             }
