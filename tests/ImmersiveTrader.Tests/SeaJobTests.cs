@@ -185,14 +185,15 @@ namespace ImmersiveTrader.Tests
             Assert.True(left);
         }
 
-        // A sea contract taken at Midka (reputation and coins given for it), the ship hove to 60 m short of its spot.
-        private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job)
+        // A sea contract taken at Midka (reputation and coins given for it; taken as given, or else outright), the ship
+        // hove to 60 m short of its spot.
+        private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job, System.Action take = null)
         {
             rep = ImmersiveTrader.TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
             ImmersiveTrader.TraderReputation.Add(Me, "midka", 100000);
             EngineLoop.Run(200);
             Me.GetInventory().AddItem("Coins", 200, 1, 0, 0L, "");
-            ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", job);
+            (take ?? (() => ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", job)))();
             var order = ImmersiveTrader.Quests.SeaContracts.Get(Me, "midka", job);
             Assert.NotNull(order);
             ship.transform.position = new Vector3(order.Target.x, ship.transform.position.y, order.Target.z) - ship.transform.forward * 60f;
@@ -533,6 +534,25 @@ namespace ImmersiveTrader.Tests
             StoreGui.instance.Hide();
             ZNetScene.instance.Destroy(rowan.GetComponent<RowanMan>().Raft.gameObject);
             Assert.Equal(new[] { "Fish5", "Fish2", "Fish1", "FishingRod", "FishingBait", "FishingBaitOcean" }, offered);
+        }
+
+        // Midka's contracts board lists each of her sea jobs once, under its title, and the row of her den story takes a
+        // den contract.
+        [Fact]
+        public void EachSeaContractsRowTakesTheJobItsStoryTells()
+        {
+            System.Func<string, UnityEngine.UI.Button[]> buttons = name => ImmersiveTrader.Quests.QuestWindow.Root.GetComponentsInChildren<UnityEngine.UI.Button>(true).Where(b => b.name == name).ToArray();
+            System.Func<UnityEngine.UI.Button, string> label = b => b.GetComponentInChildren<UnityEngine.UI.Text>(true).text;
+            Contract(ImmersiveTrader.Quests.SeaJob.Den, () =>
+            {
+                Assert.True(ImmersiveTrader.Quests.QuestWindow.OpenContracts("midka", "Midka", null));
+                buttons("PageContracts")[0].onClick.Invoke();
+                string[] rows = buttons("Contract").Select(label).ToArray();
+                buttons("Contract").First(b => label(b) == "The Sickbay Raiders").onClick.Invoke();
+                buttons("Accept")[0].onClick.Invoke();
+                ImmersiveTrader.Quests.QuestWindow.Close();
+                Assert.Equal(new[] { "Bandages for Ransom", "Blood in the Water", "The Healer's Convoy", "The Sickbay Raiders" }, rows);
+            });
         }
 
         // A wrecks contract taken at a trader: at its spot the player's client asks the server, which makes the event.

@@ -22,8 +22,9 @@ namespace ImmersiveTrader.Quests
     /// <summary>A quest's state for the player (QuestProgress.GetState).</summary>
     internal enum QuestState { Locked, Available, Active, Done, Hidden }
 
-    /// <summary>Sea contract kind; its number is part of the saved slot key.</summary>
-    internal enum SeaJob { Package, Monsters, Den, Wrecks, Pirates }
+    /// <summary>Sea contract kind, in the order of its titles and stories (SeaContractTexts); its number is part of the
+    /// saved slot key. Pirates names the package job, taken back from pirates, that every trader offers.</summary>
+    internal enum SeaJob { Package, Monsters, Wrecks, Den, Pirates = Package }
 
     /// <summary>One held sea contract, as SeaContracts reads and writes it.</summary>
     internal sealed class SeaOrder

@@ -197,7 +197,7 @@ namespace ImmersiveTrader.Quests
             TraderDefinition trader = SeaContracts.Trader(traderId);
             // If the chosen job is not offered by this trader, fall back to Pirates.
             if (!SeaContracts.Offers(trader, seaChosen)) seaChosen = SeaJob.Pirates;
-            foreach (SeaJob job in Enum.GetValues(typeof(SeaJob)))
+            foreach (SeaJob job in Enum.GetValues(typeof(SeaJob)).Cast<SeaJob>().Distinct())
             {
                 if (SeaContracts.Offers(trader, job)) AddSeaRow(job, player);
             }

@@ -166,7 +166,7 @@ namespace ImmersiveTrader.Quests
             var list = new List<SeaOrder>();
             if (player == null) return list;
             foreach (var t in Traders)
-                foreach (SeaJob job in Enum.GetValues(typeof(SeaJob)))
+                foreach (SeaJob job in Enum.GetValues(typeof(SeaJob)).Cast<SeaJob>().Distinct())
                 {
                     var o = Get(player, t.Id, job);
                     if (o != null) list.Add(o);
