@@ -346,10 +346,6 @@ public partial class StoreGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void BuySelectedItem() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool CanAfford(Trader.TradeItem item) => true;
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private ItemDrop.ItemData GetSellableItem() => null;
 }
 

@@ -555,6 +555,32 @@ namespace ImmersiveTrader.Tests
             });
         }
 
+        // Rowan's fish are bought from his shop's buy button by his rules: three troll fish of his quality 4, his whole
+        // stock of them, and no fourth.
+        [Fact]
+        public void RowansShopSellsHisStockOfFishAtHisQuality()
+        {
+            Said("it event rowan");
+            EngineLoop.Run(10);
+            ship.SetSpeed(Ship.Speed.Stop);
+            Trader rowan = Object.FindObjectsByType<RowanMan>(FindObjectsSortMode.None).Single().GetComponent<Trader>();
+            Me.transform.position = rowan.transform.position + Vector3.up * 0.5f;
+            Inventory bag = Me.GetInventory();
+            var had = bag.GetAllItems().ToList();
+            int coins = bag.CountItems("$item_coins");
+            bag.AddItem("Coins", 200, 1, 0, 0L, "");
+            rowan.Interact(Me, false, false);
+            StoreGui.instance.SelectItem(rowan.m_items.FindIndex(i => i.m_prefab.name == "Fish5"), false);
+            for (int i = 0; i < 4; i++) { StoreGui.instance.OnBuyItem(); EngineLoop.Run(30); }
+            var fish = bag.GetAllItems().Where(i => !had.Contains(i) && i.m_shared.m_name != "$item_coins").ToList();
+            foreach (var f in fish) bag.RemoveItem(f);
+            bag.RemoveItem("$item_coins", bag.CountItems("$item_coins") - coins);
+            StoreGui.instance.Hide();
+            ZNetScene.instance.Destroy(rowan.GetComponent<RowanMan>().Raft.gameObject);
+            Assert.Equal(3, fish.Sum(f => f.m_stack));
+            Assert.All(fish, f => Assert.Equal(4, f.m_quality));
+        }
+
         // A wrecks contract taken at a trader: at its spot the player's client asks the server, which makes the event.
         [Fact]
         public void ASeaContractsSpotAsksTheServerForItsEvent()
