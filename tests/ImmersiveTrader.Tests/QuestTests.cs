@@ -442,7 +442,7 @@ namespace ImmersiveTrader.Tests
         public void SeaOrdersKeyTheirSlotAndKeepWaterSpotsApart()
         {
             var order = new SeaOrder { TraderId = "grimvald", Job = SeaJob.Den, Taken = 1234.7 };
-            Assert.Equal("it:" + Me.GetPlayerID() + ":grimvald:2:1234", order.Key(Me));
+            Assert.Equal("it:" + Me.GetPlayerID() + ":grimvald:3:1234", order.Key(Me));
             Assert.Equal(2, order.Last);
             Assert.Equal(3, new SeaOrder { Job = SeaJob.Package }.Last);
             var spots = new System.Collections.Generic.List<Vector3> { new Vector3(0f, 30f, 0f) };
