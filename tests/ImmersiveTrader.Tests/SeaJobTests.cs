@@ -173,14 +173,27 @@ namespace ImmersiveTrader.Tests
             Assert.True(swam && climbed && aboard);
         }
 
-        // A sea contract taken at Midka (reputation and coins given for it), the ship hove to 60 m short of its spot.
-        private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job)
+        // host/'s "board" again: the player leaves the ship he was on (her deck and helm) for the new one.
+        [Fact]
+        public void BoardingAgainTakesThePlayerOffHisFirstShip()
+        {
+            Said("board");
+            Ship second = Ship.GetLocalShip();
+            bool left = !ship.IsPlayerInBoat(Me) && !ship.HaveControllingPlayer();
+            second.RemovePlayer(Me);
+            ZNetScene.instance.Destroy(second.gameObject);
+            Assert.True(left);
+        }
+
+        // A sea contract taken at Midka (reputation and coins given for it; taken as given, or else outright), the ship
+        // hove to 60 m short of its spot.
+        private ImmersiveTrader.Quests.SeaOrder Contract(ImmersiveTrader.Quests.SeaJob job, System.Action take = null)
         {
             rep = ImmersiveTrader.TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
             ImmersiveTrader.TraderReputation.Add(Me, "midka", 100000);
             EngineLoop.Run(200);
             Me.GetInventory().AddItem("Coins", 200, 1, 0, 0L, "");
-            ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", job);
+            (take ?? (() => ImmersiveTrader.Quests.SeaContracts.Take(Me, "midka", job)))();
             var order = ImmersiveTrader.Quests.SeaContracts.Get(Me, "midka", job);
             Assert.NotNull(order);
             ship.transform.position = new Vector3(order.Target.x, ship.transform.position.y, order.Target.z) - ship.transform.forward * 60f;
@@ -523,6 +536,51 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(new[] { "Fish5", "Fish2", "Fish1", "FishingRod", "FishingBait", "FishingBaitOcean" }, offered);
         }
 
+        // Midka's contracts board lists each of her sea jobs once, under its title, and the row of her den story takes a
+        // den contract.
+        [Fact]
+        public void EachSeaContractsRowTakesTheJobItsStoryTells()
+        {
+            System.Func<string, UnityEngine.UI.Button[]> buttons = name => ImmersiveTrader.Quests.QuestWindow.Root.GetComponentsInChildren<UnityEngine.UI.Button>(true).Where(b => b.name == name).ToArray();
+            System.Func<UnityEngine.UI.Button, string> label = b => b.GetComponentInChildren<UnityEngine.UI.Text>(true).text;
+            Contract(ImmersiveTrader.Quests.SeaJob.Den, () =>
+            {
+                Assert.True(ImmersiveTrader.Quests.QuestWindow.OpenContracts("midka", "Midka", null));
+                buttons("PageContracts")[0].onClick.Invoke();
+                string[] rows = buttons("Contract").Select(label).ToArray();
+                buttons("Contract").First(b => label(b) == "The Sickbay Raiders").onClick.Invoke();
+                buttons("Accept")[0].onClick.Invoke();
+                ImmersiveTrader.Quests.QuestWindow.Close();
+                Assert.Equal(new[] { "Bandages for Ransom", "Blood in the Water", "The Healer's Convoy", "The Sickbay Raiders" }, rows);
+            });
+        }
+
+        // Rowan's fish are bought from his shop's buy button by his rules: three troll fish of his quality 4, his whole
+        // stock of them, and no fourth.
+        [Fact]
+        public void RowansShopSellsHisStockOfFishAtHisQuality()
+        {
+            Said("it event rowan");
+            EngineLoop.Run(10);
+            ship.SetSpeed(Ship.Speed.Stop);
+            Trader rowan = Object.FindObjectsByType<RowanMan>(FindObjectsSortMode.None).Single().GetComponent<Trader>();
+            Me.transform.position = rowan.transform.position + Vector3.up * 0.5f;
+            Inventory bag = Me.GetInventory();
+            var had = bag.GetAllItems().ToList();
+            int coins = bag.CountItems("$item_coins");
+            bag.AddItem("Coins", 200, 1, 0, 0L, "");
+            rowan.Interact(Me, false, false);
+            StoreGui.instance.SelectItem(rowan.m_items.FindIndex(i => i.m_prefab.name == "Fish5"), false);
+            for (int i = 0; i < 4; i++) { StoreGui.instance.OnBuyItem(); EngineLoop.Run(30); }
+            var fish = bag.GetAllItems().Where(i => !had.Contains(i) && i.m_shared.m_name != "$item_coins").ToList();
+            foreach (var f in fish) bag.RemoveItem(f);
+            bag.RemoveItem("$item_coins", bag.CountItems("$item_coins") - coins);
+            StoreGui.instance.Hide();
+            ZNetScene.instance.Destroy(rowan.GetComponent<RowanMan>().Raft.gameObject);
+            Assert.Equal(3, fish.Sum(f => f.m_stack));
+            Assert.All(fish, f => Assert.Equal(4, f.m_quality));
+        }
+
         // A wrecks contract taken at a trader: at its spot the player's client asks the server, which makes the event.
         [Fact]
         public void ASeaContractsSpotAsksTheServerForItsEvent()
@@ -546,6 +604,23 @@ namespace ImmersiveTrader.Tests
             foreach (Character monster in wave) monster.SetHealth(0f);
             EngineLoop.Run(400);
             Assert.Contains(Game.Log, l => l.Contains("Sea contract " + order.Key(Me) + ": step 3."));
+        }
+
+        // A den's chest, once the keeper it called is dead, opens on the treasure of the den's tier.
+        [Fact]
+        public void ADensChestOpensOnItsTreasureOnceItsKeeperIsDead()
+        {
+            Game.Run("it event calm den island1 2");
+            EngineLoop.Run(1300);
+            Container chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name.StartsWith(LevCastle.ChestName));
+            chest.Interact(Me, false, false); // asking at the chest calls its keeper
+            EngineLoop.Run(60);
+            ZDO keeper = ZDOMan.instance.GetZDO(LevCastle.All.Last().Record.GetZDOID(LevCastle.K("keeper")));
+            ZNetScene.instance.FindInstance(keeper.m_uid).GetComponent<Character>().SetHealth(0f);
+            EngineLoop.Run(400);
+            Assert.True(chest.Interact(Me, false, false));
+            InventoryGui.instance.Hide();
+            Assert.NotEmpty(chest.GetInventory().GetAllItems());
         }
 
         // A den contract: at its spot the den is raised, and once the keeper its chest called is dead the server
