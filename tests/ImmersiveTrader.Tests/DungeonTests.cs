@@ -84,6 +84,24 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void WithEveryPlotTakenTheStartIsRefusedAndCostsNoCooldown()
+        {
+            TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
+            Game.Run("it dung cooldown");
+            int had = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me, "midka", 100000);
+            EngineLoop.Run(200); // the reputation cache lasts 3 s
+            for (int plot = 0; plot < DungeonRun.PlotCount; plot++) { Game.Run("it dung start crypt 1"); Game.Run("it dung back"); } // each plot is cleared 5 s after its run
+            Assert.Contains("The run could not start (are you in a dungeon already? 'it dung back').", Game.Run("it dung start crypt 1"));
+            Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
+            Assert.Contains("Every dungeon is taken. Try again in a while.", MessageHud.instance.m_messages);
+            Assert.Equal(0, TraderDungeonApi.DaysLeft(Me, crypt));
+            TraderReputation.Reset(Me.GetPlayerID(), "midka"); // the standing the other tests found
+            TraderReputation.Add(Me, "midka", had);
+            EngineLoop.Run(400); // the plots are free again
+        }
+
+        [Fact]
         public void TheExitPortalTakesThePlayerBackAndTheCryptKeepsItsItems()
         {
             TemplateRoom room = Enter("crypt", 2);

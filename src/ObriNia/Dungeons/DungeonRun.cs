@@ -258,7 +258,8 @@ namespace ObriNia.Dungeons
         Host.Log.LogInfo("IT dung run: asked the server for a plot (" + template + ", request " + request + ").");
         player.Message(MessageHud.MessageType.Center, Host.T("The way opens..."));
         ZRoutedRpc.instance.InvokeRoutedRPC(RequestRpc, request);
-        return true;
+        // On the player's own server the answer has come already: a refused plot is no start.
+        return asking != null || Arriving;
     }
 
     private static void OnGrant(long sender, int request, int plot)
