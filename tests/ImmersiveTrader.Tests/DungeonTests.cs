@@ -274,6 +274,14 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(scrolls, chest.GetAllItems().Count(i => i.m_dropPrefab.name.StartsWith("ImmersiveTrader_ContractScroll_")));
         }
 
+        [Fact]
+        public void TheSwampChestFillsItselfWithTheStoredLoot()
+        {
+            TemplateRoom room = Enter("swamp", 1); // lazy: Coins:30|@mix:2:Guck/Ooze:Bloodbag/Entrails|@scroll:1
+            Inventory chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, room.transform.position) < 30f).GetInventory();
+            Assert.Equal(30, chest.CountItems("$item_coins"));
+        }
+
         [Theory]
         [InlineData("d_crypt", new[] { typeof(TorchPuzzle), typeof(RuneWall), typeof(Lever), typeof(Mover), typeof(SpikeZone), typeof(SpikePlate), typeof(TrapWatch), typeof(SwingingAxe), typeof(Boulder), typeof(MobGroup) })]
         [InlineData("d_swamp", new[] { typeof(FloodVolume), typeof(FloodPlate), typeof(WaterFace), typeof(WallFall), typeof(PoisonVent), typeof(GreenRain), typeof(MobGroup), typeof(RoomEnvironment) })]
