@@ -194,7 +194,7 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheTabletsSwappedOntoTheirPedestalsSolveThePuzzle()
+        public void TheTabletsSwappedOntoTheirPedestalsSolveThePuzzleAndTheFiresBreakTheIceGate()
         {
             TabletPuzzle puzzle = Enter("ice", 1).GetComponentsInChildren<TabletPuzzle>(true).Single();
             EngineLoop.Run(5);
@@ -208,6 +208,9 @@ namespace ImmersiveTrader.Tests
                 Press(slot);       // swapped with the one that belongs here
             }
             Assert.True(puzzle.Solved);
+            string[] gate = puzzle.State.GetString(puzzle.State.K("icegate", "gate"), "").Split(':');
+            EngineLoop.Run(60 * 8); // the five fires shoot for 7 s
+            Assert.Null(ZDOMan.instance.GetZDO(new ZDOID(long.Parse(gate[0]), uint.Parse(gate[1]))));
         }
 
         [Fact]
