@@ -696,17 +696,21 @@ public partial class Door
     [NonSerialized] private int m_state;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { }
-    public int GetState() => m_state;
+    // The open state is the door's shared one ("state" on its ZDO), which a lever may set as well.
+    private ZDO Shared => GetComponent<ZNetView>() is ZNetView v && v.IsValid() ? v.GetZDO() : null;
+    public int GetState() => Shared?.GetInt(ZDOVars.s_state, m_state) ?? m_state;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (m_state != 0 ? "$piece_door_close" : "$piece_door_open");
+    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (GetState() != 0 ? "$piece_door_close" : "$piece_door_open");
     public string GetHoverName() => m_name;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
+        m_state = GetState();
         if (m_keyItem != null && m_state == 0 && !character.GetInventory().HaveItem(m_keyItem.m_itemData.m_shared.m_name)) { m_lockedEffects.Create(transform.position, transform.rotation); character.Message(MessageHud.MessageType.Center, "$msg_door_needkey"); return true; }
         if (m_state != 0 && m_canNotBeClosed) return false;
         m_state = m_state == 0 ? 1 : 0;
+        Shared?.Set(ZDOVars.s_state, m_state);
         (m_state != 0 ? m_openEffects : m_closeEffects).Create(transform.position, transform.rotation);
         return true;
     }

@@ -173,6 +173,7 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("It will not move. A lever somewhere opens it.", MessageHud.instance.m_messages);
             room.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Lever_sw").GetComponentInChildren<Use>(true).Interact(Me, false, false);
             Assert.False(Z(locked).GetBool("itd_locked", false));
+            Assert.Equal(1, locked.GetState()); // it stands open
             keyed.Interact(Me, false, false);
             Assert.Contains("It is locked. You need a key.", MessageHud.instance.m_messages);
             Me.GetInventory().AddItem(Items.CryptKey, 1, 1, 0, 0L, "", false, false);
