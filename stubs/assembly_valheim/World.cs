@@ -443,7 +443,13 @@ public partial class EnvMan : MonoBehaviour
     private string m_forceEnv = "";
     private EnvSetup m_currentEnv;
     public static bool s_isDay = true;
-    private void Awake() { instance = this; if (m_environments.Count == 0) m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }); AddThunderStorm(); }
+    private void Awake() { instance = this; if (m_environments.Count == 0) m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }); AddThunderStorm(); AddRoomWeathers(); }
+    // The weathers the dungeon rooms force: the crypt's, the swamp's rain and the snowstorm, each with its fog.
+    private void AddRoomWeathers()
+    {
+        foreach (string name in new[] { "Crypt", "SwampRain", "SnowStorm" })
+            m_environments.Add(new EnvSetup { m_name = name, m_fogDensityDay = 0.05f, m_fogDensityEvening = 0.05f, m_fogDensityMorning = 0.05f, m_fogDensityNight = 0.05f });
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
     public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
@@ -470,10 +476,31 @@ public partial class EnvZone : MonoBehaviour
     private static EnvZone s_triggered;
     public string m_environment = "";
     public bool m_force = true;
+    private bool m_holds;
+    // A forcing zone forces its weather as the local player comes in, and gives it back as he leaves.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnTriggerStay(Collider collider) { s_triggered = this; }
+    private void OnTriggerStay(Collider collider)
+    {
+        if (s_triggered != this && m_force && EnvMan.instance != null) EnvMan.instance.SetForceEnvironment(m_environment);
+        s_triggered = this;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnTriggerExit(Collider collider) { if (s_triggered == this) s_triggered = null; }
+    private void OnTriggerExit(Collider collider)
+    {
+        if (s_triggered != this) return;
+        s_triggered = null;
+        if (m_force && EnvMan.instance != null) EnvMan.instance.SetForceEnvironment("");
+    }
+    // The engine's trigger messages for the local player's body: each frame he is in the zone's volume, once as he leaves it.
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        Collider volume = GetComponent<Collider>();
+        bool holds = player != null && volume != null && volume.enabled && volume.bounds.Contains(player.transform.position);
+        if (holds) OnTriggerStay(player.GetComponent<Collider>());
+        else if (m_holds) OnTriggerExit(player != null ? player.GetComponent<Collider>() : null);
+        m_holds = holds;
+    }
 }
 
 public partial class WaterVolume : MonoBehaviour

@@ -163,6 +163,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheRoomBringsItsOwnFogAndTheEnvCommandLiftsIt()
+        {
+            Enter("swamp", 1);
+            Assert.Equal("SwampRain_td_fog80", EnvMan.instance.GetCurrentEnvironment().m_name); // its rain, the fog thinned to 0.8
+            Assert.Contains("Forced environment lifted.", Game.Run("it dung env"));
+            Assert.Equal("Clear", EnvMan.instance.GetCurrentEnvironment().m_name);
+        }
+
+        [Fact]
         public void TheSwitchOpensTheLockedGateAndTheKeyGateTakesTheKey()
         {
             TemplateRoom room = Enter("crypt", 1);
@@ -371,7 +380,6 @@ namespace ImmersiveTrader.Tests
         public void TheOtherSubCommandsAndTheHelp()
         {
             Assert.Contains("No dungeon room within 150 m.", Game.Run("it dung reset"));
-            Assert.Contains("Forced environment lifted.", Game.Run("it dung env"));
             Assert.Contains("Usage: it dung start <crypt|swamp|chasm|ice> [level 1-4]", Game.Run("it dung start nowhere"));
             var help = Game.Run("it dung help");
             Assert.Equal(8, help.Count);
