@@ -41,7 +41,7 @@ public static partial class VanillaPrefabs
         + "ArmorCarapaceLegs,ArmorBerserkerLegs,ArmorMageLegs_Ashlands,ArmorAshlandsMediumlegs,ArmorRootLegs,ArmorFenringLegs;"
         + "Shoulder:CapeDeerHide,CapeTrollHide,CapeWolf,CapeLox,CapeLinen,CapeFeather,CapeAsksvin,CapeAsh;"
         + "Tool:Hammer,Hoe,Cultivator,FishingRod,Tankard,Saddle,SaddleLox,SaddleAsksvin;"
-        + "Material:Wisp;"
+        + "Material:Wisp,Catapult_ammo;"
         + "Material:SerpentMeat,BoneMawSerpentMeat,WolfMeat,ChickenEgg;Consumable:SerpentMeatCooked,CookedLoxMeat;"
         + "Material:GoblinTotem;"
         + "Utility:BeltStrength,Demister";
@@ -75,7 +75,7 @@ public static partial class VanillaPrefabs
         + "fx_footstep_grass_land,vfx_swamp_mist,vfx_SawDust,vfx_FireAddFuel,vfx_BloodHit,sfx_gui_button,sfx_gui_mouse_over,Serpent_taunt,"
         + "fx_DvergerMage_Nova_ring,fx_Torch_Basic,fx_aspect_death,fx_boar_pet,fx_creature_tamed,fx_Potion_fireresist,fx_Potion_frostresist,"
         + "vfx_Potion_eitr_minor,vfx_Potion_health_medium,vfx_Potion_stamina_medium,vfx_Poison,vfx_ocean_clouds,skeleton_ribcage,mud_road,"
-        + "staff_fireball_projectile,Spawner_GreydwarfNest,Spawner_Skeleton,dungeon_sunkencrypt_irongate,IceBlocker,"
+        + "staff_fireball_projectile,Spawner_GreydwarfNest,Spawner_Skeleton,dungeon_sunkencrypt_irongate,IceBlocker,Catapult,"
         + "Bush01_heath,shrub_2,shrub_2_heath,Bush02_en,AshlandsBush1,Beech1,Birch1,Birch1_aut,Pinetree_01,FirTree,FirTree_small,FirTree_small_dead,YggaShoot_small1,AshlandsTree4"
         + ",fx_JotunWitch_LightningBolt_Charge,fx_Adrenaline1,vfx_Firework_Rocket,fx_fenring_frost_hand";
 
@@ -122,6 +122,16 @@ public static partial class VanillaPrefabs
             else if (name == "vfx_ocean_clouds" || name == "vfx_swamp_mist") Mist(go, name == "vfx_ocean_clouds" ? "swamp_mist" : "mist");
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             else if (name == "IceBlocker") go.AddComponent<Destructible>();
+            else if (name == "Catapult")
+            {
+                // The throwing arm turns on its pivot; the ball lies at its far end.
+                var arm = new GameObject("Arm").transform;
+                arm.SetParent(go.transform, false);
+                arm.localPosition = new Vector3(0f, 1.5f, 0f);
+                var cup = new GameObject("ItemPoint").transform;
+                cup.SetParent(arm, false);
+                cup.localPosition = new Vector3(0f, 0f, -3f);
+            }
             QuestBodies(go, name);
             list.Add(go);
         }

@@ -261,6 +261,21 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheCatapultsBallHitsTheTargetAndLowersTheBridge()
+        {
+            TemplateRoom room = Enter("chasm", 1);
+            Use Find(string name) => room.GetComponentsInChildren<Use>(true).Single(u => u.name == name);
+            Find("PileBody").Interact(Me, false, false);
+            Assert.Equal(1, Carried("Catapult_ammo"));
+            Find("LoadSpot").Interact(Me, false, false);
+            Assert.Equal(0, Carried("Catapult_ammo"));
+            while (!Find("Use_Lever: power").GetHoverText().Contains("Power 2 of 5")) Find("Use_Lever: power").Interact(Me, false, false); // the power that reaches the target
+            Find("Use_Throttle: fire").Interact(Me, false, false);
+            EngineLoop.Run(180);
+            Assert.True(room.GetComponentsInChildren<Mover>(true).Single(m => m.Id == "bridge").IsOpen);
+        }
+
+        [Fact]
         public void TheBallistaShootsOnlyARopeAndStringsItAcross()
         {
             BallistaRig ballista = Enter("chasm", 1).GetComponentsInChildren<BallistaRig>(true).Single();
