@@ -170,6 +170,7 @@ namespace ImmersiveTrader.Tests
             Assert.Matches("^Sail east towards the [A-Z][a-z ]+; something extraordinary waits there\\.$", Read("ImmersiveTrader_shell_deep"));
             Assert.EndsWith(". Something extraordinary is some distance away.", Read("ImmersiveTrader_shell_pearl"));
             Assert.Equal(0, Count("ImmersiveTrader_shell_pearl"));
+            HarmonyLib.Traverse.Create(typeof(LegendaryMietegSchedule)).Field("_nextTick").SetValue(Time.time + 60f); // the schedule's 5 s tick places him nowhere meanwhile
             server.SetValue(null);
             Assert.Contains("The shell falls silent", Read("ImmersiveTrader_shell_reef"));
             server.SetValue(kept);
