@@ -84,6 +84,24 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void WithEveryPlotTakenTheStartIsRefusedAndCostsNoCooldown()
+        {
+            TraderDungeon crypt = TraderDungeonApi.ForTrader("midka").Single(d => d.Id == Module.CryptId);
+            Game.Run("it dung cooldown");
+            int had = TraderReputation.GetAuthoritative(Me.GetPlayerID(), "midka");
+            TraderReputation.Add(Me, "midka", 100000);
+            EngineLoop.Run(200); // the reputation cache lasts 3 s
+            for (int plot = 0; plot < DungeonRun.PlotCount; plot++) { Game.Run("it dung start crypt 1"); Game.Run("it dung back"); } // each plot is cleared 5 s after its run
+            Assert.Contains("The run could not start (are you in a dungeon already? 'it dung back').", Game.Run("it dung start crypt 1"));
+            Assert.False(TraderDungeonApi.TryStart(Me, crypt, null, 1));
+            Assert.Contains("Every dungeon is taken. Try again in a while.", MessageHud.instance.m_messages);
+            Assert.Equal(0, TraderDungeonApi.DaysLeft(Me, crypt));
+            TraderReputation.Reset(Me.GetPlayerID(), "midka"); // the standing the other tests found
+            TraderReputation.Add(Me, "midka", had);
+            EngineLoop.Run(400); // the plots are free again
+        }
+
+        [Fact]
         public void TheExitPortalTakesThePlayerBackAndTheCryptKeepsItsItems()
         {
             TemplateRoom room = Enter("crypt", 2);
@@ -145,6 +163,15 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheRoomBringsItsOwnFogAndTheEnvCommandLiftsIt()
+        {
+            Enter("swamp", 1);
+            Assert.Equal("SwampRain_td_fog80", EnvMan.instance.GetCurrentEnvironment().m_name); // its rain, the fog thinned to 0.8
+            Assert.Contains("Forced environment lifted.", Game.Run("it dung env"));
+            Assert.Equal("Clear", EnvMan.instance.GetCurrentEnvironment().m_name);
+        }
+
+        [Fact]
         public void TheSwitchOpensTheLockedGateAndTheKeyGateTakesTheKey()
         {
             TemplateRoom room = Enter("crypt", 1);
@@ -155,6 +182,7 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("It will not move. A lever somewhere opens it.", MessageHud.instance.m_messages);
             room.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Lever_sw").GetComponentInChildren<Use>(true).Interact(Me, false, false);
             Assert.False(Z(locked).GetBool("itd_locked", false));
+            Assert.Equal(1, locked.GetState()); // it stands open
             keyed.Interact(Me, false, false);
             Assert.Contains("It is locked. You need a key.", MessageHud.instance.m_messages);
             Me.GetInventory().AddItem(Items.CryptKey, 1, 1, 0, 0L, "", false, false);
@@ -176,7 +204,7 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void TheTabletsSwappedOntoTheirPedestalsSolveThePuzzle()
+        public void TheTabletsSwappedOntoTheirPedestalsSolveThePuzzleAndTheFiresBreakTheIceGate()
         {
             TabletPuzzle puzzle = Enter("ice", 1).GetComponentsInChildren<TabletPuzzle>(true).Single();
             EngineLoop.Run(5);
@@ -190,6 +218,9 @@ namespace ImmersiveTrader.Tests
                 Press(slot);       // swapped with the one that belongs here
             }
             Assert.True(puzzle.Solved);
+            string[] gate = puzzle.State.GetString(puzzle.State.K("icegate", "gate"), "").Split(':');
+            EngineLoop.Run(60 * 8); // the five fires shoot for 7 s
+            Assert.Null(ZDOMan.instance.GetZDO(new ZDOID(long.Parse(gate[0]), uint.Parse(gate[1]))));
         }
 
         [Fact]
@@ -230,6 +261,21 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheCatapultsBallHitsTheTargetAndLowersTheBridge()
+        {
+            TemplateRoom room = Enter("chasm", 1);
+            Use Find(string name) => room.GetComponentsInChildren<Use>(true).Single(u => u.name == name);
+            Find("PileBody").Interact(Me, false, false);
+            Assert.Equal(1, Carried("Catapult_ammo"));
+            Find("LoadSpot").Interact(Me, false, false);
+            Assert.Equal(0, Carried("Catapult_ammo"));
+            while (!Find("Use_Lever: power").GetHoverText().Contains("Power 2 of 5")) Find("Use_Lever: power").Interact(Me, false, false); // the power that reaches the target
+            Find("Use_Throttle: fire").Interact(Me, false, false);
+            EngineLoop.Run(180);
+            Assert.True(room.GetComponentsInChildren<Mover>(true).Single(m => m.Id == "bridge").IsOpen);
+        }
+
+        [Fact]
         public void TheBallistaShootsOnlyARopeAndStringsItAcross()
         {
             BallistaRig ballista = Enter("chasm", 1).GetComponentsInChildren<BallistaRig>(true).Single();
@@ -254,6 +300,14 @@ namespace ImmersiveTrader.Tests
             Assert.Equal(coins, chest.CountItems("$item_coins"));
             Assert.Equal(jewels, chest.GetAllItems().Count(i => i.m_dropPrefab.name == "Ruby" || i.m_dropPrefab.name == "SilverNecklace"));
             Assert.Equal(scrolls, chest.GetAllItems().Count(i => i.m_dropPrefab.name.StartsWith("ImmersiveTrader_ContractScroll_")));
+        }
+
+        [Fact]
+        public void TheSwampChestFillsItselfWithTheStoredLoot()
+        {
+            TemplateRoom room = Enter("swamp", 1); // lazy: Coins:30|@mix:2:Guck/Ooze:Bloodbag/Entrails|@scroll:1
+            Inventory chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, room.transform.position) < 30f).GetInventory();
+            Assert.Equal(30, chest.CountItems("$item_coins"));
         }
 
         [Theory]
@@ -341,7 +395,6 @@ namespace ImmersiveTrader.Tests
         public void TheOtherSubCommandsAndTheHelp()
         {
             Assert.Contains("No dungeon room within 150 m.", Game.Run("it dung reset"));
-            Assert.Contains("Forced environment lifted.", Game.Run("it dung env"));
             Assert.Contains("Usage: it dung start <crypt|swamp|chasm|ice> [level 1-4]", Game.Run("it dung start nowhere"));
             var help = Game.Run("it dung help");
             Assert.Equal(8, help.Count);
