@@ -56,7 +56,7 @@ public static partial class VanillaPrefabs
         + "piece_oven,cauldron_ext5_mortarandpestle,Pickable_Carrot,Pickable_Mushroom_yellow,Beech_small1,Beech_small2,Beech_Sapling,wood_pole_log,wood_roof,darkwood_beam,"
         + "Pickable_SeedCarrot,Pickable_SeedTurnip,TreasureChest_meadows,TreasureChest_meadows_combat,TreasureChest_blackforest,"
         + "TreasureChest_swamp,TreasureChest_mountains,TreasureChest_plains_stone,TreasureChest_trollcave,iron_grate,piece_TrainingDummy,"
-        + "piece_trap_troll,BatteringRam,piece_chair03,piece_bathtub";
+        + "piece_trap_troll,BatteringRam,piece_chair03,piece_bathtub,piece_moose_throne,piece_chest_barrel";
     private const string Creatures =
         "Monster:Boar,Deer,Neck,Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,Troll,Skeleton,Skeleton_Poison,Skeleton_NoArcher,"
         + "Skeleton_Hildir,Draugr,Draugr_Elite,Draugr_Ranged,Ghost,Wraith,Abomination,Leech,Blob,BlobElite,BlobTar,BlobLava,Serpent,"
@@ -206,7 +206,7 @@ public static partial class VanillaPrefabs
         else if (name == "guard_stone") go.AddComponent<PrivateArea>();
         else if (name == "piece_TrainingDummy") go.AddComponent<Character>().m_faction = Character.Faction.TrainingDummy;
         else if (name.StartsWith("Bush") || name.EndsWith("Bush") || name.StartsWith("Pickable_")) go.AddComponent<Pickable>().m_overrideName = piece.m_name;
-        else if (name == "piece_chair" || name == "piece_chair03" || name == "piece_bathtub" || name == "piece_bench01" || name == "piece_throne01") go.AddComponent<Chair>().m_name = piece.m_name;
+        else if (name == "piece_chair" || name == "piece_chair03" || name == "piece_bathtub" || name == "piece_bench01" || name == "piece_throne01" || name == "piece_moose_throne") go.AddComponent<Chair>().m_name = piece.m_name;
         return go;
     }
 

@@ -185,6 +185,13 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheWagonAndMokrasDockBuildWhole()
+        {
+            foreach (string name in new[] { "trader-wagon", "home-on-stilts-dock" })
+                Assert.Contains(Game.Run("it blueprint build " + name), l => l.StartsWith("Blueprint " + name + ": ") && !l.Contains("missing"));
+        }
+
+        [Fact]
         public void MietegMovesToAGeneratedSite()
         {
             var site = Location("ImmersiveTrader_MietegSite_01");
