@@ -75,7 +75,6 @@ namespace ImmersiveTrader
                     collider.gameObject.AddComponent<TraderInteractionProxy>().Owner = shell;
                 if (trader.IsLegendary) { npc.AddComponent<MietegGlow>(); npc.AddComponent<NpcStayOnLand>(); Add(npc, name); continue; }
                 npc.AddComponent<TraderFireflies>();
-                npc.AddComponent<TraderSeated>();
                 npc.AddComponent<TraderLookAt>();
                 if (trader.Id == "troldad") { npc.AddComponent<TroldadStroll>(); npc.AddComponent<TroldadVisual>(); }
                 Add(npc, name);

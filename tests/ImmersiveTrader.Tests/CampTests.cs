@@ -116,6 +116,17 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void ASeatlessTraderTurnsToAPlayerNearHim()
+        {
+            var npc = GoTo("midka");
+            Me.transform.position = npc.transform.position - npc.transform.forward * 4f;
+            EngineLoop.Run(120);
+            var toMe = Me.transform.position - npc.transform.position; toMe.y = 0f;
+            Assert.True(Vector3.Angle(npc.transform.Find("Visual").forward, toMe) < 5f);
+            Home();
+        }
+
+        [Fact]
         public void FirefliesShowOverACampAtNight()
         {
             GoTo("midka", 10f);

@@ -67,7 +67,9 @@ namespace ImmersiveTrader.Components
             Vector3 home = transform.position;
             if (FindFloor && SupportBelow(home + Vector3.up * 2f, 6f) is Vector3 floor) home.y = floor.y;
             _npc.transform.SetPositionAndRotation(home, transform.rotation);
+            // Only a trader with a seat sits.
             var seated = _npc.GetComponent<TraderSeated>();
+            if (seated == null && !string.IsNullOrEmpty(SeatPrefab)) seated = _npc.AddComponent<TraderSeated>();
             if (seated != null && !string.IsNullOrEmpty(SeatPrefab))
             {
                 seated.Seat = transform.root.GetComponentsInChildren<TraderSeatMarker>(true)
