@@ -1089,15 +1089,30 @@ public partial class EffectArea
     public Type m_type = Type.None;
     public string m_statusEffect = "";
     public float m_radius = 10f;
-    public virtual void Awake() { s_allAreas.Add(this); }
-    public virtual void OnDestroy() { s_allAreas.Remove(this); }
+    // A no-monster area keeps its collider's box (and that box a metre wider, for "close to") in the game's two
+    // no-monster lists, which the no-monster checks read; it holds its own two entries.
+    private static readonly List<KeyValuePair<Bounds, EffectArea>> s_noMonsterAreas = new List<KeyValuePair<Bounds, EffectArea>>();
+    private static readonly List<KeyValuePair<Bounds, EffectArea>> s_noMonsterCloseToAreas = new List<KeyValuePair<Bounds, EffectArea>>();
+    private KeyValuePair<Bounds, EffectArea> noMonsterArea, noMonsterCloseToArea;
+    public virtual void Awake()
+    {
+        s_allAreas.Add(this);
+        if ((m_type & Type.NoMonsters) == 0) return;
+        Collider body = GetComponent<Collider>();
+        Bounds box = body != null ? body.bounds : new Bounds(transform.position, Vector3.one * m_radius * 2f);
+        s_noMonsterAreas.Add(noMonsterArea = new KeyValuePair<Bounds, EffectArea>(box, this));
+        box.Expand(1f);
+        s_noMonsterCloseToAreas.Add(noMonsterCloseToArea = new KeyValuePair<Bounds, EffectArea>(box, this));
+    }
+    public virtual void OnDestroy() { s_allAreas.Remove(this); s_noMonsterAreas.Remove(noMonsterArea); s_noMonsterCloseToAreas.Remove(noMonsterCloseToArea); }
     public float GetRadius() => m_radius;
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
         => s_allAreas.FirstOrDefault(a => a != null && (a.m_type & type) != 0 && Vector3.Distance(a.transform.position, p) < a.m_radius + radius);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static EffectArea IsPointInsideNoMonsterArea(Vector3 p) => IsPointInsideArea(p, Type.NoMonsters);
+    public static EffectArea IsPointInsideNoMonsterArea(Vector3 p) => s_noMonsterAreas.FirstOrDefault(a => a.Value != null && a.Key.Contains(p)).Value;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static EffectArea IsPointCloseToNoMonsterArea(Vector3 p, float maxDistance = 2f) => IsPointInsideArea(p, Type.NoMonsters, maxDistance);
+    public static EffectArea IsPointCloseToNoMonsterArea(Vector3 p, float maxDistance = 2f)
+        => s_noMonsterCloseToAreas.FirstOrDefault(a => a.Value != null && (a.Key.ClosestPoint(p) - p).sqrMagnitude <= maxDistance * maxDistance).Value;
 }
 public partial class CinderSpawner
 {

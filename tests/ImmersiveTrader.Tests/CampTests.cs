@@ -99,6 +99,19 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void NoMonsterComesUnderACampsDome()
+        {
+            GoTo("midka");
+            EngineLoop.Run(120);
+            var root = Object.FindObjectsByType<TraderCampBlueprint>(FindObjectsSortMode.None).First(c => c.TraderId == "midka").transform.root;
+            var dome = root.GetComponentsInChildren<Transform>(true).First(t => t.name == CampDome.BubbleName);
+            float radius = dome.GetComponentInChildren<MeshFilter>().transform.lossyScale.x;
+            Assert.NotNull(EffectArea.IsPointInsideNoMonsterArea(dome.position + new Vector3(radius - 1f, 1f, 0f)));
+            Assert.DoesNotContain(Game.Log, l => l.Contains("no-monster area is not where it was expected"));
+            Home();
+        }
+
+        [Fact]
         public void TheSeatedTraderStandsAndFacesThePlayerWhileTheShopIsOpen()
         {
             var npc = GoTo("bjarki_goldtooth");
