@@ -108,7 +108,8 @@ namespace ImmersiveTrader
 
         private static ZoneSystem.ZoneLocation Camp(TraderDefinition trader)
         {
-            string name = LocationPrefix + trader.Id, group = "ImmersiveTrader_" + trader.Id;
+            // The starter camps are one group, so their spacing from similar locations keeps them apart.
+            string name = LocationPrefix + trader.Id, group = "ImmersiveTrader_" + (trader.BiomeTier == 0 ? "starter" : trader.Id);
             float footprint = Footprint(trader.Id), radius = footprint + 6f;
             bool water = CoastalCampPlacement.IsWaterCamp(trader.Id);
             var root = new GameObject(name);

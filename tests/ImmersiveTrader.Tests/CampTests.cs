@@ -76,6 +76,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AForcedStarterCampKeepsClearOfTheOther()
+        {
+            var zones = ZoneSystem.instance;
+            zones.m_locationInstances.Remove(zones.m_locationInstances.First(kv => kv.Value.m_location.m_prefabName == "ImmersiveTrader_Location_troldad").Key);
+            int seen = Game.Log.Count;
+            Assert.Contains(Game.Run("it camps force"), l => l.StartsWith("Force-searching for 1 missing locations"));
+            for (int i = 0; i < 60 && !Game.Log.Skip(seen).Any(l => l.StartsWith("ImmersiveTrader force: registered 1/1")); i++) EngineLoop.Run(100);
+            Assert.Contains(Game.Run("it camps status"), l => l.Contains("camps 14/14"));
+            Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION"));
+        }
+
+        [Fact]
         public void AWorldCampStandsWithBoardCaravanWagonDomeAndMusic()
         {
             var npc = GoTo("midka");
