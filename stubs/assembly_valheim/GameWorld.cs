@@ -46,8 +46,6 @@ public static partial class GameWorld
         Object.DontDestroyOnLoad(gui);
         Localization.instance.SetupLanguage(Localization.instance.GetSelectedLanguage());
         ZNet.instance.LoadWorld();
-        var ground = new GameObject("Terrain", typeof(Heightmap));
-        ground.transform.position = Vector3.zero;
         ZoneSystem.instance.SpawnZone(new Vector2s(0, 0), ZoneSystem.SpawnMode.Full, out _);
         var go = new GameObject("Player");
         go.SetActive(false);

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's locations, zone loading and the map's location pins (assembly_valheim: ZoneSystem, Minimap):
 // the game's own locations the mod uses are set up and a new world's locations generated; the zones round the local
-// player are spawned (their locations placed) as he moves; the minimap keeps a pin for every location showing an icon.
+// player load as he moves (each with its terrain, its locations placed the first time) and those he leaves unload;
+// the minimap keeps a pin for every location showing an icon.
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -17,9 +18,11 @@ public partial class ZoneSystem
         if (!LocationsGenerated && ZNet.instance != null && ZNet.instance.IsServer()) GenerateLocations();
         if (Player.m_localPlayer == null) return;
         var centre = GetZone(Player.m_localPlayer.transform.position);
+        // The zones he has left unload; a zone he comes (back) to loads.
+        m_loadedZones.RemoveWhere(z => Mathf.Abs(z.x - centre.x) > m_activeArea || Mathf.Abs(z.y - centre.y) > m_activeArea);
         for (int y = -m_activeArea; y <= m_activeArea; y++)
             for (int x = -m_activeArea; x <= m_activeArea; x++)
-                if (!m_generatedZones.Contains(new Vector2s(centre.x + x, centre.y + y))) SpawnZone(new Vector2s(centre.x + x, centre.y + y), SpawnMode.Full, out _);
+                if (!m_loadedZones.Contains(new Vector2s(centre.x + x, centre.y + y))) SpawnZone(new Vector2s(centre.x + x, centre.y + y), SpawnMode.Full, out _);
     }
 }
 

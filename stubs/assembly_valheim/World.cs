@@ -64,6 +64,10 @@ public partial class ZoneSystem : MonoBehaviour
     public Dictionary<string, List<LocationInstance>> m_locationMaxGroupCache = new Dictionary<string, List<LocationInstance>>();
     public Dictionary<int, List<LocationInstance>> m_locationIDCache = new Dictionary<int, List<LocationInstance>>();
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
+    // The zones loaded round the player, and the root (the zone's terrain) of every zone loaded once: the stand-in
+    // keeps a root, as it keeps every object, when its zone unloads.
+    private readonly HashSet<Vector2s> m_loadedZones = new HashSet<Vector2s>();
+    private readonly Dictionary<Vector2s, GameObject> m_zoneRoots = new Dictionary<Vector2s, GameObject>();
     private readonly List<ClearArea> m_tempClearAreas = new List<ClearArea>();
     private readonly List<GameObject> m_tempSpawnedObjects = new List<GameObject>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -138,8 +142,10 @@ public partial class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SpawnZone(Vector2s zoneID, SpawnMode mode, out GameObject root)
     {
-        root = null;
-        if (!m_generatedZones.Add(zoneID)) return false;
+        // A zone loads with its root; its locations and vegetation are placed the first time only.
+        if (!m_zoneRoots.TryGetValue(zoneID, out root)) m_zoneRoots[zoneID] = root = Instantiate(m_zonePrefab, GetZonePos(zoneID), Quaternion.identity);
+        m_loadedZones.Add(zoneID);
+        if (!m_generatedZones.Add(zoneID)) return true;
         m_tempClearAreas.Clear(); m_tempSpawnedObjects.Clear();
         PlaceLocations(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);
         PlaceVegetation(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);

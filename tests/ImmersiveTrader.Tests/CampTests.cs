@@ -76,15 +76,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void AForcedStarterCampKeepsClearOfTheOther()
+        public void AForcedStarterCampKeepsClearOfTheOtherAndStandsOnceHisExploredZoneLoads()
         {
+            GoTo("troldad"); Home();
             var zones = ZoneSystem.instance;
             zones.m_locationInstances.Remove(zones.m_locationInstances.First(kv => kv.Value.m_location.m_prefabName == "ImmersiveTrader_Location_troldad").Key);
             int seen = Game.Log.Count;
             Assert.Contains(Game.Run("it camps force"), l => l.StartsWith("Force-searching for 1 missing locations"));
-            for (int i = 0; i < 60 && !Game.Log.Skip(seen).Any(l => l.StartsWith("ImmersiveTrader force: registered 1/1")); i++) EngineLoop.Run(100);
-            Assert.Contains(Game.Run("it camps status"), l => l.Contains("camps 14/14"));
+            for (int i = 0; i < 60 && !Game.Log.Skip(seen).Any(l => l.StartsWith("ImmersiveTrader force: registered 1/1 missing locations (1 explored")); i++) EngineLoop.Run(100);
             Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION"));
+            Assert.Contains(Game.Run("it camps status"), l => l.Contains("camps 14/14") && l.Contains(";1 forced locations await zone reload"));
+            GoTo("troldad"); Home();
+            Assert.Contains(Game.Run("it camps status"), l => l.Contains(";0 forced locations await zone reload"));
         }
 
         [Fact]
