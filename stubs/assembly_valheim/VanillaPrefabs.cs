@@ -79,6 +79,9 @@ public static partial class VanillaPrefabs
         + "Bush01_heath,shrub_2,shrub_2_heath,Bush02_en,AshlandsBush1,Beech1,Birch1,Birch1_aut,Pinetree_01,FirTree,FirTree_small,FirTree_small_dead,YggaShoot_small1,AshlandsTree4"
         + ",fx_JotunWitch_LightningBolt_Charge,fx_Adrenaline1,vfx_Firework_Rocket,fx_fenring_frost_hand";
 
+    // The trees among the others: wild trees, as the game's have a TreeBase.
+    private static readonly HashSet<string> Trees = new HashSet<string> { "Beech1", "Birch1", "Birch1_aut", "Pinetree_01", "FirTree", "FirTree_small", "FirTree_small_dead", "YggaShoot_small1", "AshlandsTree4" };
+
     private static Sprite s_icon;
     private static readonly Dictionary<string, GameObject> s_items = new Dictionary<string, GameObject>();
 
@@ -121,6 +124,7 @@ public static partial class VanillaPrefabs
             else if (name.StartsWith("Spawner_") || name == "BonePileSpawner") { go.AddComponent<SpawnArea>(); go.AddComponent<Destructible>(); }
             else if (name == "vfx_ocean_clouds" || name == "vfx_swamp_mist") Mist(go, name == "vfx_ocean_clouds" ? "swamp_mist" : "mist");
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
+            else if (Trees.Contains(name)) go.AddComponent<TreeBase>();
             QuestBodies(go, name);
             list.Add(go);
         }

@@ -298,8 +298,28 @@ public partial class TerrainComp : MonoBehaviour
     private void Awake() { s_instances.Add(this); m_hmap = GetComponent<Heightmap>(); m_nview = GetComponent<ZNetView>(); }
     private void OnDestroy() => s_instances.Remove(this);
     public static TerrainComp FindTerrainCompiler(Vector3 pos) => s_instances.FirstOrDefault(c => c && c.m_hmap && c.m_hmap.IsPointInside(pos));
+    // The op on its heightmap's ground: levelling at the op's height (plus offset) within the level radius (a square
+    // or a circle), the smoothed ring round it blending back; raising the ground within the raise radius up to the
+    // op's height (plus delta), none lowered. Paint is not kept.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DoOperation(Vector3 pos, Vector3 scale, TerrainOp.Settings modifier) { }
+    private void DoOperation(Vector3 pos, Vector3 scale, TerrainOp.Settings modifier)
+    {
+        if (!m_hmap || !modifier.m_level && !modifier.m_raise) return;
+        var origin = m_hmap.transform.position;
+        int w = m_hmap.m_width;
+        float level = pos.y + modifier.m_levelOffset - origin.y, raise = pos.y + modifier.m_raiseDelta - origin.y;
+        for (int y = 0; y <= w; y++)
+            for (int x = 0; x <= w; x++)
+            {
+                float dx = Mathf.Abs(origin.x + (x - w / 2) * m_hmap.m_scale - pos.x), dz = Mathf.Abs(origin.z + (y - w / 2) * m_hmap.m_scale - pos.z);
+                float d = modifier.m_square ? Mathf.Max(dx, dz) : Mathf.Sqrt(dx * dx + dz * dz), h = m_hmap.GetHeight(x, y);
+                if (modifier.m_level && d <= modifier.m_levelRadius) h = level;
+                else if (modifier.m_level && modifier.m_smooth && d < modifier.m_smoothRadius)
+                    h = Mathf.Lerp(level, h, Mathf.SmoothStep(0f, 1f, (d - modifier.m_levelRadius) / (modifier.m_smoothRadius - modifier.m_levelRadius)));
+                if (modifier.m_raise && d <= modifier.m_raiseRadius) h = Mathf.Max(h, raise);
+                m_hmap.SetHeight(x, y, h);
+            }
+    }
     public void ApplyOperation(TerrainOp modifier) => DoOperation(modifier.transform.position, modifier.transform.lossyScale, modifier.m_settings);
 }
 

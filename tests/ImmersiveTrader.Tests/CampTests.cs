@@ -231,6 +231,22 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void CampGroundLevelsASquareAndFellsItsTrees()
+        {
+            var at = new Vector3(900f, 0f, 1500f);
+            float Spread() { var h = new[] { -10f, 10f }.SelectMany(x => new[] { -10f, 10f }.Select(z => ZoneSystem.instance.GetGroundHeight(at + new Vector3(x, 0f, z)))).ToList(); return h.Max() - h.Min(); }
+            Me.transform.position = at + Vector3.up * ZoneSystem.instance.GetGroundHeight(at);
+            EngineLoop.Run(5);
+            // a wild tree: the stand-in world grows none of its own
+            var tree = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), at + new Vector3(6f, 0f, 6f), Quaternion.identity);
+            Assert.True(Spread() > 1f);
+            Assert.Contains(Game.Run("it camps ground"), l => l.Contains("removed 1 tree"));
+            Assert.True(Spread() < 0.01f);
+            Assert.False(tree);
+            Home();
+        }
+
+        [Fact]
         public void MietegMovesToAGeneratedSite()
         {
             var site = Location("ImmersiveTrader_MietegSite_01");
