@@ -56,7 +56,7 @@ public static partial class VanillaPrefabs
         + "piece_oven,cauldron_ext5_mortarandpestle,Pickable_Carrot,Pickable_Mushroom_yellow,Beech_small1,Beech_small2,Beech_Sapling,wood_pole_log,wood_roof,darkwood_beam,"
         + "Pickable_SeedCarrot,Pickable_SeedTurnip,TreasureChest_meadows,TreasureChest_meadows_combat,TreasureChest_blackforest,"
         + "TreasureChest_swamp,TreasureChest_mountains,TreasureChest_plains_stone,TreasureChest_trollcave,iron_grate,piece_TrainingDummy,"
-        + "piece_trap_troll,BatteringRam,piece_chair03,piece_bathtub";
+        + "piece_trap_troll,BatteringRam,piece_chair03,piece_bathtub,piece_moose_throne,piece_chest_barrel";
     private const string Creatures =
         "Monster:Boar,Deer,Neck,Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,Troll,Skeleton,Skeleton_Poison,Skeleton_NoArcher,"
         + "Skeleton_Hildir,Draugr,Draugr_Elite,Draugr_Ranged,Ghost,Wraith,Abomination,Leech,Blob,BlobElite,BlobTar,BlobLava,Serpent,"
@@ -78,6 +78,9 @@ public static partial class VanillaPrefabs
         + "staff_fireball_projectile,Spawner_GreydwarfNest,Spawner_Skeleton,dungeon_sunkencrypt_irongate,IceBlocker,Catapult,"
         + "Bush01_heath,shrub_2,shrub_2_heath,Bush02_en,AshlandsBush1,Beech1,Birch1,Birch1_aut,Pinetree_01,FirTree,FirTree_small,FirTree_small_dead,YggaShoot_small1,AshlandsTree4"
         + ",fx_JotunWitch_LightningBolt_Charge,fx_Adrenaline1,vfx_Firework_Rocket,fx_fenring_frost_hand";
+
+    // The trees among the others: wild trees, as the game's have a TreeBase.
+    private static readonly HashSet<string> Trees = new HashSet<string> { "Beech1", "Birch1", "Birch1_aut", "Pinetree_01", "FirTree", "FirTree_small", "FirTree_small_dead", "YggaShoot_small1", "AshlandsTree4" };
 
     private static Sprite s_icon;
     private static readonly Dictionary<string, GameObject> s_items = new Dictionary<string, GameObject>();
@@ -132,6 +135,7 @@ public static partial class VanillaPrefabs
                 cup.SetParent(arm, false);
                 cup.localPosition = new Vector3(0f, 0f, -3f);
             }
+            else if (Trees.Contains(name)) go.AddComponent<TreeBase>();
             QuestBodies(go, name);
             list.Add(go);
         }
@@ -217,7 +221,7 @@ public static partial class VanillaPrefabs
         else if (name == "guard_stone") go.AddComponent<PrivateArea>();
         else if (name == "piece_TrainingDummy") { go.AddComponent<Character>().m_faction = Character.Faction.TrainingDummy; go.AddComponent<Rigidbody>().isKinematic = true; } // a fixed piece
         else if (name.StartsWith("Bush") || name.EndsWith("Bush") || name.StartsWith("Pickable_")) go.AddComponent<Pickable>().m_overrideName = piece.m_name;
-        else if (name == "piece_chair" || name == "piece_chair03" || name == "piece_bathtub" || name == "piece_bench01" || name == "piece_throne01") go.AddComponent<Chair>().m_name = piece.m_name;
+        else if (name == "piece_chair" || name == "piece_chair03" || name == "piece_bathtub" || name == "piece_bench01" || name == "piece_throne01" || name == "piece_moose_throne") go.AddComponent<Chair>().m_name = piece.m_name;
         return go;
     }
 

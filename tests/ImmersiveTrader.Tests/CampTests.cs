@@ -76,6 +76,21 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AForcedStarterCampKeepsClearOfTheOtherAndStandsOnceHisExploredZoneLoads()
+        {
+            GoTo("troldad"); Home();
+            var zones = ZoneSystem.instance;
+            zones.m_locationInstances.Remove(zones.m_locationInstances.First(kv => kv.Value.m_location.m_prefabName == "ImmersiveTrader_Location_troldad").Key);
+            int seen = Game.Log.Count;
+            Assert.Contains(Game.Run("it camps force"), l => l.StartsWith("Force-searching for 1 missing locations"));
+            for (int i = 0; i < 60 && !Game.Log.Skip(seen).Any(l => l.StartsWith("ImmersiveTrader force: registered 1/1 missing locations (1 explored")); i++) EngineLoop.Run(100);
+            Assert.DoesNotContain(TraderPlacementCheck.Report(), l => l.StartsWith("VIOLATION"));
+            Assert.Contains(Game.Run("it camps status"), l => l.Contains("camps 14/14") && l.Contains(";1 forced locations await zone reload"));
+            GoTo("troldad"); Home();
+            Assert.Contains(Game.Run("it camps status"), l => l.Contains(";0 forced locations await zone reload"));
+        }
+
+        [Fact]
         public void AWorldCampStandsWithBoardCaravanWagonDomeAndMusic()
         {
             var npc = GoTo("midka");
@@ -99,6 +114,19 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void NoMonsterComesUnderACampsDome()
+        {
+            GoTo("midka");
+            EngineLoop.Run(120);
+            var root = Object.FindObjectsByType<TraderCampBlueprint>(FindObjectsSortMode.None).First(c => c.TraderId == "midka").transform.root;
+            var dome = root.GetComponentsInChildren<Transform>(true).First(t => t.name == CampDome.BubbleName);
+            float radius = dome.GetComponentInChildren<MeshFilter>().transform.lossyScale.x;
+            Assert.NotNull(EffectArea.IsPointInsideNoMonsterArea(dome.position + new Vector3(radius - 1f, 1f, 0f)));
+            Assert.DoesNotContain(Game.Log, l => l.Contains("no-monster area is not where it was expected"));
+            Home();
+        }
+
+        [Fact]
         public void TheSeatedTraderStandsAndFacesThePlayerWhileTheShopIsOpen()
         {
             var npc = GoTo("bjarki_goldtooth");
@@ -112,6 +140,17 @@ namespace ImmersiveTrader.Tests
             NativeTraderWindow.Close();
             EngineLoop.Run(120);
             Assert.False(seated.Standing);
+            Home();
+        }
+
+        [Fact]
+        public void ASeatlessTraderTurnsToAPlayerNearHim()
+        {
+            var npc = GoTo("midka");
+            Me.transform.position = npc.transform.position - npc.transform.forward * 4f;
+            EngineLoop.Run(120);
+            var toMe = Me.transform.position - npc.transform.position; toMe.y = 0f;
+            Assert.True(Vector3.Angle(npc.transform.Find("Visual").forward, toMe) < 5f);
             Home();
         }
 
@@ -182,6 +221,29 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Game.Run("it blueprint build no-such-house"), l => l == "Blueprint not found: no-such-house");
             Assert.Contains(Game.Run("it camp save"), l => l.Contains("Start with it camp edit"));
             Assert.Contains(Game.Run("it camp"), l => l.StartsWith("it camp edit|save"));
+        }
+
+        [Fact]
+        public void TheWagonAndMokrasDockBuildWhole()
+        {
+            foreach (string name in new[] { "trader-wagon", "home-on-stilts-dock" })
+                Assert.Contains(Game.Run("it blueprint build " + name), l => l.StartsWith("Blueprint " + name + ": ") && !l.Contains("missing"));
+        }
+
+        [Fact]
+        public void CampGroundLevelsASquareAndFellsItsTrees()
+        {
+            var at = new Vector3(900f, 0f, 1500f);
+            float Spread() { var h = new[] { -10f, 10f }.SelectMany(x => new[] { -10f, 10f }.Select(z => ZoneSystem.instance.GetGroundHeight(at + new Vector3(x, 0f, z)))).ToList(); return h.Max() - h.Min(); }
+            Me.transform.position = at + Vector3.up * ZoneSystem.instance.GetGroundHeight(at);
+            EngineLoop.Run(5);
+            // a wild tree: the stand-in world grows none of its own
+            var tree = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), at + new Vector3(6f, 0f, 6f), Quaternion.identity);
+            Assert.True(Spread() > 1f);
+            Assert.Contains(Game.Run("it camps ground"), l => l.Contains("removed 1 tree"));
+            Assert.True(Spread() < 0.01f);
+            Assert.False(tree);
+            Home();
         }
 
         [Fact]
