@@ -18,8 +18,9 @@ public partial class ZoneSystem
         if (!LocationsGenerated && ZNet.instance != null && ZNet.instance.IsServer()) GenerateLocations();
         if (Player.m_localPlayer == null) return;
         var centre = GetZone(Player.m_localPlayer.transform.position);
-        // The zones he has left unload; a zone he comes (back) to loads.
-        m_loadedZones.RemoveWhere(z => Mathf.Abs(z.x - centre.x) > m_activeArea || Mathf.Abs(z.y - centre.y) > m_activeArea);
+        // The zones he has left unload, their terrain leaving the world; a zone he comes (back) to loads.
+        foreach (var z in m_loadedZones.Where(z => Mathf.Abs(z.x - centre.x) > m_activeArea || Mathf.Abs(z.y - centre.y) > m_activeArea).ToList())
+        { m_loadedZones.Remove(z); m_zoneRoots[z].GetComponentInChildren<Heightmap>(true).gameObject.SetActive(false); }
         for (int y = -m_activeArea; y <= m_activeArea; y++)
             for (int x = -m_activeArea; x <= m_activeArea; x++)
                 if (!m_loadedZones.Contains(new Vector2s(centre.x + x, centre.y + y))) SpawnZone(new Vector2s(centre.x + x, centre.y + y), SpawnMode.Full, out _);

@@ -65,7 +65,7 @@ public partial class ZoneSystem : MonoBehaviour
     public Dictionary<int, List<LocationInstance>> m_locationIDCache = new Dictionary<int, List<LocationInstance>>();
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
     // The zones loaded round the player, and the root (the zone's terrain) of every zone loaded once: the stand-in
-    // keeps a root, as it keeps every object, when its zone unloads.
+    // keeps a root, as it keeps every object, when its zone unloads, its terrain switched off till the zone loads again.
     private readonly HashSet<Vector2s> m_loadedZones = new HashSet<Vector2s>();
     private readonly Dictionary<Vector2s, GameObject> m_zoneRoots = new Dictionary<Vector2s, GameObject>();
     private readonly List<ClearArea> m_tempClearAreas = new List<ClearArea>();
@@ -144,6 +144,7 @@ public partial class ZoneSystem : MonoBehaviour
     {
         // A zone loads with its root; its locations and vegetation are placed the first time only.
         if (!m_zoneRoots.TryGetValue(zoneID, out root)) m_zoneRoots[zoneID] = root = Instantiate(m_zonePrefab, GetZonePos(zoneID), Quaternion.identity);
+        root.GetComponentInChildren<Heightmap>(true).gameObject.SetActive(true);
         m_loadedZones.Add(zoneID);
         if (!m_generatedZones.Add(zoneID)) return true;
         m_tempClearAreas.Clear(); m_tempSpawnedObjects.Clear();
@@ -241,8 +242,10 @@ public partial class Heightmap : MonoBehaviour
     private List<float> m_heights;
     private Texture2D m_paintMask;
 
-    private void Awake() { s_heightmaps.Add(this); SetupCollider(); }
-    private void OnDestroy() => s_heightmaps.Remove(this);
+    // Only an active heightmap is in the world's list: an unloaded zone's terrain is not found.
+    private void Awake() => SetupCollider();
+    private void OnEnable() => s_heightmaps.Add(this);
+    private void OnDisable() => s_heightmaps.Remove(this);
     private void Init() { int n = m_width + 1; m_heights = m_buildData?.m_baseHeights?.Count == n * n ? new List<float>(m_buildData.m_baseHeights) : Enumerable.Range(0, n * n).Select(i => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(transform.position.x + (i % n - m_width / 2) * m_scale, transform.position.z + (i / n - m_width / 2) * m_scale) : 30f).ToList(); }
     public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h => h && h.IsPointInside(point));
