@@ -16,12 +16,12 @@ namespace ImmersiveTrader.Tests
         // The rooms' creatures hit for real: the player is kept from dying of them while the tests look at a run.
         public DungeonTests() { _ = Game; Me.SetGodMode(true); }
 
-        // No run stays open for the next test, no test creature or obelisk stays in the world.
+        // No run stays open for the next test, no test creature (the wraith's skeletons too) or obelisk stays in the world.
         public void Dispose()
         {
             Me.SetGodMode(false);
             if (Me.m_customData.ContainsKey(DungeonRun.BackKey)) Game.Run("it dung back");
-            foreach (Component c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.GetComponent<Brother>() || c.GetComponent<MireWraith>() || c.name.StartsWith(Items.Warrior))
+            foreach (Component c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => c.GetComponent<Brother>() || c.GetComponent<MireWraith>() || c.name.StartsWith("ITD_Skeleton") || c.name.StartsWith(Items.Warrior))
                 .Concat<Component>(Object.FindObjectsByType<BogObelisk>(FindObjectsSortMode.None))) ZNetScene.instance.Destroy(c.gameObject);
             EngineLoop.Run(1);
         }
