@@ -73,6 +73,9 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(Game.Run("it camps force"), l => l.StartsWith("Force-searching for 2 missing locations"));
             for (int i = 0; i < 60 && !Game.Log.Any(l => l.StartsWith("ImmersiveTrader force: registered 2/2")); i++) EngineLoop.Run(100);
             Assert.Contains(Game.Run("it camps status"), l => l.Contains("camps 14/14, Mieteg sites 16/16"));
+            // the camp and site taken away come back in place of the forced ones, which would await their zones' reload
+            foreach (var kv in zones.m_locationInstances.Where(kv => kv.Value.m_location.m_prefabName is "ImmersiveTrader_Location_garvinia" or "ImmersiveTrader_MietegSite_05").ToList()) zones.m_locationInstances.Remove(kv.Key);
+            foreach (var kv in gone) zones.m_locationInstances[kv.Key] = kv.Value;
         }
 
         [Fact]
