@@ -500,7 +500,8 @@ public partial class Beehive
     public string m_freespaceText = "$piece_beehive_freespace";
     public string m_sleepText = "$piece_beehive_sleep";
     public string m_happyText = "$piece_beehive_happy";
-    [NonSerialized] private int m_honey;
+    // The level is kept in the piece's saved data ("level"), where the game reads and writes it.
+    private int m_honey { get { var v = GetComponent<ZNetView>(); return v != null && v.IsValid() ? v.GetZDO().GetInt(ZDOVars.s_level, 0) : 0; } set => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_level, value); }
     [NonSerialized] private float m_timer;
     public virtual void Update() { UpdateBees(); }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -165,13 +165,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void AMosquitoTrapFillsOverTimeAndTwoTrapsTooCloseStop()
+        public void AMosquitoTrapFillsOverTimeGivesItsCatchAndTwoTrapsTooCloseStop()
         {
             var trap = Place("IT_MosquitoTrap");
             EngineLoop.Run(5);
             Later(GardenRules.SecondsPerUnit / 2);
             Later(GardenRules.SecondsPerUnit / 2 + 1);
             Assert.Contains(GameFixture.Game.Run("it garden nearby"), l => l.StartsWith("Mosquito Trap: 1/4;") && l.Contains("Working"));
+            int Needles() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d.name.StartsWith("Needle"));
+            int needles = Needles();
+            Assert.True(trap.GetComponent<Beehive>().Interact(Me, false, false));
+            Assert.Equal(needles + 1, Needles());
+            Assert.Contains(GameFixture.Game.Run("it garden nearby"), l => l.StartsWith("Mosquito Trap: 0/4;"));
             var twin = Place("IT_MosquitoTrap");
             EngineLoop.Run(2);
             Assert.Equal("Mosquito traps are too close together.", twin.GetComponent<DrarinorInsectProducer>().Blocked());
