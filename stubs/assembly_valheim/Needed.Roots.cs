@@ -132,7 +132,7 @@ public static partial class VanillaPrefabs
         if (go.name.StartsWith("Beech_small")) { var lod = go.AddComponent<LODGroup>(); lod.SetLODs(new[] { new LOD { renderers = new Renderer[] { go.GetComponentInChildren<MeshRenderer>(true) } } }); }
         // The oven: its food and fuel switches, the output point and the fire shown while working.
         if (go.name == "piece_oven") { go.AddComponent<CookingStation>(); foreach (string n in new[] { "add_food", "add_fuel", "output", "Working" }) { var c = new GameObject(n); c.transform.SetParent(go.transform, false); if (n.StartsWith("add")) c.AddComponent<Switch>(); } }
-        if (go.name.StartsWith("cauldron_ext")) go.AddComponent<StationExtension>();
+        if (go.name.StartsWith("cauldron_ext")) go.AddComponent<StationExtension>().m_craftingStation = s_holder.transform.Find("piece_cauldron").GetComponent<CraftingStation>();
         // A sapling shows one of its four stage models (young or grown, healthy or not).
         if (go.name.StartsWith("Beech_Sapling")) go.AddComponent<Plant>();
         var plant = go.GetComponent<Plant>();

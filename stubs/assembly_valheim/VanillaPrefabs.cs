@@ -53,7 +53,7 @@ public static partial class VanillaPrefabs
         + "itemstandh,bonfire,fire_pit,hearth,piece_bed02,bed,piece_banner01,piece_dvergr_lantern,piece_wisplure,smelter,charcoal_kiln,"
         + "blastfurnace,piece_beehive,piece_spinningwheel,windmill,piece_groundtorch,piece_walltorch,guard_stone,piece_bench01,piece_chair,"
         + "piece_table,piece_throne01,sapling_carrot,sapling_turnip,sapling_onion,Bush01,RaspberryBush,BlueberryBush,Pickable_Mushroom,"
-        + "piece_oven,cauldron_ext5_mortarandpestle,Pickable_Carrot,Pickable_Mushroom_yellow,Beech_small1,Beech_small2,Beech_Sapling,wood_pole_log,wood_roof,darkwood_beam,"
+        + "piece_oven,cauldron_ext1_spice,cauldron_ext3_butchertable,cauldron_ext5_mortarandpestle,Pickable_Carrot,Pickable_Mushroom_yellow,Beech_small1,Beech_small2,Beech_Sapling,wood_pole_log,wood_roof,darkwood_beam,"
         + "Pickable_SeedCarrot,Pickable_SeedTurnip,TreasureChest_meadows,TreasureChest_meadows_combat,TreasureChest_blackforest,"
         + "TreasureChest_swamp,TreasureChest_mountains,TreasureChest_plains_stone,TreasureChest_trollcave,iron_grate,piece_TrainingDummy,"
         + "piece_trap_troll,BatteringRam,piece_chair03,piece_bathtub";

@@ -216,7 +216,6 @@ public partial class CraftingStation
     public bool m_hasCraftTab = true;
     public bool m_upgrader;
     public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
-    [NonSerialized] public List<StationExtension> m_attachedExtensions = new List<StationExtension>();
     public virtual void Start() { if (!s_allStations.Contains(this)) s_allStations.Add(this); }
     public virtual void OnDestroy() { s_allStations.Remove(this); }
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
@@ -224,7 +223,7 @@ public partial class CraftingStation
     public static CraftingStation GetCraftingStation(Vector3 point) => s_allStations.FirstOrDefault(s => s != null && Vector3.Distance(s.transform.position, point) <= s.m_useDistance + 1f);
     public float GetStationBuildRange() => m_rangeBuild + m_extraRangePerLevel * (GetLevel() - 1);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? m_attachedExtensions.Count : 0);
+    public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? StationExtension.KindsInRange(this) : 0);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
     public string GetHoverName() => m_name;
@@ -244,6 +243,13 @@ public partial class StationExtension
 {
     public CraftingStation m_craftingStation;
     public float m_maxStationDistance = 5f;
+    // An extension standing within its distance of a station of its kind raises that station's level by one; a second
+    // one of the same kind adds nothing.
+    private static readonly List<StationExtension> s_all = new List<StationExtension>();
+    private void Awake() => s_all.Add(this);
+    private void OnDestroy() => s_all.Remove(this);
+    internal static int KindsInRange(CraftingStation station) => s_all.Where(e => e != null && e.m_craftingStation != null && e.m_craftingStation.m_name == station.m_name
+        && Vector3.Distance(e.transform.position, station.transform.position) <= e.m_maxStationDistance).Select(e => Utils.GetPrefabName(e.gameObject)).Distinct().Count();
     public string GetHoverText() => m_craftingStation != null ? m_craftingStation.m_name : "";
     public string GetHoverName() => GetHoverText();
 }

@@ -207,6 +207,33 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheScrewPressMakesOilAtThePrepTableAndThreeCauldronExtensionsMakeTheKhachapuri()
+        {
+            var selected = HarmonyLib.Traverse.Create(InventoryGui.instance).Field("m_selectedRecipe");
+            var built = new List<GameObject>();
+            int Craft(string station, string recipe, params string[] extensions)
+            {
+                built.Add(Place(station));
+                foreach (string e in extensions) built.Add(Place(e));
+                Recipe r = ObjectDB.instance.m_recipes.Single(q => q && q.name == recipe);
+                foreach (Piece.Requirement q in r.m_resources) Me.GetInventory().AddItem(q.m_resItem.gameObject, q.m_amount);
+                Assert.True(built[built.Count - 1 - extensions.Length].GetComponent<CraftingStation>().Interact(Me, false, false));
+                selected.SetValue(new InventoryGui.RecipeDataPair(r, null));
+                InventoryGui.instance.m_craftButton.onClick.Invoke();
+                foreach (Piece.Requirement q in r.m_resources) Me.GetInventory().RemoveItem(q.m_resItem.m_itemData.m_shared.m_name, q.m_amount);
+                string made = r.m_item.m_itemData.m_shared.m_name;
+                int count = Me.GetInventory().CountItems(made);
+                Me.GetInventory().RemoveItem(made, count);
+                return count;
+            }
+            Assert.Equal(1, Craft("piece_preptable", "IT_Recipe_SunflowerOil", "IT_ScrewPress"));
+            Assert.Equal(1, Craft("piece_cauldron", "Recipe_IT_Khachapuri", "cauldron_ext1_spice", "cauldron_ext3_butchertable", "cauldron_ext5_mortarandpestle"));
+            selected.SetValue(null);
+            Me.SetCraftingStation(null);
+            foreach (GameObject go in built) ZNetScene.instance.Destroy(go);
+        }
+
+        [Fact]
         public void TheSmokehouseSmokesAFoodWithWoodOverTime()
         {
             var house = Place("IT_Smokehouse").GetComponent<Smelter>();
