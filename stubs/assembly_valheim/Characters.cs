@@ -425,7 +425,7 @@ public partial class Humanoid
             default: return false;
         }
         item.m_equipped = true;
-        if (item.m_shared.m_equipStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
+        UpdateEquipmentStatusEffects();
         m_inventory.Changed();
         return true;
     }
@@ -441,8 +441,8 @@ public partial class Humanoid
         if (m_shoulderItem == item) m_shoulderItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
         if (m_trinketItem == item) m_trinketItem = null;
-        if (item.m_equipped && item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
         item.m_equipped = false;
+        UpdateEquipmentStatusEffects();
         m_inventory.Changed();
     }
     public void UnequipAllItems()

@@ -3,7 +3,8 @@
 // bound to the 53-bone player skeleton (the local player has the same body, its helmet joint the Head bone), and
 // VisEquipment wearing a chest, legs or helmet piece: each child of the item's "attach_skin" is copied onto the wearer
 // and skinned to his body's bones (the copies are what AttachArmor returns); a helmet with a rigid "attach" model shows
-// a copy of it on the helmet joint (AttachItem).
+// a copy of it on the helmet joint (AttachItem). What is worn gives its effects: each item's own, and a set's while all its
+// pieces are worn.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -87,5 +88,23 @@ public partial class VisEquipment
             }
         }
         return list;
+    }
+}
+
+// The worn items' effects: each one's own (m_equipStatusEffect), and its set's (m_setStatusEffect) while as many items of
+// its set (m_setName) as the set's size are worn; an effect no longer due is taken off.
+public partial class Humanoid
+{
+    [System.NonSerialized] private HashSet<StatusEffect> m_wornEffects = new HashSet<StatusEffect>();
+
+    private void UpdateEquipmentStatusEffects()
+    {
+        var worn = new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_ammoItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }.Where(i => i != null).ToList();
+        var due = new HashSet<StatusEffect>(worn.Select(i => i.m_shared.m_equipStatusEffect).Where(se => se != null));
+        foreach (var i in worn)
+            if (i.m_shared.m_setStatusEffect != null && i.m_shared.m_setSize > 0 && worn.Count(o => o.m_shared.m_setName == i.m_shared.m_setName) >= i.m_shared.m_setSize) due.Add(i.m_shared.m_setStatusEffect);
+        foreach (var se in m_wornEffects) if (!due.Contains(se)) m_seman.RemoveStatusEffect(se.NameHash());
+        foreach (var se in due) if (!m_wornEffects.Contains(se)) m_seman.AddStatusEffect(se);
+        m_wornEffects = due;
     }
 }

@@ -46,6 +46,19 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AFullSetWornGivesItsSetEffectTillAPieceComesOff()
+        {
+            var pieces = new[] { "IT_WhiteBronzeHelmet", "IT_WhiteBronzeChest", "IT_WhiteBronzeLegs" }.Select(Wear).ToArray();
+            int set = pieces[0].m_shared.m_setStatusEffect.NameHash();
+            bool full = Me.GetSEMan().HaveStatusEffect(set);
+            TakeOff(pieces[0]);
+            bool less = Me.GetSEMan().HaveStatusEffect(set);
+            TakeOff(pieces[1], pieces[2]);
+            Assert.True(full);
+            Assert.False(less);
+        }
+
+        [Fact]
         public void AWarlordsLegsWornOnThePlayerGetTheirKneecapsOnHisLegs()
         {
             var legs = Wear("IT_FrostboundWarlordLegs");
