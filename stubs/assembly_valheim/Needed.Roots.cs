@@ -1,7 +1,7 @@
 // Stand-in for the game's members and vanilla prefab parts that the roots, armour and weapons code reads: the run and
 // block stamina modifiers of SEMan, the attack's eitr cost and its use, and the children, materials and components
 // of the vanilla prefabs the mod copies (the oven's switches, the weapons' attach nodes, the meads' effects, the game
-// effects' particle systems, ...); the staffs' area damage (Aoe) and the pickables' regrowth.
+// effects' particle systems, ...); the staffs' area damage (Aoe), the pickables' regrowth and the camera the staffs aim from.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -211,5 +211,17 @@ public partial class Pickable
         m_picked = false;
         m_pickedAt = -1.0;
         if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(true);
+    }
+}
+
+// The game's camera follows the local player: behind his eyes along his look, looking where he looks.
+public partial class GameCamera
+{
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        Vector3 look = player.GetLookDir();
+        transform.SetPositionAndRotation(player.GetEyePoint() - look * 4f, Quaternion.LookRotation(look));
     }
 }

@@ -359,6 +359,23 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheTetheredStormStrikesAFoeThirteenMetresAhead()
+        {
+            var staff = Item("IT_BjornStormchain");
+            Me.GetInventory().AddItem(staff);
+            Me.EquipItem(staff);
+            EngineLoop.Run(5);
+            var foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), Me.transform.position + Vector3.forward * 13f, Quaternion.identity).GetComponent<Character>();
+            foe.GetComponent<BaseAI>().enabled = false;
+            int before = GameFixture.Game.Log.Count;
+            Assert.True(Me.StartAttack(null, false));
+            EngineLoop.Run(200);
+            Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the skull ends at Greyling"));
+            Object.Destroy(foe.gameObject);
+            Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
+        }
+
+        [Fact]
         public void TheTetheredStormThrowsItsSkullThatBurstsWithLightning()
         {
             var staff = Item("IT_BjornStormchain");
