@@ -143,6 +143,13 @@ public partial class ZoneSystem : MonoBehaviour
         m_tempClearAreas.Clear(); m_tempSpawnedObjects.Clear();
         PlaceLocations(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);
         PlaceVegetation(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);
+        // The zone's control object, which carries its spawn system.
+        var ctrl = new GameObject("_ZoneCtrl");
+        ctrl.SetActive(false);
+        ctrl.transform.position = GetZonePos(zoneID);
+        ctrl.AddComponent<ZNetView>();
+        ctrl.AddComponent<SpawnSystem>();
+        ctrl.SetActive(true);
         return true;
     }
     // Spawns the zone's listed location that is not placed yet and keeps its ground clear of vegetation.
@@ -155,8 +162,36 @@ public partial class ZoneSystem : MonoBehaviour
         if (go != null && parent != null) go.transform.SetParent(parent, true);
         li.m_placed = true; m_locationInstances[zoneID] = li;
     }
+    // Each enabled kind gets its count of groups (a count below 1 is the chance of one) at points of the zone drawn from the
+    // world's seed, so a zone grows the same each time: a point must lie in the kind's biome and biome area, altitude
+    // and terrain delta, outside the clear areas; a group's others stand within its radius, each scaled between the kind's scales.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects) { }
+    private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)
+    {
+        var gen = WorldGenerator.instance;
+        foreach (var veg in m_vegetation.Where(v => v.m_enable && v.m_prefab != null).ToList())
+        {
+            var random = new System.Random((gen.GetSeed() + " " + zoneID.x + " " + zoneID.y + " " + veg.m_prefab.name).GetStableHashCode());
+            float R() => (float)random.NextDouble();
+            int groups = veg.m_max < 1f ? (R() < veg.m_max ? 1 : 0) : random.Next((int)veg.m_min, (int)veg.m_max + 1);
+            for (int g = 0; g < groups; g++)
+            {
+                Vector3 centre = zoneCenterPos + new Vector3((R() - 0.5f) * c_ZoneSize, 0f, (R() - 0.5f) * c_ZoneSize);
+                for (int i = 0, size = random.Next(veg.m_groupSizeMin, veg.m_groupSizeMax + 1); i < size; i++)
+                {
+                    Vector3 p = i == 0 ? centre : GetRandomPointInRadius(centre, veg.m_groupRadius);
+                    if ((veg.m_biome & gen.GetBiome(p)) == 0 || (veg.m_biomeArea & gen.GetBiomeArea(p)) == 0 || InsideClearArea(clearAreas, p)) continue;
+                    p.y = GetGroundHeight(p);
+                    float delta = 0f;
+                    if (veg.m_terrainDeltaRadius > 0f) gen.GetTerrainDelta(p, veg.m_terrainDeltaRadius, out delta, out _);
+                    if (p.y - m_waterLevel < veg.m_minAltitude || p.y - m_waterLevel > veg.m_maxAltitude || delta < veg.m_minTerrainDelta || delta > veg.m_maxTerrainDelta) continue;
+                    GameObject go = Instantiate(veg.m_prefab, p, Quaternion.Euler(0f, R() * 360f, 0f), parent);
+                    go.transform.localScale = Vector3.one * Mathf.Lerp(veg.m_scaleMin, veg.m_scaleMax, R());
+                    spawnedObjects.Add(go);
+                }
+            }
+        }
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupLocations() { VanillaLocations(); QuestLocations(); }
     [MethodImpl(MethodImplOptions.NoInlining)]

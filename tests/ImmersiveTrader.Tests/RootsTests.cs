@@ -286,6 +286,23 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AWorldRefreshGrowsAWildSunflowerInTheZoneThePlayerStartedIn()
+        {
+            // The zone round the origin was explored before the mod's kinds joined the table; sunflowers set to 99%.
+            var sunflower = ZoneSystem.instance.m_vegetation.Single(v => v.m_prefab && v.m_prefab.name == "IT_Crop1_Mature");
+            float chance = sunflower.m_max;
+            sunflower.m_max = 0.99f;
+            Pickable[] Grown() => Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Where(p => p.name.StartsWith("IT_Crop1_Mature") && ZoneSystem.GetZone(p.transform.position) == new Vector2s(0, 0)).ToArray();
+            Assert.Empty(Grown());
+            GameFixture.Game.Run("it world refresh");
+            EngineLoop.Run(12 * 60);
+            Pickable[] grown = Grown();
+            sunflower.m_max = chance;
+            foreach (Pickable p in grown) ZNetScene.instance.Destroy(p.gameObject);
+            Assert.Single(grown);
+        }
+
+        [Fact]
         public void TheDumpsWriteTheirFilesAndPasteNeedsACopy()
         {
             Assert.Contains(GameFixture.Game.Run("it dumpnear 10"), l => l.StartsWith("Near 10 m: "));
