@@ -42,7 +42,7 @@ public static partial class GameWorld
         gui.AddComponent<TextViewer>();
         gui.AddComponent<Chat>();
         gui.AddComponent<Console>();
-        gui.AddComponent<GameCamera>();
+        Object.DontDestroyOnLoad(new GameObject("_GameCamera", typeof(GameCamera))); // the camera stands on its own
         Object.DontDestroyOnLoad(gui);
         Localization.instance.SetupLanguage(Localization.instance.GetSelectedLanguage());
         ZNet.instance.LoadWorld();

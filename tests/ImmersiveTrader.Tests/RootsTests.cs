@@ -382,14 +382,17 @@ namespace ImmersiveTrader.Tests
             Me.GetInventory().AddItem(staff);
             Me.EquipItem(staff);
             EngineLoop.Run(5);
-            var foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), Me.transform.position + Vector3.forward * 13f, Quaternion.identity).GetComponent<Character>();
+            Vector3 look = Me.GetLookDir(), ahead = Vector3.ProjectOnPlane(look, Vector3.up).normalized;
+            Me.SetLookDir(ahead);
+            var foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), Me.transform.position + ahead * 13f, Quaternion.identity).GetComponent<Character>();
             foe.GetComponent<BaseAI>().enabled = false;
             int before = GameFixture.Game.Log.Count;
             Assert.True(Me.StartAttack(null, false));
             EngineLoop.Run(200);
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the skull ends at Greyling"));
-            Object.Destroy(foe.gameObject);
+            ZNetScene.instance.Destroy(foe.gameObject);
             Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
+            Me.SetLookDir(look);
         }
 
         [Fact]
@@ -410,7 +413,7 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the skull ends at the ground or the air"));
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the lightning jumps to Greyling"));
             Assert.True(foe.GetHealth() < foe.GetMaxHealth());
-            Object.Destroy(foe.gameObject); Me.SetGodMode(false);
+            ZNetScene.instance.Destroy(foe.gameObject); Me.SetGodMode(false);
             Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_BjornStormchain");
         }
