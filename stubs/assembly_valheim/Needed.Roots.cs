@@ -1,7 +1,7 @@
 // Stand-in for the game's members and vanilla prefab parts that the roots, armour and weapons code reads: the run and
 // block stamina modifiers of SEMan, the attack's eitr cost and its use, and the children, materials and components
 // of the vanilla prefabs the mod copies (the oven's switches, the weapons' attach nodes, the meads' effects, the game
-// effects' particle systems, ...); the staffs' area damage (Aoe) and the pickables' regrowth.
+// effects' particle systems, ...); the staffs' area damage (Aoe), the pickables' regrowth and the camera the staffs aim from.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -132,7 +132,7 @@ public static partial class VanillaPrefabs
         if (go.name.StartsWith("Beech_small")) { var lod = go.AddComponent<LODGroup>(); lod.SetLODs(new[] { new LOD { renderers = new Renderer[] { go.GetComponentInChildren<MeshRenderer>(true) } } }); }
         // The oven: its food and fuel switches, the output point and the fire shown while working.
         if (go.name == "piece_oven") { go.AddComponent<CookingStation>(); foreach (string n in new[] { "add_food", "add_fuel", "output", "Working" }) { var c = new GameObject(n); c.transform.SetParent(go.transform, false); if (n.StartsWith("add")) c.AddComponent<Switch>(); } }
-        if (go.name.StartsWith("cauldron_ext")) go.AddComponent<StationExtension>();
+        if (go.name.StartsWith("cauldron_ext")) go.AddComponent<StationExtension>().m_craftingStation = s_holder.transform.Find("piece_cauldron").GetComponent<CraftingStation>();
         // A sapling shows one of its four stage models (young or grown, healthy or not).
         if (go.name.StartsWith("Beech_Sapling")) go.AddComponent<Plant>();
         var plant = go.GetComponent<Plant>();
@@ -211,5 +211,17 @@ public partial class Pickable
         m_picked = false;
         m_pickedAt = -1.0;
         if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(true);
+    }
+}
+
+// The game's camera follows the local player: behind his eyes along his look, looking where he looks.
+public partial class GameCamera
+{
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        Vector3 look = player.GetLookDir();
+        transform.SetPositionAndRotation(player.GetEyePoint() - look * 4f, Quaternion.LookRotation(look));
     }
 }

@@ -165,13 +165,18 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
-        public void AMosquitoTrapFillsOverTimeAndTwoTrapsTooCloseStop()
+        public void AMosquitoTrapFillsOverTimeGivesItsCatchAndTwoTrapsTooCloseStop()
         {
             var trap = Place("IT_MosquitoTrap");
             EngineLoop.Run(5);
             Later(GardenRules.SecondsPerUnit / 2);
             Later(GardenRules.SecondsPerUnit / 2 + 1);
             Assert.Contains(GameFixture.Game.Run("it garden nearby"), l => l.StartsWith("Mosquito Trap: 1/4;") && l.Contains("Working"));
+            int Needles() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d.name.StartsWith("Needle"));
+            int needles = Needles();
+            Assert.True(trap.GetComponent<Beehive>().Interact(Me, false, false));
+            Assert.Equal(needles + 1, Needles());
+            Assert.Contains(GameFixture.Game.Run("it garden nearby"), l => l.StartsWith("Mosquito Trap: 0/4;"));
             var twin = Place("IT_MosquitoTrap");
             EngineLoop.Run(2);
             Assert.Equal("Mosquito traps are too close together.", twin.GetComponent<DrarinorInsectProducer>().Blocked());
@@ -199,6 +204,33 @@ namespace ImmersiveTrader.Tests
             string[] Fish(int bile) => ObjectDB.instance.m_recipes.Single(r => r && r.name == "IT_Recipe_FishBile_x" + bile).m_resources.Select(q => q.m_resItem.name).ToArray();
             Assert.Equal(new[] { "Fish1", "Fish5" }, Fish(2));
             Assert.Equal(new[] { "Fish3", "Fish9", "Fish11", "SerpentMeat", "BoneMawSerpentMeat" }, Fish(5));
+        }
+
+        [Fact]
+        public void TheScrewPressMakesOilAtThePrepTableAndThreeCauldronExtensionsMakeTheKhachapuri()
+        {
+            var selected = HarmonyLib.Traverse.Create(InventoryGui.instance).Field("m_selectedRecipe");
+            var built = new List<GameObject>();
+            int Craft(string station, string recipe, params string[] extensions)
+            {
+                built.Add(Place(station));
+                foreach (string e in extensions) built.Add(Place(e));
+                Recipe r = ObjectDB.instance.m_recipes.Single(q => q && q.name == recipe);
+                foreach (Piece.Requirement q in r.m_resources) Me.GetInventory().AddItem(q.m_resItem.gameObject, q.m_amount);
+                Assert.True(built[built.Count - 1 - extensions.Length].GetComponent<CraftingStation>().Interact(Me, false, false));
+                selected.SetValue(new InventoryGui.RecipeDataPair(r, null));
+                InventoryGui.instance.m_craftButton.onClick.Invoke();
+                foreach (Piece.Requirement q in r.m_resources) Me.GetInventory().RemoveItem(q.m_resItem.m_itemData.m_shared.m_name, q.m_amount);
+                string made = r.m_item.m_itemData.m_shared.m_name;
+                int count = Me.GetInventory().CountItems(made);
+                Me.GetInventory().RemoveItem(made, count);
+                return count;
+            }
+            Assert.Equal(1, Craft("piece_preptable", "IT_Recipe_SunflowerOil", "IT_ScrewPress"));
+            Assert.Equal(1, Craft("piece_cauldron", "Recipe_IT_Khachapuri", "cauldron_ext1_spice", "cauldron_ext3_butchertable", "cauldron_ext5_mortarandpestle"));
+            selected.SetValue(null);
+            Me.SetCraftingStation(null);
+            foreach (GameObject go in built) ZNetScene.instance.Destroy(go);
         }
 
         [Fact]
@@ -251,6 +283,23 @@ namespace ImmersiveTrader.Tests
             Assert.Contains("IT_WildMushroomGreen", wild);
             Assert.Contains("IT_Crop4_Mature", wild);
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("IT_Khachapuri"));
+        }
+
+        [Fact]
+        public void AWorldRefreshGrowsAWildSunflowerInTheZoneThePlayerStartedIn()
+        {
+            // The zone round the origin was explored before the mod's kinds joined the table; sunflowers set to 99%.
+            var sunflower = ZoneSystem.instance.m_vegetation.Single(v => v.m_prefab && v.m_prefab.name == "IT_Crop1_Mature");
+            float chance = sunflower.m_max;
+            sunflower.m_max = 0.99f;
+            Pickable[] Grown() => Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Where(p => p.name.StartsWith("IT_Crop1_Mature") && ZoneSystem.GetZone(p.transform.position) == new Vector2s(0, 0)).ToArray();
+            Assert.Empty(Grown());
+            GameFixture.Game.Run("it world refresh");
+            EngineLoop.Run(12 * 60);
+            Pickable[] grown = Grown();
+            sunflower.m_max = chance;
+            foreach (Pickable p in grown) ZNetScene.instance.Destroy(p.gameObject);
+            Assert.Single(grown);
         }
 
         [Fact]
@@ -327,6 +376,26 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void TheTetheredStormStrikesAFoeThirteenMetresAhead()
+        {
+            var staff = Item("IT_BjornStormchain");
+            Me.GetInventory().AddItem(staff);
+            Me.EquipItem(staff);
+            EngineLoop.Run(5);
+            Vector3 look = Me.GetLookDir(), ahead = Vector3.ProjectOnPlane(look, Vector3.up).normalized;
+            Me.SetLookDir(ahead);
+            var foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), Me.transform.position + ahead * 13f, Quaternion.identity).GetComponent<Character>();
+            foe.GetComponent<BaseAI>().enabled = false;
+            int before = GameFixture.Game.Log.Count;
+            Assert.True(Me.StartAttack(null, false));
+            EngineLoop.Run(200);
+            Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the skull ends at Greyling"));
+            ZNetScene.instance.Destroy(foe.gameObject);
+            Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
+            Me.SetLookDir(look);
+        }
+
+        [Fact]
         public void TheTetheredStormThrowsItsSkullThatBurstsWithLightning()
         {
             var staff = Item("IT_BjornStormchain");
@@ -344,7 +413,7 @@ namespace ImmersiveTrader.Tests
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the skull ends at the ground or the air"));
             Assert.Contains(GameFixture.Game.Log.Skip(before), l => l.StartsWith("Tethered Storm: the lightning jumps to Greyling"));
             Assert.True(foe.GetHealth() < foe.GetMaxHealth());
-            Object.Destroy(foe.gameObject); Me.SetGodMode(false);
+            ZNetScene.instance.Destroy(foe.gameObject); Me.SetGodMode(false);
             Me.UnequipItem(staff); Me.GetInventory().RemoveItem(staff);
             Assert.Contains(WeaponSets.All(ObjectDB.instance), r => r.Result.name == "IT_BjornStormchain");
         }
