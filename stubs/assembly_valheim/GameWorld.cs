@@ -24,7 +24,9 @@ public static partial class GameWorld
         var scene = Root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(list.Where(p => p.GetComponent<ZNetView>() != null));
         scene.m_nonNetViewPrefabs.AddRange(list.Where(p => p.GetComponent<ZNetView>() == null));
-        Root.AddComponent<ZoneSystem>().m_zonePrefab = VanillaPrefabs.Zone();
+        var zones = Root.AddComponent<ZoneSystem>();
+        zones.m_zonePrefab = VanillaPrefabs.Zone();
+        zones.m_zoneCtrlPrefab = list.Find(p => p.name == "_ZoneCtrl");
         Root.AddComponent<EnvMan>();
         Root.AddComponent<Game>();
         Root.AddComponent<Pathfinding>();

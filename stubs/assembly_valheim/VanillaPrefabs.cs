@@ -77,7 +77,7 @@ public static partial class VanillaPrefabs
         + "vfx_Potion_eitr_minor,vfx_Potion_health_medium,vfx_Potion_stamina_medium,vfx_Poison,vfx_ocean_clouds,skeleton_ribcage,mud_road,"
         + "staff_fireball_projectile,Spawner_GreydwarfNest,Spawner_Skeleton,dungeon_sunkencrypt_irongate,IceBlocker,Catapult,"
         + "Bush01_heath,shrub_2,shrub_2_heath,Bush02_en,AshlandsBush1,Beech1,Birch1,Birch1_aut,Pinetree_01,FirTree,FirTree_small,FirTree_small_dead,YggaShoot_small1,AshlandsTree4"
-        + ",fx_JotunWitch_LightningBolt_Charge,fx_Adrenaline1,vfx_Firework_Rocket,fx_fenring_frost_hand";
+        + ",fx_JotunWitch_LightningBolt_Charge,fx_Adrenaline1,vfx_Firework_Rocket,fx_fenring_frost_hand,_ZoneCtrl";
 
     // The trees among the others: wild trees, as the game's have a TreeBase.
     private static readonly HashSet<string> Trees = new HashSet<string> { "Beech1", "Birch1", "Birch1_aut", "Pinetree_01", "FirTree", "FirTree_small", "FirTree_small_dead", "YggaShoot_small1", "AshlandsTree4" };
@@ -125,6 +125,7 @@ public static partial class VanillaPrefabs
             else if (name == "vfx_ocean_clouds" || name == "vfx_swamp_mist") Mist(go, name == "vfx_ocean_clouds" ? "swamp_mist" : "mist");
             else if (name == "dungeon_sunkencrypt_irongate") go.AddComponent<Door>().m_name = "$piece_dungeon_sunkencrypt_irongate";
             else if (name == "IceBlocker") go.AddComponent<Destructible>();
+            else if (name == "_ZoneCtrl") go.AddComponent<SpawnSystem>();
             else if (name == "Catapult")
             {
                 // The throwing arm turns on its pivot; the ball lies at its far end.

@@ -56,6 +56,7 @@ public partial class ZoneSystem : MonoBehaviour
     public const float c_ZoneSize = 64f;
     public float m_waterLevel = 30f;
     public GameObject m_zonePrefab;
+    public GameObject m_zoneCtrlPrefab;
     public GameObject m_locationProxyPrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
@@ -151,12 +152,7 @@ public partial class ZoneSystem : MonoBehaviour
         PlaceLocations(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);
         PlaceVegetation(zoneID, GetZonePos(zoneID), null, null, m_tempClearAreas, mode, m_tempSpawnedObjects);
         // The zone's control object, which carries its spawn system.
-        var ctrl = new GameObject("_ZoneCtrl");
-        ctrl.SetActive(false);
-        ctrl.transform.position = GetZonePos(zoneID);
-        ctrl.AddComponent<ZNetView>();
-        ctrl.AddComponent<SpawnSystem>();
-        ctrl.SetActive(true);
+        if (m_zoneCtrlPrefab != null) Instantiate(m_zoneCtrlPrefab, GetZonePos(zoneID), Quaternion.identity);
         return true;
     }
     // Spawns the zone's listed location that is not placed yet and keeps its ground clear of vegetation.

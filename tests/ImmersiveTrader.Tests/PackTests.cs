@@ -164,6 +164,8 @@ namespace ImmersiveTrader.Tests
         public void TheBeastWaitsAtTheGraveIsBroughtWhenFarAndGoesBackAtLogout()
         {
             var beast = Summon("wolf", out var wolf);
+            // the player rises where he fell, so the host's 2 s check, falling within these frames, would release the grave wait at once
+            Traverse.Create(typeof(PackNet)).Field("tick").SetValue(0f);
             AccessTools.Method(typeof(Player), "OnDeath").Invoke(Me, null);
             EngineLoop.Run(5);
             Me.Resurrect();
