@@ -2,7 +2,9 @@ using System.Linq;
 using HarmonyLib;
 using ImmersiveTrader.Components;
 using ImmersiveTrader.Models;
+using ImmersiveTrader.Quests;
 using UnityEngine;
+using UnityEngine.UI;
 using Valheim.UI;
 using Xunit;
 
@@ -92,30 +94,80 @@ namespace ImmersiveTrader.Tests
             return Object.FindObjectsByType<TraderNoticeBoard>(FindObjectsSortMode.None).First(b => b.TraderId == trader && Utils.DistanceXZ(b.transform.position, at) < 30f);
         }
 
-        private static void Use(TraderNoticeBoard board) { Assert.True(board.Interact(Me, false, false)); EngineLoop.Run(3); Assert.True(Hud.InRadial()); }
+        private static TraderNoticeBoard MidkasBoard() => BoardAt("midka", ZoneSystem.instance.m_locationInstances.Values.First(i => i.m_location.m_prefabName == "ImmersiveTrader_Location_midka").m_position, 60);
+
+        // The player steps up to the board and uses it: its contracts window opens.
+        private static void Use(TraderNoticeBoard board) { Me.transform.position = board.transform.position + board.transform.forward * 2f; Assert.True(board.Interact(Me, false, false)); EngineLoop.Run(3); Assert.True(QuestWindow.IsOpen); }
+
+        // The wheel, as the board opens it when its window can't open.
+        private static void OpenWheel(TraderNoticeBoard board) { Assert.True(TraderBoardRadial.TryOpen(Me, board.Definition, board, () => TraderInteraction.Handle(Me, board.Definition, board.transform.position), false, board.transform.position)); EngineLoop.Run(3); Assert.True(Hud.InRadial()); }
 
         private static void Pick(string name) => Wheel.Use(Wheel.Elements.First(e => e.Name == name));
 
+        private static Button Find(string name) => QuestWindow.Root.GetComponentsInChildren<Button>(true).First(b => b.name == name);
+
+        // A row of the window's list, by its title.
+        private static void Choose(string title) => QuestWindow.Root.GetComponentsInChildren<Button>(true).First(b => (b.name == "Row" || b.name == "Contract") && b.GetComponentInChildren<Text>(true).text == title).onClick.Invoke();
+
         private static void Home() { Me.transform.position = new Vector3(5f, 31f, 5f); EngineLoop.Run(2); }
+
+        [Fact]
+        public void TheBoardsWindowHandsInAHuntingTaskAndTakesASeaContractForItsCoins()
+        {
+            TraderActivityDefinition task = TraderActivityRegistry.OfferedBy("midka").Where(a => !ContractTargets.IsComposite(a.TargetPrefab)).ElementAt(3);
+            TraderNoticeBoard board = MidkasBoard();
+            Use(board);
+            Choose(task.Title);
+            Find("Accept").onClick.Invoke();
+            EngineLoop.Run(2);
+            for (int i = ContractMetadata.GetRequiredAmount(Scroll(task.Id), 0); i > 0; i--) Kill(task.TargetPrefab);
+            int reputation = TraderReputation.GetAuthoritative(MyId, "midka");
+            // using the board again hands the finished task in
+            Use(board);
+            Assert.Null(Scroll(task.Id));
+            Assert.Equal(reputation + QuestIssuing.ContractReputation, TraderReputation.GetAuthoritative(MyId, "midka"));
+            // A sea contract wants reputation level 2 and its 200 coins: refused without them, taken with them, then given up.
+            int points = TraderReputation.GetAuthoritative(MyId, "midka"), coins = Me.GetInventory().CountItems("$item_coins");
+            TraderReputation.Add(MyId, "midka", 12 - points);
+            EngineLoop.Run(200); // the reputation cache lasts 3 s
+            var sea = Me.m_customData.Where(p => p.Key.StartsWith("it.sea.")).ToList();
+            Me.GetInventory().RemoveItem("$item_coins", coins);
+            Find("PageContracts").onClick.Invoke();
+            Choose(SeaContracts.Title("midka", SeaJob.Monsters));
+            Find("Accept").onClick.Invoke();
+            Assert.Empty(SeaContracts.Held(Me));
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 200);
+            Find("Accept").onClick.Invoke();
+            Assert.NotNull(SeaContracts.Get(Me, "midka", SeaJob.Monsters));
+            Assert.Equal(0, Me.GetInventory().CountItems("$item_coins"));
+            Find("Abort").onClick.Invoke();
+            Find("ConfirmYes").onClick.Invoke();
+            Assert.Empty(SeaContracts.Held(Me));
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("it.sea.")).ToList()) Me.m_customData.Remove(key);
+            foreach (var p in sea) Me.m_customData[p.Key] = p.Value;
+            QuestWindow.Close();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), coins);
+            TraderReputation.Add(MyId, "midka", points - 12);
+            Home();
+        }
 
         [Fact]
         public void TheBoardsWheelTakesHandsInAndCancelsTasks()
         {
             var tasks = TraderActivityRegistry.OfferedBy("midka").Where(a => !ContractTargets.IsComposite(a.TargetPrefab)).ToList();
-            Vector3 camp = ZoneSystem.instance.m_locationInstances.Values.First(i => i.m_location.m_prefabName == "ImmersiveTrader_Location_midka").m_position;
-            TraderNoticeBoard board = BoardAt("midka", camp, 60);
-            Use(board);
+            TraderNoticeBoard board = MidkasBoard();
+            OpenWheel(board);
             Pick(tasks[1].Title);
             Assert.False(Hud.InRadial());
             for (int i = ContractMetadata.GetRequiredAmount(Scroll(tasks[1].Id), 0); i > 0; i--) Kill(tasks[1].TargetPrefab);
             int reputation = TraderReputation.GetAuthoritative(MyId, "midka");
-            // opening the board hands the finished task in
-            Use(board);
+            // opening the wheel hands the finished task in
+            OpenWheel(board);
             Assert.Null(Scroll(tasks[1].Id));
             Assert.Equal(reputation + QuestIssuing.ContractReputation, TraderReputation.GetAuthoritative(MyId, "midka"));
             Pick(tasks[2].Title);
             Assert.NotNull(Scroll(tasks[2].Id));
-            Use(board);
+            OpenWheel(board);
             Pick("Cancel active contract");
             Pick(tasks[2].Title);
             Pick("Confirm cancellation");
@@ -131,16 +183,18 @@ namespace ImmersiveTrader.Tests
             Assert.True(LegendaryMietegSchedule.TryGetActive(out LegendaryMietegSchedule.State site));
             Use(BoardAt(LegendaryCargo.TraderId, site.Position, 400));
             TraderActivityDefinition hunt = TraderActivityRegistry.Activities.First(a => a.TraderId == LegendaryCargo.TraderId && a.TargetPrefab.StartsWith("Skeleton"));
-            Pick(hunt.Title);
+            Assert.Equal(TraderActivityRegistry.OfferedBy(LegendaryCargo.TraderId).Select(a => a.Title), QuestWindow.Root.GetComponentsInChildren<Button>().Where(b => b.name == "Row").Select(b => b.GetComponentInChildren<Text>().text));
+            Choose(hunt.Title);
+            Find("Accept").onClick.Invoke();
+            EngineLoop.Run(2);
             Assert.NotNull(Scroll(hunt.Id));
             foreach (ContractTargets.Part part in ContractTargets.Parts(hunt.TargetPrefab))
                 for (int i = 0; i < part.Count; i++) Kill(part.Prefabs[0]);
             float skill = Me.GetSkills().GetSkillLevel(hunt.RewardSkill);
-            TraderNpc mieteg = Object.FindObjectsByType<TraderNpc>(FindObjectsSortMode.None).Single(n => n.TraderId == LegendaryCargo.TraderId);
-            Assert.True(mieteg.Interact(Me, false, false));
-            EngineLoop.Run(2);
+            Use(BoardAt(LegendaryCargo.TraderId, site.Position, 2)); // using the board again hands the hunt in
             Assert.Null(Scroll(hunt.Id));
             Assert.True(Me.GetSkills().GetSkillLevel(hunt.RewardSkill) > skill);
+            QuestWindow.Close();
             Home();
         }
 

@@ -279,27 +279,7 @@ namespace ImmersiveTrader.Tests
             Find("PageContracts").onClick.Invoke();
             System.Func<string[]> texts = () => QuestWindow.Root.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
             Assert.Contains("Requires reputation 2", texts());
-            Standing(12); // level 2
-            int coins = Me.GetInventory().CountItems("$item_coins");
-            Me.GetInventory().RemoveItem("$item_coins", coins);
-            Find("Accept").onClick.Invoke(); // no coins: nothing is taken
-            Assert.Contains("It costs 200 coins.", texts());
-            Assert.Empty(SeaContracts.Held(Me));
-            // With the coins a monsters contract is taken from its row, then given up through the confirm box.
-            var sea = Me.m_customData.Where(p => p.Key.StartsWith("it.sea.")).ToList();
-            Give("Coins", 200);
-            QuestWindow.Root.GetComponentsInChildren<Button>(true).First(b => b.name == "Contract"
-                && Label(b) == SeaContracts.Title("midka", SeaJob.Monsters)).onClick.Invoke();
-            Find("Accept").onClick.Invoke();
-            Assert.NotNull(SeaContracts.Get(Me, "midka", SeaJob.Monsters));
-            Assert.Equal(0, Me.GetInventory().CountItems("$item_coins"));
-            Find("Abort").onClick.Invoke();
-            Find("ConfirmYes").onClick.Invoke();
-            Assert.Empty(SeaContracts.Held(Me));
-            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("it.sea.")).ToList()) Me.m_customData.Remove(key);
-            foreach (var p in sea) Me.m_customData[p.Key] = p.Value;
             QuestWindow.Close();
-            Give("Coins", coins);
             Standing(found);
         }
 

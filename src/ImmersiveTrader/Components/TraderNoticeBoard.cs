@@ -5,8 +5,9 @@ using UnityEngine;
 namespace ImmersiveTrader.Components
 {
     /// <summary>
-    /// A trader's notice board in his camp: using it opens the wheel of his hunting tasks
-    /// (<see cref="TraderBoardRadial"/>), where they are taken, handed in and cancelled.
+    /// A trader's notice board in his camp: using it hands in his finished contracts and opens his contracts window
+    /// (his hunting tasks and sea contracts, taken and cancelled there), or, when that can't open, the wheel of his
+    /// hunting tasks (<see cref="TraderBoardRadial"/>).
     /// </summary>
     public sealed class TraderNoticeBoard : MonoBehaviour, Hoverable, Interactable
     {
@@ -74,9 +75,13 @@ namespace ImmersiveTrader.Components
             TraderDefinition def = Definition;
             if (def == null) return false;
             if (RefusalReason.Refuses(player, def)) return true;
-            // Without the wheel, what the trader himself has ready is offered instead.
-            // ... the board's own contracts panel (hunting tasks and sea contracts) when it opens.
-            System.Action fallback = () => { if (!Quests.QuestWindow.OpenContracts(def.Id, def.Name, transform)) TraderInteraction.Handle(player, def, transform.position); };
+            // Finished contracts in the backpack are handed in, then the board's contracts window (hunting tasks and
+            // sea contracts) opens, as the caravan's cargo window does; without it the wheel of the hunting tasks,
+            // and without that what the trader himself has ready.
+            TraderActivityService.HandInFinished(player, def.Id);
+            MultiplayerNetwork.SendHandshake();
+            if (Quests.QuestWindow.OpenContracts(def.Id, def.Name, transform)) return true;
+            System.Action fallback = () => TraderInteraction.Handle(player, def, transform.position);
             if (!TraderBoardRadial.TryOpen(player, def, this, fallback, false, transform.position))
                 fallback();
             return true;
