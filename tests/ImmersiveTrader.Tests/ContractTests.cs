@@ -129,7 +129,9 @@ namespace ImmersiveTrader.Tests
         {
             Assert.True(LegendaryMietegSchedule.Relocate(LegendaryMietegSchedule.CurrentDay(), null));
             Assert.True(LegendaryMietegSchedule.TryGetActive(out LegendaryMietegSchedule.State site));
-            Use(BoardAt(LegendaryCargo.TraderId, site.Position, 400));
+            TraderNoticeBoard board = BoardAt(LegendaryCargo.TraderId, site.Position, 400);
+            Assert.True(board.GetComponentsInChildren<Renderer>().Length > 0 && board.GetComponentsInChildren<NoticeBoardProxy>().Any(p => p.Owner == board && p.GetComponent<Collider>() != null));
+            Use(board);
             TraderActivityDefinition hunt = TraderActivityRegistry.Activities.First(a => a.TraderId == LegendaryCargo.TraderId && a.TargetPrefab.StartsWith("Skeleton"));
             Pick(hunt.Title);
             Assert.NotNull(Scroll(hunt.Id));

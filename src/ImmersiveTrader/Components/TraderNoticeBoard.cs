@@ -20,6 +20,9 @@ namespace ImmersiveTrader.Components
             if (MultiplayerNetwork.IsDedicatedServer || _visual != null) return;
             TraderDefinition def = Definition;
             string biome = def?.Biome ?? "Meadows";
+            // A trader's biome with no section (Mieteg's Ocean) takes that of the land under the board, as its plants do.
+            Heightmap.Biome land = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(transform.position) : Heightmap.Biome.None;
+            if (NoticeBoardConfig.For(biome).Count == 0 && land != Heightmap.Biome.None) biome = land == Heightmap.Biome.Mountain ? "Mountains" : land.ToString();
             _visual = new GameObject("ImmersiveTrader_BoardVisual");
             _visual.transform.SetParent(transform, false);
             _visual.transform.localPosition = Vector3.down * NoticeBoardConfig.Lower(biome);
