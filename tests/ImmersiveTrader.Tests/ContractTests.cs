@@ -193,7 +193,7 @@ namespace ImmersiveTrader.Tests
             foreach (ContractTargets.Part part in ContractTargets.Parts(hunt.TargetPrefab))
                 for (int i = 0; i < part.Count; i++) Kill(part.Prefabs[0]);
             float skill = Me.GetSkills().GetSkillLevel(hunt.RewardSkill);
-            Use(BoardAt(LegendaryCargo.TraderId, site.Position, 2)); // using the board again hands the hunt in
+            Use(board); // using the board again hands the hunt in
             Assert.Null(Scroll(hunt.Id));
             Assert.True(Me.GetSkills().GetSkillLevel(hunt.RewardSkill) > skill);
             QuestWindow.Close();
