@@ -2,7 +2,9 @@
 // scene prefabs): the log walls the den's lift is built from, the log drawbridge a den bars, Morkhalla's drawbridge
 // with its tall chain and the chain link the cranes and the lift hang on, the fence, gate and standing lights of each
 // land, the moving grate's beams, the shipwreck pieces and whole wrecks an event sets afloat, the crate, barrel and
-// fish models, the weapons and armour of the corsairs' tiers, the baits and bolts; and the game's thunderstorm weather
+// fish models, the weapons and armour of the corsairs' tiers, the baits and bolts; the pieces the notice boards of
+// ImmersiveTrader-boards.cfg are built from (iron-bound poles and beams, roof ridges, vines, the cartography table, the
+// 45-degree braces), which the dungeons' levers, catapult and swinging axe copy too; and the game's thunderstorm weather
 // (EnvMan's "ThunderStorm" with its Thunder object, shown while it is the weather, as EnvMan shows each weather's object).
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +20,9 @@ public static partial class VanillaPrefabs
         + "piece_dvergr_lantern_pole,CastleKit_groundtorch,piece_brazierfloor01,wood_beam_1=1*0.2*0.2,wood_pole2=0.2*2*0.2,stone_arch=4*2*1,"
         + "shipwreck_karve_bottomboards=6*0.5*2,shipwreck_karve_bow=2*2*3,shipwreck_karve_dragonhead=1*2*1,shipwreck_karve_stern=2*2*3,"
         + "shipwreck_karve_sternpost=0.5*3*1,shipwreck_vikingship_front=4*3*6,shipwreck_vikingship_frontpiece=1*4*2,"
-        + "shipwreck_vikingship_mast1=0.5*10*0.5,shipwreck_vikingship_rear=4*3*6";
+        + "shipwreck_vikingship_mast1=0.5*10*0.5,shipwreck_vikingship_rear=4*3*6,"
+        + "woodiron_pole=0.2*2*0.2,woodiron_beam=2*0.2*0.2,wood_roof_top=2*0.5*2,darkwood_roof_top=2*0.5*2,vines=2*2*0.1,"
+        + "piece_cartographytable=2*1.2*1,wood_log_45=2.8*2.8*0.4,wood_beam_45=1.4*1.4*0.2";
     private const string SeaItems =
         "OneHandedWeapon:AxeJotunBane,FistBjornUndeadClaw,FistFenrirClaw,KnifeSilver,KnifeSkollAndHati,MaceNeedle,SpearCarapace,SpearSplitner,"
         + "SwordMistwalker,SwordNiedhogg,StaffClusterbomb,StaffLightning;"
