@@ -135,9 +135,12 @@ namespace ImmersiveTrader.AfkTraining
 
         private System.Collections.Generic.IEnumerable<DummyUse> Mine()
         {
-            // Dummies of this trader closer than 3 m to the spot count as this spot's own.
-            return DummyUse.All.Where(d => d.TraderId == TraderId && Vector3.Distance(d.transform.position,
-                transform.position) < 3f);
+            // Dummies of this trader closer than 3 m to the spot count as this spot's own; at the default
+            // spot, which may look up to 8 m out, closer than 8 m plus 3 m across the ground.
+            return DummyUse.All.Where(d => d.TraderId == TraderId && (IsDefault
+                ? Vector2.Distance(new Vector2(d.transform.position.x, d.transform.position.z),
+                    new Vector2(transform.position.x, transform.position.z)) < 8f + 3f
+                : Vector3.Distance(d.transform.position, transform.position) < 3f));
         }
 
         // The spot is set on the ground; at the default spot a steep drop makes it look around in rings up to 8 m
