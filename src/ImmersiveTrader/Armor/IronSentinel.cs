@@ -289,7 +289,7 @@ namespace ImmersiveTrader.Armor {
     private static JObject Text(JObject value, string language) {
       // A missing language falls back to "English"; a piece with no "text" block is read as its
       // own name and description fields.
-      return value["text"]?[language ?? "English"] as JObject ?? value;
+      return value["text"]?[language ?? "English"] as JObject ?? value["text"]?["English"] as JObject ?? value;
     }
 
     internal static void AddWords(Localization loc, string language) {
