@@ -109,7 +109,7 @@ namespace ImmersiveTrader.Armor
             for (int c = 0; c < 4; c++)
             for (int r = 0; r < 4; r++)
             {
-                int o = (i * 16 + r * 4 + c) * 4;
+                int o = (i * 16 + c * 4 + r) * 4;
                 arr[i][r, c] = BitConverter.ToSingle(all, o);
             }
             return arr;
