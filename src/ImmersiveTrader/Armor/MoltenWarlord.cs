@@ -473,7 +473,7 @@ internal static class MoltenWarlord
     /// Falls back to English when no language is given; when the entry has no "text" block, the
     /// entry itself holds the strings.
     /// </summary>
-    private static JObject Text(JObject value, string? language) => value["text"]?[language ?? "English"] as JObject ?? value;
+    private static JObject Text(JObject value, string? language) => value["text"]?[language ?? "English"] as JObject ?? value["text"]?["English"] as JObject ?? value;
     internal static void AddWords(Localization loc, string? language)
     {
         if (data == null || loc == null)
