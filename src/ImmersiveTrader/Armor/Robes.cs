@@ -302,8 +302,9 @@ namespace ImmersiveTrader.Armor
                 {
                     var key = "item_" + ((string)piece["id"]).ToLowerInvariant();
                     // Falls back to English text when the piece has no entry for the selected
-                    // language; with neither present, text is null and the call throws.
+                    // language; with neither present, the piece is skipped.
                     var text = piece["text"]?[language ?? "English"] ?? piece["text"]?["English"];
+                    if (text == null) continue;
                     add.Invoke(loc, new object[] { key, (string)text["name"] });
                     add.Invoke(loc, new object[] { key + "_description", (string)text["description"] });
                 }
