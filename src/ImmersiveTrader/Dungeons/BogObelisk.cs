@@ -511,9 +511,9 @@ namespace ImmersiveTrader.Dungeons
             // Only the local player carries; the state is static and client-side, so each client
             // tracks only its own player.
             if (p == null || p != Player.m_localPlayer) return false;
-            // Returns true even though nothing was picked up, so the stone on the ground is not
+            // Returns false because nothing was picked up, so the stone on the ground is not
             // used up.
-            if (Active) { p.Message(MessageHud.MessageType.Center, Host.T("You already carry one."), 0, null, false); return true; }
+            if (Active) { p.Message(MessageHud.MessageType.Center, Host.T("You already carry one."), 0, null, false); return false; }
 
             Active = true;
             // Remembered so that a drop recreates the same object that was picked up.
