@@ -95,8 +95,14 @@ namespace ImmersiveTrader.Dungeons
         internal static void RegisterAll(ZNetScene scene, GameObject storage)
         {
             // Start clean: an item or a creature removed or renamed between two builds cannot haunt the game.
+            var named = (Dictionary<int, GameObject>)AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
             foreach (var e in Registered.Values)
-                if (e.Prefab != null) { scene.m_prefabs.Remove(e.Prefab); UnityEngine.Object.Destroy(e.Prefab); }
+                if (e.Prefab != null)
+                {
+                    if (named.TryGetValue((e.Prefab.name + "_ragdoll").GetStableHashCode(), out var rag) && rag != null) { Unlist(scene, rag); UnityEngine.Object.Destroy(rag); }
+                    Unlist(scene, e.Prefab); UnityEngine.Object.Destroy(e.Prefab);
+                }
+            foreach (var i in ItemPrefabs) if (i != null) { Unlist(scene, i); UnityEngine.Object.Destroy(i); }
             Registered.Clear();
             ItemPrefabs.Clear();
             // Release the bundles loaded here, not those the game already had.
@@ -497,7 +503,7 @@ namespace ImmersiveTrader.Dungeons
             {
                 UnityEngine.Object.Destroy(creature);
                 if (ragdollClone != null) UnityEngine.Object.Destroy(ragdollClone);
-                foreach (var i in items) { ItemPrefabs.Remove(i); UnityEngine.Object.Destroy(i); }
+                foreach (var i in items) { ItemPrefabs.Remove(i); Unlist(scene, i); UnityEngine.Object.Destroy(i); }
                 return Blocked(entry);
             }
             // Skill attacks are run by CreatureSkills; their events arrive on the object that holds the animator.
@@ -566,6 +572,18 @@ namespace ImmersiveTrader.Dungeons
             foreach (var problem in entry.Problems) Host.Log.LogError("IT dung creature " + (entry.Def != null ? entry.Def.ID : entry.Source) + ": CRITICAL: " + problem);
             Host.Log.LogError("IT dung creature " + (entry.Def != null ? entry.Def.ID : entry.Source) + " is NOT registered.");
             return entry;
+        }
+
+        /// <summary>
+        /// Takes a prefab out of the scene's prefab list and, if it is the one listed under its
+        /// name, out of the named map.
+        /// </summary>
+        private static void Unlist(ZNetScene scene, GameObject go)
+        {
+            var named = (Dictionary<int, GameObject>)AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene);
+            int hash = go.name.GetStableHashCode();
+            if (named.TryGetValue(hash, out var listed) && ReferenceEquals(listed, go)) named.Remove(hash);
+            scene.m_prefabs.Remove(go);
         }
 
         /// <summary>
