@@ -640,7 +640,9 @@ namespace ImmersiveTrader.Dungeons
                 // of 3.5, 5.7, 7.9 and 10.1 m. Each client therefore still has the same fifteen
                 // spots.
                 float a = i * 2.399f;
-                spots.Add(centre + new Vector3(Mathf.Cos(a), 0.35f, Mathf.Sin(a)) * (3.5f + (i % 4) * 2.2f));
+                Vector3 spot = centre + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (3.5f + (i % 4) * 2.2f);
+                spot.y = Ground(spot) + 0.35f;
+                spots.Add(spot);
             }
             return spots;
         }
