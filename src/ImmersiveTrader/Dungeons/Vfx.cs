@@ -123,7 +123,7 @@ namespace ImmersiveTrader.Dungeons
                 p.m_randomSpawnOnHit = new List<GameObject>();
                 p.m_randomSpawnOnHitCount = 0;
                 if (aoe != null && spell == shard) p.m_spawnOnHit = aoe;
-                if (aoe != null && spell == cast) p.m_randomSpawnOnHit = new List<GameObject> { aoe };
+                if (aoe != null && spell == cast) { p.m_randomSpawnOnHit = new List<GameObject> { aoe }; p.m_randomSpawnOnHitCount = 1; }
                 // Only entries that point at the game's frost hit prefab, matched by name, are
                 // swapped. Other hit effects keep their prefab.
                 if (hit != null && p.m_hitEffects != null && p.m_hitEffects.m_effectPrefabs != null)
