@@ -238,10 +238,10 @@ namespace ImmersiveTrader.Dungeons
             {
                 if (p == null || p.IsDead()) continue;
                 var local = Flood.transform.InverseTransformPoint(p.transform.position) - Flood.Origin;
-                // The 0.1 m inset on the sides and 0.5 m slack above and below make standing on
+                // The 0.1 m margin on the sides and 0.5 m slack above and below make standing on
                 // the rim count as inside.
-                bool inside = Mathf.Abs(local.x) < Flood.Width / 2f - 0.1f
-                           && Mathf.Abs(local.z) < Flood.Length / 2f - 0.1f
+                bool inside = Mathf.Abs(local.x) < Flood.Width / 2f + 0.1f
+                           && Mathf.Abs(local.z) < Flood.Length / 2f + 0.1f
                            && local.y > -0.5f && local.y < Flood.Height + 0.5f;
                 if (inside) return true;
             }
