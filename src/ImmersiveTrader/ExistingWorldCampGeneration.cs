@@ -449,7 +449,7 @@ namespace ImmersiveTrader
 
         internal static void AutoForce(ZoneSystem zones)
         {
-            if (_running) return;
+            if (_running && _activeWorld == zones) return;
             // Runs only on the server, after location generation, and for the live world.
             if (ZNet.instance == null || !ZNet.instance.IsServer() || !zones.LocationsGenerated || ZoneSystem.instance != zones) return;
             List<ZoneSystem.ZoneLocation> registered = RegisteredLocations(zones);
