@@ -42,6 +42,11 @@ namespace ImmersiveTrader
                 {
                     // Hull materials that were blended towards paint go back before the pieces vanish
                     foreach (var bow in Root.GetComponentsInChildren<ShipBowLooks>(true)) bow.RestoreHull();
+                    // The oar's looks hang on the paddle, not under Root, so they are found on the ship and removed too
+                    var shipTransform = Root.transform.parent;
+                    if (shipTransform != null)
+                        foreach (var oar in shipTransform.GetComponentsInChildren<Transform>(true).Where(t => t.name == "IT_OarLooks").ToList())
+                            UnityEngine.Object.Destroy(oar.gameObject);
                     UnityEngine.Object.Destroy(Root);
                 }
                 Root = null;
