@@ -17,7 +17,8 @@ namespace ImmersiveTrader
 
         /// <summary>
         /// An empty list means nothing can be paid: fewer or more than three routes, a route back
-        /// to the source trader at its own tier, or a reward prefab unknown to ObjectDB.
+        /// to the source trader at its own tier, a route to a trader the player cannot access yet,
+        /// or a reward prefab unknown to ObjectDB.
         /// </summary>
         internal static List<Payment> BuildPlan(
             Func<TraderDefinition, bool> canAccess, string treasureId,
@@ -28,7 +29,8 @@ namespace ImmersiveTrader
                 TraderRegistry.Traders, RewardRegistry.Rewards,
                 treasureId, sourceTrader);
             if (routes.Count != 3 || routes.Any(
-                    x => x.Trader.BiomeTier == sourceTier && x.Trader.Id == sourceTrader))
+                    x => x.Trader.BiomeTier == sourceTier && x.Trader.Id == sourceTrader)
+                || routes.Any(x => !canAccess(x.Trader)))
             {
                 return new List<Payment>();
             }
