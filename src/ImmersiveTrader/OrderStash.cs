@@ -222,6 +222,7 @@ namespace ImmersiveTrader
         static List<Kept> Load(Player player)
         {
             List<Kept> list = new List<Kept>();
+            _readFailed = false;
             // No stash, or an empty one, loads as an empty list.
             if (!player.m_customData.TryGetValue(StashKey, out string? blob) || string.IsNullOrEmpty(blob)) return list;
             try
@@ -272,6 +273,7 @@ namespace ImmersiveTrader
                 // Not rewritten on a read that went wrong: the newer save stays
                 // usable by the build that made it.
                 LogLimit.Warn(Plugin.Log, "stash.read", "Orders kept with the character could not be read (" + ex.Message + "): left as they are.");
+                _readFailed = true;
                 return new List<Kept>();
             }
             return list;
@@ -393,6 +395,7 @@ namespace ImmersiveTrader
             string hereQ = HereQ;
             Inventory inventory = player.GetInventory();
             List<Kept> list = Load(player);
+            if (_readFailed) return;
             List<KeyValuePair<ItemDrop.ItemData, Bag?>> moved = new List<KeyValuePair<ItemDrop.ItemData, Bag?>>();
             foreach (KeyValuePair<ItemDrop.ItemData, Bag?> pair in Carried(inventory))
             {
@@ -452,6 +455,7 @@ namespace ImmersiveTrader
             string hereQ = HereQ;
             Inventory inventory = player.GetInventory();
             List<Kept> list = Load(player);
+            if (_readFailed) return;
             int returned = 0, delayedOrders = 0, delayedShipments = 0, delayedSea = 0, delayedQuest = 0;
 
             // The items carried right now: one of another world is put away
@@ -571,6 +575,7 @@ namespace ImmersiveTrader
         const string QuestPrefix = "q-";
         const int Version = 2;
         static ZNet? _shownFor;
+        static bool _readFailed;
         static int _shownTasks = -1, _shownCargo = -1, _shownSea = -1, _shownQuest = -1;
     }
 }
