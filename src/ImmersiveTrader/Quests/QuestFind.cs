@@ -301,13 +301,19 @@ namespace ImmersiveTrader.Quests
                 Deliver(q.Id, FindBuilding(q.Id, new Vector2(origin.x, origin.z), skip));
                 return;
             }
+            ZNetPeer host = ZNet.instance.GetServerPeer();
+            if (host == null)
+            {
+                // With no server peer yet, the next Retry asks.
+                return;
+            }
             ZPackage pkg = new ZPackage();
             pkg.Write(q.Id);
             pkg.Write(origin.x);
             pkg.Write(origin.z);
             pkg.Write(skip);
             // A client asks the server peer; the answer comes back to OnClient.
-            rpc.SendPackage(ZNet.instance.GetServerPeer().m_uid, pkg);
+            rpc.SendPackage(host.m_uid, pkg);
         }
 
         // The server's half of the question: it looks in its own world and
