@@ -45,7 +45,7 @@ internal static class QuestProgress
         migratedFor = Player.m_localPlayer;
         foreach (string key in data.Keys.Where(k => k.StartsWith("drarinor.")).ToList())
         {
-            string n = "it." + key.Substring(4);
+            string n = "it." + key.Substring("drarinor.".Length);
             if (!data.ContainsKey(n))
                 data[n] = data[key];
             data.Remove(key);
