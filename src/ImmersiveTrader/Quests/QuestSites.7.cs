@@ -160,7 +160,7 @@ internal static partial class QuestSites
 				|| TableTop(houseAt, 35f, "piece_table", out boardTop))
 			{
 				pos = boardTop;
-				look2 = Tr.T("moonshine bottle");
+				look2 = "moonshine bottle";
 				Plugin.Instance.LoggerGarden($"Quest {q.Id}: the bottle stands on a table of the house at {boardTop:F1}, {QuestObjectives.Flat(boardTop, houseAt):F0} m from {o.TargetTrader}.");
 			}
 			else if (FloorSpot(houseAt, 8f, out Vector3 floorAt))
