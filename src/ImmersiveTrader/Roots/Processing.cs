@@ -295,7 +295,7 @@ namespace ImmersiveTrader.Roots
                 working.localRotation = Quaternion.identity;
                 // The fire shows, but neither spawns smoke nor burns anything.
                 foreach (var cmp in working.GetComponentsInChildren<Component>(true))
-                    if (cmp) { var t = cmp.GetType().Name; if (t == "SmokeSpawner" || t == "EffectArea" || t == "Aoe") UnityEngine.Object.Destroy(cmp); }
+                    if (cmp) { var t = cmp.GetType().Name; if (t == "SmokeSpawner" || t == "EffectArea" || t == "Aoe") UnityEngine.Object.DestroyImmediate(cmp); }
                 foreach (var t in working.GetComponentsInChildren<Transform>(true))
                 {
                     if (t.name == "flames (1)" || t.name == "flames") { t.localPosition = Vector3.zero; t.localScale = Vector3.one * 0.45f; }
