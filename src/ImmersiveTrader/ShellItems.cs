@@ -119,9 +119,9 @@ internal static class ShellItems
         seCompass.InfoTier = shell.InfoTier;
         ObjectDB.instance.m_StatusEffects.Add(seCompass);
 
-        // The second argument is always true here, because Register returns before calling this
+        // The item is cloned from the source prefab by name; Register returns before calling this
         // when the source is null.
-        var itemConfig = new CustomItem(PrefabName(shell.Id), source != null);
+        var itemConfig = new CustomItem(PrefabName(shell.Id), source.name);
         var itemDrop = itemConfig.ItemDrop;
         if (itemDrop == null)
         {
