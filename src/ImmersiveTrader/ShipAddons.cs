@@ -235,7 +235,7 @@ namespace ImmersiveTrader
             foreach (ShipUpgrade choice in choices)
             {
                 ShipUpgrade upgrade = choice;
-                Image box = Slot(content, Vector2.zero, cell, ShipIcons.Of(choice), false, () => { ShipUpgrades.Choose(player, upgrade); _selected = upgrade; Fill(); }, choice);
+                Image box = Slot(grid, Vector2.zero, cell, ShipIcons.Of(choice), false, () => { ShipUpgrades.Choose(player, upgrade); _selected = upgrade; Fill(); }, choice);
                 UpState state = StateOf(player, choice);
                 if (state != UpState.None)
                 {
@@ -245,7 +245,7 @@ namespace ImmersiveTrader
 
             // This last slot removes the fitted upgrade of the open part. It is framed when
             // nothing is fitted.
-            EmptyMark(Slot(content, Vector2.zero, cell, null, fittedOpen == null, () => { ShipUpgrades.Remove(player, _open); _selected = null; Fill(); }, null), cell);
+            EmptyMark(Slot(grid, Vector2.zero, cell, null, fittedOpen == null, () => { ShipUpgrades.Remove(player, _open); _selected = null; Fill(); }, null), cell);
 
             // The upgrade button for the chosen upgrade, under the choices.
             ShipUpgrade selectedAt = null;
