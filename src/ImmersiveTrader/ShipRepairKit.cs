@@ -305,12 +305,22 @@ namespace ImmersiveTrader {
             private static bool Prefix() => !KitInHand();
         }
 
-        // The kit repairs ships only; when the ship's health rose, one kit is spent.
+        // Set when the ship's WearNTear accepted a repair during the current player repair.
+        private static bool KitRepaired;
+
+        // Records whether the piece accepted the repair, also when the owner applies it later.
+        [HarmonyPatch(typeof(WearNTear), "Repair")]
+        internal static class WearRepairPatch {
+            private static void Postfix(bool __result) { if (__result) KitRepaired = true; }
+        }
+
+        // The kit repairs ships only; when the ship accepted the repair, one kit is spent.
         [HarmonyPatch(typeof(Player), "Repair", new[] { typeof(ItemDrop.ItemData), typeof(Piece) })]
         internal static class RepairPatch {
             private static bool Prefix(Player __instance, ItemDrop.ItemData toolItem, out float __state) {
                 // -1 tells the postfix that no kit repair was measured.
                 __state = -1f;
+                KitRepaired = false;
                 if (!IsKit(toolItem)) return true;
                 var piece = __instance.GetHoveringPiece();
                 // Returning false skips the repair, so a kit never mends anything but a ship.
@@ -323,9 +333,9 @@ namespace ImmersiveTrader {
             private static void Postfix(Player __instance, ItemDrop.ItemData toolItem, float __state) {
                 if (__state < 0f || !IsKit(toolItem)) return;
                 var wear = __instance.GetHoveringPiece()?.GetComponent<WearNTear>();
-                // A kit is spent only when the health share rose by more than 1e-4, so a repair
-                // that changed nothing costs nothing.
-                if (wear == null || wear.GetHealthPercentage() <= __state + 1e-4f) return;
+                // A kit is spent only when the ship accepted the repair, so a repair that changed
+                // nothing costs nothing.
+                if (wear == null || !KitRepaired) return;
                 // The last kit is unequipped before it is removed.
                 if (toolItem.m_stack <= 1) __instance.UnequipItem(toolItem, false);
                 __instance.GetInventory().RemoveOneItem(toolItem);

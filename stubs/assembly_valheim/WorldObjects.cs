@@ -176,7 +176,8 @@ public partial class WearNTear
         if (m_healthValue <= 0f) Destroy(hitData);
         return true;
     }
-    public void Repair() { m_healthValue = m_health; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set("health", m_health); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Repair() { m_healthValue = m_health; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set("health", m_health); return true; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Remove(bool blockDrop = false)
     {
