@@ -98,9 +98,11 @@ internal static class StormThunderFlash
             // Before any bolt has struck, the flash falls over the player.
             var at = client.LastDischarge ?? player.transform.position;
             var view = HarmonyLib.Traverse.Create(__instance);
-            view.Field("m_flashPos").SetValue(at + Vector3.up * __instance.m_flashAltitude);
+            var flashPos = at + Vector3.up * __instance.m_flashAltitude;
+            view.Field("m_flashPos").SetValue(flashPos);
             view.Field("m_thunderTimer").SetValue(Random.Range(__instance.m_thunderDelayMin, __instance.m_thunderDelayMax));
-            // False skips the game's own DoFlash, so only the moved flash and new timer hold.
+            if (__instance.m_flashEffect != null) __instance.m_flashEffect.Create(flashPos, Quaternion.identity);
+            // False skips the game's own DoFlash, so the flash is drawn here at the moved place and the new timer holds.
             return false;
         }
         catch (System.Exception ex)
