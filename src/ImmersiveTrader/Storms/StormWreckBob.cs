@@ -62,10 +62,10 @@ public sealed class StormWreckBob : MonoBehaviour
             if (r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer) continue;
             if (!have) { bounds = r.bounds; have = true; } else bounds.Encapsulate(r.bounds);
         }
-        // Sets the offset so the lowest point sits Share of the height below the surface. E.g. 10
-        // m tall with its bottom 1 m below the pivot and Share 0.4: draft = -4 + 1 = -3, so the
-        // pivot is 3 m under the water.
-        draft = have ? -Share * bounds.size.y - (bounds.min.y - transform.position.y) : 0f;
+        // Sets the offset so the lowest point sits (1 - Share) of the height below the surface. E.g. 10
+        // m tall with its bottom 1 m below the pivot and Share 0.4: draft = -6 + 1 = -5, so the
+        // pivot is 5 m under the water.
+        draft = have ? -(1f - Share) * bounds.size.y - (bounds.min.y - transform.position.y) : 0f;
         ready = true;
     }
 
