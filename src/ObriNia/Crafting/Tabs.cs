@@ -167,6 +167,8 @@ namespace ObriNia.Crafting
             // The recorded origins belong to the old window's elements, so they would be stale.
             Origin.Clear();
             gui = null;
+            // The next window's vanilla tabs have no close listener yet.
+            hooked = false;
         }
 
         // What a copied tab keeps: its graphics, its hit-test, its layout and its tooltip. Every other
