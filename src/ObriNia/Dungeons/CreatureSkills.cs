@@ -566,7 +566,7 @@ namespace ObriNia.Dungeons
                     if (donor != null) donor.GroundLock = true;
                     // The impact point is StopShort ahead of the creature, the same gap the rush
                     // left before the target.
-                    Vector3 at = transform.position + transform.forward * (P(leap, "StopShort", 1.2f) * size);
+                    Vector3 at = (Owner && dashing ? dashTo : transform.position) + transform.forward * (P(leap, "StopShort", 1.2f) * size);
                     at.y = Ground(at) + 0.05f;
                     Play(leap, "Slam", at);
                     Fx.Shake(at, 40f, 0.35f);
