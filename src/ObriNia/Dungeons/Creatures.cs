@@ -657,7 +657,13 @@ namespace ObriNia.Dungeons
                 if (rag != null) Object.Destroy(rag);
                 // Attack items were already registered by MakeAttack, so a blocked creature takes
                 // them back out of ItemPrefabs before destroying them.
-                foreach (var i in attackItems) { ItemPrefabs.Remove(i); Object.Destroy(i); }
+                foreach (var i in attackItems)
+                {
+                    ItemPrefabs.Remove(i);
+                    scene.m_prefabs.Remove(i);
+                    ((Dictionary<int, GameObject>)AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(scene)).Remove(i.name.GetStableHashCode());
+                    Object.Destroy(i);
+                }
                 return Blocked(entry);
             }
 
