@@ -181,9 +181,9 @@ namespace ObriNia.Dungeons
                 .Append(seed.ToString(CultureInfo.InvariantCulture));
             foreach (Cell cell in cells)
             {
-                sb.Append('|').Append(cell.X)
-                    .Append(';').Append(cell.Z)
-                    .Append(';').Append(cell.Doors)
+                sb.Append('|').Append(cell.X.ToString(CultureInfo.InvariantCulture))
+                    .Append(';').Append(cell.Z.ToString(CultureInfo.InvariantCulture))
+                    .Append(';').Append(cell.Doors.ToString(CultureInfo.InvariantCulture))
                     .Append(';').Append(cell.Kind);
             }
             return sb.ToString();
@@ -208,9 +208,9 @@ namespace ObriNia.Dungeons
                 int z;
                 int doors;
                 if (fields.Length != 4
-                    || !int.TryParse(fields[0], out x)
-                    || !int.TryParse(fields[1], out z)
-                    || !int.TryParse(fields[2], out doors))
+                    || !int.TryParse(fields[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out x)
+                    || !int.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out z)
+                    || !int.TryParse(fields[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out doors))
                 {
                     return new List<Cell>();
                 }
