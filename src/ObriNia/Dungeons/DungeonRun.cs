@@ -432,6 +432,8 @@ namespace ObriNia.Dungeons
     private static void OnRelease(long sender, int plot)
     {
         if (ZNet.instance == null || !ZNet.instance.IsServer() || plot < 0 || plot >= PlotCount) return;
+        long holder;
+        if (holders.TryGetValue(plot, out holder) && holder != sender) return;
         clearAt[plot] = Time.time + 5f;
         holders.Remove(plot);
     }
