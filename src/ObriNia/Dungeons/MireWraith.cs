@@ -634,7 +634,9 @@ namespace ObriNia.Dungeons
                 // 2.399 rad is about the golden angle, which spreads successive points evenly
                 // round the circle.
                 float a = list.Count * 2.399f;
-                list.Add(centre + new Vector3(Mathf.Cos(a), Hover, Mathf.Sin(a)) * (3.5f + (list.Count % 4) * 2.2f));
+                Vector3 spiral = centre + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (3.5f + (list.Count % 4) * 2.2f);
+                spiral.y = Ground(spiral) + Hover;
+                list.Add(spiral);
             }
             return list;
         }
