@@ -228,6 +228,11 @@ namespace ObriNia.Dungeons
                     new Vector3(0f, 0.4f, 0f), new Vector3(1.3f, 0.9f, 1.3f), "piece");
                 Use.On(trigger, Host.T("Stone"), () => Host.T("Pick up the stone"), user =>
                 {
+                    if (StoneCarry.Active)
+                    {
+                        return StoneCarry.Pick(user, prefab);
+                    }
+
                     if (!StoneCarry.Pick(user, prefab))
                     {
                         return false;
