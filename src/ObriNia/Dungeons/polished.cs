@@ -206,7 +206,7 @@ namespace ObriNia.Dungeons
                 // The shard spawns the blast every hit; the orb spawns it only from its random
                 // list.
                 if (aoe != null && proj == shard) projectile.m_spawnOnHit = aoe;
-                if (aoe != null && proj == orb) projectile.m_randomSpawnOnHit = new List<GameObject> { aoe };
+                if (aoe != null && proj == orb) { projectile.m_randomSpawnOnHit = new List<GameObject> { aoe }; projectile.m_randomSpawnOnHitCount = 1; }
                 if (hit != null && projectile.m_hitEffects != null && projectile.m_hitEffects.m_effectPrefabs != null)
                     foreach (EffectList.EffectData effect in projectile.m_hitEffects.m_effectPrefabs)
                     {
