@@ -51,7 +51,7 @@ namespace ObriNia.ItIsle
         /// look different from it in the world. A file that does not know the
         /// shape it was written with is too old to say, and is left alone.
         /// BUG-R4-042.</summary>
-        internal bool Old(LevLayout layout) => shapeVersion < layout.ShapeVersion;
+        internal bool Old(LevLayout layout) => shapeVersion > 0 && shapeVersion < layout.ShapeVersion;
 
         /// <summary>Reads the island the mod wrote into the files when it was
         /// built. What this returns is not edited.</summary>
