@@ -267,7 +267,7 @@ namespace ObriNia.Sea
             }
             // The AI is switched off every frame of the swim so it does not steer against the swim
             // direction; StopClimb switches it back on.
-            if (mind != null) mind.enabled = false;
+            if (Mind != null) Mind.enabled = false;
             // look for the nearest ladder again every 1.5 s
             if (ladder == null || Time.time >= nextLadder)
             {
