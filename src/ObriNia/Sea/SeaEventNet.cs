@@ -20,7 +20,7 @@ namespace ObriNia.Sea
             rpc.Register<ZPackage>(Name("force"),
                 (long sender, ZPackage p) =>
                 {
-                    if (SeaEventServer.Instance != null) SeaEventServer.Instance.Force(p);
+                    if (SeaEventServer.Instance != null && Admin.IsPeer(sender)) SeaEventServer.Instance.Force(p);
                 });
 
             rpc.Register<int>(Name("day"),
