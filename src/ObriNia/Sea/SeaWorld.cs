@@ -149,7 +149,9 @@ namespace ObriNia.Sea
 
         internal static SeaSite IslandByKind(string kind)
         {
-            foreach (SeaSite s in Islands)
+            List<SeaSite> all = Islands;
+            if (all == null) return null;
+            foreach (SeaSite s in all)
                 if (string.Equals(s.Kind, kind, StringComparison.OrdinalIgnoreCase)) return s;
             return null;
         }
