@@ -450,13 +450,13 @@ namespace ObriNia.Sea
             }
 
             int gone = 0;
-            foreach (TerrainSite site in table)
+            foreach (Vector2s zone in new HashSet<Vector2s>(zones))
             {
-                foreach (ZDO z in SeaPieces.Gather(new Vector3(site.X, 0f, site.Z), site.Reach))
+                foreach (ZDO z in SeaPieces.Gather(ZoneSystem.GetZonePos(zone), ZoneSystem.c_ZoneSize * 0.75f))
                 {
                     // Only the game's own vegetation is taken away; the mod's objects and anything
                     // that is not vegetation stay.
-                    if (!SeaPieces.IsOurs(z))
+                    if (!SeaPieces.IsOurs(z) && ZoneSystem.GetZone(z.GetPosition()).Equals(zone))
                     {
                         GameObject prefab = ZNetScene.instance.GetPrefab(z.GetPrefab());
                         if (prefab != null && known.Contains(prefab.name))
