@@ -248,7 +248,7 @@ namespace ImmersiveTrader.Armor {
         static JObject Text(JObject value, string language) {
             // Falls back to the piece object itself, so untranslated data can keep "name" and
             // "description" at the top level.
-            return value["text"]?[language ?? "English"] as JObject ?? value;
+            return value["text"]?[language ?? "English"] as JObject ?? value["text"]?["English"] as JObject ?? value;
         }
 
         internal static void AddWords(Localization loc, string language) {
