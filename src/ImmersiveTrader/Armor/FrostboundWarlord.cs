@@ -375,10 +375,10 @@ namespace ImmersiveTrader.Armor
         private static string ItemKey(string id) { return "$item_" + id.ToLowerInvariant(); }
         private static string EffectKey(string id) { return "$se_" + id.ToLowerInvariant(); }
         /// <summary>
-        /// The text comes from the language entry under "text". If that entry is absent, the object
-        /// itself is used.
+        /// The text comes from the language entry under "text". If that entry is absent, the English
+        /// entry is used, and without that the object itself.
         /// </summary>
-        private static JObject Text(JObject value, string language) { return value["text"]?[language ?? "English"] as JObject ?? value; }
+        private static JObject Text(JObject value, string language) { return value["text"]?[language ?? "English"] as JObject ?? value["text"]?["English"] as JObject ?? value; }
 
         internal static void AddWords(Localization loc, string language)
         {
