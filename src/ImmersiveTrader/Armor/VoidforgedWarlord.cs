@@ -342,10 +342,10 @@ internal static class VoidforgedWarlord
     static string ItemKey(string id) => "$item_" + id.ToLowerInvariant();
     static string EffectKey(string id) => "$se_" + id.ToLowerInvariant();
     /// <summary>
-    /// Falls back to the entry itself when it has no "text" block or no text for the language, so
-    /// flat name fields still work.
+    /// Falls back to the English text when there is no text for the language, and to the entry itself
+    /// when it has no "text" block or no English text either, so flat name fields still work.
     /// </summary>
-    static JObject Text(JObject value, string language) => value["text"]?[language ?? "English"] as JObject ?? value;
+    static JObject Text(JObject value, string language) => value["text"]?[language ?? "English"] as JObject ?? value["text"]?["English"] as JObject ?? value;
 
     internal static void AddWords(Localization? loc, string? language)
     {
