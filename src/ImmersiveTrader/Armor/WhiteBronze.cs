@@ -259,12 +259,12 @@ namespace ImmersiveTrader.Armor
         private static string ItemKey(string id) { return "$item_" + id.ToLowerInvariant(); }
         private static string EffectKey(string id) { return "$se_" + id.ToLowerInvariant(); }
         /// <summary>
-        /// Uses the text block for the language, then the "English" block when language is null,
+        /// Uses the text block for the language, then the "English" block when language is null or absent,
         /// and falls back to the object itself when neither is present.
         /// </summary>
         private static JObject Text(JObject value, string language)
         {
-            return value["text"]?[language ?? "English"] as JObject ?? value;
+            return value["text"]?[language ?? "English"] as JObject ?? value["text"]?["English"] as JObject ?? value;
         }
         internal static void AddWords(Localization loc, string language)
         {
