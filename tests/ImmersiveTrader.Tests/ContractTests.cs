@@ -248,6 +248,27 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void MietegPaysForAShipmentOnlyOnceEveryTraderOfItsRouteIsOpen()
+        {
+            foreach (var other in InventoryTreasureService.GetCarried(Me).ToList()) Me.GetInventory().RemoveItem(other.Item);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 10);
+            TreasureDefinition cargo = TreasureRegistry.GetForTrader("midka").First();
+            QuestIssuing.TryBuyTreasure(Me, Trader("midka"), Vector3.zero, cargo.Id, 10);
+            EngineLoop.Run(2);
+            Assert.True(LegendaryMietegSchedule.Relocate(LegendaryMietegSchedule.CurrentDay(), null));
+            Assert.True(LegendaryMietegSchedule.TryGetActive(out LegendaryMietegSchedule.State site));
+            Me.transform.position = site.Position;
+            // The route leads on to the Black Forest traders, still locked before Eikthyr falls.
+            Assert.True(LegendaryCargo.TryDeliver(Me, site.Position));
+            Assert.Single(InventoryTreasureService.GetCarried(Me).Where(c => c.TreasureId == cargo.Id));
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            Assert.True(LegendaryCargo.TryDeliver(Me, site.Position));
+            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+            Assert.Empty(InventoryTreasureService.GetCarried(Me).Where(c => c.TreasureId == cargo.Id));
+            Home();
+        }
+
+        [Fact]
         public void AnotherPlayersScrollCannotEnterTheBackpack()
         {
             GameObject prefab = ObjectDB.instance.GetItemPrefab(ContractRegistry.GetPrefabName(TraderActivityRegistry.Activities.First().Id));
