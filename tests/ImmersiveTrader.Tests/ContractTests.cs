@@ -269,6 +269,26 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AStashCutShortIsLeftAsItIsWhenAnItemOfAnotherWorldIsPutAway()
+        {
+            ZPackage cut = new ZPackage();
+            cut.Write(2); cut.Write(1); cut.Write("w-elsewhere"); // one entry, cut off after its world
+            string blob = cut.GetBase64();
+            Me.m_customData["IT_order_stash"] = blob;
+            GameObject stone = ObjectDB.instance.GetItemPrefab("Stone");
+            ItemDrop.ItemData item = stone.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = stone;
+            item.m_customData["it_qs"] = "1";
+            item.m_customData["it_w"] = "elsewhere";
+            Assert.True(Me.GetInventory().AddItem(item));
+            OrderStash.Tick(Me);
+            string kept = Me.m_customData["IT_order_stash"];
+            Me.m_customData.Remove("IT_order_stash");
+            Me.GetInventory().RemoveItem(item);
+            Assert.Equal(blob, kept);
+        }
+
+        [Fact]
         public void AnotherPlayersScrollCannotEnterTheBackpack()
         {
             GameObject prefab = ObjectDB.instance.GetItemPrefab(ContractRegistry.GetPrefabName(TraderActivityRegistry.Activities.First().Id));
