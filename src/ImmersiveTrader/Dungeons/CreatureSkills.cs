@@ -482,7 +482,7 @@ namespace ImmersiveTrader.Dungeons
                     if (donor != null) donor.GroundLock = true;
                     // The slam hits StopShort ahead, which is where the leap stops short of its
                     // aim.
-                    Vector3 slamAt = transform.position + transform.forward * (P(leap, "StopShort", 1.2f) * size);
+                    Vector3 slamAt = (Owner && dashing ? dashTo : transform.position) + transform.forward * (P(leap, "StopShort", 1.2f) * size);
                     slamAt.y = Ground(slamAt) + 0.05f;
                     Play(leap, "Slam", slamAt);
                     Fx.Shake(slamAt, 40f, 0.35f);
