@@ -281,10 +281,10 @@ namespace ObriNia.Dungeons
                     continue;
                 }
                 var local = Flood.transform.InverseTransformPoint(player.transform.position) - Flood.Origin;
-                // The 0.1 metre inset on each side and the half metre above and below the volume
+                // The 0.1 metre margin on each side and the half metre above and below the volume
                 // decide when a player counts as inside; dead players never count.
-                if (Mathf.Abs(local.x) < Flood.Width / 2f - 0.1f
-                    && Mathf.Abs(local.z) < Flood.Length / 2f - 0.1f
+                if (Mathf.Abs(local.x) < Flood.Width / 2f + 0.1f
+                    && Mathf.Abs(local.z) < Flood.Length / 2f + 0.1f
                     && local.y > -0.5f
                     && local.y < Flood.Height + 0.5f)
                 {
