@@ -150,7 +150,7 @@ namespace ImmersiveTrader.Dungeons
         {
             var sb = new StringBuilder("TDG1;").Append(seed.ToString(CultureInfo.InvariantCulture));
             foreach (Cell c in cells)
-                sb.Append('|').Append(c.X).Append(';').Append(c.Z).Append(';').Append(c.Doors).Append(';').Append(c.Kind);
+                sb.Append('|').Append(c.X.ToString(CultureInfo.InvariantCulture)).Append(';').Append(c.Z.ToString(CultureInfo.InvariantCulture)).Append(';').Append(c.Doors.ToString(CultureInfo.InvariantCulture)).Append(';').Append(c.Kind);
             return sb.ToString();
         }
 
@@ -167,7 +167,7 @@ namespace ImmersiveTrader.Dungeons
             for (int i = 1; i < parts.Length; i++)
             {
                 string[] f = parts[i].Split(';');
-                if (f.Length != 4 || !int.TryParse(f[0], out int x) || !int.TryParse(f[1], out int z) || !int.TryParse(f[2], out int doors))
+                if (f.Length != 4 || !int.TryParse(f[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int x) || !int.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int z) || !int.TryParse(f[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int doors))
                     return new List<Cell>();
                 cells.Add(new Cell { X = x, Z = z, Doors = doors, Kind = f[3] });
             }
