@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -118,7 +119,7 @@ namespace ObriNia.Dungeons
                 {
                     continue;
                 }
-                string prefix = "tdf_f" + cell.X + "_" + cell.Z + "_";
+                string prefix = "tdf_f" + cell.X.ToString(CultureInfo.InvariantCulture) + "_" + cell.Z + "_";
                 zdo.Set(prefix + "from", 0f);
                 zdo.Set(prefix + "to", 0f);
                 zdo.Set(prefix + "t0", 0L);
@@ -331,7 +332,7 @@ namespace ObriNia.Dungeons
                 }
                 else if (cell.Kind == "flood")
                 {
-                    FloodVolume wide = MakeFlood(room.transform, "f" + cell.X + "_" + cell.Z);
+                    FloodVolume wide = MakeFlood(room.transform, "f" + cell.X.ToString(CultureInfo.InvariantCulture) + "_" + cell.Z);
                     WallFall.Make(room.transform, 3f, wide, true);
                     FloodPlate.Make(room.transform, new Vector3(-2.5f, 0f, -2.5f), wide, 0.85f, 0f, true, 0.3f);
                 }
