@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using HarmonyLib;
 using ImmersiveTrader.Dungeons;
@@ -440,6 +442,18 @@ namespace ImmersiveTrader.Tests
         public void TheCryptArcherKeepsOnlyTheSkeletonsBow()
         {
             Assert.Equal(new[] { "skeleton_bow" }, ZNetScene.instance.GetPrefab(Vfx.SkeletonArcher).GetComponent<Humanoid>().m_randomWeapon.Select(w => w.name));
+        }
+
+        [Fact]
+        public void ALayoutWrittenUnderAnotherCultureIsReadWhole()
+        {
+            List<Cell> cells = Layouts.Generate(7, 25);
+            Assert.Contains(cells, c => c.X < 0);
+            CultureInfo was = CultureInfo.CurrentCulture;
+            string text;
+            try { CultureInfo.CurrentCulture = new CultureInfo("sv-SE"); text = Layouts.Serialize(7, cells); } // the server's culture writes a minus sign of its own
+            finally { CultureInfo.CurrentCulture = was; }
+            Assert.Equal(cells.Select(c => (c.X, c.Z, c.Doors, c.Kind)), Layouts.Parse(text).Select(c => (c.X, c.Z, c.Doors, c.Kind)));
         }
 
         [Fact]
