@@ -195,6 +195,24 @@ namespace ImmersiveTrader.Tests
         }
 
         [Fact]
+        public void AQuestSavedUnderTheOldPrefixIsKeptWhenTheCharacterLoads()
+        {
+            Player was = Me;
+            var go = new GameObject("Player");
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            Player loaded = go.AddComponent<Player>();
+            go.SetActive(true);
+            loaded.m_customData["drarinor.q." + QuestProgress.Tag + ".midka_q1_supplies"] = "active";
+            loaded.OnSpawned(false);
+            EngineLoop.Run(20);
+            Assert.Equal(QuestState.Active, QuestProgress.GetState(Q("midka_q1_supplies")));
+            Object.Destroy(go);
+            EngineLoop.Run(1);
+            was.OnSpawned(false);
+        }
+
+        [Fact]
         public void AMarkerStepIsDoneWithinItsRadiusOnly()
         {
             Fresh();
