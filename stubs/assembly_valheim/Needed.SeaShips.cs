@@ -1,6 +1,6 @@
 // Stand-in for the game's ship prefabs' hulls and buoyancy (assembly_valheim's scene assets and Ship's floating):
 // each ship is a rigidbody on the vehicle layer whose float box is its hull (its top the deck a metre above the
-// waterline) with a rail along each side, of a plain size for its kind; the sea holds a hull up at its draught (the
+// waterline) with a rail along each side and a rudder (its paddle) at the stern, of a plain size for its kind; the sea holds a hull up at its draught (the
 // physics stand-in's floor). The Harpooned status effect with its rope.
 using System.Collections.Generic;
 using UnityEngine;
@@ -39,6 +39,10 @@ public static partial class VanillaPrefabs
         var hull = ship.GetComponent<Ship>();
         hull.m_disableLevel = 0.5f;  // the hull leaves the water when its centre of mass is half a metre above it
         hull.m_backwardForce = 0.5f; // the oars push gently
+        hull.m_rudderObject = new GameObject("rudder"); // the rudder at the stern, its paddle its first child
+        hull.m_rudderObject.transform.SetParent(ship.transform, false);
+        hull.m_rudderObject.transform.localPosition = new Vector3(0f, 1f, -size.z / 2f);
+        new GameObject("paddle").transform.SetParent(hull.m_rudderObject.transform, false);
     }
 }
 

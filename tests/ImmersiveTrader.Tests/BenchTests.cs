@@ -248,6 +248,19 @@ namespace ImmersiveTrader.Tests
             Assert.DoesNotContain(Game.Log, l => l.StartsWith("Ship emblem missing"));
             Object.DestroyImmediate(ship);
         }
+
+        [Fact]
+        public void AShipsOarLooksAreRebuiltNotStackedWhenItsOarUpgradeChanges()
+        {
+            GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), Me.transform.position + Vector3.right * 30f, Quaternion.identity);
+            ZDO zdo = ship.GetComponent<ZNetView>().GetZDO();
+            zdo.Set(ShipUpgrades.StampKey, "oars=maneuver:1");
+            EngineLoop.Run(90);
+            zdo.Set(ShipUpgrades.StampKey, "oars=maneuver:2");
+            EngineLoop.Run(90);
+            Assert.Single(ship.GetComponentsInChildren<Transform>(true), t => t.name == "IT_OarLooks");
+            Object.DestroyImmediate(ship);
+        }
             [Fact]
         public void TheRepairKitMendsOneShipForOneKitAndNothingElse()
         {
