@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -110,7 +111,7 @@ namespace ImmersiveTrader.Dungeons
             {
                 if (cell.Kind != "flood")
                     continue;
-                string p = "tdf_f" + cell.X + "_" + cell.Z + "_";
+                string p = "tdf_f" + cell.X.ToString(CultureInfo.InvariantCulture) + "_" + cell.Z + "_";
                 zdo.Set(p + "from", 0f);
                 zdo.Set(p + "to", 0f);
                 zdo.Set(p + "t0", 0L);
@@ -298,7 +299,7 @@ namespace ImmersiveTrader.Dungeons
                     flood = MakeFlood(room.transform, "treasure");
                 else if (cell.Kind == "flood")
                 {
-                    FloodVolume fv = MakeFlood(room.transform, "f" + cell.X + "_" + cell.Z);
+                    FloodVolume fv = MakeFlood(room.transform, "f" + cell.X.ToString(CultureInfo.InvariantCulture) + "_" + cell.Z);
                     WallFall.Make(room.transform, height: 3f, flood: fv, stopUnderwater: true);
                     FloodPlate.Make(room.transform, new Vector3(-2.5f, 0f, -2.5f), fv, fill: 0.85f, idle: 0f,
                         timed: true, holdTime: 0.3f);
