@@ -1,506 +1,269 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ImmersiveTrader.Quests
 {
-    // ------------------------------------------------------------------
-    //  Client side: the taking of an item is marked, so the purge of an aborted run knows which of the
-    //  player's items are its own, and the give-up can take them from the hands and from the backpack.
-    //  The mark is in it_qs, the world of the run in it_w.
-    // ------------------------------------------------------------------
-    /// The purge of the aborted quests' items. The state is not lost (the abort is in a global key and 'taken' in a quest var), so a finished run is never touched.
-    internal static class QuestItemPurge
+    internal static class QuestWorld
     {
-        /// <summary>
-        /// Written as "&lt;player id&gt;|&lt;seconds&gt;"; Within splits on '|' and needs exactly
-        /// two parts, so the id and the time must never hold a '|'.
-        /// </summary>
-        private const string Stamp = "it_qs";
-        private const string Key = "itdead";
-        private const string TakenVar = "taken";
-        internal const string World = "it_w";
-
-        private static float nextSweep;
-
-        private static long Now()
+        private static readonly HashSet<string> buildingQuests = new HashSet<string>
         {
-            // Falls back to 0 before the network is up, so a stamp or a 'taken' time written then
-            // counts as the start of the world's clock.
-            return ZNet.instance != null ? (long)ZNet.instance.GetTimeSeconds() : 0L;
-        }
+            // the starting-trader chains
+            "grimvald_q1_recipe",
+            "midka_q1_supplies", "midka_q2_miki", "midka_q5_ectoplasm",
+            "garvinia_04_name_on_stone",
+            "mokra_02_juicy_rumor", "mokra_03_who_slept", "mokra_04_beautiful_smell",
+            "mokra_05_gossip_of_the_dead", "garvinia_01_man_who_came_back", "garvinia_02_stolen_standard",
+            "garvinia_05_proof_of_worth",
+            "rudy_05_hunted", "troldad_03_clan_remains", "troldad_04_lost_toy",
+            "hrothgar_02_paper_cuts_deeper", "hrothgar_04_firewood",
+            "ylva_03_the_words_for_calm", "ragnar_04_the_smell_gets_out",
+            "ragnar_05_book_at_the_bottom", "bjarki_01_old_cultivator", "tyrron_04_combat_test",
+            "grelka_01_lost_runes", "grelka_02_sap_collectors", "grelka_04_grandfathers_outpost"
+        };
 
+        internal static bool NeedsBuilding(string questId) => buildingQuests.Contains(questId);
 
-        /// <summary>The items a quest keeps only for itself: the items given on accept, the give-items of objectives and the items picked up or collected for them. Loot is not one of them.</summary>
-        private static HashSet<string> ItemsOf(QuestDef q)
+        internal static void Begin(QuestDef q, Vector3 origin)
         {
-            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (RewardDef r in q.GiveOnAccept)
+            Vector2 centre = new Vector2(origin.x, origin.z);
+            switch (q.Id)
             {
-                Add(r.Prefab, ref set);
-            }
-
-            foreach (ObjectiveDef o in q.Objectives)
-            {
-                Add(o.GiveItem, ref set);
-                if (o.Kind == ObjectiveKind.Pickup || o.Kind == ObjectiveKind.Collect)
-                {
-                    Add(o.Item, ref set);
-                }
-            }
-
-            return set;
-        }
-
-        /// <summary>Records the moment the quest is taken.</summary>
-        internal static void Taken(QuestDef q)
-        {
-            // Stored as invariant-culture seconds so Aborted can parse it back whatever the
-            // player's locale is.
-            QuestProgress.SetVar(q, "taken", Now().ToString(CultureInfo.InvariantCulture));
-        }
-
-        /// <summary>Marks an item as belonging to a run of this player at this moment of the world.</summary>
-        internal static void Mark(ItemDrop.ItemData item, Player owner)
-        {
-            // A stack with no custom-data dictionary cannot hold the stamp, so it is skipped, not
-            // given one.
-            if (item == null || owner == null || item.m_customData == null)
-            {
-                return;
-            }
-
-            item.m_customData[Stamp] =
-                owner.GetPlayerID().ToString(CultureInfo.InvariantCulture) +
-                "|" + Now().ToString(CultureInfo.InvariantCulture);
-
-            if (ZNet.World != null)
-            {
-                // The world of the run, so one world's items are told apart from another's.
-                item.m_customData[World] = QuestProgress.Tag;
-            }
-        }
-
-        /// <summary>The world an item belongs to: the current one while one of its quests is active here, otherwise another world in which one is active.</summary>
-        internal static string WorldOf(Player player, string prefab)
-        {
-            string current = QuestProgress.Tag;
-            Dictionary<string, string> d = player != null ? player.m_customData : null;
-            if (d == null || string.IsNullOrEmpty(prefab))
-            {
-                return current;
-            }
-
-            string old = null;
-
-            foreach (QuestDef q in QuestCatalog.All)
-            {
-                if (!ItemsOf(q).Contains(prefab))
-                {
-                    continue;
-                }
-
-                // The active state is kept per world under "it.q.<world>.<quest id>"; a match for
-                // the current world wins at once over any other world.
-                if (d.TryGetValue("it.q." + current + "." + q.Id, out var mine) && mine == "active")
-                {
-                    return current;
-                }
-
-                // Only the first other world found is kept; once it is set, later quests are only
-                // checked against the current world.
-                if (old == null)
-                {
-                    string tail = "." + q.Id;
-                    foreach (KeyValuePair<string, string> kv in d)
+                case "rudy_01_hunters_stock":
+                    QuestAreaNet.Report("nestsback", origin);
+                    return;
+                case "grimvald_q1_recipe":
+                case "midka_q5_ectoplasm":
+                case "midka_q1_supplies":
+                case "midka_q2_miki":
+                case "grelka_01_lost_runes":
+                case "grelka_02_sap_collectors":
+                    QuestFind.RequestBuilding(q, origin);
+                    return;
+                case "grelka_04_grandfathers_outpost":
+                    QuestFind.RequestBuilding(q, origin);
+                    return;
+                case "grelka_03_marble_caravan":
+                    QuestFind.RequestExtra(q, origin, "t1");
+                    QuestFind.RequestExtra(q, origin, "t2");
+                    QuestFind.RequestExtra(q, origin, "t3");
+                    return;
+                case "grelka_05_lighting_the_dark":
+                    // three of the ruined towers become the signal fires
                     {
-                        if (kv.Value != "active" || !kv.Key.StartsWith("it.q.", StringComparison.Ordinal) ||
-                            !kv.Key.EndsWith(tail, StringComparison.Ordinal))
-                        {
-                            continue;
-                        }
-
-                        // The length of the world part between the "it.q." prefix (5 characters)
-                        // and ".<id>". With the key "it.q.w1.q7" and the tail ".q7", it is 10 - 5
-                        // - 3 = 2, giving "w1".
-                        int wlen = kv.Key.Length - 5 - tail.Length;
-                        if (wlen <= 0)
-                        {
-                            continue;
-                        }
-
-                        string w = kv.Key.Substring(5, wlen);
-                        // A world part holding a dot cannot be told apart from a longer quest id,
-                        // so it is skipped. The current world has already been checked above.
-                        if (w.IndexOf('.') >= 0 || w == current)
-                        {
-                            continue;
-                        }
-
-                        old = w;
-                        break;
+                        var towers = QuestFind.FindNearestN(
+                            new[] { "Mistlands_GuardTower1_ruined_new", "Mistlands_GuardTower1_ruined_new2", "Mistlands_GuardTower3_ruined_new" },
+                            Heightmap.Biome.Mistlands, centre, 3, 0f, 8000f);
+                        // Fewer than three towers only warns: the quest still starts with whatever
+                        // towers were found, so "fw1" or "fw2" may be missing.
+                        if (towers.Count < 3)
+                            Warn("Fewer than three ruined towers were found near Grelka for the signal fires.");
+                        // Stores at most three towers as "fw0".."fw2", in the order the search
+                        // returned them.
+                        for (int f = 0; f < towers.Count && f < 3; f++)
+                            QuestProgress.SetVec(q, "fw" + f, towers[f]);
+                        if (towers.Count > 0)
+                            QuestProgress.SetVec(q, "c0", QuestFind.Offset(towers[0], q.Objectives[0].Radius));
+                        return;
                     }
-                }
-            }
-
-            return old ?? current;
-        }
-
-        private static void Add(string prefab, ref HashSet<string> a)
-        {
-            if (string.IsNullOrEmpty(prefab))
-            {
-                return;
-            }
-
-            // A declared quest item that is not loot, or one of the mod's own prefabs.
-            if (ItemKit.BelongsToQuests(prefab) && ItemKit.TryDeclared(prefab, out ItemRole role) &&
-                role != ItemRole.Loot ||
-                prefab.StartsWith("ImmersiveTrader_", StringComparison.Ordinal))
-            {
-                a.Add(prefab);
-            }
-        }
-
-        /// <summary>The stamp taken off a quest reward.</summary>
-        private static void CleanRewards(Inventory inventory)
-        {
-            var tagged = inventory.GetAllItems()
-                .Where(i => i.m_customData != null && i.m_customData.ContainsKey(Stamp)).ToList();
-            if (tagged.Count == 0)
-            {
-                return;
-            }
-
-            // Rewards that are not also a quest's own items.
-            var rewards = new HashSet<string>(
-                QuestCatalog.All.SelectMany(q => q.Rewards).Select(r => r.Prefab),
-                StringComparer.OrdinalIgnoreCase);
-
-            foreach (QuestDef q in QuestCatalog.All)
-            {
-                // A prefab that is also some quest's own item keeps its stamp, so a purge can
-                // still find it.
-                rewards.ExceptWith(ItemsOf(q));
-            }
-
-            int removed = 0;
-            foreach (ItemDrop.ItemData item in tagged)
-            {
-                string prefab = NameOf(item);
-                if (prefab == null || !rewards.Contains(prefab))
-                {
-                    continue;
-                }
-
-                item.m_customData.Remove(Stamp);
-                item.m_customData.Remove(World);
-                removed++;
-            }
-
-            if (removed > 0)
-            {
-                Plugin.Instance.LoggerGarden(
-                    "Quest rewards: the stamp taken off " + removed + " stack(s) in the backpack.");
-            }
-        }
-
-        internal static void Aborted(QuestDef q)
-        {
-            Player player = Player.m_localPlayer;
-            if (player == null || ZoneSystem.instance == null)
-            {
-                return;
-            }
-
-            HashSet<string> items = ItemsOf(q);
-            if (items.Count == 0)
-            {
-                return;
-            }
-
-            // The moment from which the player has them: when the quest was taken.
-            long from = 0;
-            // A missing or unreadable 'taken' leaves from at 0, so the span covers every stamp up
-            // to now.
-            long.TryParse(QuestProgress.Var(q, "taken"), NumberStyles.Integer, CultureInfo.InvariantCulture,
-                out from);
-
-            long to = Now();
-            string me = player.GetPlayerID().ToString(CultureInfo.InvariantCulture);
-
-            foreach (string p in items)
-            {
-                // The key is "itdead_<player>_<abort time>_<prefab> <taken time>". Spans splits on
-                // the first three '_' into four parts, so the prefab may itself hold underscores.
-                // A space in the prefab would cut the key short.
-                ZoneSystem.instance.SetGlobalKey(
-                    "itdead_" + me + "_" + to.ToString(CultureInfo.InvariantCulture) + "_" + p + " " +
-                    from.ToString(CultureInfo.InvariantCulture));
-            }
-
-            // 1) In the backpack. The player is here — no need to wait for a sweep.
-            int taken = 0;
-            Inventory backpack = player.GetInventory();
-            // A copy, because items are removed while the loop runs.
-            foreach (ItemDrop.ItemData item in backpack.GetAllItems().ToList())
-            {
-                string prefab = NameOf(item);
-                if (prefab == null || !items.Contains(prefab))
-                {
-                    continue;
-                }
-
-                // By its marking (the owner and the time) — or, without a marking, any quest item.
-                string stamp;
-                // An unstamped item is taken too whenever its prefab is a quest item, even if it
-                // never came from this run.
-                if (!(item.m_customData != null && item.m_customData.TryGetValue(Stamp, out stamp)
-                        ? Within(stamp, me, from, to)
-                        : ItemKit.BelongsToQuests(prefab)))
-                {
-                    continue;
-                }
-
-                // An equipped item is unequipped first.
-                player.UnequipItem(item, false);
-                backpack.RemoveItem(item);
-                taken++;
-            }
-
-            // 2) Elsewhere: chests and the ground, by the sweep, as and when those are loaded
-            //    and ours is the owner.
-            Plugin.Instance.LoggerGarden(
-                "Quest " + q.Id + " aborted: " + taken + " of its item(s) taken from the backpack; the others (" +
-                string.Join(", ", items) + ") go from chests and the ground wherever they are loaded.");
-
-            // Brings the next sweep forward to about one second, so chests and ground items go
-            // soon, not after the usual four-second gap.
-            nextSweep = Time.unscaledTime + 1f;
-        }
-
-        private static string NameOf(ItemDrop.ItemData item)
-        {
-            return item?.m_dropPrefab != null ? item.m_dropPrefab.name : null;
-        }
-
-        private static bool Within(string stamp, string owner, long from, long to)
-        {
-            string[] p = (stamp ?? "").Split('|');
-            // Both ends are inclusive.
-            return p.Length == 2 && p[0] == owner &&
-                   long.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out long at) &&
-                   at >= from && at <= to;
-        }
-
-        private struct Span
-        {
-            internal string Owner, Prefab;
-            internal long From, To;
-        }
-
-        private static readonly System.Reflection.FieldInfo Drops =
-            AccessTools.Field(typeof(ItemDrop), "s_instances");
-
-        private static List<Span> Spans()
-        {
-            var spans = new List<Span>();
-            if (ZoneSystem.instance == null)
-            {
-                return spans;
-            }
-
-            foreach (string key in ZoneSystem.instance.GetGlobalKeys())
-            {
-                if (key == null || !key.StartsWith("itdead_", StringComparison.Ordinal))
-                {
-                    continue;
-                }
-
-                int space = key.IndexOf(' ');
-                if (space < 0)
-                {
-                    continue;
-                }
-
-                // The limit of 4 parts keeps underscores inside the prefab name in the last part.
-                string[] p = key.Substring(0, space).Split(new[] { '_' }, 4);
-                if (p.Length != 4 || !long.TryParse(p[2], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                        out long to))
-                {
-                    continue;
-                }
-
-                // The tail is the time the quest was taken.
-                long.TryParse(key.Substring(space + 1), NumberStyles.Integer, CultureInfo.InvariantCulture,
-                    out long from);
-
-                spans.Add(new Span { Owner = p[1], Prefab = p[3], From = from, To = to });
-            }
-
-            return spans;
-        }
-
-        private static bool Dead(ItemDrop.ItemData item, string prefab, List<Span> spans)
-        {
-            if (item?.m_customData == null || prefab == null ||
-                !item.m_customData.TryGetValue(Stamp, out string stamp))
-            {
-                return false;
-            }
-
-            foreach (Span sp in spans)
-            {
-                if (string.Equals(sp.Prefab, prefab, StringComparison.OrdinalIgnoreCase) &&
-                    Within(stamp, sp.Owner, sp.From, sp.To - 1))
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
-
-        /// <summary>Every ~4 seconds while the player plays: marks the quest items of active runs in the backpack, takes the stamp off rewards, and removes the items of aborted runs from the backpack, from the loaded containers and from the ground where ours is the owner.</summary>
-        internal static void Tick(Player player)
-        {
-            // Unscaled time keeps the sweep on schedule even when the game's time scale is
-            // changed.
-            if (player == null || Time.unscaledTime < nextSweep || ZoneSystem.instance == null)
-            {
-                return;
-            }
-
-            // The next sweep is set before the work, so one that throws still waits four seconds
-            // before the next try.
-            nextSweep = Time.unscaledTime + 4f;
-
-            try
-            {
-                // The quest items of our active runs.
-                HashSet<string> ours = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (QuestDef q in QuestCatalog.All)
-                {
-                    if (QuestProgress.GetState(q) != QuestState.Active)
+                case "garvinia_04_name_on_stone":
+                    QuestFind.RequestBuilding(q, origin);
+                    QuestFind.RequestExtra(q, origin, "boss");
+                    return;
+                case "tyrron_04_combat_test":
+                case "mokra_03_who_slept":
+                case "mokra_02_juicy_rumor":
+                case "hrothgar_04_firewood":
+                case "mokra_04_beautiful_smell":
+                case "garvinia_02_stolen_standard":
+                case "bjarki_01_old_cultivator":
+                case "mokra_05_gossip_of_the_dead":
+                case "garvinia_01_man_who_came_back":
+                case "ylva_03_the_words_for_calm":
+                case "garvinia_05_proof_of_worth":
+                case "troldad_03_clan_remains":
+                case "rudy_05_hunted":
+                case "hrothgar_02_paper_cuts_deeper":
+                case "ragnar_04_the_smell_gets_out":
+                case "ragnar_05_book_at_the_bottom":
+                    QuestFind.RequestBuilding(q, origin);
+                    return;
+                case "troldad_04_lost_toy":
+                    QuestFind.RequestBuilding(q, origin);
+                    QuestProgress.SetVar(q, "v2", "1");
+                    QuestFind.RequestTrail(q, origin);
+                    return;
+                case "midka_q3_rudy":
+                    // Rudy's camp is NPC-owned: its position comes from
+                    // It's data on our side, or we ask the server for it.
+                    if (!RudyCamp(q))
                     {
-                        continue;
+                        Plugin.Instance.LoggerGarden($"Quest {q.Id}: Rudy Warg's camp is not known yet, the server is asked for it.");
                     }
-
-                    foreach (string p in ItemsOf(q))
-                    {
-                        if (ItemKit.BelongsToQuests(p))
-                        {
-                            ours.Add(p);
-                        }
-                    }
-                }
-
-                Inventory backpack = player.GetInventory();
-                if (ours.Count > 0)
+                    return;
+                case "grimvald_q2_barrels":
                 {
-                    foreach (ItemDrop.ItemData item in backpack.GetAllItems())
+                    // three barrels, a walkable chain out from the trader:
+                    // each in open water, each one's centre the start of the
+                    // next leg.
+                    List<Vector2> bs = DeepBarrels(QuestFind.FromGiver("grimvald", centre));
+                    // Unlike the kelp barrels, a partial chain is never stored: with fewer than
+                    // three spots the quest is reported as having no place and nothing is set.
+                    if (bs.Count < 3)
                     {
-                        string prefab = NameOf(item);
-                        if (prefab != null && ours.Contains(prefab) && item.m_customData != null &&
-                            !item.m_customData.ContainsKey(Stamp))
-                        {
-                            Mark(item, player);
-                        }
+                        QuestTrouble.NoPlace(q);
+                        return;
                     }
-                }
-
-                CleanRewards(backpack);
-
-                List<Span> spans = Spans();
-                if (spans.Count == 0)
-                {
-                    // With no aborted runs there is nothing to purge, so the scan of containers
-                    // and drops is skipped.
+                    for (int b = 0; b < 3; b++)
+                    {
+                        QuestProgress.SetVec(q, $"bt{b}", bs[b]);
+                        // "bt" is the barrel itself and "bc" its circle centre, offset by the
+                        // second objective's radius.
+                        QuestProgress.SetVec(q, $"bc{b}", QuestFind.Offset(bs[b], q.Objectives[1].Radius));
+                    }
+                    // The first objective starts where the first barrel's circle starts, so "c0"
+                    // always equals "bc0" and is read back from progress just written.
+                    QuestProgress.SetVec(q, "c0", (Vector2)QuestProgress.Vec(q, "bc0"));
                     return;
                 }
-
-                int removed = 0;
-
-                // The backpack: the player is here.
-                foreach (ItemDrop.ItemData item in backpack.GetAllItems().ToList())
+                case "bjarki_03_kelp_barrels":
+                    // three kelp barrels, each one's centre the start of the next leg
                 {
-                    string prefab = NameOf(item);
-                    if (Dead(item, prefab, spans))
+                    const float ringStart = 300f, ringMax = 3000f;
+                    bool allFound = true;
+                    Vector2 legStart = centre;
+                    // Water spots already held for other quests are collected once, so each barrel
+                    // is kept at least 600 m from any of them.
+                    List<Vector3> held = WaterSpots.Occupied(Player.m_localPlayer, q.Id);
+                    for (int b = 0; b < 3; b++)
                     {
-                        // An equipped one is unequipped first.
-                        player.UnequipItem(item, false);
-                        backpack.RemoveItem(item);
-                        removed++;
+                        Vector2? barrel = QuestFind.FindWater(
+                            legStart,
+                            b == 0 ? ringStart : 200f, b == 0 ? ringMax : 300f,
+                            80f, 400f,
+                            null,
+                            p => !WaterSpots.Near(held, new Vector3(p.x, 0f, p.y), 600f));
+                        // A failed leg stops the chain, but barrels already found stay stored in
+                        // progress and only a warning is shown.
+                        if (!barrel.HasValue) { allFound = false; break; }
+                        QuestProgress.SetVec(q, $"bt{b}", barrel.Value);
+                        QuestProgress.SetVec(q, $"bc{b}", QuestFind.Offset(barrel.Value, q.Objectives[1].Radius));
+                        legStart = barrel.Value;
                     }
+                    if (allFound)
+                    {
+                        QuestProgress.SetVec(q, "c0", (Vector2)QuestProgress.Vec(q, "bc0"));
+                        return;
+                    }
+                    Warn("No open water found for the barrels.");
+                    return;
                 }
-
-                // Containers and the ground of the loaded zones, where ours is the owner.
-                foreach (Container container in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
+                case "grimvald_q3_shoal":
                 {
-                    ZNetView netView = container != null ? container.GetComponentInParent<ZNetView>() : null;
-                    // Only the owner of the network object may change it; a removal by anyone else
-                    // would not hold.
-                    if (netView == null || !netView.IsValid() || !netView.IsOwner())
+                    // the shoal: open water within a ring around the trader
+                    Vector2? shoal = ShoalSpot(centre);
+                    if (!shoal.HasValue)
                     {
-                        continue;
+                        QuestTrouble.NoPlace(q);
+                        return;
                     }
-
-                    Inventory inv = container.GetInventory();
-                    if (inv == null)
-                    {
-                        continue;
-                    }
-
-                    foreach (ItemDrop.ItemData item in inv.GetAllItems().ToList())
-                    {
-                        string prefab = NameOf(item);
-                        if (Dead(item, prefab, spans))
-                        {
-                            inv.RemoveItem(item);
-                            removed++;
-                        }
-                    }
+                    QuestProgress.SetVec(q, "t", shoal.Value);
+                    Vector2 first = QuestFind.Offset(shoal.Value, q.Objectives[0].Radius);
+                    QuestProgress.SetVec(q, "c0", first);
+                    // Both objectives start at the same circle, offset from the shoal by the first
+                    // objective's radius.
+                    QuestProgress.SetVec(q, "c1", first);
+                    return;
                 }
-
-                // ItemDrop's private list of live instances, read by reflection. If the field is
-                // not there, ground items are left alone.
-                if (Drops?.GetValue(null) is List<ItemDrop> drops)
+                case "grimvald_q4_brinewyrm":
                 {
-                    // A copy, because destroying a drop takes it out of the live list.
-                    foreach (ItemDrop drop in drops.ToList())
+                    // reuses the shoal spot of the previous quest
+                    QuestDef b3 = QuestCatalog.Get("grimvald_q3_shoal");
+                    // The shoal is reused only when both its target and first circle were stored
+                    // by the previous quest; otherwise a new spot is searched.
+                    Vector2? shoal = b3 != null ? QuestProgress.Vec(b3, "t") : null;
+                    Vector2? first = b3 != null ? QuestProgress.Vec(b3, "c0") : null;
+                    if (!shoal.HasValue || !first.HasValue)
                     {
-                        var netView = drop != null ? drop.GetComponent<ZNetView>() : null;
-                        if (netView == null || !netView.IsValid() || !netView.IsOwner())
-                        {
-                            continue;
-                        }
-
-                        if (Dead(drop.m_itemData, Utils.GetPrefabName(drop.gameObject), spans))
-                        {
-                            ZNetScene.instance.Destroy(drop.gameObject);
-                            removed++;
-                        }
+                        Vector2? found = ShoalSpot(centre);
+                        if (!found.HasValue) { QuestTrouble.NoPlace(q); return; }
+                        shoal = found.Value;
+                        // On a fresh search the circle is offset by this quest's own first
+                        // objective radius, not the previous quest's.
+                        first = QuestFind.Offset(found.Value, q.Objectives[0].Radius);
                     }
+                    QuestProgress.SetVec(q, "t", shoal.Value);
+                    QuestProgress.SetVec(q, "c0", first.Value);
+                    return;
                 }
-
-                if (removed > 0)
-                {
-                    Plugin.Instance.LoggerGarden(
-                        "Quest items of aborted runs removed: " + removed + ".");
-                }
-            }
-            catch (Exception e)
-            {
-                Plugin.Instance.LoggerGarden("Quest item purge: " + e.Message);
+                default:
+                    // Quests without a case here are handed on to the general site setup.
+                    QuestSites.Begin(q, origin);
+                    return;
             }
         }
-    }
 
-    internal sealed class QuestScenery : MonoBehaviour
-    {
-        internal string Look = "";
+        private static void Warn(string text)
+        {
+            Plugin.Instance.LoggerGarden("Quest: " + text);
+            // The centre message is shown only when a local player exists, as on a dedicated
+            // server there is none; the log line is always written.
+            if (Player.m_localPlayer)
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, text);
+        }
+
+        // three open-water spots near the trader, each one the start of the
+        // next leg. Fewer than three when the search runs out of water.
+        internal static List<Vector2> DeepBarrels(Vector2 origin)
+        {
+            Vector2 legStart = origin;
+            // The random source is tied to this quest id, so the chain search draws from the same
+            // lot each time.
+            System.Random rng = QuestFind.LotOf("grimvald_q2_barrels");
+            var dots = new List<Vector2>();
+            for (int b = 0; b < 3; b++)
+            {
+                // The first barrel tries a 1200 m ring before widening to 3000 m, so a near spot
+                // is preferred when there is one.
+                Vector2? found = b == 0
+                    ? QuestFind.FindWater(legStart, 300f, 1200f, 40f, 600f, rng)
+                      ?? QuestFind.FindWater(legStart, 300f, 3000f, 40f, 600f, rng)
+                    : QuestFind.FindWater(legStart, 200f, 300f, 40f, 600f, rng);
+                // The partial list is returned as is; callers must check for three entries.
+                if (!found.HasValue)
+                    return dots;
+                dots.Add(found.Value);
+                legStart = found.Value;
+            }
+            return dots;
+        }
+
+        // a shoal in open water, a few hundred metres to a few kilometres
+        // from the trader.
+        internal static Vector2? ShoalSpot(Vector2 origin)
+        {
+            // The search centres on the trader's own position from the giver lookup, not on the
+            // raw origin.
+            return QuestFind.FindWater(QuestFind.FromGiver("grimvald", origin),
+                300f, 5000f, 150f, 500f, QuestFind.LotOf("grimvald_q3_shoal"));
+        }
+
+        // Rudy Warg's camp. It's world data resolves it locally; until
+        // then the server is asked and the caller retries.
+        internal static bool RudyCamp(QuestDef q)
+        {
+            // When the camp is unknown, the servers camp list is requested and nothing is stored.
+            if (!ItBridge.TryTraderPosition("rudy_warg", out Vector3 camp))
+            {
+                ItBridge.AskForCamps();
+                return false;
+            }
+            var pos = new Vector2(camp.x, camp.z);
+            QuestProgress.SetVec(q, "t", pos);
+            // The camp itself serves as target and as the start of both objectives.
+            QuestProgress.SetVec(q, "c0", pos);
+            QuestProgress.SetVec(q, "c1", pos);
+            return true;
+        }
     }
 }
