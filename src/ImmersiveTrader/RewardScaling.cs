@@ -15,8 +15,8 @@ namespace ImmersiveTrader
         {
             // The absolute gap makes the order of the two tiers irrelevant: tiers 1 and 4 or 4 and
             // 1 both give a gap of 3 and 1.75.
-            int num = Math.Abs(sourceBiomeTier - targetBiomeTier);
-            switch (num)
+            int gap = Math.Abs(sourceBiomeTier - targetBiomeTier);
+            switch (gap)
             {
                 case 0:
                     return 1f;
@@ -51,12 +51,12 @@ namespace ImmersiveTrader
         /// </summary>
         public static int GetRewardAmount(int baseAmount, int sourceBiomeTier, int targetBiomeTier, float metres)
         {
-            float num = GetMultiplier(sourceBiomeTier, targetBiomeTier);
+            float multiplier = GetMultiplier(sourceBiomeTier, targetBiomeTier);
             // Example: base 10, a tier gap of 2 (1.5) and 2500 metres (1.6) gives 24. Math.Round
             // rounds midpoints to even, so 2.5 becomes 2.
-            int num2 = (int)Math.Round((double)((float)baseAmount * num * GetDistanceMultiplier(metres)));
+            int amount = (int)Math.Round((double)((float)baseAmount * multiplier * GetDistanceMultiplier(metres)));
             // A result of zero or below, including from a zero or negative base, still pays 1.
-            return Math.Max(1, num2);
+            return Math.Max(1, amount);
         }
 
         public static float GetMultiplier(int sourceBiomeTier, int targetBiomeTier)
