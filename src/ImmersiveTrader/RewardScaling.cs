@@ -54,7 +54,7 @@ namespace ImmersiveTrader
             float multiplier = GetMultiplier(sourceBiomeTier, targetBiomeTier);
             // Example: base 10, a tier gap of 2 (1.5) and 2500 metres (1.6) gives 24. Math.Round
             // rounds midpoints to even, so 2.5 becomes 2.
-            int amount = (int)Math.Round((double)((float)baseAmount * multiplier * GetDistanceMultiplier(metres)));
+            int amount = (int)Math.Round(baseAmount * multiplier * GetDistanceMultiplier(metres));
             // A result of zero or below, including from a zero or negative base, still pays 1.
             return Math.Max(1, amount);
         }
