@@ -53,7 +53,7 @@ internal static class CooldownResets
       {
         // The file is append-only, so a later line for the same key replaces the earlier one and
         // the newest mark wins.
-        all[f[0]] = ((double)stamp, (int)day);
+        all[f[0]] = (stamp, day);
       }
     }
     return all;
