@@ -37,7 +37,7 @@ internal static class LegendaryMietegSchedule
         var dayLength = EnvMan.instance != null && EnvMan.instance.m_dayLengthSec > 0L
             ? (double)EnvMan.instance.m_dayLengthSec
             : 1800d;
-        return (long)Math.Floor((double)ZNet.instance.GetTimeSeconds() / dayLength);
+        return (long)Math.Floor(ZNet.instance.GetTimeSeconds() / dayLength);
     }
 
     internal static State? Current => MultiplayerNetwork.IsServerAuthority ? _server : _client;
