@@ -49,7 +49,7 @@ namespace ImmersiveTrader
             tag = string.Empty;
             keeps = true;
             ZNet net = ZNet.instance;
-            if ((UnityEngine.Object)net == (UnityEngine.Object)null)
+            if (net == null)
             {
                 return WorldScopeRules.Knowledge.Unknown;
             }
@@ -67,7 +67,7 @@ namespace ImmersiveTrader
             }
             // Guards against a message left over from an earlier session when the client joins
             // another world.
-            if ((UnityEngine.Object)_toldFor != (UnityEngine.Object)net)
+            if (_toldFor != net)
             {
                 return WorldScopeRules.Knowledge.Unknown;
             }
@@ -121,7 +121,7 @@ namespace ImmersiveTrader
         /// </summary>
         internal static void Ensure(Player player)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null || (UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer)
+            if (player == null || player != Player.m_localPlayer)
             {
                 return;
             }
@@ -194,7 +194,7 @@ namespace ImmersiveTrader
         internal static bool TryData(Player player, string key, out string value)
         {
             value = string.Empty;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 return false;
             }
@@ -204,7 +204,7 @@ namespace ImmersiveTrader
 
         internal static void SetData(Player player, string key, string value)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 return;
             }
@@ -215,13 +215,13 @@ namespace ImmersiveTrader
 
         internal static bool HasUnique(Player player, string key)
         {
-            string using_ = (UnityEngine.Object)player != (UnityEngine.Object)null ? KeyNow(player, key) : null;
+            string using_ = player != null ? KeyNow(player, key) : null;
             return using_ != null && player.HaveUniqueKey(using_);
         }
 
         internal static void AddUnique(Player player, string key)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 return;
             }
@@ -234,7 +234,7 @@ namespace ImmersiveTrader
 
         internal static void RemoveUnique(Player player, string key)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 return;
             }
