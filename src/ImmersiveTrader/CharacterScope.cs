@@ -198,8 +198,8 @@ namespace ImmersiveTrader
             {
                 return false;
             }
-            string using_ = KeyNow(player, key);
-            return using_ != null && player.m_customData.TryGetValue(using_, out value);
+            string scopedKey = KeyNow(player, key);
+            return scopedKey != null && player.m_customData.TryGetValue(scopedKey, out value);
         }
 
         internal static void SetData(Player player, string key, string value)
@@ -215,8 +215,8 @@ namespace ImmersiveTrader
 
         internal static bool HasUnique(Player player, string key)
         {
-            string using_ = player != null ? KeyNow(player, key) : null;
-            return using_ != null && player.HaveUniqueKey(using_);
+            string scopedKey = player != null ? KeyNow(player, key) : null;
+            return scopedKey != null && player.HaveUniqueKey(scopedKey);
         }
 
         internal static void AddUnique(Player player, string key)
@@ -225,10 +225,10 @@ namespace ImmersiveTrader
             {
                 return;
             }
-            string using_ = KeyNow(player, key) ?? key;
-            if (!player.HaveUniqueKey(using_))
+            string scopedKey = KeyNow(player, key) ?? key;
+            if (!player.HaveUniqueKey(scopedKey))
             {
-                player.AddUniqueKey(using_);
+                player.AddUniqueKey(scopedKey);
             }
         }
 
