@@ -314,8 +314,8 @@ namespace ImmersiveTrader.Chains
                     Vector3 local = over.MultiplyPoint3x4(v);
                     // Distances are turned to metres by frame.Metre; only points to the left,
                     // between 0 and 45 cm out, are kept.
-                    float out_ = Vector3.Dot(local, frame.Left) * frame.Metre;
-                    if (out_ <= 0f || out_ >= Farthest || Mathf.Abs(Vector3.Dot(local, frame.Forward) * frame.Metre) > HalfWidth)
+                    float outward = Vector3.Dot(local, frame.Left) * frame.Metre;
+                    if (outward <= 0f || outward >= Farthest || Mathf.Abs(Vector3.Dot(local, frame.Forward) * frame.Metre) > HalfWidth)
                     {
                         continue;
                     }
@@ -323,12 +323,12 @@ namespace ImmersiveTrader.Chains
                     // With top at 1.0 m, points between 0.96 and 1.04 m count for the belt.
                     if (up <= top + Unread && up >= top - Unread)
                     {
-                        atBelt = Mathf.Max(atBelt, out_);
+                        atBelt = Mathf.Max(atBelt, outward);
                     }
                     // The side band runs from top down to top minus reach.
                     if (up <= top && up >= top - reach)
                     {
-                        atSide = Mathf.Max(atSide, out_);
+                        atSide = Mathf.Max(atSide, outward);
                     }
                 }
                 belt = Mathf.Max(belt, atBelt);
