@@ -297,10 +297,10 @@ namespace ImmersiveTrader.Chains
                 {
                     return true;
                 }
-                ItemDrop.ItemData in_ = into.GetItemAt(pos.x, pos.y);
+                ItemDrop.ItemData occupant = into.GetItemAt(pos.x, pos.y);
                 // The dragged item must be allowed in, and any item it would swap with must be
                 // allowed back out.
-                if (!Refused(into, fromInventory, item) && (in_ == null || in_ == item || !Refused(fromInventory, into, in_)))
+                if (!Refused(into, fromInventory, item) && (occupant == null || occupant == item || !Refused(fromInventory, into, occupant)))
                 {
                     return true;
                 }
