@@ -592,16 +592,16 @@ namespace ImmersiveTrader.AfkTraining
             if (Resting) { drawing = false; return; }
 
             ItemDrop.ItemData wep = player.GetCurrentWeapon();
-            Attack attack_ = wep != null ? wep.m_shared.m_attack : null;
-            if (attack_ == null) return;
+            Attack weaponAttack = wep != null ? wep.m_shared.m_attack : null;
+            if (weaponAttack == null) return;
 
             // A crossbow is pressed once while not attacking, then held until it is loaded.
-            if (attack_.m_requiresReload && !player.IsWeaponLoaded())
+            if (weaponAttack.m_requiresReload && !player.IsWeaponLoaded())
             {
                 attack = !player.InAttack();
                 attackHold = true;
             }
-            else if (attack_.m_bowDraw)
+            else if (weaponAttack.m_bowDraw)
             {
                 // Hold the draw, release when it is full, wait, then again.
                 if (!drawing && !player.InAttack() && Time.time >= nextAttack) { attack = true; attackHold = true; drawing = true; }
