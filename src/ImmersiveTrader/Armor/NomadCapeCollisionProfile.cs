@@ -34,8 +34,8 @@ public sealed class NomadCapeCollisionProfile : MonoBehaviour
         // Acts only while a 53-bone skinned mesh is present, the bone count of this armour's bind
         // poses.
         if (skinned == null || skinned.bones.Length != 53 || skinned.rootBone == null) return;
-        var cloths = ((Component)scope).GetComponentsInChildren<MagicaCloth2.MagicaCloth>(true)
-            .Where(c => c != null && ((Behaviour)c).isActiveAndEnabled && c.IsValid()).ToArray();
+        var cloths = scope.GetComponentsInChildren<MagicaCloth2.MagicaCloth>(true)
+            .Where(c => c != null && c.isActiveAndEnabled && c.IsValid()).ToArray();
         if (cloths.Length == 0) return;
         // Copies are made once and shared by every cloth; they sit beside the source so they
         // follow the same bone.
@@ -43,7 +43,7 @@ public sealed class NomadCapeCollisionProfile : MonoBehaviour
             foreach (var source in sources)
             {
                 if (source == null) continue;
-                var go = Instantiate(((Component)source).gameObject, ((Component)source).transform.parent, false);
+                var go = Instantiate(source.gameObject, source.transform.parent, false);
                 go.name = "Nomad cape clearance";
                 var copy = go.GetComponent<MagicaCloth2.ColliderComponent>();
                 var scale = Mathf.Abs(copy.GetScale());
@@ -55,7 +55,7 @@ public sealed class NomadCapeCollisionProfile : MonoBehaviour
                 // Clearance is in world units, divided by the collider scale to give local size:
                 // 0.07 under a Spine bone, 0.16 elsewhere, so at scale 2 a limb collider grows by
                 // 0.08.
-                var clearance = (((Component)source).transform.parent != null && ((Component)source).transform.parent.name.StartsWith("Spine", StringComparison.Ordinal) ? 0.07f : 0.16f) / scale;
+                var clearance = (source.transform.parent != null && source.transform.parent.name.StartsWith("Spine", StringComparison.Ordinal) ? 0.07f : 0.16f) / scale;
                 var size = copy.GetSize();
                 if (copy is MagicaCloth2.MagicaCapsuleCollider capsule)
                     capsule.SetSize(size.x + clearance, size.y + clearance, size.z);
@@ -100,7 +100,7 @@ public sealed class NomadCapeCollisionProfile : MonoBehaviour
             cloth.SetParameterChange();
         }
         foreach (var copy in copies)
-            if (copy != null) Destroy(((Component)copy).gameObject);
+            if (copy != null) Destroy(copy.gameObject);
         copies.Clear();
         attached.Clear();
     }

@@ -42,15 +42,15 @@ namespace ImmersiveTrader.Components
             // This stays hidden while the station's level strip is hidden, since the band is
             // placed beside it.
             bool shown = trader.Length > 0 && trusted
-                && ((Component)_gui.m_craftingStationLevelRoot).gameObject.activeInHierarchy;
+                && _gui.m_craftingStationLevelRoot.gameObject.activeInHierarchy;
 
             // Built only the first time it is needed, so benches without a trader cost nothing.
             if (shown && _panel == null) Build();
             if (_panel == null) return;
 
             // Resetting _next when visibility changes forces a fresh read straight away.
-            if (((Component)_panel).gameObject.activeSelf != shown)
-            { ((Component)_panel).gameObject.SetActive(shown); _next = 0f; }
+            if (_panel.gameObject.activeSelf != shown)
+            { _panel.gameObject.SetActive(shown); _next = 0f; }
 
             MakeRoom(shown);
 
@@ -106,7 +106,7 @@ namespace ImmersiveTrader.Components
             fill.raycastTarget = false;
             _fill = fill.rectTransform;
 
-            ((Component)_panel).gameObject.SetActive(false);    //nobody sees it until the first read says the bench has a trader at it
+            _panel.gameObject.SetActive(false);    //nobody sees it until the first read says the bench has a trader at it
         }
 
         //The search box, where there is one, is narrowed so its right edge ends where this band begins,
