@@ -199,11 +199,11 @@ namespace ImmersiveTrader
         private const string Mark = "@";
         private const string TagPrefix = "w-";
 
-        internal static string Scoped(string key, string tag) => key + "@" + tag;
+        internal static string Scoped(string key, string tag) => key + Mark + tag;
         /// <summary>
         /// Untagged means the key has no "@" directly followed by the world tag prefix.
         /// </summary>
-        internal static bool IsOld(string key) => !key.Contains("@" + WorldTag.Prefix);
+        internal static bool IsOld(string key) => !key.Contains(Mark + WorldTag.Prefix);
 
         /// <summary>What the state knows about the current world: it has its own tag, or none
         /// (its files without one still count), or nothing is known yet.</summary>
