@@ -83,9 +83,9 @@ public sealed class DrarinorInsectProducer : MonoBehaviour
         }
         // The value is clamped to one unit's length, 1200 s, for display only. Example: 900 s
         // stored gives 75% and 05:00 active time left.
-        float value = Mathf.Clamp(zdo.GetFloat(ZDOVars.s_product, 0f), 0f, 1200f);
-        int remaining = Mathf.CeilToInt(1200f - value);
-        return $"Next {(Flies ? "Fly" : "Needle")}: {Mathf.FloorToInt(value * 100f / 1200f)}% ({(remaining / 60):00}:{(remaining % 60):00} active time left)";
+        float value = Mathf.Clamp(zdo.GetFloat(ZDOVars.s_product, 0f), 0f, GardenRules.SecondsPerUnit);
+        int remaining = Mathf.CeilToInt(GardenRules.SecondsPerUnit - value);
+        return $"Next {(Flies ? "Fly" : "Needle")}: {Mathf.FloorToInt(value * 100f / GardenRules.SecondsPerUnit)}% ({(remaining / 60):00}:{(remaining % 60):00} active time left)";
     }
     public string Blocked()
     {
