@@ -155,7 +155,7 @@ namespace ImmersiveTrader.Components
         static float Shift(Vector3 saved, List<float> offsets)
         {
             // A change of under 0.05 on the ground is ignored.
-            if (!GroundAt(saved, out float was, out float now) || Mathf.Abs(now - was) < 0.05f) { return 0f; }
+            if (!GroundAt(saved, out float was, out float now) || Mathf.Abs(now - was) < Least) { return 0f; }
             foreach (float offset in offsets)
             {
                 // The saved position must lie within 0.5 of the old ground and nearer to it than
