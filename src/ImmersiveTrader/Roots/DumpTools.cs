@@ -569,12 +569,12 @@ internal static class DumpTools
         for (int i = 0; i < groups.Count && i < 40; i++)
         {
             var g = groups[i];
-            var all2 = data[g[0]].b.Value;
-            foreach (int k in g) all2.Encapsulate(data[k].b.Value);
-            sb.AppendLine().Append("[").Append(i).Append("] ").Append(g.Count).Append(" objects, size (").Append(all2.size.x.ToString("F1")).Append(",").Append(all2.size.y.ToString("F1")).Append(",").Append(all2.size.z.ToString("F1")).Append("), ").Append((all2.center - o).ToString("F0")).Append(" from you").AppendLine();
+            var groupBounds = data[g[0]].b.Value;
+            foreach (int k in g) groupBounds.Encapsulate(data[k].b.Value);
+            sb.AppendLine().Append("[").Append(i).Append("] ").Append(g.Count).Append(" objects, size (").Append(groupBounds.size.x.ToString("F1")).Append(",").Append(groupBounds.size.y.ToString("F1")).Append(",").Append(groupBounds.size.z.ToString("F1")).Append("), ").Append((groupBounds.center - o).ToString("F0")).Append(" from you").AppendLine();
             // The reference point is the horizontal centre of the group at its lowest point, so
             // listed positions have floor level 0.
-            var centre = new Vector3(all2.center.x, all2.min.y, all2.center.z);
+            var centre = new Vector3(groupBounds.center.x, groupBounds.min.y, groupBounds.center.z);
             foreach (int k in g)
             {
                 var v = data[k].v;
