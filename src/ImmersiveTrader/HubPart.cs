@@ -60,13 +60,13 @@ namespace ImmersiveTrader
                 {
                     Row(label, "check failed", false);
                 }
-                else if (!rep.Counts.TryGetValue(label, out var done0))
+                else if (!rep.Counts.TryGetValue(label, out var counted))
                 {
                     Row(label, "n/a", null);
                 }
                 else
                 {
-                    Row(label, N(done0.done) + "/" + done0.wanted, done0.done >= done0.wanted);
+                    Row(label, N(counted.done) + "/" + counted.wanted, counted.done >= counted.wanted);
                 }
             }
             Count("Items", "Items");
