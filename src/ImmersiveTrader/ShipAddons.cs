@@ -389,10 +389,10 @@ namespace ImmersiveTrader
                             UnityEngine.Object.DestroyImmediate(m);
                         }
                     }
-                    var star0 = (RectTransform)copy.transform;
-                    star0.anchorMin = star0.anchorMax = tl;
-                    star0.pivot = tl;
-                    star0.anchoredPosition = new Vector2(costX, -y - 4f);
+                    var starRect = (RectTransform)copy.transform;
+                    starRect.anchorMin = starRect.anchorMax = tl;
+                    starRect.pivot = tl;
+                    starRect.anchoredPosition = new Vector2(costX, -y - 4f);
                     foreach (TMPro.TMP_Text t in copy.GetComponentsInChildren<TMPro.TMP_Text>(true))
                     {
                         t.gameObject.SetActive(true);
@@ -570,8 +570,8 @@ namespace ImmersiveTrader
             var tl = new Vector2(0f, 1f);
 
             Image back = QuestSkin.Inset("Totals", parent, new Vector2(x, -(height - h - 10f)), new Vector2(w, h), 0.42f);
-            var back0 = back.rectTransform;
-            var heading = QuestUi.Label("Heading", back0, tl, tl, new Vector2(12f, -8f), new Vector2(w - 24f, 26f), 20, QuestUi.Orange, TextAnchor.MiddleLeft, true, true);
+            var backRect = back.rectTransform;
+            var heading = QuestUi.Label("Heading", backRect, tl, tl, new Vector2(12f, -8f), new Vector2(w - 24f, 26f), 20, QuestUi.Orange, TextAnchor.MiddleLeft, true, true);
             heading.text = Tr.T("Total bonuses");
 
             ShipUpgrades.Effects e = ShipUpgrades.TotalOf(Player.m_localPlayer);
@@ -593,7 +593,7 @@ namespace ImmersiveTrader
                 // than eight rows would run off the panel's foot.
                 int col = i < 4 ? 0 : 1;
                 int row = i < 4 ? i : i - 4;
-                var line = QuestUi.Label("Row", back0, tl, tl, new Vector2(12f + col * (colW + 12f), -(38f + row * 24f)), new Vector2(colW, 24f), 16, QuestUi.Body, TextAnchor.MiddleLeft, true, true);
+                var line = QuestUi.Label("Row", backRect, tl, tl, new Vector2(12f + col * (colW + 12f), -(38f + row * 24f)), new Vector2(colW, 24f), 16, QuestUi.Body, TextAnchor.MiddleLeft, true, true);
                 var r = rows[i];
                 // Values are fractions shown as percents. 0.125 shows as +12.5%. A value of zero
                 // or below shows a grey dash, so a negative total is never shown.
