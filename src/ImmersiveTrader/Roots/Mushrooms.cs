@@ -94,13 +94,13 @@ internal static class Mushrooms
                 // The stump and cap meshes come from the same model, so the regrowing stump lines
                 // up with the cap it grows back into.
                 Split(whole, out Mesh stump, out Mesh cap);
-                GameObject item2 = RegisterItem(def, item, whole, material, icon);
+                GameObject newItem = RegisterItem(def, item, whole, material, icon);
                 // The plant needs the new item, and the stump and planted piece both need the new
                 // plant, so these calls must stay in this order.
-                GameObject plant2 = RegisterPlant(def, plant, item2, whole, stump, cap, material);
-                RegisterStump(def, plant2, item2, stump, material);
-                RegisterPlanting(def, plant2, icon);
-                RegisterWild(def, plant2);
+                GameObject newPlant = RegisterPlant(def, plant, newItem, whole, stump, cap, material);
+                RegisterStump(def, newPlant, newItem, stump, material);
+                RegisterPlanting(def, newPlant, icon);
+                RegisterWild(def, newPlant);
                 RootsModule.Log("Registered " + def.PlantId + ", " + def.PlantedId + ", " +
                                 def.StumpId + ", " + def.WildId + " and " + def.ItemId + ".");
             }
