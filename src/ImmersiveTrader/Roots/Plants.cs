@@ -15,15 +15,15 @@ namespace ImmersiveTrader.Roots {
         internal static void Register(Action<string> error) {
             foreach (PlantItem item in PlantCatalog.Items) {
                 try {
-                    GameObject item2 = PrefabManager.Instance.GetPrefab(item.Seed ? "CarrotSeeds" : "Carrot");
-                    if (!item2) throw new Exception("Missing native crop item");
-                    GameObject obj = RootsModule.Clone(item.Prefab, item2);
+                    GameObject nativeCrop = PrefabManager.Instance.GetPrefab(item.Seed ? "CarrotSeeds" : "Carrot");
+                    if (!nativeCrop) throw new Exception("Missing native crop item");
+                    GameObject obj = RootsModule.Clone(item.Prefab, nativeCrop);
                     ItemDrop drop = obj.GetComponent<ItemDrop>();
                     ItemDrop.ItemData.SharedData data = new ItemDrop.ItemData.SharedData();
                     // Copies every SharedData field from the native carrot item so the clone gets
                     // its own shared data. Otherwise edits to name, icon and stack size below
                     // would change the native item as well.
-                    foreach (System.Reflection.FieldInfo field in typeof(ItemDrop.ItemData.SharedData).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)) field.SetValue(data, field.GetValue(item2.GetComponent<ItemDrop>().m_itemData.m_shared));
+                    foreach (System.Reflection.FieldInfo field in typeof(ItemDrop.ItemData.SharedData).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)) field.SetValue(data, field.GetValue(nativeCrop.GetComponent<ItemDrop>().m_itemData.m_shared));
                     // A fresh ItemData keeps the clone from sharing stack and drop state with the
                     // source prefab.
                     drop.m_itemData = new ItemDrop.ItemData();
