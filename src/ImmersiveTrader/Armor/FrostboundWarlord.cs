@@ -270,8 +270,8 @@ namespace ImmersiveTrader.Armor
                 Material[] materials = renderer.sharedMaterials;
                 if (materials.Length == 2)
                 {
-                    Material part2 = MakeMaterial(game, materials[1], original);
-                    renderer.sharedMaterials = new[] { material, part2 };
+                    Material secondMaterial = MakeMaterial(game, materials[1], original);
+                    renderer.sharedMaterials = new[] { material, secondMaterial };
                 }
                 else renderer.sharedMaterial = material;
             }
