@@ -196,7 +196,7 @@ namespace ImmersiveTrader.Armor
                 throw new Exception("no readable mesh on " + HornDonor);
             var male = Antlers(source.sharedMesh, MalePos, MaleNeg, "IT_PlainsHorns_male", true);
             var female = Antlers(source.sharedMesh, FemalePos, FemaleNeg, "IT_PlainsHorns_female", true);
-            var ground2 = Antlers(source.sharedMesh, GroundPos, GroundNeg, "IT_PlainsHorns_ground", false);
+            var groundHorns = Antlers(source.sharedMesh, GroundPos, GroundNeg, "IT_PlainsHorns_ground", false);
             // This needs the PlGenderVariant that SkinnedHolder added, so AddHorns must only be
             // called with a holder built there.
             var variant = holder.GetComponent<PlGenderVariant>();
@@ -204,7 +204,7 @@ namespace ImmersiveTrader.Armor
             variant.femaleHorns = Worn("horns_female", female);
             var tmesh = new GameObject("horns") { layer = layer };
             tmesh.transform.SetParent(ground, false);
-            tmesh.AddComponent<MeshFilter>().sharedMesh = ground2;
+            tmesh.AddComponent<MeshFilter>().sharedMesh = groundHorns;
             tmesh.AddComponent<MeshRenderer>().sharedMaterial = source.sharedMaterial;
             Plugin.Log.LogInfo("Plains Studded: shaman antlers on the helm, " + male.vertexCount + " vertices, " + (male.triangles.Length / 3) + " triangles");
         }
