@@ -297,19 +297,19 @@ namespace ImmersiveTrader.Armor {
       var add = AccessTools.Method(typeof(Localization), "AddWord");
       // The keys are used as "$item_…", but the table stores them without the leading '$'; a
       // missing text is stored as an empty string.
-      Action<string, string> add2 = (key, value) => add.Invoke(loc, new object[] { key.TrimStart('$'), value ?? "" });
+      Action<string, string> addWord = (key, value) => add.Invoke(loc, new object[] { key.TrimStart('$'), value ?? "" });
       foreach (JObject item in (JArray)data["pieces"]) {
         string key = ItemKey((string)item["id"]);
         JObject text = Text(item, language);
-        add2(key, (string)text["name"]);
-        add2(key + "_description", (string)text["description"]);
+        addWord(key, (string)text["name"]);
+        addWord(key + "_description", (string)text["description"]);
       }
       JObject effect = data["setBonus"]?["effect"] as JObject;
       if (effect != null) {
         string key = EffectKey((string)effect["id"]);
         JObject text = Text(effect, language);
-        add2(key, (string)text["name"]);
-        add2(key + "_tooltip", (string)text["tooltip"]);
+        addWord(key, (string)text["name"]);
+        addWord(key + "_tooltip", (string)text["tooltip"]);
       }
     }
   }
