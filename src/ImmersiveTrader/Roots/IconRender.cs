@@ -21,7 +21,7 @@ internal static class IconRender
         // Returns null with no graphics device, for example on a headless server, because there is
         // nothing to render with.
         if (IconSizing.NoGpu) return null;
-        GameObject model = null, lightGo1 = null, lightGo2 = null, camGo = null;
+        GameObject model = null, keyGo = null, fillGo = null, camGo = null;
         RenderTexture rt = null;
         try
         {
@@ -52,22 +52,22 @@ internal static class IconRender
             cam.nearClipPlane = 0.1f;
             cam.farClipPlane = 30f;
 
-            lightGo1 = new GameObject("DRARINOR icon key");
-            var key = lightGo1.AddComponent<Light>();
+            keyGo = new GameObject("DRARINOR icon key");
+            var key = keyGo.AddComponent<Light>();
             key.type = LightType.Directional;
             key.cullingMask = 1 << PieceLayer;
             key.color = new Color(1.0f, 0.93f, 0.82f);
             key.intensity = 1.15f;
             // The key light is tied to the view yaw, so the shading stays the same from whichever
             // side the icon is taken.
-            lightGo1.transform.rotation = Quaternion.Euler(40f, yaw - 35f, 0f);
-            lightGo2 = new GameObject("DRARINOR icon fill");
-            var fill = lightGo2.AddComponent<Light>();
+            keyGo.transform.rotation = Quaternion.Euler(40f, yaw - 35f, 0f);
+            fillGo = new GameObject("DRARINOR icon fill");
+            var fill = fillGo.AddComponent<Light>();
             fill.type = LightType.Directional;
             fill.cullingMask = 1 << PieceLayer;
             fill.color = new Color(0.65f, 0.72f, 0.85f);
             fill.intensity = 0.55f;
-            lightGo2.transform.rotation = Quaternion.Euler(15f, yaw + 140f, 0f);
+            fillGo.transform.rotation = Quaternion.Euler(15f, yaw + 140f, 0f);
 
             rt = RenderTexture.GetTemporary(size, size, 24, RenderTextureFormat.ARGB32);
             cam.targetTexture = rt;
@@ -97,7 +97,7 @@ internal static class IconRender
             // Cleanup runs on every exit path, including early returns, so no temporary texture or
             // scene object is left behind.
             if (rt != null) RenderTexture.ReleaseTemporary(rt);
-            foreach (var item in new[] { model, camGo, lightGo1, lightGo2 })
+            foreach (var item in new[] { model, camGo, keyGo, fillGo })
                 if (item) UnityEngine.Object.DestroyImmediate(item);
         }
     }
