@@ -175,12 +175,12 @@ namespace ImmersiveTrader.Chains
             // Only pieces found under the crafting bar are moved; the first position and size seen
             // are kept so each frame shifts from the same base and never accumulates.
             if (!(gui.m_crafting.Find(name) is RectTransform piece)) return;
-            if (!origins.TryGetValue(piece, out var base0))
-                origins[piece] = base0 = new[] { piece.anchoredPosition, piece.sizeDelta };
+            if (!origins.TryGetValue(piece, out var original))
+                origins[piece] = original = new[] { piece.anchoredPosition, piece.sizeDelta };
 
-            piece.anchoredPosition = base0[0] + new Vector2(shift, 0f);
+            piece.anchoredPosition = original[0] + new Vector2(shift, 0f);
             // The search box shrinks by the same amount it moves, but never below 60 wide.
-            if (box) piece.sizeDelta = new Vector2(Mathf.Max(60f, base0[1].x - shift), base0[1].y);
+            if (box) piece.sizeDelta = new Vector2(Mathf.Max(60f, original[1].x - shift), original[1].y);
         }
 
         private void Press()
