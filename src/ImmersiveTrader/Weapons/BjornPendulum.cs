@@ -46,8 +46,8 @@ namespace ImmersiveTrader.Weapons
         private float lampRange;
         private float lampBase;
         private readonly List<Action<float>> ticks = new List<Action<float>>();
-        private Vector3 sk;
-        private Vector3 sko;
+        private Vector3 bob;
+        private Vector3 bobLast;
         private bool built;
         private bool init;
         private bool auraDone;
@@ -263,8 +263,8 @@ namespace ImmersiveTrader.Weapons
 
         private void Hang(Vector3 anchor)
         {
-            sk = anchor + Vector3.down * ChainLength;
-            sko = sk;
+            bob = anchor + Vector3.down * ChainLength;
+            bobLast = bob;
             Chain(anchor);
             init = true;
         }
@@ -282,27 +282,27 @@ namespace ImmersiveTrader.Weapons
             for (int i = 0; i < substeps; i++)
             {
                 // The speed is taken from the last two positions, damped by 0.965 each substep.
-                Vector3 v = (sk - sko) * Damping;
+                Vector3 v = (bob - bobLast) * Damping;
                 // The cap is in metres per substep. At dt 0.05 with three substeps this is 3.5 ×
                 // 0.0167 ≈ 0.058 m.
                 float cap = SpeedCap * step;
                 float speed = v.magnitude;
                 if (speed > cap) v *= cap / speed;
-                sko = sk;
-                sk += v + motion * (step * step);
-                Vector3 d = sk - anchor;
+                bobLast = bob;
+                bob += v + motion * (step * step);
+                Vector3 d = bob - anchor;
                 float dist = d.magnitude;
                 if (dist > length)
                 {
                     Vector3 n = d / dist;
-                    sk = anchor + n * length;
-                    Vector3 dv = sk - sko;
+                    bob = anchor + n * length;
+                    Vector3 dv = bob - bobLast;
                     float outward = Vector3.Dot(dv, n);
                     // Only the outward part of the speed is removed at the chain's full length, so
                     // the swing keeps its sideways motion.
-                    if (outward > 0f) sko = sk - (dv - n * outward);
+                    if (outward > 0f) bobLast = bob - (dv - n * outward);
                 }
-                Vector3 e = sk - anchor;
+                Vector3 e = bob - anchor;
                 float rise = -e.y;
                 // ChainLength is 1.43 / 6 ≈ 0.238 m, so fold ≈ 0.062 m. The rest point then lies
                 // 0.062 m below the anchor and √(0.238² − 0.062²) ≈ 0.230 m out, which is still
@@ -316,10 +316,10 @@ namespace ImmersiveTrader.Weapons
                     // forward is used.
                     Vector3 dir = span > 1e-4f ? flat / span : Vector3.forward;
                     Vector3 rest = anchor + Vector3.down * fold + dir * Mathf.Sqrt(Mathf.Max(0f, length * length - fold * fold));
-                    // Moving sko by the same shift as sk, from a point halfway to sk, keeps about
+                    // Moving bobLast by the same shift as bob, from a point halfway to bob, keeps about
                     // half the former speed after the bob is set down.
-                    sko = Vector3.Lerp(sko, sk, 0.5f) + (rest - sk);
-                    sk = rest;
+                    bobLast = Vector3.Lerp(bobLast, bob, 0.5f) + (rest - bob);
+                    bob = rest;
                 }
                 Collide();
             }
@@ -330,12 +330,12 @@ namespace ImmersiveTrader.Weapons
         private void Collide()
         {
             float floorOnBob = TrophyHang;
-            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(sk, out float ground) && sk.y < ground + floorOnBob)
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(bob, out float ground) && bob.y < ground + floorOnBob)
             {
-                sk.y = ground + floorOnBob;
-                // Pulling sko 85% of the way to sk takes away most of the speed on ground contact,
+                bob.y = ground + floorOnBob;
+                // Pulling bobLast 85% of the way to bob takes away most of the speed on ground contact,
                 // so the bob settles instead of bouncing.
-                sko = Vector3.Lerp(sko, sk, 0.85f);
+                bobLast = Vector3.Lerp(bobLast, bob, 0.85f);
             }
         }
 
@@ -345,7 +345,7 @@ namespace ImmersiveTrader.Weapons
         /// </summary>
         private void Chain(Vector3 anchor)
         {
-            Vector3 span = sk - anchor;
+            Vector3 span = bob - anchor;
             float chord = span.magnitude;
             // The sag grows as the chain slackens. For example, chord 0.1 with length 0.238 gives
             // √(0.375 × 0.1 × 0.138) ≈ 0.072 m at the middle. The 0.02 floor keeps the chain
@@ -357,7 +357,7 @@ namespace ImmersiveTrader.Weapons
                 float fraction = (float)i / Segments;
                 // 4f(1 − f) is 0 at both ends and 1 at the middle, so the ends stay on the anchor
                 // and the bob.
-                p[i] = Vector3.Lerp(anchor, sk, fraction) + Vector3.down * (sag * 4f * fraction * (1f - fraction));
+                p[i] = Vector3.Lerp(anchor, bob, fraction) + Vector3.down * (sag * 4f * fraction * (1f - fraction));
             }
         }
 
@@ -369,7 +369,7 @@ namespace ImmersiveTrader.Weapons
         {
             // A throw is ignored before the staff is built or while the trophy is already out.
             if (!built || phase != Phase.Hang) return;
-            head = sk;
+            head = bob;
             throwDir = direction.normalized;
             range = maxRange;
             flown = 0f;
@@ -415,9 +415,9 @@ namespace ImmersiveTrader.Weapons
             // 540 degrees a second is one and a half turns a second.
             spin += dt * 540f;
             // The chain runs from the hand to the flying bob, dipping a little at its middle.
-            sk = head;
+            bob = head;
             // While thrown the bob has no verlet speed. It follows head exactly.
-            sko = head;
+            bobLast = head;
             float dip = phase == Phase.Out ? 0.04f : 0.12f;
             for (int i = 0; i <= Segments; i++)
             {
@@ -428,13 +428,13 @@ namespace ImmersiveTrader.Weapons
 
         private void Show(Vector3 anchor, float dt)
         {
-            Vector3 line = sk - anchor;
+            Vector3 line = bob - anchor;
             Vector3 up = line.sqrMagnitude > 1e-8f ? line.normalized : Vector3.down;
             for (int i = 0; i < Segments; i++) chain.SetPosition(i, p[i]);
             // The last point reaches 0.09 m past the bob along the chain, into the skull, so no
             // gap shows between chain and skull.
-            chain.SetPosition(Segments, sk + up * ChainOverlap);
-            trophy.position = sk;
+            chain.SetPosition(Segments, bob + up * ChainOverlap);
+            trophy.position = bob;
             Vector3 face = owner != null ? -owner.transform.forward : -transform.forward;
             face = Vector3.ProjectOnPlane(face, up);
             // If the facing lies along the chain, projecting it leaves almost nothing, so the
