@@ -34,7 +34,7 @@ namespace ImmersiveTrader.Weapons
         private float speedOut = 15f;
         private float speedBack = 22f;
 
-        private readonly Vector3[] p = new Vector3[Segments + 1];
+        private readonly Vector3[] chainPoints = new Vector3[Segments + 1];
         private Transform tip;
         private Transform trophy;
         private Transform skull;
@@ -357,7 +357,7 @@ namespace ImmersiveTrader.Weapons
                 float fraction = (float)i / Segments;
                 // 4f(1 − f) is 0 at both ends and 1 at the middle, so the ends stay on the anchor
                 // and the bob.
-                p[i] = Vector3.Lerp(anchor, bob, fraction) + Vector3.down * (sag * 4f * fraction * (1f - fraction));
+                chainPoints[i] = Vector3.Lerp(anchor, bob, fraction) + Vector3.down * (sag * 4f * fraction * (1f - fraction));
             }
         }
 
@@ -422,7 +422,7 @@ namespace ImmersiveTrader.Weapons
             for (int i = 0; i <= Segments; i++)
             {
                 float fraction = (float)i / Segments;
-                p[i] = Vector3.Lerp(anchor, head, fraction) + Vector3.down * (dip * Mathf.Sin(Mathf.PI * fraction));
+                chainPoints[i] = Vector3.Lerp(anchor, head, fraction) + Vector3.down * (dip * Mathf.Sin(Mathf.PI * fraction));
             }
         }
 
@@ -430,7 +430,7 @@ namespace ImmersiveTrader.Weapons
         {
             Vector3 line = bob - anchor;
             Vector3 up = line.sqrMagnitude > 1e-8f ? line.normalized : Vector3.down;
-            for (int i = 0; i < Segments; i++) chain.SetPosition(i, p[i]);
+            for (int i = 0; i < Segments; i++) chain.SetPosition(i, chainPoints[i]);
             // The last point reaches 0.09 m past the bob along the chain, into the skull, so no
             // gap shows between chain and skull.
             chain.SetPosition(Segments, bob + up * ChainOverlap);
@@ -475,7 +475,7 @@ namespace ImmersiveTrader.Weapons
             boltCore.enabled = flying;
             if (!flying) return;
             Vector3 from = anchor;
-            Vector3 to = p[Segments] + Vector3.up * 0f;
+            Vector3 to = chainPoints[Segments] + Vector3.up * 0f;
             Vector3 axis = to - from;
             float dist = axis.magnitude;
             // Under 5 cm there is no axis worth drawing. The previous points are left as they
