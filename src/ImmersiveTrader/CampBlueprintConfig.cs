@@ -673,8 +673,8 @@ caravan ; mokra_dzika ; file ; 20.77 ; 1.05 ; 3.36 ; 231.6
                     TryF(w[3], out var dvx) && TryF(w[4], out var dvy) && TryF(w[5], out var dvz) && TryF(w[6], out var dvr):
                     _dummies.Add(new BoardSpot(w[1], "file", new Vector2(dvx, dvz), dvr, dvy));
                     break;
-                case "dummy" when w.Length >= 5 && w[1].Length > 0 && TryF(w[2], out var dlx2) && TryF(w[3], out var dlz2) && TryF(w[4], out var dlr2):
-                    _dummies.Add(new BoardSpot(w[1], "local", new Vector2(dlx2, dlz2), dlr2));
+                case "dummy" when w.Length >= 5 && w[1].Length > 0 && TryF(w[2], out var dlx) && TryF(w[3], out var dlz) && TryF(w[4], out var dlr):
+                    _dummies.Add(new BoardSpot(w[1], "local", new Vector2(dlx, dlz), dlr));
                     break;
                 case "board" when w.Length >= 7 && w[1].Length > 0 && w[2].Equals("file", StringComparison.OrdinalIgnoreCase) &&
                     TryF(w[3], out var bfx) && TryF(w[4], out var bfy) && TryF(w[5], out var bfz) && TryF(w[6], out var bfr):
