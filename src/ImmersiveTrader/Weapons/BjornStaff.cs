@@ -261,9 +261,9 @@ namespace ImmersiveTrader.Weapons {
 
             Mesh mesh = ObriNia.Dungeons.Models.Mesh("bjorn_handle");
             if (mesh == null) throw new InvalidOperationException("the handle model bjorn_handle is not in the mod");
-            Transform berf = axe.transform.Find("attach/default");
+            Transform axeModel = axe.transform.Find("attach/default");
             // Material is borrowed from the axe, not copied, so it is shared with that prefab.
-            Material material = berf != null ? berf.GetComponent<MeshRenderer>().sharedMaterial : null;
+            Material material = axeModel != null ? axeModel.GetComponent<MeshRenderer>().sharedMaterial : null;
             if (material == null) throw new InvalidOperationException("the Berserkir axe's material was not found");
 
             GameObject holder = new GameObject("shaft");
