@@ -215,8 +215,8 @@ namespace ImmersiveTrader
                 if (h == null) continue;
                 Add(h.m_defaultItems); Add(h.m_randomWeapon); Add(h.m_randomArmor); Add(h.m_randomShield);
                 if (h.m_randomSets != null)
-                    foreach (var set_ in h.m_randomSets)
-                        if (set_ != null) Add(set_.m_items);
+                    foreach (var randomSet in h.m_randomSets)
+                        if (randomSet != null) Add(randomSet.m_items);
                 // A local function so each gear list can be added with its null entries skipped;
                 // names compare ordinally.
                 void Add(GameObject[] list)
