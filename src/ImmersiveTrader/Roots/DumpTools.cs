@@ -589,13 +589,13 @@ internal static class DumpTools
                 {
                     Mesh m = r is MeshRenderer ? (r.GetComponent<MeshFilter>() ? r.GetComponent<MeshFilter>().sharedMesh : null) : (r as SkinnedMeshRenderer).sharedMesh;
                     if (!m) continue;
-                    var oo = new GameObject("m");
-                    oo.transform.SetParent(go.transform, false);
-                    oo.transform.position = r.transform.position - centre;
-                    oo.transform.rotation = r.transform.rotation;
-                    oo.transform.localScale = r.transform.lossyScale;
-                    oo.AddComponent<MeshFilter>().sharedMesh = m;
-                    oo.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;
+                    var meshObject = new GameObject("m");
+                    meshObject.transform.SetParent(go.transform, false);
+                    meshObject.transform.position = r.transform.position - centre;
+                    meshObject.transform.rotation = r.transform.rotation;
+                    meshObject.transform.localScale = r.transform.lossyScale;
+                    meshObject.AddComponent<MeshFilter>().sharedMesh = m;
+                    meshObject.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;
                 }
             }, 25, 22);
             if (pic != null)
