@@ -88,8 +88,8 @@ namespace ImmersiveTrader
                 string rest = text.Substring(colon + 2);
                 // The recursion ends because the text gets shorter each time; nested labels such
                 // as "A: B: text" are handled one at a time.
-                string rr = Received(rest);
-                if (rr != rest) return text.Substring(0, colon + 2) + rr;
+                string translated = Received(rest);
+                if (translated != rest) return text.Substring(0, colon + 2) + translated;
             }
             return text;
         }
