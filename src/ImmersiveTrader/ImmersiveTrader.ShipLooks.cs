@@ -677,10 +677,10 @@ namespace ImmersiveTrader
                         // reach the middle of most hulls.
                         var ro = ship.transform.TransformPoint(new Vector3(side * (inner + 2f), y, z));
                         var dir = ship.transform.right * -side;
-                        if (HitShip(ship, ro, dir, 6f, out var inn))
+                        if (HitShip(ship, ro, dir, 6f, out var hit))
                         {
-                            point = inn.point;
-                            normal = inn.normal;
+                            point = hit.point;
+                            normal = hit.normal;
                         }
                         else
                         {
