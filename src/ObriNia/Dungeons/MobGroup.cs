@@ -80,14 +80,14 @@ namespace ObriNia.Dungeons
             }
             // The trigger point is in the parent's space. Without a trigger the group's own
             // position and Radius are used.
-            Vector3 vector = (HasTrigger && base.transform.parent != null) ? base.transform.parent.TransformPoint(TriggerLocal) : base.transform.position;
-            Vector3 vector2 = localPlayer.transform.position - vector;
-            if (Mathf.Abs(vector2.y) > Rise)
+            Vector3 centre = (HasTrigger && base.transform.parent != null) ? base.transform.parent.TransformPoint(TriggerLocal) : base.transform.position;
+            Vector3 offset = localPlayer.transform.position - centre;
+            if (Mathf.Abs(offset.y) > Rise)
             {
                 return;
             }
-            vector2.y = 0f;
-            if (vector2.magnitude > (HasTrigger ? TriggerRadius : Radius))
+            offset.y = 0f;
+            if (offset.magnitude > (HasTrigger ? TriggerRadius : Radius))
             {
                 return;
             }
@@ -118,21 +118,21 @@ namespace ObriNia.Dungeons
             {
                 return;
             }
-            string @string = State.GetString(State.K(Id, "ids"));
+            string ids = State.GetString(State.K(Id, "ids"));
             Player localPlayer = Player.m_localPlayer;
             // An empty id list is never marked dead, so a spawn that produced no network objects
             // does not fire OnDead.
-            if (@string.Length == 0 || localPlayer == null || Vector3.Distance(localPlayer.transform.position, base.transform.position) > 100f)
+            if (ids.Length == 0 || localPlayer == null || Vector3.Distance(localPlayer.transform.position, base.transform.position) > 100f)
             {
                 return;
             }
-            string[] array = @string.Split(',');
-            for (int i = 0; i < array.Length; i++)
+            string[] entries = ids.Split(',');
+            for (int i = 0; i < entries.Length; i++)
             {
-                string[] array2 = array[i].Split(':');
+                string[] parts = entries[i].Split(':');
                 long uid;
                 uint id;
-                if (array2.Length == 2 && long.TryParse(array2[0], out uid) && uint.TryParse(array2[1], out id) && ZDOMan.instance.GetZDO(new ZDOID(uid, id)) != null)
+                if (parts.Length == 2 && long.TryParse(parts[0], out uid) && uint.TryParse(parts[1], out id) && ZDOMan.instance.GetZDO(new ZDOID(uid, id)) != null)
                 {
                     return;
                 }
@@ -159,8 +159,8 @@ namespace ObriNia.Dungeons
                 uint id;
                 if (parts.Length == 2 && long.TryParse(parts[0], out uid) && uint.TryParse(parts[1], out id))
                 {
-                    ZDO zDO = ZDOMan.instance.GetZDO(new ZDOID(uid, id));
-                    if (zDO != null && Vector3.Distance(zDO.GetPosition(), point) <= r)
+                    ZDO zdo = ZDOMan.instance.GetZDO(new ZDOID(uid, id));
+                    if (zdo != null && Vector3.Distance(zdo.GetPosition(), point) <= r)
                     {
                         return true;
                     }
@@ -202,122 +202,122 @@ namespace ObriNia.Dungeons
                 Host.Log.LogInfo("IT dung mobs " + Id + ": nothing stands up in this run (decided at the entry).");
                 return;
             }
-            List<string> list = new List<string>();
-            List<string[]> list2 = new List<string[]>();
+            List<string> ids = new List<string>();
+            List<string[]> picks = new List<string[]>();
             // List entries are separated by '|' and have the form
             // "name[/alt...][*count]:stars:tag". The tag may be bow, elite or boss, and the count
             // is clamped to 1 to 12. Example: "A/B*3:1:bow" gives three creatures, each picked at
             // random from A or B.
-            string[] array = List.Split('|');
-            for (int i = 0; i < array.Length; i++)
+            string[] entries = List.Split('|');
+            for (int i = 0; i < entries.Length; i++)
             {
-                string[] array2 = array[i].Trim().Split(':');
-                if (array2.Length == 0 || array2[0].Length == 0)
+                string[] fields = entries[i].Trim().Split(':');
+                if (fields.Length == 0 || fields[0].Length == 0)
                 {
                     continue;
                 }
-                int num = 1;
-                string text = array2[0];
-                int num2 = text.IndexOf('*');
-                if (num2 > 0)
+                int count = 1;
+                string names = fields[0];
+                int starAt = names.IndexOf('*');
+                if (starAt > 0)
                 {
-                    // If the count does not parse, num becomes 0 and the clamp raises it to 1.
-                    int.TryParse(text.Substring(num2 + 1), out num);
-                    text = text.Substring(0, num2);
+                    // If the count does not parse, count becomes 0 and the clamp raises it to 1.
+                    int.TryParse(names.Substring(starAt + 1), out count);
+                    names = names.Substring(0, starAt);
                 }
-                string[] array3 = text.Split('/');
-                for (int j = 0; j < Mathf.Clamp(num, 1, 12); j++)
+                string[] choices = names.Split('/');
+                for (int j = 0; j < Mathf.Clamp(count, 1, 12); j++)
                 {
-                    string[] array4 = (string[])array2.Clone();
-                    array4[0] = array3[(array3.Length > 1) ? UnityEngine.Random.Range(0, array3.Length) : 0].Trim();
-                    list2.Add(array4);
+                    string[] pick = (string[])fields.Clone();
+                    pick[0] = choices[(choices.Length > 1) ? UnityEngine.Random.Range(0, choices.Length) : 0].Trim();
+                    picks.Add(pick);
                 }
             }
-            for (int m = 0; m < list2.Count; m++)
+            for (int m = 0; m < picks.Count; m++)
             {
-                string[] array5 = list2[m];
-                GameObject prefab = instance.GetPrefab(array5[0]);
+                string[] pick = picks[m];
+                GameObject prefab = instance.GetPrefab(pick[0]);
                 if (prefab == null)
                 {
-                    Host.Log.LogWarning("IT dung mobs: no creature " + array5[0]);
+                    Host.Log.LogWarning("IT dung mobs: no creature " + pick[0]);
                     continue;
                 }
-                int num3 = ((array5.Length > 1) ? ((int)Info.Num(new Dictionary<string, string> { { "s", array5[1] } }, "s", 0f)) : 0);
-                bool flag = array5.Length > 2 && array5[2] == "bow";
-                bool flag2 = Creatures.Registered.ContainsKey(array5[0]);
-                bool flag3 = flag2 && array5.Length > 2 && array5[2] == "elite";
-                bool flag4 = flag2 && array5.Length > 2 && array5[2] == "boss";
-                bool plainBoss = !flag2 && array5.Length > 2 && array5[2] == "boss";
-                bool brother = array5[0].StartsWith(Host.Id("TD_CryptWarden_Bro"), StringComparison.Ordinal);
-                bool flag5 = array5[0] == Items.Wraith || array5[0] == Items.Warrior || brother;
-                bool flag6 = array5[0] == Difficulty.Boss || plainBoss || flag5 || flag4;
+                int stars = ((pick.Length > 1) ? ((int)Info.Num(new Dictionary<string, string> { { "s", pick[1] } }, "s", 0f)) : 0);
+                bool bow = pick.Length > 2 && pick[2] == "bow";
+                bool registered = Creatures.Registered.ContainsKey(pick[0]);
+                bool elite = registered && pick.Length > 2 && pick[2] == "elite";
+                bool registeredBoss = registered && pick.Length > 2 && pick[2] == "boss";
+                bool plainBoss = !registered && pick.Length > 2 && pick[2] == "boss";
+                bool brother = pick[0].StartsWith(Host.Id("TD_CryptWarden_Bro"), StringComparison.Ordinal);
+                bool scriptedBoss = pick[0] == Items.Wraith || pick[0] == Items.Warrior || brother;
+                bool boss = pick[0] == Difficulty.Boss || plainBoss || scriptedBoss || registeredBoss;
                 // Bosses take their stars from the level alone and ignore the listed stars. Elites
                 // get two extra stars.
-                num3 = ((flag6 ? Difficulty.BossStars(State.Level) : (Difficulty.Stars(State.Level, num3) + (flag3 ? 2 : 0))));
-                Vector3 vector = FreeSpot(m, list2.Count);
-                GameObject gameObject = UnityEngine.Object.Instantiate(prefab, vector, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
-                if (flag)
+                stars = ((boss ? Difficulty.BossStars(State.Level) : (Difficulty.Stars(State.Level, stars) + (elite ? 2 : 0))));
+                Vector3 spot = FreeSpot(m, picks.Count);
+                GameObject creature = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+                if (bow)
                 {
-                    ForceBow(gameObject);
+                    ForceBow(creature);
                 }
-                Character component = gameObject.GetComponent<Character>();
+                Character character = creature.GetComponent<Character>();
                 if (Hunt)
                 {
-                    BaseAI component2 = gameObject.GetComponent<BaseAI>();
-                    if (component2 != null)
+                    BaseAI ai = creature.GetComponent<BaseAI>();
+                    if (ai != null)
                     {
-                        component2.SetHuntPlayer(true);
+                        ai.SetHuntPlayer(true);
                     }
                 }
                 if (Calm && !Hunt)
                 {
-                    gameObject.AddComponent<CalmUntilNear>();
+                    creature.AddComponent<CalmUntilNear>();
                 }
-                if (plainBoss && component != null)
+                if (plainBoss && character != null)
                 {
-                    MakeBoss(gameObject, component);
+                    MakeBoss(creature, character);
                 }
-                if (flag3)
+                if (elite)
                 {
-                    gameObject.transform.localScale = Vector3.one * 1.2f;
+                    creature.transform.localScale = Vector3.one * 1.2f;
                 }
-                if (component != null && num3 > 0)
+                if (character != null && stars > 0)
                 {
                     // SetLevel counts one more than the stars, so a level of stars+1 shows the
                     // star count.
-                    component.SetLevel(num3 + 1);
+                    character.SetLevel(stars + 1);
                 }
-                if (component != null && flag6)
+                if (character != null && boss)
                 {
-                    Difficulty.Empower(component, Difficulty.BossPower(State.Level));
+                    Difficulty.Empower(character, Difficulty.BossPower(State.Level));
                 }
-                if (component != null && flag6)
+                if (character != null && boss)
                 {
-                    Host.Log.LogInfo("IT dung boss " + gameObject.name + ": level " + State.Level + ", power x" + Difficulty.BossPower(State.Level).ToString("0.00") + ", health " + component.GetMaxHealth().ToString("0") + " (the creature's own " + component.GetMaxHealthBase().ToString("0") + "), stars " + num3 + ".");
+                    Host.Log.LogInfo("IT dung boss " + creature.name + ": level " + State.Level + ", power x" + Difficulty.BossPower(State.Level).ToString("0.00") + ", health " + character.GetMaxHealth().ToString("0") + " (the creature's own " + character.GetMaxHealthBase().ToString("0") + "), stars " + stars + ".");
                 }
                 if (brother)
                 {
-                    Brother component3 = gameObject.GetComponent<Brother>();
-                    if (component3 != null)
+                    Brother bro = creature.GetComponent<Brother>();
+                    if (bro != null)
                     {
-                        component3.SetGroup(StringExtensionMethods.GetStableHashCode(Id), base.transform.position);
+                        bro.SetGroup(StringExtensionMethods.GetStableHashCode(Id), base.transform.position);
                     }
                 }
                 // The wraith, the warrior, the brothers and registered bosses never rise from the
                 // ground. A plain boss starts deeper: 4.2 against 3.2.
-                if (Emerging && !flag5 && !flag4)
+                if (Emerging && !scriptedBoss && !registeredBoss)
                 {
-                    Emerge emerge = gameObject.AddComponent<Emerge>();
-                    emerge.Bones = array5[0].StartsWith("Skeleton", StringComparison.Ordinal);
-                    emerge.Begin(vector, (plainBoss ? 4.2f : 3.2f), EmergeSeconds);
+                    Emerge emerge = creature.AddComponent<Emerge>();
+                    emerge.Bones = pick[0].StartsWith("Skeleton", StringComparison.Ordinal);
+                    emerge.Begin(spot, (plainBoss ? 4.2f : 3.2f), EmergeSeconds);
                 }
-                ZNetView component4 = gameObject.GetComponent<ZNetView>();
-                if (component4 != null && component4.IsValid())
+                ZNetView view = creature.GetComponent<ZNetView>();
+                if (view != null && view.IsValid())
                 {
-                    ZDOID uid = component4.GetZDO().m_uid;
+                    ZDOID uid = view.GetZDO().m_uid;
                     // Ids are stored as "UserID:ID" so Watch, Guarding and DestroyMobs can find
                     // the ZDOs again, even after a reload.
-                    list.Add(uid.UserID.ToString() + ":" + uid.ID.ToString());
+                    ids.Add(uid.UserID.ToString() + ":" + uid.ID.ToString());
                 }
             }
             if (Emerging)
@@ -325,8 +325,8 @@ namespace ObriNia.Dungeons
                 HideHeap(1.6f);
             }
             Fx.Play("sfx_spawn", base.transform.position, Quaternion.identity, 4f);
-            State.Set(State.K(Id, "ids"), string.Join(",", list.ToArray()));
-            Host.Log.LogInfo("IT dung mobs " + Id + ": " + list.Count + " creature(s).");
+            State.Set(State.K(Id, "ids"), string.Join(",", ids.ToArray()));
+            Host.Log.LogInfo("IT dung mobs " + Id + ": " + ids.Count + " creature(s).");
         }
 
         private void HideHeap(float within)
@@ -353,16 +353,16 @@ namespace ObriNia.Dungeons
             {
                 solidMask = LayerMask.GetMask(new string[] { "Default", "static_solid", "Default_small", "piece", "terrain" });
             }
-            float num = (float)i * 3.1415927f * 2f / Mathf.Max(1, n);
+            float start = (float)i * 3.1415927f * 2f / Mathf.Max(1, n);
             foreach (float r in new float[] { Spread, Spread * 0.6f, Spread * 1.4f, Spread * 0.3f })
             {
                 for (int j = 0; j < 12; j++)
                 {
-                    float num2 = num + (float)j * 3.1415927f / 6f;
-                    Vector3 vector = base.transform.position + new Vector3(Mathf.Cos(num2), 0f, Mathf.Sin(num2)) * r + Vector3.up * 0.2f;
-                    if (!Physics.CheckCapsule(vector + Vector3.up * 0.55f, vector + Vector3.up * 1.6f, 0.5f, solidMask, QueryTriggerInteraction.Ignore))
+                    float angle = start + (float)j * 3.1415927f / 6f;
+                    Vector3 spot = base.transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * r + Vector3.up * 0.2f;
+                    if (!Physics.CheckCapsule(spot + Vector3.up * 0.55f, spot + Vector3.up * 1.6f, 0.5f, solidMask, QueryTriggerInteraction.Ignore))
                     {
-                        return vector;
+                        return spot;
                     }
                 }
             }
@@ -402,9 +402,9 @@ namespace ObriNia.Dungeons
         /// </summary>
         private static void ForceBow(GameObject go)
         {
-            Humanoid component = go.GetComponent<Humanoid>();
-            ZNetView component2 = go.GetComponent<ZNetView>();
-            if (component == null || component2 == null || !component2.IsValid() || seedField == null)
+            Humanoid humanoid = go.GetComponent<Humanoid>();
+            ZNetView view = go.GetComponent<ZNetView>();
+            if (humanoid == null || view == null || !view.IsValid() || seedField == null)
             {
                 return;
             }
@@ -416,31 +416,31 @@ namespace ObriNia.Dungeons
                 for (int i = 1; i < 20000; i++)
                 {
                     UnityEngine.Random.InitState(i);
-                    if (component.m_randomShield.Length != 0)
+                    if (humanoid.m_randomShield.Length != 0)
                     {
-                        UnityEngine.Random.Range(0, component.m_randomShield.Length);
+                        UnityEngine.Random.Range(0, humanoid.m_randomShield.Length);
                     }
-                    GameObject gameObject = ((component.m_randomWeapon.Length != 0) ? component.m_randomWeapon[UnityEngine.Random.Range(0, component.m_randomWeapon.Length)] : null);
-                    if (component.m_randomArmor.Length != 0)
+                    GameObject weapon = ((humanoid.m_randomWeapon.Length != 0) ? humanoid.m_randomWeapon[UnityEngine.Random.Range(0, humanoid.m_randomWeapon.Length)] : null);
+                    if (humanoid.m_randomArmor.Length != 0)
                     {
-                        UnityEngine.Random.Range(0, component.m_randomArmor.Length);
+                        UnityEngine.Random.Range(0, humanoid.m_randomArmor.Length);
                     }
-                    GameObject[] array = ((component.m_randomSets.Length != 0) ? component.m_randomSets[UnityEngine.Random.Range(0, component.m_randomSets.Length)].m_items : null);
-                    bool flag = gameObject != null && gameObject.name.IndexOf("bow", StringComparison.OrdinalIgnoreCase) >= 0;
-                    if (!flag && array != null)
+                    GameObject[] set = ((humanoid.m_randomSets.Length != 0) ? humanoid.m_randomSets[UnityEngine.Random.Range(0, humanoid.m_randomSets.Length)].m_items : null);
+                    bool hasBow = weapon != null && weapon.name.IndexOf("bow", StringComparison.OrdinalIgnoreCase) >= 0;
+                    if (!hasBow && set != null)
                     {
-                        foreach (GameObject gameObject2 in array)
+                        foreach (GameObject item in set)
                         {
-                            if (gameObject2 != null && gameObject2.name.IndexOf("bow", StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (item != null && item.name.IndexOf("bow", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
-                                flag = true;
+                                hasBow = true;
                             }
                         }
                     }
-                    if (flag)
+                    if (hasBow)
                     {
-                        component2.GetZDO().Set(ZDOVars.s_seed, i, false);
-                        seedField.SetValue(component, i);
+                        view.GetZDO().Set(ZDOVars.s_seed, i, false);
+                        seedField.SetValue(humanoid, i);
                         return;
                     }
                 }
@@ -461,19 +461,19 @@ namespace ObriNia.Dungeons
             {
                 return;
             }
-            string[] array = State.GetString(State.K(Id, "ids")).Split(',');
-            for (int i = 0; i < array.Length; i++)
+            string[] entries = State.GetString(State.K(Id, "ids")).Split(',');
+            for (int i = 0; i < entries.Length; i++)
             {
-                string[] array2 = array[i].Split(':');
+                string[] parts = entries[i].Split(':');
                 long uid;
                 uint id;
-                if (array2.Length == 2 && long.TryParse(array2[0], out uid) && uint.TryParse(array2[1], out id))
+                if (parts.Length == 2 && long.TryParse(parts[0], out uid) && uint.TryParse(parts[1], out id))
                 {
-                    ZDO zDO = ZDOMan.instance.GetZDO(new ZDOID(uid, id));
-                    if (zDO != null)
+                    ZDO zdo = ZDOMan.instance.GetZDO(new ZDOID(uid, id));
+                    if (zdo != null)
                     {
-                        zDO.SetOwner(ZDOMan.GetSessionID());
-                        ZDOMan.instance.DestroyZDO(zDO);
+                        zdo.SetOwner(ZDOMan.GetSessionID());
+                        ZDOMan.instance.DestroyZDO(zdo);
                     }
                 }
             }
@@ -523,15 +523,15 @@ namespace ObriNia.Dungeons
                 colliders[i].enabled = false;
             }
             List<Behaviour> list = new List<Behaviour>();
-            Character component = GetComponent<Character>();
-            if (component != null)
+            Character character = GetComponent<Character>();
+            if (character != null)
             {
-                list.Add(component);
+                list.Add(character);
             }
-            BaseAI component2 = GetComponent<BaseAI>();
-            if (component2 != null)
+            BaseAI ai = GetComponent<BaseAI>();
+            if (ai != null)
             {
-                list.Add(component2);
+                list.Add(ai);
             }
             switched = list.ToArray();
             switchedWas = new bool[switched.Length];
@@ -555,12 +555,12 @@ namespace ObriNia.Dungeons
                     Fx.Play("sfx_skeleton_attack", base.transform.position + Vector3.up * 0.4f, Quaternion.identity, 3f, 0.7f);
                 }
             }
-            float num = Mathf.Clamp01(passed / seconds);
-            // Smoothstep easing: the rise starts slowly and stops gently. At half the time, num2 =
+            float done = Mathf.Clamp01(passed / seconds);
+            // Smoothstep easing: the rise starts slowly and stops gently. At half the time, eased =
             // 0.5.
-            float num2 = num * num * (3f - 2f * num);
-            base.transform.position = top + Vector3.down * depth * (1f - num2);
-            if (num < 1f)
+            float eased = done * done * (3f - 2f * done);
+            base.transform.position = top + Vector3.down * depth * (1f - eased);
+            if (done < 1f)
             {
                 return;
             }
@@ -584,10 +584,10 @@ namespace ObriNia.Dungeons
             }
             // After the rise, the creature is woken up if it was asleep, then alerted and set to
             // hunt. The component then removes itself.
-            BaseAI component = GetComponent<BaseAI>();
-            if (component != null)
+            BaseAI ai = GetComponent<BaseAI>();
+            if (ai != null)
             {
-                MonsterAI monsterAI = component as MonsterAI;
+                MonsterAI monsterAI = ai as MonsterAI;
                 if (monsterAI != null && monsterAI.IsSleeping())
                 {
                     MethodInfo method = AccessTools.Method(typeof(MonsterAI), "Wakeup", null, null);
@@ -596,8 +596,8 @@ namespace ObriNia.Dungeons
                         method.Invoke(monsterAI, null);
                     }
                 }
-                component.Alert();
-                component.SetHuntPlayer(true);
+                ai.Alert();
+                ai.SetHuntPlayer(true);
             }
             UnityEngine.Object.Destroy(this);
         }
@@ -644,10 +644,10 @@ namespace ObriNia.Dungeons
         private void Update()
         {
             Player localPlayer = Player.m_localPlayer;
-            bool flag = localPlayer != null && (localPlayer.transform.position - base.transform.position).sqrMagnitude < Wake * Wake;
+            bool near = localPlayer != null && (localPlayer.transform.position - base.transform.position).sqrMagnitude < Wake * Wake;
             // The 0.5 margin keeps tiny health differences from waking the creature.
-            bool flag2 = character != null && character.GetHealth() < character.GetMaxHealth() - 0.5f;
-            if (!flag && !flag2)
+            bool hurt = character != null && character.GetHealth() < character.GetMaxHealth() - 0.5f;
+            if (!near && !hurt)
             {
                 return;
             }
