@@ -549,7 +549,7 @@ internal static class ExitDoor
             if (component == null) return false;
 
             // light the gate straight away
-            FieldInfo lit = ((object)component).GetType().GetField("Lit", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            FieldInfo lit = component.GetType().GetField("Lit", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
             if (lit != null) lit.SetValue(component, true);
             return true;
         }

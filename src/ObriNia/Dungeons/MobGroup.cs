@@ -510,7 +510,7 @@ namespace ObriNia.Dungeons
                 Fx.Play("sfx_bonepile_destroyed", spot, Quaternion.identity, 3f);
             }
             body = GetComponent<Rigidbody>();
-            if ((UnityEngine.Object)body != (UnityEngine.Object)null)
+            if (body != null)
             {
                 bodyWasKinematic = body.isKinematic;
                 body.isKinematic = true;
