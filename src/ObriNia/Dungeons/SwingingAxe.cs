@@ -37,10 +37,10 @@ namespace ObriNia.Dungeons
             blade = new GameObject("Blade").transform;
             blade.SetParent(arm, false);
             blade.localPosition = new Vector3(0f, 0f-Length, 0f);
-            GameObject gameObject = Scenery.Decor("Battleaxe", blade, new Vector3(0f, 1.196f, 0f), Quaternion.Euler(90f, 0f, 0f), Vector3.one * AxeScale);
-            if (gameObject != null)
+            GameObject axe = Scenery.Decor("Battleaxe", blade, new Vector3(0f, 1.196f, 0f), Quaternion.Euler(90f, 0f, 0f), Vector3.one * AxeScale);
+            if (axe != null)
             {
-                Scenery.NoFx(gameObject);
+                Scenery.NoFx(axe);
             }            
             else 
             {
@@ -79,8 +79,8 @@ namespace ObriNia.Dungeons
         /// </summary>
         private bool InBlade(Vector3 point)
         {
-            Vector3 vector = blade.InverseTransformPoint(point);
-            return vector.x > -0.35f && vector.x < 0.912f && vector.y > -0.45f && vector.y < 1.236f && Mathf.Abs(vector.z) < 0.45f;
+            Vector3 local = blade.InverseTransformPoint(point);
+            return local.x > -0.35f && local.x < 0.912f && local.y > -0.45f && local.y < 1.236f && Mathf.Abs(local.z) < 0.45f;
         }
 
         private void Update()
@@ -93,11 +93,11 @@ namespace ObriNia.Dungeons
             arm.localRotation = Quaternion.AngleAxis(x, Vector3.forward);
             // The sign of the angle flips only as the arm passes the bottom, so the whoosh plays
             // once per pass.
-            int num = ((x > 0f) ? 1 : (-1));
+            int side = ((x > 0f) ? 1 : (-1));
             Player localPlayer = Player.m_localPlayer;
-            if (num != lastSide)
+            if (side != lastSide)
             {
-                lastSide = num;
+                lastSide = side;
                 if (localPlayer != null && Vector3.Distance(localPlayer.transform.position, blade.position) < 18f)
                 {
                     Fx.Play("sfx_battleaxe_swing_wosh", blade.position, Quaternion.identity, 3f, 1f, null);
@@ -105,8 +105,8 @@ namespace ObriNia.Dungeons
             }
             // Compared with lastHitSwing so one pass can deal at most one hit, even if the player
             // stays inside the blade for many frames.
-            long num2 = Swing();
-            if (localPlayer == null || localPlayer.IsDead() || num2 == lastHitSwing)
+            long swing = Swing();
+            if (localPlayer == null || localPlayer.IsDead() || swing == lastHitSwing)
             {
                 return;
             }
@@ -126,7 +126,7 @@ namespace ObriNia.Dungeons
             {
                 return;
             }
-            lastHitSwing = num2;
+            lastHitSwing = swing;
             Vector3 position = feet + Vector3.up * 0.9f;
             HitData hitData = new HitData();
             hitData.m_damage.m_damage = Damage;

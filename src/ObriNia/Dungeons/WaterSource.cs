@@ -231,11 +231,11 @@ public sealed class WaterFace : MonoBehaviour
     internal static void Make(Transform parent, Vector3 position, Quaternion rotation,
                               FloodVolume flood, float width, float height)
     {
-        GameObject gameObject = new("WaterFace");
-        gameObject.transform.SetParent(parent, false);
-        gameObject.transform.localPosition = position;
-        gameObject.transform.localRotation = rotation;
-        WaterFace waterFace = gameObject.AddComponent<WaterFace>();
+        GameObject host = new("WaterFace");
+        host.transform.SetParent(parent, false);
+        host.transform.localPosition = position;
+        host.transform.localRotation = rotation;
+        WaterFace waterFace = host.AddComponent<WaterFace>();
         waterFace.Flood = flood;
         waterFace.Width = width;
         waterFace.Height = height;
@@ -267,12 +267,12 @@ public sealed class WaterFace : MonoBehaviour
         Material material = Flood.SurfaceMaterial;
         // Below 5 cm, or before the volume has a surface material, the face is hidden rather than
         // shown as a sliver.
-        bool flag = target > 0.05f && material;
-        if (face.enabled != flag)
+        bool visible = target > 0.05f && material;
+        if (face.enabled != visible)
         {
-            face.enabled = flag;
+            face.enabled = visible;
         }
-        if (!flag)
+        if (!visible)
         {
             return;
         }
@@ -465,29 +465,29 @@ public sealed class FloodVolume : MonoBehaviour
             return 0f;
         }
         EnsureKeys();
-        ZDO zdo2 = view.GetZDO();
-        float @float = zdo2.GetFloat(keyTo);
-        long @long = zdo2.GetLong(keyTime);
+        ZDO zdo = view.GetZDO();
+        float to = zdo.GetFloat(keyTo);
+        long startTicks = zdo.GetLong(keyTime);
         // A zero time means no request has been made yet, so the stored target is shown without
         // motion.
-        if (@long == 0L)
+        if (startTicks == 0L)
         {
-            return @float;
+            return to;
         }
-        float from = zdo2.GetFloat(keyFrom);
+        float from = zdo.GetFloat(keyFrom);
         // The rate is stored as a fraction of full height per second, 0.15 when unset, so a full
         // fill takes about 6.7 seconds at that default.
-        float rate = zdo2.GetFloat(keyRate, 0.15f);
-        double num = (ZNet.instance.GetTime() - new DateTime(@long)).TotalSeconds;
+        float rate = zdo.GetFloat(keyRate, 0.15f);
+        double elapsed = (ZNet.instance.GetTime() - new DateTime(startTicks)).TotalSeconds;
         // A clock running behind the recorded time would give a negative step and move the level
         // away from its target, so the step is held at zero.
-        if (num < 0)
+        if (elapsed < 0)
         {
-            num = 0;
+            elapsed = 0;
         }
         // Eight seconds at rate 0.1 moves the level 0.8 of the way; MoveTowards never goes past
         // the target.
-        return Mathf.MoveTowards(from, @float, (float)(num * rate));
+        return Mathf.MoveTowards(from, to, (float)(elapsed * rate));
     }
 
     /// <summary>
@@ -512,17 +512,17 @@ public sealed class FloodVolume : MonoBehaviour
         {
             view.ClaimOwnership();
         }
-        ZDO zdo2 = view.GetZDO();
+        ZDO zdo = view.GetZDO();
         // The level as it stands now becomes the new start, so changing the target mid-fill
         // carries on from the current height with no jump.
-        float num = Fraction();
-        zdo2.Set(keyFrom, num);
-        zdo2.Set(keyTo, Mathf.Clamp01(target));
+        float current = Fraction();
+        zdo.Set(keyFrom, current);
+        zdo.Set(keyTo, Mathf.Clamp01(target));
         // Metres per second become a fraction per second: 0.5 m/s over a 4 m volume stores 0.125.
         // Heights under 0.1 count as 0.1, so the rate never divides by zero.
-        zdo2.Set(keyRate,
+        zdo.Set(keyRate,
                  (metresPerSecond > 0f ? metresPerSecond : Host.FillSpeed.Value) / Mathf.Max(0.1f, Height));
-        zdo2.Set(keyTime, ZNet.instance.GetTime().Ticks);
+        zdo.Set(keyTime, ZNet.instance.GetTime().Ticks);
     }
 
     /// <summary>
@@ -536,10 +536,10 @@ public sealed class FloodVolume : MonoBehaviour
             return;
         }
         EnsureKeys();
-        ZDO zdo2 = view.GetZDO();
-        zdo2.Set(keyW, width);
-        zdo2.Set(keyL, length);
-        zdo2.Set(keyH, height);
+        ZDO zdo = view.GetZDO();
+        zdo.Set(keyW, width);
+        zdo.Set(keyL, length);
+        zdo.Set(keyH, height);
     }
 
     /// <summary>
@@ -641,28 +641,28 @@ public sealed class FloodVolume : MonoBehaviour
         }
         /* each volume reads its own replicated size */
         EnsureKeys();
-        ZDO zdo2 = view.GetZDO();
+        ZDO zdo = view.GetZDO();
         // The replicated size wins over the local fields, which serve only as defaults until
         // StoreSize writes.
-        Width = zdo2.GetFloat(keyW, Width);
-        Length = zdo2.GetFloat(keyL, Length);
-        Height = zdo2.GetFloat(keyH, Height);
+        Width = zdo.GetFloat(keyW, Width);
+        Length = zdo.GetFloat(keyL, Length);
+        Height = zdo.GetFloat(keyH, Height);
         EnsureWater();
         if (!water)
         {
             return;
         }
-        float num = Fraction() * Height;
-        bool flag = num >= 0.05f;
+        float level = Fraction() * Height;
+        bool visible = level >= 0.05f;
         // Below 5 cm the water is sunk 6 cm under the floor and flattened to 2 cm, so it does not
         // show through.
-        water.transform.localPosition = Origin + (flag ? (Vector3.up * num) : new Vector3(0f, -0.06f, 0f));
+        water.transform.localPosition = Origin + (visible ? (Vector3.up * level) : new Vector3(0f, -0.06f, 0f));
         // A 0.1 m floor on width and length keeps the scale off zero.
-        water.transform.localScale = new Vector3(Mathf.Max(0.1f, Width), flag ? num : 0.02f,
+        water.transform.localScale = new Vector3(Mathf.Max(0.1f, Width), visible ? level : 0.02f,
                                                  Mathf.Max(0.1f, Length));
-        if (surface && surface.enabled != flag)
+        if (surface && surface.enabled != visible)
         {
-            surface.enabled = flag;
+            surface.enabled = visible;
         }
         string wanted = StyleName();
         if (wanted != appliedStyle)
@@ -690,18 +690,18 @@ public sealed class FloodVolume : MonoBehaviour
     internal static FloodVolume Nearest(Vector3 from, float within)
     {
         FloodVolume result = null;
-        float num = within;
+        float best = within;
         foreach (FloodVolume all in All)
         {
             if (all != null && all.Valid)
             {
                 // Distance is measured to the volume's bottom point, Origin, not to its transform.
-                float num2 = Vector3.Distance(all.transform.TransformPoint(all.Origin), from);
+                float dist = Vector3.Distance(all.transform.TransformPoint(all.Origin), from);
                 // A volume exactly at the limit does not count, and a non-positive limit always
                 // yields null.
-                if (num2 < num)
+                if (dist < best)
                 {
-                    num = num2;
+                    best = dist;
                     result = all;
                 }
             }

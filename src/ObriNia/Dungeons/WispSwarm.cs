@@ -17,16 +17,16 @@ public sealed class WispSwarm : MonoBehaviour
 
     internal static void Make(Transform root, Vector3 at, Dictionary<string, string> info)
     {
-        GameObject gameObject = new GameObject(Host.Id("TD_Wisps"));
-        gameObject.transform.SetParent(root, false);
-        gameObject.transform.localPosition = at;
-        WispSwarm wispSwarm = gameObject.AddComponent<WispSwarm>();
+        GameObject swarm = new GameObject(Host.Id("TD_Wisps"));
+        swarm.transform.SetParent(root, false);
+        swarm.transform.localPosition = at;
+        WispSwarm wispSwarm = swarm.AddComponent<WispSwarm>();
         // r sets the sideways radius, h the vertical swing, and thin scales particle emission,
         // held between 0.05 and 1.
-        float num = Info.Num(info, "r", 2.2f);
-        float num2 = Info.Num(info, "h", 1.4f);
-        float num3 = Mathf.Clamp(Info.Num(info, "thin", 1f), 0.05f, 1f);
-        float num4 = Info.Num(info, "tilt", 1f);
+        float radius = Info.Num(info, "r", 2.2f);
+        float swing = Info.Num(info, "h", 1.4f);
+        float thin = Mathf.Clamp(Info.Num(info, "thin", 1f), 0.05f, 1f);
+        float tilt = Info.Num(info, "tilt", 1f);
         // The seed comes from the placement, so a swarm at the same spot gets the same paths for
         // every player and every load.
         System.Random rng = new System.Random(Mathf.RoundToInt(at.x * 131f + at.z * 31f + at.y * 7f));
@@ -45,39 +45,39 @@ public sealed class WispSwarm : MonoBehaviour
         {
             // Each colour's count comes from the info under its own name: orbs are capped at 24,
             // the others at 8, and a negative count means none.
-            int num5 = Mathf.Clamp((int)Info.Num(info, item.Key, 0f), 0, item.Key == "orb" ? 24 : 8);
-            for (int i = 0; i < num5; i++)
+            int count = Mathf.Clamp((int)Info.Num(info, item.Key, 0f), 0, item.Key == "orb" ? 24 : 8);
+            for (int i = 0; i < count; i++)
             {
-                GameObject gameObject2 =
-                    Vfx.Visual(item.Value, gameObject.transform.position, item.Key == "orb"
+                GameObject flyer =
+                    Vfx.Visual(item.Value, swarm.transform.position, item.Key == "orb"
                                                                               ? Info.Num(info, "sc", 3f)
                                                                               : (item.Key == "blue" ? 1f : 0.9f));
-                if ((bool)gameObject2)
+                if ((bool)flyer)
                 {
-                    gameObject2.transform.SetParent(gameObject.transform, true);
+                    flyer.transform.SetParent(swarm.transform, true);
                     // Thinning changes only constant emission rates; curve-driven rates are left
                     // untouched.
-                    if (num3 < 1f)
+                    if (thin < 1f)
                     {
-                        foreach (ParticleSystem componentsInChild2 in
-                                 gameObject2.GetComponentsInChildren<ParticleSystem>(true))
+                        foreach (ParticleSystem ps in
+                                 flyer.GetComponentsInChildren<ParticleSystem>(true))
                         {
-                            var emission = componentsInChild2.emission;
+                            var emission = ps.emission;
                             ParticleSystem.MinMaxCurve rateOverTime = emission.rateOverTime;
                             if (rateOverTime.mode == ParticleSystemCurveMode.Constant)
                             {
-                                emission.rateOverTime = rateOverTime.constant * num3;
+                                emission.rateOverTime = rateOverTime.constant * thin;
                             }
                         }
                     }
                     wispSwarm.flyers.Add(new One
                     {
-                        T = gameObject2.transform,
+                        T = flyer.transform,
                         Rate = new Vector3(Rng(0.5f, 1.1f) * (rng.Next(2) == 0 ? 1f : -1f), Rng(0.6f, 1.4f),
                                            Rng(0.5f, 1.1f) * (rng.Next(2) == 0 ? 1f : -1f)),
                         Phase = new Vector3(Rng(0f, 6.28f), Rng(0f, 6.28f), Rng(0f, 6.28f)),
-                        Amp = new Vector3(num * Rng(0.7f, 1f), num2 * Rng(0.5f, 1f), num * Rng(0.7f, 1f)),
-                        Tilt = Rng(-0.5f, 0.5f) * num4
+                        Amp = new Vector3(radius * Rng(0.7f, 1f), swing * Rng(0.5f, 1f), radius * Rng(0.7f, 1f)),
+                        Tilt = Rng(-0.5f, 0.5f) * tilt
                     });
                 }
             }
