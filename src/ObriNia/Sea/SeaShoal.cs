@@ -278,15 +278,15 @@ internal sealed class ShoalView : MonoBehaviour
             var prefab = prefabs[i % prefabs.Count];
             var mesh = default(Mesh);
             Material[] mats = null;
-            Transform msh = null;
+            Transform meshNode = null;
             var skinned = prefab.GetComponentInChildren<SkinnedMeshRenderer>(true);
             if (skinned != null && skinned.sharedMesh != null)
-            { mesh = skinned.sharedMesh; mats = skinned.sharedMaterials; msh = skinned.transform; }
+            { mesh = skinned.sharedMesh; mats = skinned.sharedMaterials; meshNode = skinned.transform; }
             else
             {
-                var smr = prefab.GetComponentInChildren<MeshFilter>(true);
-                var mr = smr != null ? smr.GetComponent<MeshRenderer>() : null;
-                if (smr != null && mr != null) { mesh = smr.sharedMesh; mats = mr.sharedMaterials; msh = smr.transform; }
+                var filter = prefab.GetComponentInChildren<MeshFilter>(true);
+                var mr = filter != null ? filter.GetComponent<MeshRenderer>() : null;
+                if (filter != null && mr != null) { mesh = filter.sharedMesh; mats = mr.sharedMaterials; meshNode = filter.transform; }
             }
             if (mesh == null) continue;              // no mesh for this species
             // The prefab's mesh, turned so its long side runs along the swim
@@ -298,7 +298,7 @@ internal sealed class ShoalView : MonoBehaviour
             holder.SetParent(body, false);
             // Matrix from the mesh's own space into the prefab's root space, so child offsets,
             // turns and scale are kept.
-            var futz = prefab.transform.worldToLocalMatrix * msh.localToWorldMatrix;
+            var meshToPrefab = prefab.transform.worldToLocalMatrix * meshNode.localToWorldMatrix;
             Vector3 lo = Vector3.one * float.MaxValue, hi = -lo;
             var mb = mesh.bounds;
             // The eight corners of the mesh box are carried into prefab space to get its box
@@ -307,7 +307,7 @@ internal sealed class ShoalView : MonoBehaviour
             for (int y = -1; y <= 1; y += 2)
             for (int z = -1; z <= 1; z += 2)
             {
-                var p = futz.MultiplyPoint3x4(mb.center + Vector3.Scale(mb.extents, new Vector3(x, y, z)));
+                var p = meshToPrefab.MultiplyPoint3x4(mb.center + Vector3.Scale(mb.extents, new Vector3(x, y, z)));
                 lo = Vector3.Min(lo, p); hi = Vector3.Max(hi, p);
             }
             var size = hi - lo;
@@ -319,10 +319,10 @@ internal sealed class ShoalView : MonoBehaviour
             float scale = length / Mathf.Max(new[] { size.x, size.z, 0.01f });
             var show = new GameObject("mesh").transform;
             show.SetParent(holder, false);
-            show.localRotation = spin * futz.rotation;
-            show.localScale = futz.lossyScale * scale;
+            show.localRotation = spin * meshToPrefab.rotation;
+            show.localScale = meshToPrefab.lossyScale * scale;
             // Shifts the box middle to the fish's origin, after the turn and scale.
-            show.localPosition = spin * ((Vector3)futz.GetColumn(3) - (lo + hi) * 0.5f) * scale;
+            show.localPosition = spin * ((Vector3)meshToPrefab.GetColumn(3) - (lo + hi) * 0.5f) * scale;
             show.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
             var render = show.gameObject.AddComponent<MeshRenderer>();
             render.sharedMaterials = mats;
