@@ -808,9 +808,9 @@ namespace ObriNia.Dungeons
             if (baseItem == null && donorItem != null && donorItem.name == a.BaseItem) baseItem = donorItem;
             if (baseItem == null || baseItem.GetComponent<ItemDrop>() == null)
             {
-                var det = ObjectDB.instance;
+                var db = ObjectDB.instance;
                 problems.Add("Missing base item for attack " + a.Name + " ('" + a.BaseItem + "'); ObjectDB "
-                    + (det == null ? "not there yet" : (det.m_items != null ? det.m_items.Count : -1) + " items")
+                    + (db == null ? "not there yet" : (db.m_items != null ? db.m_items.Count : -1) + " items")
                     + ", the donor's first attack item: " + (donorItem != null ? donorItem.name : "none"));
                 return null;
             }

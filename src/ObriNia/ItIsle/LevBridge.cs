@@ -19,8 +19,8 @@ namespace ObriNia.ItIsle {
         /// </summary>
         internal static bool Ours(Component thing) {
             ZNetView view = thing != null ? thing.GetComponent<ZNetView>() : null;
-            ZDO dataz = view != null && view.IsValid() ? view.GetZDO() : null;
-            return dataz != null && dataz.GetInt(Key, 0) == 1;
+            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
+            return zdo != null && zdo.GetInt(Key, 0) == 1;
         }
 
         internal static bool Barred(Component thing) {

@@ -12,14 +12,14 @@ namespace ObriNia.ItIsle {
         /// </summary>
         internal static bool Is(Component thing) {
             if (thing == null || LevCastle.All.Count == 0) return false;
-            ZNetView in_use = thing.GetComponent<ZNetView>();
-            ZDO dataz = in_use != null && in_use.IsValid() ? in_use.GetZDO() : null;
-            if (dataz == null) return false;
+            ZNetView view = thing.GetComponent<ZNetView>();
+            ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
+            if (zdo == null) return false;
             foreach (LevCastle castle in LevCastle.All) {
-                if (castle == null || castle.Island == null || !LevCastle.IsOf(dataz, castle.Site)) continue;
+                if (castle == null || castle.Island == null || !LevCastle.IsOf(zdo, castle.Site)) continue;
                 // The first castle the thing belongs to decides; while it is edited nothing is
                 // hard.
-                return !castle.Editing && castle.Layout.InBuilding(castle.transform.InverseTransformPoint(dataz.GetPosition()));
+                return !castle.Editing && castle.Layout.InBuilding(castle.transform.InverseTransformPoint(zdo.GetPosition()));
             }
             return false;
         }

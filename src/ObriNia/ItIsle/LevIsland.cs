@@ -325,11 +325,11 @@ namespace ObriNia.ItIsle {
             // A quick circle test by the shape's reach first.
             if (dx * dx + dz * dz > Shape.Reach * Shape.Reach) return false;
             if (groundless) {
-                UnityEngine.Vector3 in_use = Local(point);
+                UnityEngine.Vector3 local = Local(point);
                 LevCastleShape shape = Shape as LevCastleShape;
                 // With no ground, a point counts when it is inland by the castle shape, on or
                 // inside its edge.
-                return shape != null && shape.Inland(in_use.x, in_use.z) >= 0f;
+                return shape != null && shape.Inland(local.x, local.z) >= 0f;
             }
             return !float.IsNaN(HeightAt(point.x, point.z));
         }

@@ -229,12 +229,12 @@ internal static class SeaCorsairs
             "ArmorMageChest", "ArmorMageLegs", "HelmetMage", "CapeFeather", null);
         Kit(6, CorsairRole.Boss, "", N("Mist Warlord"), carapace,
             "ArmorCarapaceChest", "ArmorCarapaceLegs", "HelmetCarapace", "CapeFeather", mistWood);
-        var ornas = W("SwordNiedhogg", "SpearSplitner", "MaceEldner", "AxeBerzerkr", "THSwordSlayer");
+        var flametal = W("SwordNiedhogg", "SpearSplitner", "MaceEldner", "AxeBerzerkr", "THSwordSlayer");
         var ashWood = W("ShieldFlametal", "ShieldFlametalTower");
         foreach (var role in new[] { CorsairRole.Raider, CorsairRole.Captain, CorsairRole.Boss })
         {
             Kit(MaxTier, role, "", N(role == CorsairRole.Boss ? "Ash Warlord" : role == CorsairRole.Captain ? "Corsair Captain" : "Corsair Raider"),
-                ornas, "ArmorFlametalChest", "ArmorFlametalLegs", "HelmetFlametal", null, ashWood);
+                flametal, "ArmorFlametalChest", "ArmorFlametalLegs", "HelmetFlametal", null, ashWood);
             SetVariant (7, role, "Ask", "HelmetAshlandsMediumHood", "ArmorAshlandsMediumChest",
                 "ArmorAshlandsMediumlegs");
             SetVariant (7, role, "Light", "IT_AshlandsDrakeHelm", "IT_AshlandsEmberJerkin",

@@ -155,10 +155,10 @@ namespace ObriNia.Sea
             // How dark the storm is, 0 grey to 1 the darkest.
             float depth = 0.55f;
             // At depth 0.55 each channel lies 55% of the way from the light grey to the dark tone.
-            Color witheringA = Color.Lerp(new Color(0.58f, 0.60f, 0.63f), new Color(0.16f, 0.17f, 0.20f), depth);
-            Color witheringB = Color.Lerp(new Color(0.42f, 0.44f, 0.48f), new Color(0.07f, 0.075f, 0.09f), depth);
-            Layer(160f, 38f, new Vector2(80f, 150f), witheringA, witheringB, 0.62f, 6f);
-            Layer(88f, 34f, new Vector2(60f, 110f), witheringB, witheringB, 0.45f, 4f);
+            Color lighter = Color.Lerp(new Color(0.58f, 0.60f, 0.63f), new Color(0.16f, 0.17f, 0.20f), depth);
+            Color darker = Color.Lerp(new Color(0.42f, 0.44f, 0.48f), new Color(0.07f, 0.075f, 0.09f), depth);
+            Layer(160f, 38f, new Vector2(80f, 150f), lighter, darker, 0.62f, 6f);
+            Layer(88f, 34f, new Vector2(60f, 110f), darker, darker, 0.45f, 4f);
         }
 
         /// <summary>
