@@ -26,7 +26,7 @@ namespace ObriNia.ItIsle
 
         /// <summary>What one of what the island holds becomes. What the file
         /// names is the meadows decoration; what the biome's is, stands in
-        /// this list (BUG-R4-018): held in a game with nothing of the catalogue in it,
+        /// this list: held in a game with nothing of the catalogue in it,
         /// it is the file's own name, same as before.</summary>
         internal static string For(string prefab, Heightmap.Biome biome, bool inBuilding)
         {
@@ -38,7 +38,7 @@ namespace ObriNia.ItIsle
             }
             // The castle's own wall-banners become the biome's banner when
             // this world has it; when it does not, they are handed back as
-            // they left the file (MECH-R1-038).
+            // they left the file.
             if (prefab.StartsWith("piece_banner", StringComparison.Ordinal))
             {
                 // These are swapped only when the scene exists and holds the biome's banner.
@@ -146,7 +146,7 @@ namespace ObriNia.ItIsle
         }
 
         /// <summary>Where the file's own meadows fences stand, read from the
-        /// template, by position (BUG-R4-052).</summary>
+        /// template, by position.</summary>
         internal static List<Vector3> Fences(IEnumerable<StampPiece> pieces)
         {
             var from = new List<Vector3>();
@@ -160,7 +160,7 @@ namespace ObriNia.ItIsle
             return from;
         }
 
-        /// <summary>Whether the piece is the file's own fence (BUG-R4-052).</summary>
+        /// <summary>Whether the piece is the file's own fence.</summary>
         internal static bool IsFence(string prefab) => prefab == Fence;
 
         /// <summary>Whether the spot is behind the file's own fence: two of
@@ -178,7 +178,7 @@ namespace ObriNia.ItIsle
                 if (x * x + z * z < 4.5f * 4.5f && Mathf.Abs(at.y - local.y) < 2f)
                 {
                     // Two kits together is the kit's own line, and nothing
-                    // standing alone hands it its darker patch (BUG-R4-053).
+                    // standing alone hands it its darker patch.
                     near++;
                 }
             }

@@ -31,7 +31,7 @@ namespace ObriNia.ItIsle
         internal int Seed;
         /// <summary>The shape the file was written with. An island written
         /// before the file had a shape says none; and the file has had one
-        /// since the shape was written. BUG-R4-042.</summary>
+        /// since the shape was written.</summary>
         private int shapeVersion;
         /// <summary>The file as it was read, packed.</summary>
         internal byte[] Packed;
@@ -49,8 +49,7 @@ namespace ObriNia.ItIsle
         /// passed two such changes already. This makes that count, so the
         /// watch can put a wrong island right: when the castle has come to
         /// look different from it in the world. A file that does not know the
-        /// shape it was written with is too old to say, and is left alone.
-        /// BUG-R4-042.</summary>
+        /// shape it was written with is too old to say, and is left alone.</summary>
         internal bool Old(LevLayout layout) => shapeVersion > 0 && shapeVersion < layout.ShapeVersion;
 
         /// <summary>Reads the island the mod wrote into the files when it was

@@ -48,8 +48,8 @@ namespace ObriNia.ItIsle
             // and the castle's bed is cut out of it: the cut has to be where
             // the castle is fenced, and a castle built now is not there yet.
             // The fence of the sea has to be as full as the hole's, wherever
-            // the water is asked, for the water either side to be there
-            // (BUG-R4-046). The only way to know where the islands are is to
+            // the water is asked, for the water either side to be there.
+            // The only way to know where the islands are is to
             // ask them, and doing that is done island by island every frame:
             // the cost is in the lists, not in the search.
             try { LevSea.Tick(); }
@@ -178,7 +178,7 @@ namespace ObriNia.ItIsle
             int seed = island.GetInt(LevCastle.K("seed"), 1);
             // The layout and the biome read from the island's own record: an
             // island made before either of them was written is the pack and
-            // the one it always had (WB-R4-040, BUG-R4-064; BUG-R4-057).
+            // the one it always had.
             var layout = LevLayout.Of(island);
             int biomeCode = island.GetInt(LevCastle.K("biome"));
             bool ash = biomeCode == 3;
@@ -225,7 +225,7 @@ namespace ObriNia.ItIsle
             // The castle may have been built over ground the file's map does
             // not hold any more, and the grave then lies where the new ground
             // sits. Looked for from down where the island most takes the
-            // ground off, it is the same on both after the change (BUG-R4-039).
+            // ground off, it is the same on both after the change.
             foreach (ZDO z in SeaPieces.Gather(island.GetPosition(), 150f))
             {
                 if (z.GetPrefab() == grave)
@@ -286,7 +286,7 @@ namespace ObriNia.ItIsle
                     // The castle's walls are spots too, and its pad sits on the
                     // spot the island arrived on. Asked over the walls, that
                     // took the ground off around the castle of the same seed
-                    // in the same sea (BUG-R4-029); taken off the one a build
+                    // in the same sea; taken off the one a build
                     // sits in, it is the wall being knocked down.
                     && LevIsland.IsIslandSpot(z.GetPosition())
                     && Vector3.Distance(
@@ -303,7 +303,7 @@ namespace ObriNia.ItIsle
                 }
             }
             // What the set has added after it, the subtree by the root the
-            // loop put it on and always remembered (BUG-R1-030).
+            // loop put it on and always remembered.
             int added = island.GetInt(LevCastle.K("mn"));
             // At most 40 added records are read, whatever mn says. An empty or missing id is
             // skipped.
