@@ -522,8 +522,7 @@ namespace ObriNia.ItIsle
             float ogham = lift * Smooth((Noise(x, z, Shore, 19f) - 0.4f) / 0.18f);
             // Red takes the larger of ground and road, both reduced where the second layer (blue)
             // shows; alpha is always 1.
-            Color colour = new Color(Mathf.Max(reference * (1 - ogham), lift * (1 - ogham)), 0, ogham, 1);
-            return colour;
+            return new Color(Mathf.Max(reference * (1 - ogham), lift * (1 - ogham)), 0, ogham, 1);
         }
 
         // Above zero on land: the smooth union of the lobes, washed with noise, then the beach
