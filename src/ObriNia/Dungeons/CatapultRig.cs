@@ -366,7 +366,7 @@ namespace ObriNia.Dungeons
             float cos = Mathf.Cos(ang), tan = Mathf.Tan(ang);
             // The launch speed that lands R metres ahead at yaw height. Example: R 18 and drop 2
             // give 2*0.75*(2 + 18*0.577) ≈ 18.6, so v ≈ sqrt(9.81*324/18.6) ≈ 13.1.
-            float speed = Mathf.Sqrt(9.81f * R * R / (2f * cos * cos * (drop + R * tan)));
+            float speed = Mathf.Sqrt(Gravity * R * R / (2f * cos * cos * (drop + R * tan)));
             Vector3 velocity = forward * (speed * cos) + Vector3.up * (speed * Mathf.Sin(ang));
 
             int mask = LayerMask.GetMask("Default", "static_solid", "piece", "Default_small", "piece_nonsolid", "terrain");
@@ -378,7 +378,7 @@ namespace ObriNia.Dungeons
             // 8 s, which also becomes the default end time.
             for (float t = 0.04f; t < 8f; t += 0.04f)
             {
-                Vector3 p = start + velocity * t + 0.5f * 9.81f * t * t * Vector3.down;
+                Vector3 p = start + velocity * t + 0.5f * Gravity * t * t * Vector3.down;
                 Vector3 step = p - prev;
                 RaycastHit[] hits = Physics.RaycastAll(prev, step.normalized, step.magnitude, mask, QueryTriggerInteraction.Collide);
                 // RaycastAll returns hits in no set order. Sorting them means the nearest hit
@@ -504,7 +504,7 @@ namespace ObriNia.Dungeons
             // The time is clamped to the end time, so the ball stops at the impact point.
             float u = Mathf.Min(t - Release, dur);
             Vector3 p = new Vector3(path[0], path[1], path[2])
-                + new Vector3(path[3], path[4], path[5]) * u + 0.5f * 9.81f * u * u * Vector3.down;
+                + new Vector3(path[3], path[4], path[5]) * u + 0.5f * Gravity * u * u * Vector3.down;
             ball.position = p;
             ball.rotation = Quaternion.identity;
             if (t - Release >= dur)

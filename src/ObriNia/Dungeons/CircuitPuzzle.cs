@@ -16,14 +16,14 @@ namespace ObriNia.Dungeons
         internal Dictionary<string, Mover> Movers;
         internal static readonly string[] Tiles =
             {"tl", "tm", "tr", "ml", "c", "mr", "bl", "bm", "br"};
-        private readonly int[] arrangement = new int[9];
-        private readonly Transform[] blocks = new Transform[9];
-        private readonly Material[] marks = new Material[9];
+        private readonly int[] arrangement = new int[Cells];
+        private readonly Transform[] blocks = new Transform[Cells];
+        private readonly Material[] marks = new Material[Cells];
         /// <summary>
         /// Per-piece glow level from 0 to 1, eased toward 1 while the piece sits in its own cell;
         /// the sum over all nine drives the lamp.
         /// </summary>
-        private readonly float[] right = new float[9];
+        private readonly float[] right = new float[Cells];
         private readonly List<Texture2D> textures = new List<Texture2D>();
         private const int Cells = 9;
         /// <summary>
@@ -129,7 +129,7 @@ namespace ObriNia.Dungeons
         private static int InPlace(int[] a)
         {
             int n = 0;
-            for (int i = 0; i < 9; i++) if (a[i] == i) n++;
+            for (int i = 0; i < Cells; i++) if (a[i] == i) n++;
             return n;
         }
 
@@ -182,8 +182,8 @@ namespace ObriNia.Dungeons
             // the default parent.
             if (Spot.With.Length > 0 && Movers != null && Movers.TryGetValue(Spot.With, out Mover holder)) puzzle = holder.transform;
 
-            Texture2D[] pictureTex = new Texture2D[9];
-            for (int i = 0; i < 9; i++)
+            Texture2D[] pictureTex = new Texture2D[Cells];
+            for (int i = 0; i < Cells; i++)
             {
                 pictureTex[i] = Load(Tiles[i]);
                 if (pictureTex[i] == null)
@@ -219,7 +219,7 @@ namespace ObriNia.Dungeons
             if (Spot.Backing)
                 RunePuzzle.MakeSlab(puzzleRoot, new Vector3(3.6f, y1 - y0, d), new Vector3(0, (y1 + y0) / 2f, WallZ - d / 2f), stone);
 
-            for (int piece = 0; piece < 9; piece++)
+            for (int piece = 0; piece < Cells; piece++)
             {
                 int cell = Array.IndexOf(arrangement, piece);
 
@@ -339,7 +339,7 @@ namespace ObriNia.Dungeons
 
             // Only the player whose swap completes the board writes the solve time and opens the
             // door.
-            if (InPlace(next) == 9)
+            if (InPlace(next) == Cells)
             {
                 State.Set(K("d"), RoomState.Now());
                 if (Spot != null && !string.IsNullOrEmpty(Spot.Open)) Mover.OpenSpec(Spot.Open, Movers);
@@ -358,7 +358,7 @@ namespace ObriNia.Dungeons
             int held = done ? -1 : State.GetInt(K("s"), 0) - 1;
 
             float solvedness = 0f;
-            for (int piece = 0; piece < 9; piece++)
+            for (int piece = 0; piece < Cells; piece++)
             {
                 Transform block = blocks[piece];
                 if (block == null) continue;

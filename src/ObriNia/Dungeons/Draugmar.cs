@@ -583,7 +583,7 @@ namespace ObriNia.Dungeons
                 float u = k * k * (3f - 2f * k);
                 MoveTo(Vector3.Lerp(dashFrom, dashTo, u));
                 // Should the landing step never come, the dash ends by itself a little after the tween.
-                if (Time.time - dashStart > 0.32f + 0.4f) { dashing = false; Restore(); }
+                if (Time.time - dashStart > DashTime + 0.4f) { dashing = false; Restore(); }
             }
             if (mode == 2 && fireStart > 0f && target != null)
             {

@@ -48,13 +48,13 @@ namespace ObriNia.Dungeons
             internal bool WasLit;
 
             /// <summary>Each rune's block, by rune.</summary>
-            internal Transform[] Blocks = new Transform[9];
+            internal Transform[] Blocks = new Transform[Cells];
 
             /// <summary>Each rune's painted material, by rune.</summary>
-            internal Material[] Marks = new Material[9];
+            internal Material[] Marks = new Material[Cells];
 
             /// <summary>How lit each rune is, 0..1 - fading towards bright while its block sits where the pattern has it.</summary>
-            internal float[] Right = new float[9];
+            internal float[] Right = new float[Cells];
         }
 
         internal RoomState State;
@@ -68,7 +68,7 @@ namespace ObriNia.Dungeons
         private readonly Board[] boards = new Board[3];
 
         /// <summary>Each board's current arrangement: which rune sits in each cell.</summary>
-        private readonly int[][] arrangement = { new int[9], new int[9], new int[9] };
+        private readonly int[][] arrangement = { new int[Cells], new int[Cells], new int[Cells] };
 
         private const int Cells = 9;
 
@@ -463,7 +463,7 @@ namespace ObriNia.Dungeons
                 float bottom = -kv.Value.Drop - 0.2f;
                 float thick = Mathf.Max(0.6f, kv.Value.Depth);
                 MakeSlab(pillar.transform, new Vector3(3.6f, top - bottom, thick), new Vector3(0f, (top + bottom) / 2f, -0.3f - thick / 2f), marble);
-                for (int rune = 0; rune < 9; rune++)
+                for (int rune = 0; rune < Cells; rune++)
                 {
                     // A copy per pass, so each block's handlers keep their own rune and not the
                     // loop's last value.
