@@ -405,7 +405,7 @@ namespace ObriNia.Crafting
             if (set.ExtraText != null) set.ExtraText.color = openExtra == set.Def ? Lit : Dim;
 
             // How far what follows the tab has to move along.
-            if (!inPlaceOfUpgrade) return extraWidth + 8f;
+            if (!inPlaceOfUpgrade) return extraWidth + gap;
             return extraWidth - upgrade.rect.width;
         }
 
@@ -440,7 +440,7 @@ namespace ObriNia.Crafting
             if (parent == null) return;
 
             var c = new Vector3[4];
-            float gap = 8f * extra.lossyScale.x;
+            float gap = ExtraGap * extra.lossyScale.x;
             extra.GetWorldCorners(c);
             // Named bottom, yet it holds the next free x position: the extra tab's right edge plus
             // the gap.

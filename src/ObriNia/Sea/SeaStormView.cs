@@ -296,7 +296,7 @@ namespace ObriNia.Sea
             HashSet<int> wanted = new HashSet<int>();
             // The nearest 60 inside 170 units are wanted; the sort above makes this take the
             // closest ones.
-            for (int i = 0; i < near.Count && i < 60; i++)
+            for (int i = 0; i < near.Count && i < MaxBuilt; i++)
             {
                 wanted.Add(near[i].Value);
             }
@@ -337,7 +337,7 @@ namespace ObriNia.Sea
                 {
                     // Ranked figures stay lit whatever their distance rank; rank counts only
                     // figures actually built, nearest first.
-                    d.Lit = rank < 60 || kinds[d.Index] != null;
+                    d.Lit = rank < MaxLit || kinds[d.Index] != null;
                     rank++;
                 }
             }
