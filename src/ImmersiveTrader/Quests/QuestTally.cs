@@ -82,7 +82,7 @@ internal static class QuestTally
 		Character attacker = hit.GetAttacker();
 		if ((bool)attacker && !(attacker is Player) && attacker.IsTamed())
 		{
-			string prefabName = Utils.GetPrefabName(((Component)attacker).gameObject);
+			string prefabName = Utils.GetPrefabName(attacker.gameObject);
 			// A tamed creature whose prefab name holds Friendly or Summon, in any case, is
 			// reported as BloodMagic, so summons fall under that skill rule.
 			if (prefabName.IndexOf("Friendly", StringComparison.OrdinalIgnoreCase) >= 0 || prefabName.IndexOf("Summon", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -135,7 +135,7 @@ internal static class QuestTally
 			// it moves.
 			if (objectiveDef.NoSkills != null && objectiveDef.NoSkills.Contains(skill))
 			{
-				((Player)Player.m_localPlayer)?.Message(MessageHud.MessageType.Center, Tr.T("That kill does not count: no bow and no magic."));
+				Player.m_localPlayer?.Message(MessageHud.MessageType.Center, Tr.T("That kill does not count: no bow and no magic."));
 				Plugin.Instance.LoggerGarden("Quest " + questDef.Id + ": " + prefab + " killed with " + skill + ", not counted.");
 				continue;
 			}
@@ -179,7 +179,7 @@ internal static class QuestTally
 				if (num < tallyDef.Count)
 				{
 					QuestProgress.SetVar(questDef, Key(step, i), (num + 1).ToString());
-					((Character)player).Message(MessageHud.MessageType.TopLeft, Tr.F("Perfect block {0}/{1}", num + 1, tallyDef.Count));
+					player.Message(MessageHud.MessageType.TopLeft, Tr.F("Perfect block {0}/{1}", num + 1, tallyDef.Count));
 					Plugin.Instance.LoggerGarden("Quest " + questDef.Id + ": perfect block against " + prefab + " (" + (num + 1) + "/" + tallyDef.Count + ").");
 				}
 			}
@@ -252,7 +252,7 @@ internal static class QuestTally
 			emptySince.Clear();
 			return;
 		}
-		Vector3 pos = ((Component)player).transform.position;
+		Vector3 pos = player.transform.position;
 		for (int i = 0; i < o.Tallies.Count; i++)
 		{
 			TallyDef tally = o.Tallies[i];
@@ -268,7 +268,7 @@ internal static class QuestTally
 			string key = q.Id + "|" + tally.Creature;
 			// 22500 is 150 squared: a living, untamed target within 150 m and inside the quest
 			// dungeon resets the wait.
-			if (Character.GetAllCharacters().Any((Character c) => (bool)c && !c.IsDead() && !c.IsTamed() && Utils.GetPrefabName(((Component)c).gameObject) == tally.Creature && InQuestDungeon(q, ((Component)c).transform.position) && (((Component)c).transform.position - pos).sqrMagnitude < 22500f))
+			if (Character.GetAllCharacters().Any((Character c) => (bool)c && !c.IsDead() && !c.IsTamed() && Utils.GetPrefabName(c.gameObject) == tally.Creature && InQuestDungeon(q, c.transform.position) && (c.transform.position - pos).sqrMagnitude < 22500f))
 			{
 				emptySince.Remove(key);
 				continue;
@@ -311,7 +311,7 @@ internal static class QuestTally
 				Vector3 val2 = list[j % num3] + new Vector3(UnityEngine.Random.Range(-1f, 1f), 0.3f, UnityEngine.Random.Range(-1f, 1f));
 				ZDO val3 = UnityEngine.Object.Instantiate<GameObject>(val, val2, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f)).GetComponent<ZNetView>()?.GetZDO();
 				int num4 = Int(q, "tu.n");
-				if ((object)val3 != null)
+				if (val3 != null)
 				{
 					// Each spawned ZDO id is saved under tu0, tu1 and so on, with tu.n holding the
 					// next free index.
@@ -319,7 +319,7 @@ internal static class QuestTally
 					QuestProgress.SetVar(q, "tu.n", (num4 + 1).ToString());
 				}
 			}
-			((Character)player).Message(MessageHud.MessageType.Center, Tr.T("Something stirs deeper in the mine."));
+			player.Message(MessageHud.MessageType.Center, Tr.T("Something stirs deeper in the mine."));
 			Plugin.Instance.LoggerGarden("Quest " + q.Id + ": no " + tally.Creature + " left alive in the dungeon for 15 s, " + num2 + " more in the farthest rooms (" + num + " still wanted).");
 		}
 	}
@@ -339,7 +339,7 @@ internal static class QuestParryPatch
 		{
 			// Only the local player, hit from the front by a wanted attacker and with a blocker
 			// equipped, is checked for a perfect block.
-			if (!((UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer) && hit != null && (bool)attacker && QuestTally.WantsParry(Utils.GetPrefabName(((Component)attacker).gameObject)) && !(Vector3.Dot(hit.m_dir, ((Component)__instance).transform.forward) > 0f) && Blocker?.Invoke(__instance, null) is ItemDrop.ItemData { m_shared: var m_shared })
+			if (!(__instance != Player.m_localPlayer) && hit != null && (bool)attacker && QuestTally.WantsParry(Utils.GetPrefabName(attacker.gameObject)) && !(Vector3.Dot(hit.m_dir, __instance.transform.forward) > 0f) && Blocker?.Invoke(__instance, null) is ItemDrop.ItemData { m_shared: var m_shared })
 			{
 				float num = BlockTimer(__instance);
 				// A perfect block needs a timed block bonus above 1 and the block raised less than
@@ -357,9 +357,9 @@ internal static class QuestParryPatch
 	{
 		// The block counts only if it held: the player still has stamina and was not staggered by
 		// it.
-		if (__state && (bool)attacker && ((Character)__instance).HaveStamina() && !(((Character)__instance).GetStaggerPercentage() >= 1f))
+		if (__state && (bool)attacker && __instance.HaveStamina() && !(__instance.GetStaggerPercentage() >= 1f))
 		{
-			QuestTally.Parry(Utils.GetPrefabName(((Component)attacker).gameObject));
+			QuestTally.Parry(Utils.GetPrefabName(attacker.gameObject));
 		}
 	}
 }
