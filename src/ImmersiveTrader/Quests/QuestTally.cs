@@ -102,10 +102,10 @@ internal static class QuestTally
 			{
 				continue;
 			}
-			int num = QuestProgress.Step(item);
-			if (num < item.Objectives.Count && item.Objectives[num].Kind == ObjectiveKind.KillTally)
+			int step = QuestProgress.Step(item);
+			if (step < item.Objectives.Count && item.Objectives[step].Kind == ObjectiveKind.KillTally)
 			{
-				list.Add((item, num, item.Objectives[num]));
+				list.Add((item, step, item.Objectives[step]));
 			}
 		}
 		return list;
@@ -144,11 +144,11 @@ internal static class QuestTally
 				TallyDef tallyDef = objectiveDef.Tallies[i];
 				if (!tallyDef.Parry && !(tallyDef.Creature != prefab))
 				{
-					int num = Int(questDef, Key(step, i));
-					if (num < tallyDef.Count)
+					int count = Int(questDef, Key(step, i));
+					if (count < tallyDef.Count)
 					{
-						QuestProgress.SetVar(questDef, Key(step, i), (num + 1).ToString());
-						Plugin.Instance.LoggerGarden("Quest " + questDef.Id + ": " + prefab + " killed with " + skill + " (" + (num + 1) + "/" + tallyDef.Count + ").");
+						QuestProgress.SetVar(questDef, Key(step, i), (count + 1).ToString());
+						Plugin.Instance.LoggerGarden("Quest " + questDef.Id + ": " + prefab + " killed with " + skill + " (" + (count + 1) + "/" + tallyDef.Count + ").");
 					}
 				}
 			}
@@ -175,12 +175,12 @@ internal static class QuestTally
 				{
 					continue;
 				}
-				int num = Int(questDef, Key(step, i));
-				if (num < tallyDef.Count)
+				int count = Int(questDef, Key(step, i));
+				if (count < tallyDef.Count)
 				{
-					QuestProgress.SetVar(questDef, Key(step, i), (num + 1).ToString());
-					player.Message(MessageHud.MessageType.TopLeft, Tr.F("Perfect block {0}/{1}", num + 1, tallyDef.Count));
-					Plugin.Instance.LoggerGarden("Quest " + questDef.Id + ": perfect block against " + prefab + " (" + (num + 1) + "/" + tallyDef.Count + ").");
+					QuestProgress.SetVar(questDef, Key(step, i), (count + 1).ToString());
+					player.Message(MessageHud.MessageType.TopLeft, Tr.F("Perfect block {0}/{1}", count + 1, tallyDef.Count));
+					Plugin.Instance.LoggerGarden("Quest " + questDef.Id + ": perfect block against " + prefab + " (" + (count + 1) + "/" + tallyDef.Count + ").");
 				}
 			}
 		}
@@ -193,8 +193,8 @@ internal static class QuestTally
 		{
 			// Shown value is clamped to the target, so a stored count above it still reads as,
 			// say, 5/5.
-			int num = Mathf.Min(Int(q, Key(i, t)), o.Tallies[t].Count);
-			yield return (o.Tallies[t].Label + " " + num + "/" + o.Tallies[t].Count, num >= o.Tallies[t].Count);
+			int count = Mathf.Min(Int(q, Key(i, t)), o.Tallies[t].Count);
+			yield return (o.Tallies[t].Label + " " + count + "/" + o.Tallies[t].Count, count >= o.Tallies[t].Count);
 		}
 	}
 
@@ -215,17 +215,17 @@ internal static class QuestTally
 
 	internal static void Tick(Player player, QuestDef q, int step, ObjectiveDef o)
 	{
-		bool flag = true;
+		bool allDone = true;
 		for (int i = 0; i < o.Tallies.Count; i++)
 		{
 			// The step advances only when every tally, kill and parry alike, has reached its
 			// count; a step with no tallies advances at once.
 			if (Int(q, Key(step, i)) < o.Tallies[i].Count)
 			{
-				flag = false;
+				allDone = false;
 			}
 		}
-		if (flag)
+		if (allDone)
 		{
 			QuestProgress.Advance(q);
 		}
@@ -260,8 +260,8 @@ internal static class QuestTally
 			{
 				continue;
 			}
-			int num = tally.Count - Int(q, Key(step, i));
-			if (num <= 0)
+			int missing = tally.Count - Int(q, Key(step, i));
+			if (missing <= 0)
 			{
 				continue;
 			}
@@ -273,54 +273,54 @@ internal static class QuestTally
 				emptySince.Remove(key);
 				continue;
 			}
-			if (!emptySince.TryGetValue(key, out var value))
+			if (!emptySince.TryGetValue(key, out var since))
 			{
 				// The first empty check only starts the clock; a spawn needs the creature missing
 				// for 15 s in a row.
 				emptySince[key] = Time.time;
 				continue;
 			}
-			if (Time.time - value < 15f)
+			if (Time.time - since < 15f)
 			{
 				continue;
 			}
 			// Restarting the clock before the spawn checks means a missing prefab or no spots
 			// still waits another 15 s before trying again.
 			emptySince[key] = Time.time;
-			GameObject val = (ZNetScene.instance ? ZNetScene.instance.GetPrefab(tally.Creature) : null);
-			if (!val)
+			GameObject prefab = (ZNetScene.instance ? ZNetScene.instance.GetPrefab(tally.Creature) : null);
+			if (!prefab)
 			{
 				continue;
 			}
-			List<Vector3> list = QuestDungeon.RoomSpots(player);
-			if (list.Count == 0)
+			List<Vector3> spots = QuestDungeon.RoomSpots(player);
+			if (spots.Count == 0)
 			{
-				list = QuestDungeon.LevelSpots(player, 4);
+				spots = QuestDungeon.LevelSpots(player, 4);
 			}
 			// AllowRespawn with a limit of 6 per creature caps how often this quest may refill.
-			if (list.Count == 0 || !QuestObjectives.AllowRespawn(q, "tally." + tally.Creature, 6))
+			if (spots.Count == 0 || !QuestObjectives.AllowRespawn(q, "tally." + tally.Creature, 6))
 			{
 				continue;
 			}
 			// At most 4 spawn per refill spread over at most 3 spots, for example 5 wanted over 2
 			// spots gives 4 spawns, 2 per spot.
-			int num2 = Mathf.Min(num, 4);
-			int num3 = Mathf.Min(list.Count, 3);
-			for (int j = 0; j < num2; j++)
+			int spawns = Mathf.Min(missing, 4);
+			int spotCount = Mathf.Min(spots.Count, 3);
+			for (int j = 0; j < spawns; j++)
 			{
-				Vector3 val2 = list[j % num3] + new Vector3(UnityEngine.Random.Range(-1f, 1f), 0.3f, UnityEngine.Random.Range(-1f, 1f));
-				ZDO val3 = UnityEngine.Object.Instantiate<GameObject>(val, val2, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f)).GetComponent<ZNetView>()?.GetZDO();
-				int num4 = Int(q, "tu.n");
-				if (val3 != null)
+				Vector3 spot = spots[j % spotCount] + new Vector3(UnityEngine.Random.Range(-1f, 1f), 0.3f, UnityEngine.Random.Range(-1f, 1f));
+				ZDO zdo = UnityEngine.Object.Instantiate<GameObject>(prefab, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f)).GetComponent<ZNetView>()?.GetZDO();
+				int index = Int(q, "tu.n");
+				if (zdo != null)
 				{
 					// Each spawned ZDO id is saved under tu0, tu1 and so on, with tu.n holding the
 					// next free index.
-					QuestProgress.SetVar(q, "tu" + num4, val3.m_uid.UserID + ";" + val3.m_uid.ID);
-					QuestProgress.SetVar(q, "tu.n", (num4 + 1).ToString());
+					QuestProgress.SetVar(q, "tu" + index, zdo.m_uid.UserID + ";" + zdo.m_uid.ID);
+					QuestProgress.SetVar(q, "tu.n", (index + 1).ToString());
 				}
 			}
 			player.Message(MessageHud.MessageType.Center, Tr.T("Something stirs deeper in the mine."));
-			Plugin.Instance.LoggerGarden("Quest " + q.Id + ": no " + tally.Creature + " left alive in the dungeon for 15 s, " + num2 + " more in the farthest rooms (" + num + " still wanted).");
+			Plugin.Instance.LoggerGarden("Quest " + q.Id + ": no " + tally.Creature + " left alive in the dungeon for 15 s, " + spawns + " more in the farthest rooms (" + missing + " still wanted).");
 		}
 	}
 }
@@ -341,10 +341,10 @@ internal static class QuestParryPatch
 			// equipped, is checked for a perfect block.
 			if (!(__instance != Player.m_localPlayer) && hit != null && (bool)attacker && QuestTally.WantsParry(Utils.GetPrefabName(attacker.gameObject)) && !(Vector3.Dot(hit.m_dir, __instance.transform.forward) > 0f) && Blocker?.Invoke(__instance, null) is ItemDrop.ItemData { m_shared: var m_shared })
 			{
-				float num = BlockTimer(__instance);
+				float timer = BlockTimer(__instance);
 				// A perfect block needs a timed block bonus above 1 and the block raised less than
 				// 0.25 s ago; -1 means no block is active.
-				__state = m_shared.m_timedBlockBonus > 1f && num != -1f && num < 0.25f;
+				__state = m_shared.m_timedBlockBonus > 1f && timer != -1f && timer < 0.25f;
 			}
 		}
 		catch (Exception)
