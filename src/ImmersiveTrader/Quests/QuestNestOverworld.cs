@@ -38,15 +38,15 @@ internal static class QuestNestCount
 			{
 				continue;
 			}
-			int num = QuestProgress.Step(item);
-			if (num >= item.Objectives.Count || item.Objectives[num].Kind != ObjectiveKind.DestroyNests)
+			int step = QuestProgress.Step(item);
+			if (step >= item.Objectives.Count || item.Objectives[step].Kind != ObjectiveKind.DestroyNests)
 			{
 				continue;
 			}
-			int result = 0;
-			// A missing or non-numeric value leaves result at 0, so the first nest stores "1".
-			int.TryParse(QuestProgress.Var(item, "nests"), out result);
-			QuestProgress.SetVar(item, "nests", (result + 1).ToString());
+			int nests = 0;
+			// A missing or non-numeric value leaves nests at 0, so the first nest stores "1".
+			int.TryParse(QuestProgress.Var(item, "nests"), out nests);
+			QuestProgress.SetVar(item, "nests", (nests + 1).ToString());
 		}
 	}
 }
