@@ -45,16 +45,16 @@ internal static class QuestKillCountPatch
 		{
 			return;
 		}
-		string prefabName = Utils.GetPrefabName(((Component)__instance).gameObject);
+		string prefabName = Utils.GetPrefabName(__instance.gameObject);
 		if (Wanted(prefabName))
 		{
-			QuestAreaNet.Report("kill:" + prefabName, ((Component)__instance).transform.position);
+			QuestAreaNet.Report("kill:" + prefabName, __instance.transform.position);
 		}
 		if (QuestTally.WantsKill(prefabName))
 		{
 			// The tally report carries the killing skill after a "|", so the receiver can reject
 			// kills made with a banned skill.
-			QuestAreaNet.Report("tally:" + prefabName + "|" + QuestTally.SkillOf(___m_lastHit), ((Component)__instance).transform.position);
+			QuestAreaNet.Report("tally:" + prefabName + "|" + QuestTally.SkillOf(___m_lastHit), __instance.transform.position);
 		}
 	}
 }
@@ -87,7 +87,7 @@ internal static class QuestKillCount
 					Plugin.Instance.LoggerGarden("Quest " + item.Id + ": " + prefab + " killed at the site (" + (value + 1) + ").");
 				}
 			}
-			else if (objectiveDef.Kind == ObjectiveKind.KillCount && !(objectiveDef.Creature != prefab) && (string.IsNullOrEmpty(objectiveDef.Biome) || (object)WorldGenerator.instance == null || WorldGenerator.instance.GetBiome(at).ToString() == objectiveDef.Biome))
+			else if (objectiveDef.Kind == ObjectiveKind.KillCount && !(objectiveDef.Creature != prefab) && (string.IsNullOrEmpty(objectiveDef.Biome) || WorldGenerator.instance == null || WorldGenerator.instance.GetBiome(at).ToString() == objectiveDef.Biome))
 			{
 				int num2 = Int(item, "kills" + num);
 				// Capped at Count, so extra kills after the goal leave the stored value unchanged.
