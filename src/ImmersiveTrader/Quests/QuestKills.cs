@@ -69,32 +69,32 @@ internal static class QuestKillCount
 			{
 				continue;
 			}
-			int num = QuestProgress.Step(item);
-			if (num >= item.Objectives.Count)
+			int step = QuestProgress.Step(item);
+			if (step >= item.Objectives.Count)
 			{
 				continue;
 			}
-			ObjectiveDef objectiveDef = item.Objectives[num];
+			ObjectiveDef objectiveDef = item.Objectives[step];
 			// Group kills count only within 80 m of the stored site, measured on the ground plane;
 			// a quest with no stored site counts nothing.
 			if (objectiveDef.Kind == ObjectiveKind.KillGroup && objectiveDef.AnyKills.Contains(prefab))
 			{
-				Vector2? vector = QuestProgress.Vec(item, objectiveDef.SiteKey);
-				if (vector.HasValue && !(Vector2.Distance(vector.Value, new Vector2(at.x, at.z)) > 80f))
+				Vector2? site = QuestProgress.Vec(item, objectiveDef.SiteKey);
+				if (site.HasValue && !(Vector2.Distance(site.Value, new Vector2(at.x, at.z)) > 80f))
 				{
-					int value = Int(item, "kills" + num);
-					QuestProgress.SetVar(item, "kills" + num, (value + 1).ToString());
-					Plugin.Instance.LoggerGarden("Quest " + item.Id + ": " + prefab + " killed at the site (" + (value + 1) + ").");
+					int kills = Int(item, "kills" + step);
+					QuestProgress.SetVar(item, "kills" + step, (kills + 1).ToString());
+					Plugin.Instance.LoggerGarden("Quest " + item.Id + ": " + prefab + " killed at the site (" + (kills + 1) + ").");
 				}
 			}
 			else if (objectiveDef.Kind == ObjectiveKind.KillCount && !(objectiveDef.Creature != prefab) && (string.IsNullOrEmpty(objectiveDef.Biome) || WorldGenerator.instance == null || WorldGenerator.instance.GetBiome(at).ToString() == objectiveDef.Biome))
 			{
-				int num2 = Int(item, "kills" + num);
+				int kills = Int(item, "kills" + step);
 				// Capped at Count, so extra kills after the goal leave the stored value unchanged.
-				if (num2 < objectiveDef.Count)
+				if (kills < objectiveDef.Count)
 				{
-					QuestProgress.SetVar(item, "kills" + num, (num2 + 1).ToString());
-					Plugin.Instance.LoggerGarden("Quest " + item.Id + ": " + prefab + " killed (" + (num2 + 1) + "/" + objectiveDef.Count + ").");
+					QuestProgress.SetVar(item, "kills" + step, (kills + 1).ToString());
+					Plugin.Instance.LoggerGarden("Quest " + item.Id + ": " + prefab + " killed (" + (kills + 1) + "/" + objectiveDef.Count + ").");
 				}
 			}
 		}
