@@ -14,15 +14,15 @@ internal static class QuestBirdDestroyPatch
 	/// </summary>
 	private static bool IsBird(Destructible d)
 	{
-		string prefabName = Utils.GetPrefabName(((Component)d).gameObject);
+		string prefabName = Utils.GetPrefabName(d.gameObject);
 		if (prefabName == "Crow" || prefabName == "Seagull")
 		{
 			return true;
 		}
-		DropOnDestroyed component = ((Component)d).GetComponent<DropOnDestroyed>();
+		DropOnDestroyed component = d.GetComponent<DropOnDestroyed>();
 		if (component != null && component.m_dropWhenDestroyed != null)
 		{
-			return component.m_dropWhenDestroyed.m_drops.Any((DropTable.DropData x) => (bool)(UnityEngine.Object)x.m_item && ((UnityEngine.Object)x.m_item).name == "Feathers");
+			return component.m_dropWhenDestroyed.m_drops.Any((DropTable.DropData x) => (bool)x.m_item && x.m_item.name == "Feathers");
 		}
 		return false;
 	}
@@ -33,7 +33,7 @@ internal static class QuestBirdDestroyPatch
 		{
 			return;
 		}
-		QuestAreaNet.Report("bird", ((Component)__instance).transform.position);
+		QuestAreaNet.Report("bird", __instance.transform.position);
 	}
 }
 
@@ -83,15 +83,15 @@ internal static class QuestBirdPatch
 	/// </summary>
 	private static bool IsBird(Character c)
 	{
-		string prefabName = Utils.GetPrefabName(((Component)c).gameObject);
+		string prefabName = Utils.GetPrefabName(c.gameObject);
 		if (prefabName == "Crow" || prefabName == "Seagull")
 		{
 			return true;
 		}
-		CharacterDrop component = ((Component)c).GetComponent<CharacterDrop>();
+		CharacterDrop component = c.GetComponent<CharacterDrop>();
 		if (component != null)
 		{
-			return component.m_drops.Any((CharacterDrop.Drop d) => (bool)(UnityEngine.Object)d.m_prefab && ((UnityEngine.Object)d.m_prefab).name == "Feathers");
+			return component.m_drops.Any((CharacterDrop.Drop d) => (bool)d.m_prefab && d.m_prefab.name == "Feathers");
 		}
 		return false;
 	}
@@ -102,6 +102,6 @@ internal static class QuestBirdPatch
 		{
 			return;
 		}
-		QuestAreaNet.Report("bird", ((Component)__instance).transform.position);
+		QuestAreaNet.Report("bird", __instance.transform.position);
 	}
 }
