@@ -52,23 +52,23 @@ internal static class QuestBirdCount
 			{
 				continue;
 			}
-			int num = QuestProgress.Step(item);
-			if (num >= item.Objectives.Count || item.Objectives[num].Kind != ObjectiveKind.BirdKill)
+			int step = QuestProgress.Step(item);
+			if (step >= item.Objectives.Count || item.Objectives[step].Kind != ObjectiveKind.BirdKill)
 			{
 				continue;
 			}
 			// The current step must be a bird kill, but the biome match may come from a later
 			// BirdKill objective in the quest, so kills in another objective's biome are kept in
 			// advance.
-			ObjectiveDef objectiveDef = item.Objectives.Skip(num).FirstOrDefault((ObjectiveDef x) => x.Kind == ObjectiveKind.BirdKill && x.Biome == biome);
+			ObjectiveDef objectiveDef = item.Objectives.Skip(step).FirstOrDefault((ObjectiveDef x) => x.Kind == ObjectiveKind.BirdKill && x.Biome == biome);
 			if (objectiveDef != null)
 			{
-				int result = 0;
-				int.TryParse(QuestProgress.Var(item, "birds." + biome), out result);
+				int birds = 0;
+				int.TryParse(QuestProgress.Var(item, "birds." + biome), out birds);
 				// Unlike kill tallies this count has no cap, so it can rise past
 				// objectiveDef.Count.
-				QuestProgress.SetVar(item, "birds." + biome, (result + 1).ToString());
-				Plugin.Instance.LoggerGarden("Quest " + item.Id + ": bird killed in " + biome + " (" + (result + 1) + "/" + objectiveDef.Count + ").");
+				QuestProgress.SetVar(item, "birds." + biome, (birds + 1).ToString());
+				Plugin.Instance.LoggerGarden("Quest " + item.Id + ": bird killed in " + biome + " (" + (birds + 1) + "/" + objectiveDef.Count + ").");
 			}
 		}
 	}
