@@ -285,7 +285,7 @@ namespace ImmersiveTrader.Quests
             Player me = Player.m_localPlayer;
             // The server's own player gets the event only within Range, the same rule as for
             // peers.
-            if (me && QuestObjectives.Flat(((Component)me).transform.position, at) <= QuestKillRange.Range)
+            if (me && QuestObjectives.Flat(me.transform.position, at) <= QuestKillRange.Range)
                 Apply(what, at);
 
             if (ZDOMan.instance == null || rpc == null) return;
