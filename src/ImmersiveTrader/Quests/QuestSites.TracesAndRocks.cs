@@ -548,7 +548,7 @@ namespace ImmersiveTrader.Quests
                     {
                         continue;
                     }
-                    if (h.normal.y < FloorFell || h.point.y < (float)Sea + 0.5f
+                    if (h.normal.y < FloorFell || h.point.y < Sea + 0.5f
                         || Physics.CheckCapsule(h.point + Vector3.up * FloorFell, h.point + Vector3.up * 2.2f,
                             ExposedTar, slick, QueryTriggerInteraction.Ignore))
                     {
