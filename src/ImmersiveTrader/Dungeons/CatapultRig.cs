@@ -169,7 +169,7 @@ namespace ImmersiveTrader.Dungeons
         {
             Transform panel = new GameObject("CatapultConsole").transform;
             panel.SetParent(transform, false);
-            panel.localPosition = Position + Rotation * (Vector3)Console;
+            panel.localPosition = Position + Rotation * Console;
             // the panel sits off the trench wall facing along the room
             panel.localRotation = Rotation * Quaternion.Euler(0f, Console.x > 0f ? -90f : 90f, 0f);
             if (ThreeLevers)
@@ -338,7 +338,7 @@ namespace ImmersiveTrader.Dungeons
         private void MakeBall()
         {
             if (ball != null) return;
-            var made = Scenery.Decor("Catapult_ammo", cup != null ? cup : (Transform)transform,
+            var made = Scenery.Decor("Catapult_ammo", cup != null ? cup : transform,
                 cup != null ? new Vector3(0f, 0.25f, 0f) : Vector3.zero, Quaternion.identity,
                 Vector3.one * BallScale);
             if (made != null) ball = made.transform;

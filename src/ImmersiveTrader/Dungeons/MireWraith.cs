@@ -338,7 +338,7 @@ namespace ImmersiveTrader.Dungeons
                 case Sky:
                     {
                         float t = Mathf.Clamp01(age / SkyRise);
-                        wantedAlpha = 0.95f; wantedTint = Color.Lerp(WraithLook.Normal, WraithLook.Glow, VanishTime * (float)t); blend = 8f;
+                        wantedAlpha = 0.95f; wantedTint = Color.Lerp(WraithLook.Normal, WraithLook.Glow, VanishTime * t); blend = 8f;
                         break;
                     }
                 case Phantom:
@@ -402,7 +402,7 @@ namespace ImmersiveTrader.Dungeons
                     }
                 case Sky:
                     {
-                        wantRaise = Mathf.SmoothStep(0f, 1f, (float)age / VanishTime);
+                        wantRaise = Mathf.SmoothStep(0f, 1f, age / VanishTime);
                         break;
                     }
                 case Phantom: wantWide = WailTick; break;
