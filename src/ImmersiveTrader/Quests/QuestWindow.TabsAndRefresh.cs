@@ -187,7 +187,7 @@ namespace ImmersiveTrader.Quests
                 var fy = y + 0.5f;
                 // Cranium and jaw, minus the eye sockets, the nose and the gaps between the teeth.
                 var dome = (fx - 32f) * (fx - 32f) / (25f * 25f) + (fy - 38f) * (fy - 38f) / (22f * 22f) <= 1f;
-                var flank = fx >= 19f && fx <= 45f && fy >= 8f && fy <= TrackH;
+                var flank = fx >= 19f && fx <= 45f && fy >= 8f && fy <= 28f;
                 var eyes = (fx - 23f) * (fx - 23f) + (fy - 35f) * (fy - 35f) <= 7.5f * 7.5f
                     || (fx - 41f) * (fx - 41f) + (fy - 35f) * (fy - 35f) <= 7.5f * 7.5f;
                 // The nose gap is a triangle that widens downward, from half a pixel at fy 27 to 4
@@ -201,7 +201,7 @@ namespace ImmersiveTrader.Quests
             }
             texture.SetPixels32(pixels);
             texture.Apply();
-            skull = Sprite.Create(texture, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), ScrollCellW);
+            skull = Sprite.Create(texture, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f);
             return skull;
         }
 
