@@ -66,10 +66,9 @@ namespace ImmersiveTrader.Quests
         {
             // The icon is resolved once; the themed TabIcon is tried before the embedded resource.
             if (questTabIcon) return questTabIcon;
-            var themed = TabIcon("TabQuests")
+            questTabIcon = TabIcon("TabQuests")
                 ?? EmbeddedAssets.LoadSprite("ImmersiveTrader.Assets.QuestLogIcon.png", "ImmersiveTraderQuestTab",
                     null, "Quest log icon resource missing; the Quests tab has no icon.", false, true, FilterMode.Trilinear);
-            questTabIcon = themed;
             return questTabIcon;
         }
 
