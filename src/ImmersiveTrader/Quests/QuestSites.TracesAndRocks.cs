@@ -526,9 +526,9 @@ namespace ImmersiveTrader.Quests
             {
                 return false;
             }
-            int slater = LayerMask.GetMask(new[] { "Default", "static_solid", "terrain", "Default_small" });
+            int rayMask = LayerMask.GetMask(new[] { "Default", "static_solid", "terrain", "Default_small" });
             // The clearance test also counts build pieces, which the downward ray ignores.
-            int slick = LayerMask.GetMask(new[] { "Default", "static_solid", "terrain", "Default_small", "piece" });
+            int clearMask = LayerMask.GetMask(new[] { "Default", "static_solid", "terrain", "Default_small", "piece" });
             int terrain = LayerMask.NameToLayer("terrain");
             float best = float.MinValue;
             float flat = float.MinValue;
@@ -544,13 +544,13 @@ namespace ImmersiveTrader.Quests
                     }
                     RaycastHit h;
                     if (!Physics.Raycast(new Vector3(centre.x + dx, centre.y + 120f, centre.z + dz), Vector3.down,
-                        out h, 260f, slater, QueryTriggerInteraction.Ignore))
+                        out h, 260f, rayMask, QueryTriggerInteraction.Ignore))
                     {
                         continue;
                     }
                     if (h.normal.y < FloorFell || h.point.y < Sea + 0.5f
                         || Physics.CheckCapsule(h.point + Vector3.up * FloorFell, h.point + Vector3.up * 2.2f,
-                            ExposedTar, slick, QueryTriggerInteraction.Ignore))
+                            ExposedTar, clearMask, QueryTriggerInteraction.Ignore))
                     {
                         continue;
                     }
