@@ -182,7 +182,7 @@ internal static class QuestDungeon
         // Spots with a way on foot beat spots without one, then the distance from the entrance decides, deep in the cave wins.
         Vector3? bestSpot = null;
         float bestRank = -1f;
-        int tested = 0, orows = 0;
+        int tested = 0, onFoot = 0;
         List<Room> rooms = OwnRooms(player);
         Room entrance = rooms.FirstOrDefault(r => r.m_entrance);
         // With no entrance room, distances are counted from the player, so "deep" then means far
@@ -211,7 +211,7 @@ internal static class QuestDungeon
                     if (wall) continue;
                     tested++;
                     bool path = Pathfinding.instance != null && Pathfinding.instance.HavePath(player.transform.position, col, Pathfinding.AgentType.Humanoid);
-                    if (path) orows++;
+                    if (path) onFoot++;
                     // After widening, spots without a path may win, but only when no spot with a
                     // path has been seen, because of the 300 bonus.
                     if (!path && !widen) continue;   // before the widening only spots with a way on foot count
@@ -241,8 +241,8 @@ internal static class QuestDungeon
         // is held back to once every 10 s.
         if (bestSpot == null && widen)
             QuestTrouble.NoItem(quest, "no free floor in the rooms of the crypt");
-        if (bestSpot == null) { if (widen && Time.time > nextWarn) { nextWarn = Time.time + 10f; Plugin.Instance.LoggerGarden("Quest: no reachable floor spot found yet (" + tested + " tested, " + orows + " on foot)."); } return false; }
-        Plugin.Instance.LoggerGarden("Quest: dungeon spot chosen at " + bestSpot.Value.ToString("F0") + " (" + tested + " candidates, " + orows + " with a known way on foot).");
+        if (bestSpot == null) { if (widen && Time.time > nextWarn) { nextWarn = Time.time + 10f; Plugin.Instance.LoggerGarden("Quest: no reachable floor spot found yet (" + tested + " tested, " + onFoot + " on foot)."); } return false; }
+        Plugin.Instance.LoggerGarden("Quest: dungeon spot chosen at " + bestSpot.Value.ToString("F0") + " (" + tested + " candidates, " + onFoot + " with a known way on foot).");
         letterWait = -1f;
         spot = bestSpot.Value;
         return true;
@@ -289,7 +289,7 @@ internal static class QuestDungeon
         int mask = LayerMask.GetMask("Default", "static_solid", "Default_small");
         Vector3? bestSpot = null;
         float bestRank = -1f;
-        int tested = 0, orows = 0;
+        int tested = 0, onFoot = 0;
         foreach (Room r in OwnRooms(player))
         {
             Vector3 pos = r.transform.position;
@@ -314,7 +314,7 @@ internal static class QuestDungeon
                     if (dist < minDistance) continue;
                     tested++;
                     bool path = Pathfinding.instance != null && Pathfinding.instance.HavePath(player.transform.position, col, Pathfinding.AgentType.Humanoid);
-                    if (path) orows++;
+                    if (path) onFoot++;
                     float rank = dist + (path ? 300f : 0f);
                     if (rank <= bestRank) break;
                     bestRank = rank;
@@ -324,7 +324,7 @@ internal static class QuestDungeon
             }
         }
         if (bestSpot == null) { Plugin.Instance.LoggerGarden("Quest: no floor spot in the rooms yet (" + tested + " tested)."); return false; }
-        Plugin.Instance.LoggerGarden("Quest: far dungeon spot " + bestSpot.Value.ToString("F0") + " (" + tested + " candidates, " + orows + " with a way on foot).");
+        Plugin.Instance.LoggerGarden("Quest: far dungeon spot " + bestSpot.Value.ToString("F0") + " (" + tested + " candidates, " + onFoot + " with a way on foot).");
         spot = bestSpot.Value;
         return true;
     }
