@@ -601,13 +601,13 @@ internal static class QuestDungeon
         for (int az = -1; az <= 1; az++)
             if (!ZNetScene.instance.IsAreaReady(tgt + new Vector3(ax * 64f, 0f, az * 64f))) { goneSince = -1f; return; }
         // A door on the surface leading down into a dungeon near the place means the dungeon is there
-        foreach (Teleport tps in UnityEngine.Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None))
+        foreach (Teleport teleport in UnityEngine.Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None))
         {
-            if (!tps || tps.m_targetPoint == null) continue;
-            Vector3 pp = tps.transform.position;
+            if (!teleport || teleport.m_targetPoint == null) continue;
+            Vector3 pp = teleport.transform.position;
             // A surface door stands at or below 3000 m and leads to a target point above 3000 m;
             // any other teleport is skipped.
-            if (pp.y > 3000f || tps.m_targetPoint.transform.position.y <= 3000f) continue;
+            if (pp.y > 3000f || teleport.m_targetPoint.transform.position.y <= 3000f) continue;
             if (QuestObjectives.Flat(tgt, pp) <= 60f) { goneSince = -1f; return; }
         }
         // The first miss only starts the clock. Any door seen or area unloaded on a later pass
