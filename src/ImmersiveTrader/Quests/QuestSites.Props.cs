@@ -89,14 +89,14 @@ namespace ImmersiveTrader.Quests
                 QuestProgress.Var(q, "fd" + step + "." + k) != null) return true;
             Player p = Player.m_localPlayer;
             if (!p) return true;
-            int bbs = QuestObjectives.ItemCount(o.NeedItem);
+            int have = QuestObjectives.ItemCount(o.NeedItem);
             // Payment is all or nothing: with fewer than GiveCount items nothing is taken and only
             // a message is shown.
-            if (bbs < o.GiveCount)
+            if (have < o.GiveCount)
             {
                 p.Message(MessageHud.MessageType.Center,
                     Tr.F("Each furnace takes {0} {1}. You have {2}.",
-                         o.GiveCount, QuestObjectives.DisplayName(o.NeedItem), bbs));
+                         o.GiveCount, QuestObjectives.DisplayName(o.NeedItem), have));
                 return true;
             }
             QuestObjectives.Take(o.NeedItem, o.GiveCount);
