@@ -172,9 +172,9 @@ namespace ImmersiveTrader.Quests
             // A footstep effect, shrunk to half size and raised 0.1 m, stands in as the dust. With
             // no net scene or no such prefab, nothing is spawned.
             ZNetScene scene = ZNetScene.instance;
-            GameObject perd = scene ? scene.GetPrefab("fx_footstep_grass_land") : null;
-            if (!perd) return;
-            var fx = UnityEngine.Object.Instantiate(perd, at + Vector3.up * 0.1f, Quaternion.identity);
+            GameObject prefab = scene ? scene.GetPrefab("fx_footstep_grass_land") : null;
+            if (!prefab) return;
+            var fx = UnityEngine.Object.Instantiate(prefab, at + Vector3.up * 0.1f, Quaternion.identity);
             fx.transform.localScale = Vector3.one * 0.5f;
         }
 
