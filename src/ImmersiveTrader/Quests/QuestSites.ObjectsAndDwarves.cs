@@ -147,14 +147,14 @@ internal static partial class QuestSites
 		{
 			// The house is given a few seconds to load before its
 			// tables are looked for.
-			if (!houseSeen.TryGetValue(key, out float at0))
+			if (!houseSeen.TryGetValue(key, out float seenAt))
 			{
 				// The first tick only notes the time and returns; the table search runs on a later
 				// tick at least 5 s on.
 				houseSeen[key] = Time.time;
 				return;
 			}
-			if (Time.time - at0 < 5f) return;
+			if (Time.time - seenAt < 5f) return;
 			// A cartography table first, then a workbench.
 			if (TableTop(houseAt, 35f, "piece_cartographytable", out Vector3 boardTop)
 				|| TableTop(houseAt, 35f, "piece_table", out boardTop))
