@@ -477,15 +477,15 @@ namespace ImmersiveTrader.Quests
             }
             // A carried item counts only when it is this cargo, came from this trader, and belongs
             // to this player under its contract.
-            var held2 = InventoryTreasureService.GetCarried(player).Any(x =>
+            var carried = InventoryTreasureService.GetCarried(player).Any(x =>
                 x.TreasureId == c.Id && x.SourceTraderId == traderId && ItemOwnership.IsContractOwner(x.Item, player));
             info.Cooldown = CooldownQuiet(player, traderId, "cargo", c.Id);
             // The states are checked in a fixed order. An issued order is Held if its token or an
             // owned item is carried, and Lost otherwise. With no order, a carried item still gives
             // Held. After that, any cooldown above zero gives Wait, and only zero gives Available.
-            if (info.Order != null) info.State = held.Contains(info.Order.Token) || held2 ? CState.Held
+            if (info.Order != null) info.State = held.Contains(info.Order.Token) || carried ? CState.Held
                 : CState.Lost;
-            else if (held2)         info.State = CState.Held;
+            else if (carried)       info.State = CState.Held;
             else if (info.Cooldown > 0) info.State = CState.Wait;
             else                    info.State = CState.Available;
             return info;
