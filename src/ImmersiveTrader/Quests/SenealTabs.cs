@@ -131,10 +131,10 @@ namespace ImmersiveTrader.Quests
             homeParent = r.parent; homeIndex = r.GetSiblingIndex();
             homeAMin = r.anchorMin; homeAMax = r.anchorMax; homePivot = r.pivot; homePos = r.anchoredPosition; homeScale = r.localScale;
             // The target height in the Quest Log's units. For example, a store panel 600 high gets
-            // s2 of about 0.89, and its width shrinks by the same factor.
+            // a scale of about 0.89, and its width shrinks by the same factor.
             float height = 536f;
-            float s2 = height / r.rect.height;
-            float storeW = r.rect.width * s2;
+            float scale = height / r.rect.height;
+            float storeW = r.rect.width * scale;
             float shopW = storeW + Pad * 2f;
             QuestWindow.SetShopWidth(shopW);
 
@@ -142,7 +142,7 @@ namespace ImmersiveTrader.Quests
             r.anchorMin = r.anchorMax = new Vector2(1f, 1f);
             r.pivot = new Vector2(1f, 1f);
             r.anchoredPosition = new Vector2(-Pad, -Pad);
-            r.localScale = Vector3.one * s2;
+            r.localScale = Vector3.one * scale;
 
             var frame = r.Find("border (1)");
             border = frame ? frame.GetComponent<UnityEngine.UI.Image>() : null;
@@ -164,7 +164,7 @@ namespace ImmersiveTrader.Quests
                 float k = q.localScale.x;
                 sell.anchorMin = sell.anchorMax = new Vector2(.5f, .5f);
                 sell.pivot = new Vector2(1f, 0f);
-                sell.localScale = Vector3.one * s2 * k;
+                sell.localScale = Vector3.one * scale * k;
                 // The x offset takes half of 860 plus the shop width, then clears by SellOut. All
                 // of it is multiplied by the Quest Log's scale k, since the sell panel now sits
                 // outside it.
