@@ -76,7 +76,7 @@ namespace ImmersiveTrader.Quests
                             o.Pages[pageIndex] = Tr.T(o.Pages[pageIndex]);
                         }
                     }
-                    foreach (string o2 in o.TextByOutcome.Keys.ToList()) { o.TextByOutcome[o2] = Tr.T(o.TextByOutcome[o2]); }
+                    foreach (string outcome in o.TextByOutcome.Keys.ToList()) { o.TextByOutcome[outcome] = Tr.T(o.TextByOutcome[outcome]); }
                     foreach (TallyDef tally in o.Tallies)
                     {
                         tally.Label = Tr.T(tally.Label);
