@@ -60,7 +60,7 @@ namespace ImmersiveTrader.Quests
         {
             // Stored as invariant-culture seconds so Aborted can parse it back whatever the
             // player's locale is.
-            QuestProgress.SetVar(q, "taken", Now().ToString(CultureInfo.InvariantCulture));
+            QuestProgress.SetVar(q, TakenVar, Now().ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>Marks an item as belonging to a run of this player at this moment of the world.</summary>
@@ -226,7 +226,7 @@ namespace ImmersiveTrader.Quests
             long from = 0;
             // A missing or unreadable 'taken' leaves from at 0, so the span covers every stamp up
             // to now.
-            long.TryParse(QuestProgress.Var(q, "taken"), NumberStyles.Integer, CultureInfo.InvariantCulture,
+            long.TryParse(QuestProgress.Var(q, TakenVar), NumberStyles.Integer, CultureInfo.InvariantCulture,
                 out from);
 
             long to = Now();
