@@ -361,6 +361,20 @@ namespace ImmersiveTrader.Tests
             ZNetScene.instance.Destroy(knight.gameObject);
         }
 
+        [Fact]
+        public void DraugmarsChargeKeepsItsOrbsCirclingAfterTheGameHasRunAWhile()
+        {
+            MobGroup boss = Enter("chasm", 3).GetComponentsInChildren<MobGroup>(true).Single(m => m.Id == "boss");
+            Me.transform.position = boss.transform.position;
+            EngineLoop.Run(600);
+            Character knight = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Single(c => c.name == Draugmar.PrefabName + "(Clone)");
+            // the charge clip's first event, as the game's animator sends it
+            knight.GetComponentInChildren<DraugmarEvents>().gameObject.SendMessage("TdCharge", 0);
+            EngineLoop.Run(1);
+            Assert.Equal(Draugmar.Balls, Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Count(t => t.name == "ITD_FireOrb"));
+            ZNetScene.instance.Destroy(knight.gameObject);
+        }
+
         [Theory]
         [InlineData("ITD_CryptWarden_BroGhoul", "horror")]
         [InlineData("ITD_CryptWarden_BroSeer", "sentinel")]

@@ -475,10 +475,10 @@ public sealed class Draugmar : MonoBehaviour
     {
         if (step == 0)
         {
+            MakeOrbs();
             orbStart = Time.time;
             riseStart = fireStart = -1f;
             launched = 0;
-            MakeOrbs();
         }
         else if (step == 1)
         {

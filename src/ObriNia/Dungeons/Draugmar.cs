@@ -281,8 +281,8 @@ namespace ObriNia.Dungeons
             {
                 // A new charge resets the rise, the throws and the launch count so a previous
                 // charge cannot leak into it.
-                orbStart = Time.time; riseStart = fireStart = -1f; launched = 0;
                 MakeOrbs();
+                orbStart = Time.time; riseStart = fireStart = -1f; launched = 0;
             }
             else if (step == 1) riseStart = Time.time;
             else if (step == 2)
