@@ -76,8 +76,8 @@ namespace ImmersiveTrader
             // The atlas is not readable: copy through a render target, then cut the one icon.
             RenderTexture rt = RenderTexture.GetTemporary(src.texture.width, src.texture.height,
                 0, RenderTextureFormat.ARGB32);
-            Graphics.Blit(src.texture, rt);
             var prev = RenderTexture.active;
+            Graphics.Blit(src.texture, rt);
             // ReadPixels copies from the active render target, so the previous target is put back
             // before the temporary is released.
             RenderTexture.active = rt;

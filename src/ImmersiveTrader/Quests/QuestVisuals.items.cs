@@ -127,8 +127,8 @@ namespace ImmersiveTrader.Quests
                 // own texture may not be readable from the CPU.
                 RenderTexture copy = RenderTexture.GetTemporary(source.texture.width, source.texture.height,
                     0, RenderTextureFormat.ARGB32);
-                Graphics.Blit(source.texture, copy);
                 RenderTexture previous = RenderTexture.active;
+                Graphics.Blit(source.texture, copy);
                 RenderTexture.active = copy;
                 var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
                 // Only the sprite's rectangle inside the atlas is read back.
@@ -257,8 +257,8 @@ namespace ImmersiveTrader.Quests
                 int height = (int)rect.height;
                 RenderTexture copy = RenderTexture.GetTemporary(source.texture.width, source.texture.height,
                     0, RenderTextureFormat.ARGB32);
-                Graphics.Blit(source.texture, copy);
                 RenderTexture previous = RenderTexture.active;
+                Graphics.Blit(source.texture, copy);
                 RenderTexture.active = copy;
                 var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
                 texture.ReadPixels(new Rect(rect.x, rect.y, width, height), 0, 0);
@@ -304,8 +304,8 @@ namespace ImmersiveTrader.Quests
                 int height = (int)rect.height;
                 RenderTexture copy = RenderTexture.GetTemporary(source.texture.width, source.texture.height,
                     0, RenderTextureFormat.ARGB32);
-                Graphics.Blit(source.texture, copy);
                 RenderTexture previous = RenderTexture.active;
+                Graphics.Blit(source.texture, copy);
                 RenderTexture.active = copy;
                 var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
                 texture.ReadPixels(new Rect(rect.x, rect.y, width, height), 0, 0);

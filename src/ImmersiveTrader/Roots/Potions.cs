@@ -265,8 +265,8 @@ namespace ImmersiveTrader.Roots
                 // The whole texture is blitted because a sprite may sit inside an atlas. Only its
                 // textureRect is read back below.
                 var rt = RenderTexture.GetTemporary(source.texture.width, source.texture.height, 0, RenderTextureFormat.ARGB32);
-                Graphics.Blit(source.texture, rt);
                 var prev = RenderTexture.active;
+                Graphics.Blit(source.texture, rt);
                 RenderTexture.active = rt;
                 var dst = new Texture2D(w, h, TextureFormat.RGBA32, false);
                 // ReadPixels reads from RenderTexture.active, which is why rt is made active just

@@ -13,8 +13,8 @@ namespace ObriNia.Crafting
             // source is not readable.
             RenderTexture rt = RenderTexture.GetTemporary(source.width, source.height, 0,
                 RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
-            Graphics.Blit(source, rt);
             RenderTexture previous = RenderTexture.active;
+            Graphics.Blit(source, rt);
             RenderTexture.active = rt;
             Texture2D copy = new Texture2D(source.width, source.height, TextureFormat.RGBA32, false);
             copy.ReadPixels(new Rect(0, 0, source.width, source.height), 0, 0);
